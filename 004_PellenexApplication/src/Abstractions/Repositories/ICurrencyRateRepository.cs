@@ -1,0 +1,14 @@
+using Pellenex.Domain.Sales;
+
+namespace Pellenex.Application.Abstractions.Repositories;
+
+/// <summary>
+/// Access to the multi-currency settlement rates (settlement-framework §5F).
+/// Raw access only — the currency module owns the refund/payment onlyTRY
+/// contract and the capture-time valid rate seam (SPEC §4).
+/// </summary>
+public interface ICurrencyRateRepository : IRepository<CurrencyRate>
+{
+    /// <summary>The active rate row for this code, or null (unset = no rate).</summary>
+    Task<CurrencyRate?> GetByCodeAsync(string code, CancellationToken ct = default);
+}

@@ -1,0 +1,18 @@
+using Pellenex.Domain.Entities;
+using Pellenex.Shared.Models;
+
+namespace Pellenex.Application.Abstractions.Repositories;
+
+/// <summary>
+/// Snapshot of the restaurant's operating readiness. Pure read data.
+/// </summary>
+public sealed record RestaurantReadinessSnapshot(
+    int ActiveTables,
+    int TablesWithoutSection,
+    int ActiveStations,
+    IReadOnlyList<string> StationsWithoutPrinter,
+    IReadOnlyList<string> CategoriesWithoutRouting,
+    IReadOnlyList<PrinterJobStats> Printers,
+    int ActiveDevices,
+    int ActiveServiceStaff,
+    int ActiveManagers);

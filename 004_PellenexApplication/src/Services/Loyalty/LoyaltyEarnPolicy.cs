@@ -1,0 +1,28 @@
+using Pellenex.Domain.Common;
+using Pellenex.Domain.Sales;
+
+namespace Pellenex.Application.Services.Loyalty;
+
+/// <summary>
+/// Sadakat kazanç tabanı (§05.5, §20.1, §20.8): kazanç, kalem tabanı ile gerçek parayla
+/// yapılan ödemelerin küçüğünden hesaplanır; silinmiş ödemeler ve tanımlı bir ödeme yöntemine
+/// bağlı ödemeler kazanç dayanağına girmez.
+/// </summary>
+public static class LoyaltyEarnPolicy
+{
+    /// <summary>Kazanca esas fiili ödemeler — silinmiş ve ödeme yöntemi tanımına bağlı ödemeler hariç; yalnız nakit ve kredi kartı.</summary>
+    public static bool Earns(Payment payment) =>
+        !payment.IsDeleted
+        && payment.PaymentMethodId is null
+        && payment.Method is PaymentMethod.Nakit or PaymentMethod.KrediKarti;
+
+    /// <summary>Gerçek parayla ödenen kısım, sıfırın altına inmez.</summary>
+    public static decimal EligiblePaid(IEnumerable<Payment> payments) =>
+        Math.Max(0m, payments.Where(Earns).Sum(p => p.Amount));
+
+    /// <summary>
+    /// Kalem tabanı (sıfırın altına inmez) ile gerçek ödemenin küçüğü, kuruş‑aşağı.
+    /// </summary>
+    public static decimal EarnBase(decimal itemsBase, IEnumerable<Payment> payments) =>
+        LoyaltyMath.FloorKurus(Math.Min(Math.Max(0m, itemsBase), EligiblePaid(payments)));
+}

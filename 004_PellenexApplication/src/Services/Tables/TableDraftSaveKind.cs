@@ -1,0 +1,6 @@
+namespace Pellenex.Application.Services.Tables;
+
+/// <summary>
+/// What saving a table draft resolved to.
+/// </summary>
+public enum TableDraftSaveKind { Saved, Deleted, Conflict }
