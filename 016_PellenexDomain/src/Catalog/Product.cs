@@ -15,7 +15,7 @@ public sealed class Product : EntityBase
     public string? Brand { get; set; }
     public Guid? CategoryId { get; set; }
     public Guid? PanelId { get; set; }
-    public Guid? UnitId { get; set; }
+    public Guid UnitId { get; set; }
     public Guid TaxId { get; set; }
     public bool IsWeighted { get; set; }
     public string? PluCode { get; set; }
@@ -25,4 +25,5 @@ public sealed class Product : EntityBase
     public decimal? LastPurchasePrice { get; set; }
     public string ConsumptionPolicy { get; set; } = "below_limit";
     public int? FiscalSectionNo { get; set; }
+    public string? SystemKind { get; set; }
 }

@@ -1,0 +1,51 @@
+namespace Pellenex.Domain.Common;
+
+/// <summary>Payment method of a <c>Payment</c>, stored as its member name; Nakit and KrediKarti are older names kept beside Cash and Card.</summary>
+public enum PaymentMethod
+{
+    Cash,
+    Card,
+    Credit,
+    OnAccount,
+    GiftCard,
+    Voucher,
+    TransferEft,
+    Other,
+    Offline,
+    Nakit,
+    KrediKarti,
+}
+
+/// <summary>Sale status, stored as its member name (SQL compares 'Open', 'Paid', 'Refunded', 'Voided'); callers use several synonyms.</summary>
+public enum SaleStatus
+{
+    Open,
+    Draft,
+    PartiallyPaid,
+    Paid,
+    PaidOnCredit,
+    Closed,
+    Completed,
+    Done,
+    Recorded,
+    PartiallyRefunded,
+    Refunded,
+    Voided,
+    Void,
+}
+
+/// <summary>User role, stored as its member name.</summary>
+public enum UserRole
+{
+    Cashier,
+    Waiter,
+    Kitchen,
+    Kiosk,
+    Assistant,
+    Supervisor,
+    Manager,
+    Admin,
+    RestaurantAdmin,
+    Owner,
+    SuperAdmin,
+}
