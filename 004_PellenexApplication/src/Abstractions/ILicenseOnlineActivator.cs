@@ -1,4 +1,3 @@
-using Pellenex.Domain.Licensing;
 
 namespace Pellenex.Application.Abstractions;
 
@@ -30,4 +29,4 @@ public interface ILicenseOnlineActivator
 public sealed record OnlinePreviewResult(
     OnlineActivationStatus Status,
     string Message,
-    IReadOnlySet<LicenseModule>? Modules);
+    IReadOnlySet<LicenseModule>? Modules = null);

@@ -1,4 +1,3 @@
-using Pellenex.Domain.Licensing;
 
 namespace Pellenex.Application.Abstractions;
 

@@ -19,30 +19,7 @@ public enum OnlineActivationStatus
     /// be treated as invalid.
     /// </summary>
     ServerUnreachable = 3,
+    Rejected = 4,
+    MachineLimitReached = 5,
+    DeviceLimit = 6,
 }
-
-/// <summary>
-/// Result of an online activation attempt — mirrors the shape of the offline
-/// activation result so a shared view can render either path uniformly.
-/// </summary>
-public sealed record OnlineActivationResult(
-    OnlineActivationStatus Status,
-    string SeatTier,
-    int SeatUsed,
-    int SeatTotal,
-    IReadOnlyList<LicenseModule> Modules,
-    // The persisted license key this result corresponds to. Non-null for a
-    // Success result; null for every non-Success status.
-    string? LicenseKey = null,
-    // True when Status is Success but the server's anonymous /available
-    // response claimed activation on a different server and no request record
-    // names a server to verify it against — shown only as an explicitly
-    // uncertain candidate. Always false on other statuses.
-    bool CandidateUnresolved = false,
-    // The stable id of the currently contacted server, distinct from its name.
-    string? ServerIdentity = null,
-    // The server the other record claims holds the request; set only on
-    // foreign-claim responses.
-    string? ForeignServerId = null,
-    // Which way a foreign claim cuts; null when there is no claim.
-    string? ClaimKind = null);

@@ -106,7 +106,7 @@ public sealed class CancelFiscalTransactionService
             }
 
             // The device already approved the receipt: abandoning it would lose that outcome.
-            if (FiscalJson.Deserialize<FiscalResult>(tx.Result)?.Status is FiscalResultStatus.Approved)
+            if (FiscalJson.Deserialize<FiscalResult>(tx.Result)?.Status is FiscalResultStatus.Success)
             {
                 return Result.Failure<FiscalCompletion>(
                     Error.Conflict("Cihazda fiş kesildi; işlem iptal edilemez. Tamamlamayı yeniden deneyin."));

@@ -207,6 +207,111 @@ public sealed partial class CompleteFiscalTransactionService
             resultSource: "Manual");
 
     /// <summary>
+    /// Ortak tamamlama akışı, işlem satırı kilidi altında: TSM işlemi POS'tan tamamlanmaz; satışı
+    /// yazılmış işlem aynı sonucu idempotent kabul eder, farklısını reddeder; Agent sonucu imza ve
+    /// cihaz denetiminden geçer; başarısız sonuç durumu işler; başarılı sonuç türüne göre satışı
+    /// yazar. Satış yazılamazsa işlem NeedsAttention'a çekilir.
+    /// </summary>
+    private async Task<Result<FiscalCompletion>> ExecuteAsync(
+        Guid transactionId, FiscalResult result, CancellationToken ct, bool verifySignature = false,
+        DomainFiscalStatus? requireStatus = null, Guid? manualResultBy = null,
+        IReadOnlyList<PaymentDto>? manualPayments = null, string? resultSource = null)
+    {
+        var success = result.Status == FiscalResultStatus.Success && !result.Uncertain;
+        await _uow.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
+        try
+        {
+            var tx = await _transactions.LockForUpdateAsync(transactionId, ct).ConfigureAwait(false);
+            if (tx is null || result.TransactionId != tx.Id)
+                return await RollbackWith(Result.Failure<FiscalCompletion>(Error.NotFound("ÖKC işlemi")), ct).ConfigureAwait(false);
+            if (tx.IsTsm && resultSource == "Agent")
+                return await RollbackWith(Result.Failure<FiscalCompletion>(Error.Conflict(TsmChannelMessage)), ct).ConfigureAwait(false);
+            if (tx.SaleId is not null)
+            {
+                var stored = FiscalJson.Deserialize<FiscalResult>(tx.Result);
+                return await RollbackWith(stored is not null && SameOutcome(stored, tx.ManualResultBy is not null, result)
+                    ? Result.Success(FiscalHelpers.ToCompletion(tx))
+                    : Result.Failure<FiscalCompletion>(Error.Conflict(SecondResultRejectedMessage)), ct).ConfigureAwait(false);
+            }
+            if (requireStatus is { } required && tx.Status != required)
+                return await RollbackWith(Result.Failure<FiscalCompletion>(Error.Conflict("Bu işlem kontrol beklemiyor.")), ct).ConfigureAwait(false);
+
+            if (verifySignature)
+            {
+                if (_devices is null)
+                    return await RollbackWith(Result.Failure<FiscalCompletion>(Error.Unavailable(SignatureCheckUnavailableMessage)), ct).ConfigureAwait(false);
+                var device = await _devices.GetByTerminalAsync(tx.TerminalId, ct).ConfigureAwait(false);
+                var signatureError = CheckSignature(tx, device, result, out var needsReview);
+                if (signatureError is not null)
+                    return await RollbackWith(Result.Failure<FiscalCompletion>(signatureError), ct).ConfigureAwait(false);
+                var review = needsReview ? $"{SignatureUnverifiedMarker}. {SignatureUnverifiedNeedsReviewMessage}"
+                    : success && DeviceMismatch(device, result) is { } mismatch ? $"{DeviceMismatchMessage} ({mismatch})" : null;
+                if (review is not null)
+                {
+                    tx.Status = DomainFiscalStatus.NeedsAttention;
+                    tx.Result = FiscalJson.Serialize(FiscalResultSanitizer.Sanitize(result));
+                    tx.ResultSource = resultSource;
+                    tx.Error = review;
+                    tx.UpdatedBy = _session.UserId;
+                    await _transactions.UpdateAsync(tx, ct).ConfigureAwait(false);
+                    await _uow.CommitAsync(ct).ConfigureAwait(false);
+                    return Result.Success(FiscalHelpers.ToCompletion(tx));
+                }
+            }
+
+            if (!success)
+            {
+                if (ApplyNonSuccess(tx, result))
+                {
+                    tx.ResultSource = resultSource ?? tx.ResultSource;
+                    await _transactions.UpdateAsync(tx, ct).ConfigureAwait(false);
+                }
+                await _uow.CommitAsync(ct).ConfigureAwait(false);
+                return Result.Success(FiscalHelpers.ToCompletion(tx));
+            }
+
+            // Fiş numarası boş ya da yalnız sıfırsa sonuç kabul edilmez (TSM'de fiş no gelmeyebilir: kontrol listesine
+            // düşer). Aynı cihazda son 24 saatte kullanılmış numara da kontrol listesine düşer; Z no yazılmaz.
+            var receipt = result.ReceiptNo?.Trim();
+            string? receiptProblem = null;
+            if (string.IsNullOrEmpty(receipt) || receipt.TrimStart('0').Length == 0)
+            {
+                if (resultSource != "Tsm")
+                    return await RollbackWith(Result.Failure<FiscalCompletion>(Error.Unprocessable(EmptyReceiptMessage)), ct).ConfigureAwait(false);
+                receiptProblem = "TSM sonucunda fiş numarası yok.";
+            }
+            else if (await _transactions.ReceiptNoUsedAsync(result.DeviceSerialNo ?? tx.DeviceSerialNo ?? "", receipt, result.ZNo,
+                         _clock.UtcNow.AddHours(-24), tx.Id, ct).ConfigureAwait(false))
+                receiptProblem = $"Fiş numarası {receipt} bu cihazda başka bir işleme de kayıtlı.";
+
+            tx.ManualResultBy = manualResultBy;
+            tx.ResultSource = resultSource ?? tx.ResultSource;
+            var written = tx.Kind switch
+            {
+                "Sale" => await WriteSaleAsync(tx, result, receiptProblem, manualPayments, ct).ConfigureAwait(false),
+                "SaleClose" => await WriteCloseAsync(tx, result, receiptProblem, manualPayments, ct).ConfigureAwait(false),
+                "SalePartial" => await WritePartialAsync(tx, result, receiptProblem, manualPayments, ct).ConfigureAwait(false),
+                _ => Result.Failure<FiscalCompletion>(Error.Unexpected($"Bilinmeyen ÖKC işlem türü: {tx.Kind}")),
+            };
+            if (written.IsFailure)
+            {
+                await _uow.RollbackAsync(ct).ConfigureAwait(false);
+                return await MarkNeedsAttentionAsync(transactionId, result, written.Error!.Message, manualResultBy, ct, resultSource).ConfigureAwait(false);
+            }
+            await _uow.CommitAsync(ct).ConfigureAwait(false);
+            return written;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "ÖKC sonucu işlenemedi: {TransactionId}", transactionId);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            return success
+                ? await MarkNeedsAttentionAsync(transactionId, result, "beklenmeyen sunucu hatası", manualResultBy, ct, resultSource).ConfigureAwait(false)
+                : Result.Failure<FiscalCompletion>(Error.UnexpectedGeneric());
+        }
+    }
+
+    /// <summary>
     /// Sonuç kasaya kayıtlı cihazdan gelmediyse nedenini döndürür (simülatör sonucu ya da sicil no uyuşmazlığı).
     /// </summary>
     private static string? DeviceMismatch(FiscalDevice? device, FiscalResult result)
@@ -252,14 +357,14 @@ public sealed partial class CompleteFiscalTransactionService
         switch (result.Status)
         {
             case FiscalResultStatus.Cancelled:
-            case FiscalResultStatus.Declined:
+            case FiscalResultStatus.Voided:
                 tx.Status = DomainFiscalStatus.Cancelled;
                 tx.Error = result.Message ?? "Kasiyer cihazda vazgeçti; fiş kesilmedi.";
                 tx.CompletedAtUtc = now;
                 break;
             // NotReady puts the transaction back to Pending without setting CompletedAtUtc, so it
             // stays open for another attempt.
-            case FiscalResultStatus.NotReady:
+            case FiscalResultStatus.DeviceNotReady:
                 tx.Status = DomainFiscalStatus.Pending;
                 tx.Error = result.Message ?? "ÖKC hazır değil (bağlı değil ya da satış ekranında değil).";
                 break;

@@ -17,18 +17,16 @@ public static class FiscalPaymentMapper
     public static FiscalPaymentType ToFiscal(PaymentMethod method) => method switch
     {
         PaymentMethod.Cash        => FiscalPaymentType.Cash,
-        PaymentMethod.Card        => FiscalPaymentType.Card,
-        PaymentMethod.TransferEft => FiscalPaymentType.Transfer,
-        PaymentMethod.Credit      => FiscalPaymentType.Credit,
-        _                         => FiscalPaymentType.OtherSubTotal
+        PaymentMethod.Card        => FiscalPaymentType.CreditCard,
+        PaymentMethod.Credit      => FiscalPaymentType.OpenAccount,
+        _                         => FiscalPaymentType.Other
     };
 
     public static PaymentMethod FromFiscal(FiscalPaymentType type) => type switch
     {
         FiscalPaymentType.Cash     => PaymentMethod.Cash,
-        FiscalPaymentType.Card     => PaymentMethod.Card,
-        FiscalPaymentType.Transfer => PaymentMethod.TransferEft,
-        FiscalPaymentType.Credit   => PaymentMethod.Credit,
+        FiscalPaymentType.CreditCard  => PaymentMethod.Card,
+        FiscalPaymentType.OpenAccount => PaymentMethod.Credit,
         _                          => PaymentMethod.Other
     };
 

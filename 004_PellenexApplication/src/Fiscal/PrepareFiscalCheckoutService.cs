@@ -186,7 +186,7 @@ public sealed class PrepareFiscalCheckoutService
 
     /// <summary>Açık vardiyayı kilitli okur; açık vardiya yoksa vardiya hatası döner.</summary>
     private async Task<Error?> LockOpenShiftAsync(CancellationToken ct) =>
-        await CurrentShift.FindAsync(_cashSessions, _terminals, _session, lockRow: true, ct) is null
+        await CurrentShift.FindAsync(_cashSessions, _terminals, _session, true, ct) is null
             ? Error.ShiftRequired()
             : null;
 

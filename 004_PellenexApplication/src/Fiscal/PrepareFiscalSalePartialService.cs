@@ -136,7 +136,7 @@ public sealed partial class PrepareFiscalSalePartialService
     {
         // The channel is resolved before the sale is locked, and a channel failure stops the
         // prepare before anything else.
-        var channel = await _bakkal.ResolveChannelAsync(partial: true, ct).ConfigureAwait(false);
+        var channel = await _bakkal.ResolveChannelAsync(true, ct).ConfigureAwait(false);
         if (channel.IsFailure)
             return Result.Failure<FiscalPrepareResult>(channel.Error);
         var target = channel.Value;
@@ -280,8 +280,8 @@ public sealed partial class PrepareFiscalSalePartialService
         var basket = FiscalBasketBuilder.Build(transactionId, basketId, lineInputs,
             0m, FiscalUnits.FromKurus(amountKurus),
             payments: await _bakkal.BuildPaymentsAsync(request.Payments, ct).ConfigureAwait(false),
-            buyerTaxNo: await PrepareFiscalSaleCloseService.ResolveTaxNoAsync(_customers, request.Payments, ct).ConfigureAwait(false),
-            receiptNote: sale.Note, isTsm: target.IsTsm);
+            customerTaxNo: await PrepareFiscalSaleCloseService.ResolveTaxNoAsync(_customers, request.Payments, ct).ConfigureAwait(false),
+            note: sale.Note, allowNoSection: target.IsTsm);
         if (basket.IsFailure)
             return Result.Failure<FiscalPrepareResult>(basket.Error);
 
@@ -334,6 +334,9 @@ public sealed partial class PrepareFiscalSalePartialService
         var transactions = await _transactions.ListByTargetSaleAsync(saleId, ct).ConfigureAwait(false);
         return transactions.Where(IsTracked).Sum(t => t.TotalKurus);
     }
+
+    /// <summary>Ödemeleri adisyona yazılmış işlem (tamamlanınca SaleId dolar).</summary>
+    private static bool IsTracked(FiscalTransaction t) => t.SaleId is not null;
 
     /// <summary>Kalemin payı için satır: miktar, birim fiyat ve brüt paya göre; indirim payın indirimi.</summary>
     internal static FiscalLineInput PartLine(FiscalLineInput line, decimal quantity, decimal net, decimal discount)

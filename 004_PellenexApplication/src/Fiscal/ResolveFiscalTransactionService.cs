@@ -52,7 +52,7 @@ public sealed class ResolveFiscalTransactionService
     {
         // Any outcome other than Printed goes straight to closing, so receipt and Z numbers are
         // neither checked nor stored for Rejected or Reviewed.
-        if (outcome != FiscalResolveOutcome.Printed)
+        if (outcome != FiscalResolveOutcome.ReceiptIssued)
             return await CloseAsync(transactionId, outcome, ct).ConfigureAwait(false);
 
         var receipt = receiptNo?.Trim();
@@ -91,7 +91,7 @@ public sealed class ResolveFiscalTransactionService
             // The manager also needs an open cash session on the transaction's own terminal, not
             // just any terminal in the branch.
             if (_session.UserId is not { } userId || await _cashSessions.GetOpenForPosAsync(
-                    userId, _session.BranchId, tx.TerminalId, ct: ct).ConfigureAwait(false) == null)
+                    userId, _session.BranchId, tx.TerminalId, false, ct).ConfigureAwait(false) == null)
                 return Result.Failure<FiscalTransaction>(Error.ShiftRequired());
             // The same receipt number on the same device and Z within the last 24 hours is
             // refused, excluding this transaction, so one paper receipt cannot back two sales.
@@ -129,11 +129,10 @@ public sealed class ResolveFiscalTransactionService
         // Completion runs after the read has finished. An empty breakdown is passed as null rather
         // than an empty list.
         return await _complete.ExecuteManualAsync(transactionId, new FiscalResult(
-            current.Id, current.BasketId, FiscalResultStatus.Approved,
+            current.Id, current.BasketId, FiscalResultStatus.Success,
             manual.Count == 0 ? ManualMessage : ManualPaymentsMessage,
             receipt, z, null, current.DeviceSerialNo, null, _clock.UtcNow,
-            Payments: manualResults, ReceiptLost: false,
-            Raw: resolveDetail, Ettn: null, ReceiptPrinted: false),
+            null, manualResults, RawJson: resolveDetail),
             manager, manual.Count == 0 ? null : manual, ct).ConfigureAwait(false);
     }
 
@@ -196,7 +195,7 @@ public sealed class ResolveFiscalTransactionService
         // New DTOs carry only method, amount and custom type id, so other fields from the request
         // are dropped.
         return Result.Success<IReadOnlyList<PaymentDto>>(payments.Select(p =>
-            new PaymentDto(p.Method, p.Amount, PaymentMethodId: p.PaymentMethodId)).ToList());
+            new PaymentDto(p.Method, p.Amount, 0m, null, PaymentMethodId: p.PaymentMethodId)).ToList());
     }
 
     private static Result<IReadOnlyList<PaymentDto>> Fail(Error e) => Result.Failure<IReadOnlyList<PaymentDto>>(e);
@@ -250,7 +249,7 @@ public sealed class ResolveFiscalTransactionService
         var cached = FiscalJson.Deserialize<FiscalResult>(tx.Result);
         // Once a manual result has been recorded, this block stops applying and a manager can
         // settle the transaction again.
-        if (!tx.SaleId.HasValue && cached is not null && cached.Status == FiscalResultStatus.Approved
+        if (!tx.SaleId.HasValue && cached is not null && cached.Status == FiscalResultStatus.Success
             && tx.ManualResultBy is null)
             return Error.Conflict("Cihaz bu işlemin fişini bildirdi; sorunu giderip \"Yeniden ilet\" ile tamamlayın.");
         return null;

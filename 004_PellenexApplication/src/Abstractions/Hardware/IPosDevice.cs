@@ -26,3 +26,6 @@ public sealed record PosChargeResult(
     string TerminalRef,
     string ErrorCode,
     string ErrorMessage);
+
+/// <summary>One receipt of the terminal's end-of-day summary.</summary>
+public sealed record PosReceipt;

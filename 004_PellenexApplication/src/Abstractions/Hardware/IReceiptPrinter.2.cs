@@ -1,11 +1,10 @@
 namespace Pellenex.Application.Abstractions.Hardware;
 
 /// <summary>Receipt printer, optionally driving an attached cash drawer.</summary>
-public interface IReceiptPrinter : IAsyncDisposable
+public partial interface IReceiptPrinter : IAsyncDisposable
 {
     bool IsConnected { get; }
 
-    Task PrintAsync(ReceiptDocument doc, CancellationToken ct = default);
     /// <summary>
     /// Drives a drawer attached to the printer rather than a standalone ICashDrawer.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Pellenex.Application.Abstractions.Hardware;
 
-public interface IReceiptPrinter
+public partial interface IReceiptPrinter
 {
     Task PrintAsync(ReceiptDocument document, CancellationToken cancellationToken = default);
 }

@@ -11,6 +11,9 @@ public sealed partial record KitchenItemTransition(
     KitchenItemStatus? CurrentStatus,
     string? PickedUpByName)
 {
+    /// <summary>False only for Missing: the item no longer exists.</summary>
+    public bool Exists => Succeeded || CurrentStatus is not null;
+
     public static KitchenItemTransition Success(KitchenTicketItem item)
         => new(true, item, item.Status, null);
 

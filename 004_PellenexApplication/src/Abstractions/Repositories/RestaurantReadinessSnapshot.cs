@@ -1,5 +1,4 @@
 using Pellenex.Domain.Entities;
-using Pellenex.Shared.Models;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 

@@ -124,13 +124,13 @@ public interface ITimedPriceRuleRepository : IRepository<TimedPriceRule>
     /// <summary>
     /// Each tuple pairs a product with the category it matched.
     /// </summary>
-    Task<IReadOnlyList<(Guid productId, Guid categoryId)>> ListProductsByCategoriesAsync(
+    Task<IReadOnlyList<(Guid CategoryId, Guid ProductId)>> ListProductsByCategoriesAsync(
         IReadOnlyCollection<Guid> categoryIds, CancellationToken ct = default);
 
     /// <summary>
     /// Prices at atUtc, one tuple per price list and product.
     /// </summary>
-    Task<IReadOnlyList<(Guid priceListId, Guid productId, decimal price)>> ListListPricesAsync(
+    Task<IReadOnlyList<(Guid PriceListId, Guid ProductId, decimal Amount)>> ListListPricesAsync(
         IReadOnlyCollection<Guid> priceListIds, DateTime atUtc, CancellationToken ct = default);
 }
 

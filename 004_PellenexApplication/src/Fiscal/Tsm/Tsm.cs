@@ -15,7 +15,7 @@ public interface ITsmSecretProtector
 /// Ok is the first member and so the default value; an uninitialized TsmOutcome reads as Ok. New
 /// outcomes belong at the end so existing numbers stay put.
 /// </summary>
-public enum TsmOutcome { Ok, NotFound, Rejected, AuthFailed, RateLimited, Unavailable }
+public enum TsmOutcome { Ok, NotFound, Rejected, AuthFailed, RateLimited, Unavailable, Forbidden, Gone }
 
 /// <summary>The TSM gateway client.</summary>
 public interface ITsmClient

@@ -490,7 +490,7 @@ public sealed class TsmFiscalService
     }
 
     /// <summary>Every release also carries this attempt's outcome (status, errors, resume time) — one write.</summary>
-    internal async Task ReleaseAsync(FiscalTransaction tx, string? status, int errors, DateTime next, bool setError, string? error, CancellationToken ct)
+    internal async Task ReleaseAsync(FiscalTransaction tx, string? status, int errors, DateTime next, bool setError = false, string? error = null, CancellationToken ct = default)
     {
         try
         {

@@ -10,18 +10,6 @@ public sealed record TsmCredentials(string BaseUrl, string Email, string Passwor
     public override string ToString() => $"TsmCredentials({BaseUrl}, {Email}, ***)";
 }
 
-/// <summary>
-/// Outcome of a single TSM REST call.
-/// </summary>
-public enum TsmOutcome
-{
-    Ok,
-    Unreachable,
-    AuthFailed,
-    ClientError,
-    ServerError,
-}
-
 /// <summary>Generic envelope for any TSM call.</summary>
 /// <typeparam name="T">Expected body shape on Ok.</typeparam>
 public sealed record TsmResponse<T>(TsmOutcome Outcome, T? Value, int StatusCode, string? Error)

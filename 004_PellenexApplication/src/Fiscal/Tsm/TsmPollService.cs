@@ -110,7 +110,7 @@ public sealed class TsmPollService
             // Missing credentials count as an error, so repeated attempts back off like an
             // unavailable portal.
             await _service.ReleaseAsync(tx, null, errors + 1, _service.Backoff(errors + 1, TsmOutcome.Unavailable, TimeSpan.FromSeconds(30)),
-                failure: true, error: "TSM ayarları eksik: Yönetim › ÖKC ekranından TSM e-posta/parola ve bu kasanın cihaz sicil no'sunu girin.", ct: ct)
+                setError: true, error: "TSM ayarları eksik: Yönetim › ÖKC ekranından TSM e-posta/parola ve bu kasanın cihaz sicil no'sunu girin.", ct: ct)
                 .ConfigureAwait(false);
             return;
         }
@@ -189,7 +189,7 @@ public sealed class TsmPollService
                     // Transport or portal failures raise the counter and back off by outcome, and
                     // the reason is stored on the row.
                     await _service.ReleaseAsync(tx, null, errors + 1,
-                        _service.Backoff(errors + 1, response.Outcome), failure: true, error: TsmFiscalService.Describe(response.Outcome, response.Error), ct: ct)
+                        _service.Backoff(errors + 1, response.Outcome), setError: true, error: TsmFiscalService.Describe(response.Outcome, response.Error), ct: ct)
                         .ConfigureAwait(false);
                     _logger.LogWarning("TSM sorgusu ertelendi: {TransactionId} ({Outcome} {Error}).",
                         tx.Id, response.Outcome, response.Error);

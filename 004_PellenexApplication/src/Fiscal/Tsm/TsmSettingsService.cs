@@ -193,7 +193,7 @@ public sealed class TsmSettingsService
         var all = matches.Value!;
         // Every match is returned to the caller, even when none is selected, so the user can
         // choose from the list.
-        var matchViews = all.Select(m => new TsmMatchView(m.Id, m.Name, m.Csn)).ToList();
+        var matchViews = all.Select(m => new TsmMatchView(m.Id, m.Name, m.TaxPayerTitle, m.Csn)).ToList();
         var csn = target?.Csn;
         TsmMatchView? match = null;
 

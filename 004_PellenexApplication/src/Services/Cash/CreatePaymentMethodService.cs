@@ -52,7 +52,7 @@ public sealed class CreatePaymentMethodService
 
         // The transaction opens only after all input checks pass, so early rejections never need a
         // rollback.
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             // The duplicate checks read every existing type inside the transaction. Each rejection

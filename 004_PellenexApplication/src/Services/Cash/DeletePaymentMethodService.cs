@@ -24,7 +24,7 @@ public sealed class DeletePaymentMethodService
 
     public async Task<Result<bool>> ExecuteAsync(Guid id, CancellationToken ct = default)
     {
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             // The existence check, the usage check and the delete all run in one transaction.

@@ -25,7 +25,7 @@ public sealed class EnsureMealCardPaymentMethodsService
 
     public async Task<Result<IReadOnlyList<PaymentMethodDef>>> ExecuteAsync(CancellationToken ct = default)
     {
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var all = (await _methods.ListAsync(ct).ConfigureAwait(false)).ToList();

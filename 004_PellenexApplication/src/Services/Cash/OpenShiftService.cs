@@ -69,7 +69,7 @@ public sealed class OpenShiftService
             // This check is not locked, so two concurrent opens can both pass it. The 23505
             // handler below covers the one that loses.
             var openForCashier = await _sessions.GetOpenForPosAsync(
-                    cashierId, _session.BranchId, terminal.Id, ct: ct).ConfigureAwait(false);
+                    cashierId, _session.BranchId, terminal.Id, false, ct).ConfigureAwait(false);
             if (openForCashier is not null)
             {
                 await _uow.RollbackAsync(ct).ConfigureAwait(false);

@@ -82,7 +82,7 @@ public sealed class RecordCashDrawerOpenService
         {
             // No running shift is not an error. The event is still recorded with a null
             // CashSessionId.
-            var shift = await CurrentShift.FindAsync(_sessions, _terminals, _session, ct: ct)
+            var shift = await CurrentShift.FindAsync(_sessions, _terminals, _session, false, ct)
                 .ConfigureAwait(false);
 
             // The session's terminal takes precedence over the shift's. If both are null, the row

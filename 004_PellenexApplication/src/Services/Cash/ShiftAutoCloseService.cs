@@ -81,7 +81,7 @@ public sealed class ShiftAutoCloseService
             };
             // This keeps a null branch from widening the query to all branches on hub or branch
             // nodes.
-            if (_node.Role != SyncNodeRole.Standalone && branchId is null)
+            if (_node.Role != SyncNodeRole.Single && branchId is null)
                 return 0;
 
             due = await _sessions.ListOpenOpenedBeforeAsync(lastZ, branchId, ct).ConfigureAwait(false);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Pellenex.Application.Common;
 using Pellenex.Application.Services.Reporting;
 
 namespace Pellenex.Application.Services.Cash;

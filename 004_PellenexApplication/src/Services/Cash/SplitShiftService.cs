@@ -177,7 +177,7 @@ public sealed class SplitShiftService
                 _posSession.UserId, sessionId, string.Join(",", validated.Value!.Select(c => c.ToString("o", CultureInfo.InvariantCulture))), string.Join(",", outcome.SessionIds));
             return Result.Success<IReadOnlyList<Guid>>(outcome.SessionIds);
         }
-        catch (Exception ex) when (ex is DbException { SqlState: "23505" } && requestId is not null && _idempotency is not null && IdempotencyConstraint.IsViolation(ex))
+        catch (Exception ex) when (ex is DbException { SqlState: "23505" } db && requestId is not null && _idempotency is not null && IdempotencyConstraint.IsViolation(db))
         {
             await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             await _uow.BeginAsync(IsolationLevel.ReadCommitted, CancellationToken.None).ConfigureAwait(false);

@@ -333,7 +333,7 @@ public sealed class CatalogI18nService
 
 		return new CatalogI18nOverview(
 			langs,
-			MenuI18nCodes.Languages.Select(l => new I18nOption(l.Code, l.Label)).ToList(),
+			MenuI18nCodes.Languages.Select(l => new I18nOption(l.Code, l.Name)).ToList(),
 			MenuI18nCodes.Allergens.Select(a => new I18nOption(a.Code, a.Label)).ToList(),
 			MenuI18nCodes.Tags.Select(a => new I18nOption(a.Code, a.Label)).ToList(),
 			entities,

@@ -59,7 +59,7 @@ public static class MenuValidator
         foreach (var product in products)
         {
             // A Guid.Empty tax id counts as missing, the same as null.
-            if (product.TaxId is null or Guid.Empty)
+            if (product.TaxId is null || product.TaxId == Guid.Empty)
             {
                 issues.Add(new MenuValidationIssue(
                     "error",

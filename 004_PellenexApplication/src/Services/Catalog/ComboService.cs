@@ -86,10 +86,10 @@ public sealed class ListCombosService
         var names = new Dictionary<Guid, string>();
         // Each distinct product id is fetched once, and a missing product shows as "?". Every id
         // the projection looks up is therefore in the dictionary.
-        foreach (var pid in selectedGroups.Select(g => g.ProductId).Concat(selectedOptions.Select(o => o.ProductId)).Distinct())
+        foreach (var productId in selectedGroups.Select(g => g.ProductId).Concat(selectedOptions.Select(o => o.ProductId)).Distinct())
         {
-            var p = await products.GetByIdAsync(pid, ct).ConfigureAwait(false);
-            names[pid] = p?.Name ?? "?";
+            var p = await products.GetByIdAsync(productId, ct).ConfigureAwait(false);
+            names[productId] = p?.Name ?? "?";
         }
 
         // Groups are ordered by SortOrder, with ties broken by name. Options are ordered by

@@ -6,6 +6,7 @@ using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Printing;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Services.Printing;
+using Pellenex.Application.Services.Setup;
 using Microsoft.Extensions.Options;
 
 namespace Pellenex.Application.Services.Catalog;

@@ -1,5 +1,3 @@
-using Pellenex.Application.Common;
-
 namespace Pellenex.Application.Services.Catalog;
 
 // Static interface translations for the public /qr guest menu: a hardcoded en/tr/de/ru/fr dictionary of fixed

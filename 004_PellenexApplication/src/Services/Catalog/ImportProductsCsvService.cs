@@ -6,6 +6,7 @@ using Pellenex.Domain.Catalog;
 using Pellenex.Domain.Common;
 using Pellenex.Shared;
 using Pellenex.Shared.Results;
+using Unit = Pellenex.Domain.Catalog.Unit;
 using Microsoft.Extensions.Logging;
 
 namespace Pellenex.Application.Services.Catalog;
@@ -265,13 +266,13 @@ public sealed class ImportProductsCsvService
                     price,
                     existing is null ? initialStock : null,
                     barcodes,
-                    ExistingIsFixedPrice: existing?.IsFixedPrice ?? false,
-                    ExistingReorderLevel: reorderLevel,
+                    IsFixedPrice: existing?.IsFixedPrice ?? false,
+                    ReorderLevel: reorderLevel,
                     PluCode: pluCode ?? existing?.PluCode,
                     IsWeighted: isWeighted ?? existing?.IsWeighted,
                     PanelId: existing?.PanelId,
-                    LastPurchasePrice: lastPurchasePrice,
-                    Manufacturer: NullIfBlank(Value(row, columns, "Üretici Kodu")),
+                    PurchasePrice: lastPurchasePrice,
+                    ManufacturerCode: NullIfBlank(Value(row, columns, "Üretici Kodu")),
                     Brand: NullIfBlank(Value(row, columns, "Marka"))
                 );
 

@@ -2,7 +2,6 @@ using Pellenex.Domain.Catalog;
 using Pellenex.Domain.Common;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
-using Pellenex.Domain.Exceptions;
 using Microsoft.Extensions.Logging;
 using System.Data;
 using Pellenex.Application.Abstractions;

@@ -101,7 +101,7 @@ public sealed class QrGuestOrderService
             // A token without a table is a menu-only QR and cannot start ordering.
             if (entry.TableId is not { } tableId)
             {
-                return await RollbackWith(new QrSessionOpenResult(QrSessionOpenStatus.NotTableQr,
+                return await RollbackWith(new QrSessionOpenResult(QrSessionOpenStatus.NotTableToken,
                     "Bu QR kodu yalnız menü içindir. Sipariş için garsonunuzu çağırın.", null, null, null)).ConfigureAwait(false);
             }
 

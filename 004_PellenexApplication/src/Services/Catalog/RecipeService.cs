@@ -6,7 +6,6 @@ using Pellenex.Domain.Catalog;
 using Pellenex.Shared;
 using Pellenex.Shared.Errors;
 using Pellenex.Shared.Results;
-using Pellenex.Shared.ValueObjects;
 using Microsoft.Extensions.Logging;
 
 namespace Pellenex.Application.Services.Catalog;

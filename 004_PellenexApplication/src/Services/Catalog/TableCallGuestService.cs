@@ -2,6 +2,7 @@ using System.Data;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
+using Pellenex.Application.Services.Realtime;
 using Pellenex.Application.Services.Sales;
 using Pellenex.Domain.Sales;
 using Pellenex.Shared.Errors;
@@ -69,7 +70,7 @@ public sealed class TableCallGuestService
         Guid branchId;
         try
         {
-            var session = await _guest.ResolveSessionAsync(secret, requireLock: true, ct).ConfigureAwait(false);
+            var session = await _guest.ResolveSessionAsync(secret, true, ct).ConfigureAwait(false);
             if (session is null)
             {
                 // Nothing was written on this path; the commit only ends the transaction before

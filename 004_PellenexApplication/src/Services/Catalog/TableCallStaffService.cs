@@ -2,6 +2,7 @@ using System.Data;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
+using Pellenex.Application.Services.Realtime;
 using Pellenex.Shared.Errors;
 using Pellenex.Shared.Results;
 using Microsoft.Extensions.Logging;
@@ -131,16 +132,16 @@ internal static class TableCallBroadcast
             // Web defaults give camelCase property names in the payload.
             var payload = System.Text.Json.JsonSerializer.Serialize(
                 new { id, branchId, tableId, kind, status }, Json);
-            // Every publish gets a fresh EventId and Version 0. An empty tenant id is sent as
+            // Every publish gets a fresh MessageId and RowVersion 0. An empty tenant id is sent as
             // null.
             await broadcaster.PublishAsync([new Pellenex.Realtime.Contracts.RealtimeEnvelope(
-                EventId: Guid.NewGuid(),
+                MessageId: Guid.NewGuid(),
                 AggregateType: AggregateType,
                 AggregateId: id,
                 Operation: operation,
                 PayloadJson: payload,
                 OccurredAtUtc: clock.UtcNow,
-                Version: 0,
+                RowVersion: 0,
                 TenantId: tenant.TenantId == Guid.Empty ? null : tenant.TenantId)], ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

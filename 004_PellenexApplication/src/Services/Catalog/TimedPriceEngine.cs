@@ -47,7 +47,7 @@ public sealed class TimedPriceEngine
         // ToDictionary throws on a repeated (list, product) pair, so the repository must return at
         // most one price per pair.
         var listPrices = (await _rules.ListListPricesAsync(listIds, atUtc, ct).ConfigureAwait(false))
-            .ToDictionary(x => (x.PriceListId, x.ProductId), x => x.Price);
+            .ToDictionary(x => (x.PriceListId, x.ProductId), x => x.Amount);
 
         var byProduct = new Dictionary<Guid, List<TimedPriceSnapshot.Entry>>();
         foreach (var rule in active.Where(r => r.RuleScope == TimedPriceRuleMatcher.ProductScope && r.ProductId is not null))

@@ -10,6 +10,9 @@ namespace Pellenex.Application.Services.Catalog;
 /// </summary>
 public static class TimedPriceRuleMatcher
 {
+    /// <summary>TimedPriceRule.RuleScope değerleri.</summary>
+    public const string ProductScope = "Product", CategoryScope = "Category";
+
     /// <summary>Gün ve saat işletmenin saat dilimiyle karşılaştırılır: İstanbul saati,
     /// sunucunun UTC saati değil. Önce IANA, olmazsa Windows kimliği.</summary>
     public static readonly TimeZoneInfo Zone = ResolveZone();

@@ -148,7 +148,7 @@ public sealed class UpsertModifierGroupService
             }
 
             await _uow.CommitAsync(ct).ConfigureAwait(false);
-            return Result.Success(ModifierGroupViews.ToView(group, saved, inUse: false));
+            return Result.Success(ModifierGroupViews.ToView(group, saved, false));
         }
         catch (Exception ex)
         {

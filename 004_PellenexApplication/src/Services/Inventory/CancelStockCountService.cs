@@ -37,7 +37,7 @@ public sealed class CancelStockCountService
     /// </summary>
     public async Task<Result<bool>> ExecuteAsync(Guid countId, CancellationToken ct = default)
     {
-        await _uow.BeginAsync(cancellationToken: ct);
+        await _uow.BeginAsync(ct: ct);
         try
         {
             // The count row is read locked, so a concurrent completion and cancellation run one

@@ -61,7 +61,7 @@ public sealed class CompleteStockCountService
     public async Task<Result<StockCountResultDto>> ExecuteAsync(
         Guid countId, CancellationToken ct = default)
     {
-        await _uow.BeginAsync(cancellationToken: ct);
+        await _uow.BeginAsync(ct: ct);
         try
         {
             var count = await _counts.GetForUpdateAsync(countId, ct);

@@ -57,7 +57,7 @@ public sealed class EnterStockService
             return Result.Failure<Guid>(Error.Validation("Stok giriş miktarı pozitif ve en fazla üç ondalık basamaklı olmalı."));
         if (note?.Length > 500) return Result.Failure<Guid>(Error.Validation("Açıklama en fazla 500 karakter olabilir."));
 
-        await _uow.BeginAsync(cancellationToken: ct);
+        await _uow.BeginAsync(ct: ct);
         try
         {
             try

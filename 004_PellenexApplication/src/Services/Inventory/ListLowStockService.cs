@@ -28,7 +28,7 @@ public sealed class ListLowStockService
     {
         // The transaction is opened only for the read and is rolled back on both paths, since
         // nothing is written.
-        await _uow.BeginAsync(cancellationToken: ct);
+        await _uow.BeginAsync(ct: ct);
         try
         {
             // branchId is passed on unchanged. An empty result is still a success with an empty

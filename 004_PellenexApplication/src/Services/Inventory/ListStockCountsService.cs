@@ -34,7 +34,7 @@ public sealed class ListStockCountsService
         try
         {
             // Only the session's branch is listed, at most 100 counts.
-            IReadOnlyList<StockCount> sayimlar = await _counts.ListRecentByBranchAsync(_session.BranchId, take: 100, ct);
+            IReadOnlyList<StockCount> sayimlar = await _counts.ListRecentByBranchAsync(_session.BranchId, 100, ct);
             var result = new List<StockCountListDto>(sayimlar.Count);
             foreach (StockCount count in sayimlar)
             {

@@ -169,46 +169,22 @@ public sealed class KioskService
         if (publication is null)
             return Result.Failure<KioskMenuDto>(Error.Conflict("Menü yayınlanmamış."));
 
-        // The header and the empty set carry no prices. Names and prices shown come from the
-        // branch sale states read next.
-        var temp = GuestMenuBuilder.Build(new PriceListHeader(null, null), publication.Version,
-            publication.PublishedAtUtc, publication.ContentJson, new HashSet<Guid>());
+        // Products closed for the branch right now are marked unavailable, as on the guest menu.
+        var unavailable = (await availability.ListActiveByBranchAsync(session.BranchId, clock.UtcNow, ct).ConfigureAwait(false))
+            .Select(x => x.ProductId).ToHashSet();
+        var branch = await branches.GetByIdAsync(session.BranchId, ct).ConfigureAwait(false);
+        var menu = GuestMenuBuilder.Build(new PriceListHeader(printOptions.Value.BusinessName, branch?.Name), publication.Version,
+            publication.PublishedAtUtc, publication.ContentJson, unavailable);
+        var comboList = await combos.ExecuteAsync(true, ct).ConfigureAwait(false);
+        if (comboList.IsFailure)
+            return Result.Failure<KioskMenuDto>(comboList.Error!);
 
-        var now = clock.UtcNow;
-        // States are read once for the whole branch. A product missing from this map is not shown.
-        var states = await catalog.GetProductSaleStatesForBranchAsync(session.BranchId, now, null, ct)
-            .ConfigureAwait(false);
-
-        var shown = new List<KioskMenuCategory>();
-        foreach (var category in VisibleCategories(temp, settings))
-        {
-            var items = new List<KioskMenuItem>();
-            foreach (var item in category.Items)
-            {
-                // Products with no sale state, inactive, closed in the branch or with no tax are
-                // hidden. Unavailable products stay listed with their IsUnavailable flag, but
-                // PlaceOrderAsync rejects them.
-                if (!states.TryGetValue(item.Id, out var state) || !state.IsActive || state.IsClosedInBranch
-                    || state.TaxId == null)
-                {
-                    continue;
-                }
-
-                items.Add(new KioskMenuItem(item.Id, state.ProductName, state.PriceListPrice, state.TaxId.Value,
-                    state.IsUnavailable, item.Selections));
-            }
-
-            if (items.Count == 0)
-                continue;
-            shown.Add(new KioskMenuCategory(category.CategoryId, category.CategoryName, items));
-        }
-
-        return Result.Success(new KioskMenuDto(
-            settings.WelcomeText, settings.IdleSeconds, shown, Labels(), DateTime.UtcNow));
+        return Result.Success(new KioskMenuDto(settings, menu.BusinessName, menu.MenuVersion, settings.Languages,
+            VisibleCategories(menu, settings).ToList(), comboList.Value!, Labels()));
     }
 
     private static IReadOnlyList<KioskAllergenLabel> Labels()
-        => GuestMenuStrings.AllergenLabels().Select(a => new KioskAllergenLabel(a.Icon, a.Category, a.TranslationKeys)).ToList();
+        => GuestMenuStrings.AllergenLabels().Select(a => new KioskAllergenLabel(a.Code, a.Icon, a.Label)).ToList();
 
     /// <summary>Ayar kategori listesi doluysa yalnız onlar; boşsa tüm kategoriler.</summary>
     private static IEnumerable<GuestMenuCategory> VisibleCategories(GuestMenu menu, KioskSettingsDto settings)

@@ -1,6 +1,7 @@
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
+using Pellenex.Application.Fiscal;
 using Pellenex.Application.Services.Idempotency;
 using Pellenex.Application.Services.Sales;
 using Pellenex.Domain.Common;
@@ -746,7 +747,7 @@ public sealed partial class LoyaltyService
                 // Each customer is locked inside the single transaction, and every lock is held
                 // until the final commit.
                 await _ledger.LockCustomerAsync(customerId, ct).ConfigureAwait(false);
-                var entries = await _ledger.ListByCustomerAsync(customerId, ct: ct).ConfigureAwait(false);
+                var entries = await _ledger.ListByCustomerAsync(customerId, null, ct).ConfigureAwait(false);
                 // Never expires more than the ledger currently holds. For example, 300 expirable
                 // points against a balance of 120 gives an Expire row of -120 and a balance of 0.
                 // A zero or negative result writes nothing.
@@ -973,6 +974,55 @@ public sealed partial class LoyaltyService
 
     // ---- yardımcılar ---------------
 
+    /// <summary>
+    /// Adisyon komutu çerçevesi: adisyonu kilitler, sürmekte olan ÖKC işlemi varsa reddeder, işi
+    /// çalıştırır, servis bedelini günceller ve toplam tahsil edilenin altına düşerse geri alır.
+    /// requestId verilirse aynı kimlik + aynı içerik işi yeniden çalıştırmaz, güncel görünümü döner.
+    /// </summary>
+    internal async Task<Result<SaleLoyaltyView>> ExecuteSaleCommandAsync(
+        string operation, Guid saleId, Guid? requestId, object payload, Func<Sale, Task<Error?>> work, CancellationToken ct)
+    {
+        if (requestId == Guid.Empty)
+            return Result.Failure<SaleLoyaltyView>(Error.Validation("İşlem kimliği boş olamaz."));
+        var hash = requestId.HasValue && _idempotency is not null ? IdempotencyHasher.Compute(payload) : null;
+
+        await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
+        try
+        {
+            var sale = await _sales.LockForUpdateAsync(saleId, ct).ConfigureAwait(false);
+            if (sale is null)
+                return await FailAsync<SaleLoyaltyView>(Error.NotFound("Adisyon"), ct).ConfigureAwait(false);
+
+            if (hash is not null && await _idempotency!.TryGetAsync(operation, requestId!.Value, ct).ConfigureAwait(false) is { } replay)
+            {
+                if (replay.PayloadHash != hash)
+                    return await FailAsync<SaleLoyaltyView>(Error.Conflict("Aynı istek kimliği farklı içerikle kullanıldı"), ct).ConfigureAwait(false);
+                var current = await BuildSaleViewAsync(sale, ct).ConfigureAwait(false);
+                await _uow.RollbackAsync(ct).ConfigureAwait(false);
+                return Result.Success(current);
+            }
+
+            var error = await FiscalSaleGuard.EnsureNoActiveAsync(_fiscalTransactions!, sale.Id, ct).ConfigureAwait(false)
+                ?? await work(sale).ConfigureAwait(false)
+                ?? (_serviceCharges is null ? null : await _serviceCharges.EnsureAsync(sale, ct).ConfigureAwait(false))
+                ?? (sale.GrandTotal < sale.PaidTotal ? Error.Conflict(BelowPaidTotalMessage) : null);
+            if (error is not null)
+                return await FailAsync<SaleLoyaltyView>(error, ct).ConfigureAwait(false);
+
+            if (hash is not null)
+                await _idempotency!.RecordAsync(operation, requestId!.Value, hash, sale.Id, ct, _session.UserId).ConfigureAwait(false);
+            var view = await BuildSaleViewAsync(sale, ct).ConfigureAwait(false);
+            await _uow.CommitAsync(ct).ConfigureAwait(false);
+            return Result.Success(view);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Adisyon komutu başarısız: {Operation}, {SaleId}", operation, saleId);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            return Result.Failure<SaleLoyaltyView>(Error.UnexpectedGeneric());
+        }
+    }
+
     /// <summary>Adisyonda hesap grubu kuruluysa iskonto/puan işlemini engelleyen hata; yoksa null.</summary>
     internal async Task<Error?> BillGroupsBlockAsync(Guid saleId, CancellationToken ct)
         => _billGroups is not null && (await _billGroups.ListGroupsBySaleAsync(saleId, false, ct).ConfigureAwait(false)).Count > 0
@@ -1089,13 +1139,13 @@ public sealed partial class LoyaltyService
     }
 
     /// <summary>
-    /// IsCustom is true only for stored programs; the default built in GetProgramAsync sets it to
+    /// Configured is true only for stored programs; the default built in GetProgramAsync sets it to
     /// false.
     /// </summary>
     private static LoyaltyProgramView ToView(LoyaltyProgram p)
         => new(p.Id, p.BranchId, p.EarnPointsPerTry, p.RedeemTryPerPoint,
             p.MinRedeemPoints, p.MaxRedeemRatio, p.ExpireMonths, p.IsActive,
-            IsCustom: true);
+            Configured: true);
 
     private static ConsentView ToView(CustomerConsent c)
         => new(c.Id, c.Purpose, c.Granted, c.TextVersion, c.Source, c.RecordedBy, c.RecordedAtUtc);

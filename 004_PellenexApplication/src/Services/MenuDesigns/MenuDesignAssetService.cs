@@ -5,6 +5,7 @@ using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Shared;
 using Pellenex.Shared.Results;
+using Errors = Pellenex.Shared.Errors;
 using Microsoft.Extensions.Logging;
 
 namespace Pellenex.Application.Services.MenuDesigns;

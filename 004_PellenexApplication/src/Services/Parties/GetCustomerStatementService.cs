@@ -6,22 +6,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Pellenex.Application.Services.Parties;
 
-/// <summary>Müşteri hesap ekstresi kalemi (UZ-1); tutar pozitif borç (+), negatif tahsilat (−).</summary>
-public sealed record CustomerStatementLine(
-    DateTime? WhenUtc,
-    string Kind,
-    string? RefNo,
-    string? Note,
-    decimal Amount,
-    Guid? SaleId);
-
-/// <summary>Cari ekstre sonucu; <see cref="TotalDebit"/> sadece Sale borç kalemleri toplamı, <see cref="TotalCollection"/> Adjustment dışındaki alacak (negatif) kalemlerin toplamı.</summary>
-public sealed record CustomerStatementDto(
-    IReadOnlyList<CustomerStatementLine> Lines,
-    decimal TotalDebit,
-    decimal TotalCollection,
-    decimal ClosingBalance);
-
 /// <summary>
 /// Cari hesap ekstresi (faz 9 ADIM 19 / UZ-1): belirli bir müşterinin satış + tahsilatlarından oluşan hareket listesi;
 /// tarih aralığı verilmezse tüm geçmiş, verilirse o aralıktan önceki net hareket tek bir "Opening" satırına özetlenir.

@@ -61,8 +61,8 @@ public sealed class BuildSaleReceiptBytesService
             width,
             BusinessName: businessHeader?.Name ?? _options.BusinessName,
             Footer: _options.Footer,
-            Address: businessHeader?.Name is null ? null : businessHeader.Address,
-            Phone: businessHeader?.Name is null ? null : businessHeader.Phone);
+            BusinessAddress: businessHeader?.Name is null ? null : businessHeader.Address,
+            BusinessPhone: businessHeader?.Name is null ? null : businessHeader.Phone);
 
         var lines = ReceiptLayoutEngine.Build(receipt.Value, template, layout);
         var bytes = EscPosEncoder.Encode(

@@ -118,7 +118,7 @@ public static class EscPosEncoder
 
         switch (barcode.Kind)
         {
-            case PrintBarcodeKind.Code128:
+            case BarcodeKind.Code128:
                 // Code128, kod seti B
 
                 buffer.AddRange([GS, (byte)'h', 80]); // height
@@ -135,7 +135,7 @@ public static class EscPosEncoder
                 buffer.AddRange(set);
                 break;
 
-            case PrintBarcodeKind.QrCode:
+            case BarcodeKind.Qr:
             // Any kind other than Code128 is printed as a QR code.
             default:
                 // QR model 2, module 6, error correction M

@@ -1,3 +1,4 @@
+using Pellenex.Application.Services.Catalog;
 using Pellenex.Shared;
 using Pellenex.Shared.Results;
 

@@ -22,7 +22,7 @@ public static class EndOfDayPrintLayout
                 .ToString(format, Tr);
         var lines = new List<PrintLine>
         {
-            new("GÜN SONU RAPORU", PrintAlign.Center, Bold: true, Wide: true),
+            new("GÜN SONU RAPORU", PrintAlign.Center, Bold: true, DoubleHeight: true),
             new(Fit(r.Date.ToString("dd.MM.yyyy", Tr), width), PrintAlign.Center),
             new(Fit($"{T(r.StartUtc, "dd.MM HH:mm")} - {T(r.EndUtc, "dd.MM HH:mm")}", width), PrintAlign.Center)
         };

@@ -53,7 +53,7 @@ public sealed class ExceptionsReportService
             var adjustments = await _report.ListAdjustmentsAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
             var approvals = await _report.ListUsedApprovalsAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
             var reprints = await _report.ListReprintsAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
-            var items = await _report.ListItemTimingsAsync(fromUtc, toUtc, branchId, cancellationToken: ct).ConfigureAwait(false);
+            var items = await _report.ListItemTimingsAsync(fromUtc, toUtc, branchId, null, ct).ConfigureAwait(false);
             var orders = await _report.ListOrderTimingsAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
             var visits = await _report.ListTableVisitsAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
             var overrides = await _report.ListPriceOverridesAsync(fromUtc, toUtc, branchId, ct).ConfigureAwait(false);
@@ -85,14 +85,12 @@ public sealed class ExceptionsReportService
         var drawerItems = drawerOpenRows.Select(d => new DrawerOpenExceptionItem(d.Id, d.OpenedAtUtc, d.Reason, d.Note,
             includeUserDetail ? d.UserId : Guid.Empty, includeUserDetail ? d.UserName : null, d.TerminalName)).ToList();
 
-        var voids = adjustments.Where(a => a.Kind == "Void")
-            .Select(a => new AdjustmentExceptionItem(a.Id, a.Kind, a.OccurredAtUtc, a.SaleId, a.SaleNumber,
-                a.KitchenItemId, a.ProductName, a.Quantity, a.Amount, a.ReasonCode, a.ReasonName, a.PrepPhase,
-                a.ActorUserId, includeUserDetail ? a.ActorName : null, a.ApprovalId, a.Notes)).ToList();
-        var comps = adjustments.Where(a => a.Kind == "Comp")
-            .Select(a => new AdjustmentExceptionItem(a.Id, a.Kind, a.OccurredAtUtc, a.SaleId, a.SaleNumber,
-                a.KitchenItemId, a.ProductName, a.Quantity, a.Amount, a.ReasonCode, a.ReasonName, a.PrepPhase,
-                a.ActorUserId, includeUserDetail ? a.ActorName : null, a.ApprovalId, a.Notes)).ToList();
+        AdjustmentExceptionItem Item(AdjustmentExceptionRow a) => new(a.AdjustmentId, a.CreatedAtUtc, a.SaleId, a.SaleNumber ?? "",
+            a.TableName, a.ProductName, a.Quantity, a.Amount, a.ReasonCode, ReasonCodeLabels.Label(a.ReasonCode, a.ReasonName), a.ReasonText,
+            a.KitchenStage, ServiceStages.IsAfterPrep(a.KitchenStage) ? "AfterPrep" : "BeforePrep", a.StockDisposition, a.ApprovedBy is not null,
+            a.ActorUserId, includeUserDetail ? a.ActorName : null, includeUserDetail ? a.ApprovedBy : null, includeUserDetail ? a.ApprovedByName : null);
+        var voids = adjustments.Where(a => a.Kind == "Void").Select(Item).ToList();
+        var comps = adjustments.Where(a => a.Kind == "Comp").Select(Item).ToList();
         // Waste takes only voids whose stock was consumed. Ties in count are ordered by reason
         // code with ordinal comparison, so the order is stable across cultures. The label receives
         // the first row's reason name.
@@ -126,17 +124,17 @@ public sealed class ExceptionsReportService
         // The comparison is false when either time is null, so orders without a promise or a ready
         // time are never late. Promised 12:30 and ready 12:47 gives a 17-minute difference.
         var late = orders.Select(o => (Order: o, Ready: ServiceTimeCalculator.OrderReady(o)))
-            .Where(x => x.Ready.ReadyAtUtc > x.Order.PromisedReadyAtUtc)
+            .Where(x => x.Ready.ReadyUtc > x.Order.PromisedReadyAtUtc)
             .Select(x => new
             {
                 x.Order,
                 x.Ready,
-                delayMinutes = DurationStats.Round((x.Ready.ReadyAtUtc!.Value - x.Order.PromisedReadyAtUtc!.Value).TotalMinutes),
+                delayMinutes = DurationStats.Round((x.Ready.ReadyUtc!.Value - x.Order.PromisedReadyAtUtc!.Value).TotalMinutes),
             })
             .OrderByDescending(x => x.delayMinutes)
             .Select(x => new LateOrderItem(x.Order.SaleId, x.Order.OrderNo, x.Order.ServiceType,
                 ServiceStages.ServiceTypeLabel(x.Order.ServiceType), x.Order.PromisedReadyAtUtc!.Value,
-                x.Ready.ReadyAtUtc!.Value, x.delayMinutes, x.Ready.Source)).ToList();
+                x.Ready.ReadyUtc!.Value, x.delayMinutes, x.Ready.Source)).ToList();
 
         // Visits that are still open are measured up to now.
         var longOpen = visits.Select(v => (Visit: v, Minutes: DurationStats.Minutes(v.OpenedAtUtc, v.ClosedAtUtc ?? nowUtc)))
@@ -186,17 +184,16 @@ public sealed class ExceptionsReportService
                 .OrderBy(r => r.UserName ?? string.Empty, StringComparer.CurrentCulture).ToList();
         }
 
-        // VoidCount and VoidAfterPrepCount count only the "BeforePrep" and "AfterPrep" phases. A
-        // void with any other phase is listed in VoidLists and added to VoidAmount, but is in
-        // neither count.
+        // A void counts as after preparation once its kitchen stage reached Preparing (see
+        // ServiceStages.IsAfterPrep); every other void counts as before preparation.
         var summary = new ExceptionSummary(
-            VoidCount: voids.Count(v => v.PrepPhase == "BeforePrep"),
+            VoidBeforePrepCount: voids.Count(v => v.PrepPhase == "BeforePrep"),
             VoidAfterPrepCount: voids.Count(v => v.PrepPhase == "AfterPrep"),
             VoidAmount: voids.Sum(v => v.Amount),
             CompCount: comps.Count,
             CompAmount: comps.Sum(c => c.Amount),
-            WasteQuantity: waste.Sum(w => w.Count),
-            ApprovalCount: approvals.Count,
+            SaleWasteCount: waste.Sum(w => w.Count),
+            ManagerApprovedCount: approvals.Count,
             ReprintCount: reprints.Count,
             SlowPreparationCount: slow.Count,
             LateOrderCount: late.Count,
@@ -205,9 +202,9 @@ public sealed class ExceptionsReportService
             DrawerOpenCount: drawerItems.Count);
 
         return new ExceptionsReportView(period.StartUtc, period.EndUtc, period.TimezoneId,
-            IsUserDetailIncluded: includeUserDetail, prepThreshold, openThreshold, summary,
-            VoidLists: voids, CompLists: comps, WasteByReason: waste, ApprovalsByCapability: approvalsByCapability,
-            Approvals: approvalItems, Reprints: reprintItems, SlowPrep: slow, LateOrders: late, LongOpenTables: longOpen,
-            PriceOverrides: priceOverrides, UserCounts: users, DrawerOpens: drawerItems);
+            UserDetailIncluded: includeUserDetail, prepThreshold, openThreshold, summary,
+            Voids: voids, Comps: comps, SaleWasteByReason: waste, ApprovalsByCapability: approvalsByCapability,
+            Approvals: approvalItems, Reprints: reprintItems, SlowPreparations: slow, LateOrders: late, LongOpenTables: longOpen,
+            PriceOverrides: priceOverrides, ByUser: users, DrawerOpens: drawerItems);
     }
 }

@@ -34,7 +34,7 @@ public sealed class GetCashierReportService
     {
         // The unit of work only reads and is always rolled back in the finally block, so nothing
         // here is ever committed.
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var resolved = await _periods.ResolveAsync(fromLocal, toLocal, timezoneId, branchId, cashSessionId, ct: ct).ConfigureAwait(false);

@@ -33,7 +33,7 @@ public sealed class GetDailyReportService
         Guid? branchId = null, Guid? cashSessionId = null,
         CancellationToken ct = default)
     {
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             // The same date is passed as both ends, so the window covers a single business day.

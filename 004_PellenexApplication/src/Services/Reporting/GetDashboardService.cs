@@ -44,7 +44,7 @@ public sealed class GetDashboardService
         catch (TimeZoneNotFoundException) { return Result.Failure<DashboardReportDto>(global::Pellenex.Shared.Errors.Error.Validation("Geçersiz saat dilimi: " + timezoneId)); }
         catch (InvalidTimeZoneException) { return Result.Failure<DashboardReportDto>(global::Pellenex.Shared.Errors.Error.Validation("Geçersiz saat dilimi: " + timezoneId)); }
 
-        await _uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await _uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var businessStartMinutes = await _periods.GetBusinessDayStartMinutesAsync(branchId, ct).ConfigureAwait(false);

@@ -44,7 +44,7 @@ public sealed class GetHourlyHeatmapService
         try
         {
             var windowResult = await _periods
-                .ResolveAsync(fromLocal, toLocal, timezoneId, branchId, cashSessionId, cancellationToken: ct)
+                .ResolveAsync(fromLocal, toLocal, timezoneId, branchId, cashSessionId, ct: ct)
                 .ConfigureAwait(false);
             if (windowResult.IsFailure) return Result.Failure<HourlyHeatmapDto>(windowResult.Error);
             var window = windowResult.Value;

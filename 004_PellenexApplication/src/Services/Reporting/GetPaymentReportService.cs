@@ -43,7 +43,7 @@ public sealed class GetPaymentReportService
         try
         {
             var windowResult = await _periods
-                .ResolveAsync(fromLocal, toLocal, timezoneId, branchId, cashSessionId, cancellationToken: ct)
+                .ResolveAsync(fromLocal, toLocal, timezoneId, branchId, cashSessionId, ct: ct)
                 .ConfigureAwait(false);
             if (windowResult.IsFailure) return Result.Failure<PaymentReportDto>(windowResult.Error);
             var window = windowResult.Value;

@@ -63,7 +63,7 @@ public sealed class GetStockMovementReportService
                 window.TimezoneId,
                 rows.Select(x => new StockMovementDto(x.OccurredAtUtc, x.ProductName, x.Type, x.Quantity,
                     x.UnitCost, x.RefDocumentType)).ToList(),
-                IsTruncated: rows.Count >= MaxRows);
+                IsLimited: rows.Count >= MaxRows);
 
             return Result.Success(dto);
         }

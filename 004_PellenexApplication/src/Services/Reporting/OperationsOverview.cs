@@ -1,15 +1,7 @@
 using Pellenex.Domain.Catalog;
-using Pellenex.Domain.Enums;
-using Pellenex.Domain.Orders;
 using Pellenex.Domain.Printing;
-using Pellenex.Domain.Reports;
 using Pellenex.Domain.Sales;
-using Pellenex.Domain.Security;
-using Pellenex.Domain.System;
-using Pellenex.Shared.Enums;
-using Pellenex.Shared.ValueObjects;
 
-using CoreSystem = Pellenex.Domain.System;
 
 namespace Pellenex.Application.Services.Reporting;
 

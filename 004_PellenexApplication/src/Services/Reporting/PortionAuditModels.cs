@@ -1,4 +1,3 @@
-using Pellenex.Domain.Enums;
 
 namespace Pellenex.Application.Services.Reporting;
 

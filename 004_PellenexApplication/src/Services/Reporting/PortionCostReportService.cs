@@ -45,7 +45,7 @@ public sealed class PortionCostReportService
         await _uow.BeginAsync(IsolationLevel.RepeatableRead, ct).ConfigureAwait(false);
         try
         {
-            var period = await _periods.ResolveAsync(from, to, timezoneId, cashSessionId: cashSessionId, ct: ct)
+            var period = await _periods.ResolveAsync(from, to, timezoneId, null, cashSessionId, ct: ct)
                 .ConfigureAwait(false);
             if (period.IsFailure)
             {

@@ -1,38 +1,11 @@
 namespace Pellenex.Application.Services.Reporting;
 
-public sealed record ServiceStageStat(
-    string Code,
-    string Description,
-    int Count,
-    double? MinMinutes,
-    double? MaxMinutes,
-    double? AvgMinutes,
-    double? P75Minutes,
-    double? P90Minutes);
-
 public sealed record ServiceStageCalendarStat(
     DateOnly Day,
     string StageCode,
     string Description,
     int Count,
     double? AvgMinutes);
-
-public sealed record DelayBucketRow(string Label, int Count);
-
-public sealed record ServiceTimeBreakdownRow(
-    string Key,
-    string Label,
-    int Count,
-    double? AvgMinutes,
-    double? P75Minutes,
-    double? P90Minutes);
-
-public sealed record TableVisitStats(
-    int VisitCount,
-    double? AvgSeatedMinutes,
-    double? AvgServiceWaitMinutes,
-    double? AvgChargeMinutes,
-    double? AvgTotalMinutes);
 
 /// <summary>
 /// Both parts of the scope are optional, so a scope may name a station id, a list of station codes,

@@ -1,4 +1,3 @@
-using Pellenex.Functions.Domain.Entities.Contracts;
 using System.Security.Cryptography;
 
 namespace Pellenex.Application.Services.Reporting;
@@ -27,6 +26,10 @@ public sealed record ReportRenderOptions(
     int Limit);
 
 public sealed record ReportExecutionView(string Code, string Name, string Format, string Content);
+
+public sealed record StationThroughputStat;
+
+public sealed record UserEfficiencyStat;
 
 public sealed record HospitalityHealthSnapshotView(
     IReadOnlyList<StationThroughputStat> StationThroughput,

@@ -1,5 +1,3 @@
-using Pellenex.Domain.Entities.Sales;
-using Pellenex.Domain.Enums;
 
 namespace Pellenex.Application.Services.Reporting;
 

@@ -60,7 +60,7 @@ public static class ServiceTimeCalculator
     /// </summary>
     public static IReadOnlyList<ServiceStageStat> Stages(IReadOnlyCollection<ServiceItemTimingRow> items) =>
     [
-        Stage("Hold", items.Where(ServiceStages.IsHoldCohort).ToList(), Hold),
+        Stage("Hold", items.Where(i => i.HeldAtUtc is not null).ToList(), Hold),
         Stage("Queue", items, Queue),
         Stage("Prep", items, Prep),
         Stage("ServiceWait", items, ServiceWait),

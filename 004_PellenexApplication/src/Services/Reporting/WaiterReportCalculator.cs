@@ -34,7 +34,7 @@ public static class WaiterReportCalculator
 		var guestSales = sales.Where(s => s.GuestCount is > 0).ToList();
 		// The per-person numerator counts only visits with a positive guest count, so visits
 		// without one do not raise the figure. For example, a 100 net visit with 4 guests plus a
-		// 50 net visit with no count gives 25.00, while AverageTicket is 75.00.
+		// 50 net visit with no count gives 25.00, while AverageCheck is 75.00.
 		decimal? avgPerPerson =
 			guestCount <= 0
 				? null
@@ -56,24 +56,24 @@ public static class WaiterReportCalculator
 		var voids = adjustments.Where(a => a.Kind == "Void").ToList();
 		var comps = adjustments.Where(a => a.Kind == "Comp").ToList();
 
-		// AverageTicket is 0 for a waiter with only adjustments and no sales.
+		// AverageCheck is 0 for a waiter with only adjustments and no sales.
 		return new WaiterPerformanceRow(
 			WaiterId: waiterId,
 			WaiterName: name ?? UnassignedName,
-			VisitCount: sales.Count,
+			SaleCount: sales.Count,
 			GuestCount: guestCount,
 			Revenue: revenue,
-			ServiceCharge: service,
-			Cover: cover,
-			Refund: refund,
+			ServiceChargeAmount: service,
+			CoverAmount: cover,
+			RefundAmount: refund,
 			NetTotal: netTotal,
-			AverageTicket: sales.Count == 0 ? 0m : Math.Round(netTotal / sales.Count, 2, MidpointRounding.AwayFromZero),
-			AveragePerPerson: avgPerPerson,
+			AverageCheck: sales.Count == 0 ? 0m : Math.Round(netTotal / sales.Count, 2, MidpointRounding.AwayFromZero),
+			PerGuestAverage: avgPerPerson,
 			VoidCount: voids.Count,
-			VoidTotal: voids.Sum(a => a.Amount),
+			VoidAmount: voids.Sum(a => a.Amount),
 			CompCount: comps.Count,
-			CompTotal: comps.Sum(a => a.Amount),
-			AverageDurationMinutes: DurationStats.Average(durations)
+			CompAmount: comps.Sum(a => a.Amount),
+			AvgSeatedMinutes: DurationStats.Average(durations)
 		);
 	}
 
@@ -122,7 +122,7 @@ public static class WaiterReportCalculator
 			TimezoneId: period.TimezoneId,
 			BranchId: branchId,
 			Total: total,
-			Waiters: rows
+			Rows: rows
 		);
 	}
 
@@ -148,7 +148,7 @@ public static class WaiterReportCalculator
 					Section: sample.Section,
 					VisitCount: visitCount,
 					GuestCount: guests,
-					AverageDurationMinutes: avg
+					AvgSeatedMinutes: avg
 				);
 			})
 			.OrderByDescending(t => t.VisitCount)
@@ -171,8 +171,8 @@ public static class WaiterReportCalculator
 					TableCount: g.Count(),
 					VisitCount: rowsInSection.Count,
 					GuestCount: rowsInSection.Sum(v => v.GuestCount ?? 0),
-					AverageDurationMinutes: AverageMinutes(rowsInSection),
-					AverageVisitsPerTable: Math.Round(
+					AvgSeatedMinutes: AverageMinutes(rowsInSection),
+					VisitsPerTable: Math.Round(
 						(double)rowsInSection.Count / g.Count(),
 						2,
 						MidpointRounding.AwayFromZero
@@ -187,10 +187,10 @@ public static class WaiterReportCalculator
 			ToUtc: period.EndUtc,
 			TimezoneId: period.TimezoneId,
 			BranchId: branchId,
-			TotalVisits: visits.Count,
-			TotalTables: tables.Count,
-			TotalGuests: visits.Sum(v => v.GuestCount ?? 0),
-			AverageDurationMinutes: AverageMinutes(visits),
+			VisitCount: visits.Count,
+			TableCount: tables.Count,
+			GuestCount: visits.Sum(v => v.GuestCount ?? 0),
+			AvgSeatedMinutes: AverageMinutes(visits),
 			Tables: tables,
 			Sections: sections
 		);

@@ -60,7 +60,7 @@ public sealed class ReservationNoShowService
                     continue;
 
                 ReservationNoShowRules.Close(
-                    reservation, ReservationStatus.NoShow, resolvedBy: null, now);
+                    reservation, ReservationStatus.NoShow, null, now);
                 await _reservations.UpdateAsync(reservation, ct).ConfigureAwait(false);
                 marked++;
             }

@@ -67,7 +67,7 @@ public sealed class ReservationRetentionService
                 // An erase that returns false is not counted. The result therefore reports only
                 // rows actually erased.
                 if (await _reservations
-                        .ErasePiiAsync(id, now, erasedBy: null, ct)
+                        .ErasePiiAsync(id, now, null, ct)
                         .ConfigureAwait(false))
                     erased++;
             }
@@ -78,7 +78,7 @@ public sealed class ReservationRetentionService
             foreach (var id in waitlistIds)
             {
                 if (await _waitlist
-                        .ErasePiiAsync(id, now, erasedBy: null, ct)
+                        .ErasePiiAsync(id, now, null, ct)
                         .ConfigureAwait(false))
                     erasedWaitlist++;
             }

@@ -795,7 +795,7 @@ public sealed class ReservationService
         // as members below.
         var primary = loaded.Value![0];
         var visit = TableVisitLifecycle.NewOpenVisit(
-            primary.BranchId, primary.Id, visitAreaId: null, guestCount, waiterUserId, session.UserId, now);
+            primary.BranchId, primary.Id, null, guestCount, waiterUserId, session.UserId, now);
         // If the open-visit insert is refused, the primary table is reported as occupied.
         if (!await visits.TryInsertOpenAsync(visit, ct).ConfigureAwait(false))
         {
@@ -806,7 +806,7 @@ public sealed class ReservationService
         if (waiterUserId is not null)
         {
             await TableVisitLifecycle.WriteWaiterAssignmentAsync(
-                visits, visit.Id, oldWaiterUserId: null, waiterUserId, session.UserId, reason: null, now, ct).ConfigureAwait(false);
+                visits, visit.Id, null, waiterUserId, session.UserId, null, now, ct).ConfigureAwait(false);
         }
 
         foreach (var table in loaded.Value.Skip(1))

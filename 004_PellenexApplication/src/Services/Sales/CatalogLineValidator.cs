@@ -1,5 +1,6 @@
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Domain.Sales;
+using Pellenex.Shared;
 using Pellenex.Shared.Errors;
 
 namespace Pellenex.Application.Services.Sales;
@@ -25,6 +26,34 @@ public static partial class CatalogLineValidator
         IMenuCatalogRepository catalog, IReadOnlyList<CartLineDto> lines,
         Guid branchId, DateTime atUtc, CatalogLineValidationOptions options, CancellationToken ct)
         => (await CheckAsync(catalog, lines, branchId, atUtc, options, ct).ConfigureAwait(false)).Issues;
+
+    /// <summary>
+    /// Her satırı şubenin o anki satış durumuna göre denetler: pasif (inactive), şubede kapalı
+    /// (branch_closed), tükendi (unavailable) ve fiyatı değişmiş (price_changed) satırlar döner. Kombo
+    /// satırları ComboExpander'da denetlendiği için atlanır; el ile fiyatlanan satır (PriceOverride),
+    /// AllowPriceOverride ve PlatformPricing fiyat denetimini kapatır.
+    /// </summary>
+    public static async Task<CatalogLineCheck> CheckAsync(
+        IMenuCatalogRepository catalog, IReadOnlyList<CartLineDto> lines,
+        Guid branchId, DateTime atUtc, CatalogLineValidationOptions options, CancellationToken ct)
+    {
+        var issues = new List<CatalogChangedLine>();
+        var listPrices = new decimal?[lines.Count];
+        for (var i = 0; i < lines.Count; i++)
+        {
+            var line = lines[i];
+            if (line.ComboKey is not null || (options.ExemptMiscProduct && line.ProductId == WellKnownIds.MiscProduct)) continue;
+            var state = await catalog.GetProductSaleStateAsync(line.ProductId, branchId, atUtc, options.PriceListId, ct).ConfigureAwait(false);
+            var name = state?.ProductName ?? line.ProductName;
+            if (state is null || !state.IsActive) { issues.Add(new(i, line.ProductId, name, "inactive")); continue; }
+            listPrices[i] = state.Price;
+            if (state.IsClosedInBranch) issues.Add(new(i, line.ProductId, name, BranchClosedReason));
+            else if (state.IsUnavailable) issues.Add(new(i, line.ProductId, name, "unavailable", state.Price, state.UnavailableUntilUtc));
+            else if (!options.AllowPriceOverride && !options.PlatformPricing && !line.PriceOverride && line.UnitPrice != state.Price)
+                issues.Add(new(i, line.ProductId, name, "price_changed", state.Price));
+        }
+        return new CatalogLineCheck(issues, listPrices);
+    }
 
     /// <summary>Kaleme liste fiyatını yazar; kombo olmayan bir satırın birim fiyatı liste fiyatından
     /// farklıysa kalemi fiyatı el ile değiştirilmiş olarak işaretler.</summary>

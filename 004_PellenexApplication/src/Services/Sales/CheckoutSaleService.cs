@@ -305,12 +305,12 @@ public sealed class CheckoutSaleService
     {
         if (_menuCatalog is null) return Result.Success();
         var check = await CatalogLineValidator.CheckAsync(_menuCatalog, plan.BaseLines, _session.BranchId, _clock.UtcNow,
-            new CatalogLineValidationOptions(priceListId, ForbidModifierRequiredMismatch: true, ForbidComboSelectionMismatch: true, AllowClampedQuantity: false), ct).ConfigureAwait(false);
+            new CatalogLineValidationOptions(priceListId), ct).ConfigureAwait(false);
         // Issues are reported against expanded lines. Remap uses the origin index to translate
         // them back to the caller's cart positions.
         if (check.Issues.Count > 0)
             return Result.Failure(CatalogLineValidator.ToError(ComboExpansion.Remap(plan.OriginIndex, check.Issues),
-                message: "Ürün fiyatı veya bilgisi değişti; bazı kalemler güncellenmeli."));
+                null, "Ürün fiyatı veya bilgisi değişti; bazı kalemler güncellenmeli."));
         // Items, BaseLines and ListPrices are indexed in parallel. All of them refer to the
         // expanded lines, not the cart as sent.
         for (var i = 0; i < plan.Items.Count; i++)

@@ -185,7 +185,7 @@ public sealed class CloseSaleWithPaymentService
             // Odemeyi ACAN kasiyerin HALEN AKTIF vardiyasi (bkz. CurrentShift).
             var openShift = _session is null
                 ? await _cashSessions.GetOpenByCashierForUpdateAsync(Guid.Empty, Guid.Empty, ct)
-                : await CurrentShift.FindAsync(_cashSessions, _terminals, _session, lockForUpdate: true, ct);
+                : await CurrentShift.FindAsync(_cashSessions, _terminals, _session, true, ct);
             // Artik hangi kasada OLURSA OLSUN vardiya YOK. Idempotent replay yine de verilir
             // (sipariste vardiya guard'i yok, replay'de bir onceki basarili cevap donmeli; aksi
             // halde retry'da 409 doner ve kasiyer "odeme basarisiz" sanip TEKRAR deneyip asil
@@ -306,7 +306,7 @@ public sealed class CloseSaleWithPaymentService
                 }
                 else
                 {
-                    var openGroupsAll = await _billGroups.ListGroupsBySaleAsync(sale.Id, includeAllocations: false, ct);
+                    var openGroupsAll = await _billGroups.ListGroupsBySaleAsync(sale.Id, false, ct);
                     if (openGroupsAll.Any(g => !g.IsPaid))
                     {
                         await _uow.RollbackAsync(ct);

@@ -136,9 +136,9 @@ public sealed class CourierAccountService
                     courier.Id,
                     courier.Name,
                     courier.IsActive,
-                    OutForDeliveryCount: outForDelivery.Count,
-                    CompletedCount: completed.Count,
-                    OutstandingTotal: outForDelivery.Sum(r => Math.Max(0m, r.GrandTotal - r.PaidTotal)),
+                    InTransitCount: outForDelivery.Count,
+                    DeliveredCount: completed.Count,
+                    ToCollectTotal: outForDelivery.Sum(r => Math.Max(0m, r.GrandTotal - r.PaidTotal)),
                     AverageDeliveryMinutes: completedMinutes.Count == 0
                         ? null
                         : Math.Round(completedMinutes.Average(), 1),
@@ -307,7 +307,7 @@ public sealed class CourierAccountService
             }
         }
 
-        var delivered = await _orderService.UpdateStatusAsync(saleId, "Completed", ct: ct)
+        var delivered = await _orderService.UpdateStatusAsync(saleId, "Completed", null, ct)
             .ConfigureAwait(false);
         if (delivered.IsFailure)
             return new CourierSettleItem(saleId, row.OrderNo, false, collected,

@@ -131,7 +131,7 @@ public sealed class CreateRefundService
                 return await FailAsync<Guid>(Error.Validation("Aktif kasiyer yok"), ct);
             }
 
-            var openShift = await CurrentShift.FindAsync(_cashSessions, _terminals, _currentUser, required: true, ct: ct).ConfigureAwait(false);
+            var openShift = await CurrentShift.FindAsync(_cashSessions, _terminals, _currentUser, true, ct).ConfigureAwait(false);
             if (openShift is null)
             {
                 return await FailAsync<Guid>(Error.ShiftRequired(), ct);

@@ -179,7 +179,7 @@ public sealed class FireSaleItemsService
             // Tickets cover only this call's items and carry the request id, which the replay uses
             // to find them again.
             var issued = await _issuer.IssuePendingAsync(
-                sale, "main", null, ct, requestId: requestId, itemIds: targetIds).ConfigureAwait(false);
+                sale, "main", null, ct, requestId, targetIds).ConfigureAwait(false);
             if (issued.IsFailure)
                 return await FailAsync(issued.Error, ct).ConfigureAwait(false);
 

@@ -21,6 +21,9 @@ public static partial class ForeignCash
     public static decimal Equivalent(decimal foreignAmount, decimal rate)
         => Math.Round(foreignAmount * rate, 2, MidpointRounding.AwayFromZero);
 
+    /// <summary>Para birimi, döviz tutarı ya da kurdan biri dolu olan ödeme dövizlidir.</summary>
+    public static bool IsForeign(PaymentDto p) => p.ForeignCurrency is not null || p.ForeignAmount is not null || p.ExchangeRate is not null;
+
     public static string NormalizeCode(string code)
         => code.Trim().ToUpperInvariant();
 

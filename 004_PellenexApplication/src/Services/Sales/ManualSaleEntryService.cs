@@ -146,7 +146,7 @@ public sealed class ManualSaleEntryService
                 }
             }
 
-            var catalog = await _checkout.CheckCatalogAsync(plan, ct: ct).ConfigureAwait(false);
+            var catalog = await _checkout.CheckCatalogAsync(plan, null, ct).ConfigureAwait(false);
             if (catalog.IsFailure)
             {
                 await _uow.RollbackAsync(ct).ConfigureAwait(false);
@@ -155,10 +155,8 @@ public sealed class ManualSaleEntryService
 
             // The sale is stamped with the entered time, not the current time.
             var written = await _checkout.WriteAsync(
-                plan, openShift, sourceShiftId: null, assignDaySeq: true, ct: ct,
-                saleTimeOverrideUtc: occurredAtUtc,
-                dailyReportCutoverStrict: true,
-                fiscalReceiptNo: receiptNo).ConfigureAwait(false);
+                plan, openShift, null, true, ct, occurredAtUtc,
+                manualEntry: true, manualFiscalReceiptNo: receiptNo).ConfigureAwait(false);
             if (written.IsFailure)
             {
                 await _uow.RollbackAsync(ct).ConfigureAwait(false);

@@ -7,6 +7,7 @@ using Pellenex.Application.Services.Loyalty;
 using Pellenex.Application.Services.Sales.BillGroups;
 using Pellenex.Application.Services.Tables;
 using Pellenex.Domain.Common;
+using Pellenex.Domain.Kitchen;
 using Pellenex.Domain.Sales;
 using Pellenex.Shared;
 using Pellenex.Shared.Errors;

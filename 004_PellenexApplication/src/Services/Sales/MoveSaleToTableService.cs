@@ -28,7 +28,7 @@ namespace Pellenex.Application.Services.Sales
         private readonly ITableVisitRepository? _visits;
         private readonly IPosSession? _session;
         private readonly Pellenex.Application.Abstractions.Repositories.IBillGroupRepository? _billGroups;
-        private readonly Pellenex.Application.Services.ServiceChargeSync _serviceCharges;
+        private readonly Pellenex.Application.Services.Sales.ServiceChargeSync _serviceCharges;
 
         public const string GroupedTargetMessage = "Hedef masa bir masa grubunda; önce gruptan çıkarın veya grubun adisyonuyla birleştirin.";
 
@@ -43,7 +43,7 @@ namespace Pellenex.Application.Services.Sales
             ITableVisitRepository? visits = null, IPosSession? session = null,
             Pellenex.Application.Abstractions.Repositories.IBillGroupRepository? billGroups = null,
             IFiscalTransactionRepository? fiscalTransactions = null,
-            Pellenex.Application.Services.ServiceChargeSync? serviceCharges = null)
+            Pellenex.Application.Services.Sales.ServiceChargeSync? serviceCharges = null)
         {
             _serviceCharges = serviceCharges!;
             _uow = uow;

@@ -49,10 +49,10 @@ public sealed class OpenOrAppendSaleService
     private readonly ComboExpander? _combos;
 
     /// <summary>
-    /// Platform orders are checked for modifiers only, not for station, recipe or unit.
+    /// Platform orders keep the platform's price, so the catalog check does not compare prices.
     /// </summary>
     private static readonly CatalogLineValidationOptions PlatformOptions =
-        new(UnitId: null, Station: false, Recipe: false, Modifiers: true);
+        new(PlatformPricing: true);
 
     public const string LineDiscountNotAllowedMessage =
         "Adisyona eklenen kalemde iskonto gönderilemez; ikram veya indirim için ilgili komutu kullanın.";
@@ -734,7 +734,7 @@ public sealed class OpenOrAppendSaleService
         CancellationToken ct)
     {
         if (hold)
-            return new SaleAppendResult(kitchenTicketId, Guid.Empty, Array.Empty<KitchenTicketSummary>(), false, Held: true);
+            return new SaleAppendResult(kitchenTicketId, Guid.Empty, Array.Empty<KitchenTicketSummary>(), false, held: true);
         if (_tickets is null)
             return new SaleAppendResult(kitchenTicketId, Guid.Empty, Array.Empty<KitchenTicketSummary>(), false, false);
 

@@ -54,15 +54,15 @@ public static class ReceiptBuilder
                 // ComboTotal example with no discount shares: a header of 5 with components of 30
                 // and a complimentary 20 shows 35.
                 return new ReceiptItemLine(
-                    i.ProductId,
-                    i.HasUnit && unitCodes != null && i.UnitId != null && unitCodes.TryGetValue(i.UnitId.Value, out var u) ? u : i.Unit,
-                    productSkus != null && productSkus.TryGetValue(i.ProductId, out var sku) ? sku : null,
-                    i.ProductName, i.Quantity, i.UnitPrice, i.LineTotal, i.LineDiscount + Share(i),
-                    i.IsComplimentary, mods,
+                    i.ProductName, i.Quantity, i.UnitPrice,
+                    // Kombo header'ının görünür toplamı = kendi satırı + tüm bileşenleri.
+                    i.IsComboHeader ? decimal.Round(i.LineTotal + Share(i) + ComboComponentsTotal(i), 2) : i.LineTotal,
+                    i.TaxRate, i.LineDiscount + Share(i), i.IsComplimentary, mods,
+                    UnitCode: i.HasUnit && unitCodes != null && unitCodes.TryGetValue(i.UnitId, out var u) ? u : i.Unit,
+                    Sku: productSkus != null && productSkus.TryGetValue(i.ProductId, out var sku) ? sku : null,
                     SystemKind: i.SystemKind,
                     IsComboHeader: i.IsComboHeader,
-                    // Kombo header'ının görünür toplamı = kendi satırı + tüm bileşenleri.
-                    ComboTotal: i.IsComboHeader ? decimal.Round(i.LineTotal + Share(i) + ComboComponentsTotal(i), 2) : null);
+                    IsComboComponent: i.ComboParentId is not null);
             })
             // Sıralama: normal kalemler önce, ardından servis bedeli, en sonda diğer sistem kalemleri.
             // OrderBy kararlı — aynı grupta LineNumber sırası korunur.

@@ -10,7 +10,6 @@ using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Fiscal;
 using Pellenex.Application.Services.Cash;
-using Pellenex.Application.Services.Common;
 using Pellenex.Application.Services.Idempotency;
 using Pellenex.Domain.Common;
 using Pellenex.Domain.Sales;
@@ -130,7 +129,7 @@ public sealed class RecordSaleTipsService
             }
 
             // Tips are booked against the current shift; without one, nothing is written.
-            var shift = await CurrentShift.FindAsync(_sessions, _terminals, _session, strict: true, ct).ConfigureAwait(false);
+            var shift = await CurrentShift.FindAsync(_sessions, _terminals, _session, true, ct).ConfigureAwait(false);
             if (shift is null)
                 return await RollbackFailAsync(Error.ShiftRequired(), ct).ConfigureAwait(false);
 

@@ -44,7 +44,7 @@ internal static class RestaurantSaleFactory
         };
         // Not strict and without terminals, so a sale can open with no shift; CashSessionId is
         // then null.
-        var shift = await CurrentShift.FindAsync(cashSessions, terminals: null, session, strict: false, ct).ConfigureAwait(false);
+        var shift = await CurrentShift.FindAsync(cashSessions, terminals: null, session, false, ct).ConfigureAwait(false);
         sale.CashSessionId = shift?.Id;
         return sale;
     }

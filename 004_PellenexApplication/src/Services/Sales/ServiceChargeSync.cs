@@ -107,7 +107,7 @@ public sealed class ServiceChargeSync
         var regular = all.Where(i => !i.IsDeleted && !SystemProducts.IsSystem(i.ProductId)).ToList();
         var system = all.Where(i => !i.IsDeleted && SystemProducts.IsSystem(i.ProductId)).ToList();
 
-        ReportSettings? settings = Applies(sale)
+        ReportSettingsRow? settings = Applies(sale)
             ? await _settings.GetEffectiveAsync(sale.BranchId, ct).ConfigureAwait(false)
             : null;
         var config = ServiceChargeConfig.From(settings);
@@ -279,7 +279,7 @@ public sealed class ServiceChargeSync
     {
         if (_visits is null) return null;
         // If there is no open visit for the sale, the result is null and no cover is charged.
-        TableVisit? visit = await _visits.FindOpenBySaleForUpdateAsync(sale.Id, ct).ConfigureAwait(false);
+        var visit = await _visits.FindOpenBySaleForUpdateAsync(sale.Id, ct).ConfigureAwait(false);
         return visit?.GuestCount;
     }
 

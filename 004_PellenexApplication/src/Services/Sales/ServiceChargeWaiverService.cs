@@ -221,7 +221,7 @@ public sealed class ServiceChargeWaiverService
         catch (Exception ex) when (ex is System.Data.Common.DbException dbEx
             && dbEx.SqlState == "23505"
             && requestId is not null
-            && IdempotencyConstraint.IsViolation(ex))
+            && IdempotencyConstraint.IsViolation(dbEx))
         {
             // Eşzamanlı idempotent yeniden deneme: kayıt sahibi kazandı, işi geri al.
             await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);

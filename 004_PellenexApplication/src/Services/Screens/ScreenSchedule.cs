@@ -35,4 +35,8 @@ public static class ScreenSchedule
 
     public static TimeSpan? Time(string? s) => s is not null
         && TimeSpan.TryParseExact(s, "hh\\:mm", CultureInfo.InvariantCulture, out var t) ? t : null;
+
+    /// <summary>Boş alan geçerlidir (sınırsız); dolu ise biçime uymalı.</summary>
+    public static bool IsValidDate(string? s) => s is null || Date(s) is not null;
+    public static bool IsValidTime(string? s) => s is null || Time(s) is not null;
 }

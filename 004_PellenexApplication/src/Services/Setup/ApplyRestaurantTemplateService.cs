@@ -88,7 +88,7 @@ public sealed class ApplyRestaurantTemplateService
         await _uow.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
         try
         {
-            var existingStations = await _stations.ListByBranchAsync(_session.BranchId, includeInactive: false, ct)
+            var existingStations = await _stations.ListByBranchAsync(_session.BranchId, activeOnly: true, ct)
                 .ConfigureAwait(false);
             // The Restaurant template has no groups, so the group list is not loaded for it.
             var existingGroups = groupPlans.Count == 0
@@ -161,7 +161,7 @@ public sealed class ApplyRestaurantTemplateService
                     plan.Name, plan.MinSelect, plan.MaxSelect, plan.IsPortion, IsActive: true,
                     SortOrder: groupSort + 10,
                     Options: plan.Options.Select((o, i) => new ModifierOptionInput(
-                        OptionId: null, Name: o.Name, PriceDelta: o.PriceDelta,
+                        Id: null, Name: o.Name, PriceDelta: o.PriceDelta,
                         IsDefault: o.IsDefault, IsActive: true, SortOrder: i + 1)).ToList());
                 // Each group passes the same validation as a manual group save. On failure the
                 // whole transaction is rolled back, which also undoes any stations inserted above.

@@ -3,6 +3,7 @@ using System.Text;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Services.Catalog;
+using Pellenex.Application.Services.Realtime;
 using Pellenex.Domain.Kitchen;
 using Microsoft.Extensions.Logging;
 
@@ -192,7 +193,7 @@ public sealed class WebMenuRelayService
         // Each request is first bound to a local table session. A failure there rejects it with
         // the session's own message.
         QrSessionOpenResult open = await _orders.OpenRelaySessionAsync(q.Digest, q.SessionKey, ct).ConfigureAwait(false);
-        if (open.Status != QrSessionOpenStatus.Ok)
+        if (open.Status != QrSessionOpenStatus.Opened)
         {
             return new RelayStatus(q.Ref, "rejected", open.Message);
         }

@@ -89,7 +89,7 @@ public sealed class WebMenuSyncService
         var sel = row?.AppearanceDesignId is { } sid ? designView.FirstOrDefault(o => o.Id == sid) : null;
         var appear = new WebMenuAppearanceView(
             mode, row?.AppearanceDesignId, sel?.Name,
-            Missing: mode == "design" && sel is null,
+            DesignMissing: mode == "design" && sel is null,
             Preset: row?.AppearancePreset, Accent: row?.AppearanceAccent,
             Gradient: row?.AppearanceGradient ?? false,
             WelcomeText: row?.WelcomeText, FooterNote: row?.FooterNote,
@@ -588,11 +588,11 @@ public sealed class WebMenuSyncService
             ShowPrices: row?.ShowPrices ?? true,
             BaseUrl: baseTrimmed,
             PublicUrl: active is null ? null : baseTrimmed + "/menu/" + active,
-            QrUrl: active is null ? null : baseTrimmed + "/menu/" + active + "/gomulu",
-            Status: row?.LastStatus ?? "off",
-            PublishedAt: Utc(published is null ? null : row!.LastPublishedAtUtc),
-            AttemptedAt: Utc(row?.LastAttemptAtUtc),
-            Error: row?.LastError,
+            EmbedUrl: active is null ? null : baseTrimmed + "/menu/" + active + "/gomulu",
+            State: row?.LastStatus ?? "off",
+            LastPublishedAtUtc: Utc(published is null ? null : row!.LastPublishedAtUtc),
+            LastAttemptAtUtc: Utc(row?.LastAttemptAtUtc),
+            LastError: row?.LastError,
             LicenseReady: false, // GetStatusAsync doldurur
             BusinessName: businessName,
             Appearance: null,

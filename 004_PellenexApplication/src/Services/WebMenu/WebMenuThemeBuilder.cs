@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Pellenex.Application.Abstractions.WebMenu;
 
 namespace Pellenex.Application.Services.WebMenu;
 
@@ -213,7 +212,7 @@ public static class WebMenuThemeBuilder
             Preset: NearestPreset(bg, text, accent),
             Colors: AllNull(colors) ? null : colors,
             Fonts: fonts.Heading is null && fonts.Body is null && fonts.Price is null ? null : fonts,
-            LogoSha: showLogo ? logoSha : null,
+            Logo: showLogo ? logoSha : null,
             Gradient: gradient,
             Header: header.Tagline is null && header.SloganLine1 is null && header.SloganLine2 is null && header.Hours is null ? null : header,
             Footer: footer.Address is null && footer.Instagram is null && footer.Website is null && footer.LegalNote is null ? null : footer);

@@ -19,7 +19,7 @@ public static class BillGroupGuard
         // With no repository there are no bill-group rules to enforce, so every guard here lets
         // the change go ahead.
         if (repo is null) return null;
-        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, includeItemDetails: true, ct).ConfigureAwait(false);
+        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, forUpdate: true, ct).ConfigureAwait(false);
         return ledger.IsInPaidGroup(saleItemId)
             ? Error.Conflict("Ödenmiş hesap grubundaki kalem değiştirilemez; önce ters işlem gerekir.")
             : null;
@@ -34,7 +34,7 @@ public static class BillGroupGuard
         Guid? actorUserId, DateTime nowUtc, CancellationToken ct)
     {
         if (repo is null) return null;
-        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, includeItemDetails: true, ct).ConfigureAwait(false);
+        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, forUpdate: true, ct).ConfigureAwait(false);
         // The paid check comes before the share lookup, so an item in a paid group is rejected
         // even if it has no open shares.
         if (ledger.IsInPaidGroup(item.Id))
@@ -63,7 +63,7 @@ public static class BillGroupGuard
         Guid? actorUserId, DateTime nowUtc, CancellationToken ct)
     {
         if (repo is null) return null;
-        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, includeItemDetails: true, ct).ConfigureAwait(false);
+        var ledger = await BillGroupLedger.LoadAsync(repo, saleId, forUpdate: true, ct).ConfigureAwait(false);
         if (ledger.IsInPaidGroup(item.Id))
             return Error.Conflict("Ödenmiş hesap grubundaki kalem değiştirilemez; önce ters işlem gerekir.");
         var open = ledger.OpenSharesOf(item.Id);
@@ -84,7 +84,7 @@ public static class BillGroupGuard
         IBillGroupRepository repo, Guid saleId, CancellationToken ct)
     {
         if (repo is null) return null;
-        var hasPaid = (await repo.ListGroupsBySaleAsync(saleId, includeItemDetails: true, ct).ConfigureAwait(false))
+        var hasPaid = (await repo.ListGroupsBySaleAsync(saleId, forUpdate: true, ct).ConfigureAwait(false))
             .Any(g => g.IsPaid);
         return hasPaid
             ? Error.Conflict("Ödenmiş hesap grubu olan adisyon taşınamaz; ödenmiş hesap grubundaki kalem değiştirilemez, önce ters işlem gerekir.")
@@ -99,7 +99,7 @@ public static class BillGroupGuard
         IBillGroupRepository repo, Guid saleId, Guid? actorUserId, CancellationToken ct)
     {
         if (repo is null) return null;
-        var groups = await repo.ListGroupsBySaleAsync(saleId, includeItemDetails: true, ct).ConfigureAwait(false);
+        var groups = await repo.ListGroupsBySaleAsync(saleId, forUpdate: true, ct).ConfigureAwait(false);
         // The whole check runs before any delete, so a conflict leaves every group in place.
         if (groups.Any(g => g.IsPaid))
             return Error.Conflict("Ödenmiş hesap grubundaki kalem değiştirilemez; önce ters işlem gerekir.");

@@ -35,9 +35,9 @@ internal sealed class BillGroupLedger
 
     /// <summary>Loads the sale's non-deleted groups, shares, and payment allocations.</summary>
     public static async Task<BillGroupLedger> LoadAsync(
-        IBillGroupRepository repo, Guid saleId, bool lockGroups, CancellationToken ct)
+        IBillGroupRepository repo, Guid saleId, bool forUpdate, CancellationToken ct)
     {
-        var groups = await repo.ListGroupsBySaleAsync(saleId, lockGroups, ct).ConfigureAwait(false);
+        var groups = await repo.ListGroupsBySaleAsync(saleId, forUpdate, ct).ConfigureAwait(false);
         var shares = await repo.ListItemsBySaleAsync(saleId, ct).ConfigureAwait(false);
         var allocations = await repo.ListPaymentAllocationsBySaleAsync(saleId, ct).ConfigureAwait(false);
         // Shares and allocations are kept only when their group was loaded, so totals never count

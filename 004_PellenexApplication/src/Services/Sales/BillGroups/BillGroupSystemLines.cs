@@ -115,7 +115,7 @@ internal static class BillGroupSystemLines
         if (open.Count != target.Count) return false;
         foreach (var t in target)
         {
-            if (!open.Any(s => s.Group.Id == t.Group.Id && s.Share == t.Share)) return false;
+            if (!open.Any(s => s.Group.Id == t.Group.Id && s.AddedShare == t.Share)) return false;
         }
         // Açık dağılım sabitlenmişse hedef dolu olmalı (kuruş kaybı yok).
         return target.Count == 0
