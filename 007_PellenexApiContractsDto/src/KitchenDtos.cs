@@ -34,21 +34,3 @@ public sealed record KitchenTicketItemResponse(
     int? CourseNo = null,
     string? ServiceType = null,
     int? OrderNo = null);
-
-/// <summary>
-/// A kitchen/bar production ticket with its items.
-/// </summary>
-public sealed record KitchenTicketResponse(
-    Guid Id,
-    long TicketNo,
-    Guid CashRegisterId,
-    DateTime CreatedAtUtc,
-    KitchenTicketStatus Status,
-    long? RowVersion,
-    IReadOnlyList<KitchenTicketItemResponse> Items,
-    Guid? TableId = null,
-    string? ServerName = null,
-    string? ServiceType = null,
-    int? TotalGuests = null,
-    string? Station = null,
-    long? TabRowVersion = null);

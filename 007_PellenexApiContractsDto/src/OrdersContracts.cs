@@ -1,5 +1,3 @@
-using Pellenex.Domain.Enums;
-
 namespace Pellenex.Api.Contracts.Dto;
 
 // ---------- /api/orders/v2 — Create (Phase 4 sipariş optimistic grant) ----------

@@ -1,5 +1,3 @@
-using Pellenex.Domain;
-
 namespace Pellenex.Api.Contracts.Dto;
 
 /// <summary>Compact sale snapshot.</summary>

@@ -1,4 +1,3 @@
-
 namespace Pellenex.Application.Abstractions;
 
 /// <summary>

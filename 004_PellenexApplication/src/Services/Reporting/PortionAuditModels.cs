@@ -1,4 +1,3 @@
-
 namespace Pellenex.Application.Services.Reporting;
 
 /// <summary>Bir fire/zayiat kaynağının bir kaydı.</summary>

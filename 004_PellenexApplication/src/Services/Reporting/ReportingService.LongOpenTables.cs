@@ -1,4 +1,3 @@
-
 namespace Pellenex.Application.Services.Reporting;
 
 public sealed record LongOpenTableItem(

@@ -14,13 +14,13 @@ namespace Refit.Implementation
     {
         
         /// <summary>
-        /// A module initializer runs once, when this module is first loaded. The empty body is
-        /// enough: DynamicDependency roots every member of Generated, so trimming cannot remove the
-        /// nested implementation, which nothing here names by type.
+        /// A module initializer runs once, when this module is first loaded. It registers the
+        /// implementation with Refit 16, which no longer finds it by this class's name.
+        /// DynamicDependency roots every member of Generated, so trimming cannot remove it.
         /// </summary>
         [global::System.Runtime.CompilerServices.ModuleInitializer]
         [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.All, typeof(Generated))]
-        public static void Initialize() { }
+        public static void Initialize() { global::Refit.RestService.RegisterGeneratedFactory<global::Pellenex.Api.Contracts.IPellenexApi>((client, builder) => new PellenexApiContractsIPellenexApi(client, builder)); }
         /// <summary>
         /// Implements every IPellenexApi member twice, once as a public method and once as an
         /// explicit interface member. Calls made through the interface always bind to the explicit

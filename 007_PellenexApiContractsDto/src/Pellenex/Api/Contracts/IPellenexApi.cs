@@ -12,8 +12,6 @@ using Pellenex.Domain.Catalog;
 
 using Pellenex.Domain.Kitchen;
 
-using Pellenex.Domain.Payments;
-
 using Pellenex.Domain.Sales;
 
 
@@ -144,7 +142,7 @@ public interface IPellenexApi
     /// </summary>
     [Get("/api/v1/sales/by-number/{number}/refundable")]
 
-    Task<RefundableSaleResponse> GetRefundableSaleAsync(string number, CancellationToken ct = default);
+    Task<Dto.RefundableSaleResponse> GetRefundableSaleAsync(string number, CancellationToken ct = default);
 
 
 
