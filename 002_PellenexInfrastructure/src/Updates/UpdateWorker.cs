@@ -48,7 +48,7 @@ public sealed class UpdateWorker : BackgroundService
             {
                 if (DateTime.UtcNow >= nextCheck)
                 {
-                    await _updates.CheckAsync(forced: false, stoppingToken).ConfigureAwait(false);
+                    await _updates.CheckAsync(manual: false, stoppingToken).ConfigureAwait(false);
                     nextCheck = DateTime.UtcNow + interval;
                 }
 

@@ -75,7 +75,7 @@ public sealed class PellenexHub : Hub<IPellenexRealtimeClient>
             DeviceKind: deviceKind,
             Station: station,
             Online: true,
-            UtcAt: DateTime.UtcNow)).ConfigureAwait(false);
+            AtUtc: DateTime.UtcNow)).ConfigureAwait(false);
 
         await base.OnConnectedAsync().ConfigureAwait(false);
     }
@@ -93,7 +93,7 @@ public sealed class PellenexHub : Hub<IPellenexRealtimeClient>
             DeviceKind: deviceKind,
             Station: station,
             Online: false,
-            UtcAt: DateTime.UtcNow)).ConfigureAwait(false);
+            AtUtc: DateTime.UtcNow)).ConfigureAwait(false);
 
         await base.OnDisconnectedAsync(exception).ConfigureAwait(false);
     }
