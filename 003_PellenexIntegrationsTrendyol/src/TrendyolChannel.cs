@@ -29,7 +29,7 @@ namespace Pellenex.Integrations.Trendyol;
 /// matching Go Order action.
 /// </para>
 /// </summary>
-public sealed class TrendyolChannel(
+public sealed partial class TrendyolChannel(
     IUnitOfWork uow,
     TrendyolStore settingsStore,
     PlatformStore store,
@@ -215,8 +215,8 @@ public sealed class TrendyolChannel(
                     }
 
                     ExternalOrderRow row = PlatformOrderRows.FromOrder(
-                        order, Platform, branchId, orderJson: null,
-                        orderTotal: null, protector.Protect(raw), Now);
+                        order, Platform, branchId, remoteOrderId: id,
+                        seq: null, protector.Protect(raw), Now);
 
                     // The row is keyed by platform and package id, the same pair looked up above.
                     await store.InsertOrderIfNewAsync(row, Now, ct);
@@ -267,7 +267,7 @@ public sealed class TrendyolChannel(
         {
             await store.InsertFailedOrderAsync(
                 Platform, branchId, "failed-package:" + id,
-                orderTotal: null, protector.Protect(raw),
+                seq: null, protector.Protect(raw),
                 message + " Siparişi Trendyol satıcı panelinden kontrol edin.", Now, ct);
 
             await uow.CommitAsync(ct);
@@ -360,7 +360,7 @@ public sealed class TrendyolChannel(
                 // acknowledged without calling Trendyol.
                 if (!s.OwnCourier)
                 {
-                    return new CommandSendResult(CommandOutcome.Acknowledged, "Restoran kendi kuryesini kullanmıyor; yolda bildirimi gönderilmez.");
+                    return new CommandSendResult(CommandOutcome.Skipped, "Restoran kendi kuryesini kullanmıyor; yolda bildirimi gönderilmez.");
                 }
 
                 result = await client.ManualShippedAsync(conn, c.OrderToken, ct);
@@ -370,7 +370,7 @@ public sealed class TrendyolChannel(
                 // Same rule as picked-up: only own-courier branches report delivery.
                 if (!s.OwnCourier)
                 {
-                    return new CommandSendResult(CommandOutcome.Acknowledged, "Restoran kendi kuryesini kullanmıyor; teslim bildirimi gönderilmez.");
+                    return new CommandSendResult(CommandOutcome.Skipped, "Restoran kendi kuryesini kullanmıyor; teslim bildirimi gönderilmez.");
                 }
 
                 result = await client.ManualDeliveredAsync(conn, c.OrderToken, ct);
@@ -380,9 +380,9 @@ public sealed class TrendyolChannel(
             {
                 // The reason arrives as a numeric string. For example, "5" becomes code 5.
                 // Anything non-numeric is rejected before any call to Trendyol.
-                if (!int.TryParse(json?["reason"]?.GetValue<string>(), out int rejectCode))
+                if (!int.TryParse(json?["reasonCode"]?.GetValue<string>(), out int rejectCode))
                 {
-                    return new CommandSendResult(CommandOutcome.Rejected, "Ret nedeni kodu geçersiz.");
+                    return new CommandSendResult(CommandOutcome.Permanent, "Ret nedeni kodu geçersiz.");
                 }
 
                 // The reject request needs the package's item ids, so the live package is loaded first.
@@ -393,7 +393,7 @@ public sealed class TrendyolChannel(
                 if (!pkg.Ok)
                 {
                     return new CommandSendResult(
-                        pkg.IsTransient ? CommandOutcome.Transient : CommandOutcome.Rejected, pkg.Error);
+                        pkg.IsTransient ? CommandOutcome.Transient : CommandOutcome.Permanent, pkg.Error);
                 }
 
                 IReadOnlyList<string> itemIds = TrendyolPackageParser.ItemIds(pkg.Value);
@@ -402,7 +402,7 @@ public sealed class TrendyolChannel(
                 // rejected.
                 if (itemIds.Count == 0)
                 {
-                    return new CommandSendResult(CommandOutcome.Rejected, "Paketin kalem kimlikleri okunamadı.");
+                    return new CommandSendResult(CommandOutcome.Permanent, "Paketin kalem kimlikleri okunamadı.");
                 }
 
                 result = await client.UnsuppliedAsync(conn, c.OrderToken, itemIds, rejectCode, ct);
@@ -417,7 +417,7 @@ public sealed class TrendyolChannel(
                 // a call.
                 if (string.IsNullOrEmpty(remoteId))
                 {
-                    return new CommandSendResult(CommandOutcome.Rejected, "Müsaitlik komutunda remoteId yok.");
+                    return new CommandSendResult(CommandOutcome.Permanent, "Müsaitlik komutunda remoteId yok.");
                 }
 
                 result = await client.SetProductAvailabilityAsync(conn, remoteId, enabled, ct);
@@ -426,7 +426,7 @@ public sealed class TrendyolChannel(
 
             // Unknown kinds are rejected, not retried.
             default:
-                return new CommandSendResult(CommandOutcome.Rejected, "Bilinmeyen komut türü.");
+                return new CommandSendResult(CommandOutcome.Permanent, "Bilinmeyen komut türü.");
         }
 
         // Transient failures are reported as Transient so the caller can retry. All other failures
@@ -434,11 +434,11 @@ public sealed class TrendyolChannel(
         if (result.Ok)
             return new CommandSendResult(CommandOutcome.Sent, null);
 
-        return new CommandSendResult(result.IsTransient ? CommandOutcome.Transient : CommandOutcome.Rejected, result.Error);
+        return new CommandSendResult(result.IsTransient ? CommandOutcome.Transient : CommandOutcome.Permanent, result.Error);
     }
 
     /// <inheritdoc />
-    /// <remarks>Always returns <see cref="PollOutcome.Unknown"/>.</remarks>
+    /// <remarks>Always returns <see cref="PollOutcome.Unchanged"/>.</remarks>
     public Task<CommandPollResult> PollCommandAsync(ChannelBranch branch, ExternalCommandRow command, CancellationToken ct)
-        => Task.FromResult(new CommandPollResult(PollOutcome.Unknown, null));
+        => Task.FromResult(new CommandPollResult(PollOutcome.Unchanged, null));
 }

@@ -88,7 +88,7 @@ public sealed class MikroSalesExportWorker : BackgroundService
         {
             // Each branch gets one call per pass with batchSize 50. Only a positive count is
             // logged, so idle passes stay silent.
-            var done = await export.RunOnceAsync(branchId, batchSize: 50, ct).ConfigureAwait(false);
+            var done = await export.RunOnceAsync(branchId, batch: 50, ct).ConfigureAwait(false);
             if (done > 0) _logger.LogInformation("Tenant {TenantCode} Mikro: {Count} gönderim/e-Belge işlemi.", tenantCode, done);
         }
     }

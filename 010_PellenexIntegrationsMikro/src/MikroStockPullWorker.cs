@@ -135,16 +135,5 @@ public sealed class MikroStockPullWorker : BackgroundService
             else
                 _logger.LogWarning("Tenant {TenantCode} Mikro cari çekme atlandı: {Error}", tenantCode, r.Error.Message);
         }
-        // Balance refresh on its own per-branch interval.
-        foreach (var branchId in await store.ListEnabledBranchesAsync(ct).ConfigureAwait(false))
-        {
-            // Balance refresh has its own enable flag and interval; a value of zero or less
-            // disables it.
-            var b = await store.GetBackgroundSettingsAsync(branchId, ct).ConfigureAwait(false);
-            if (!b.BalanceRefreshEnabled || b.BalanceRefreshIntervalMinutes <= 0) continue;
-            var lastBal = (await store.ListRunsAsync(branchId, 1, ct, "bakiye_cek").ConfigureAwait(false)).FirstOrDefault();
-            if (lastBal is null || clock.UtcNow - lastBal.StartedAtUtc >= TimeSpan.FromMinutes(b.BalanceRefreshIntervalMinutes))
-                await cariPull.PullBalancesAsync(branchId, ct).ConfigureAwait(false);
-        }
     }
 }

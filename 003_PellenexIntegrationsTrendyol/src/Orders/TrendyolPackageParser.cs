@@ -72,22 +72,22 @@ public static class TrendyolPackageParser
             // Processed always starts false and OrderDate is left null. PaymentStatus is "paid"
             // only for card or meal-card payments.
             return new PlatformOrder(
-                ExternalOrderId: packageId,
-                DisplayNo: Blank(Str(root, "orderNumber")),
-                OrderCode: Blank(Str(root, "orderCode")),
+                Token: packageId,
+                Code: Blank(Str(root, "orderNumber")),
+                ShortCode: Blank(Str(root, "orderCode")),
                 OrderType: orderType,
                 IsTest: Bool(root, "testPackage"),
-                Processed: false,
+                IsPreOrder: false,
                 PaymentStatus: paidByCard ? "paid" : "pending",
-                Payment: payment,
-                Customer: customerName.Length == 0 ? null : customerName,
-                Phone: address is { } a1 && !hasMarker ? Blank(Str(a1, "phone")) : null,
+                PaymentType: payment,
+                CustomerName: customerName.Length == 0 ? null : customerName,
+                CustomerPhone: address is { } a1 && !hasMarker ? Blank(Str(a1, "phone")) : null,
                 Address: orderType == "VendorDelivery" ? FormatAddress(address) : null,
-                Note: Blank(Str(root, "customerNote")),
-                OrderDate: null,
+                CustomerComment: Blank(Str(root, "customerNote")),
+                ExpiryUtc: null,
                 Lines: outLines,
                 PriceJson: BuildPriceJson(root),
-                AppName: app,
+                SourceApp: app,
                 ReferenceTotal: ReferenceTotal(root, linesTotal));
         }
         catch (JsonException)
@@ -214,9 +214,9 @@ public static class TrendyolPackageParser
             Name: Str(l, "name") ?? "Ürün",
             Quantity: quantity,
             PaidPrice: paidPrice,
-            BarcodeOrSku: Blank(Str(l, "productId")),
-            LineNote: note,
-            ExtraNotes: extras);
+            RemoteCode: Blank(Str(l, "productId")),
+            Comment: note,
+            Toppings: extras);
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ public sealed class TrendyolConnectionTester
         // UTC whatever its Kind. Page 0 with size 1 keeps the request small. Only Ok and
         // StatusCode are read, never the packages.
         TrendyolResult<TrendyolPackagePage> r = await _client
-            .GetPackagesAsync(settings.ToConnection(_options), new { status = "Created" }, now, 0, 1, ct)
+            .GetPackagesAsync(settings.ToConnection(_options), ["Created"], now, 0, 1, ct)
             .ConfigureAwait(false);
 
         if (r.Ok)

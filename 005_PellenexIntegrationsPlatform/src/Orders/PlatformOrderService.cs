@@ -46,7 +46,7 @@ public class PlatformOrderService(
         var pendingOnly = string.Equals(filter, "pending", StringComparison.OrdinalIgnoreCase);
         string[]? statuses = pendingOnly ? ["Pending", "Accepting", "Failed"] : null;
 
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             // The limit is clamped, so 0 becomes 1 and 500 becomes 200. A null status list means
@@ -79,7 +79,7 @@ public class PlatformOrderService(
 
     public async Task<Result<IReadOnlyList<RejectReason>>> GetRejectReasonsAsync(string? orderType, bool test, CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var options = await channel.GetBranchOptionsAsync(session.BranchId, ct).ConfigureAwait(false);
@@ -109,7 +109,7 @@ public class PlatformOrderService(
             foreach (var el in doc.RootElement.EnumerateArray())
             {
                 List<string>? options = null;
-                if (el.TryGetProperty("options", out var opts) && opts.ValueKind == JsonValueKind.Array)
+                if (el.TryGetProperty("toppings", out var opts) && opts.ValueKind == JsonValueKind.Array)
                 {
                     options = opts.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList();
                 }
@@ -151,7 +151,7 @@ public class PlatformOrderService(
             RejectReasons: IsRejectable(r, now) ? channel.RejectReasonsFor(r.OrderType, r.IsTest, options) : [],
             commands.Select(c => new ExternalOrderCommandDto(c.Kind, c.Status, c.Attempts, c.LastError, c.PostedAtUtc, c.FinishedAtUtc)).ToList(),
             r.CollectionPending,
-            AcceptFailed: acceptFailed, AcceptFailedMessage: acceptFailed ? channel.AcceptFailedMessage : null, FailureMessage: r.FailureMessage, SourceApp: r.SourceApp ?? channel.DisplayName);
+            AcceptCommandFailed: acceptFailed, AcceptCommandMessage: acceptFailed ? channel.AcceptFailedMessage : null, FailureMessage: r.FailureMessage, SourceApp: r.SourceApp ?? channel.DisplayName);
     }
 
     /// <summary>
@@ -186,7 +186,7 @@ public class PlatformOrderService(
         PlatformOrder platform;
         Dictionary<string, Guid> map;
         int prep;
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var found = await store.GetOrderAsync(orderId, ct).ConfigureAwait(false);
@@ -240,7 +240,7 @@ public class PlatformOrderService(
         // The claim is committed in its own transaction before the slow sale creation, so a
         // concurrent accept or reject on the order sees it straight away.
         bool claimed;
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             claimed = await store.TryClaimForAcceptAsync(order.Id, Now, AcceptClaimStale, ct).ConfigureAwait(false);
@@ -256,7 +256,7 @@ public class PlatformOrderService(
         // order is re-read so the caller gets the existing sale or the right conflict text.
         if (!claimed)
         {
-            await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+            await uow.BeginAsync(ct: ct).ConfigureAwait(false);
             try
             {
                 var current = await store.GetOrderAsync(order.Id, ct).ConfigureAwait(false);
@@ -325,7 +325,7 @@ public class PlatformOrderService(
                 }
             }
 
-            await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+            await uow.BeginAsync(ct: ct).ConfigureAwait(false);
             try
             {
                 // A false result leaves the new sale in place and does not release the claim. The
@@ -350,7 +350,7 @@ public class PlatformOrderService(
 
             logger.LogInformation("{UserId} kullanıcısı {OrderId} {Platform} siparişini kabul etti (satış {SaleId}).", session.UserId, order.Id, channel.DisplayName, saleId);
 
-            await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+            await uow.BeginAsync(ct: ct).ConfigureAwait(false);
             try
             {
                 var accepted = await store.GetOrderAsync(order.Id, ct).ConfigureAwait(false);
@@ -381,7 +381,7 @@ public class PlatformOrderService(
     {
         try
         {
-            await uow.BeginAsync(cancellationToken: CancellationToken.None).ConfigureAwait(false);
+            await uow.BeginAsync(ct: CancellationToken.None).ConfigureAwait(false);
             await store.ReleaseClaimAsync(orderId, Now, CancellationToken.None).ConfigureAwait(false);
             await uow.CommitAsync(CancellationToken.None).ConfigureAwait(false);
         }
@@ -394,7 +394,7 @@ public class PlatformOrderService(
     private async Task<Result<Guid>> CreateSaleAsync(ExternalOrderRow order, PlatformOrder platform, Dictionary<string, Guid> map, int prepMinutes, CancellationToken ct)
     {
         var lines = new List<CartLineDto>(platform.Lines.Count);
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             foreach (var line in platform.Lines)
@@ -441,11 +441,11 @@ public class PlatformOrderService(
         var spec = SaleOrderSpec.CreatePlatform(
             channel.Platform, platform.Token,
             destination, platform.IsPaid ? "Prepaid" : "OnHandover",
-            scheduledDeliveryTime: Now.AddMinutes(prepMinutes),
+            promisedReadyAtUtc: Now.AddMinutes(prepMinutes),
             customerName: platform.CustomerName,
             customerPhone: withCourier ? null : platform.CustomerPhone,
-            customerAddress: platform.OrderType == "VendorDelivery" ? platform.Address : null,
-            customerNote: platform.CustomerComment);
+            deliveryAddress: platform.OrderType == "VendorDelivery" ? platform.Address : null,
+            deliveryNote: platform.CustomerComment);
         if (spec.IsFailure)
         {
             return Result.Failure<Guid>(spec.Error);
@@ -456,14 +456,14 @@ public class PlatformOrderService(
         var source = $"{platform.SourceApp ?? channel.DisplayName} {(platform.ShortCode ?? platform.Code ?? string.Empty)}".Trim();
         // The sale id, payment id and command ids are built from the platform, a purpose tag and
         // the order token, so a retry for the same order passes the same ids.
-        var created = await appender.CreatePlatformOrderAsync(spec.Value, lines, Id("sale", platform.Token), "main", source: source, cancellationToken: ct).ConfigureAwait(false);
+        var created = await appender.CreatePlatformOrderAsync(spec.Value, lines, Id("sale", platform.Token), "main", note: source, ct: ct).ConfigureAwait(false);
         if (created.IsFailure)
         {
             return Result.Failure<Guid>(created.Error);
         }
 
         var saleId = created.Value.SaleId;
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var total = (await sales.GetByIdAsync(saleId, ct).ConfigureAwait(false))?.GrandTotal ?? 0m;
@@ -485,7 +485,7 @@ public class PlatformOrderService(
     /// <summary>Sipariş platformda iptal edildiyse satışsız kabul talebini iptal eder ve <c>true</c> döner.</summary>
     private async Task<bool> PlatformCancelledDuringAcceptAsync(Guid orderId, CancellationToken ct)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             if (!await store.IsPlatformCancelledAsync(orderId, ct).ConfigureAwait(false))
@@ -531,7 +531,7 @@ public class PlatformOrderService(
     {
         Guid onlineMethodId;
         decimal remaining;
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var sale = await sales.GetByIdAsync(saleId, ct).ConfigureAwait(false);
@@ -562,9 +562,9 @@ public class PlatformOrderService(
         // Pays exactly the remainder read above as one payment on the platform's method.
         var payment = await closer.ExecuteAsync(
             saleId,
-            [new PaymentDto(PaymentMethod.Offline, remaining, 0m, paymentMethodId: onlineMethodId)],
+            [new PaymentDto(PaymentMethod.Offline, remaining, 0m, null, PaymentMethodId: onlineMethodId)],
             ct,
-            forcedGuid: Id("pay", token)).ConfigureAwait(false);
+            requestId: Id("pay", token)).ConfigureAwait(false);
         return payment.IsFailure
             ? Result.Failure<bool>(payment.Error)
             : Result.Success(true);
@@ -575,7 +575,7 @@ public class PlatformOrderService(
     /// </summary>
     public async Task<Result<bool>> RejectAsync(Guid orderId, string reason, string? message, CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var order = await store.GetOrderAsync(orderId, ct).ConfigureAwait(false);
@@ -648,7 +648,7 @@ public class PlatformOrderService(
 
     public async Task<Result<IReadOnlyList<MappingDto>>> ListMappingsAsync(CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var rows = await store.ListMappingsAsync(channel.Platform, ct).ConfigureAwait(false);
@@ -662,7 +662,7 @@ public class PlatformOrderService(
 
     public async Task<Result<IReadOnlyList<UnmappedProductDto>>> ListUnmappedAsync(CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             // Only Pending and Accepting orders count, at most 200 of them.
@@ -697,7 +697,7 @@ public class PlatformOrderService(
             return Result.Failure<MappingDto>(Error.Validation("Ürün seçilmeli."));
         }
 
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             if (!await store.ProductExistsAsync(productId, ct).ConfigureAwait(false))
@@ -718,7 +718,7 @@ public class PlatformOrderService(
 
     public async Task<Result<bool>> DeleteMappingAsync(Guid id, CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             if (!await store.DeleteMappingAsync(channel.Platform, id, session.UserId, Now, ct).ConfigureAwait(false))
@@ -758,7 +758,7 @@ public class PlatformOrderService(
             return Result.Failure<IReadOnlyList<ProductAvailabilityDto>>(Error.Validation("Ürün seçilmeli."));
         }
 
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             if (!await store.ProductExistsAsync(productId, ct).ConfigureAwait(false))
@@ -795,7 +795,7 @@ public class PlatformOrderService(
 
     public async Task<Result<IReadOnlyList<ProductAvailabilityDto>>> GetProductAvailabilityAsync(Guid productId, CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var rows = await store.ListAvailabilityForProductAsync(channel.Platform, session.BranchId, productId, ct).ConfigureAwait(false);
@@ -809,7 +809,7 @@ public class PlatformOrderService(
 
     public async Task<Result<IReadOnlyList<ProductAvailabilityDto>>> ListAvailabilityAsync(CancellationToken ct = default)
     {
-        await uow.BeginAsync(cancellationToken: ct).ConfigureAwait(false);
+        await uow.BeginAsync(ct: ct).ConfigureAwait(false);
         try
         {
             var rows = await store.ListAvailabilityAsync(channel.Platform, session.BranchId, ct).ConfigureAwait(false);

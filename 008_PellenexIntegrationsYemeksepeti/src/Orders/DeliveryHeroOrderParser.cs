@@ -93,23 +93,23 @@ public static class DeliveryHeroOrderParser
 
             return new PlatformOrder(
                 Token: token,
-                FriendlyCode: Blank(Str(o, "code")),
+                Code: Blank(Str(o, "code")),
                 ShortCode: Blank(Str(o, "shortCode")),
                 OrderType: orderType,
                 IsTest: Bool(o, "test"),
-                IsPreorder: Bool(o, "preOrder"),
+                IsPreOrder: Bool(o, "preOrder"),
                 PaymentStatus: paymentStatus,
                 PaymentType: payment == null ? null : Blank(Str(payment.Value, "type")),
                 CustomerName: customerName.Length == 0 ? null : customerName,
                 CustomerPhone: customer != null ? Blank(Str(customer.Value, "mobilePhone")) : null,
-                DeliveryAddress: deliveryElem != null
+                Address: deliveryElem != null
                     && Obj(deliveryElem.Value, "address") is { } addr
                         ? FormatAddress(addr)
                         : null,
-                CustomerNote: Obj(o, "comments") is { } cmts ? Blank(Str(cmts, "customerComment")) : null,
-                ExpiresAtUtc: Date(o, "expiryDate"),
+                CustomerComment: Obj(o, "comments") is { } cmts ? Blank(Str(cmts, "customerComment")) : null,
+                ExpiryUtc: Date(o, "expiryDate"),
                 Lines: lines,
-                RawJson: o.TryGetProperty("price", out var price) && price.ValueKind == JsonValueKind.Object
+                PriceJson: o.TryGetProperty("price", out var price) && price.ValueKind == JsonValueKind.Object
                     ? PlatformText.StripNul(price.GetRawText())
                     : "{}");
         }

@@ -24,6 +24,25 @@ public interface IMikroApiClient
     Task<MikroResponse> SaveInvoiceAsync(MikroConnection connection, IReadOnlyList<object> evraklar,
         CancellationToken ct = default);
 
+    /// <summary>Tahsilat evrakını (tek satır) açıklamasıyla gönderir.</summary>
+    Task<MikroResponse> SaveTahsilatAsync(MikroConnection connection, IReadOnlyDictionary<string, object?> satir, string aciklama,
+        CancellationToken ct = default);
+
+    /// <summary>Cari kartı gönderir.</summary>
+    Task<MikroResponse> SaveCariAsync(MikroConnection connection, IReadOnlyDictionary<string, object?> cari, CancellationToken ct = default);
+
+    /// <summary>VKN/TCKN'nin e-Fatura mükellefi olup olmadığını sorar.</summary>
+    Task<MikroResponse> QueryEMukellefAsync(MikroConnection connection, string vknTckn, CancellationToken ct = default);
+
+    /// <summary>Kaydedilmiş faturayı (seri/sıra) e-Belge olarak gönderir.</summary>
+    Task<MikroResponse> SendEFaturaAsync(MikroConnection connection, string? seri, int sira, int tip, CancellationToken ct = default);
+
+    /// <summary>Gönderilmiş e-Belgenin durumunu ETTN/GUID ile sorar.</summary>
+    Task<MikroResponse> QueryEBelgeStatusAsync(MikroConnection connection, string reference, bool eArsiv, CancellationToken ct = default);
+
+    /// <summary>Faturanın PDF'i (base64 metin).</summary>
+    Task<MikroResponse> GetFaturaPdfAsync(MikroConnection connection, string guid, CancellationToken ct = default);
+
     /// <summary>
     /// Genel amaçlı çağrı. Verilen alanlar doğrulanmadan, olduğu gibi isteğe eklenir.
     /// </summary>

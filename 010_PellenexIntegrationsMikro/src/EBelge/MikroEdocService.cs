@@ -92,24 +92,24 @@ public sealed class MikroEdocService
 	{
 		if (!s.EbelgeMikro)
 		{
-			return new EdocPlan(Route: false, null, null, null);
+			return new EdocPlan(Required: false, null, null, null);
 		}
 		DateTime dateUtc = sale.ClosedAtUtc ?? sale.OpenedAtUtc;
 		// The start-date cutoff is skipped when an e-document was explicitly requested.
 		if (s.EbelgeBaslangicUtc.HasValue && dateUtc < s.EbelgeBaslangicUtc.Value && !export.EdocRequested)
 		{
-			return new EdocPlan(Route: false, null, null, null);
+			return new EdocPlan(Required: false, null, null, null);
 		}
 		string? digits = Digits(customer?.TaxNo);
 		// Only 10- or 11-digit tax numbers are treated as identifying the buyer. A 10-digit number
 		// is also handled as a company name in SplitName.
 		bool namelyOk = digits is { Length: 10 or 11 };
 		FiscalDocumentType requirement = InvoiceRequirementPolicy.Evaluate(sale.GrandTotal, namelyOk, dateUtc);
-		if (!export.EdocRequested && requirement != FiscalDocumentType.ElectronicInvoice)
+		if (!export.EdocRequested && requirement != FiscalDocumentType.Invoice)
 		{
-			return new EdocPlan(Route: false, null, null, null);
+			return new EdocPlan(Required: false, null, null, null);
 		}
-		ElectronicDocumentKind kind = ElectronicDocumentKind.EArchive;
+		ElectronicDocumentKind kind = ElectronicDocumentKind.EArsiv;
 		string? note = null;
 		if (namelyOk)
 		{
@@ -126,8 +126,8 @@ public sealed class MikroEdocService
 		}
 		// The e-Arşiv header is built for every EArchive outcome, including when the registration
 		// query failed.
-		IReadOnlyDictionary<string, object?>? header = ((kind == ElectronicDocumentKind.EArchive) ? await BuildEArsivHeaderAsync(s, customer, ct).ConfigureAwait(continueOnCapturedContext: false) : null);
-		return new EdocPlan(Route: true, kind.ToString(), header, note);
+		IReadOnlyDictionary<string, object?>? header = ((kind == ElectronicDocumentKind.EArsiv) ? await BuildEArsivHeaderAsync(s, customer, ct).ConfigureAwait(continueOnCapturedContext: false) : null);
+		return new EdocPlan(Required: true, kind.ToString(), header, note);
 	}
 
 	/// <summary>
@@ -421,7 +421,7 @@ public sealed class MikroEdocService
 			// An unknown registration result falls back to e-Arşiv.
 			mukellef = (await IsMukellefAsync(s, digits!, ct).ConfigureAwait(continueOnCapturedContext: false)).GetValueOrDefault();
 		}
-		return mukellef ? ElectronicDocumentKind.EFatura.ToString() : ElectronicDocumentKind.EArchive.ToString();
+		return mukellef ? ElectronicDocumentKind.EFatura.ToString() : ElectronicDocumentKind.EArsiv.ToString();
 	}
 
 	private async Task CheckOneAsync(MikroSettings s, MikroSalesExport e, CancellationToken ct)

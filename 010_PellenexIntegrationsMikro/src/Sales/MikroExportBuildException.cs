@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Pellenex.Domain.Entities;
-using Pellenex.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Pellenex.Integrations.Mikro.Sales;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
-using Pellenex.Domain.Modules.Organizations;
 using Pellenex.Integrations.Mikro.Persistence;
 using Pellenex.Shared.Errors;
 using Pellenex.Shared.Results;

@@ -12,6 +12,7 @@ using Pellenex.Shared;
 using Pellenex.Shared.Errors;
 using Pellenex.Shared.Results;
 using Microsoft.Extensions.Logging;
+using Unit = Pellenex.Domain.Catalog.Unit;
 
 namespace Pellenex.Integrations.Mikro.Stock;
 
