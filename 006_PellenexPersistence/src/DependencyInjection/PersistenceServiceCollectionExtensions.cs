@@ -2,7 +2,6 @@ using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Abstractions.Sync;
 using Pellenex.Persistence.Connections;
-using Pellenex.Persistence.Dapper;
 using Pellenex.Persistence.Idempotency;
 using Pellenex.Persistence.Installation;
 using Pellenex.Persistence.Migrations;

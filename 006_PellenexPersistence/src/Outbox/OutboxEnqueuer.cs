@@ -69,7 +69,7 @@ VALUES
         // The buffered envelope carries the same id, type and payload as the outbox row.
         _pending.Add(RealtimePayloadRedactor.ForBroadcast(new RealtimeEnvelope(
             id, aggregateType, aggregateId, operation, payloadJson, occurredAtUtc,
-            Sequence: 0L,
+            RowVersion: 0L,
             TenantId: _tenant.TenantId == Guid.Empty ? null : _tenant.TenantId)));
     }
 

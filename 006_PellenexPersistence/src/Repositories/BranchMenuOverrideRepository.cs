@@ -156,7 +156,7 @@ VALUES (@Id, @T, @B, @P, @Closed, @Now, @U, @Now, @U, false);";
     /// and [20, 30): at 25 the second window wins, and at 30 the first applies again. Product-level
     /// rows are excluded.
     /// </summary>
-    public async Task<IReadOnlyDictionary<(Guid ProductId, Guid OptionId), decimal>> GetOptionDeltaOverridesAsync(
+    public async Task<IReadOnlyDictionary<(Guid ParentId, Guid OptionId), decimal>> GetOptionDeltaOverridesAsync(
         Guid branchId, IReadOnlyCollection<Guid> productIds, DateTime atUtc, CancellationToken ct = default)
     {
         // Skips the round trip and returns an empty map.

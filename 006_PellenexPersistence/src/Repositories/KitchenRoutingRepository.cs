@@ -4,7 +4,6 @@ using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Domain.Catalog;
 using Pellenex.Domain.Kitchen;
-using Pellenex.Domain.Realtime;
 using Dapper;
 
 namespace Pellenex.Persistence.Repositories;

@@ -4,7 +4,6 @@ using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Services.Catalog;
-using Pellenex.Domain.Constants;
 using Dapper;
 
 namespace Pellenex.Persistence.Repositories;

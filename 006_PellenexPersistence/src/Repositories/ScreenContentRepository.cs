@@ -256,7 +256,7 @@ VALUES (@Id, @T, @AtUtc, @Model, @Purpose, @InputTokens, @OutputTokens, @CostUsd
             }, ct)).ConfigureAwait(false);
         }
 
-        public async Task<(int Requests, decimal CostUsd, long InputTokens, long OutputTokens)> SumAiUsageAsync(DateTime fromUtc, DateTime toUtc, CancellationToken ct = default)
+        public async Task<(int requests, decimal costUsd, long inputTokens, long outputTokens)> SumAiUsageAsync(DateTime fromUtc, DateTime toUtc, CancellationToken ct = default)
         {
             // The range is half-open, from inclusive and to exclusive. A month can therefore be
             // passed as its first instant and the next month's first instant without counting a

@@ -70,11 +70,11 @@ internal sealed class HqBranchStore : IHqBranchStore
         OutboxBacklog: r.OutboxBacklog, OutboxRejected: r.OutboxRejected,
         QuarantinedCount: r.QuarantinedCount, BlockedCount: r.BlockedCount, RejectedCount: r.RejectedCount,
         BranchMenuVersion: r.BranchMenuVersion, FeedState: r.FeedState,
-        LatestReconcile: r.ReconcileRunId is { } rid
+        LastReconcile: r.ReconcileRunId is { } rid
             ? new HqReconcileInfo(rid, r.ReconcileStatus!, r.ReconcileDifferenceCount ?? 0,
                 r.ReconcileRunAtUtc!.Value, DateOnly.FromDateTime(r.ReconcileFrom!.Value), DateOnly.FromDateTime(r.ReconcileTo!.Value))
             : null,
-        TodaySummary: ParseToday(r));
+        Today: ParseToday(r));
 
     // Today's local operational summary from the branch's own summary row. The LEFT JOIN on sync_branch_summaries
     // is scoped to (tenant, branch, business_date = today) and is_deleted = false.
@@ -109,10 +109,10 @@ internal sealed class HqBranchStore : IHqBranchStore
         // sales:Completed (3, 30.00) and sales:Cancelled (1, 5.00), the totals are 3 sales and
         // 30.00. A missing generation time becomes DateTime.MinValue.
         return new HqTodaySummary(
-            BusinessDate: summary.From,
-            SaleCount: sales.Sum(s => s.Count),
-            SaleAmount: sales.Sum(s => s.Amount),
-            ByMethod: byMethod,
+            Day: summary.From,
+            SalesCount: sales.Sum(s => s.Count),
+            SalesTotal: sales.Sum(s => s.Amount),
+            Payments: byMethod,
             GeneratedAtUtc: r.TodayGeneratedAtUtc ?? DateTime.MinValue);
     }
 

@@ -267,7 +267,7 @@ internal sealed class SyncBaselineStore(
         if (SyncOwnershipPolicy.ParentOf.TryGetValue(table, out var spec) && depth < 4)
         {
             var next = $"p{depth}";
-            return $"{alias}.{spec.Column} IN (SELECT {next}.id FROM {spec.Parent} {next} WHERE {OwnershipFilter(spec.Parent, next, depth + 1)})";
+            return $"{alias}.{spec.ForeignKey} IN (SELECT {next}.id FROM {spec.ParentTable} {next} WHERE {OwnershipFilter(spec.ParentTable, next, depth + 1)})";
         }
 
         return "true";

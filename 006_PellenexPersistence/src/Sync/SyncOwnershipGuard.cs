@@ -35,7 +35,7 @@ internal static class SyncOwnershipGuard
     {
         // Only the branch->HQ and HQ->branch paths are guarded; any other direction
         // passes through unchanged.
-        if (direction is not (SyncDirection.BranchToHq or SyncDirection.HqToBranch))
+        if (direction is not (SyncDirection.UploadOnly or SyncDirection.DownloadOnly))
             return snakeJson;
 
         // This throws outside the decision types, so it is not turned into a reject or a retry.
@@ -46,7 +46,7 @@ internal static class SyncOwnershipGuard
 
         // HQ->branch: keep the ledger columns other branches advanced (stok, kasa, hesap)
         // on update and stamp row_version=0 so this echo cannot steal that authority.
-        if (direction == SyncDirection.HqToBranch)
+        if (direction == SyncDirection.DownloadOnly)
             return PreserveBranchLedger(scope, aggregateType, aggregateId, payload, snakeJson,
                 isDelete, serverRowVersion);
 
@@ -162,28 +162,28 @@ internal static class SyncOwnershipGuard
         // Child tables (doc/HQ_BRANCH_SYNC_CANON.md §3) are owned through their parent.
         if (SyncOwnershipPolicy.ParentOf.TryGetValue(table, out var parent))
         {
-            var parentId = TryReadGuid(payload, parent.Column);
+            var parentId = TryReadGuid(payload, parent.ForeignKey);
             if (parentId is null)
             {
                 // A delete without the parent column reads it from the stored row. If that row is
                 // gone too, the parent check is skipped.
-                parentId = isDelete ? ReadForeignKey(scope, table, parent.Column, id) : null;
+                parentId = isDelete ? ReadForeignKey(scope, table, parent.ForeignKey, id) : null;
                 if (parentId is null && !isDelete)
-                    throw Reject(table + " kaydında " + parent.Column + " eksik.");
+                    throw Reject(table + " kaydında " + parent.ForeignKey + " eksik.");
             }
 
             if (parentId is not null)
             {
                 // A parent that has not arrived yet makes the child retryable instead of rejected,
                 // so out-of-order batches still converge.
-                var owner = ResolveOwner(scope, parent.Target, parentId.Value, 0);
+                var owner = ResolveOwner(scope, parent.ParentTable, parentId.Value, 0);
                 if (!owner.Known)
-                    throw new SyncApplyDecisionException(SyncApplyDecision.Retryable,
-                        $"{table} için ebeveyn {parent.Target} ({parentId.Value}) henüz yok; " +
+                    throw new SyncApplyDecisionException(SyncApplyDecision.Blocked,
+                        $"{table} için ebeveyn {parent.ParentTable} ({parentId.Value}) henüz yok; " +
                         $"ebeveyn gelince yeniden denenecek.");
 
                 if (owner.BranchId != sender)
-                    throw Reject(table + " kaydının ebeveyni (" + parent.Target + ") başka şubeye ait; yazılmadı.");
+                    throw Reject(table + " kaydının ebeveyni (" + parent.ParentTable + ") başka şubeye ait; yazılmadı.");
             }
         }
 
@@ -268,7 +268,7 @@ VALUES (@T, @Id, @Tenant, @Owner, @Seq, NOW() AT TIME ZONE 'utc', NOW() AT TIME 
             if (id is null) continue;
 
             var label = $"{table}.{reference.Column} ({reference.Target} {id.Value})";
-            if (reference.Kind == SyncReferenceKind.Tenant)
+            if (reference.Kind == SyncReferenceKind.TenantMaster)
             {
                 var foreignTenant = scope.Connection.QuerySingleOrDefault<Guid?>(new CommandDefinition(
                     "SELECT tenant_id FROM " + reference.Target + " WHERE id = @Id;",
@@ -292,7 +292,7 @@ VALUES (@T, @Id, @Tenant, @Owner, @Seq, NOW() AT TIME ZONE 'utc', NOW() AT TIME 
         }
 
         if (missing is not null)
-            throw new SyncApplyDecisionException(SyncApplyDecision.Retryable,
+            throw new SyncApplyDecisionException(SyncApplyDecision.Blocked,
                 missing + " henüz yok; referans gelince " + table + " yeniden denenecek.");
     }
 
@@ -340,11 +340,11 @@ VALUES (@T, @Id, @Tenant, @Owner, @Seq, NOW() AT TIME ZONE 'utc', NOW() AT TIME 
         if (SyncOwnershipPolicy.ParentOf.TryGetValue(table, out var p))
         {
             var parentId = scope.Connection.QuerySingleOrDefault<Guid?>(new CommandDefinition(
-                $"SELECT {p.Column} FROM {table} WHERE id = @Id;",
+                $"SELECT {p.ForeignKey} FROM {table} WHERE id = @Id;",
                 new { Id = id }, scope.Transaction, flags: CommandFlags.Buffered));
             if (parentId is null) return (Known: false, BranchId: (Guid?)null);
 
-            return ResolveOwner(scope, p.Target, parentId.Value, depth + 1);
+            return ResolveOwner(scope, p.ParentTable, parentId.Value, depth + 1);
         }
 
         // Tables that are neither branch-scoped nor children only prove existence, with no owner.

@@ -709,7 +709,7 @@ FOR UPDATE SKIP LOCKED;",
         var ordered = candidates
             .OrderBy(p => ApplyRank.TryGetValue(p.AggregateType, out int rank) ? rank : int.MaxValue)
             .ToList();
-        bool isDownload = direction == SyncDirection.Download;
+        bool isDownload = direction == SyncDirection.DownloadOnly;
         if (isDownload)
         {
             // SET LOCAL lasts only until this transaction ends, and only downloads set it.
@@ -868,7 +868,7 @@ WHERE id = @Id;",
             throw new InvalidOperationException($"Bilinmeyen sync aggregate reddedildi: {row.AggregateType}");
         }
 
-        if (direction == Pellenex.Application.Abstractions.Sync.SyncDirection.Upload
+        if (direction == Pellenex.Application.Abstractions.Sync.SyncDirection.UploadOnly
             && !Pellenex.Application.Abstractions.Sync.SyncDirectionPolicy.UploadAggregates.Contains(row.AggregateType))
         {
             throw new InvalidOperationException($"Upload apply bu aggregate için kapalı: {row.AggregateType}");
