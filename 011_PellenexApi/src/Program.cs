@@ -1,64 +1,41 @@
 using Pellenex.Api;
 using Pellenex.Api.Bootstrap;
 using Pellenex.Api.Operations;
-using Pellenex.Api.Realtime;
 using Pellenex.Api.Tls;
-using Pellenex.Api.WindowsService;
 using Pellenex.Application.Abstractions;
-using Pellenex.Application.Abstractions.Connectors;
-using Pellenex.Application.Abstractions.Devices;
-using Pellenex.Application.Abstractions.Helpdesk;
-using Pellenex.Application.Abstractions.Jobs;
-using Pellenex.Application.Abstractions.Licensing;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
-using Pellenex.Application.Abstractions.Shifts;
 using Pellenex.Application.Abstractions.Tenancy;
 using Pellenex.Application.Security;
-using Pellenex.Application.Services.Orders;
 using Pellenex.Application.Services.Printing;
-using Pellenex.Application.Services.Shifts;
 using Pellenex.Application.Services.Sync;
-using Pellenex.Api.Kitchen;
 using Pellenex.Api.Outbox;
 using Pellenex.Api.Printing;
 using Pellenex.Api.Reservations;
 using Pellenex.Api.Guest;
 using Pellenex.Api.LanCert;
 using Pellenex.Api.RemoteAccess;
-using Pellenex.Application.Abstractions.Orders;
-using Pellenex.Application.Abstractions.Takeaway;
 using Pellenex.Api.Auth;
 using Pellenex.Api.Endpoints;
-using Pellenex.Api.ClientTelemetry;
-using Pellenex.Api.Hosting;
-using Pellenex.Api.Catalog;
-using Pellenex.Api.Markets;
-using Pellenex.Api.Media;
-using Pellenex.Api.Mail;
-using Pellenex.Api.Admin;
-using Pellenex.Api.Auth.StepUp;
-using Pellenex.Api.Kiosk;
-using Pellenex.Api.Takeaway;
-using Pellenex.Infrastructure.Auth;
-using Pellenex.Infrastructure.Connectors.Registry;
-using Pellenex.Infrastructure.Devices;
-using Pellenex.Infrastructure.Helpdesk;
-using Pellenex.Infrastructure.Jobs;
 using Pellenex.Infrastructure.Licensing;
-using Pellenex.Infrastructure.Mail;
-using Pellenex.Infrastructure.Media;
-using Pellenex.Infrastructure.Reservations;
 using Pellenex.Infrastructure.Updates;
-using Pellenex.Infrastructure.FileSharing;
-using Pellenex.Infrastructure.Mikro;
-using Pellenex.Infrastructure.Persistence;
-using Pellenex.Infrastructure.Persistence.Repositories;
-using Pellenex.Infrastructure.Printing;
-using Pellenex.Infrastructure.Realtime;
 using Pellenex.Infrastructure.Security;
-using Pellenex.Realtime.Auth;
 using Pellenex.Realtime.Options;
+using Pellenex.Api.Installation;
+using Pellenex.Api.Support;
+using Pellenex.Application.Abstractions.Printing;
+using Pellenex.Application.DependencyInjection;
+using Pellenex.Application.Services.Ai;
+using Pellenex.Application.Fiscal.Tsm;
+using Pellenex.Application.Services.Identity;
+using Pellenex.Infrastructure.DependencyInjection;
+using Pellenex.Integrations.Mikro;
+using Pellenex.Integrations.Trendyol;
+using Pellenex.Integrations.Yemeksepeti;
+using Pellenex.Persistence.DependencyInjection;
+using Pellenex.Realtime.DependencyInjection;
+using Pellenex.Sync.DependencyInjection;
+using Microsoft.AspNetCore.SignalR;
 using Dapper;
 using Microsoft.AspNetCore.RateLimiting;
 using System.Threading.RateLimiting;
@@ -101,63 +78,66 @@ builder.Services.AddOptions<Microsoft.AspNetCore.DataProtection.KeyManagement.Ke
 
 builder.Services.AddScoped<DatabaseBackupService>();
 builder.Services.AddScoped<IDatabaseBackupService>(sp => sp.GetRequiredService<DatabaseBackupService>());
+builder.Services.Configure<BackupOptions>(builder.Configuration.GetSection(BackupOptions.SectionName));
 
-builder.Services.AddDbContext<PellenexDbContext>();
-builder.Services.AddInfrastructureAuth();
-builder.Services.AddInfrastructureConnectors();
-// Single fiscal engine + mock/canary driver, and the per-tenant Mock guard.
-builder.Services.AddFiscal();
-builder.Services.AddScoped<Pellenex.Application.Abstractions.Fiscal.IMockDriverGuard, Pellenex.Api.Fiscal.MockDriverGuard>();
-builder.Services.AddScoped<Pellenex.Application.Abstractions.User.ICurrentUser, Pellenex.Api.Auth.HttpCurrentUser>();
-builder.Services.AddScoped<Pellenex.Application.Abstractions.ILicenseService, Pellenex.Api.Auth.HttpLicenseService>();
-builder.Services.AddScoped<Pellenex.Application.Abstractions.Tenancy.IRequestTenant, Pellenex.Api.Tenancy.HttpRequestTenant>();
-builder.Services.AddScoped<IUnitOfWork, UnitOfWork>();
-builder.Services.AddSingleton<IOrderBroadcaster, SignalROrderBroadcaster>();
+builder.Services.AddDataProtection();
+builder.Services.AddPellenexInfrastructure(builder.Configuration);
+builder.Services.AddPellenexApplication();
+builder.Services.AddPellenexPersistence(builder.Configuration);
+builder.Services.AddPellenexApiAuth(builder.Configuration);
+builder.Services.AddPellenexRealtimeServer(builder.Configuration);
+builder.Services.AddPellenexSync(builder.Configuration);
+builder.Services.AddPellenexTrendyol(builder.Configuration).AddPellenexTrendyolWorkers();
+builder.Services.AddPellenexYemeksepeti().AddPellenexYemeksepetiWorkers();
+builder.Services.AddPellenexMikro().AddPellenexMikroWorkers();
+builder.Services.AddPellenexRestore();
+builder.Services.AddPellenexGuestMenu(builder.Configuration);
+builder.Services.AddSupport(builder.Configuration);
+builder.Services.AddSingleton<PinAttemptGuard>();
+builder.Services.AddScoped<AdminSeeder>();
+builder.Services.AddSingleton<IAiKeyStore, FileAiKeyStore>();
+builder.Services.AddSingleton<IUpdateLauncher, ProcessUpdateLauncher>();
+builder.Services.AddSingleton<IUpdateInstallGate, FiscalUpdateGate>();
+builder.Services.AddSingleton<IInstallationFactsProvider, InstallationFactsProvider>();
+builder.Services.AddSingleton<OutboxDispatcher>();
 builder.Services.AddHostedService<OutboxProcessor>();
 builder.Services.PostConfigure<OutboxProcessorOptions>(o =>
     builder.Configuration.GetSection("Outbox").Bind(o));
-builder.Services.AddPellenexPrinting();
+builder.Services.AddSingleton<TcpPrinterTransportFactory>();
+builder.Services.AddSingleton<IReceiptTransportFactory>(sp => sp.GetRequiredService<TcpPrinterTransportFactory>());
+builder.Services.AddSingleton<IPrinterProbe>(sp => sp.GetRequiredService<TcpPrinterTransportFactory>());
+builder.Services.AddSingleton<PrinterHealthNotifier>();
 builder.Services.PostConfigure<ReceiptPrintOptions>(o => builder.Configuration.GetSection("Receipt").Bind(o));
-builder.Services.AddSingleton<PrinterHealthRegistry>();
-builder.Services.Configure<ReferenceCatalogOptions>(
-    o => builder.Configuration.GetSection("ReferenceCatalog").Bind(o));
-builder.Services.AddHostedService<ReferenceCatalogService>();
 builder.Services.PostConfigure<UpdateOptions>(o => builder.Configuration.GetSection("Update").Bind(o));
 builder.Services.PostConfigure<InstallationReportOptions>(
     o => builder.Configuration.GetSection("Licensing:InstallationReport").Bind(o));
-builder.Services.AddHostedService<PrintingWorker>();
+builder.Services.AddHostedService<PrintJobWorker>();
 builder.Services.PostConfigure<PrintingWorkerOptions>(
     o => builder.Configuration.GetSection("Printing:Worker").Bind(o));
-builder.Services.AddHostedService<BackupSchedulerService>();
-builder.Services.AddHostedService<RestoreDirtyBannerCleanupService>();
-builder.Services.AddHostedService<KioskRateLimitCleanupService>();
 // A failed schema bring-up must not kill the process; MigrationStartupState holds the
-// outcome and /health reports it.
-builder.Services.AddSingleton<MigrationStartupState>();
-builder.Services.AddHostedService<MigrationRecoveryService>();
-builder.Services.AddHostedService<Pellenex.Infrastructure.Jobs.MonthlyInvoicingHostedService>();
-builder.Services.AddHostedService<Pellenex.Infrastructure.Sync.SyncKernelHostedService>();
-// Validates CurrentSchemaVersion against the on-disk .sql set at boot.
-builder.Services.AddHostedService<SchemaContractProbe>();
-builder.Services.AddHostedService<TakeawayOutboxService>();
+// outcome and /health reports it (RunMigrationsIfEnabledAsync below).
+builder.Services.AddPellenexStartupMigrations();
 builder.Services.PostConfigure<ReservationRetentionOptions>(
     o => builder.Configuration.GetSection("Reservations").Bind(o));
-builder.Services.AddHostedService<ReservationRetentionService>();
-builder.Services.AddHostedService<AutoCloseShiftService>();
-builder.Services.AddHostedService<RateLimitCleanupService>();
-builder.Services.AddHostedService<StaffPinRateLimitCleanupService>();
-builder.Services.AddHostedService<SyncCleanupService>();
-builder.Services.AddScoped<ITenantSeeder, ExampleTenantConnectorSeed>();
+builder.Services.AddHostedService<ReservationRetentionWorker>();
+builder.Services.AddHostedService<UpdateWorker>();
+builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
+builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TsmOptions>>().Value);
+builder.Services.AddHttpClient<ITsmClient, TsmHttpClient>(c => c.Timeout = TimeSpan.FromSeconds(30));
+builder.Services.AddSingleton<ITsmSecretProtector, TsmSecretProtector>();
+builder.Services.AddScoped<IFiscalBackgroundSession, FiscalBackgroundSession>();
+builder.Services.AddScoped<TsmFiscalService>();
+builder.Services.AddScoped<TsmSettingsService>();
+builder.Services.AddScoped<TsmPollService>();
+builder.Services.AddHostedService<TsmWorker>();
 builder.Services.AddSignalR(o =>
 {
     o.EnableDetailedErrors = builder.Environment.IsDevelopment();
     o.AddFilter<MaintenanceHubFilter>();
 });
 
-builder.Services.Configure<TlsOptions>(builder.Configuration.GetSection(TlsOptions.SectionName));
-LanCertSetup.AddLanCertInfra(builder.Services);
-if (!string.IsNullOrWhiteSpace(builder.Configuration.GetConnectionString("Default")))
-    builder.Services.AddHostedService<BranchPersistenceCapacityService>();
+builder.Services.AddLanCertInfra(builder.Configuration);
+builder.Services.AddRemoteAccess(builder.Configuration, builder.Environment);
 
 builder.Services.AddAuthorization(o =>
 {
@@ -289,6 +269,7 @@ builder.Services.AddRateLimiter(o =>
 // Enum'ları istemciye isim (string) olarak ver.
 builder.Services.Configure<Microsoft.AspNetCore.Http.Json.JsonOptions>(o =>
     o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
+builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen(o =>
 {
     o.SwaggerDoc("v1", new Microsoft.OpenApi.Models.OpenApiInfo { Title = "Pellenex API", Version = "v1" });
@@ -336,25 +317,52 @@ builder.Services.AddSingleton(sp => new Pellenex.Infrastructure.Licensing.Instal
     sp.GetRequiredService<ILogger<Pellenex.Infrastructure.Licensing.InstallationReporter>>(),
     sp.GetRequiredService<Pellenex.Infrastructure.Updates.UpdateService>()));
 
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Pellenex.Infrastructure.Licensing.InstallationReporter>());
+
+var realtimeOpts = new RealtimeServerOptions();
+builder.Configuration.GetSection(RealtimeServerOptions.SectionName).Bind(realtimeOpts);
+
+var tlsOpts = TlsOptions.Get(builder.Configuration);
+
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    // The LAN certificate is chosen per handshake; without one CertHolder serves the
+    // self-signed fallback.
+    var lanHolder = kestrel.ApplicationServices.GetRequiredService<CertHolder>();
+    var realtimeUri = new System.Uri(
+        realtimeOpts.ListenUrl
+            .Replace("://+", "://0.0.0.0")
+            .Replace("://*", "://0.0.0.0"));
+    var realtimeHost = realtimeUri.Host;
+    if (realtimeHost is "0.0.0.0" or "[::]")
+        kestrel.ListenAnyIP(realtimeUri.Port);
+    else if (realtimeUri.IsLoopback)
+        kestrel.ListenLocalhost(realtimeUri.Port);
+    else
+        kestrel.Listen(System.Net.IPAddress.Parse(realtimeUri.Host), realtimeUri.Port);
+
+    kestrel.ListenAnyIP(tlsOpts.HttpsPort, listen => listen.UseLanCertHttps(lanHolder));
+    GuestMenuHosting.ConfigureGuestListener(kestrel, builder.Configuration);
+    RemoteAccessSetup.ConfigureListener(kestrel, builder.Configuration);
+});
+
+// Last: wraps the hosted services registered above in the migration gate.
+builder.Services.AddMigrationMaintenanceGuards();
+
 var app = builder.Build();
 
-app.UseMiddleware<TenantPlanRevalidationMiddleware>();
-app.UseMiddleware<HostAppCertificationMiddleware>();
-// Cihaz tokenları yalnız /api/v1/devices/me ucunda kullanılabilir.
-app.Use(async (context, next) =>
-{
-    if (string.Equals(context.User.FindFirst("token_use")?.Value, "device", StringComparison.Ordinal)
-        && !context.Request.Path.StartsWithSegments("/api/v1/devices/me"))
-    {
-        await Results.Problem("Cihaz tokenı bu uçta kullanılamaz.",
-            statusCode: StatusCodes.Status403Forbidden, title: "Forbidden").ExecuteAsync(context);
-        return;
-    }
-    await next(context);
-});
+// A pending restore is applied before the schema is brought up.
+await app.ApplyPendingRestoreAsync();
+await app.RunMigrationsIfEnabledAsync();
+await SeedFirstRunAsync(app);
+
+app.UseShutdownGate(app.Lifetime.ApplicationStopping);
+app.UseRemoteChannelAddress();
+app.UseRemoteChannelGate();
+app.UseGuestMenuGate();
+app.UseMiddleware<MigrationMaintenanceMiddleware>();
 app.UseSwagger();
 app.UseSwaggerUI();
-app.UseRateLimiter();
 
 app.MapPost("/api/v1/admin/backup", async (DatabaseBackupService svc, CancellationToken ct) =>
 {
@@ -466,49 +474,69 @@ app.MapGet("/health", async (
     }, statusCode: migrationHealthy ? StatusCodes.Status200OK : StatusCodes.Status503ServiceUnavailable);
 });
 app.UseRouting();
-app.UseMiddleware<RestoreDirtyBannerMiddleware>();
-app.Lifetime.ApplicationStopping.Register(TrafficDrainState.BeginDrain);
-var realtimeOpts = new RealtimeServerOptions();
-builder.Configuration.GetSection(RealtimeServerOptions.SectionName).Bind(realtimeOpts);
-
-var tlsOpts = TlsOptions.Get(builder.Configuration);
-
-app.UseLanCertReload();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseRateLimiter();
+// Cihaz tokenları yalnız /api/v1/devices/me ucunda kullanılabilir.
+app.Use(async (context, next) =>
 {
-    var lanHolder = app.Services.GetService<CertHolder>();
-    var certificateForKestrel = lanHolder?.Certificate;
-    if (certificateForKestrel == null)
-        app.Logger.LogWarning("LAN TLS sertifikası bulunamadı.");
-
-    builder.WebHost.ConfigureKestrel(kestrel =>
+    if (string.Equals(context.User.FindFirst("token_use")?.Value, "device", StringComparison.Ordinal)
+        && !context.Request.Path.StartsWithSegments("/api/v1/devices/me"))
     {
-        var realtimeUri = new System.Uri(
-            realtimeOpts.ListenUrl
-                .Replace("://+", "://0.0.0.0")
-                .Replace("://*", "://0.0.0.0"));
-        var realtimeHost = realtimeUri.Host;
-        if (realtimeHost is "0.0.0.0" or "[::]")
-            kestrel.ListenAnyIP(realtimeUri.Port);
-        else if (realtimeUri.IsLoopback)
-            kestrel.ListenLocalhost(realtimeUri.Port);
-        else
-            kestrel.Listen(System.Net.IPAddress.Parse(realtimeUri.Host), realtimeUri.Port);
-
-        kestrel.ListenAnyIP(tlsOpts.HttpsPort, listen =>
-        {
-            if (lanHolder is null)
-                listen.UseHttps(certificateForKestrel!);
-            else
-                listen.UseLanCertHttps(lanHolder);
-        });
-        GuestMenuHosting.ConfigureGuestListener(kestrel, builder.Configuration);
-        RemoteAccessSetup.ConfigureListener(kestrel, builder.Configuration);
-    });
-}
+        await Results.Problem("Cihaz tokenı bu uçta kullanılamaz.",
+            statusCode: StatusCodes.Status403Forbidden, title: "Forbidden").ExecuteAsync(context);
+        return;
+    }
+    await next(context);
+});
 
 app.MapPellenexApiEndpoints();
 app.MapPellenexSignalRHubs();
 await app.RunAsync();
+
+// A fresh tenant gets what the code takes as given: the default branch and warehouse of PosSession, the
+// standard VAT of ServiceChargeSync, the "adet" unit, and its first Admin from the Bootstrap:Admin settings.
+static async Task SeedFirstRunAsync(WebApplication app)
+{
+    if (app.Services.GetRequiredService<MigrationStartupState>().Failed) return;
+    var registry = app.Services.GetRequiredService<Pellenex.Application.Abstractions.Tenancy.ITenantRegistry>();
+    var background = app.Services.GetRequiredService<Pellenex.Application.Abstractions.Tenancy.IBackgroundTenantScope>();
+    var defaults = app.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<PosSessionDefaults>>().Value;
+    foreach (var tenant in registry.All)
+    {
+        using (background.Begin(tenant.Code))
+        {
+            await using var scope = app.Services.CreateAsyncScope();
+            var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+            await uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, CancellationToken.None);
+            await uow.Connection.ExecuteAsync(new CommandDefinition(
+                """
+                INSERT INTO branches (id, tenant_id, code, name, is_active, is_default, created_at_utc, updated_at_utc)
+                VALUES (@BranchId, @TenantId, 'MERKEZ', 'Merkez', true, true, @Now, @Now) ON CONFLICT (id) DO NOTHING;
+                INSERT INTO warehouses (id, tenant_id, branch_id, code, name, is_default, is_active, created_at_utc, updated_at_utc)
+                VALUES (@WarehouseId, @TenantId, @BranchId, 'ANA', 'Ana Depo', true, true, @Now, @Now) ON CONFLICT (id) DO NOTHING;
+                INSERT INTO taxes (id, tenant_id, name, code, rate, is_inclusive, created_at_utc, updated_at_utc)
+                VALUES (@TaxId, @TenantId, 'KDV %20', 'KDV20', 0.20, true, @Now, @Now) ON CONFLICT (id) DO NOTHING;
+                INSERT INTO units (id, tenant_id, code, name, decimals, allows_fractional, created_at_utc, updated_at_utc)
+                SELECT @UnitId, @TenantId, 'adet', 'Adet', 0, false, @Now, @Now
+                WHERE NOT EXISTS (SELECT 1 FROM units WHERE tenant_id = @TenantId AND code = 'adet');
+                """,
+                new
+                {
+                    defaults.BranchId, defaults.WarehouseId, tenant.TenantId, Now = DateTime.UtcNow,
+                    TaxId = Pellenex.Application.Services.Sales.ServiceChargeSync.DefaultTaxId, UnitId = Guid.NewGuid(),
+                }, uow.Transaction));
+            await uow.CommitAsync(CancellationToken.None);
+
+            var pin = app.Configuration["Bootstrap:Admin:Pin"];
+            if (!string.IsNullOrWhiteSpace(pin))
+                await scope.ServiceProvider.GetRequiredService<AdminSeeder>().SeedAsync(
+                    app.Configuration["Bootstrap:Admin:Username"] ?? "admin",
+                    app.Configuration["Bootstrap:Admin:FullName"] ?? "Yönetici",
+                    pin);
+        }
+    }
+}
 
 static string ClientIp(HttpContext context) =>
     context.Connection.RemoteIpAddress?.ToString() ?? "bilinmeyen-ip";

@@ -21,5 +21,4 @@ public enum OnlineActivationStatus
     ServerUnreachable = 3,
     Rejected = 4,
     MachineLimitReached = 5,
-    DeviceLimit = 6,
 }

@@ -3,7 +3,6 @@ using System.Text;
 using System.Threading.RateLimiting;
 using Pellenex.Api.Operations;
 using Pellenex.Application.Abstractions;
-using Pellenex.Application.Abstractions.Security;
 using Pellenex.Application.Abstractions.Tenancy;
 using Pellenex.Application.Security;
 using Pellenex.Domain.Common;

@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Pellenex.Api.Auth;
 using Pellenex.Api.Bootstrap;
 using Pellenex.Api.Contracts.Dto;
-using Pellenex.Api.Contracts.V1;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;

@@ -2,7 +2,6 @@ using Pellenex.Api.Bootstrap;
 using Pellenex.Api.Auth;
 using Pellenex.Api.Contracts.Dto;
 using Pellenex.Application.Services.Sales.BillGroups;
-using Pellenex.Application.Services.Sales.Payments;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;

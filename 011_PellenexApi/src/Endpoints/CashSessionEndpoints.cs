@@ -1,6 +1,5 @@
 using Pellenex.Api.Auth;
 using Pellenex.Api.Bootstrap;
-using Pellenex.Api.Contracts.Common;
 using Pellenex.Api.Contracts.Dto;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
@@ -134,7 +133,7 @@ public static class CashSessionEndpoints
             try
             {
                 // Terminalin açık vardiyası — kasa hangi kullanıcı tarafından açıldı olursa olsun.
-                var open = await CurrentShift.FindAsync(repo, terminals, session, ct: ct);
+                var open = await CurrentShift.FindAsync(repo, terminals, session, false, ct);
                 openId = open?.Id;
             }
             finally { await uow.RollbackAsync(ct); }

@@ -256,7 +256,7 @@ public static class CatalogEndpoints
                 try
                 {
                     var rows = await repo.ListForScalePluAsync(priceListId, ct);
-                    var content = ScalePluExport.Build(rows, isTxt ? ScalePluFormat.ScaleTxt : ScalePluFormat.Csv);
+                    var content = ScalePluExport.Build(rows, isTxt ? ScalePluFormat.Txt : ScalePluFormat.Csv);
                     // Only the CSV variant gets the UTF-8 byte order mark in front; the txt
                     // variant for the scale is written as bare UTF-8 bytes. Adding the preamble to
                     // txt would put three extra bytes at the start of the scale file.
@@ -306,7 +306,7 @@ public static class CatalogEndpoints
                         // 400 below rather than imported with garbled names. StreamReader still
                         // detects and skips a leading UTF-8 byte order mark, so such files read
                         // back.
-                        using var reader = new StreamReader(file.OpenReadStream(), new UTF8Encoding(false, throwOnInvalid: true));
+                        using var reader = new StreamReader(file.OpenReadStream(), new UTF8Encoding(false, throwOnInvalidBytes: true));
                         var csv = await reader.ReadToEndAsync(ct);
                         var result = await svc.ExecuteAsync(csv, ct);
                         return Results.Ok(result);

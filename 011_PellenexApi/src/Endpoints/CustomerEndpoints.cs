@@ -36,7 +36,7 @@ public static class CustomerEndpoints
         {
             // nameProvided is always true here, so every PUT reports Name as supplied, even when
             // the body leaves it empty.
-            var result = await svc.ExecuteAsync(id, req.Name, req.Phone, req.CreditLimit, ct, req.PriceListId, req.ExternalCode, nameProvided: true, req.OnAccountAllowed);
+            var result = await svc.ExecuteAsync(id, req.Name, req.Phone, req.CreditLimit, ct, req.PriceListId, req.ExternalCode, setExtras: true, req.OnAccountAllowed);
             return result.Match(_ => Results.Ok());
         }).RequireAuthorization("Management");
 

@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using Pellenex.Api.Auth;
-using Pellenex.Api.Contracts.Devices;
 using Pellenex.Api.Contracts.Dto;
 using Pellenex.Api.LanCert;
 using Pellenex.Api.RemoteAccess;

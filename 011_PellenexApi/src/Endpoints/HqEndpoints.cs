@@ -24,14 +24,14 @@ public static class HqEndpoints
         // The role is read from the service provider at mapping time, so the route table never
         // follows a later role change.
         var role = app.ServiceProvider.GetRequiredService<ISyncNodeInfo>().Role;
-        if (role == SyncNodeRole.None) return app;
+        if (role == SyncNodeRole.Single) return app;
 
         // Her modda: admin paneli bu uçtan rolü okuyup yüzeyi ona göre seçer.
         app.MapGet("/api/v1/sync/node", async (GetSyncNodeService svc, CancellationToken ct) =>
                 Results.Ok(await svc.ExecuteAsync(ct).ConfigureAwait(false)))
            .RequireAuthorization();
 
-        if (role == SyncNodeRole.Central)
+        if (role == SyncNodeRole.Hub)
         {
             // Every head-office route below inherits the Management policy from this group.
             var hq = app.MapGroup("/api/v1/hq").RequireAuthorization(PolicyNames.Management);

@@ -214,7 +214,7 @@ public static class KitchenEndpoints
                     Cursor: changes.Cursor,
                     Full: changes.Full,
                     RemovedTicketIds: changes.RemovedTicketIds,
-                    SinceUtc: boardSinceUtc);
+                    BoardSinceUtc: boardSinceUtc);
             }, ct);
         }).RequireCapability("kitchen.read");
 

@@ -58,7 +58,7 @@ public static class LicenseEndpoints
             // gives 422.
             var httpStatus = result.Status switch
             {
-                OnlineActivationStatus.DeviceLimit => StatusCodes.Status409Conflict,
+                OnlineActivationStatus.MachineLimitReached => StatusCodes.Status409Conflict,
                 OnlineActivationStatus.ServerUnreachable => StatusCodes.Status503ServiceUnavailable,
                 _ => StatusCodes.Status422UnprocessableEntity
             };
@@ -154,8 +154,8 @@ public static class LicenseEndpoints
     {
         // A non-Ok outcome becomes a problem unless keepKnownState is set and a state other than
         // None is known. Error maps to 503, anything else to 422.
-        if (r.Outcome != LicenseRequestOutcome.Ok && (!keepKnownState || r.State == LicenseRequestState.None))
-            return Results.Problem(r.Message, statusCode: r.Outcome == LicenseRequestOutcome.Error ? 503 : 422,
+        if (r.Outcome != LicenseRequestOutcome.Success && (!keepKnownState || r.State == LicenseRequestState.None))
+            return Results.Problem(r.Message, statusCode: r.Outcome == LicenseRequestOutcome.ServerUnreachable ? 503 : 422,
                 title: "Lisans talebi işlenemedi", type: "license_request");
 
         // The state goes out lower-cased, for example Issued becomes "issued".
@@ -163,7 +163,7 @@ public static class LicenseEndpoints
         // The full licence status is attached only when the state is Issued.
         return Results.Ok(new LicenseRequestStatusResponse(
             stateDto, r.Code, r.Message, r.Warning,
-            r.State == LicenseRequestState.Issued ? ToStatus(license) : null,
+            r.State == LicenseRequestState.Activated ? ToStatus(license) : null,
             r.LostModules?.ToArray(), r.AutoRetry));
     }
 

@@ -36,8 +36,7 @@ public static class LoyaltyEndpoints
                     req.EarnPointsPerTry, req.RedeemTryPerPoint, req.MinRedeemPoints, req.MaxRedeemRatio,
                     req.ExpireMonths, req.IsActive), ct), Results.Ok))
             .RequireAuthorization(AuthorizationSetup.ManagementPolicyName)
-            .LockedOnBranch()
-            .RequireCapability("loyalty_programs");
+            .LockedOnBranch("loyalty_programs");
 
         loyalty.MapGet("/report", async (DateTime? fromUtc, DateTime? toUtc, LoyaltyService svc, CancellationToken ct) =>
         {
@@ -132,16 +131,14 @@ public static class LoyaltyEndpoints
             ResultProblemMapper.Match(await svc.SaveAsync(null, ToInput(req), ct),
                 c => Results.Ok(ToDto(c, clock.UtcNow, session.BranchId))))
             .RequireAuthorization(AuthorizationSetup.ManagementPolicyName)
-            .LockedOnBranch()
-            .RequireCapability("campaigns");
+            .LockedOnBranch("campaigns");
 
         campaigns.MapPut("/{id:guid}", async (Guid id, SaveCampaignRequest req, IPosSession session, IClock clock,
                 CampaignService svc, CancellationToken ct) =>
             ResultProblemMapper.Match(await svc.SaveAsync(id, ToInput(req), ct),
                 c => Results.Ok(ToDto(c, clock.UtcNow, session.BranchId))))
             .RequireAuthorization(AuthorizationSetup.ManagementPolicyName)
-            .LockedOnBranch()
-            .RequireCapability("campaigns");
+            .LockedOnBranch("campaigns");
 
         return app;
     }

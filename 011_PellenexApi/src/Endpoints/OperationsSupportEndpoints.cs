@@ -1,4 +1,4 @@
-using System.ComponentModel.DataAnnotations; using System.Threading.RateLimiting; using Pellenex.Api.Contracts.Invitations; using Pellenex.Api.Contracts.VatBreakdown; using Pellenex.Api.Services; using Pellenex.Application.Interfaces; using Pellenex.Application.Interfaces.Common; using Pellenex.Domain.Internal; using Pellenex.Domain.Shops; using Pellenex.Integrations.Yemeksepeti;
+using System.ComponentModel.DataAnnotations; using System.Threading.RateLimiting; using Pellenex.Integrations.Yemeksepeti;
 namespace Pellenex.Api.Endpoints;
 
 public sealed record ReceiptTemplateRequest(int WidthChars, string Name, List<ReceiptBlockDto> Blocks);

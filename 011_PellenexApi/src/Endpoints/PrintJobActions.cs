@@ -1,15 +1,8 @@
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Abstractions.Persistence;
-using Pellenex.Application.Exceptions;
 using Pellenex.Application.Services.Printing;
 using Microsoft.AspNetCore.Mvc;
 using Pellenex.Api.Auth;
-using Pellenex.Api.Filters;
-using Pellenex.Api.Infrastructure;
-using Pellenex.Application.Common;
-using static Pellenex.Application.Features.Billing.Billing;
-using Pellenex.Api.Contracts.Fiscal;
-using Pellenex.Application.Abstractions.Reporting;
 
 namespace Pellenex.Api.Endpoints;
 
@@ -47,7 +40,7 @@ public sealed record ReceiptBlockDto(string Type, bool Visible, string Align, bo
     /// instead of throwing, so one bad block doesn't reject the whole template.
     /// </summary>
     public ReceiptBlock ToDomain() => new(
-        Enum.TryParse<ReceiptBlockType>(Type, true, out var t) ? t : ReceiptBlockType.Line,
+        Enum.TryParse<ReceiptBlockType>(Type, true, out var t) ? t : ReceiptBlockType.Text,
         Visible, Enum.TryParse<Application.Abstractions.Printing.PrintAlign>(Align, true, out var a) ? a : Application.Abstractions.Printing.PrintAlign.Left,
         Bold, DoubleHeight, Value, Indent);
 }

@@ -273,7 +273,7 @@ public static class PrintingEndpoints
                 new($"{yazici.Name} ({yazici.Role})", PrintAlign.Center),
                 new(new string('-', yazici.WidthChars))
             };
-            payload = EscPosEncoder.Encode(satirlar, new EscPosOptions(Codepage: 13, FeedLines: 3, Cut: true));
+            payload = EscPosEncoder.Encode(satirlar, new EscPosOptions(CodePage: 13, FeedLines: 3, Cut: true));
             // Yedeğe basarken hangi yazıcıdan yedek geçildiği fişte de yazıyor.
             if (yedekten is not null)
                 payload = PrinterFailoverPolicy.WithFallbackNotice(payload, yedekten.Name, yazici.WidthChars);
@@ -422,7 +422,7 @@ public static class PrintingEndpoints
         {
             // This endpoint is mapped on app, not on the printing group, so it needs sign-in and a
             // valid license but not printer.manage.
-            return await uow.ReadAsync(async token =>
+            return await ReadScope.ReadAsync(uow, async token =>
             {
                 var tumu = await repo.ListByBranchAsync(session.BranchId, token);
                 // Only active printers whose described status is not exactly "Online" are listed.
@@ -453,7 +453,7 @@ public static class PrintingEndpoints
             IPosSession session,
             CancellationToken ct) =>
         {
-            return await uow.ReadAsync(async token =>
+            return await ReadScope.ReadAsync(uow, async token =>
             {
                 var sayfa = await repo.ListPageAsync(session.BranchId, status, from, to, offset ?? 0, 50, token);
                 return sayfa.Select(PrintJobResponse.From).ToList();
@@ -466,7 +466,7 @@ public static class PrintingEndpoints
             IPosSession session,
             CancellationToken ct) =>
         {
-            return await uow.ReadAsync(async token =>
+            return await ReadScope.ReadAsync(uow, async token =>
             {
                 var durumlar = await repo.SummaryAsync(session.BranchId, token);
                 var uyarilar = await repo.CountAlertsAsync(session.BranchId, DateTime.UtcNow, token);

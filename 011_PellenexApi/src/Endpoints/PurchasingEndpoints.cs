@@ -1,6 +1,5 @@
 using Pellenex.Api.Bootstrap;
 using Pellenex.Api.Contracts.Dto;
-using Pellenex.Api.Contracts.Mapping;
 using Pellenex.Application.Abstractions.Persistence;
 using Pellenex.Application.Abstractions.Repositories;
 using Pellenex.Application.Services.Purchasing;

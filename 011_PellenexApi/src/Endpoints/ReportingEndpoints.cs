@@ -10,9 +10,7 @@ using Pellenex.Application.Security;
 using Pellenex.Application.Services.Inventory;
 using Pellenex.Application.Services.Printing;
 using Pellenex.Application.Services.Reporting;
-using Pellenex.Application.Services.Serials;
 using Pellenex.Domain.Common;
-using Pellenex.Domain.ServiceOrders;
 using Microsoft.AspNetCore.Http;
 
 namespace Pellenex.Api.Endpoints;
@@ -758,7 +756,7 @@ public static class ReportingEndpoints
                     tz ?? "Europe/Istanbul",
                     branchId: null,
                     cashSessionId,
-                    shiftAccess: null,
+                    access: null,
                     ct);
                 if (window.IsFailure)
                 {
@@ -840,10 +838,9 @@ public static class ReportingEndpoints
     // Raporu görüntüleyen kişiden gelen bakış açısı; report.read yetkisi şube kapsamını atlar.
     private static ShiftAccess ShiftAccessOf(ICurrentUser user) =>
         new(
-            VisibleUserId: user.UserId,
-            BypassBranchScope: user.Role.HasValue
-                && Capabilities.Has(user.Role.Value, "report.read"),
-            FilteredBranchId: null);
+            UserId: user.UserId,
+            CanReadOthers: user.Role.HasValue
+                && Capabilities.Has(user.Role.Value, "report.read"));
 
     // Cash session modunda kasa vardiyasının tarih aralığı bilinmez → filtre atlanır, tarih parse'ı gerekmez.
     internal static IResult? ParseOrProblem(string date, Guid? cashSessionId, out DateOnly day)

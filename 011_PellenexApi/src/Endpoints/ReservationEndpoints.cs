@@ -168,6 +168,15 @@ public static partial class ReservationEndpoints
         // Kind'siz gelen değer UTC kabul edilir.
         _ => DateTime.SpecifyKind(value, DateTimeKind.Utc),
     };
+    /// <summary>Rezervasyon görünümü; ham telefon ve not yalnız fullContact iken döner.</summary>
+    private static ReservationDto ToDto(ReservationRow r, bool fullContact) => new(
+        r.Id, r.PartySize, r.StartsAtUtc, r.EndsAtUtc, r.DurationMinutes, r.CustomerName,
+        fullContact ? r.CustomerPhone! : null!, ReservationPii.MaskPhone(r.CustomerPhone)!,
+        fullContact ? r.Note : null, !string.IsNullOrEmpty(r.Note), r.Status.ToString(), r.VisitId,
+        r.Tables.Select(t => new ReservationTableDto(t.TableId, t.TableCode ?? "", t.Capacity)).ToList(), r.TablesCapacity,
+        ReservationConflicts.CapacityWarning(r.PartySize, r.TablesCapacity, r.Tables.Count),
+        r.ConflictAcknowledgedAtUtc is not null, r.ConflictAcknowledgedBy, r.ConflictAcknowledgedAtUtc,
+        r.ClosedAtUtc, r.PiiErasedAtUtc, r.CreatedAtUtc, r.RowVersion);
     private static ReservationInput ToInput(SaveReservationRequest req) => new(req.PartySize, req.StartsAtUtc, req.DurationMinutes, req.CustomerName, req.CustomerPhone, req.Note, req.TableIds, req.AcknowledgeConflict);
 
     /// <summary>

@@ -275,7 +275,7 @@ public static class SalesEndpoints
             if (hidden) return Microsoft.AspNetCore.Http.Results.NotFound();
             // Only a sale that is visible or not found reaches this service call.
             var r = await svc.ExecuteAsync(number, ct);
-            return r.Match(x => Microsoft.AspNetCore.Http.Results.Ok(new RefundableSaleResponse(x.Id, x.Number, x.Status, x.GrandTotal, x.IssuedAtUtc,
+            return r.Match(x => Microsoft.AspNetCore.Http.Results.Ok(new Pellenex.Api.Contracts.Dto.RefundableSaleResponse(x.Id, x.Number, x.Status, x.GrandTotal, x.IssuedAtUtc,
                 x.Items.Select(i => new RefundableSaleItemResponse(i.SaleItemId, i.ProductName, i.UnitPrice, i.Quantity, i.RemainingQuantity, i.LineTotal)).ToList(),
                 x.Payments.Select(p => new RefundableSalePaymentResponse(p.Method, p.Amount)).ToList())));
         }).RequireCapability("table.read");

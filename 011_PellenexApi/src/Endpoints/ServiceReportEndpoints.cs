@@ -1,7 +1,6 @@
 using Pellenex.Api.Auth;
 using Pellenex.Api.Bootstrap;
 using Pellenex.Application.Abstractions;
-using Pellenex.Application.Services.Exports;
 using Pellenex.Application.Services.Reporting;
 using Pellenex.Domain.Common;
 using Microsoft.AspNetCore.Builder;

@@ -1,6 +1,5 @@
 using Pellenex.Application.Abstractions.Sync;
 using Pellenex.Application.Services.Sync;
-using Pellenex.Domain.Enums;
 
 namespace Pellenex.Api.Endpoints;
 
@@ -50,7 +49,7 @@ public static class SyncEndpoints
             // batch=0 gives 1.
             var boundedBatch = Math.Clamp(batch ?? 200, 1, 1000);
 
-            if (feed == (int)SyncFeed.Master) // global master akışı
+            if (feed == 1) // global master akışı
             {
                 // The cursor needs both afterXact and afterId; if only one is sent, no cursor is
                 // passed.

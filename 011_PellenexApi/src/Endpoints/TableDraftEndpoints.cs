@@ -55,8 +55,8 @@ public static class TableDraftEndpoints
                 result,
                 r => r.Kind switch
                 {
-                    TableDraftSaveKind.Upserted => Results.Ok(r.Draft),
-                    TableDraftSaveKind.Cleared => Results.NoContent(),
+                    TableDraftSaveKind.Saved => Results.Ok(r.Draft),
+                    TableDraftSaveKind.Deleted => Results.NoContent(),
                     _ => Results.Json(new { draft = r.Draft }, statusCode: StatusCodes.Status409Conflict),
                 });
         });

@@ -42,8 +42,8 @@ public static class GuestMenuEndpoints
             // Ready maps to 200, Updating to 503, and every other status to 404.
             return result.Status switch
             {
-                GuestMenuStatus.Ready => Results.Ok(result.Menu),
-                GuestMenuStatus.Updating => Results.Problem(
+                GuestMenuStatus.Ok => Results.Ok(result.Menu),
+                GuestMenuStatus.NotPublished => Results.Problem(
                     "Menü güncelleniyor, lütfen basılı menüyü isteyin.",
                     statusCode: StatusCodes.Status503ServiceUnavailable,
                     title: "Service unavailable"),
@@ -90,7 +90,7 @@ public static class GuestMenuEndpoints
             // Ready implies a non-null Menu, which the null-forgiving operators rely on.
             var (statusCode, html) = result.Status switch
             {
-                GuestMenuStatus.Ready => (StatusCodes.Status200OK,
+                GuestMenuStatus.Ok => (StatusCodes.Status200OK,
                     GuestMenuHtmlRenderer.Render(
                         result.Menu!,
                         result.Theme,
@@ -101,7 +101,7 @@ public static class GuestMenuEndpoints
                             http.Request.Query["f"].Take(IncludeFilterCap),
                             http.Request.Query["x"].Take(ExcludeFilterCap),
                             GuestMenuHtmlRenderer.E("/guest/menu?t=" + Uri.EscapeDataString(t ?? string.Empty))))),
-                GuestMenuStatus.Updating => (StatusCodes.Status503ServiceUnavailable,
+                GuestMenuStatus.NotPublished => (StatusCodes.Status503ServiceUnavailable,
                     GuestMenuHtmlRenderer.RenderMessage(
                         "Menü güncelleniyor",
                         "Menü güncelleniyor, lütfen basılı menüyü isteyin.")),
@@ -189,7 +189,7 @@ public static class GuestMenuEndpoints
                         .ExecuteAsync(token, ct).ConfigureAwait(false);
                     // Ready or Updating means this tenant owns the token, so the scan stops at the
                     // first such tenant in registry order.
-                    if (lookup.Status != GuestMenuStatus.Invalid) return lookup;
+                    if (lookup.Status != GuestMenuStatus.InvalidToken) return lookup;
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -205,7 +205,7 @@ public static class GuestMenuEndpoints
         // and the others return Invalid, the guest sees "menu updating" rather than "link
         // invalid".
         return failed
-            ? new GuestMenuLookup(GuestMenuStatus.Updating, null, null, null)
+            ? new GuestMenuLookup(GuestMenuStatus.NotPublished, null, null, null)
             : GuestMenuLookup.Invalid;
     }
 }

@@ -66,13 +66,13 @@ public static class GuestOrderEndpoints
             var token = body?.T;
             var gathered = await InTenantsAsync(scopes, registry, background, logs,
                 tenantSp => tenantSp.GetRequiredService<QrGuestOrderService>().OpenSessionAsync(token, ct),
-                r => r.Status == QrSessionOpenStatus.NotFound, ct).ConfigureAwait(false);
+                r => r.Status == QrSessionOpenStatus.InvalidToken, ct).ConfigureAwait(false);
             if (gathered.Failed) return Problem(503, ServiceUnavailable);
 
             var result = gathered.Value;
             return result.Status switch
             {
-                QrSessionOpenStatus.Ready => Results.Ok(new
+                QrSessionOpenStatus.Opened => Results.Ok(new
                 {
                     Status = result.Status.ToString(),
                     result.Message,
@@ -81,14 +81,13 @@ public static class GuestOrderEndpoints
                     result.TableLabel,
                     nextStep = "Hesap için garsonunuzu çağırın.",
                 }),
-                QrSessionOpenStatus.TableOrderRequested => Results.Ok(new
+                QrSessionOpenStatus.NotTableToken or QrSessionOpenStatus.TableNotOpen => Results.Ok(new
                 {
                     Status = result.Status.ToString(),
                     result.Message,
                     nextStep = "Hesap için garsonunuzu çağırın.",
                 }),
-                QrSessionOpenStatus.OpenedElsewhere => Problem(409, result.Message!),
-                QrSessionOpenStatus.RateLimited => Problem(429, result.Message!),
+                QrSessionOpenStatus.TooManySessions => Problem(409, result.Message!),
                 _ => Problem(404,
                     "Bu menü bağlantısı geçerli değil. Lütfen garsonunuzdan basılı menüyü isteyin."),
             };

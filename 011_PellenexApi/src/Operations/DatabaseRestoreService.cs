@@ -59,8 +59,8 @@ public sealed class DatabaseRestoreService
         }
 
         // Eşitleme açık sunucuda geri yükleme kurulum aracıyla yapılmalı.
-        if ((request.HttpContext.RequestServices.GetService<ISyncNodeInfo>()?.Role ?? SyncNodeRole.Disabled)
-            != SyncNodeRole.Disabled)
+        if ((request.HttpContext.RequestServices.GetService<ISyncNodeInfo>()?.Role ?? SyncNodeRole.Single)
+            != SyncNodeRole.Single)
         {
             return Result.Failure<RestoreAccepted>(
                 Error.Unprocessable("Merkez-şube eşitlemesi açık sunucuda geri yükleme bu ekrandan yapılamaz. Kurulum aracındaki geri yükleme (restore.ps1) kullanılmalı; eşitleme kurtarma adımını o yapar."));

@@ -94,7 +94,7 @@ public static class RestoreEndpoints
                 app.Services.GetRequiredService<IClock>(),
                 logger);
             // This is awaited so the restore finishes before this method returns to startup.
-            await runner.RunAsync(connectionString).ConfigureAwait(false);
+            await runner.RunAsync(connectionString, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -18,7 +18,7 @@ public static class UpdateEndpoints
         {
             // The check result is not returned directly; the caller sees it only through the
             // snapshot taken afterwards.
-            await svc.CheckAsync(userInitiated: true, ct).ConfigureAwait(false);
+            await svc.CheckAsync(manual: true, ct).ConfigureAwait(false);
             return Results.Ok(ToDto(svc.Snapshot()));
         });
 
@@ -56,7 +56,7 @@ public static class UpdateEndpoints
         State: s.State.ToString(),
         Progress: s.Progress,
         LastCheckedAt: s.LastCheckedAt,
-        Error: s.LastError,
+        LastError: s.LastError,
         Pending: s.Pending is null ? null : new UpdatePendingDto(s.Pending.Source, s.Pending.When, s.Pending.Version),
         Deferred: s.Deferred);
 }

@@ -97,7 +97,7 @@ public sealed class OutboxDispatcher
                 Operation: r.Operation,
                 PayloadJson: r.PayloadJson,
                 OccurredAtUtc: r.OccurredAtUtc,
-                OrganizationId: 0,
+                RowVersion: 0,
                 TenantId: r.TenantId == Guid.Empty ? null : r.TenantId))
             .Select(RealtimePayloadRedactor.ForBroadcast)
             .ToList();
