@@ -86,3 +86,33 @@ public class PellenexApp : WebApplicationFactory<Program>, IAsyncLifetime
         return client;
     }
 }
+
+/// <summary>
+/// Test-only licence that grants every module, for jobs whose module no trial grants. The product
+/// never holds such a licence: its verifier refuses every key.
+/// </summary>
+public sealed class GrantAllLicense : ILicenseService
+{
+    public PackageMode Mode => default;
+    public bool IsValid => true;
+    public string? InvalidReason => null;
+    public string? Customer => "Test";
+    public string MachineCode => "TEST";
+    public int? MajorVersion => 1;
+    public string AppVersion => "1.0.0";
+    public int AppMajorVersion => 1;
+    public IReadOnlySet<LicenseModule> Modules { get; } = Enum.GetValues<LicenseModule>().ToHashSet();
+    public bool HasModule(LicenseModule module) => true;
+    public void Reload() { }
+    public LicenseActivationResult Activate(string token) => new(false, "Test lisansı.");
+}
+
+/// <summary>The program with <see cref="GrantAllLicense"/> in place of the licence service.</summary>
+public class LicensedApp : PellenexApp
+{
+    protected override void ConfigureServices(IServiceCollection services)
+    {
+        services.RemoveAll<ILicenseService>();
+        services.AddSingleton<ILicenseService, GrantAllLicense>();
+    }
+}
