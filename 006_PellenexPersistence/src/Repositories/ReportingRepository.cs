@@ -139,22 +139,22 @@ internal sealed class ReportingRepository : IReportingRepository
               COALESCE((SELECT SUM(cm.amount)
                         FROM cash_movements cm
                         WHERE cm.cash_session_id = @SessionId
-                          AND cm.type = 'PayOut'
+                          AND cm.type = 'Out'
                           AND COALESCE(cm.category, CASE WHEN cm.reason LIKE 'İade %' THEN 'Refund' ELSE 'Other' END) = 'Refund'
                           AND cm.is_deleted = false
                           AND cm.tenant_id = @TenantId), 0) AS CashRefundAmount,
               COALESCE((SELECT SUM(cm.amount)
                         FROM cash_movements cm
-                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'PayIn'
+                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'In'
                           AND cm.is_deleted = false AND cm.tenant_id = @TenantId), 0) AS CashInAmount,
               COALESCE((SELECT SUM(cm.amount)
                         FROM cash_movements cm
-                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'PayOut'
+                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'Out'
                           AND COALESCE(cm.category, CASE WHEN cm.reason LIKE 'İade %' THEN 'Refund' ELSE 'Other' END) <> 'Refund'
                           AND cm.is_deleted = false AND cm.tenant_id = @TenantId), 0) AS CashOutAmount,
               COALESCE((SELECT SUM(cm.amount)
                         FROM cash_movements cm
-                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'PayIn'
+                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'In'
                           AND cm.category = 'CustomerCollection'
                           AND cm.is_deleted = false AND cm.tenant_id = @TenantId), 0) AS CustomerCollectionCash,
               COALESCE((SELECT SUM(cp.amount)
@@ -163,7 +163,7 @@ internal sealed class ReportingRepository : IReportingRepository
                           AND cp.is_deleted = false AND cp.tenant_id = @TenantId), 0) AS CustomerCollectionCard,
               COALESCE((SELECT SUM(cm.amount)
                         FROM cash_movements cm
-                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'PayIn'
+                        WHERE cm.cash_session_id = @SessionId AND cm.type = 'In'
                           AND cm.category = 'GiftCardLoad'
                           AND cm.is_deleted = false AND cm.tenant_id = @TenantId), 0) AS GiftCardLoadCash,
               COALESCE((SELECT SUM(l.amount)
@@ -599,7 +599,7 @@ internal sealed class ReportingRepository : IReportingRepository
             SELECT r.issued_at_utc AS AtUtc, r.number AS Number, COALESCE(u.full_name, 'Bilinmeyen') AS CashierName,
                    r.original_number AS OriginalNumber, r.original_sale_id AS OriginalSaleId, r.reason AS Reason, r.grand_total AS Amount, r.refund_method AS RefundMethod,
                    COALESCE((SELECT SUM(cm.amount) FROM cash_movements cm
-                             WHERE cm.tenant_id = @TenantId AND cm.is_deleted = false AND cm.type = 'PayOut'
+                             WHERE cm.tenant_id = @TenantId AND cm.is_deleted = false AND cm.type = 'Out'
                                AND cm.reason = 'İade ' || r.number), 0) AS CashAmount,
                    COALESCE((SELECT SUM(cp.amount) FROM customer_payments cp
                              WHERE cp.tenant_id = @TenantId AND cp.is_deleted = false AND cp.ref_refund_id = r.id), 0) AS AccountAmount
@@ -660,9 +660,9 @@ internal sealed class ReportingRepository : IReportingRepository
                 AND p.id IN {ShiftScopeSql.BoundPaymentIds("cs.id")}
             ) pc ON true
             LEFT JOIN LATERAL (
-              SELECT SUM(CASE WHEN cm.type = 'PayIn' THEN cm.amount ELSE -cm.amount END) AS amount FROM cash_movements cm
+              SELECT SUM(CASE WHEN cm.type = 'In' THEN cm.amount ELSE -cm.amount END) AS amount FROM cash_movements cm
               WHERE cm.cash_session_id = cs.id AND cm.tenant_id = @TenantId AND cm.is_deleted = false
-                AND cm.type IN ('PayIn', 'PayOut')
+                AND cm.type IN ('In', 'Out')
             ) mv ON true
             WHERE cs.tenant_id = @TenantId AND cs.is_deleted = false
               AND cs.opened_at_utc < @End AND (cs.closed_at_utc IS NULL OR cs.closed_at_utc > @Start)
@@ -686,10 +686,10 @@ internal sealed class ReportingRepository : IReportingRepository
               ORDER BY cs.terminal_id, cs.opened_at_utc
             ) first_shift;
 
-            SELECT COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'PayIn'), 0) AS CashInAmount,
-                   COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'PayOut'
+            SELECT COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'In'), 0) AS CashInAmount,
+                   COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'Out'
                      AND COALESCE(cm.category, CASE WHEN cm.reason LIKE 'İade %' THEN 'Refund' ELSE 'Other' END) <> 'Refund'), 0) AS CashOutAmount,
-                   COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'PayIn' AND cm.category = 'CustomerCollection'), 0) AS CustomerCollectionCash
+                   COALESCE(SUM(cm.amount) FILTER (WHERE cm.type = 'In' AND cm.category = 'CustomerCollection'), 0) AS CustomerCollectionCash
             FROM cash_movements cm
             JOIN cash_sessions cs ON cs.id = cm.cash_session_id AND cs.tenant_id = @TenantId AND cs.is_deleted = false
             WHERE cm.tenant_id = @TenantId AND cm.is_deleted = false
@@ -742,7 +742,7 @@ internal sealed class ReportingRepository : IReportingRepository
             SELECT
               COALESCE((SELECT SUM(cm.amount) FROM cash_movements cm
                         JOIN cash_sessions gcs ON gcs.id = cm.cash_session_id AND gcs.tenant_id = @TenantId AND gcs.is_deleted = false
-                        WHERE cm.tenant_id = @TenantId AND cm.is_deleted = false AND cm.type = 'PayIn' AND cm.category = 'GiftCardLoad'
+                        WHERE cm.tenant_id = @TenantId AND cm.is_deleted = false AND cm.type = 'In' AND cm.category = 'GiftCardLoad'
                           AND cm.occurred_at_utc >= @Start AND cm.occurred_at_utc < @End
                           AND (@BranchId::uuid IS NULL OR gcs.branch_id = @BranchId)
                           AND (@TerminalId::uuid IS NULL OR gcs.terminal_id = @TerminalId)), 0) AS GiftCardLoadCash,
@@ -1142,7 +1142,7 @@ internal sealed class ReportingRepository : IReportingRepository
                 SELECT SUM(cm.amount) AS amount
                 FROM cash_movements cm
                 WHERE cm.cash_session_id = cs.id
-                  AND cm.type = 'PayOut'
+                  AND cm.type = 'Out'
                   AND COALESCE(cm.category, CASE WHEN cm.reason LIKE 'İade %' THEN 'Refund' ELSE 'Other' END) = 'Refund'
                   AND cm.is_deleted = false
                   AND cm.tenant_id = @TenantId
@@ -1150,13 +1150,13 @@ internal sealed class ReportingRepository : IReportingRepository
             LEFT JOIN LATERAL (
                 SELECT SUM(cm.amount) AS amount
                 FROM cash_movements cm
-                WHERE cm.cash_session_id = cs.id AND cm.type = 'PayIn'
+                WHERE cm.cash_session_id = cs.id AND cm.type = 'In'
                   AND cm.is_deleted = false AND cm.tenant_id = @TenantId
             ) ci ON true
             LEFT JOIN LATERAL (
                 SELECT SUM(cm.amount) AS amount
                 FROM cash_movements cm
-                WHERE cm.cash_session_id = cs.id AND cm.type = 'PayOut'
+                WHERE cm.cash_session_id = cs.id AND cm.type = 'Out'
                   AND COALESCE(cm.category, CASE WHEN cm.reason LIKE 'İade %' THEN 'Refund' ELSE 'Other' END) <> 'Refund'
                   AND cm.is_deleted = false AND cm.tenant_id = @TenantId
             ) co ON true
