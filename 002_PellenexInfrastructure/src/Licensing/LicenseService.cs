@@ -127,7 +127,7 @@ internal sealed class LicenseService : ILicenseService
             }
 
             var now = _utcNow();
-            if (now < end && now - snap.EvaluatedAtUtc < TimeSpan.FromHours(1))
+            if (now < end && (now - snap.EvaluatedAtUtc).Duration() < TimeSpan.FromHours(1))
             {
                 return snap;
             }
