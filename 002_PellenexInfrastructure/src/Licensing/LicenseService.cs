@@ -114,7 +114,8 @@ internal sealed class LicenseService : ILicenseService
 
     /// <summary>
     /// Licence snapshots are returned as they are. A valid trial snapshot is rebuilt once it has
-    /// passed its end or is an hour old, so expiry takes effect without a restart.
+    /// passed its end or the clock has moved an hour from its evaluation (either way), so expiry
+    /// and a clock set back take effect without a restart.
     /// </summary>
     private LicenseState Current
     {
