@@ -494,8 +494,9 @@ app.MapPellenexApiEndpoints();
 app.MapPellenexSignalRHubs();
 await app.RunAsync();
 
-// A fresh tenant gets what the code takes as given: the default branch and warehouse of PosSession, the
-// standard VAT of ServiceChargeSync, the "adet" unit, and its first Admin from the Bootstrap:Admin settings.
+// A fresh tenant gets what the code takes as given and no route creates: the default branch and warehouse
+// of PosSession, the standard VAT of ServiceChargeSync, the "adet" unit, a default price list, the OTHER
+// void/comp/waste reason, and its first Admin from the Bootstrap:Admin settings.
 static async Task SeedFirstRunAsync(WebApplication app)
 {
     if (app.Services.GetRequiredService<MigrationStartupState>().Failed) return;
@@ -520,6 +521,12 @@ static async Task SeedFirstRunAsync(WebApplication app)
                 INSERT INTO units (id, tenant_id, code, name, decimals, allows_fractional, created_at_utc, updated_at_utc)
                 SELECT @UnitId, @TenantId, 'adet', 'Adet', 0, false, @Now, @Now
                 WHERE NOT EXISTS (SELECT 1 FROM units WHERE tenant_id = @TenantId AND code = 'adet');
+                INSERT INTO price_lists (id, tenant_id, name, currency, is_default, is_active, created_at_utc, updated_at_utc)
+                SELECT gen_random_uuid(), @TenantId, 'Satış', 'TRY', true, true, @Now, @Now
+                WHERE NOT EXISTS (SELECT 1 FROM price_lists WHERE tenant_id = @TenantId AND is_default);
+                INSERT INTO adjustment_reasons (id, tenant_id, code, name, kind, requires_approval, sort_order, is_active, created_at_utc, updated_at_utc)
+                SELECT gen_random_uuid(), @TenantId, 'OTHER', 'Diğer', k, false, 99, true, @Now, @Now FROM unnest(ARRAY['Void', 'Comp', 'Waste']) k
+                WHERE NOT EXISTS (SELECT 1 FROM adjustment_reasons WHERE tenant_id = @TenantId);
                 """,
                 new
                 {

@@ -558,7 +558,7 @@ public sealed partial class CompleteFiscalTransactionService
             if (groupHook is not null)
                 problems.AddRange(groupHook.Problems);
             // Device payments that fall short leave the bill open, and the shortfall is reported.
-            if (sale.Status != SaleStatus.Closed)
+            if (sale.Status != SaleStatus.Paid)
                 problems.Add($"Adisyon tam ödenmedi (kalan {sale.GrandTotal - sale.PaidTotal:0.00} TL); açık kaldı, cihaz ödemeleri satışa yazıldı.");
         }
         else
@@ -581,7 +581,7 @@ public sealed partial class CompleteFiscalTransactionService
         List<string> problems,
         CancellationToken ct)
     {
-        if (sale.Status == SaleStatus.Closed)
+        if (sale.Status == SaleStatus.Paid)
         {
             // A bill that is already closed means a duplicate collection. Any other non-open
             // status keeps the bill document unchanged and only adds payment lines. Callers have
@@ -687,7 +687,7 @@ public sealed partial class CompleteFiscalTransactionService
                 problems.AddRange(groupHook.Problems);
             // An unpaid remainder is reported only when the snapshot expected this payment to
             // close the bill.
-            if (snapshot.ClosesSale && sale.Status != SaleStatus.Closed)
+            if (snapshot.ClosesSale && sale.Status != SaleStatus.Paid)
                 problems.Add($"Adisyon tam ödenmedi (kalan {sale.GrandTotal - sale.PaidTotal:0.00} TL); açık kaldı, cihaz ödemeleri satışa yazıldı.");
         }
         else

@@ -39,10 +39,10 @@ internal sealed class TableRepository : DapperRepositoryBase<Table>, ITableRepos
 
         const string sql = """
             INSERT INTO tables
-              (id, tenant_id, code, name, section, capacity, is_active, pos_x, pos_y, width, height,
+              (id, tenant_id, branch_id, code, name, section, capacity, is_active, pos_x, pos_y, width, height,
                created_at_utc, created_by, updated_at_utc, updated_by, is_deleted)
             VALUES
-              (@Id, @TenantId, @Code, @Name, @Section, @Capacity, @IsActive, @PosX, @PosY, @Width, @Height,
+              (@Id, @TenantId, @BranchId, @Code, @Name, @Section, @Capacity, @IsActive, @PosX, @PosY, @Width, @Height,
                @CreatedAtUtc, @CreatedBy, @UpdatedAtUtc, @UpdatedBy, @IsDeleted);
             """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, transaction: Uow.Transaction, cancellationToken: ct))

@@ -75,7 +75,7 @@ public sealed class StartStockCountService
                 Code = _numbers.NextStockCount(),
                 Name = string.IsNullOrWhiteSpace(name) ? null : name.Trim(),
                 Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim(),
-                Status = StockCountStatus.Active,
+                Status = StockCountStatus.Open,
                 StartedAtUtc = startedAt,
                 CreatedBy = _session.UserId ?? Guid.Empty,
                 UpdatedBy = _session.UserId ?? Guid.Empty

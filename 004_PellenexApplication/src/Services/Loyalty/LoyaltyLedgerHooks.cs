@@ -56,7 +56,7 @@ public sealed class LoyaltyLedgerHooks
     public async Task<LoyaltyLedgerEntry?> OnSalePaidAsync(Sale sale, IReadOnlyList<SaleItem>? items, CancellationToken ct = default)
     {
         // These cheap checks come before any repository call.
-        if (sale.Status != SaleStatus.Completed || sale.CustomerId is not { } customerId)
+        if (sale.Status != SaleStatus.Paid || sale.CustomerId is not { } customerId)
         {
             return null; // anonymous sale → no loyalty row
         }

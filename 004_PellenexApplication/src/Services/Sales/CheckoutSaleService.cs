@@ -499,7 +499,7 @@ public sealed class CheckoutSaleService
 
         sale.PaidTotal = plan.Payments.Sum(p => p.Amount);
         sale.ChangeGiven = plan.Payments.Sum(p => p.ChangeGiven);
-        sale.Status = SaleStatus.Closed;
+        sale.Status = SaleStatus.Paid;
         sale.ClosedAtUtc = at;
         await _sales.UpdateAsync(sale, ct).ConfigureAwait(false);
 

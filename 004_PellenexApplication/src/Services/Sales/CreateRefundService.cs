@@ -173,7 +173,7 @@ public sealed class CreateRefundService
                 return await FailAsync<Guid>(Error.Validation("Bu satış zaten tümüyle iade edilmiş."), ct);
             }
 
-            if (sale.Status != SaleStatus.Completed)
+            if (sale.Status != SaleStatus.Paid)
             {
                 return await FailAsync<Guid>(Error.Validation("Yalnız ödemesi tamamlanmış satıştan iade yapılabilir"), ct);
             }

@@ -43,7 +43,7 @@ public sealed class GetRefundableSaleService
             }
 
             // Only closed or partially refunded sales can be refunded.
-            if (sale.Status is not SaleStatus.Closed and not SaleStatus.PartiallyRefunded)
+            if (sale.Status is not SaleStatus.Paid and not SaleStatus.PartiallyRefunded)
             {
                 return Result.Failure<RefundableSaleResponse>(Error.Validation("Bu satış iadeye uygun değil"));
             }

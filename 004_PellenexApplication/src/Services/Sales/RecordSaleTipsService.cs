@@ -140,7 +140,7 @@ public sealed class RecordSaleTipsService
                 return await RollbackFailAsync(Error.NotFound($"Sale {saleId}"), ct).ConfigureAwait(false);
             if (SaleBranchGuard.Check(sale, _session.BranchId) is { } branchError)
                 return await RollbackFailAsync(branchError, ct).ConfigureAwait(false);
-            if (sale.Status is not (SaleStatus.Open or SaleStatus.Completed))
+            if (sale.Status is not (SaleStatus.Open or SaleStatus.Paid))
                 return await RollbackFailAsync(Error.Conflict("İptal ya da iade edilmiş adisyona bahşiş yazılamaz."), ct).ConfigureAwait(false);
 
             // ÖKC'de kart bahşişi alınmaz: kartı zaten yazar kasa çekiyor.

@@ -164,11 +164,11 @@ public sealed class SaleOrderService
             if (!IsAllowed(sale.ServiceType, sale.FulfillmentStatus, target!)) return await FailAsync(
                 Error.Conflict($"Geçersiz durum geçişi: {Label(sale.FulfillmentStatus)} → {Label(target!)}."), ct).ConfigureAwait(false);
             // Teslim (Tamamlandı) ancak tahsilat tamamlanmışsa (Sale Done).
-            if (target == "Completed" && sale.Status != SaleStatus.Done) return await FailAsync(Error.Conflict(CompletedRequiresPaymentMessage), ct).ConfigureAwait(false);
+            if (target == "Completed" && sale.Status != SaleStatus.Paid) return await FailAsync(Error.Conflict(CompletedRequiresPaymentMessage), ct).ConfigureAwait(false);
 
             var warnings = new List<string>();
             // Ön ödemeli sipariş tahsil edilmeden hazır olursa yanıt uyarı taşır.
-            if (target == "Ready" && sale.PaymentTiming == "Prepaid" && sale.Status != SaleStatus.Done)
+            if (target == "Ready" && sale.PaymentTiming == "Prepaid" && sale.Status != SaleStatus.Paid)
                 warnings.Add(PrepaidNotCollectedWarning);
 
             var now = clock.UtcNow;
@@ -274,7 +274,7 @@ public sealed class SaleOrderService
             // matched to the branch it names.
             if (sale is null || !SaleServiceTypes.IsOrder(sale.ServiceType) || sale.BranchId != branchId)
                 return await FailAsync(new Error("not_found", "Sipariş bulunamadı."), ct).ConfigureAwait(false);
-            if (sale.PaidTotal > 0 || sale.Status is SaleStatus.Done or SaleStatus.Refunded)
+            if (sale.PaidTotal > 0 || sale.Status is SaleStatus.Paid or SaleStatus.Refunded)
                 return await FailAsync(Error.Conflict(PaidCancelMessage), ct).ConfigureAwait(false);
             // A platform retry of a completed cancellation succeeds without writing anything. This
             // check comes after the paid check, so a paid sale never reaches it.
@@ -341,7 +341,7 @@ public sealed class SaleOrderService
             if (CheckOrder(sale) is { } bad) return await FailAsync(bad, ct).ConfigureAwait(false);
             if (await TryReplayAsync(saleId, requestId, payloadHash, ct).ConfigureAwait(false) is { } replayed) return replayed;
             // Tahsilatı alınmış ya da iade edilmiş sipariş iptal edilmez.
-            if (sale!.PaidTotal > 0 || sale.Status is SaleStatus.Done or SaleStatus.Refunded)
+            if (sale!.PaidTotal > 0 || sale.Status is SaleStatus.Paid or SaleStatus.Refunded)
                 return await FailAsync(Error.Conflict(PaidCancelMessage), ct).ConfigureAwait(false);
             if (SaleFulfillmentStatuses.IsTerminal(sale.FulfillmentStatus))
                 return await FailAsync(Error.Conflict(

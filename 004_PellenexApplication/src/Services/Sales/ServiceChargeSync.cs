@@ -85,11 +85,11 @@ public sealed class ServiceChargeSync
     public static string CoverLabel(int guests) => $"Kuver ({guests} kişi)";
 
     /// <summary>
-    /// Adisyon artık güncellenmemeli mi: kayıtlı durumda değilse, mali fiş numarası varsa ya da
+    /// Adisyon artık güncellenmemeli mi: açık durumda değilse, mali fiş numarası varsa ya da
     /// satış için etkin bir mali işlem bulunuyorsa.
     /// </summary>
     public async Task<bool> IsFrozenAsync(Sale sale, CancellationToken ct)
-        => sale.Status != SaleStatus.Recorded
+        => sale.Status != SaleStatus.Open
             || !string.IsNullOrWhiteSpace(sale.FiscalReceiptNo)
             || await FiscalSaleGuard.EnsureNoActiveAsync(_fiscalTransactions, sale.Id, ct).ConfigureAwait(false) is not null;
 

@@ -19,9 +19,11 @@ public sealed class CreateTableService
     private readonly ILogger<CreateTableService> _logger;
     private readonly ITableRepository _tables;
     private readonly IUnitOfWork _uow;
+    private readonly Pellenex.Application.Abstractions.IPosSession _session;
 
-    public CreateTableService(IUnitOfWork uow, ITableRepository tables, ILogger<CreateTableService> logger)
+    public CreateTableService(IUnitOfWork uow, ITableRepository tables, ILogger<CreateTableService> logger, Pellenex.Application.Abstractions.IPosSession session)
     {
+        _session = session;
         _uow = uow;
         _tables = tables;
         _logger = logger;
@@ -48,7 +50,7 @@ public sealed class CreateTableService
                 return Result.Failure<Guid>(Error.Validation("Bu masa kodu zaten kayıtlı"));
             }
 
-            var table = new Pellenex.Domain.Kitchen.Table { Code = co, Name = nm, Section = sec, Capacity = cap, IsActive = true };
+            var table = new Pellenex.Domain.Kitchen.Table { Code = co, Name = nm, Section = sec, Capacity = cap, IsActive = true, BranchId = _session.BranchId };
             await _tables.InsertAsync(table, ct).ConfigureAwait(false);
             await _uow.CommitAsync(ct).ConfigureAwait(false);
             _logger.LogInformation("Yeni masa eklendi: {Code} ({Id})", co, table.Id);

@@ -1,0 +1,126 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 12, 13, 19, 24, 25 under the real Bakkal trial: catalogue, lookup, price lists, tenders, business settings.</summary>
+public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    public const string Tax = "00000000-0000-0000-0000-000000000203";
+
+    private async Task<HttpClient> AdminAsync()
+    {
+        await BakkalTrialAsync(app);
+        return await app.LoginAdminAsync();
+    }
+
+    /// <summary>Starts the Bakkal trial unless this app already holds one.</summary>
+    public static async Task BakkalTrialAsync(PellenexApp app)
+    {
+        var client = app.CreateClient();
+        if (!(await client.GetFromJsonAsync<JsonElement>("/api/v1/license")).GetProperty("isValid").GetBoolean())
+            await app.StartTrialAsync(client, "Bakkal");
+    }
+
+    /// <summary>Creates a category and a product with one barcode; returns the product id.</summary>
+    public static async Task<Guid> CreateProductAsync(HttpClient c, string name, decimal price, string barcode)
+    {
+        var lists = await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/price-lists");
+        if (!lists.EnumerateArray().Any(l => l.GetProperty("isDefault").GetBoolean()))
+            await Ok(await c.PostAsJsonAsync("/api/v1/catalog/price-lists", new { name = "Satış", currency = "TRY", isDefault = true }));
+        var unitId = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/units"))[0].GetProperty("id").GetGuid();
+        var cat = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/categories", new { name = "Kat-" + name, sortOrder = 1 }));
+        var p = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/products", new
+        {
+            name, sku = "SKU-" + barcode, categoryId = cat.GetProperty("id").GetGuid(), unitId, taxId = Tax,
+            isActive = true, price, stockQuantity = 50m, barcodes = new[] { barcode },
+        }));
+        return p.GetProperty("id").GetGuid();
+    }
+
+    public static async Task<JsonElement> Ok(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    [Fact]
+    public async Task Job12_13_product_is_created_listed_by_category_and_found_by_barcode()
+    {
+        var c = await AdminAsync();
+        var id = await CreateProductAsync(c, "Ayran", 15m, "8690000000011");
+        var detail = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products/{id}/detail");
+        var catId = detail.GetProperty("categoryId").GetGuid();
+        var list = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products?categoryId={catId}");
+        Assert.Equal(id, Assert.Single(list.EnumerateArray()).GetProperty("id").GetGuid());
+        var byCode = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000011"));
+        Assert.Equal(id, byCode.GetProperty("id").GetGuid());
+        Assert.Equal(15m, byCode.GetProperty("price").GetDecimal());
+        Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/0000"));
+    }
+
+    [Fact]
+    public async Task Job19_price_list_price_is_used_in_lookup()
+    {
+        var c = await AdminAsync();
+        var id = await CreateProductAsync(c, "Kola", 30m, "8690000000028");
+        var pl = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/price-lists", new { name = "Toptan", currency = "TRY" }));
+        var plId = pl.GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/price-lists/{plId}/prices/{id}", new { amount = 25m }));
+        var prices = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/price-lists/{plId}/prices");
+        Assert.Contains(prices.EnumerateArray(), p => p.GetProperty("amount").GetDecimal() == 25m);
+        var byCode = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/8690000000028?priceListId={plId}"));
+        Assert.Equal(25m, byCode.GetProperty("price").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Job24_payment_method_and_currency_rates_are_saved()
+    {
+        var c = await AdminAsync();
+        var pm = await Ok(await c.PostAsJsonAsync("/api/v1/payment-methods", new { name = "Multinet", code = "MULTINET", kind = "MealCard", operatorCode = "MULTINET" }));
+        var list = await c.GetFromJsonAsync<JsonElement>("/api/v1/payment-methods");
+        Assert.Contains(list.EnumerateArray(), p => p.GetProperty("id").GetGuid() == pm.GetProperty("id").GetGuid());
+        await Ok(await c.PutAsJsonAsync("/api/v1/currency-rates", new { rates = new[] { new { code = "USD", rateToTry = 32.5m, isActive = true } } }));
+        var rates = await c.GetFromJsonAsync<JsonElement>("/api/v1/currency-rates");
+        Assert.Contains("USD", rates.ToString());
+    }
+
+    [Fact]
+    public async Task Job25_business_profile_and_discount_limit_are_saved()
+    {
+        var c = await AdminAsync();
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/business", new { name = "Köşe Bakkal", address = "Ankara", phone = "0312", taxOffice = "Çankaya", taxNumber = "1234567890" }));
+        Assert.Equal("Köşe Bakkal", (await c.GetFromJsonAsync<JsonElement>("/api/v1/settings/business")).GetProperty("name").GetString());
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "04:00", blindClose = true, maxCashierDiscountPercent = 15m }));
+        var limit = await Ok(await c.GetAsync("/api/v1/settings/discount-limit"));
+        Assert.Contains("15", limit.ToString());
+    }
+
+    [Fact]
+    public async Task Job16_17_22_panel_modifier_group_and_86_availability()
+    {
+        var c = await AdminAsync();
+        var id = await CreateProductAsync(c, "Tost", 60m, "8690000000035");
+        var panel = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/panels", new { name = "Hızlı", sortOrder = 1 }));
+        var panelId = panel.GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/panels/{panelId}/products", new { productIds = new[] { id } }));
+        var onPanel = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products?panelId={panelId}");
+        Assert.Equal(id, Assert.Single(onPanel.EnumerateArray()).GetProperty("id").GetGuid());
+
+        var group = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        {
+            name = "Ekstra", minSelect = 0, maxSelect = 2, isPortion = false, isActive = true, sortOrder = 1,
+            options = new[] { new { name = "Kaşar", priceDelta = 10m }, new { name = "Sucuk", priceDelta = 15m } },
+        }));
+        var groupId = group.GetProperty("id").GetGuid();
+        var attached = await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{id}/modifier-groups", new { groupIds = new[] { groupId } }));
+        Assert.Equal(groupId, Assert.Single(attached.GetProperty("groupIds").EnumerateArray()).GetGuid());
+        Assert.Equal(2, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/management/modifier-groups/{groupId}")).GetProperty("options").GetArrayLength());
+
+        var r = await c.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = true, untilUtc = DateTime.UtcNow.AddHours(2), reason = "Bitti" });
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, r.StatusCode);
+        Assert.Contains(id.ToString(), (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/unavailable-products")).ToString());
+    }
+}

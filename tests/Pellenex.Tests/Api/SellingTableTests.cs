@@ -1,0 +1,156 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+using static Pellenex.Tests.Api.CatalogTests;
+using static Pellenex.Tests.Api.SellingRetailTests;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 26, 31, 33-38, 43: tables and their bills. Table management (mod:Sales), visits (Tables), bill groups
+/// (Payment) and orders (Pos) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
+public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
+{
+    private static async Task<Guid> TableAsync(HttpClient c, string code) =>
+        (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code, name = "Masa " + code, section = "Salon", capacity = 4 })))
+        .GetProperty("id").GetGuid();
+
+    private static async Task<JsonElement> ProductAsync(HttpClient c, string name, decimal price)
+    {
+        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        await CreateProductAsync(c, name, price, barcode);
+        return await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+    }
+
+    private static async Task<JsonElement> AddAsync(HttpClient c, Guid? tableId, Guid? saleId, params object[] lines) =>
+        await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId, existingSaleId = saleId, newLines = lines, requestId = Guid.NewGuid() }));
+
+    private static Task<JsonElement> SnapshotAsync(HttpClient c, Guid saleId) => c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/restoran/{saleId}/snapshot");
+
+    private static async Task<JsonElement> PayAsync(HttpClient c, Guid saleId, decimal amount) =>
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/close-payment",
+            new { payments = new[] { new { method = "Card", amount, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+
+    [Fact]
+    public async Task Job26_tables_are_created_and_laid_out()
+    {
+        var c = await OpenTillAsync(app);
+        var id = await TableAsync(c, "B1");
+        var r = await c.PutAsJsonAsync("/api/v1/tables/management/layout", new { items = new[] { new { id, posX = 120, posY = 40, width = 80, height = 60 } } });
+        Assert.Equal(HttpStatusCode.NoContent, r.StatusCode);
+        var t = (await c.GetFromJsonAsync<JsonElement>("/api/v1/tables/management")).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id);
+        Assert.Equal(120, t.GetProperty("posX").GetInt32());
+        Assert.Equal("Masa B1", t.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task Job31_33_36_37_40_seat_order_discount_pay_close_and_receipt()
+    {
+        var c = await OpenTillAsync(app);
+        var table = await TableAsync(c, "A1");
+        var kebab = await ProductAsync(c, "Adana", 200m);
+        var tea = await ProductAsync(c, "Çay", 10m);
+        var visit = await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 2 }));
+
+        var add = await AddAsync(c, table, null, Line(kebab, 2), Line(tea, 2));
+        var saleId = add.GetProperty("saleId").GetGuid();
+        Assert.NotEmpty(add.GetProperty("kitchenTickets").EnumerateArray());
+        var snap = await SnapshotAsync(c, saleId);
+        Assert.Equal(420m, snap.GetProperty("grandTotal").GetDecimal());
+
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", new { mode = "Amount", value = 10m, reason = "Müdavim", requestId = Guid.NewGuid() }));
+        Assert.Equal(410m, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await c.PostAsync($"/api/v1/sales/restoran/{saleId}/request-bill", null)).StatusCode);
+        var part = await PayAsync(c, saleId, 150m);
+        Assert.Equal(260m, part.GetProperty("remaining").GetDecimal());
+        var paid = await PayAsync(c, saleId, 260m);
+        Assert.Equal("Paid", paid.GetProperty("status").GetString());
+        Assert.Equal(0m, paid.GetProperty("remaining").GetDecimal());
+        await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visit.GetProperty("id").GetGuid()}/close", new { }));
+
+        var receipt = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt"));
+        Assert.Equal(410m, receipt.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(2, receipt.GetProperty("payments").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Job34_bill_moves_to_another_table_and_two_bills_merge()
+    {
+        var c = await OpenTillAsync(app);
+        var (t1, t2, t3) = (await TableAsync(c, "M1"), await TableAsync(c, "M2"), await TableAsync(c, "M3"));
+        var soup = await ProductAsync(c, "Çorba", 50m);
+        var a = (await AddAsync(c, t1, null, Line(soup, 1))).GetProperty("saleId").GetGuid();
+        var b = (await AddAsync(c, t3, null, Line(soup, 2))).GetProperty("saleId").GetGuid();
+
+        Assert.Equal(HttpStatusCode.NoContent, (await c.PostAsJsonAsync($"/api/v1/sales/restoran/{a}/move", new { targetTableId = t2 })).StatusCode);
+        var onT2 = await Ok(await c.GetAsync($"/api/v1/sales/table/{t2}/open"));
+        Assert.Equal(a, onT2.GetProperty("id").GetGuid());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await c.PostAsJsonAsync($"/api/v1/sales/restoran/{a}/merge", new { sourceSaleId = b })).StatusCode);
+        Assert.Equal(150m, (await SnapshotAsync(c, a)).GetProperty("grandTotal").GetDecimal());
+        Assert.Equal("null", await c.GetStringAsync($"/api/v1/sales/table/{t3}/open"));
+    }
+
+    [Fact]
+    public async Task Job38_bill_is_split_equally_and_each_group_pays()
+    {
+        var c = await OpenTillAsync(app);
+        var table = await TableAsync(c, "S1");
+        var pizza = await ProductAsync(c, "Pizza", 300m);
+        var saleId = (await AddAsync(c, table, null, Line(pizza, 1))).GetProperty("saleId").GetGuid();
+
+        var view = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/bill-groups", new { mode = "equal", count = 2 }));
+        var groups = view.GetProperty("groups").EnumerateArray().ToList();
+        Assert.All(groups, g => Assert.Equal(150m, g.GetProperty("total").GetDecimal()));
+        JsonElement last = default;
+        foreach (var g in groups)
+            last = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/bill-groups/{g.GetProperty("id").GetGuid()}/pay",
+                new { payments = new[] { new { method = "Cash", amount = 150m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+        Assert.Equal("Paid", last.GetProperty("payment").GetProperty("status").GetString());
+        Assert.Equal(0m, last.GetProperty("payment").GetProperty("remaining").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Job43_takeaway_order_is_made_ready_paid_and_completed()
+    {
+        var c = await OpenTillAsync(app);
+        var burger = await ProductAsync(c, "Burger", 120m);
+        var order = await Ok(await c.PostAsJsonAsync("/api/v1/sales/orders", new
+        {
+            requestId = Guid.NewGuid(), serviceType = "TakeAway", paymentTiming = "OnHandover", lines = new[] { Line(burger, 1) }, customerName = "Ayşe",
+        }));
+        var saleId = order.GetProperty("saleId").GetGuid();
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/sales/orders/open")).EnumerateArray(), o => o.GetProperty("saleId").GetGuid() == saleId);
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{saleId}/status", new { requestId = Guid.NewGuid(), status = "Ready" }));
+        Assert.Equal("Paid", (await PayAsync(c, saleId, 120m)).GetProperty("status").GetString());
+        var done = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{saleId}/status", new { requestId = Guid.NewGuid(), status = "Completed" }));
+        Assert.Equal("Completed", done.GetProperty("fulfillmentStatus").GetString());
+    }
+
+    [Fact]
+    public async Task Job32_42_shared_table_draft_and_back_dated_manual_sale()
+    {
+        var c = await OpenTillAsync(app);
+        var table = await TableAsync(c, "D1");
+        var water = await ProductAsync(c, "Su", 5m);
+        var line = new
+        {
+            productId = water.GetProperty("id").GetGuid(), productName = "Su", unitPrice = 5m, quantity = 3m, taxId = Tax, taxRate = 0.20m,
+            taxInclusive = true, unitId = water.GetProperty("unitId").GetGuid(), modifiers = Array.Empty<object>(),
+        };
+        var draft = await Ok(await c.PutAsJsonAsync($"/api/v1/table-drafts/{table}", new { lines = new[] { line }, expectedVersion = (int?)null }));
+        var stale = await c.PutAsJsonAsync($"/api/v1/table-drafts/{table}", new { lines = new[] { line }, expectedVersion = draft.GetProperty("version").GetInt32() + 5 });
+        Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
+        Assert.Equal(3m, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/table-drafts/{table}")).GetProperty("lines")[0].GetProperty("quantity").GetDecimal());
+
+        var manual = await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/manual-entry", new
+        {
+            occurredAtUtc = DateTime.UtcNow.AddDays(-1), lines = new[] { Line(water, 2) },
+            payments = new[] { new { method = "Cash", amount = 10m, changeGiven = 0m, terminalRef = "" } }, fiscalReceiptNo = "F-0042", requestId = Guid.NewGuid(),
+        }));
+        var sale = await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{manual.GetProperty("saleId").GetGuid()}");
+        Assert.Equal(10m, sale.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal("F-0042", sale.GetProperty("fiscalReceiptNo").GetString());
+    }
+}
