@@ -24,8 +24,8 @@ public static class TrendyolStub
             {
                 var all = Packages.Where(kv => kv.Key.Sid == sid).Select(kv => kv.Value)
                     .Where(x => statuses.Length == 0 || statuses.Contains(S(x["packageStatus"])))
-                    .Where(x => (long)x["lastModifiedDate"]! >= (packageModificationStartDate ?? 0))
-                    .OrderBy(x => (long)x["lastModifiedDate"]!).ToList();
+                    .Where(x => (long)x["packageModificationDate"]! >= (packageModificationStartDate ?? 0))
+                    .OrderBy(x => (long)x["packageModificationDate"]!).ToList();
                 return Results.Json(new
                 {
                     page = p, size = s, totalElements = all.Count, totalPages = (all.Count + s - 1) / s,
@@ -63,7 +63,7 @@ public static class TrendyolStub
             {
                 p["id"] ??= Interlocked.Increment(ref _nextId);
                 p["packageStatus"] ??= "Created";
-                p["lastModifiedDate"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                p["packageModificationDate"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 Packages[(sid, S(p["id"])!)] = p;
                 return Results.Json(new { id = S(p["id"]) });
             }
@@ -83,7 +83,7 @@ public static class TrendyolStub
                 return Results.Json(new { errors = new[] { new { message = $"Paket {now} durumunda; {to} yapılamaz." } } }, statusCode: 409);
             change?.Invoke(p);
             p["packageStatus"] = to;
-            p["lastModifiedDate"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            p["packageModificationDate"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             return Results.Ok();
         }
     }

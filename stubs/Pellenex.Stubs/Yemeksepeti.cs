@@ -50,7 +50,7 @@ public static class YemeksepetiStub
             var id = Guid.TryParse(S(b?["commandId"]), out var cid) ? cid : Guid.NewGuid();
             Command cmd;
             if (state == move.To || (move.From.Contains(state) && Orders.TryUpdate(token, move.To, state)))
-                cmd = new(id.ToString(), "Succeeded", null, move.To);
+                cmd = new(id.ToString(), "Sent", null, move.To);
             else
                 cmd = new(id.ToString(), "Failed", $"Sipariş {state} durumunda; {kind} uygulanamaz.", state);
             Commands[id] = cmd;

@@ -1,0 +1,125 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Pellenex.Integrations.Platform.Orders;
+using Pellenex.Integrations.Trendyol.Orders;
+using Pellenex.Integrations.Yemeksepeti.Orders;
+using Xunit;
+
+namespace Pellenex.Tests.Integrations;
+
+/// <summary>Issue 7: an order placed at a stand-in is pulled into the order box by one round of the platform worker, and accept reaches the platform.</summary>
+[Collection(StubCollection.Name)]
+public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>
+{
+    [Fact]
+    public async Task Trendyol_package_is_pulled_into_an_order_and_accept_marks_it_picked()
+    {
+        var admin = await app.LoginAdminAsync();
+        await Integration.SaveTrendyolAsync(admin, "uctan-1");
+        await MappedProductAsync(admin, "trendyol", "TY-LHM");
+        var placed = await stubs.Http.PostAsJsonAsync("/test/trendyol/suppliers/uctan-1/packages", new
+        {
+            orderNumber = "TY-1001", orderCode = "K1", totalPrice = 150, payment = new { paymentType = "PAY_WITH_CARD" },
+            customer = new { firstName = "Ayşe", lastName = "Yılmaz" },
+            lines = new[] { new { productId = "TY-LHM", name = "Lahmacun", price = 75, items = new[] { new { packageItemId = "i1" }, new { packageItemId = "i2" } } } },
+        }).OkJsonAsync();
+
+        await RoundAsync<TrendyolSyncService>();
+        var order = Assert.Single((await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/trendyol/orders")).EnumerateArray());
+        Assert.Equal("TY-1001", order.GetProperty("code").GetString());
+        Assert.Equal(150m, order.GetProperty("platformTotal").GetDecimal());
+        var item = order.GetProperty("items").EnumerateArray().Single();
+        Assert.True(item.GetProperty("mapped").GetBoolean());
+        Assert.Equal(2m, item.GetProperty("quantity").GetDecimal());
+
+        var accepted = await admin.PostAsJsonAsync($"/api/v1/integrations/trendyol/orders/{order.GetProperty("id").GetGuid()}/accept", new { }).OkJsonAsync();
+        Assert.NotEqual(Guid.Empty, accepted.GetProperty("saleId").GetGuid());
+        await RoundAsync<TrendyolSyncService>();
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"/trendyol/order/meal/suppliers/uctan-1/packages/{placed.GetProperty("id").GetString()}");
+        req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("anahtar:sir")));
+        var package = await stubs.Http.SendAsync(req).OkJsonAsync();
+        Assert.Equal("Picking", package.GetProperty("packageStatus").GetString());
+    }
+
+    [Fact]
+    public async Task Yemeksepeti_relay_event_becomes_an_order_and_accept_reaches_the_relay()
+    {
+        var admin = await app.LoginAdminAsync();
+        Assert.True((await Integration.SaveAndTestYemeksepetiAsync(app, "magaza-anahtari")).Ok);
+        var productId = await ProductAsync(admin, "YS-PIDE");
+        await stubs.Http.PostAsJsonAsync("/test/yemeksepeti/events", new
+        {
+            type = "order",
+            payload = new
+            {
+                token = "ys-tok-1", code = "YS-2001", shortCode = "P1", expeditionType = "pickup",
+                customer = new { firstName = "Mehmet", lastName = "K" }, payment = new { status = "paid", type = "Online" },
+                products = new[] { new { name = "Pide", quantity = 1, paidPrice = 120, remoteCode = "YS-PIDE" } },
+            },
+        }).OkJsonAsync();
+
+        // Yemeksepeti has no routes: its order service is run as the order box would run it.
+        var order = await Integration.InScopeAsync(app, async sp =>
+        {
+            var svc = sp.GetRequiredService<YemeksepetiOrderService>();
+            Assert.True((await svc.UpsertMappingAsync("YS-PIDE", productId)).IsSuccess);
+            await sp.GetRequiredService<YemeksepetiSyncService>().RunOnceAsync();
+            var order = Assert.Single((await svc.ListAsync(null!, 50)).Value);
+            var accepted = await svc.AcceptAsync(order.Id, null);
+            Assert.True(accepted.IsSuccess, accepted.IsFailure ? accepted.Error.Message : null);
+            return order;
+        });
+        Assert.Equal("YS-2001", order.Code);
+        await RoundAsync<YemeksepetiSyncService>();
+        var relay = await stubs.Http.GetFromJsonAsync<JsonElement>("/test/yemeksepeti");
+        Assert.Equal("accepted", relay.GetProperty("orders").GetProperty("ys-tok-1").GetString());
+    }
+
+    [Fact]
+    public async Task Mikro_stock_pull_reads_the_stock_cards_into_products()
+    {
+        var admin = await app.LoginAdminAsync();
+        await ProductAsync(admin, "YERLI-1");
+        await Integration.SaveMikroAsync(admin);
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOKLAR", new[] { new { sto_kod = "MK-CAY-1", sto_isim = "Demlik Çay", sto_birim1_ad = "Adet", sto_perakende_vergi = "4" } });
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOK_SATIS_FIYAT_LISTELERI", new[] { new { sfiyat_stokkod = "MK-CAY-1", sfiyat_fiyati = 25.5m, sfiyat_deposirano = 0 } });
+
+        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await admin.PostAsync("/api/v1/integrations/mikro/pull", null)).StatusCode);
+        JsonElement run;
+        for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
+        {
+            run = (await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/mikro/runs")).EnumerateArray().FirstOrDefault();
+            if (run.ValueKind == JsonValueKind.Object && run.GetProperty("status").GetString() != "running" || DateTime.UtcNow > until) break;
+        }
+        Assert.True(run.GetProperty("addedCount").GetInt32() >= 1, run.ToString());
+        var product = await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/by-sku/MK-CAY-1");
+        Assert.Equal("Demlik Çay", product.GetProperty("name").GetString());
+        Assert.Equal(25.5m, product.GetProperty("price").GetDecimal());
+    }
+
+    /// <summary>A product, mapped to <paramref name="remoteCode"/> through the platform's mapping route.</summary>
+    private static async Task MappedProductAsync(HttpClient admin, string platform, string remoteCode) =>
+        await admin.PostAsJsonAsync($"/api/v1/integrations/{platform}/mappings", new { remoteCode, productId = await ProductAsync(admin, remoteCode) }).OkJsonAsync();
+
+    private static async Task<Guid> ProductAsync(HttpClient admin, string sku)
+    {
+        var lists = await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/price-lists");
+        if (!lists.EnumerateArray().Any(l => l.GetProperty("isDefault").GetBoolean()))
+            await admin.PostAsJsonAsync("/api/v1/catalog/price-lists", new { name = "Genel", isDefault = true }).OkJsonAsync();
+        var units = await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/units");
+        var unitId = units.EnumerateArray().First(u => string.Equals(u.GetProperty("code").GetString(), "adet", StringComparison.OrdinalIgnoreCase)).GetProperty("id").GetGuid();
+        var product = await admin.PostAsJsonAsync("/api/v1/catalog/products", new
+        {
+            name = sku, sku, unitId, taxId = Guid.Parse("00000000-0000-0000-0000-000000000203"),
+            isActive = true, price = 75m, barcodes = Array.Empty<string>(),
+        }).OkJsonAsync();
+        return product.GetProperty("id").GetGuid();
+    }
+
+    /// <summary>One round of the platform worker.</summary>
+    private Task RoundAsync<TSync>() where TSync : PlatformSyncService =>
+        Integration.InScopeAsync(app, async sp => { await sp.GetRequiredService<TSync>().RunOnceAsync(); return 0; });
+}
