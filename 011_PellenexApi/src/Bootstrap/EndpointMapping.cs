@@ -67,6 +67,7 @@ public static class EndpointMapping
         app.MapUpdateEndpoints();
         app.MapUserEndpoints();
         app.MapWaiterCandidateEndpoints();
+        app.MapYemeksepetiEndpoints();
         return app;
     }
 

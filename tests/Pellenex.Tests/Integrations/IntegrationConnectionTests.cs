@@ -53,17 +53,12 @@ internal static class Integration
         return await work(scope.ServiceProvider);
     }
 
-    /// <summary>Yemeksepeti has no route of its own: its settings service and tester are run as a route would run them.</summary>
-    public static Task<YemeksepetiConnectionResult> SaveAndTestYemeksepetiAsync(PellenexApp app, string key) =>
-        InScopeAsync(app, async sp =>
-        {
-            var saved = await sp.GetRequiredService<YemeksepetiSettingsService>()
-                .SaveAsync(new YemeksepetiSettingsDto(true, StubServer.Url + "/yemeksepeti", key));
-            Assert.True(saved.IsSuccess, saved.IsFailure ? saved.Error.Message : null);
-            var r = await sp.GetRequiredService<YemeksepetiConnectionTester>().TestAsync();
-            Assert.True(r.IsSuccess, r.IsFailure ? r.Error.Message : null);
-            return r.Value;
-        });
+    public static async Task<JsonElement> SaveAndTestYemeksepetiAsync(HttpClient admin, string key)
+    {
+        await admin.PutAsJsonAsync("/api/v1/integrations/yemeksepeti/settings",
+            new { enabled = true, relayUrl = StubServer.Url + "/yemeksepeti", relayKey = key }).OkJsonAsync();
+        return await admin.PostAsync("/api/v1/integrations/yemeksepeti/test", null).OkJsonAsync();
+    }
 
     /// <summary>Starts the trial once per app.</summary>
     public static async Task EnsureTrialAsync(PellenexApp app, string module)
@@ -112,9 +107,8 @@ public class IntegrationConnectionTests(StubbedLicensedApp app, StubServer stubs
     [Fact]
     public async Task Yemeksepeti_connection_test_passes_against_the_relay()
     {
-        await app.LoginAdminAsync();
-        var r = await Integration.SaveAndTestYemeksepetiAsync(app, "magaza-anahtari");
-        Assert.True(r.Ok, r.Message);
+        var r = await Integration.SaveAndTestYemeksepetiAsync(await app.LoginAdminAsync(), "magaza-anahtari");
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
     }
 }
 

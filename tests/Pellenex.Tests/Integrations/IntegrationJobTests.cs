@@ -48,7 +48,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
     public async Task Yemeksepeti_relay_event_becomes_an_order_and_accept_reaches_the_relay()
     {
         var admin = await app.LoginAdminAsync();
-        Assert.True((await Integration.SaveAndTestYemeksepetiAsync(app, "magaza-anahtari")).Ok);
+        Assert.True((await Integration.SaveAndTestYemeksepetiAsync(admin, "magaza-anahtari")).GetProperty("ok").GetBoolean());
         var productId = await ProductAsync(admin, "YS-PIDE");
         await stubs.Http.PostAsJsonAsync("/test/yemeksepeti/events", new
         {
