@@ -164,10 +164,14 @@ public sealed class KioskService
     /// <summary>Kiyosk'a gösterilen menü: seçili kategorilerdeki, şu an satışta olan ürünler.</summary>
     public async Task<Result<KioskMenuDto>> GetMenuAsync(CancellationToken ct = default)
     {
+        await uow.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
         var settings = await ReadSettingsAsync(ct).ConfigureAwait(false);
         var publication = await publications.GetLatestAsync(session.BranchId, ct).ConfigureAwait(false);
         if (publication is null)
+        {
+            await uow.RollbackAsync(ct).ConfigureAwait(false);
             return Result.Failure<KioskMenuDto>(Error.Conflict("Menü yayınlanmamış."));
+        }
 
         // Products closed for the branch right now are marked unavailable, as on the guest menu.
         var unavailable = (await availability.ListActiveByBranchAsync(session.BranchId, clock.UtcNow, ct).ConfigureAwait(false))

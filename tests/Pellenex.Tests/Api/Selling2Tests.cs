@@ -1,0 +1,135 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+using static Pellenex.Tests.Api.CatalogTests;
+using static Pellenex.Tests.Api.SellingRetailTests;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 11, 27, 35, 44, 45: restaurant setup, kitchen routing, voids and comps, couriers, kiosk. Their modules
+/// (Core, Kitchen, Sales, RetailPos, Pos, Kiosk) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
+public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
+{
+    private static async Task<JsonElement> ProductAsync(HttpClient c, string name, decimal price)
+    {
+        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        await CreateProductAsync(c, name, price, barcode);
+        return await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+    }
+
+    private static async Task<JsonElement> OpenTableAsync(HttpClient c, string code, params object[] lines)
+    {
+        var table = (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code, name = "Masa " + code, section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+        return await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = lines, requestId = Guid.NewGuid() }));
+    }
+
+    private static async Task<JsonElement> ItemsAsync(HttpClient c, Guid saleId) => await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items"));
+
+    [Fact]
+    public async Task Job11_readiness_then_template_preview_and_apply()
+    {
+        var c = await app.LoginAdminAsync();
+        var ready = await Ok(await c.GetAsync("/api/v1/setup/restaurant-readiness"));
+        Assert.NotEmpty(ready.GetProperty("checks").EnumerateArray());
+        var groupsBefore = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/management/modifier-groups")).GetArrayLength();
+        var dry = await Ok(await c.PostAsJsonAsync("/api/v1/setup/apply-template", new { template = "Cafe", dryRun = true }));
+        Assert.EndsWith("öğe eklenecek.", dry.GetProperty("message").GetString());
+        Assert.Equal(groupsBefore, (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/management/modifier-groups")).GetArrayLength());
+        var applied = await Ok(await c.PostAsJsonAsync("/api/v1/setup/apply-template", new { template = "Cafe", dryRun = false }));
+        Assert.EndsWith("öğe eklendi.", applied.GetProperty("message").GetString());
+        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/management/modifier-groups")).GetArrayLength() > groupsBefore);
+        var bad = await c.PostAsJsonAsync("/api/v1/setup/apply-template", new { template = "Bar", dryRun = true });
+        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+    }
+
+    [Fact]
+    public async Task Job27_product_routed_to_a_station_gets_its_ticket_there()
+    {
+        var c = await OpenTillAsync(app);
+        var station = await Ok(await c.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "IZGARA", name = "Izgara" }));
+        var stationId = station.GetProperty("id").GetGuid();
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/kitchen/stations")).EnumerateArray(), s => s.GetProperty("id").GetGuid() == stationId);
+        var kofte = await ProductAsync(c, "Köfte", 180m);
+        var id = kofte.GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/kitchen/management/routing-rules/product/{id}", new { stationId }));
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/kitchen/management/routing-rules")).EnumerateArray(),
+            r => r.GetProperty("productId").GetGuid() == id && r.GetProperty("stationId").GetGuid() == stationId);
+        var add = await OpenTableAsync(c, "K1", Line(kofte, 1));
+        Assert.Equal("IZGARA", Assert.Single(add.GetProperty("kitchenTickets").EnumerateArray()).GetProperty("station").GetString());
+    }
+
+    [Fact]
+    public async Task Job35_item_void_comp_and_sale_void_need_a_reason()
+    {
+        var c = await OpenTillAsync(app);
+        var reasons = await Ok(await c.GetAsync("/api/v1/adjustment-reasons?kind=Void"));
+        Assert.Contains(reasons.EnumerateArray(), r => r.GetProperty("code").GetString() == "OTHER");
+        var (kebab, tea) = (await ProductAsync(c, "Adana", 200m), await ProductAsync(c, "Çay", 10m));
+        var saleId = (await OpenTableAsync(c, "V1", Line(kebab, 2), Line(tea, 1))).GetProperty("saleId").GetGuid();
+        var items = (await ItemsAsync(c, saleId)).EnumerateArray().ToList();
+        var kebabItem = items.Single(i => i.GetProperty("productNameSnapshot").GetString() == "Adana").GetProperty("id").GetGuid();
+        var teaItem = items.Single(i => i.GetProperty("productNameSnapshot").GetString() == "Çay").GetProperty("id").GetGuid();
+
+        var noNote = await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{kebabItem}/void", new { quantity = 1m, reasonCode = "OTHER", stockDisposition = "Restock" });
+        Assert.Equal(HttpStatusCode.BadRequest, noNote.StatusCode);
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{kebabItem}/void",
+            new { quantity = 1m, reasonCode = "OTHER", reasonText = "Yanlış sipariş", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{teaItem}/complimentary",
+            new { reasonCode = "OTHER", reasonText = "Müdavim", requestId = Guid.NewGuid() }));
+        Assert.Equal(200m, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/restoran/{saleId}/snapshot")).GetProperty("grandTotal").GetDecimal());
+        var adjustments = await Ok(await c.GetAsync($"/api/v1/sales/restoran/{saleId}/adjustments"));
+        Assert.Equal(2, adjustments.GetArrayLength());
+        Assert.Contains(adjustments.EnumerateArray(), a => a.GetProperty("reasonText").GetString() == "Yanlış sipariş");
+
+        var voided = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Müşteri gitti", requestId = Guid.NewGuid() }));
+        Assert.NotEqual("Open", voided.GetProperty("saleStatus").GetString());
+        Assert.Equal(voided.GetProperty("saleStatus").GetString(), (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Job44_delivery_order_goes_out_with_a_courier_who_settles_the_cash()
+    {
+        var c = await OpenTillAsync(app);
+        var courier = (await Ok(await c.PostAsJsonAsync("/api/v1/couriers", new { name = "Mehmet", phone = "05320000000" }))).GetProperty("id").GetGuid();
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/couriers")).EnumerateArray(), x => x.GetProperty("id").GetGuid() == courier);
+        var customer = (await Ok(await c.PostAsJsonAsync("/api/v1/customers", new { name = "Zeynep", phone = "05321112233" }))).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/addresses", new { label = "Ev", address = "Atatürk Cad. No 5", isDefault = true }));
+        var address = Assert.Single((await c.GetFromJsonAsync<JsonElement>($"/api/v1/customers/{customer}/addresses")).EnumerateArray());
+        Assert.Equal("Atatürk Cad. No 5", address.GetProperty("address").GetString());
+
+        var pide = await ProductAsync(c, "Pide", 90m);
+        var saleId = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/orders", new
+        {
+            requestId = Guid.NewGuid(), serviceType = "Delivery", paymentTiming = "OnHandover", lines = new[] { Line(pide, 1) },
+            customerName = "Zeynep", customerPhone = "05321112233", deliveryAddress = "Atatürk Cad. No 5",
+        }))).GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{saleId}/courier", new { courierId = courier }));
+        foreach (var status in new[] { "Ready", "OutForDelivery" })
+            await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{saleId}/status", new { requestId = Guid.NewGuid(), status }));
+        var summary = await Ok(await c.GetAsync("/api/v1/sales/orders/courier-summary"));
+        var row = summary.GetProperty("couriers").EnumerateArray().Single(x => x.GetProperty("courierId").GetGuid() == courier);
+        Assert.Equal(90m, row.GetProperty("toCollectTotal").GetDecimal());
+        var settle = await Ok(await c.PostAsJsonAsync("/api/v1/sales/orders/courier-settle", new { courierId = courier, saleIds = new[] { saleId }, method = "Cash" }));
+        Assert.Equal(1, settle.GetProperty("successCount").GetInt32());
+        Assert.Equal("Paid", (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Job45_kiosk_shows_the_menu_and_takes_an_order()
+    {
+        var c = await OpenTillAsync(app);
+        var waffle = await ProductAsync(c, "Waffle", 110m);
+        await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
+        Assert.True((await Ok(await c.GetAsync("/api/v1/kiosk/settings"))).GetProperty("enabled").GetBoolean());
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "Kiosk" }));
+        var menu = await Ok(await c.GetAsync("/api/v1/kiosk/menu"));
+        Assert.Contains("Waffle", menu.ToString());
+        var order = await Ok(await c.PostAsJsonAsync("/api/v1/kiosk/orders", new
+        {
+            requestId = Guid.NewGuid(), lines = new[] { new { productId = waffle.GetProperty("id").GetGuid(), quantity = 2 } },
+        }));
+        Assert.Equal(220m, order.GetProperty("grandTotal").GetDecimal());
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/sales/orders/open")).EnumerateArray(), o => o.GetProperty("saleId").GetGuid() == order.GetProperty("saleId").GetGuid());
+    }
+}
