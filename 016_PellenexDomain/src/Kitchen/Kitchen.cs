@@ -5,11 +5,7 @@ namespace Pellenex.Domain.Kitchen;
 /// <summary>Kitchen line status, stored as its member name; callers use several synonyms (Iptal/Cancelled/Voided, Served/Delivered).</summary>
 public enum KitchenItemStatus
 {
-    Open,
-    Issued,
-    Queued,
     Pending,
-    Received,
     Preparing,
     Ready,
     PickedUp,

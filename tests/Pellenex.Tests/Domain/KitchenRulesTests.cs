@@ -20,8 +20,8 @@ public class KitchenRulesTests
     {
         // AdvanceKitchenTicketService moves the lines ranked below the target.
         var target = KitchenStatusRules.Rank(S.Ready);
-        var moved = new[] { S.Issued, S.Pending, S.Preparing, S.Ready, S.PickedUp, S.Delivered }
+        var moved = new[] { S.Pending, S.Preparing, S.Ready, S.PickedUp, S.Delivered }
             .Where(s => KitchenStatusRules.Rank(s) < target);
-        Assert.Equal([S.Issued, S.Pending, S.Preparing], moved);
+        Assert.Equal([S.Pending, S.Preparing], moved);
     }
 }

@@ -194,7 +194,7 @@ public sealed class KitchenTicketIssuer
                     Quantity = item.Quantity,
                     Note = item.Note,
                     ModifiersText = modifiersByItem.TryGetValue(item.Id, out var mods) ? ModifierResolver.KitchenText(mods) : null,
-                    Status = KitchenItemStatus.Open,
+                    Status = KitchenItemStatus.Pending,
                     LineNumber = line++,
                     SeatNo = item.SeatNo
                 };

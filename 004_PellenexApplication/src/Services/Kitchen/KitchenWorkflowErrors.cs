@@ -43,7 +43,7 @@ public static class KitchenWorkflowErrors
                 "Bu kalem zaten hazır; geri alınamaz.",
             KitchenItemStatus.Preparing when attempted == KitchenItemStatus.Preparing =>
                 "Bu kalem zaten hazırlanıyor.",
-            KitchenItemStatus.Issued or KitchenItemStatus.Preparing
+            KitchenItemStatus.Pending or KitchenItemStatus.Preparing
                 when attempted is KitchenItemStatus.Delivered or KitchenItemStatus.PickedUp =>
                 "Kalem henüz hazır değil (güncel durum: " + KitchenStatusRules.DisplayName(current) + ").",
             _ => "Kalem durumu değişti (güncel durum: " + KitchenStatusRules.DisplayName(current) + ").",

@@ -10,20 +10,20 @@ namespace Pellenex.Application.Services.Kitchen;
 
 /// <summary>
 /// Mutfak kalem durum geçişi.
-/// Yalnız yasal geçişler: <c>Received→Preparing</c>, <c>{Received,Preparing}→Ready</c>.
+/// Yalnız yasal geçişler: <c>Pending→Preparing</c>, <c>{Pending,Preparing}→Ready</c>.
 /// <c>Teslim</c> bu servisin işi değildir.
 /// </summary>
 public sealed class UpdateKitchenItemStatusService
 {
     /// <summary>
-    /// Preparing is reachable only from Received, so a Ready item cannot return to Preparing
+    /// Preparing is reachable only from Pending, so a Ready item cannot return to Preparing
     /// through this service.
     /// </summary>
-    private static readonly KitchenItemStatus[] FromForPreparing = [KitchenItemStatus.Received];
+    private static readonly KitchenItemStatus[] FromForPreparing = [KitchenItemStatus.Pending];
     /// <summary>
-    /// Ready may skip Preparing and come straight from Received.
+    /// Ready may skip Preparing and come straight from Pending.
     /// </summary>
-    private static readonly KitchenItemStatus[] FromForReady = [KitchenItemStatus.Received, KitchenItemStatus.Preparing];
+    private static readonly KitchenItemStatus[] FromForReady = [KitchenItemStatus.Pending, KitchenItemStatus.Preparing];
 
     private readonly KitchenItemTransitionRunner _runner;
     private readonly IPosSession? _session;
@@ -47,7 +47,7 @@ public sealed class UpdateKitchenItemStatusService
     /// </summary>
     public async Task<Result<Unit>> ExecuteAsync(Guid itemId, KitchenItemStatus newStatus, CancellationToken ct = default)
     {
-        // Any target other than Preparing or Ready maps to null, including Received and Cancelled.
+        // Any target other than Preparing or Ready maps to null, including Pending and Cancelled.
         KitchenItemStatus[]? from = newStatus switch
         {
             KitchenItemStatus.Preparing => FromForPreparing,

@@ -163,7 +163,7 @@ public sealed class VoidSaleItemService
 
             // Kayıt atlama, VoidSaleService'teki kuralla aynı: yalnız kuyrukta bekleyen, tutulmayan satır.
             var skipBeforePrep = !kitchenDisabled && (discardWithoutVoidRecord || (settings?.SkipBeforePrepVoidRecords ?? false));
-            if (_adjustments is not null && (!skipBeforePrep || held || kitchenLine?.Status != KitchenItemStatus.Queued))
+            if (_adjustments is not null && (!skipBeforePrep || held || kitchenLine?.Status != KitchenItemStatus.Pending))
                 await _adjustments.InsertAsync(new SaleItemAdjustment
                 {
                     BranchId = sale.BranchId, SaleId = saleId, SaleItemId = saleItemId, KitchenTicketItemId = kitchenLine?.Id,

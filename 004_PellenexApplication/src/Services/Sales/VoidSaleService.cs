@@ -334,7 +334,7 @@ public sealed class VoidSaleService
                 // line is always recorded.
                 if (_adjustments is not null && !SystemProducts.IsSystem(item.ProductId)
                     && (!skipBeforePrep || heldLine
-                        || kitchenLine?.Status != KitchenItemStatus.Queued))
+                        || kitchenLine?.Status != KitchenItemStatus.Pending))
                 {
                     var requestIdToStore = requestIdPending ? requestId : null;
                     requestIdPending = false;

@@ -1,0 +1,125 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 2, 4, 5, 6 and 8: step-up, own PIN, staff users, device pairing and login, POS terminal claim.</summary>
+public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    private HttpClient WithToken(string token)
+    {
+        var c = app.CreateClient();
+        c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return c;
+    }
+
+    private static async Task<JsonElement> OkJson(HttpResponseMessage r)
+    {
+        var text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    private async Task<JsonElement> PinLoginAsync(Guid userId, string pin, string? deviceId = null) =>
+        await OkJson(await app.CreateClient().PostAsJsonAsync($"/api/v1/auth/users/{userId}/pin-verify", new { pin, deviceId = deviceId ?? "" }));
+
+    private static async Task<Guid> CreateUserAsync(HttpClient admin, string username, string role, string pin) =>
+        (await OkJson(await admin.PostAsJsonAsync("/api/v1/users/management",
+            new { fullName = username + " Kullanıcı", username, role, pin, canEnterStock = false }))).GetProperty("id").GetGuid();
+
+    [Fact]
+    public async Task Step_up_and_own_pin_change_issue_fresh_tokens_and_the_new_pin_logs_in()
+    {
+        var admin = await app.LoginAdminAsync();
+        var stepUp = await OkJson(await admin.PostAsJsonAsync("/api/v1/auth/step-up", new { pin = PellenexApp.AdminPin }));
+        Assert.False(string.IsNullOrEmpty(stepUp.GetProperty("token").GetString()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/v1/auth/step-up", new { pin = "9999" })).StatusCode);
+
+        var userId = await CreateUserAsync(admin, "pinuser", "Cashier", "2468");
+        var cashier = WithToken((await PinLoginAsync(userId, "2468")).GetProperty("token").GetString()!);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await cashier.PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "1111", newPin = "8642" })).StatusCode);
+        var changed = await OkJson(await cashier.PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "2468", newPin = "8642" }));
+        Assert.False(string.IsNullOrEmpty(changed.GetProperty("token").GetString()));
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await app.CreateClient().PostAsJsonAsync($"/api/v1/auth/users/{userId}/pin-verify", new { pin = "2468" })).StatusCode);
+        Assert.Equal("Cashier", (await PinLoginAsync(userId, "8642")).GetProperty("user").GetProperty("role").GetString());
+    }
+
+    [Fact]
+    public async Task Manager_creates_edits_resets_and_deactivates_a_staff_user()
+    {
+        var admin = await app.LoginAdminAsync();
+        var id = await CreateUserAsync(admin, "garson1", "Waiter", "1357");
+        var waiter = WithToken((await PinLoginAsync(id, "1357")).GetProperty("token").GetString()!);
+        Assert.Equal(HttpStatusCode.Forbidden, (await waiter.GetAsync("/api/v1/users/management")).StatusCode);
+
+        await OkJson(await admin.PutAsJsonAsync($"/api/v1/users/management/{id}",
+            new { fullName = "Garson Bir", username = "garson1", role = "Cashier", isActive = true }));
+        await OkJson(await admin.PostAsJsonAsync($"/api/v1/users/management/{id}/reset-pin", new { pin = "9753" }));
+        Assert.Equal("Cashier", (await PinLoginAsync(id, "9753")).GetProperty("user").GetProperty("role").GetString());
+
+        await OkJson(await admin.PutAsJsonAsync($"/api/v1/users/management/{id}",
+            new { fullName = "Garson Bir", username = "garson1", role = "Cashier", isActive = false }));
+        var list = await OkJson(await admin.GetAsync("/api/v1/users/management"));
+        var row = list.EnumerateArray().Single(u => u.GetProperty("id").GetGuid() == id);
+        Assert.False(row.GetProperty("isActive").GetBoolean());
+        Assert.Equal("Garson Bir", row.GetProperty("fullName").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await waiter.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        Assert.False((await app.CreateClient().PostAsJsonAsync($"/api/v1/auth/users/{id}/pin-verify", new { pin = "9753" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Device_pairs_by_code_gets_a_token_and_staff_log_in_on_it()
+    {
+        var admin = await app.LoginAdminAsync();
+        var managerId = await CreateUserAsync(admin, "mudur1", "Manager", "3579");
+        var qr = await OkJson(await admin.PostAsJsonAsync("/api/v1/devices/pairing-codes", new { kind = "Tablet", deviceName = "Salon Tablet" }));
+        var code = qr.GetProperty("code").GetString();
+        var anon = app.CreateClient();
+        var paired = await OkJson(await anon.PostAsJsonAsync("/api/v1/devices/pair",
+            new { code, deviceName = "Salon Tablet", platform = "android", appVersion = "1.0.0" }));
+        Assert.False(
+            (await anon.PostAsJsonAsync("/api/v1/devices/pair", new { code, deviceName = "X", platform = "android", appVersion = "1" })).IsSuccessStatusCode);
+        var deviceId = paired.GetProperty("deviceId").GetGuid();
+        var tokenBody = await OkJson(await anon.PostAsJsonAsync("/api/v1/devices/token",
+            new { deviceId, deviceSecret = paired.GetProperty("deviceSecret").GetString() }));
+        Assert.Equal(HttpStatusCode.Unauthorized,
+            (await anon.PostAsJsonAsync("/api/v1/devices/token", new { deviceId, deviceSecret = "yanlis" })).StatusCode);
+
+        var device = WithToken(tokenBody.GetProperty("deviceToken").GetString()!);
+        Assert.Equal(HttpStatusCode.Forbidden, (await device.GetAsync("/api/v1/users/management")).StatusCode);
+        var users = await OkJson(await device.GetAsync("/api/v1/devices/me/users"));
+        Assert.Contains(users.EnumerateArray(), u => u.GetProperty("id").GetGuid() == managerId);
+        var login = await OkJson(await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = managerId, pin = "3579" }));
+        Assert.Equal("Manager", login.GetProperty("user").GetProperty("role").GetString());
+        var listed = await OkJson(await admin.GetAsync("/api/v1/devices"));
+        Assert.Contains(listed.EnumerateArray(), d => d.GetProperty("id").GetGuid() == deviceId);
+    }
+
+    [Fact]
+    public async Task A_manager_claims_and_renames_another_device_s_terminal()
+    {
+        var users = await app.CreateClient().GetFromJsonAsync<JsonElement>("/api/v1/auth/users");
+        var adminId = users.EnumerateArray().Single(u => u.GetProperty("role").GetString() == "Admin").GetProperty("id").GetGuid();
+        var first = WithToken((await PinLoginAsync(adminId, PellenexApp.AdminPin, "pos-device-A1")).GetProperty("token").GetString()!);
+        var current = await OkJson(await first.GetAsync("/api/v1/pos/terminals/current"));
+        var terminalId = current.GetProperty("terminalId").GetGuid();
+        await OkJson(await first.PutAsJsonAsync($"/api/v1/pos/terminals/{terminalId}/name", new { name = "Bar Kasası" }));
+
+        var second = WithToken((await PinLoginAsync(adminId, PellenexApp.AdminPin, "pos-device-B2")).GetProperty("token").GetString()!);
+        var claimable = await OkJson(await second.GetAsync("/api/v1/pos/terminals/claimable?deviceId=pos-device-B2"));
+        Assert.Contains(claimable.EnumerateArray(), t => t.GetProperty("id").GetGuid() == terminalId);
+        var claimed = await OkJson(await second.PostAsJsonAsync($"/api/v1/pos/terminals/{terminalId}/claim",
+            new { deviceId = "pos-device-B2", deviceName = "Arka Kasa" }));
+        Assert.Equal(terminalId, claimed.GetProperty("terminalId").GetGuid());
+
+        var again = WithToken((await PinLoginAsync(adminId, PellenexApp.AdminPin, "pos-device-B2")).GetProperty("token").GetString()!);
+        var now = await OkJson(await again.GetAsync("/api/v1/pos/terminals/current"));
+        Assert.Equal(terminalId, now.GetProperty("terminalId").GetGuid());
+        Assert.Equal("Bar Kasası", now.GetProperty("name").GetString());
+    }
+}

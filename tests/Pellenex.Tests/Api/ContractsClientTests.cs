@@ -1,0 +1,26 @@
+using System.Net.Http.Headers;
+using Pellenex.Api.Contracts;
+using Pellenex.Api.Contracts.Dto;
+using Pellenex.Domain.Common;
+using Refit;
+using Xunit;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Issue 8: the typed client IPellenexApi reaches the running API on an anonymous and an authenticated route.</summary>
+public class ContractsClientTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    [Fact]
+    public async Task Typed_client_lists_users_logs_in_and_reads_user_management()
+    {
+        var http = app.CreateClient();
+        var api = RestService.For<IPellenexApi>(http);
+        var admin = (await api.AuthUsersAsync()).Single(u => u.Role == UserRole.Admin);
+        var login = await api.PinVerifyAsync(admin.Id, new PinLoginRequest(PellenexApp.AdminPin));
+        Assert.Equal(UserRole.Admin, login.User.Role);
+
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
+        var users = await api.UsersManagementAsync();
+        Assert.Contains(users, u => u.Id == admin.Id && u.Username == "admin" && u.HasPin);
+    }
+}

@@ -1,0 +1,42 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>
+/// Jobs 50 and 51 (Kitchen module, which no trial grants): the board shows a new ticket, the kitchen prepares and
+/// readies its lines, service delivers a ready line.
+/// </summary>
+public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
+{
+    [Fact]
+    public async Task A_sent_order_reaches_the_board_is_readied_and_delivered()
+    {
+        var admin = await app.LoginAsync("till-kds-01");
+        var (productId, unitId) = await admin.CreateProductAsync("Adana", 200m);
+        var table = await (await admin.PostAsJsonAsync("/api/v1/tables/management", new { code = "KDS1", name = "Masa KDS1", section = "Salon", capacity = 2 })).OkJson();
+        await (await admin.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
+        {
+            tableId = table.GetProperty("id").GetGuid(),
+            newLines = new[]
+            {
+                new { productId, unitId, taxId = OperationsApi.TaxId, productName = "Adana", unitPrice = 200m, quantity = 1m },
+                new { productId, unitId, taxId = OperationsApi.TaxId, productName = "Adana", unitPrice = 200m, quantity = 2m },
+            },
+        })).OkJson();
+
+        var board = await (await admin.GetAsync("/api/v1/kitchen/open-tickets?includeItems=true")).OkJson();
+        var ticket = board.GetProperty("tickets").EnumerateArray().Single();
+        var items = ticket.GetProperty("items").EnumerateArray().ToList();
+        Assert.All(items, i => Assert.Equal("Pending", i.GetProperty("status").GetString()));
+        var ticketId = ticket.GetProperty("id").GetGuid();
+        var itemId = items[0].GetProperty("id").GetGuid();
+
+        Assert.True((await admin.PatchAsJsonAsync($"/api/v1/kitchen/items/{itemId}/status", new { newStatus = "Ready" })).IsSuccessStatusCode);
+        var preparing = await (await admin.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticketId}/advance", new { newStatus = "Preparing" })).OkJson();
+        Assert.Equal("Open", preparing.GetProperty("status").GetString());
+        var delivered = await (await admin.PostAsync($"/api/v1/kitchen/items/{itemId}/deliver", null)).OkJson();
+        Assert.Equal("Delivered", delivered.GetProperty("status").GetString());
+    }
+}

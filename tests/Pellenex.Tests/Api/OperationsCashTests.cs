@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 52, 53, 59, 60 and 61 on the Bakkal trial: a shift with a sale and cash movements, reports, a stock count.</summary>
+public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    private static Task<HttpResponseMessage> CheckoutAsync(HttpClient c, (Guid Id, Guid UnitId) p, string name, decimal price, decimal qty) =>
+        c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { new { productId = p.Id, unitId = p.UnitId, taxId = OperationsApi.TaxId, productName = name, unitPrice = price, quantity = qty } },
+            payments = new[] { new { method = "Cash", amount = price * qty, changeGiven = 0m, terminalRef = "" } },
+        });
+
+    [Fact]
+    public async Task Shift_opens_sells_records_cash_movements_and_closes_with_a_summary_and_a_z_report()
+    {
+        await app.EnsureTrialAsync("Bakkal");
+        var admin = await app.LoginAsync("till-cash-0001");
+        var product = await admin.CreateProductAsync("Ekmek", 10m, 100m);
+        var session = await (await admin.PostAsJsonAsync("/api/v1/cash-sessions/open", new { terminalCode = "", openingCash = 100m, note = (string?)null })).OkJson();
+        var sessionId = session.GetProperty("sessionId").GetGuid();
+
+        await (await CheckoutAsync(admin, product, "Ekmek", 10m, 3m)).OkJson();
+        await (await admin.PostAsJsonAsync("/api/v1/cash-sessions/current/movements", new { direction = "Out", category = "Expense", amount = 5m, note = "Çay" })).OkJson();
+        var bad = await admin.PostAsJsonAsync("/api/v1/cash-sessions/current/movements", new { direction = "In", category = "Expense", amount = 5m, note = "x" });
+        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+        await (await admin.PostAsJsonAsync("/api/v1/cash-drawer/open", new { reason = "Manual", note = "Bozuk para" })).OkJson();
+        var movements = await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/movements")).OkJson();
+        Assert.Equal(5m, movements.EnumerateArray().Single().GetProperty("amount").GetDecimal());
+
+        var current = await (await admin.GetAsync("/api/v1/cash-sessions/current")).OkJson();
+        Assert.Equal(125m, current.GetProperty("expectedCash").GetDecimal());
+        await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/close-check")).OkJson();
+        var closed = await (await admin.PostAsJsonAsync($"/api/v1/cash-sessions/{sessionId}/close", new { closingCashCounted = 120m, note = "Akşam" })).OkJson();
+        Assert.Equal(-5m, closed.GetProperty("variance").GetDecimal());
+        var summary = await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/summary")).OkJson();
+        Assert.Equal(1, summary.GetProperty("salesCount").GetInt32());
+        Assert.Equal(30m, summary.GetProperty("cashAmount").GetDecimal());
+        Assert.Equal(5m, summary.GetProperty("cashOutAmount").GetDecimal());
+
+        var z = await (await admin.GetAsync($"/api/v1/reports/end-of-day?date={OperationsApi.Today}")).OkJson();
+        Assert.Equal(30m, z.GetProperty("summary").GetProperty("cash").GetDecimal());
+        Assert.Equal(1, z.GetProperty("summary").GetProperty("receiptCount").GetInt32());
+        var escpos = await (await admin.GetAsync($"/api/v1/reports/end-of-day/escpos?date={OperationsApi.Today}&width=48")).OkJson();
+        Assert.NotEmpty(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!));
+        var sales = await (await admin.GetAsync($"/api/v1/reports/sales?from={OperationsApi.Today}&to={OperationsApi.Today}&cashSessionId={sessionId}")).OkJson();
+        Assert.Equal(30m, sales.GetProperty("totalRevenue").GetDecimal());
+        var csv = await admin.GetAsync($"/api/v1/reports/sales/csv?from={OperationsApi.Today}&to={OperationsApi.Today}");
+        Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+    }
+
+    [Fact]
+    public async Task Stock_count_adjusts_stock_to_the_counted_quantity()
+    {
+        await app.EnsureTrialAsync("Bakkal");
+        var admin = await app.LoginAsync("till-stock-0001");
+        var product = await admin.CreateProductAsync("Süt", 20m, 10m);
+        var count = await (await admin.PostAsJsonAsync("/api/v1/stock-counts", new { name = "Ay sonu", note = (string?)null })).OkJson();
+        var id = count.GetProperty("id").GetGuid();
+        await (await admin.PutAsJsonAsync($"/api/v1/stock-counts/{id}/items", new { productId = product.Id, countedQty = 7m })).OkJson();
+        var detail = await (await admin.GetAsync($"/api/v1/stock-counts/{id}")).OkJson();
+        var item = detail.GetProperty("items").EnumerateArray().Single();
+        Assert.Equal(10m, item.GetProperty("expectedQty").GetDecimal());
+        var done = await (await admin.PostAsJsonAsync($"/api/v1/stock-counts/{id}/complete", new { })).OkJson();
+        Assert.Equal(1, done.GetProperty("adjustedCount").GetInt32());
+        Assert.Equal(3m, Math.Abs(done.GetProperty("totalNegative").GetDecimal()));
+
+        var again = await (await admin.PostAsJsonAsync("/api/v1/stock-counts", new { name = "Kontrol", note = (string?)null })).OkJson();
+        var againId = again.GetProperty("id").GetGuid();
+        await (await admin.PutAsJsonAsync($"/api/v1/stock-counts/{againId}/items", new { productId = product.Id, countedQty = 7m })).OkJson();
+        var check = await (await admin.GetAsync($"/api/v1/stock-counts/{againId}")).OkJson();
+        Assert.Equal(7m, check.GetProperty("items")[0].GetProperty("expectedQty").GetDecimal());
+        await (await admin.PostAsJsonAsync($"/api/v1/stock-counts/{againId}/cancel", new { })).OkJson();
+    }
+}
