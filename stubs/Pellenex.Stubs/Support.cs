@@ -18,7 +18,7 @@ public static class SupportStub
     public static void MapSupport(this WebApplication app)
     {
         var g = app.MapGroup("/api/destek").AddEndpointFilter(Bearer);
-        g.MapGet("", () => new { tickets = Tickets.Values.OrderBy(t => t.Id), devices = Devices.Values });
+        g.MapGet("/ozet", () => new { tickets = Tickets.Values.OrderBy(t => t.Id), devices = Devices.Values });
         g.MapPost("/talep", (JsonObject b) =>
         {
             var now = DateTime.UtcNow.ToString("O");

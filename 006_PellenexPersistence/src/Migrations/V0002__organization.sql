@@ -167,7 +167,7 @@ CREATE TABLE terminals (
     name text,
     machine_id text,
     is_active boolean,
-    fiscal_mode text,
+    fiscal_mode text DEFAULT 'Off',
     created_at_utc timestamp,
     created_by uuid,
     updated_at_utc timestamp,

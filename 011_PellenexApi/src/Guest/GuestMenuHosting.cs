@@ -66,6 +66,7 @@ public static class GuestMenuHosting
                     o.Enabled = false;
                 }
             });
+        services.AddOptions<Pellenex.Application.Services.Catalog.GuestOrderingOptions>().Bind(configuration.GetSection(Pellenex.Application.Services.Catalog.GuestOrderingOptions.SectionName));
         services.AddSingleton<IGuestMenuSettingsStore, GuestMenuSettingsStore>();
         services.AddSingleton<IGuestMenuFirewall, NetshGuestMenuFirewall>();
         services.AddSingleton<QrMenuToggleLock>();

@@ -1,0 +1,149 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using static Pellenex.Tests.Api.CatalogTests;
+using static Pellenex.Tests.Api.SellingRetailTests;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>The program with the guest menu and guest ordering on. TestServer has no second listener, so requests
+/// under /guest arrive as if on the guest port.</summary>
+public class GuestMenuApp : LicensedApp
+{
+    private const int GuestPort = 5070;
+    private readonly string _settings = Path.Combine(Path.GetTempPath(), "pellenex-guest-" + Guid.NewGuid().ToString("N") + ".json");
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("GuestMenu:Enabled", "true");
+        builder.UseSetting("GuestMenu:ListenUrl", $"http://127.0.0.1:{GuestPort}");
+        builder.UseSetting("GuestMenu:SettingsFile", _settings);
+        builder.UseSetting("GuestOrdering:Enabled", "true");
+        builder.ConfigureServices(s => s.AddSingleton<IStartupFilter>(new GuestPortFilter()));
+    }
+
+    private sealed class GuestPortFilter : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((ctx, n) => { if (ctx.Request.Path.StartsWithSegments("/guest")) ctx.Connection.LocalPort = GuestPort; return n(); });
+            next(app);
+        };
+    }
+}
+
+/// <summary>Jobs 46, 47, 49, 56: QR guest menu and ordering, walk-in waitlist, campaigns. Their modules (QrMenu, QrOrders,
+/// TableManagement, Restoran sales) come with no single trial, so the class runs with every module granted.</summary>
+public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
+{
+    private static async Task<Guid> TableAsync(HttpClient c, string code) =>
+        (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code, name = "Masa " + code, section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+
+    private static async Task<JsonElement> ProductAsync(HttpClient c, string name, decimal price)
+    {
+        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        await CreateProductAsync(c, name, price, barcode);
+        return await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+    }
+
+    [Fact]
+    public async Task Job46_enabled_menu_token_lets_an_anonymous_guest_browse()
+    {
+        var c = await app.LoginAdminAsync();
+        await ProductAsync(c, "Mercimek Çorbası", 90m);
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR" }));
+        var status = await Ok(await c.GetAsync("/api/v1/qr-menu/status"));
+        Assert.True(status.GetProperty("enabled").GetBoolean());
+        var toggled = await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/enabled", new { enabled = true }));
+        Assert.False(toggled.GetProperty("restartRequired").GetBoolean());
+        var table = await TableAsync(c, "Q1");
+        var token = await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa Q1", tableId = table }));
+        var t = token.GetProperty("token").GetString()!;
+        Assert.Contains("/guest/menu?t=", token.GetProperty("guestUrl").GetString());
+        Assert.Contains((await Ok(await c.GetAsync("/api/v1/qr-menu/tokens"))).EnumerateArray(), x => x.GetProperty("label").GetString() == "Masa Q1");
+
+        var guest = app.CreateClient();
+        var menu = await Ok(await guest.GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}"));
+        Assert.Contains("Mercimek Çorbası", menu.ToString());
+        var html = await guest.GetAsync($"/guest/menu?t={Uri.EscapeDataString(t)}");
+        Assert.Equal(HttpStatusCode.OK, html.StatusCode);
+        Assert.Contains("Mercimek Çorbası", await html.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/qr-menu/tokens/{token.GetProperty("id").GetGuid()}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Job47_guest_orders_and_calls_staff_accept_one_and_reject_another()
+    {
+        var c = await OpenTillAsync(app);
+        var soup = await ProductAsync(c, "Ezogelin", 80m);
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR sipariş" }));
+        var table = await TableAsync(c, "Q2");
+        var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa Q2", tableId = table }))).GetProperty("token").GetString();
+        var guest = app.CreateClient();
+        var closed = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
+        Assert.Equal("TableNotOpen", closed.GetProperty("status").GetString());
+
+        await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 2 }));
+        var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
+        Assert.Equal("Opened", session.GetProperty("status").GetString());
+        guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
+        var productId = soup.GetProperty("id").GetGuid();
+        await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, quantity = 2 } } }));
+        await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, quantity = 1 } } }));
+        var call = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/calls", new { kind = "Call" }));
+        Assert.False(string.IsNullOrEmpty(call.GetProperty("outcome").GetString()));
+
+        var pending = (await Ok(await c.GetAsync("/api/v1/qr-orders"))).EnumerateArray().ToList();
+        Assert.Equal(2, pending.Count);
+        var accepted = await Ok(await c.PostAsJsonAsync($"/api/v1/qr-orders/{pending[0].GetProperty("id").GetGuid()}/accept", new { requestId = Guid.NewGuid(), hold = false }));
+        var saleId = accepted.GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/qr-orders/{pending[1].GetProperty("id").GetGuid()}/reject", new { requestId = Guid.NewGuid(), reason = "Tükendi" }));
+        var items = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items"));
+        Assert.Equal("Ezogelin", Assert.Single(items.EnumerateArray()).GetProperty("productNameSnapshot").GetString());
+        Assert.Equal(2m, items[0].GetProperty("quantity").GetDecimal());
+        var status = await Ok(await guest.GetAsync("/guest/v1/order/status"));
+        Assert.Equal(2, status.GetProperty("requests").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Job49_walk_in_party_waits_then_is_seated_another_leaves()
+    {
+        var c = await OpenTillAsync(app);
+        var table = await TableAsync(c, "W1");
+        var first = await Ok(await c.PostAsJsonAsync("/api/v1/waitlist", new { partySize = 3, customerName = "Ali", quotedWaitMinutes = 15 }));
+        var second = await Ok(await c.PostAsJsonAsync("/api/v1/waitlist", new { partySize = 2, customerName = "Veli" }));
+        var list = (await Ok(await c.GetAsync("/api/v1/waitlist"))).EnumerateArray().ToList();
+        Assert.Equal(["Ali", "Veli"], list.Select(x => x.GetProperty("customerName").GetString()));
+        Assert.Equal(1, list[0].GetProperty("position").GetInt32());
+        var seated = await Ok(await c.PostAsJsonAsync($"/api/v1/waitlist/{first.GetProperty("id").GetGuid()}/seat", new { tableIds = new[] { table } }));
+        Assert.Equal("Seated", seated.GetProperty("status").GetString());
+        Assert.NotNull(seated.GetProperty("visitId").GetString());
+        var left = await Ok(await c.PostAsJsonAsync($"/api/v1/waitlist/{second.GetProperty("id").GetGuid()}/remove", new { reason = "Left" }));
+        Assert.Equal("Left", left.GetProperty("status").GetString());
+        Assert.Empty((await Ok(await c.GetAsync("/api/v1/waitlist"))).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Job56_percent_campaign_discounts_an_open_bill_once()
+    {
+        var c = await OpenTillAsync(app);
+        var kebab = await ProductAsync(c, "Adana", 200m);
+        var campaign = await Ok(await c.PostAsJsonAsync("/api/v1/campaigns", new { name = "Öğle %10", kind = "PercentOff", value = 10m, scope = "All" }));
+        var id = campaign.GetProperty("id").GetGuid();
+        Assert.True((await Ok(await c.GetAsync("/api/v1/campaigns"))).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id).GetProperty("eligibleNow").GetBoolean());
+        var table = await TableAsync(c, "C1");
+        var sale = await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = new[] { Line(kebab, 2) }, requestId = Guid.NewGuid() }));
+        var saleId = sale.GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/campaigns", new { campaignId = id, requestId = Guid.NewGuid() }));
+        Assert.Equal(360m, (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("grandTotal").GetDecimal());
+        var again = await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/campaigns", new { campaignId = id, requestId = Guid.NewGuid() });
+        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+    }
+}
