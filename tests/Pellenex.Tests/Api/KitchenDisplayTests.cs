@@ -6,7 +6,7 @@ namespace Pellenex.Tests.Api;
 
 /// <summary>
 /// Jobs 50 and 51 (Kitchen module, which no trial grants): the board shows a new ticket, the kitchen prepares and
-/// readies its lines, service delivers a ready line.
+/// readies its lines, service delivers a ready line and then the whole ticket, which closes it.
 /// </summary>
 public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -38,5 +38,13 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal("Open", preparing.GetProperty("status").GetString());
         var delivered = await (await admin.PostAsync($"/api/v1/kitchen/items/{itemId}/deliver", null)).OkJson();
         Assert.Equal("Delivered", delivered.GetProperty("status").GetString());
+
+        // The kitchen readies the rest; the ready ticket is delivered whole and closes.
+        var ready = await (await admin.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticketId}/advance", new { newStatus = "Ready" })).OkJson();
+        Assert.Equal("Ready", ready.GetProperty("status").GetString());
+        await (await admin.PostAsync($"/api/v1/kitchen/tickets/{ticketId}/deliver", null)).OkJson();
+        var done = await (await admin.GetAsync($"/api/v1/sales/{ready.GetProperty("saleId").GetGuid()}/kitchen-tickets")).OkJson();
+        Assert.Equal("Delivered", done[0].GetProperty("status").GetString());
+        Assert.False((await admin.PostAsync($"/api/v1/kitchen/tickets/{ticketId}/deliver", null)).IsSuccessStatusCode);
     }
 }

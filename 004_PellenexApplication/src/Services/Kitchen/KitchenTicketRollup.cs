@@ -25,9 +25,10 @@ internal static class KitchenTicketRollup
         if (ticket.Status != aggregate)
         {
             ticket.Status = aggregate;
-            // Reaching Ready closes the ticket, after which TicketClosed rejects further kitchen
-            // changes. The ??= operator keeps the first close time.
-            if (aggregate == KitchenTicketStatus.Ready)
+            // Delivering every line closes the ticket, after which TicketClosed rejects further
+            // changes (a Ready ticket stays open for undo-ready and delivery). The ??= operator
+            // keeps the first close time.
+            if (aggregate == KitchenTicketStatus.Delivered)
                 ticket.ClosedAtUtc ??= nowUtc;
             ticket.UpdatedBy = actorId;
             await tickets.UpdateAsync(ticket, ct).ConfigureAwait(false);
