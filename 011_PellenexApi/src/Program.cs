@@ -96,6 +96,19 @@ builder.Services.AddSupport(builder.Configuration);
 builder.Services.AddSingleton<PinAttemptGuard>();
 builder.Services.AddScoped<AdminSeeder>();
 builder.Services.AddSingleton<IAiKeyStore, FileAiKeyStore>();
+builder.Services.AddHttpClient<IAnthropicMessagesClient, AnthropicMessagesClient>(c =>
+{
+    c.BaseAddress = new Uri((builder.Configuration["Ai:AnthropicBaseUrl"] ?? "https://api.anthropic.com").TrimEnd('/') + "/");
+    c.Timeout = TimeSpan.FromSeconds(120);
+});
+builder.Services.AddSingleton<IRaltetraAiClient>(sp =>
+{
+    var keys = sp.GetService<ILicenseKeyStore>();
+    var http = Uri.TryCreate(builder.Configuration["Ai:BaseUrl"], UriKind.Absolute, out var u)
+        ? new HttpClient { BaseAddress = u, Timeout = TimeSpan.FromSeconds(120) } : null;
+    return new Pellenex.Api.Ai.RaltetraAiClient(http, sp.GetRequiredService<ILanLicenseTokenSource>(),
+        () => !string.IsNullOrWhiteSpace(keys?.Load()));
+});
 builder.Services.AddSingleton<IUpdateLauncher, ProcessUpdateLauncher>();
 builder.Services.AddSingleton<IUpdateInstallGate, FiscalUpdateGate>();
 builder.Services.AddSingleton<IInstallationFactsProvider, InstallationFactsProvider>();
