@@ -336,7 +336,7 @@ CREATE TABLE print_jobs (
     copy_number integer,
     reprint_of uuid,
     reprint_reason text,
-    payload text,
+    payload bytea,
     attempt_count integer,
     next_attempt_at_utc timestamp,
     sending_started_at_utc timestamp,

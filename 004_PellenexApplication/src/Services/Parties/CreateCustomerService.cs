@@ -22,7 +22,7 @@ public sealed class CreateCustomerService(
         // Roles other than Owner and Cashier always get a zero credit limit, no price list and
         // on-account turned off, whatever was passed. This runs before validation, so a negative
         // limit from such a role is zeroed, not rejected.
-        if (user.Role is not (UserRole.Owner or UserRole.Cashier))
+        if (user.Role is not (UserRole.Owner or UserRole.Admin or UserRole.Manager or UserRole.Cashier))
         {
             creditLimit = 0m;
             priceListId = null;

@@ -492,7 +492,7 @@ public sealed class CheckoutSaleService
             {
                 Id = paymentId,
                 GiftCardId = giftCardId,
-                SaleId = sale.Id, CashSessionId = shift.Id, Method = p.Method, PaymentMethodId = p.PaymentMethodId,
+                SaleId = sale.Id, CashSessionId = shift.Id, Method = p.Method == PaymentMethod.Credit ? PaymentMethod.OnAccount : p.Method, PaymentMethodId = p.PaymentMethodId,
                 Amount = p.Amount, Currency = "TRY", TerminalRef = p.TerminalRef, ReceivedAtUtc = at
             }, ct).ConfigureAwait(false);
         }

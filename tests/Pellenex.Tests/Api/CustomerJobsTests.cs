@@ -1,0 +1,159 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Xunit;
+using static Pellenex.Tests.Api.CatalogTests;
+using static Pellenex.Tests.Api.SellingRetailTests;
+
+namespace Pellenex.Tests.Api;
+
+/// <summary>Jobs 54, 55, 57 under the real Bakkal trial: on-account customers, loyalty points, gift cards.</summary>
+public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    private async Task<(HttpClient Till, JsonElement Product)> TillAsync(string name, decimal price)
+    {
+        await BakkalTrialAsync(app);
+        var c = await OpenTillAsync(app);
+        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        await CreateProductAsync(c, name, price, barcode);
+        return (c, await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}")));
+    }
+
+    private static async Task<Guid> CustomerAsync(HttpClient c, string name) =>
+        (await Ok(await c.PostAsJsonAsync("/api/v1/customers", new { name, phone = "0532" + Random.Shared.Next(1_000_000, 9_999_999), creditLimit = 500m, onAccountAllowed = true })))
+        .GetProperty("id").GetGuid();
+
+    private static Task<HttpResponseMessage> CheckoutAsync(HttpClient c, JsonElement product, decimal qty, params object[] payments) =>
+        c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { Line(product, qty) }, payments, requestId = Guid.NewGuid() });
+
+    [Fact]
+    public async Task Job54_on_account_sale_raises_the_debt_and_a_collection_lowers_it()
+    {
+        var (c, rice) = await TillAsync("Pirinç", 50m);
+        var customer = await CustomerAsync(c, "Veresiye Ali");
+        await Ok(await CheckoutAsync(c, rice, 2, new { method = "Credit", amount = 100m, changeGiven = 0m, terminalRef = "", customerId = customer }));
+        Assert.Equal(100m, (await Ok(await c.GetAsync($"/api/v1/customers/{customer}"))).GetProperty("balance").GetDecimal());
+
+        await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 40m, note = "Tahsilat", requestId = Guid.NewGuid(), method = "Cash" }));
+        var statement = await Ok(await c.GetAsync($"/api/v1/customers/{customer}/statement"));
+        Assert.Equal(100m, statement.GetProperty("totalDebt").GetDecimal());
+        Assert.Equal(40m, statement.GetProperty("totalCollection").GetDecimal());
+        Assert.Equal(60m, statement.GetProperty("currentBalance").GetDecimal());
+        Assert.Equal(2, statement.GetProperty("lines").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Job55_card_sale_of_a_consenting_customer_earns_points_and_an_adjustment_changes_them()
+    {
+        var (c, coffee) = await TillAsync("Kahve", 100m);
+        await Ok(await c.PutAsJsonAsync("/api/v1/loyalty/program", new { earnPointsPerTry = 1m, redeemTryPerPoint = 0.1m, minRedeemPoints = 10, maxRedeemRatio = 0.5m }));
+        var customer = await CustomerAsync(c, "Sadık Ayşe");
+        await Ok(await c.PostAsJsonAsync($"/api/v1/loyalty/customers/{customer}/consents", new { purpose = "Loyalty", granted = true, textVersion = "v1", requestId = Guid.NewGuid() }));
+
+        await Ok(await CheckoutAsync(c, coffee, 2,
+            new { method = "Card", amount = 150m, changeGiven = 0m, terminalRef = "" },
+            new { method = "Credit", amount = 50m, changeGiven = 0m, terminalRef = "", customerId = customer }));
+        var view = await Ok(await c.GetAsync($"/api/v1/loyalty/customers/{customer}"));
+        var earned = view.GetProperty("balance").GetInt32();
+        Assert.True(earned > 0, view.ToString());
+
+        var adjusted = await Ok(await c.PostAsJsonAsync($"/api/v1/loyalty/customers/{customer}/adjustments", new { points = -10, reason = "Hediye", requestId = Guid.NewGuid() }));
+        Assert.Equal(earned - 10, adjusted.GetProperty("balance").GetInt32());
+    }
+
+    [Fact]
+    public async Task Job57_gift_card_is_sold_spent_and_once_blocked_refused()
+    {
+        var (c, cake) = await TillAsync("Pasta", 60m);
+        var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Bayram", count = 1, fixedAmount = 100m }));
+        var cards = await Ok(await c.GetAsync($"/api/v1/gift-cards/batches/{batch.GetProperty("batchId").GetGuid()}/cards"));
+        var number = cards.GetProperty("cards")[0].GetProperty("number").GetString();
+
+        var sold = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/activate", new { number, amount = 100m, loadMethod = "Cash", requestId = Guid.NewGuid() }));
+        Assert.Equal("Active", sold.GetProperty("status").GetString());
+        await Ok(await CheckoutAsync(c, cake, 1, new { method = "GiftCard", amount = 60m, changeGiven = 0m, terminalRef = "", giftCardNumber = number }));
+        Assert.Equal(40m, (await Ok(await c.GetAsync($"/api/v1/gift-cards/lookup?number={number}"))).GetProperty("balance").GetDecimal());
+
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/block", new { number, block = true, reason = "Kayıp" }));
+        var refused = await CheckoutAsync(c, cake, 0.5m, new { method = "GiftCard", amount = 30m, changeGiven = 0m, terminalRef = "", giftCardNumber = number });
+        Assert.False(refused.IsSuccessStatusCode);
+        Assert.Equal(40m, (await Ok(await c.GetAsync($"/api/v1/gift-cards/lookup?number={number}"))).GetProperty("balance").GetDecimal());
+    }
+}
+
+/// <summary>Jobs 48 and 74: reservations (TableManagement) and the kitchen print queue (tables and orders need Sales and
+/// Restoran together), which no single trial grants, so the class runs with <see cref="LicensedApp"/>.</summary>
+public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<LicensedApp>
+{
+    private static async Task<Guid> TableAsync(HttpClient c, string code) =>
+        (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code, name = "Masa " + code, section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+
+    private static async Task<JsonElement> BookAsync(HttpClient c, DateTime startsAtUtc, params Guid[] tableIds) =>
+        await Ok(await c.PostAsJsonAsync("/api/v1/reservations",
+            new { partySize = 3, startsAtUtc, durationMinutes = 90, customerName = "Mehmet Yılmaz", customerPhone = "05321234567", tableIds, requestId = Guid.NewGuid() }));
+
+    [Fact]
+    public async Task Job48_reservation_is_booked_seated_cancelled_marked_no_show_and_erased()
+    {
+        var c = await OpenTillAsync(app);
+        var table = await TableAsync(c, "R1");
+        var seated = await BookAsync(c, DateTime.UtcNow.AddMinutes(10), table);
+        Assert.Equal("Booked", seated.GetProperty("status").GetString());
+        var s = await Ok(await c.PostAsJsonAsync($"/api/v1/reservations/{seated.GetProperty("id").GetGuid()}/seat", new { tableIds = new[] { table }, guestCount = 3 }));
+        Assert.Equal("Seated", s.GetProperty("status").GetString());
+        Assert.NotEqual(JsonValueKind.Null, s.GetProperty("visitId").ValueKind);
+
+        var later = await BookAsync(c, DateTime.UtcNow.AddDays(1));
+        Assert.Equal("Cancelled", (await Ok(await c.PostAsync($"/api/v1/reservations/{later.GetProperty("id").GetGuid()}/cancel", null))).GetProperty("status").GetString());
+        var late = await BookAsync(c, DateTime.UtcNow.AddMinutes(-30));
+        var lateId = late.GetProperty("id").GetGuid();
+        Assert.Equal("NoShow", (await Ok(await c.PostAsync($"/api/v1/reservations/{lateId}/no-show", null))).GetProperty("status").GetString());
+
+        var erased = await Ok(await c.PostAsync($"/api/v1/reservations/{lateId}/erase-personal-data", null));
+        Assert.NotEqual(JsonValueKind.Null, erased.GetProperty("piiErasedAtUtc").ValueKind);
+        Assert.DoesNotContain("Mehmet", erased.ToString());
+        Assert.DoesNotContain("05321234567", (await Ok(await c.GetAsync($"/api/v1/reservations/{lateId}"))).ToString());
+    }
+
+    [Fact]
+    public async Task Job74_kitchen_print_job_reaches_the_printer_is_reprinted_with_a_reason_and_alerts_clear()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var received = Task.Run(async () =>
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var buf = new byte[4096];
+                return await client.GetStream().ReadAsync(buf);
+            });
+            var c = await OpenTillAsync(app);
+            await Ok(await c.PostAsJsonAsync("/api/v1/printing/printers", new { name = "Mutfak", role = "Kitchen", transport = "Network", target = "127.0.0.1", port }));
+            var (productId, unitId) = await c.CreateProductAsync("Lahmacun", 80m);
+            await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
+            {
+                tableId = await TableAsync(c, "P1"), requestId = Guid.NewGuid(),
+                newLines = new[] { new { productId, unitId, taxId = Tax, productName = "Lahmacun", unitPrice = 80m, quantity = 2m } },
+            }));
+            Assert.True(await received.WaitAsync(TimeSpan.FromSeconds(30)) > 0);
+
+            var job = (await Ok(await c.GetAsync("/api/v1/printing/jobs"))).EnumerateArray().Single();
+            Assert.Equal("KitchenTicket", job.GetProperty("kind").GetString());
+            var jobId = job.GetProperty("id").GetGuid();
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync($"/api/v1/printing/jobs/{jobId}/reprint", new { reason = " " })).StatusCode);
+            var reprint = await Ok(await c.PostAsJsonAsync($"/api/v1/printing/jobs/{jobId}/reprint", new { reason = "Kağıt sıkıştı" }));
+            Assert.Equal(jobId, reprint.GetProperty("reprintOf").GetGuid());
+            Assert.Equal("Kağıt sıkıştı", reprint.GetProperty("reprintReason").GetString());
+            Assert.True(reprint.GetProperty("copyNumber").GetInt32() >= 1);
+
+            await Ok(await c.PostAsJsonAsync("/api/v1/printing/jobs/resolve-all", new { status = (string?)null }));
+            var summary = await Ok(await c.GetAsync("/api/v1/printing/jobs/summary"));
+            Assert.All(summary.GetProperty("alerts").EnumerateObject(), a => Assert.Equal(0, a.Value.GetInt32()));
+            Assert.Equal(JsonValueKind.Array, (await Ok(await c.GetAsync("/api/v1/printing/alerts"))).ValueKind);
+        }
+        finally { listener.Stop(); }
+    }
+}
