@@ -98,6 +98,15 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Manager", login.GetProperty("user").GetProperty("role").GetString());
         var listed = await OkJson(await admin.GetAsync("/api/v1/devices"));
         Assert.Contains(listed.EnumerateArray(), d => d.GetProperty("id").GetGuid() == deviceId);
+
+        // Job 7: the manager on the tablet takes over a colleague's unsent draft; the takeover is on record.
+        var manager = WithToken(login.GetProperty("token").GetString()!);
+        var waiterId = await CreateUserAsync(admin, "garson7", "Waiter", "2468");
+        var takeover = await OkJson(await manager.PostAsJsonAsync("/api/v1/devices/me/draft-takeovers",
+            new { fromUserId = waiterId, tableId = (Guid?)null, localDraftId = "taslak-7", itemCount = 3, reason = "Vardiya değişimi" }));
+        Assert.Equal(managerId, takeover.GetProperty("toUserId").GetGuid());
+        var record = await OkJson(await admin.GetAsync("/api/v1/draft-takeovers"));
+        Assert.Contains(record.EnumerateArray(), t => t.GetProperty("localDraftId").GetString() == "taslak-7");
     }
 
     [Fact]
