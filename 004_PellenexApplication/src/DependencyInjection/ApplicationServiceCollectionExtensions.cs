@@ -245,6 +245,9 @@ public static class ApplicationServiceCollectionExtensions
         services.AddScoped<GuestMenuThemeResolver>();
         services.AddScoped<GuestMenuLookService>();
         services.AddScoped<GetGuestThemeService>();
+        services.AddSingleton<Services.WebMenu.WebMenuImageCache>();
+        services.AddScoped<Services.WebMenu.WebMenuSyncService>();
+        services.AddScoped<Services.WebMenu.WebMenuRelayService>();
         // The same rule applies as for the sync options. Without a Configure or Bind call
         // elsewhere, guest ordering runs on the defaults of GuestOrderingOptions.
         services.AddOptions<GuestOrderingOptions>();
