@@ -3,6 +3,7 @@ using Pellenex.Api.Endpoints;
 using Pellenex.Api.Guest;
 using Pellenex.Api.Operations;
 using Pellenex.Api.Support;
+using Pellenex.Api.WebMenu;
 using Pellenex.Realtime.Hub;
 using Pellenex.Realtime.Options;
 
@@ -67,6 +68,7 @@ public static class EndpointMapping
         app.MapUpdateEndpoints();
         app.MapUserEndpoints();
         app.MapWaiterCandidateEndpoints();
+        app.MapWebMenuEndpoints();
         app.MapYemeksepetiEndpoints();
         return app;
     }
