@@ -16,7 +16,7 @@ namespace Pellenex.Tests.Api;
 /// the client gets a test token source and counts as online-activated.</summary>
 public class SupportApp : PellenexApp
 {
-    private sealed class TestTokens : ILanLicenseTokenSource
+    internal sealed class TestTokens : ILanLicenseTokenSource
     {
         public string MachineId => "TEST";
         public Task<string> GetTokenAsync(bool forceRefresh, CancellationToken ct) => Task.FromResult("test-lease");
