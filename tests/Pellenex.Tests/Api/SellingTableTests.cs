@@ -47,6 +47,8 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     public async Task Job31_33_36_37_40_seat_order_discount_pay_close_and_receipt()
     {
         var c = await OpenTillAsync(app);
+        // Service 10% and cover 15 per guest; turned off again once the bill is paid, for the other tests.
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", serviceChargeEnabled = true, serviceChargePercent = 10m, coverEnabled = true, coverAmountPerGuest = 15m }));
         var table = await TableAsync(c, "A1");
         var kebab = await ProductAsync(c, "Adana", 200m);
         var tea = await ProductAsync(c, "Çay", 10m);
@@ -56,21 +58,24 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var saleId = add.GetProperty("saleId").GetGuid();
         Assert.NotEmpty(add.GetProperty("kitchenTickets").EnumerateArray());
         var snap = await SnapshotAsync(c, saleId);
-        Assert.Equal(420m, snap.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(492m, snap.GetProperty("grandTotal").GetDecimal());
 
-        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", new { mode = "Amount", value = 10m, reason = "Müdavim", requestId = Guid.NewGuid() }));
-        Assert.Equal(410m, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
+        var discounted = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", new { mode = "Amount", value = 10m, reason = "Müdavim", requestId = Guid.NewGuid() }));
+        var total = discounted.GetProperty("grandTotal").GetDecimal();
+        Assert.Equal(481m, total); // lines 410, service 41, cover 30
+        Assert.Equal(total, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
 
         Assert.Equal(HttpStatusCode.NoContent, (await c.PostAsync($"/api/v1/sales/restoran/{saleId}/request-bill", null)).StatusCode);
         var part = await PayAsync(c, saleId, 150m);
-        Assert.Equal(260m, part.GetProperty("remaining").GetDecimal());
-        var paid = await PayAsync(c, saleId, 260m);
+        Assert.Equal(total - 150m, part.GetProperty("remaining").GetDecimal());
+        var paid = await PayAsync(c, saleId, total - 150m);
         Assert.Equal("Paid", paid.GetProperty("status").GetString());
         Assert.Equal(0m, paid.GetProperty("remaining").GetDecimal());
         await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visit.GetProperty("id").GetGuid()}/close", new { }));
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", serviceChargeEnabled = false, coverEnabled = false }));
 
         var receipt = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt"));
-        Assert.Equal(410m, receipt.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(total, receipt.GetProperty("grandTotal").GetDecimal());
         Assert.Equal(2, receipt.GetProperty("payments").GetArrayLength());
     }
 

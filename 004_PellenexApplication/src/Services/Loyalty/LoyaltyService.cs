@@ -1008,6 +1008,7 @@ public sealed partial class LoyaltyService
                 ?? (sale.GrandTotal < sale.PaidTotal ? Error.Conflict(BelowPaidTotalMessage) : null);
             if (error is not null)
                 return await FailAsync<SaleLoyaltyView>(error, ct).ConfigureAwait(false);
+            await _sales.UpdateAsync(sale, ct).ConfigureAwait(false);
 
             if (hash is not null)
                 await _idempotency!.RecordAsync(operation, requestId!.Value, hash, sale.Id, ct, _session.UserId).ConfigureAwait(false);
