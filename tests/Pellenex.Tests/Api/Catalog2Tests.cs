@@ -144,6 +144,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         var html = await c.GetAsync($"/api/v1/catalog/menu-publications/{version}/price-list?format=html");
         Assert.Equal(HttpStatusCode.OK, html.StatusCode);
         Assert.Contains("Künefe", await html.Content.ReadAsStringAsync());
+        Assert.Contains("140,00", await html.Content.ReadAsStringAsync());
     }
 
     [Fact]

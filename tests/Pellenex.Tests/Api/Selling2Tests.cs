@@ -125,6 +125,8 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "Kiosk" }));
         var menu = await Ok(await c.GetAsync("/api/v1/kiosk/menu"));
         Assert.Contains("Waffle", menu.ToString());
+        Assert.Equal(110m, menu.GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray())
+            .Single(i => i.GetProperty("name").GetString() == "Waffle").GetProperty("price").GetDecimal());
         var order = await Ok(await c.PostAsJsonAsync("/api/v1/kiosk/orders", new
         {
             requestId = Guid.NewGuid(), lines = new[] { new { productId = waffle.GetProperty("id").GetGuid(), quantity = 2 } },

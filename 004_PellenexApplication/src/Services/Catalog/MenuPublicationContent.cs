@@ -41,7 +41,7 @@ public static class MenuPublicationContent
                 name = p.Name,
                 categoryId = p.CategoryId,
                 categoryName = p.CategoryName,
-                basePrice = p.Price,
+                price = p.Price,
                 taxRate = p.TaxRate,
                 modifierGroups = Groups(p).Select(g => new
                 {
