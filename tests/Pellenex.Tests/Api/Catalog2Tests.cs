@@ -7,6 +7,7 @@ using System.Text.Json;
 using Npgsql;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
+using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
@@ -89,6 +90,19 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         }));
         Assert.Equal(2, Assert.Single(combo.GetProperty("groups").EnumerateArray()).GetProperty("options").GetArrayLength());
         Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/combos")).EnumerateArray(), x => x.GetProperty("productId").GetGuid() == id);
+
+        // Kola has a required modifier group; as a combo component it is sold with the combo's own choice.
+        var ice = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        { name = "Buz", minSelect = 1, maxSelect = 1, isPortion = false, isActive = true, sortOrder = 1, options = new[] { new { name = "Buzlu", priceDelta = 0m } } }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{cola.GetProperty("id").GetGuid()}/modifier-groups", new { groupIds = new[] { ice.GetProperty("id").GetGuid() } }));
+        var colaOption = combo.GetProperty("groups")[0].GetProperty("options").EnumerateArray().Single(o => o.GetProperty("productId").GetGuid() == cola.GetProperty("id").GetGuid()).GetProperty("id").GetGuid();
+        var till = await OpenTillAsync(app);
+        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { new { productId = id, unitId = menu.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Menü", unitPrice = 150m, quantity = 1m, comboOptionIds = new[] { colaOption } } },
+            payments = new[] { new { method = "Cash", amount = 155m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }));
+        Assert.Equal(155m, (await Ok(await till.GetAsync($"/api/v1/sales/{sold.GetProperty("saleId").GetGuid()}"))).GetProperty("grandTotal").GetDecimal());
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/catalog/management/combos/{id}")).StatusCode);
     }
 

@@ -227,12 +227,13 @@ public sealed class ModifierResolver
             chosen.Add((groupsById[option.GroupId], option));
         }
 
-        // 2) Her bağlı grubun seçim kuralları (min/max) — ürününkiler, tam olarak doğrulanır.
+        // 2) Her bağlı grubun seçim kuralları (min/max) — ürününkiler, tam olarak doğrulanır; kombo satırları
+        // (ComboKey) asgariye tutulmaz: misafirin seçimi kombonun kendi seçimleridir.
         foreach (var link in productLinks)
         {
             var group = groupsById[link.GroupId];
             var count = chosen.Count(c => c.Group.Id == group.Id);
-            if (count < group.MinSelect)
+            if (count < group.MinSelect && line.ComboKey is null)
             {
                 return Result.Failure<ResolvedLineModifiers>(Error.Validation(
                     $"{group.Name}: en az {group.MinSelect} seçim zorunlu"));
