@@ -671,17 +671,23 @@ public static class PrintingEndpoints
         var items = OrnekTicketItems();
         var bloklar = new List<PreviewBlockDto>();
         var satirlar = new List<PreviewLineDto>();
+        // Build her fişin sonuna mali uyarıyı ekler; bloksuz şablonun çıktısı yalnız uyarıdır.
+        var uyarı = KitchenTicketLayout.Build(ticket, items, "Masa 5", new ReceiptTemplate(width, []), 0, null);
+        PreviewLineDto Satir(PrintLine l) => new(
+            Hizala(TurkishCharMap.ToPrinterText(l.Text), l.Align, width), l.Align.ToString(), l.Bold, l.DoubleHeight);
         for (var i = 0; i < blocks.Count; i++)
         {
             var b = blocks[i];
-            var çıktı = KitchenTicketLayout.Build(ticket, items, "Masa 5", new ReceiptTemplate(width, [b]), 0, null);
-            var gerçek = çıktı.Select(l => new PreviewLineDto(
-                Hizala(TurkishCharMap.ToPrinterText(l.Text), l.Align, width),
-                l.Align.ToString(), l.Bold, l.DoubleHeight)).ToList();
+            var çıktı = KitchenTicketLayout.Build(ticket, items, "Masa 5", new ReceiptTemplate(width, [b]), 0, null).SkipLast(uyarı.Count);
+            var gerçek = çıktı.Select(Satir).ToList();
             bloklar.Add(new PreviewBlockDto(i, b.Type.ToString(), b.Visible, b.Align.ToString(),
                 b.Bold, b.DoubleHeight, b.Indent, b.Value, gerçek));
             if (b.Visible) satirlar.AddRange(gerçek);
         }
+        // Mali uyarı, satış önizlemesindeki gibi, bloklardan sonra bir kez eklenir.
+        var uyarıSatırları = uyarı.Select(Satir).ToList();
+        bloklar.Add(new PreviewBlockDto(blocks.Count, "MandatoryNotice", true, "Center", false, false, 0, null, uyarıSatırları));
+        satirlar.AddRange(uyarıSatırları);
         return Results.Ok(new ReceiptPreviewResponse(width, satirlar, bloklar));
     }
 

@@ -197,6 +197,8 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         var preview = await Ok(await c.PostAsJsonAsync("/api/v1/printing/preview?type=Sale", new { widthChars = 32, name = "Kısa", blocks }));
         Assert.Equal(32, preview.GetProperty("widthChars").GetInt32());
         Assert.Contains("HOS GELDINIZ", preview.GetProperty("lines").ToString());
+        var kitchen = await Ok(await c.PostAsJsonAsync("/api/v1/printing/preview?type=Kitchen", new { widthChars = 42, name = "Mutfak", blocks = Array.Empty<object>() }));
+        Assert.Single(kitchen.GetProperty("lines").EnumerateArray(), l => l.GetProperty("text").GetString()!.Contains("YOKTUR"));
         await Ok(await c.PutAsJsonAsync("/api/v1/printing/templates/Sale", new { widthChars = 32, name = "Kısa", blocks }));
         var saved = await Ok(await c.GetAsync("/api/v1/printing/templates/Sale"));
         Assert.Equal("HOŞ GELDİNİZ", Assert.Single(saved.GetProperty("blocks").EnumerateArray()).GetProperty("value").GetString());
