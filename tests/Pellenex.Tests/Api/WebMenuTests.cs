@@ -45,7 +45,7 @@ public class WebMenuTests(WebMenuApp app, StubServer stubs) : IClassFixture<WebM
         var snapshot = (await Ok(await stubs.Http.GetAsync("/test/webmenu"))).GetProperty("snapshot");
         var item = snapshot.GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray())
             .Single(i => i.GetProperty("name").GetString() == "Mantı");
-        Assert.Equal(JsonValueKind.Number, item.GetProperty("price").ValueKind);
+        Assert.Equal(150m, item.GetProperty("price").GetDecimal());
 
         await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 2 }));
         var digest = Assert.Single(snapshot.GetProperty("ordering").GetProperty("tables").EnumerateArray()).GetProperty("digest").GetString();
