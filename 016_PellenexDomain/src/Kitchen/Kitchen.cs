@@ -2,16 +2,14 @@ using Pellenex.Domain.Common;
 
 namespace Pellenex.Domain.Kitchen;
 
-/// <summary>Kitchen line status, stored as its member name; callers use several synonyms (Iptal/Cancelled/Voided, Served/Delivered).</summary>
+/// <summary>Kitchen line status, stored as its member name; callers use several synonyms (Iptal/Cancelled/Voided).</summary>
 public enum KitchenItemStatus
 {
     Pending,
     Preparing,
     Ready,
     PickedUp,
-    InService,
     Served,
-    Delivered,
     Cancelled,
     Voided,
     Iptal,
@@ -29,15 +27,15 @@ public enum KitchenTicketStatus
     Iptal,
 }
 
-/// <summary>Order and display names of kitchen statuses: new &lt; Preparing &lt; Ready &lt; PickedUp/InService &lt; Served/Delivered; cancelled lines rank last.</summary>
+/// <summary>Order and display names of kitchen statuses: new &lt; Preparing &lt; Ready &lt; PickedUp &lt; Served; cancelled lines rank last.</summary>
 public static class KitchenStatusRules
 {
     public static int Rank(KitchenItemStatus status) => status switch
     {
         KitchenItemStatus.Preparing => 1,
         KitchenItemStatus.Ready => 2,
-        KitchenItemStatus.PickedUp or KitchenItemStatus.InService => 3,
-        KitchenItemStatus.Served or KitchenItemStatus.Delivered => 4,
+        KitchenItemStatus.PickedUp => 3,
+        KitchenItemStatus.Served => 4,
         KitchenItemStatus.Cancelled or KitchenItemStatus.Voided or KitchenItemStatus.Iptal => 5,
         _ => 0,
     };
@@ -59,8 +57,7 @@ public static class KitchenStatusRules
         KitchenItemStatus.Preparing => "Hazırlanıyor",
         KitchenItemStatus.Ready => "Hazır",
         KitchenItemStatus.PickedUp => "Servise alındı",
-        KitchenItemStatus.InService => "Serviste",
-        KitchenItemStatus.Served or KitchenItemStatus.Delivered => "Teslim edildi",
+        KitchenItemStatus.Served => "Teslim edildi",
         KitchenItemStatus.Cancelled or KitchenItemStatus.Voided or KitchenItemStatus.Iptal => "İptal",
         _ => "Sırada",
     };

@@ -36,8 +36,11 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.True((await admin.PatchAsJsonAsync($"/api/v1/kitchen/items/{itemId}/status", new { newStatus = "Ready" })).IsSuccessStatusCode);
         var preparing = await (await admin.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticketId}/advance", new { newStatus = "Preparing" })).OkJson();
         Assert.Equal("Open", preparing.GetProperty("status").GetString());
+        var picked = await (await admin.PostAsync($"/api/v1/kitchen/items/{itemId}/pickup", null)).OkJson();
+        Assert.NotEqual(JsonValueKind.Null, picked.GetProperty("pickedUpAtUtc").ValueKind);
         var delivered = await (await admin.PostAsync($"/api/v1/kitchen/items/{itemId}/deliver", null)).OkJson();
-        Assert.Equal("Delivered", delivered.GetProperty("status").GetString());
+        Assert.Equal("Served", delivered.GetProperty("status").GetString());
+        Assert.NotEqual(JsonValueKind.Null, delivered.GetProperty("deliveredAtUtc").ValueKind);
 
         // The kitchen readies the rest; the ready ticket is delivered whole and closes.
         var ready = await (await admin.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticketId}/advance", new { newStatus = "Ready" })).OkJson();

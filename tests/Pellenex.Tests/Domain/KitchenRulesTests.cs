@@ -10,7 +10,7 @@ public class KitchenRulesTests
     [InlineData(KitchenTicketStatus.Open, new S[0])]
     [InlineData(KitchenTicketStatus.Open, new[] { S.Ready, S.Preparing })]
     [InlineData(KitchenTicketStatus.Ready, new[] { S.Ready, S.PickedUp, S.Cancelled })]
-    [InlineData(KitchenTicketStatus.Delivered, new[] { S.Served, S.Delivered, S.Voided })]
+    [InlineData(KitchenTicketStatus.Delivered, new[] { S.Served, S.Voided })]
     [InlineData(KitchenTicketStatus.Cancelled, new[] { S.Cancelled, S.Iptal })]
     public void Ticket_status_rolls_up_from_its_live_lines(KitchenTicketStatus expected, S[] lines)
         => Assert.Equal(expected, KitchenStatusRules.ComputeTicketStatus(lines));
@@ -20,7 +20,7 @@ public class KitchenRulesTests
     {
         // AdvanceKitchenTicketService moves the lines ranked below the target.
         var target = KitchenStatusRules.Rank(S.Ready);
-        var moved = new[] { S.Pending, S.Preparing, S.Ready, S.PickedUp, S.Delivered }
+        var moved = new[] { S.Pending, S.Preparing, S.Ready, S.PickedUp, S.Served }
             .Where(s => KitchenStatusRules.Rank(s) < target);
         Assert.Equal([S.Pending, S.Preparing], moved);
     }

@@ -51,7 +51,7 @@ public sealed class AdvanceKitchenTicketService
     {
         // This runs before the general validation so that delivery attempts get the message
         // pointing to the service screen, not a generic one.
-        if (newStatus is KitchenItemStatus.Delivered or KitchenItemStatus.PickedUp)
+        if (newStatus is KitchenItemStatus.Served or KitchenItemStatus.PickedUp)
             return Result.Failure<KitchenTicketResult>(
                 Error.Conflict("Mutfak teslim işaretleyemez; servis ekranını kullanın."));
         if (newStatus is not (KitchenItemStatus.Preparing or KitchenItemStatus.Ready))

@@ -32,7 +32,7 @@ public sealed class KitchenServiceHandoffService
     private static readonly KitchenItemStatus[] FromForDeliver =
     {
         KitchenItemStatus.Ready,
-        KitchenItemStatus.InService
+        KitchenItemStatus.PickedUp
     };
 
     private readonly IUnitOfWork _uow;
@@ -67,11 +67,11 @@ public sealed class KitchenServiceHandoffService
 
     /// <summary>Servise alma: kalem hazır bekliyor olmalı.</summary>
     public Task<Result<KitchenTicketItem>> PickUpAsync(Guid itemId, CancellationToken ct = default)
-        => _runner.RunAsync(itemId, FromForPickUp, KitchenItemStatus.InService, _session.UserId, ct);
+        => _runner.RunAsync(itemId, FromForPickUp, KitchenItemStatus.PickedUp, _session.UserId, ct);
 
     /// <summary>Masaya teslim: hazır veya serviste olan kalem kabul edilir.</summary>
     public Task<Result<KitchenTicketItem>> DeliverItemAsync(Guid itemId, CancellationToken ct = default)
-        => _runner.RunAsync(itemId, FromForDeliver, KitchenItemStatus.Delivered, _session.UserId, ct);
+        => _runner.RunAsync(itemId, FromForDeliver, KitchenItemStatus.Served, _session.UserId, ct);
 
     /// <summary>
     /// Hazır bekleyen tüm kalemleri tek seferde teslim eder. Fiş kilitlenir; hazır olmayan
@@ -102,7 +102,7 @@ public sealed class KitchenServiceHandoffService
             Guid? actor = _session.UserId;
             IReadOnlyList<KitchenTicketItem> all = await _items.ListByTicketAsync(ticketId, ct).ConfigureAwait(false);
 
-            // Both Ready and InService lines qualify. Lines in any other status are left
+            // Both Ready and PickedUp lines qualify. Lines in any other status are left
             // untouched.
             var deliverable = all.Where(l => FromForDeliver.Contains(l.Status)).ToList();
             if (deliverable.Count == 0)
@@ -114,8 +114,8 @@ public sealed class KitchenServiceHandoffService
                 // was read, the whole batch rolls back, so this call never leaves a ticket partly
                 // delivered.
                 KitchenItemTransition transition = await _workflow.TryTransitionItemAsync(
-                    line.Id, FromForDeliver, KitchenItemStatus.Delivered, actor, now, ct).ConfigureAwait(false);
-                if (!transition.Succeeded) return await FailAsync(KitchenWorkflowErrors.Conflict(transition, KitchenItemStatus.Delivered), ct).ConfigureAwait(false);
+                    line.Id, FromForDeliver, KitchenItemStatus.Served, actor, now, ct).ConfigureAwait(false);
+                if (!transition.Succeeded) return await FailAsync(KitchenWorkflowErrors.Conflict(transition, KitchenItemStatus.Served), ct).ConfigureAwait(false);
             }
 
             // The rollup runs after all transitions and before commit, so the ticket summary is

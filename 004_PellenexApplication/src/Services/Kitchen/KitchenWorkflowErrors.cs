@@ -35,7 +35,7 @@ public static class KitchenWorkflowErrors
             KitchenItemStatus.PickedUp when attempted == KitchenItemStatus.Ready =>
                 "Bu kalemi " + NameOrDefault(transition.PickedUpByName) + " servise aldı; mutfak durumu değiştirilemez.",
             KitchenItemStatus.PickedUp => "Bu kalemi " + NameOrDefault(transition.PickedUpByName) + " servise aldı.",
-            KitchenItemStatus.Delivered => "Bu kalem zaten teslim edildi.",
+            KitchenItemStatus.Served => "Bu kalem zaten teslim edildi.",
             KitchenItemStatus.Cancelled => "Bu kalem iptal edildi.",
             KitchenItemStatus.Ready when attempted == KitchenItemStatus.Ready =>
                 "Bu kalem zaten hazır.",
@@ -44,7 +44,7 @@ public static class KitchenWorkflowErrors
             KitchenItemStatus.Preparing when attempted == KitchenItemStatus.Preparing =>
                 "Bu kalem zaten hazırlanıyor.",
             KitchenItemStatus.Pending or KitchenItemStatus.Preparing
-                when attempted is KitchenItemStatus.Delivered or KitchenItemStatus.PickedUp =>
+                when attempted is KitchenItemStatus.Served or KitchenItemStatus.PickedUp =>
                 "Kalem henüz hazır değil (güncel durum: " + KitchenStatusRules.DisplayName(current) + ").",
             _ => "Kalem durumu değişti (güncel durum: " + KitchenStatusRules.DisplayName(current) + ").",
         };

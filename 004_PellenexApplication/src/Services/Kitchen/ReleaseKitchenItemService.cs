@@ -28,7 +28,7 @@ public sealed class ReleaseKitchenItemService
     /// <summary>Geri bırakma yalnız servise alınmış kalemlere uygulanır.</summary>
     private static readonly KitchenItemStatus[] FromForRelease =
     {
-        KitchenItemStatus.InService
+        KitchenItemStatus.PickedUp
     };
 
     private IUnitOfWork _uow;
@@ -96,7 +96,7 @@ public sealed class ReleaseKitchenItemService
 
         // Each call builds a fresh runner with the same dependencies the service holds.
         var runner = new KitchenItemTransitionRunner(uow, tickets, items, workflow, clock, logger);
-        // Only InService lines move back to Ready, and the manager is recorded as the actor.
+        // Only PickedUp lines move back to Ready, and the manager is recorded as the actor.
         Result<KitchenTicketItem> result = await runner.RunAsync(
             itemId,
             FromForRelease,

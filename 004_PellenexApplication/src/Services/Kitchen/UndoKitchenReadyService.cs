@@ -164,7 +164,7 @@ public sealed class UndoKitchenReadyService
             {
                 // Geri alınabilecek tek bir kalem olmayan bir fiş üzerinde ticket-geri-alma REDDEDİLİR (no-op sayılmaz).
                 return await FailAsync<KitchenTicketResult>(firstError
-                    ?? (lines.Any(l => l.Status is KitchenItemStatus.PickedUp or KitchenItemStatus.Delivered)
+                    ?? (lines.Any(l => l.Status is KitchenItemStatus.PickedUp or KitchenItemStatus.Served)
                         ? Error.Conflict("Garson bu fişi servise aldı; hazır işareti geri alınamaz.")
                         : Error.Conflict("Fişte geri alınacak hazır kalem yok.")), ct).ConfigureAwait(false);
             }
@@ -193,7 +193,7 @@ public sealed class UndoKitchenReadyService
         {
             KitchenItemStatus.PickedUp =>
                 Error.Conflict($"Bu kalemi {(string.IsNullOrWhiteSpace(transition.PickedUpByName) ? "başka bir çalışan" : transition.PickedUpByName.Trim())} servise aldı; hazır işareti geri alınamaz. Gerekirse yönetici geri bırakabilir."),
-            KitchenItemStatus.Delivered =>
+            KitchenItemStatus.Served =>
                 Error.Conflict("Bu kalem teslim edildi; hazır işareti geri alınamaz."),
             KitchenItemStatus.Cancelled =>
                 Error.Conflict("Bu kalem iptal edildi."),

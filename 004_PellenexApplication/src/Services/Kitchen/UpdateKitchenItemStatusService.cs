@@ -55,9 +55,9 @@ public sealed class UpdateKitchenItemStatusService
             _ => null,
         };
 
-        // This check runs before the null test so that Delivered and PickedUp get a conflict
+        // This check runs before the null test so that Served and PickedUp get a conflict
         // pointing to the service screen rather than the generic validation message.
-        if (newStatus is KitchenItemStatus.Delivered or KitchenItemStatus.PickedUp)
+        if (newStatus is KitchenItemStatus.Served or KitchenItemStatus.PickedUp)
         {
             return Result.Failure<Unit>(Error.Conflict("Mutfak teslim işaretleyemez; servis ekranını kullanın."));
         }
