@@ -113,13 +113,13 @@ public sealed class CancelFiscalTransactionService
             }
 
             // Already terminal on the POS side: surface that state instead of cancelling.
-            if (tx.Status is FiscalTransactionStatus.Canceled or FiscalTransactionStatus.Error)
+            if (tx.Status is FiscalTransactionStatus.Cancelled or FiscalTransactionStatus.Error)
             {
                 return Result.Success(FiscalHelpers.ToCompletion(tx));
             }
 
             // The outcome is unknown: abandoning would lose the only record of it.
-            if (tx.Status == FiscalTransactionStatus.Indeterminate)
+            if (tx.Status == FiscalTransactionStatus.NeedsAttention)
             {
                 return Result.Failure<FiscalCompletion>(Error.Conflict(
                     "Bu işlemin sonucu belirsiz; cihazı kontrol edip yönetici kapatmalı."));
@@ -144,7 +144,7 @@ public sealed class CancelFiscalTransactionService
 
             // Returning success makes WriteAsync commit this change. CompletedAtUtc and UpdatedBy
             // record when the abandon happened and which user did it.
-            tx.Status = FiscalTransactionStatus.Canceled;
+            tx.Status = FiscalTransactionStatus.Cancelled;
             tx.Error = "Kasiyer POS'ta vazgeçti.";
             tx.CompletedAtUtc = _clock.UtcNow;
             tx.UpdatedBy = _session.UserId;

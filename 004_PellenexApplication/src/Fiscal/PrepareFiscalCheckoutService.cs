@@ -106,7 +106,7 @@ public sealed class PrepareFiscalCheckoutService
             BranchId = plan.BranchId,
             CashierId = plan.CashierId,
             Kind = "Sale",
-            Status = FiscalTransactionStatus.Prepared,
+            Status = FiscalTransactionStatus.Pending,
             BasketId = basketId,
             DeviceSerialNo = target.DeviceSerialNo,
             TotalKurus = basket.Value.TotalKurus,
@@ -212,9 +212,9 @@ public sealed class PrepareFiscalCheckoutService
             return Result.Failure<FiscalPrepareResult>(Error.Conflict("Bu ÖKC işlemi bu uçtan yeniden denenemez."));
         if (await FiscalHelpers.CheckOwnTerminalAsync(_session, _cashSessions, _terminals, tx, ct) is { } own)
             return Result.Failure<FiscalPrepareResult>(own);
-        // Only a transaction still in Prepared can be retried. Any later status is final for this
+        // Only a transaction still in Pending can be retried. Any later status is final for this
         // path.
-        if (tx.Status != FiscalTransactionStatus.Prepared)
+        if (tx.Status != FiscalTransactionStatus.Pending)
             return Result.Failure<FiscalPrepareResult>(Error.Conflict($"ÖKC işlemi {tx.Status} durumunda; yeniden denenemez."));
         if (await LockOpenShiftAsync(ct) is { } error) return Result.Failure<FiscalPrepareResult>(error);
         // TSM transactions are refused only after the ownership, status and shift checks have

@@ -219,7 +219,7 @@ public sealed class PrepareFiscalSaleCloseService
             BranchId = sale.BranchId,
             CashierId = _session.UserId!.Value,
             Kind = "SaleClose",
-            Status = TransactionStatus.Prepared,
+            Status = TransactionStatus.Pending,
             BasketId = basketId,
             DeviceSerialNo = target.DeviceSerialNo,
             TotalKurus = basket.Value.TotalKurus,

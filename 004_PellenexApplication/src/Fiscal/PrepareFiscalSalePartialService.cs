@@ -303,7 +303,7 @@ public sealed partial class PrepareFiscalSalePartialService
             BranchId = sale.BranchId,
             CashierId = _session.UserId.Value,
             Kind = "SalePartial",
-            Status = FiscalTransactionStatus.Prepared,
+            Status = FiscalTransactionStatus.Pending,
             BasketId = basketId,
             DeviceSerialNo = target.DeviceSerialNo,
             TotalKurus = basket.Value.TotalKurus,

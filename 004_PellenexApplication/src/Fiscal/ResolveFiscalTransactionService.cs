@@ -241,9 +241,9 @@ public sealed class ResolveFiscalTransactionService
         // İşlem bu POS'un cihazına ait olmalı.
         if (await FiscalHelpers.CheckOwnTerminalAsync(_session, _cashSessions, _terminals, tx, ct).ConfigureAwait(false) is { } denied)
             return denied;
-        // Only Pending and NeedsReview transactions can be resolved, so a second decision on the
+        // Only Pending and NeedsAttention transactions can be resolved, so a second decision on the
         // same transaction gets a conflict.
-        if (tx.Status is not (FiscalTransactionStatus.Pending or FiscalTransactionStatus.NeedsReview))
+        if (tx.Status is not (FiscalTransactionStatus.Pending or FiscalTransactionStatus.NeedsAttention))
             return Error.Conflict("Bu işlem kontrol beklemiyor.");
         // Cihaz fişi onayladıysa ve satış henüz yazılmadıysa elle çözüm yerine yeniden iletim gerekir.
         var cached = FiscalJson.Deserialize<FiscalResult>(tx.Result);

@@ -2,21 +2,16 @@ using Pellenex.Domain.Common;
 
 namespace Pellenex.Domain.Fiscal;
 
-/// <summary>Fiscal transaction status, stored as its member name ('Pending' and 'NeedsAttention' are the open ones); Canceled and Cancelled are both used.</summary>
+/// <summary>Fiscal transaction status, stored as its member name ('Pending' and 'NeedsAttention' are the open ones).</summary>
 public enum FiscalTransactionStatus
 {
-    Prepared,
     Pending,
-    Submitted,
     Completed,
     NeedsAttention,
-    NeedsReview,
-    Indeterminate,
     Error,
     Failed,
     Rejected,
     Cancelled,
-    Canceled,
 }
 
 /// <summary>Fiscal (ÖKC/TSM) transaction of a sale; Kind is "Sale", "SaleClose", "SaleCloseManual" or "SalePartial", amounts in kuruş. The repository sets TenantId and the timestamps on insert.</summary>

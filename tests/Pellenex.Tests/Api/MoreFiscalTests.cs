@@ -1,6 +1,10 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Pellenex.Application.Fiscal.Tsm;
 using Pellenex.Fiscal.Contracts;
+using Pellenex.Tests.Integrations;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
 using static Pellenex.Tests.Api.SellingRetailTests;
@@ -8,16 +12,14 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 namespace Pellenex.Tests.Api;
 
 /// <summary>Job 64: fiscal checkout with the test playing the bridge agent (its key approved, its result signed). The
-/// Bridge module comes with no trial, so the class runs with every module granted.</summary>
-public class MoreFiscalTests(LicensedApp app) : IClassFixture<LicensedApp>
+/// Bridge module comes with no trial, so the class runs with every module granted, against the stand-ins (TSM).</summary>
+[Collection(StubCollection.Name)]
+public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>
 {
     [Fact]
     public async Task Job64_prepared_basket_completed_by_the_signed_agent_result_writes_the_sale()
     {
-        var c = await OpenTillAsync(app);
-        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
-        await CreateProductAsync(c, "Lahmacun", 75m, barcode);
-        var product = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+        var (c, product) = await TillWithProductAsync("Lahmacun", 75m);
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var device = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/devices/sync", new
         {
@@ -38,7 +40,7 @@ public class MoreFiscalTests(LicensedApp app) : IClassFixture<LicensedApp>
         var txId = prepared.GetProperty("transactionId").GetGuid();
         var basket = prepared.GetProperty("basket");
         Assert.Equal(15000, basket.GetProperty("totalKurus").GetInt64());
-        Assert.Equal("Prepared", (await Ok(await c.GetAsync($"/api/v1/fiscal/transactions/{txId}"))).GetProperty("status").GetString());
+        Assert.Equal("Pending", (await Ok(await c.GetAsync($"/api/v1/fiscal/transactions/{txId}"))).GetProperty("status").GetString());
 
         var result = FiscalResultSigning.Sign(new FiscalResult(txId, basket.GetProperty("basketId").GetGuid(), FiscalResultStatus.Success, null,
             "0042", "0007", null, "JI20002", null, DateTime.UtcNow, 15000, [new FiscalPaymentResult(FiscalPaymentType.Cash, 15000)]), key);
@@ -47,5 +49,58 @@ public class MoreFiscalTests(LicensedApp app) : IClassFixture<LicensedApp>
         var sale = await Ok(await c.GetAsync($"/api/v1/sales/{done.GetProperty("saleId").GetGuid()}"));
         Assert.Equal("Paid", sale.GetProperty("status").GetString());
         Assert.Equal(150m, sale.GetProperty("grandTotal").GetDecimal());
+
+        // The device can't tell whether the next receipt printed; a manager finds it on the device and resolves it.
+        var next = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
+        {
+            lines = new[] { Line(product, 1) },
+            payments = new[] { new { method = "Cash", amount = 75m, changeGiven = 0m, terminalRef = "" } },
+        }));
+        var nextId = next.GetProperty("transactionId").GetGuid();
+        var uncertain = FiscalResultSigning.Sign(new FiscalResult(nextId, next.GetProperty("basket").GetProperty("basketId").GetGuid(),
+            FiscalResultStatus.Error, null, null, null, null, "JI20002", null, DateTime.UtcNow, 7500, [], Uncertain: true), key);
+        Assert.Equal("NeedsAttention", (await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/transactions/{nextId}/complete", uncertain))).GetProperty("status").GetString());
+        var resolved = await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/transactions/{nextId}/resolve", new { outcome = "ReceiptIssued", receiptNo = "0043" }));
+        var resolvedSale = await Ok(await c.GetAsync($"/api/v1/sales/{resolved.GetProperty("saleId").GetGuid()}"));
+        Assert.Equal("Paid", resolvedSale.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Job64_tsm_checkout_places_an_order_at_the_tsm_and_completes_when_it_closes()
+    {
+        var (c, product) = await TillWithProductAsync("Ayran", 30m);
+        var csn = "TS" + Random.Shared.Next(100_000, 999_999);
+        await stubs.Http.PostAsJsonAsync("/test/tsm/matches", new { id = "m-" + csn, name = "Şube 1", taxPayerTitle = "X", taxPayerNo = "1", csn = new[] { csn } });
+        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/tsm/settings", new { email = "kasa@ornek.com", password = "parola", csn, allDevices = false }));
+        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/terminal/mode", new { mode = "Tsm" }));
+
+        var prepared = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
+        {
+            lines = new[] { Line(product, 2) },
+            payments = new[] { new { method = "Card", amount = 60m, changeGiven = 0m, terminalRef = "" } },
+        }));
+        Assert.Equal("Tsm", prepared.GetProperty("channel").GetString());
+        var txId = prepared.GetProperty("transactionId").GetGuid();
+        var order = Assert.Single((await stubs.Http.GetFromJsonAsync<JsonElement>("/test/tsm/orders")).EnumerateArray(), o => o.GetProperty("matchId").GetString() == "m-" + csn);
+        await stubs.Http.PostAsJsonAsync($"/test/tsm/orders/{order.GetProperty("id").GetString()}", new { status = "CLOSED", receiptNo = "12", zNo = "3" });
+
+        JsonElement tx;
+        for (var until = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(500))
+        {
+            await Integration.InScopeAsync(app, sp => sp.GetRequiredService<TsmPollService>().RunOnceAsync());
+            tx = await Ok(await c.GetAsync($"/api/v1/fiscal/transactions/{txId}"));
+            if (tx.GetProperty("status").GetString() == "Completed" || DateTime.UtcNow > until) break;
+        }
+        Assert.Equal("Completed", tx.GetProperty("status").GetString());
+        Assert.Equal("Paid", (await Ok(await c.GetAsync($"/api/v1/sales/{tx.GetProperty("saleId").GetGuid()}"))).GetProperty("status").GetString());
+    }
+
+    /// <summary>A till with its shift open, and a product to sell on it.</summary>
+    private async Task<(HttpClient, JsonElement)> TillWithProductAsync(string name, decimal price)
+    {
+        var c = await OpenTillAsync(app);
+        var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        await CreateProductAsync(c, name, price, barcode);
+        return (c, await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}")));
     }
 }

@@ -129,7 +129,7 @@ public sealed class TsmPollService
         }
 
         // Sipariş durumunu kasanın cihaz sicil no'suyla sorgula.
-        if (tx.Status == FiscalTransactionStatus.Submitted)
+        if (tx.TsmOrderId is not null)
         {
             // Daha önce alınmış bir sonuç varsa önce onun işlenmesi tekrar denenir.
             if (tx.Result is not null)
