@@ -562,7 +562,7 @@ public class PlatformOrderService(
         // Pays exactly the remainder read above as one payment on the platform's method.
         var payment = await closer.ExecuteAsync(
             saleId,
-            [new PaymentDto(PaymentMethod.Offline, remaining, 0m, null, PaymentMethodId: onlineMethodId)],
+            [new PaymentDto(PaymentMethod.Voucher, remaining, 0m, null, PaymentMethodId: onlineMethodId)],
             ct,
             requestId: Id("pay", token)).ConfigureAwait(false);
         return payment.IsFailure

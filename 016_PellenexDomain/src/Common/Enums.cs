@@ -1,6 +1,6 @@
 namespace Pellenex.Domain.Common;
 
-/// <summary>Payment method of a <c>Payment</c>, stored as its member name; Nakit and KrediKarti are older names kept beside Cash and Card.</summary>
+/// <summary>Payment method of a <c>Payment</c>, stored as its member name.</summary>
 public enum PaymentMethod
 {
     Cash,
@@ -11,9 +11,6 @@ public enum PaymentMethod
     Voucher,
     TransferEft,
     Other,
-    Offline,
-    Nakit,
-    KrediKarti,
 }
 
 /// <summary>Sale status, stored as its member name (SQL compares 'Open', 'Paid', 'Refunded', 'Voided'); callers use several synonyms.</summary>

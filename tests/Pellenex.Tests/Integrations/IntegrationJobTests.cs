@@ -17,7 +17,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
     [Fact]
     public async Task Trendyol_package_is_pulled_into_an_order_and_accept_marks_it_picked()
     {
-        var admin = await app.LoginAdminAsync();
+        var admin = await Api.SellingRetailTests.OpenTillAsync(app); // a card-paid order is paid into the open shift
         await Integration.SaveTrendyolAsync(admin, "uctan-1");
         await MappedProductAsync(admin, "trendyol", "TY-LHM");
         var placed = await stubs.Http.PostAsJsonAsync("/test/trendyol/suppliers/uctan-1/packages", new
@@ -36,7 +36,8 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         Assert.Equal(2m, item.GetProperty("quantity").GetDecimal());
 
         var accepted = await admin.PostAsJsonAsync($"/api/v1/integrations/trendyol/orders/{order.GetProperty("id").GetGuid()}/accept", new { }).OkJsonAsync();
-        Assert.NotEqual(Guid.Empty, accepted.GetProperty("saleId").GetGuid());
+        var sale = await admin.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{accepted.GetProperty("saleId").GetGuid()}");
+        Assert.Equal("Paid", sale.GetProperty("status").GetString());
         await RoundAsync<TrendyolSyncService>();
         using var req = new HttpRequestMessage(HttpMethod.Get, $"/trendyol/order/meal/suppliers/uctan-1/packages/{placed.GetProperty("id").GetString()}");
         req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("anahtar:sir")));
@@ -47,7 +48,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
     [Fact]
     public async Task Yemeksepeti_relay_event_becomes_an_order_and_accept_reaches_the_relay()
     {
-        var admin = await app.LoginAdminAsync();
+        var admin = await Api.SellingRetailTests.OpenTillAsync(app);
         Assert.True((await Integration.SaveAndTestYemeksepetiAsync(admin, "magaza-anahtari")).GetProperty("ok").GetBoolean());
         var productId = await ProductAsync(admin, "YS-PIDE");
         await stubs.Http.PostAsJsonAsync("/test/yemeksepeti/events", new
@@ -62,7 +63,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         }).OkJsonAsync();
 
         // Yemeksepeti has no routes: its order service is run as the order box would run it.
-        var order = await Integration.InScopeAsync(app, async sp =>
+        var (order, saleId) = await Integration.InScopeAsync(app, async sp =>
         {
             var svc = sp.GetRequiredService<YemeksepetiOrderService>();
             Assert.True((await svc.UpsertMappingAsync("YS-PIDE", productId)).IsSuccess);
@@ -70,9 +71,10 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
             var order = Assert.Single((await svc.ListAsync(null!, 50)).Value);
             var accepted = await svc.AcceptAsync(order.Id, null);
             Assert.True(accepted.IsSuccess, accepted.IsFailure ? accepted.Error.Message : null);
-            return order;
+            return (order, accepted.Value.SaleId);
         });
         Assert.Equal("YS-2001", order.Code);
+        Assert.Equal("Paid", (await admin.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{saleId}")).GetProperty("status").GetString());
         await RoundAsync<YemeksepetiSyncService>();
         var relay = await stubs.Http.GetFromJsonAsync<JsonElement>("/test/yemeksepeti");
         Assert.Equal("accepted", relay.GetProperty("orders").GetProperty("ys-tok-1").GetString());

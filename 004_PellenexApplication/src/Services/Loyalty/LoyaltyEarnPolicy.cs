@@ -14,7 +14,7 @@ public static class LoyaltyEarnPolicy
     public static bool Earns(Payment payment) =>
         !payment.IsDeleted
         && payment.PaymentMethodId is null
-        && payment.Method is PaymentMethod.Cash or PaymentMethod.Card or PaymentMethod.Nakit or PaymentMethod.KrediKarti;
+        && payment.Method is PaymentMethod.Cash or PaymentMethod.Card;
 
     /// <summary>Gerçek parayla ödenen kısım, sıfırın altına inmez.</summary>
     public static decimal EligiblePaid(IEnumerable<Payment> payments) =>
