@@ -24,7 +24,7 @@ public enum PrinterRole { Kitchen }
 public enum PrinterTransportKind { Network }
 
 /// <summary>Receipt template kinds, stored by name.</summary>
-public enum ReceiptTemplateType { Sale, Kitchen, Receipt }
+public enum ReceiptTemplateType { Sale, Kitchen }
 
 /// <summary>A stored receipt template of a branch; BlocksJson holds its blocks.</summary>
 public sealed class ReceiptTemplateDefinition : EntityBase

@@ -185,6 +185,14 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         await Ok(await c.PutAsJsonAsync("/api/v1/printing/templates/Sale", new { widthChars = 32, name = "Kısa", blocks }));
         var saved = await Ok(await c.GetAsync("/api/v1/printing/templates/Sale"));
         Assert.Equal("HOŞ GELDİNİZ", Assert.Single(saved.GetProperty("blocks").EnumerateArray()).GetProperty("value").GetString());
+        var till = await SellingRetailTests.OpenTillAsync(app);
+        var sale = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { SellingRetailTests.Line(await ProductAsync(c, "Simit", 10m), 1) },
+            payments = new[] { new { method = "Cash", amount = 10m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }));
+        var escpos = await Ok(await till.GetAsync($"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}/receipt/escpos?width=32"));
+        Assert.Contains("HOS GELDINIZ", Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!)));
         var empty = await c.PutAsJsonAsync("/api/v1/printing/templates/Sale", new { widthChars = 32, name = "Boş", blocks = Array.Empty<object>() });
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
     }

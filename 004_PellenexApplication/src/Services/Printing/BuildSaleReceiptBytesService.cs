@@ -49,7 +49,7 @@ public sealed class BuildSaleReceiptBytesService
         // An unsupported width falls back to 42 instead of failing; for example, 48 becomes 42.
         // The template is then fetched for the adjusted width.
         var width = SupportedWidths.Contains(widthChars) ? widthChars : DefaultWidth;
-        var template = await _templates.GetAsync(ReceiptTemplateType.Receipt, width, ct).ConfigureAwait(false);
+        var template = await _templates.GetAsync(ReceiptTemplateType.Sale, width, ct).ConfigureAwait(false);
         // Without a business profile service, the header comes only from the print options.
         var businessHeader = _profile is null
             ? null
