@@ -28,7 +28,7 @@ public sealed record AcceptQrOrderRequest(Guid RequestId, bool Hold);
 public sealed record RejectQrOrderRequest(Guid RequestId, string? Reason);
 
 /// <summary>
-/// Staff-side endpoints for guest order requests. Every route needs an authenticated user and the
+/// Staff-side endpoints for guest order requests and waiter calls. Every route needs an authenticated user and the
 /// QrOrders licence module.
 /// </summary>
 public static class QrOrderEndpoints
@@ -63,6 +63,14 @@ public static class QrOrderEndpoints
             return ResultProblemMapper.Match(
                 await svc.RejectAsync(id, req?.RequestId, req?.Reason, ct).ConfigureAwait(false), v => (IResult)Results.Ok(v));
         }).RequireCapability("sale.append");
+
+        // Waiter calls from the guest menu, under the same gate.
+        RouteGroupBuilder calls = app.MapGroup("/api/v1/table-calls").RequireAuthorization()
+            .RequireModule(LicenseModule.QrOrders).RequireCapability("table.read");
+        calls.MapGet("", async (TableCallStaffService svc, CancellationToken ct) =>
+            Results.Ok(await svc.ListOpenAsync(ct).ConfigureAwait(false)));
+        calls.MapPost("/{id:guid}/acknowledge", async (Guid id, TableCallStaffService svc, CancellationToken ct) =>
+            ResultProblemMapper.Match(await svc.AcknowledgeAsync(id, ct).ConfigureAwait(false), v => (IResult)Results.Ok(v)));
 
         return app;
     }

@@ -99,6 +99,11 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, quantity = 1 } } }));
         var call = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/calls", new { kind = "Call" }));
         Assert.False(string.IsNullOrEmpty(call.GetProperty("outcome").GetString()));
+        var open = Assert.Single((await Ok(await c.GetAsync("/api/v1/table-calls"))).EnumerateArray(), x => x.GetProperty("tableId").GetGuid() == table);
+        Assert.Equal("Call", open.GetProperty("kind").GetString());
+        var acked = await Ok(await c.PostAsync($"/api/v1/table-calls/{open.GetProperty("id").GetGuid()}/acknowledge", null));
+        Assert.Equal("Acknowledged", acked.GetProperty("status").GetString());
+        Assert.DoesNotContain((await Ok(await c.GetAsync("/api/v1/table-calls"))).EnumerateArray(), x => x.GetProperty("tableId").GetGuid() == table);
 
         var pending = (await Ok(await c.GetAsync("/api/v1/qr-orders"))).EnumerateArray().ToList();
         Assert.Equal(2, pending.Count);
