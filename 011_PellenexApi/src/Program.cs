@@ -121,6 +121,9 @@ builder.Services.AddSingleton<IReceiptTransportFactory>(sp => sp.GetRequiredServ
 builder.Services.AddSingleton<IPrinterProbe>(sp => sp.GetRequiredService<TcpPrinterTransportFactory>());
 builder.Services.AddSingleton<PrinterHealthNotifier>();
 builder.Services.PostConfigure<ReceiptPrintOptions>(o => builder.Configuration.GetSection("Receipt").Bind(o));
+builder.Services.Configure<Pellenex.Api.Catalog.ReferenceCatalogOptions>(
+    o => builder.Configuration.GetSection("ReferenceCatalog").Bind(o));
+builder.Services.AddHostedService<Pellenex.Api.Catalog.ReferenceCatalogService>();
 builder.Services.PostConfigure<UpdateOptions>(o => builder.Configuration.GetSection("Update").Bind(o));
 builder.Services.PostConfigure<InstallationReportOptions>(
     o => builder.Configuration.GetSection("Licensing:InstallationReport").Bind(o));

@@ -370,7 +370,7 @@ CREATE TABLE reference_products (
     name text,
     brand text,
     category_hint text,
-    quantity numeric,
+    quantity text,
     has_image boolean,
     source text,
     popularity integer,

@@ -4,7 +4,10 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Npgsql;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Pellenex.Api.Bootstrap;
+using Pellenex.Api.Catalog;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
 
@@ -33,17 +36,12 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     public async Task Job14_reference_barcode_becomes_a_local_product()
     {
         var c = await AdminAsync();
-        var code = Code();
-        await using (var conn = new NpgsqlConnection(app.ConnectionString))
-        {
-            await conn.OpenAsync();
-            var cmd = new NpgsqlCommand("INSERT INTO reference_products (id, barcode, name, brand, has_image, popularity) VALUES (@id, @code, 'Maden Suyu', 'Kızılay', false, 1)", conn);
-            cmd.Parameters.AddWithValue("id", Guid.NewGuid());
-            cmd.Parameters.AddWithValue("code", code);
-            await cmd.ExecuteNonQueryAsync();
-        }
+        var loader = app.Services.GetServices<IHostedService>().OfType<MigrationGatedHostedService>().Single(h => h.Inner is ReferenceCatalogService);
+        Assert.True(SpinWait.SpinUntil(() => loader.InnerStarted, TimeSpan.FromSeconds(30)));
+        const string code = "8699990000026";
         var reference = await Ok(await c.GetAsync($"/api/v1/catalog/reference/by-barcode/{code}"));
         Assert.Equal("Maden Suyu", reference.GetProperty("name").GetString());
+        Assert.Equal("200 ml", reference.GetProperty("quantity").GetString());
         await ProductAsync(c, "Gazoz", 10m);
         var unitId = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/units"))[0].GetProperty("id").GetGuid();
         var made = await Ok(await c.PostAsJsonAsync($"/api/v1/catalog/reference/by-barcode/{code}/materialize",
@@ -51,6 +49,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         var local = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{code}"));
         Assert.Equal(made.GetProperty("id").GetGuid(), local.GetProperty("id").GetGuid());
         Assert.Equal(12.5m, local.GetProperty("price").GetDecimal());
+        Assert.Equal("Maden Suyu", local.GetProperty("name").GetString());
     }
 
     [Fact]
