@@ -136,6 +136,7 @@ builder.Services.AddPellenexStartupMigrations();
 builder.Services.PostConfigure<ReservationRetentionOptions>(
     o => builder.Configuration.GetSection("Reservations").Bind(o));
 builder.Services.AddHostedService<ReservationRetentionWorker>();
+builder.Services.AddHostedService<AutoCloseShiftService>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
 builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TsmOptions>>().Value);

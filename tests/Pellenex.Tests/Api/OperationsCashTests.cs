@@ -1,11 +1,16 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Npgsql;
+using Pellenex.Api.Bootstrap;
+using Pellenex.Api.Operations;
 using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 52, 53, 59, 60 and 61 on the Bakkal trial: a shift with a sale and cash movements, reports, a stock count.</summary>
+/// <summary>Jobs 52, 53, 59, 60 and 61 on the Bakkal trial: a shift with a sale and cash movements, a shift auto-closed, reports, a stock count.</summary>
 public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private static Task<HttpResponseMessage> CheckoutAsync(HttpClient c, (Guid Id, Guid UnitId) p, string name, decimal price, decimal qty) =>
@@ -51,6 +56,30 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(30m, sales.GetProperty("totalRevenue").GetDecimal());
         var csv = await admin.GetAsync($"/api/v1/reports/sales/csv?from={OperationsApi.Today}&to={OperationsApi.Today}");
         Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+    }
+
+    [Fact]
+    public async Task Shift_left_open_from_before_the_business_day_start_is_closed_by_the_auto_close_loop()
+    {
+        await app.EnsureTrialAsync("Bakkal");
+        var admin = await app.LoginAsync("till-auto-0001");
+        await (await admin.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "04:00", autoCloseShifts = true })).OkJson();
+        var session = await (await admin.PostAsJsonAsync("/api/v1/cash-sessions/open", new { terminalCode = "", openingCash = 100m, note = (string?)null })).OkJson();
+        var sessionId = session.GetProperty("sessionId").GetGuid();
+        await using (var conn = new NpgsqlConnection(app.ConnectionString))
+        {
+            await conn.OpenAsync();
+            var backdate = new NpgsqlCommand("UPDATE cash_sessions SET opened_at_utc = opened_at_utc - interval '2 days' WHERE id = @id", conn);
+            backdate.Parameters.AddWithValue("id", sessionId);
+            await backdate.ExecuteNonQueryAsync();
+        }
+
+        var loop = app.Services.GetServices<IHostedService>().OfType<MigrationGatedHostedService>().Select(h => h.Inner).OfType<AutoCloseShiftService>().Single();
+        await loop.RunOnceAsync(CancellationToken.None);
+        var summary = await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/summary")).OkJson();
+        Assert.True(summary.GetProperty("autoClosed").GetBoolean());
+        Assert.NotNull(summary.GetProperty("closedAtUtc").GetString());
+        Assert.Equal(100m, summary.GetProperty("expectedCash").GetDecimal());
     }
 
     [Fact]
