@@ -123,6 +123,9 @@ builder.Services.AddSingleton<IReceiptTransportFactory>(sp => sp.GetRequiredServ
 builder.Services.AddSingleton<IPrinterProbe>(sp => sp.GetRequiredService<TcpPrinterTransportFactory>());
 builder.Services.AddSingleton<PrinterHealthNotifier>();
 builder.Services.PostConfigure<ReceiptPrintOptions>(o => builder.Configuration.GetSection("Receipt").Bind(o));
+builder.Services.Configure<Pellenex.Api.Catalog.ReferenceCatalogOptions>(
+    o => builder.Configuration.GetSection("ReferenceCatalog").Bind(o));
+builder.Services.AddHostedService<Pellenex.Api.Catalog.ReferenceCatalogService>();
 builder.Services.PostConfigure<UpdateOptions>(o => builder.Configuration.GetSection("Update").Bind(o));
 builder.Services.PostConfigure<InstallationReportOptions>(
     o => builder.Configuration.GetSection("Licensing:InstallationReport").Bind(o));
@@ -135,6 +138,7 @@ builder.Services.AddPellenexStartupMigrations();
 builder.Services.PostConfigure<ReservationRetentionOptions>(
     o => builder.Configuration.GetSection("Reservations").Bind(o));
 builder.Services.AddHostedService<ReservationRetentionWorker>();
+builder.Services.AddHostedService<AutoCloseShiftService>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
 builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TsmOptions>>().Value);
