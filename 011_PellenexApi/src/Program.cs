@@ -509,7 +509,8 @@ await app.RunAsync();
 
 // A fresh tenant gets what the code takes as given and no route creates: the default branch and warehouse
 // of PosSession, the standard VAT of ServiceChargeSync, the "adet" unit, a default price list, the OTHER
-// void/comp/waste reason, and its first Admin from the Bootstrap:Admin settings.
+// void/comp/waste reason, and its first Admin from the Bootstrap:Admin settings. The unit and price list have
+// fixed ids, as the branch and VAT have, so a branch's own rows are the ones its center's sync brings.
 static async Task SeedFirstRunAsync(WebApplication app)
 {
     if (app.Services.GetRequiredService<MigrationStartupState>().Failed) return;
@@ -535,7 +536,7 @@ static async Task SeedFirstRunAsync(WebApplication app)
                 SELECT @UnitId, @TenantId, 'adet', 'Adet', 0, false, @Now, @Now
                 WHERE NOT EXISTS (SELECT 1 FROM units WHERE tenant_id = @TenantId AND code = 'adet');
                 INSERT INTO price_lists (id, tenant_id, name, currency, is_default, is_active, created_at_utc, updated_at_utc)
-                SELECT gen_random_uuid(), @TenantId, 'Satış', 'TRY', true, true, @Now, @Now
+                SELECT @PriceListId, @TenantId, 'Satış', 'TRY', true, true, @Now, @Now
                 WHERE NOT EXISTS (SELECT 1 FROM price_lists WHERE tenant_id = @TenantId AND is_default);
                 INSERT INTO adjustment_reasons (id, tenant_id, code, name, kind, requires_approval, sort_order, is_active, created_at_utc, updated_at_utc)
                 SELECT gen_random_uuid(), @TenantId, 'OTHER', 'Diğer', k, false, 99, true, @Now, @Now FROM unnest(ARRAY['Void', 'Comp', 'Waste']) k
@@ -544,7 +545,8 @@ static async Task SeedFirstRunAsync(WebApplication app)
                 new
                 {
                     defaults.BranchId, defaults.WarehouseId, tenant.TenantId, Now = DateTime.UtcNow,
-                    TaxId = Pellenex.Application.Services.Sales.ServiceChargeSync.DefaultTaxId, UnitId = Guid.NewGuid(),
+                    TaxId = Pellenex.Application.Services.Sales.ServiceChargeSync.DefaultTaxId,
+                    UnitId = Guid.Parse("00000000-0000-0000-0000-000000000501"), PriceListId = Guid.Parse("00000000-0000-0000-0000-000000000601"),
                 }, uow.Transaction));
             await uow.CommitAsync(CancellationToken.None);
 

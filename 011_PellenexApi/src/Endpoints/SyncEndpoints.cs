@@ -58,13 +58,13 @@ public static class SyncEndpoints
                     : null;
                 var page = await store.ReadMasterFeedAsync(cursor, boundedBatch, ct);
 
-                // The client sends nextAfterXact/nextAfterId back as afterXact/afterId to read the
-                // next page.
+                // The client (HttpSyncClient) sends nextXactId/nextId back as afterXact/afterId to
+                // read the next page.
                 return Results.Ok(new
                 {
                     page.Envelopes,
-                    nextAfterXact = page.Next?.XactId,
-                    nextAfterId = page.Next?.Id,
+                    nextXactId = page.Next?.XactId,
+                    nextId = page.Next?.Id,
                     page.FeedEpoch,
                     page.HasMore
                 });

@@ -31,13 +31,14 @@ internal sealed class HttpSyncClient : ISyncClient
 
     public async Task<bool> IsReachableAsync(CancellationToken ct = default)
     {
-        // Without a base URL the relative "health" path cannot resolve, so this reports the server
-        // as unreachable instead of throwing.
+        // Without a base URL the "/health" path cannot resolve, so this reports the server as
+        // unreachable instead of throwing. The rooted path reaches the host's /health from a base of
+        // http://host/api/v1/, the base the "sync/..." routes need.
         if (string.IsNullOrWhiteSpace(_options.ServerBaseUrl))
             return false;
         try
         {
-            using var resp = await _http.GetAsync("health", ct).ConfigureAwait(false);
+            using var resp = await _http.GetAsync("/health", ct).ConfigureAwait(false);
             return resp.IsSuccessStatusCode;
         }
         catch (HttpRequestException ex)

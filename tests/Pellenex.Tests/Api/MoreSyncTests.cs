@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Pellenex.Application.Abstractions.Sync;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
 
@@ -14,6 +17,84 @@ public class HubApp : PellenexApp
         base.ConfigureWebHost(builder);
         builder.UseSetting("Sync:AllowUnsafeMultiBranch", "true");
         builder.UseSetting("Sync:Role", "Hub");
+    }
+}
+
+/// <summary>A branch node whose sync client reaches the center's test server at the README's base URL.</summary>
+public class BranchApp(HubApp center, string branchId, string key) : PellenexApp
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Sync:AllowUnsafeMultiBranch", "true");
+        builder.UseSetting("Sync:Role", "Branch");
+        builder.UseSetting("Sync:BranchId", branchId);
+        builder.UseSetting("Sync:BranchKey", key);
+        builder.UseSetting("Sync:ServerBaseUrl", "http://127.0.0.1:5385/api/v1/");
+        builder.UseSetting("Sync:PushInterval", "00:00:01");
+        builder.UseSetting("Sync:PullInterval", "00:00:01");
+    }
+
+    protected override void ConfigureServices(IServiceCollection services)
+    {
+        base.ConfigureServices(services);
+        services.AddHttpClient(nameof(ISyncClient)).ConfigurePrimaryHttpMessageHandler(() => center.Server.CreateHandler());
+    }
+}
+
+/// <summary>Jobs 71, 72 through the workers: a center product reaches the branch, which overrides it; a branch sale reaches the center.</summary>
+public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
+{
+    private const string Branch = "00000000-0000-0000-0000-000000000401";
+
+    private static async Task<JsonElement> PollAsync(HttpClient c, string url)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(250))
+        {
+            var r = await c.GetAsync(url);
+            var found = r.IsSuccessStatusCode && await r.Content.ReadAsStringAsync() is not ("" or "null");
+            if (found || DateTime.UtcNow > deadline) return await Ok(r);
+        }
+    }
+
+    [Fact]
+    public async Task Job71_72_center_product_reaches_the_branch_and_a_branch_sale_reaches_the_center()
+    {
+        await center.EnsureTrialAsync("Restoran");
+        var hq = await center.LoginAdminAsync();
+        var key = (await Ok(await hq.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null))).GetProperty("key").GetString()!;
+        var productId = await CreateProductAsync(hq, "Lahmacun", 90m, "8690000000714");
+
+        var branch = new BranchApp(center, Branch, key);
+        await ((IAsyncLifetime)branch).InitializeAsync();
+        try
+        {
+            await BakkalTrialAsync(branch);
+            // The center's users arrive with the baseline, so the branch has two Admins with the test PIN.
+            var till = await branch.LoginAsync("till-branch");
+            await Ok(await till.PostAsJsonAsync("/api/v1/cash-sessions/open", new { terminalCode = "", openingCash = 100m }));
+            var product = await PollAsync(till, $"/api/v1/catalog/products/{productId}/detail");
+            Assert.Equal(90m, product.GetProperty("price").GetDecimal());
+            var sale = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+            {
+                lines = new[] { SellingRetailTests.Line(product, 1) },
+                payments = new[] { new { method = "Cash", amount = 90m, changeGiven = 0m, terminalRef = "" } },
+                requestId = Guid.NewGuid(),
+            }));
+
+            Assert.Equal(HttpStatusCode.NoContent, (await till.PutAsJsonAsync($"/api/v1/branch-menu/products/{productId}/price", new { price = 80m })).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await till.PutAsJsonAsync($"/api/v1/branch-menu/products/{productId}/availability", new { closed = true })).StatusCode);
+            var local = await Ok(await till.GetAsync($"/api/v1/branch-menu/products/{productId}"));
+            Assert.True(local.GetProperty("isClosed").GetBoolean());
+            Assert.Equal(80m, Assert.Single(local.GetProperty("priceOverrides").EnumerateArray()).GetProperty("price").GetDecimal());
+
+            var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
+            Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
+        }
+        finally
+        {
+            await ((IAsyncLifetime)branch).DisposeAsync();
+        }
     }
 }
 
