@@ -109,6 +109,8 @@ public static class AdminTenantEndpoints
                 var created = await writer.TryCreateAsync(entry, ct);
                 if (!created)
                     return Results.Conflict(new { error = "Bu tenant kimliği ya da kodu zaten kayıtlı; üzerine yazılamaz." });
+                // Registered, so the first-run rows (first Admin included) can be written in its scope.
+                await Pellenex.Api.Bootstrap.FirstRunSeed.SeedAsync(http.RequestServices, entry);
 
                 return Results.Ok(new ProvisionTenantResponse(true, tenantId, result.ScriptsApplied.Count, null));
             }

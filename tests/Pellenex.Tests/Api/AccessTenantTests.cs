@@ -21,7 +21,7 @@ public class TenantControlApp : PellenexApp
     }
 }
 
-/// <summary>Job 10: provisioning a tenant creates and migrates its database and registers it.</summary>
+/// <summary>Job 10: provisioning a tenant creates, migrates and seeds its database and registers it.</summary>
 public class AccessTenantTests(TenantControlApp app) : IClassFixture<TenantControlApp>
 {
     [Fact]
@@ -39,6 +39,13 @@ public class AccessTenantTests(TenantControlApp app) : IClassFixture<TenantContr
             Assert.True(r.IsSuccessStatusCode, json.ToString());
             Assert.True(json.GetProperty("migrationsApplied").GetInt32() > 0);
             Assert.Equal(HttpStatusCode.Conflict, (await Send(client, TenantControlApp.PlatformKey, body)).StatusCode);
+
+            // The new tenant has its first-run rows: its Admin signs in by PIN through X-Tenant.
+            var tenant = app.CreateClient();
+            tenant.DefaultRequestHeaders.Add("X-Tenant", code);
+            var admin = Assert.Single((await tenant.GetFromJsonAsync<JsonElement>("/api/v1/auth/users")).EnumerateArray());
+            var login = await tenant.PostAsJsonAsync($"/api/v1/auth/users/{admin.GetProperty("id").GetGuid()}/pin-verify", new { pin = PellenexApp.AdminPin });
+            Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
         }
         finally
         {
