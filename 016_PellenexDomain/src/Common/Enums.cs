@@ -16,7 +16,7 @@ public enum PaymentMethod
     KrediKarti,
 }
 
-/// <summary>Sale status, stored as its member name (SQL compares 'Open', 'Paid', 'Refunded', 'Voided'); callers use several synonyms.</summary>
+/// <summary>Sale status, stored as its member name (SQL compares 'Open', 'Paid', 'Refunded', 'Voided').</summary>
 public enum SaleStatus
 {
     Open,
@@ -24,14 +24,10 @@ public enum SaleStatus
     PartiallyPaid,
     Paid,
     PaidOnCredit,
-    Closed,
-    Completed,
-    Done,
     Recorded,
     PartiallyRefunded,
     Refunded,
     Voided,
-    Void,
 }
 
 /// <summary>User role, stored as its member name.</summary>

@@ -126,6 +126,11 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal("Paid", (await PayAsync(c, saleId, 120m)).GetProperty("status").GetString());
         var done = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{saleId}/status", new { requestId = Guid.NewGuid(), status = "Completed" }));
         Assert.Equal("Completed", done.GetProperty("fulfillmentStatus").GetString());
+
+        var other = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/orders", new { requestId = Guid.NewGuid(), serviceType = "TakeAway", paymentTiming = "OnHandover", lines = new[] { Line(burger, 1) } })))
+            .GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/orders/{other}/status", new { requestId = Guid.NewGuid(), status = "Cancelled", reason = "Vazgeçti", stockDisposition = "Restock" }));
+        Assert.Equal("Cancelled", (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/orders/{other}")).GetProperty("fulfillmentStatus").GetString());
     }
 
     [Fact]

@@ -106,7 +106,7 @@ public class PersistenceTests(PellenexApp app) : IClassFixture<PellenexApp>
             var sales = sp.GetRequiredService<ISaleRepository>();
             await sales.InsertAsync(sale);
             before = (await sales.GetByIdAsync(sale.Id))!.RowVersion;
-            sale.Status = SaleStatus.Completed;
+            sale.Status = SaleStatus.Paid;
             await sales.UpdateAsync(sale);
         });
         await InTenantAsync(async sp =>
@@ -114,7 +114,7 @@ public class PersistenceTests(PellenexApp app) : IClassFixture<PellenexApp>
             var read = (await sp.GetRequiredService<ISaleRepository>().GetByIdAsync(sale.Id))!;
             Assert.True(before > 0);
             Assert.True(read.RowVersion > before, $"{read.RowVersion} <= {before}");
-            Assert.Equal(SaleStatus.Completed, read.Status);
+            Assert.Equal(SaleStatus.Paid, read.Status);
         });
     }
 }

@@ -160,7 +160,7 @@ public sealed class SaleOrderService
             // request whose transition already committed would otherwise fail IsAllowed, for
             // example Ready → Ready. It would then get a 409 instead of its recorded success.
             if (await TryReplayAsync(saleId, requestId, payloadHash, ct).ConfigureAwait(false) is { } replayed) return replayed;
-            if (sale!.Status is SaleStatus.Void or SaleStatus.Refunded) return await FailAsync(Error.Conflict("İptal veya iade edilmiş sipariş güncellenemez."), ct).ConfigureAwait(false);
+            if (sale!.Status is SaleStatus.Voided or SaleStatus.Refunded) return await FailAsync(Error.Conflict("İptal veya iade edilmiş sipariş güncellenemez."), ct).ConfigureAwait(false);
             if (!IsAllowed(sale.ServiceType, sale.FulfillmentStatus, target!)) return await FailAsync(
                 Error.Conflict($"Geçersiz durum geçişi: {Label(sale.FulfillmentStatus)} → {Label(target!)}."), ct).ConfigureAwait(false);
             // Teslim (Tamamlandı) ancak tahsilat tamamlanmışsa (Sale Done).
@@ -222,7 +222,7 @@ public sealed class SaleOrderService
                 return await FailAsync(Error.Validation(CourierOnlyDeliveryMessage), ct).ConfigureAwait(false);
             // Courier changes are allowed until delivery: in Preparing, Ready or OutForDelivery,
             // and never on a voided or refunded sale.
-            if (sale.Status is SaleStatus.Void or SaleStatus.Refunded
+            if (sale.Status is SaleStatus.Voided or SaleStatus.Refunded
                 || sale.FulfillmentStatus is not ("Preparing" or "Ready" or "OutForDelivery"))
                 return await FailAsync(Error.Conflict(CourierStageMessage), ct).ConfigureAwait(false);
             if (!await IsActiveCourierAsync(courierId, ct).ConfigureAwait(false))
@@ -278,7 +278,7 @@ public sealed class SaleOrderService
                 return await FailAsync(Error.Conflict(PaidCancelMessage), ct).ConfigureAwait(false);
             // A platform retry of a completed cancellation succeeds without writing anything. This
             // check comes after the paid check, so a paid sale never reaches it.
-            if (sale.FulfillmentStatus == "Cancelled" && sale.Status == SaleStatus.Void)
+            if (sale.FulfillmentStatus == "Cancelled" && sale.Status == SaleStatus.Voided)
             {
                 await uow.RollbackAsync(ct).ConfigureAwait(false);
                 return Result.Success(new SaleOrderStatusResult(saleId, "Cancelled", sale.Status, false, []));
@@ -288,7 +288,7 @@ public sealed class SaleOrderService
             // A sale that is already Void but not yet Cancelled comes from an earlier attempt that
             // voided and then failed. In that case only the fulfillment status is written; the
             // void is not repeated.
-            alreadyVoided = sale.Status == SaleStatus.Void;
+            alreadyVoided = sale.Status == SaleStatus.Voided;
             // The lock is released before VoidSaleService runs, because that service opens and
             // closes its own transaction. The second transaction re-reads and re-checks the sale,
             // since it may have changed in between.
@@ -308,7 +308,7 @@ public sealed class SaleOrderService
         try
         {
             var sale = await sales.LockForUpdateAsync(saleId, ct).ConfigureAwait(false);
-            if (sale is null || sale.Status != SaleStatus.Void)
+            if (sale is null || sale.Status != SaleStatus.Voided)
                 return await FailAsync(Error.Conflict("Sipariş iptal edilemedi."), ct).ConfigureAwait(false);
             // This path writes no idempotency record. Repeats are recognised only by the
             // Cancelled/Void state check above.
@@ -325,7 +325,7 @@ public sealed class SaleOrderService
         }
     }
 
-    /// <summary>İptal: tahsilatsız siparişte POS iptali (<c>SaleStatus=Void</c> + stok iadesi) ardından sipariş durumu
+    /// <summary>İptal: tahsilatsız siparişte POS iptali (<c>SaleStatus=Voided</c> + stok iadesi) ardından sipariş durumu
     /// <c>Cancelled</c>; tahsilatlı siparişte önce iade yapılmalı (409). <see cref="VoidSaleService"/> kendi transaction'ını
     /// açıp kapattığından durum ve idempotency kaydı ayrı bir transaction'da yazılır; aynı istek kimliğiyle tekrar, kayıtlı
     /// sonucu döndürür.</summary>
@@ -348,7 +348,7 @@ public sealed class SaleOrderService
                     $"Geçersiz durum geçişi: {Label(sale.FulfillmentStatus)} → {Label("Cancelled")}."), ct).ConfigureAwait(false);
             // As on the platform path, a sale that is already Void skips the void step, so a retry
             // after a partial failure can still reach Cancelled.
-            alreadyVoided = sale.Status == SaleStatus.Void;
+            alreadyVoided = sale.Status == SaleStatus.Voided;
             await uow.RollbackAsync(ct).ConfigureAwait(false);
         }
         catch { await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false); throw; }
@@ -370,7 +370,7 @@ public sealed class SaleOrderService
             if (replay2 is not null) return replay2;
             // The Void status must be re-checked because the sale was unlocked while
             // VoidSaleService ran.
-            if (sale is null || sale.Status != SaleStatus.Void)
+            if (sale is null || sale.Status != SaleStatus.Voided)
                 return await FailAsync(Error.Conflict("Sipariş iptal edilemedi."), ct).ConfigureAwait(false);
             await ApplyAsync(sale, "Cancelled", requestId, payloadHash, ct).ConfigureAwait(false);
             await uow.CommitAsync(ct).ConfigureAwait(false);
