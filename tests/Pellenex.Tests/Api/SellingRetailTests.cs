@@ -67,6 +67,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
             reason = "Bozuk", refundMethod = "Cash",
         }));
         Assert.NotEqual(Guid.Empty, refund.GetProperty("refundId").GetGuid());
+        Assert.Equal(140m, (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("expectedCash").GetDecimal());
         var after = await Ok(await c.GetAsync($"/api/v1/sales/by-number/{number}/refundable"));
         Assert.Equal(2m, after.GetProperty("items")[0].GetProperty("remainingQuantity").GetDecimal());
     }

@@ -470,7 +470,7 @@ public sealed class CreateRefundService
                 {
                     CashSessionId = openShift.Id,
                     BranchId = sale.BranchId,
-                    Type = CashMovementType.CashOut,
+                    Type = CashMovementType.Out,
                     Amount = remainingForCash,
                     Currency = sale.Currency,
                     OccurredAtUtc = now,
