@@ -8,9 +8,6 @@ public enum CashMovementType
     Opening,
     In,
     Out,
-    Sale,
-    Deposit,
-    CashOut,
     CloseCount,
 }
 

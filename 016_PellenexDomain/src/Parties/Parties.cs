@@ -30,7 +30,7 @@ public sealed class CustomerBalanceAdjustment : EntityBase
     public string Reason { get; set; } = string.Empty;
 }
 
-/// <summary>Money taken from (Collection) or paid back to (Refund) an on-account customer.</summary>
+/// <summary>Money taken from (Manual) or paid back to (Refund) an on-account customer.</summary>
 public sealed class CustomerPayment : EntityBase
 {
     public Guid CustomerId { get; set; }
@@ -44,7 +44,7 @@ public sealed class CustomerPayment : EntityBase
 }
 
 /// <summary>Origin of a customer payment, stored by name.</summary>
-public enum CustomerPaymentSource { Collection, Refund }
+public enum CustomerPaymentSource { Manual, Refund }
 
 /// <summary>A supplier; Balance is what is owed to it.</summary>
 public sealed class Supplier : EntityBase

@@ -32,10 +32,20 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
         var movements = await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/movements")).OkJson();
         Assert.Equal(5m, movements.EnumerateArray().Single().GetProperty("amount").GetDecimal());
 
+        var customer = (await (await admin.PostAsJsonAsync("/api/v1/customers", new { name = "Veresiye Can", onAccountAllowed = true })).OkJson()).GetProperty("id").GetGuid();
+        foreach (var method in new[] { "Cash", "Card" })
+            await (await admin.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 40m, requestId = Guid.NewGuid(), method })).OkJson();
+        var batch = await (await admin.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Bayram", count = 1, fixedAmount = 100m })).OkJson();
+        var card = (await (await admin.GetAsync($"/api/v1/gift-cards/batches/{batch.GetProperty("batchId").GetGuid()}/cards")).OkJson()).GetProperty("cards")[0];
+        await (await admin.PostAsJsonAsync("/api/v1/gift-cards/activate", new { number = card.GetProperty("number").GetString(), amount = 100m, loadMethod = "Cash", requestId = Guid.NewGuid() })).OkJson();
+
         var current = await (await admin.GetAsync("/api/v1/cash-sessions/current")).OkJson();
-        Assert.Equal(125m, current.GetProperty("expectedCash").GetDecimal());
+        Assert.Equal(265m, current.GetProperty("expectedCash").GetDecimal());
+        Assert.Equal(40m, current.GetProperty("customerCollectionCash").GetDecimal());
+        Assert.Equal(40m, current.GetProperty("customerCollectionCard").GetDecimal());
+        Assert.Equal(100m, current.GetProperty("giftCardLoadCash").GetDecimal());
         await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/close-check")).OkJson();
-        var closed = await (await admin.PostAsJsonAsync($"/api/v1/cash-sessions/{sessionId}/close", new { closingCashCounted = 120m, note = "Akşam" })).OkJson();
+        var closed = await (await admin.PostAsJsonAsync($"/api/v1/cash-sessions/{sessionId}/close", new { closingCashCounted = 260m, note = "Akşam" })).OkJson();
         Assert.Equal(-5m, closed.GetProperty("variance").GetDecimal());
         var summary = await (await admin.GetAsync($"/api/v1/cash-sessions/{sessionId}/summary")).OkJson();
         Assert.Equal(1, summary.GetProperty("salesCount").GetInt32());

@@ -44,7 +44,7 @@ public sealed class ListCashMovementsService
                     Error.Forbidden("Yalnız kendi vardiyanızın ya da kasanızın vardiyasının özetini görebilirsiniz."));
 
             var all = await _movements.ListBySessionAsync(sessionId, ct).ConfigureAwait(false);
-            // Only manual In/Out rows are listed. Opening and every other type are dropped. The
+            // Only In/Out rows are listed. Opening and every other type are dropped. The
             // rest are sorted by occurrence time, oldest first.
             var rows = all
                 .Where(m => m.Type is CashMovementType.In or CashMovementType.Out)

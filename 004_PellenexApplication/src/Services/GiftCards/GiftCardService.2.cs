@@ -350,7 +350,7 @@ public sealed class GiftCardService
         if (loadMethod == "Cash")
             await _cashMovements.InsertAsync(new CashMovement
             {
-                CashSessionId = shift.Id, BranchId = _session.BranchId, Type = CashMovementType.Deposit, Amount = amount,
+                CashSessionId = shift.Id, BranchId = _session.BranchId, Type = CashMovementType.In, Amount = amount,
                 Currency = "TRY", OccurredAtUtc = now, Reason = "Hediye kartı yüklemesi", Category = "GiftCardLoad",
                 CreatedBy = userId
             }, ct).ConfigureAwait(false);

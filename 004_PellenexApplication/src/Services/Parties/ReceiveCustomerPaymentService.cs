@@ -146,7 +146,7 @@ public sealed class ReceiveCustomerPaymentService
                 Id = Guid.NewGuid(),
                 CustomerId = customerId,
                 Amount = amount,
-                Source = CustomerPaymentSource.Collection,
+                Source = CustomerPaymentSource.Manual,
                 Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim(),
                 PaidAtUtc = now,
                 CreatedBy = _session.UserId ?? Guid.Empty,
@@ -156,13 +156,13 @@ public sealed class ReceiveCustomerPaymentService
             await _payments.InsertAsync(payment, ct).ConfigureAwait(false);
             if (normalizedMethod == "Cash")
             {
-                // Cash is booked as a Sale-type movement in the shift currency, tagged
+                // Cash is booked as an In movement in the shift currency, tagged
                 // CustomerCollection.
                 await _cashMovements.InsertAsync(new CashMovement
                 {
                     CashSessionId = shift!.Id,
                     BranchId = shift.BranchId,
-                    Type = CashMovementType.Sale,
+                    Type = CashMovementType.In,
                     Amount = amount,
                     Currency = shift.Currency,
                     OccurredAtUtc = now,
