@@ -22,7 +22,7 @@ public sealed class Reservation : EntityBase
 }
 
 /// <summary>Reservation states, stored by name (Completed is set by SQL when the visit closes).</summary>
-public enum ReservationStatus { Booked, Scheduled, Reserved, Seated, Completed, NoShow, Cancelled }
+public enum ReservationStatus { Booked, Seated, Completed, NoShow, Cancelled }
 
 /// <summary>A walk-in party waiting for a table; seating it opens a table visit (VisitId).</summary>
 public sealed class WaitlistEntry : EntityBase

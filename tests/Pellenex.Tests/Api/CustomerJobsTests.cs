@@ -100,6 +100,8 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
         var table = await TableAsync(c, "R1");
         var seated = await BookAsync(c, DateTime.UtcNow.AddMinutes(10), table);
         Assert.Equal("Booked", seated.GetProperty("status").GetString());
+        var clash = await c.PostAsJsonAsync("/api/v1/reservations", new { partySize = 2, startsAtUtc = DateTime.UtcNow.AddMinutes(40), durationMinutes = 60, customerName = "Ece", tableIds = new[] { table }, requestId = Guid.NewGuid() });
+        Assert.Equal(HttpStatusCode.Conflict, clash.StatusCode);
         var s = await Ok(await c.PostAsJsonAsync($"/api/v1/reservations/{seated.GetProperty("id").GetGuid()}/seat", new { tableIds = new[] { table }, guestCount = 3 }));
         Assert.Equal("Seated", s.GetProperty("status").GetString());
         Assert.NotEqual(JsonValueKind.Null, s.GetProperty("visitId").ValueKind);

@@ -57,8 +57,8 @@ public static class ReservationConflicts
         {
             // When an existing reservation is edited, its own slots are ignored.
             if (selfId is not null && slot.ReservationId == selfId) continue;
-            // Only Reserved and Seated reservations block a table. Any other status is ignored.
-            if (slot.Status is not (ReservationStatus.Reserved or ReservationStatus.Seated)) continue;
+            // Only Booked and Seated reservations block a table. Any other status is ignored.
+            if (slot.Status is not (ReservationStatus.Booked or ReservationStatus.Seated)) continue;
 
             var slotEnd = slot.StartsAtUtc.AddMinutes(slot.DurationMinutes);
             if (!Overlaps(startsAtUtc, end, slot.StartsAtUtc, slotEnd)) continue;

@@ -23,13 +23,13 @@ public static class ReservationNoShowRules
 
     /// <summary>Otomatik no-show yalnız planlı + başlangıcı eşiğin gerisinde kalanlar için (iptal/geldi/no-show'a dokunma).</summary>
     public static bool IsAutoNoShowDue(ReservationStatus status, DateTime startsAtUtc, DateTime nowUtc, int graceMinutes)
-        => status == ReservationStatus.Scheduled && startsAtUtc < AutoCutoff(nowUtc, graceMinutes);
+        => status == ReservationStatus.Booked && startsAtUtc < AutoCutoff(nowUtc, graceMinutes);
 
     /// <summary>Durum geçişi + kapanma zamanı damgası — manuel ve otomatik yol bunun üstünden geçer (tek yer damga).</summary>
     public static void Close(Reservation reservation, ReservationStatus status, Guid? actorUserId, DateTime nowUtc)
     {
         // The current status is not checked here. Callers decide eligibility, e.g. IsAutoNoShowDue
-        // accepts only Scheduled.
+        // accepts only Booked.
         reservation.Status = status;
         // IsExpired counts retention from this stamp. A booking closed without it never becomes an
         // erasure candidate.
