@@ -30,10 +30,10 @@ public sealed class StockMovement : EntityBase
 }
 
 /// <summary>Stock movement kinds, stored by name.</summary>
-public enum StockMovementType { In, Out, Giris, Adjust, Adjustment, Purchase, PurchaseIn, Return, Waste, ProductionIn, ProductionOut }
+public enum StockMovementType { In, Out, Adjustment, Purchase, Return, Waste, ProductionIn, ProductionOut }
 
 /// <summary>Source document kinds of a stock movement, stored by name (StockAdjustment is written by the sync baseline SQL).</summary>
-public enum RefDocumentType { None, Sale, Satis, Refund, PurchaseInvoice, Adjustment, Count, Waste, Production, StockAdjustment }
+public enum RefDocumentType { None, Sale, Refund, PurchaseInvoice, Adjustment, Count, Waste, Production, StockAdjustment }
 
 /// <summary>A waste (fire) record; AsRecipe writes off the recipe's ingredients instead of the product.</summary>
 public sealed class StockWasteEntry : EntityBase

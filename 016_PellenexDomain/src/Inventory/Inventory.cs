@@ -2,11 +2,10 @@ using Pellenex.Domain.Common;
 
 namespace Pellenex.Domain.Inventory;
 
-/// <summary>Stock count status, stored as its member name; counts start Active (Open is the older name).</summary>
+/// <summary>Stock count status, stored as its member name; counts start Open.</summary>
 public enum StockCountStatus
 {
     Open,
-    Active,
     Completed,
     Cancelled,
 }

@@ -240,7 +240,7 @@ public sealed class UpsertProductService
                             BranchId = branchId,
                             ProductId = productId,
                             WarehouseId = wh.Id,
-                            Type = StockMovementType.Adjust,
+                            Type = StockMovementType.Adjustment,
                             Quantity = delta,
                             RefDocumentType = RefDocumentType.Count,
                             OccurredAtUtc = _clock.UtcNow,

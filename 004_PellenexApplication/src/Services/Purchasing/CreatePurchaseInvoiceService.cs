@@ -207,7 +207,7 @@ public sealed class CreatePurchaseInvoiceService
                     BranchId = _session.BranchId,
                     ProductId = item.ProductId,
                     WarehouseId = _session.WarehouseId,  // oturumdaki depo
-                    Type = StockMovementType.PurchaseIn,
+                    Type = StockMovementType.Purchase,
                     Quantity = item.Quantity,
                     UnitCost = effectiveUnitCost,  // efektif birim maliyet
                     Currency = "TRY",
