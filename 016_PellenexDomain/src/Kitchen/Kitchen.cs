@@ -2,7 +2,7 @@ using Pellenex.Domain.Common;
 
 namespace Pellenex.Domain.Kitchen;
 
-/// <summary>Kitchen line status, stored as its member name; callers use several synonyms (Iptal/Cancelled/Voided).</summary>
+/// <summary>Kitchen line status, stored as its member name; a voided line is Voided.</summary>
 public enum KitchenItemStatus
 {
     Pending,
@@ -10,9 +10,7 @@ public enum KitchenItemStatus
     Ready,
     PickedUp,
     Served,
-    Cancelled,
     Voided,
-    Iptal,
 }
 
 /// <summary>Kitchen ticket status, stored as its member name and rolled up from the line statuses.</summary>
@@ -21,10 +19,7 @@ public enum KitchenTicketStatus
     Open,
     Ready,
     Delivered,
-    Completed,
     Cancelled,
-    Voided,
-    Iptal,
 }
 
 /// <summary>Order and display names of kitchen statuses: new &lt; Preparing &lt; Ready &lt; PickedUp &lt; Served; cancelled lines rank last.</summary>
@@ -36,7 +31,7 @@ public static class KitchenStatusRules
         KitchenItemStatus.Ready => 2,
         KitchenItemStatus.PickedUp => 3,
         KitchenItemStatus.Served => 4,
-        KitchenItemStatus.Cancelled or KitchenItemStatus.Voided or KitchenItemStatus.Iptal => 5,
+        KitchenItemStatus.Voided => 5,
         _ => 0,
     };
 
@@ -58,7 +53,7 @@ public static class KitchenStatusRules
         KitchenItemStatus.Ready => "Hazır",
         KitchenItemStatus.PickedUp => "Servise alındı",
         KitchenItemStatus.Served => "Teslim edildi",
-        KitchenItemStatus.Cancelled or KitchenItemStatus.Voided or KitchenItemStatus.Iptal => "İptal",
+        KitchenItemStatus.Voided => "İptal",
         _ => "Sırada",
     };
 }

@@ -54,5 +54,7 @@ public class OperationsKitchenTests(LicensedApp app) : IClassFixture<LicensedApp
         var token = approval.GetProperty("approvalToken").GetString();
         await (await waiter.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reason = "Yanlış masa", approvalToken = token })).OkJson();
         Assert.False((await waiter.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reason = "Tekrar", approvalToken = token })).IsSuccessStatusCode);
+        var tickets = await (await admin.GetAsync($"/api/v1/sales/{saleId}/kitchen-tickets")).OkJson();
+        Assert.Equal("Cancelled", tickets[0].GetProperty("status").GetString());
     }
 }

@@ -9,9 +9,9 @@ public class KitchenRulesTests
     [Theory]
     [InlineData(KitchenTicketStatus.Open, new S[0])]
     [InlineData(KitchenTicketStatus.Open, new[] { S.Ready, S.Preparing })]
-    [InlineData(KitchenTicketStatus.Ready, new[] { S.Ready, S.PickedUp, S.Cancelled })]
+    [InlineData(KitchenTicketStatus.Ready, new[] { S.Ready, S.PickedUp, S.Voided })]
     [InlineData(KitchenTicketStatus.Delivered, new[] { S.Served, S.Voided })]
-    [InlineData(KitchenTicketStatus.Cancelled, new[] { S.Cancelled, S.Iptal })]
+    [InlineData(KitchenTicketStatus.Cancelled, new[] { S.Voided, S.Voided })]
     public void Ticket_status_rolls_up_from_its_live_lines(KitchenTicketStatus expected, S[] lines)
         => Assert.Equal(expected, KitchenStatusRules.ComputeTicketStatus(lines));
 

@@ -93,7 +93,7 @@ public sealed class AdvanceKitchenTicketService
             if (closedError is not null)
                 return await FailAsync(closedError, ct).ConfigureAwait(false);
 
-            var active = lines.Where(l => l.Status != KitchenItemStatus.Cancelled).ToList();
+            var active = lines.Where(l => l.Status != KitchenItemStatus.Voided).ToList();
             // A ticket with no lines, or only cancelled ones, is also reported as already ready.
             if (active.Count == 0 || active.All(l => KitchenStatusRules.IsReadyOrLater(l.Status)))
                 return await FailAsync(Error.Conflict("Fiş zaten hazır."), ct).ConfigureAwait(false);

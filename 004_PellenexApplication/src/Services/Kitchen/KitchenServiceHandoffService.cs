@@ -91,7 +91,7 @@ public sealed class KitchenServiceHandoffService
                 return await FailAsync(new Error("not_found", "Mutfak fişi bulunamadı."), ct).ConfigureAwait(false);
             // An already completed ticket gets its own conflict message ahead of the closed-ticket
             // check.
-            if (ticket.Status == KitchenTicketStatus.Completed)
+            if (ticket.Status == KitchenTicketStatus.Delivered)
                 return await FailAsync(Error.Conflict("Bu fiş zaten teslim edildi."), ct).ConfigureAwait(false);
             Error? closed = KitchenWorkflowErrors.TicketClosed(ticket);
             if (closed != null) return await FailAsync(closed, ct).ConfigureAwait(false);

@@ -36,7 +36,7 @@ public static class KitchenWorkflowErrors
                 "Bu kalemi " + NameOrDefault(transition.PickedUpByName) + " servise aldı; mutfak durumu değiştirilemez.",
             KitchenItemStatus.PickedUp => "Bu kalemi " + NameOrDefault(transition.PickedUpByName) + " servise aldı.",
             KitchenItemStatus.Served => "Bu kalem zaten teslim edildi.",
-            KitchenItemStatus.Cancelled => "Bu kalem iptal edildi.",
+            KitchenItemStatus.Voided => "Bu kalem iptal edildi.",
             KitchenItemStatus.Ready when attempted == KitchenItemStatus.Ready =>
                 "Bu kalem zaten hazır.",
             KitchenItemStatus.Ready when attempted == KitchenItemStatus.Preparing =>

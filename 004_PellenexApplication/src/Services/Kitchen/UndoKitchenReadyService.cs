@@ -195,7 +195,7 @@ public sealed class UndoKitchenReadyService
                 Error.Conflict($"Bu kalemi {(string.IsNullOrWhiteSpace(transition.PickedUpByName) ? "başka bir çalışan" : transition.PickedUpByName.Trim())} servise aldı; hazır işareti geri alınamaz. Gerekirse yönetici geri bırakabilir."),
             KitchenItemStatus.Served =>
                 Error.Conflict("Bu kalem teslim edildi; hazır işareti geri alınamaz."),
-            KitchenItemStatus.Cancelled =>
+            KitchenItemStatus.Voided =>
                 Error.Conflict("Bu kalem iptal edildi."),
             KitchenItemStatus.Ready when readyAtUtc is null || nowUtc - readyAtUtc.Value > Window =>
                 Error.Conflict("Geri alma süresi (2 dk) doldu; gerekirse yönetici geri bırakabilir."),

@@ -572,8 +572,8 @@ public sealed class MoveSaleItemsService
     private async Task RecomputeStatusAsync(KitchenTicket ticket, Guid? actor, CancellationToken ct)
     {
         var lines = await _ticketItems.ListByTicketAsync(ticket.Id, ct).ConfigureAwait(false);
-        // A voided ticket keeps its status, and a ticket with no lines keeps its current one.
-        if (lines.Count > 0 && ticket.Status != KitchenTicketStatus.Voided)
+        // A cancelled ticket keeps its status, and a ticket with no lines keeps its current one.
+        if (lines.Count > 0 && ticket.Status != KitchenTicketStatus.Cancelled)
             ticket.Status = Application.Services.Kitchen.UpdateKitchenItemStatusService.ComputeTicketStatus(lines);
         ticket.UpdatedBy = actor;
         await _tickets.UpdateAsync(ticket, ct).ConfigureAwait(false);

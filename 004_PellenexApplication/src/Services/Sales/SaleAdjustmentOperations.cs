@@ -101,7 +101,7 @@ internal static class SaleAdjustmentOperations
             // Without a sale item id every line on the ticket is affected. Lines already cancelled
             // are always skipped.
             foreach (var t in lines.Where(i => (!saleItemId.HasValue || i.SaleItemId == saleItemId)
-                                               && i.Status != KitchenItemStatus.Iptal))
+                                               && i.Status != KitchenItemStatus.Voided))
             {
                 // A whole-order full void takes each line's own quantity. Otherwise the given
                 // quantity is applied to every matching line.
@@ -116,7 +116,7 @@ internal static class SaleAdjustmentOperations
                 t.VoidedBy = userId;
                 // With full, a line is cancelled even if part of its quantity was not voided.
                 if (full || t.VoidedQuantity >= t.Quantity)
-                    t.Status = KitchenItemStatus.Iptal;
+                    t.Status = KitchenItemStatus.Voided;
                 t.UpdatedBy = userId;
                 await items.UpdateAsync(t, ct).ConfigureAwait(false);
             }
@@ -128,7 +128,7 @@ internal static class SaleAdjustmentOperations
                 // changed. Without an item id the ticket is cancelled whatever full says.
                 ticket.Status = saleItemId.HasValue
                     ? UpdateKitchenItemStatusService.ComputeTicketStatus(lines)
-                    : KitchenTicketStatus.Iptal;
+                    : KitchenTicketStatus.Cancelled;
                 ticket.UpdatedBy = userId;
                 await tickets.UpdateAsync(ticket, ct).ConfigureAwait(false);
             }

@@ -264,8 +264,8 @@ public sealed class WebMenuRelayService
         return wire is null || wire == o.Status ? null : new RelayStatus(o.Ref, wire, rejectReason);
     }
 
-    /// <summary>O istekten doğan, iptal edilmemiş <b>tüm</b> fişler teslim edilmiş ya da geçersiz
-    /// kılınmış mı?</summary>
+    /// <summary>O istekten doğan, iptal edilmemiş <b>tüm</b> fişler teslim edilmiş
+    /// mi?</summary>
     private async Task<bool> IsReadyAsync(Guid saleId, Guid qrRequestId, CancellationToken ct)
     {
         var tickets = (await _tickets.ListBySaleAsync(saleId, ct).ConfigureAwait(false))
@@ -273,7 +273,7 @@ public sealed class WebMenuRelayService
             .ToList();
         // A request with no counted tickets is never ready, because All would return true on an
         // empty list.
-        return tickets.Count > 0 && tickets.All(t => t.Status is KitchenTicketStatus.Delivered or KitchenTicketStatus.Voided);
+        return tickets.Count > 0 && tickets.All(t => t.Status == KitchenTicketStatus.Delivered);
     }
 
     /// <summary>
