@@ -312,8 +312,9 @@ public sealed class MikroSalesExportService
         try
         {
             sale = await _sales.GetByIdAsync(e.RefId, ct).ConfigureAwait(false) ?? throw new MikroExportBuildException("Satış bulunamadı.");
-            // Only Paid and PaidOnCredit sales are invoiced. Every other status fails permanently.
-            if (sale.Status is not (SaleStatus.Paid or SaleStatus.PaidOnCredit))
+            // Only Paid and Refunded sales, the ones EnqueueNewSalesAsync queues, are invoiced (a
+            // refund goes after its sale). Every other status fails permanently.
+            if (sale.Status is not (SaleStatus.Paid or SaleStatus.Refunded))
                 throw new MikroExportBuildException($"Satış ödenmiş durumda değil ({sale.Status}); iptal/açık satışlar gönderilmez.");
 
             var items = await _saleItems.ListBySaleAsync(sale.Id, ct).ConfigureAwait(false);

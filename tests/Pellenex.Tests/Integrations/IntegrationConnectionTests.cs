@@ -30,14 +30,14 @@ internal static class Integration
             enabled = true, environment = "prod", supplierId, apiKey = "anahtar", apiSecret = "sir", executorEmail = "kasa@ornek.com",
         }).OkJsonAsync();
 
-    public static Task<JsonElement> SaveMikroAsync(HttpClient admin, string sifre = "parola") =>
+    public static Task<JsonElement> SaveMikroAsync(HttpClient admin, string sifre = "parola", bool send = false) =>
         admin.PutAsJsonAsync("/api/v1/integrations/mikro/settings", new
         {
             enabled = true, baseUrl = StubServer.Url + "/mikro", apiKey = "anahtar", firmaKodu = "01", calismaYili = 2025,
             kullaniciKodu = "SRV", sifre, timeoutSn = 15, depoNo = 1, fiyatListeNo = 1, fiyatKdvDahil = true,
             vergiEslesme = new Dictionary<string, decimal> { ["4"] = 0.20m }, pellenexPriceListId = (Guid?)null, miktarEsitle = false,
-            cekmeAraligiDk = 0, stokSql = "", miktarSql = "", satisGonder = false, satisBaslangicUtc = (DateTime?)null,
-            perakendeCariKodu = "", evrakSeri = "", evrakKodlari = new Dictionary<string, int>(),
+            cekmeAraligiDk = 0, stokSql = "", miktarSql = "", satisGonder = send, iadeGonder = send, satisBaslangicUtc = send ? DateTime.UtcNow.AddHours(-1) : (DateTime?)null,
+            perakendeCariKodu = send ? "120.PER" : "", evrakSeri = "", evrakKodlari = new Dictionary<string, int>(),
         }).OkJsonAsync();
 
     /// <summary>Runs <paramref name="work"/> in a scope of the tenant with the Admin on the default branch, as a worker's round does.</summary>

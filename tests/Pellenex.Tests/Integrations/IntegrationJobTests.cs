@@ -102,6 +102,33 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         Assert.Equal(25.5m, product.GetProperty("price").GetDecimal());
     }
 
+    [Fact]
+    public async Task Mikro_export_sends_a_fully_refunded_sale_and_then_its_refund()
+    {
+        var till = await Api.SellingRetailTests.OpenTillAsync(app);
+        await ProductAsync(till, "MK-IADE-1");
+        var product = await till.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/by-sku/MK-IADE-1");
+        var sale = await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { Api.SellingRetailTests.Line(product, 1) },
+            payments = new[] { new { method = "Cash", amount = 75m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }).OkJsonAsync();
+        var saleId = sale.GetProperty("saleId").GetGuid();
+        var number = (await till.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{saleId}")).GetProperty("number").GetString();
+        var item = (await till.GetFromJsonAsync<JsonElement>($"/api/v1/sales/by-number/{number}/refundable")).GetProperty("items")[0];
+        await till.PostAsJsonAsync($"/api/v1/sales/{saleId}/refunds", new
+        {
+            lines = new[] { new { originalSaleItemId = item.GetProperty("saleItemId").GetGuid(), quantity = 1m } }, reason = "İade", refundMethod = "Cash",
+        }).OkJsonAsync();
+
+        await Integration.SaveMikroAsync(till, send: true);
+        for (var round = 0; round < 2; round++) // the refund goes in the round after its sale
+            await Integration.InScopeAsync(app, sp => sp.GetRequiredService<Pellenex.Integrations.Mikro.Sales.MikroSalesExportService>().RunOnceAsync(Integration.Branch, 50));
+        var exports = (await till.GetFromJsonAsync<JsonElement>("/api/v1/integrations/mikro/exports")).EnumerateArray()
+            .Where(e => e.GetProperty("saleId").GetGuid() == saleId).ToList();
+        Assert.Equal(["refund:sent", "sale:sent"], exports.Select(e => $"{e.GetProperty("kind").GetString()}:{e.GetProperty("status").GetString()}").Order());
+    }
+
     /// <summary>A product, mapped to <paramref name="remoteCode"/> through the platform's mapping route.</summary>
     private static async Task MappedProductAsync(HttpClient admin, string platform, string remoteCode) =>
         await admin.PostAsJsonAsync($"/api/v1/integrations/{platform}/mappings", new { remoteCode, productId = await ProductAsync(admin, remoteCode) }).OkJsonAsync();
