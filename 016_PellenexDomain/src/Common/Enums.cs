@@ -20,8 +20,6 @@ public enum SaleStatus
     Draft,
     PartiallyPaid,
     Paid,
-    PaidOnCredit,
-    Recorded,
     PartiallyRefunded,
     Refunded,
     Voided,
