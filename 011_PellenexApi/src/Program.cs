@@ -46,6 +46,8 @@ using Serilog;
 #pragma warning disable CA1416
 
 var builder = WebApplication.CreateBuilder(args);
+// The guest-menu switch is kept in its settings file (POST qr-menu/enabled); read here, it applies after the restart.
+builder.Configuration.AddJsonFile(GuestMenuSettingsStore.ResolvePath(builder.Configuration), optional: true);
 
 builder.Host.UseWindowsService(o => { o.ServiceName = "PellenexApi"; });
 builder.Host.UseSerilog((ctx, lc) => lc

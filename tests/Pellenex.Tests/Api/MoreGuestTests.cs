@@ -37,6 +37,30 @@ public class GuestMenuApp : LicensedApp
     }
 }
 
+/// <summary>The program with its settings file at <c>key</c>; a second instance on the same file is the restart.</summary>
+public class SettingsFileApp(string key, string file) : LicensedApp
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting(key, file);
+    }
+
+    /// <summary>Runs <paramref name="act"/> as Admin, restarts on the same settings file and returns GET <paramref name="url"/>.</summary>
+    public static async Task<JsonElement> AfterRestartAsync(string key, Func<HttpClient, Task> act, string url)
+    {
+        var file = Path.Combine(Path.GetTempPath(), "pellenex-settings-" + Guid.NewGuid().ToString("N") + ".json");
+        var before = new SettingsFileApp(key, file);
+        await before.InitializeAsync();
+        try { await act(await before.LoginAdminAsync()); }
+        finally { await ((IAsyncLifetime)before).DisposeAsync(); }
+        var after = new SettingsFileApp(key, file);
+        await after.InitializeAsync();
+        try { return await Ok(await (await after.LoginAdminAsync()).GetAsync(url)); }
+        finally { await ((IAsyncLifetime)after).DisposeAsync(); File.Delete(file); }
+    }
+}
+
 /// <summary>Jobs 46, 47, 49, 56: QR guest menu and ordering, walk-in waitlist, campaigns. Their modules (QrMenu, QrOrders,
 /// TableManagement, Restoran sales) come with no single trial, so the class runs with every module granted.</summary>
 public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
@@ -76,6 +100,14 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
 
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/qr-menu/tokens/{token.GetProperty("id").GetGuid()}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Job46_menu_switched_on_is_on_after_the_restart()
+    {
+        var status = await SettingsFileApp.AfterRestartAsync("GuestMenu:SettingsFile",
+            async c => await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/enabled", new { enabled = true })), "/api/v1/qr-menu/status");
+        Assert.True(status.GetProperty("enabled").GetBoolean());
     }
 
     [Fact]
