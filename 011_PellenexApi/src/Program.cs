@@ -48,6 +48,8 @@ using Serilog;
 var builder = WebApplication.CreateBuilder(args);
 // The guest-menu switch is kept in its settings file (POST qr-menu/enabled); read here, it applies after the restart.
 builder.Configuration.AddJsonFile(GuestMenuSettingsStore.ResolvePath(builder.Configuration), optional: true);
+// So are LanCert:Enabled and RemoteAccess:Enabled, from the network settings file that PUT devices/network writes.
+NetworkSettingsStore.AddToConfiguration(builder.Configuration, NetworkSettingsStore.ResolvePath(builder.Configuration), out _);
 
 builder.Host.UseWindowsService(o => { o.ServiceName = "PellenexApi"; });
 builder.Host.UseSerilog((ctx, lc) => lc

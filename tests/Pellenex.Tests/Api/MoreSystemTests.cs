@@ -47,5 +47,10 @@ public class MoreSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
         var network = await Ok(await c.GetAsync("/api/v1/devices/network"));
         Assert.False(network.GetProperty("restartRequired").GetBoolean());
         Assert.True(network.TryGetProperty("configured", out _), network.ToString());
+
+        var restarted = await SettingsFileApp.AfterRestartAsync("Network:SettingsFile", async a =>
+            await Ok(await a.PutAsJsonAsync("/api/v1/devices/network", new { lanCertEnabled = false, remoteAccessEnabled = true })), "/api/v1/devices/network");
+        Assert.True(restarted.GetProperty("remote").GetProperty("enabled").GetBoolean(), restarted.ToString());
+        Assert.False(restarted.GetProperty("restartRequired").GetBoolean());
     }
 }
