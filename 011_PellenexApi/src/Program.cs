@@ -145,6 +145,7 @@ builder.Services.AddHostedService<ReservationRetentionWorker>();
 builder.Services.AddHostedService<AutoCloseShiftService>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
+builder.Services.Configure<HqOperationsOptions>(builder.Configuration.GetSection(HqOperationsOptions.SectionName));
 builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TsmOptions>>().Value);
 builder.Services.AddHttpClient<ITsmClient, TsmHttpClient>(c => c.Timeout = TimeSpan.FromSeconds(30));
 builder.Services.AddSingleton<ITsmSecretProtector, TsmSecretProtector>();

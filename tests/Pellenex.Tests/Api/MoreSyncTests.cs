@@ -17,6 +17,7 @@ public class HubApp : PellenexApp
         base.ConfigureWebHost(builder);
         builder.UseSetting("Sync:AllowUnsafeMultiBranch", "true");
         builder.UseSetting("Sync:Role", "Hub");
+        builder.UseSetting("Sync:Hq:DelayedAfter", "00:30:00");
     }
 }
 
@@ -118,6 +119,7 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
         var branches = await Ok(await c.GetAsync("/api/v1/hq/branches"));
         Assert.Equal(System.Text.Json.JsonValueKind.Array, branches.GetProperty("branches").ValueKind);
         Assert.True(branches.GetProperty("thresholds").GetProperty("offlineAfterMinutes").GetInt32() > 0);
+        Assert.Equal(30, branches.GetProperty("thresholds").GetProperty("delayedAfterMinutes").GetInt32());
     }
 
     [Fact]
