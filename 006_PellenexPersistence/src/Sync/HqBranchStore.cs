@@ -94,9 +94,9 @@ internal sealed class HqBranchStore : IHqBranchStore
             return null;
         }
 
-        // Only sales lines other than the non-revenue "sales:Cancelled", and every payment method line.
+        // Only sales lines other than the non-revenue "sales:Voided", and every payment method line.
         var sales = summary.Lines.Where(l => l.Key.StartsWith("sales:", StringComparison.Ordinal)
-                                             && !l.Key.Equals("sales:Cancelled", StringComparison.Ordinal)).ToList();
+                                             && !l.Key.Equals("sales:Voided", StringComparison.Ordinal)).ToList();
         // The method is the key after the prefix, so "payments:Cash" becomes "Cash". Ordinal
         // ordering keeps the list stable across calls.
         var byMethod = summary.Lines
@@ -106,7 +106,7 @@ internal sealed class HqBranchStore : IHqBranchStore
             .ToList();
 
         // The business date comes from the summary itself, not from @Today. For lines
-        // sales:Completed (3, 30.00) and sales:Cancelled (1, 5.00), the totals are 3 sales and
+        // sales:Paid (3, 30.00) and sales:Voided (1, 5.00), the totals are 3 sales and
         // 30.00. A missing generation time becomes DateTime.MinValue.
         return new HqTodaySummary(
             Day: summary.From,

@@ -145,3 +145,32 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
         Assert.Equal(HttpStatusCode.Unauthorized, (await branch.GetAsync("/api/v1/sync/pull?feed=1")).StatusCode);
     }
 }
+
+/// <summary>A hub that names its own branch as Sync:BranchId, so it publishes that branch's day summary to its own HQ list.</summary>
+public class HubBranchApp : LicensedApp
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Sync:AllowUnsafeMultiBranch", "true");
+        builder.UseSetting("Sync:Role", "Hub");
+        builder.UseSetting("Sync:BranchId", "00000000-0000-0000-0000-000000000401");
+    }
+}
+
+/// <summary>Job 71: the HQ list's today figures come from the branch's daily summary.</summary>
+public class HqSummaryTests(HubBranchApp app) : IClassFixture<HubBranchApp>
+{
+    [Fact]
+    public async Task Job71_today_sales_leave_out_a_voided_bill()
+    {
+        var c = await app.LoginAsync("till-hq-01");
+        var (saleId, _) = await OperationsKitchenTests.OrderAsync(c, "V1");
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reason = "Yanlış masa" }));
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        await Ok(await c.PostAsync($"/api/v1/sync/summary/publish?from={today}&to={today}", null));
+        await Ok(await c.PostAsync("/api/v1/sync/branch-credentials/00000000-0000-0000-0000-000000000401", null));
+        var branch = Assert.Single((await Ok(await c.GetAsync("/api/v1/hq/branches"))).GetProperty("branches").EnumerateArray());
+        Assert.Equal(0, branch.GetProperty("today").GetProperty("salesCount").GetInt32());
+    }
+}

@@ -8,7 +8,7 @@ namespace Pellenex.Tests.Api;
 /// <summary>Jobs 50 and 3 (Kitchen and Sales modules, which no trial grants): station routing of kitchen tickets, a manager approval.</summary>
 public class OperationsKitchenTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
-    private static async Task<(Guid SaleId, Guid ProductId)> OrderAsync(HttpClient admin, string code, Guid? stationId = null)
+    internal static async Task<(Guid SaleId, Guid ProductId)> OrderAsync(HttpClient admin, string code, Guid? stationId = null)
     {
         var (productId, unitId) = await admin.CreateProductAsync("Köfte " + code, 150m);
         if (stationId is { } s)
