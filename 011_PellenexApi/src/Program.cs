@@ -46,6 +46,10 @@ using Serilog;
 #pragma warning disable CA1416
 
 var builder = WebApplication.CreateBuilder(args);
+// The guest-menu switch is kept in its settings file (POST qr-menu/enabled); read here, it applies after the restart.
+builder.Configuration.AddJsonFile(GuestMenuSettingsStore.ResolvePath(builder.Configuration), optional: true);
+// So are LanCert:Enabled and RemoteAccess:Enabled, from the network settings file that PUT devices/network writes.
+NetworkSettingsStore.AddToConfiguration(builder.Configuration, NetworkSettingsStore.ResolvePath(builder.Configuration), out _);
 
 builder.Host.UseWindowsService(o => { o.ServiceName = "PellenexApi"; });
 builder.Host.UseSerilog((ctx, lc) => lc
@@ -141,6 +145,7 @@ builder.Services.AddHostedService<ReservationRetentionWorker>();
 builder.Services.AddHostedService<AutoCloseShiftService>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
+builder.Services.Configure<HqOperationsOptions>(builder.Configuration.GetSection(HqOperationsOptions.SectionName));
 builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<TsmOptions>>().Value);
 builder.Services.AddHttpClient<ITsmClient, TsmHttpClient>(c => c.Timeout = TimeSpan.FromSeconds(30));
 builder.Services.AddSingleton<ITsmSecretProtector, TsmSecretProtector>();
