@@ -385,6 +385,7 @@ app.UseRemoteChannelAddress();
 app.UseRemoteChannelGate();
 app.UseGuestMenuGate();
 app.UseMiddleware<MigrationMaintenanceMiddleware>();
+app.UseGarsonWeb(app.Configuration.GetSection(GarsonWebOptions.SectionName).Get<GarsonWebOptions>() ?? new(), app.Logger);
 app.UseSwagger();
 app.UseSwaggerUI();
 

@@ -24,6 +24,9 @@ public class GuestMenuApp : LicensedApp
         builder.UseSetting("GuestMenu:ListenUrl", $"http://127.0.0.1:{GuestPort}");
         builder.UseSetting("GuestMenu:SettingsFile", _settings);
         builder.UseSetting("GuestOrdering:Enabled", "true");
+        var garson = Directory.CreateTempSubdirectory("pellenex-garson").FullName;
+        File.WriteAllText(Path.Combine(garson, "index.html"), "<html>Pellenex Garson</html>");
+        builder.UseSetting("GarsonWeb:Path", garson);
         builder.ConfigureServices(s => s.AddSingleton<IStartupFilter>(new GuestPortFilter()));
     }
 
@@ -73,6 +76,14 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
         await CreateProductAsync(c, name, price, barcode);
         return await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+    }
+
+    [Fact]
+    public async Task Waiter_tablet_opens_the_garson_web_app()
+    {
+        var page = await app.CreateClient().GetAsync("/garson/masalar");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("Pellenex Garson", await page.Content.ReadAsStringAsync());
     }
 
     [Fact]
