@@ -12,13 +12,14 @@ public static class FiscalPaymentMapper
 {
     /// <summary>
     /// Methods without a fiscal counterpart go out as OtherSubTotal and come back through
-    /// FromFiscal as Other, so the round trip keeps only the four listed methods.
+    /// FromFiscal as Other, so the round trip keeps only the listed methods; both on-account names
+    /// go out as OpenAccount.
     /// </summary>
     public static FiscalPaymentType ToFiscal(PaymentMethod method) => method switch
     {
         PaymentMethod.Cash        => FiscalPaymentType.Cash,
         PaymentMethod.Card        => FiscalPaymentType.CreditCard,
-        PaymentMethod.Credit      => FiscalPaymentType.OpenAccount,
+        PaymentMethod.Credit or PaymentMethod.OnAccount => FiscalPaymentType.OpenAccount,
         _                         => FiscalPaymentType.Other
     };
 
@@ -84,6 +85,10 @@ public static class FiscalPaymentMapper
         // Rows with zero or negative amounts never produce a payment row and never match a request
         // row.
         var usable = devicePays.Where(p => p.AmountKurus > 0).ToList();
+        // OpenAccount comes back as the on-account name the request used (Credit at checkout,
+        // OnAccount at a bill close).
+        var onAccount = requested.FirstOrDefault(r => r.Method is PaymentMethod.Credit or PaymentMethod.OnAccount)?.Method ?? PaymentMethod.Credit;
+        PaymentMethod MethodOf(FiscalPaymentType type) => FromFiscal(type) == PaymentMethod.Credit ? onAccount : FromFiscal(type);
 
         // Absorb the overpayment into the cash rows, preferring the LAST cash row; never drive a row
         // negative.
@@ -106,7 +111,7 @@ public static class FiscalPaymentMapper
         {
             // A row absorbed to zero is skipped so it cannot claim a request row.
             if (amounts[k] == 0) continue;
-            reqIdx[k] = MatchRequest(usable[k], FromFiscal(usable[k].Type), amounts[k], requested, requestedFiscal, usedRequest);
+            reqIdx[k] = MatchRequest(usable[k], MethodOf(usable[k].Type), amounts[k], requested, requestedFiscal, usedRequest);
             // The row is marked used at once, so earlier device rows take precedence over later
             // ones for the same request row.
             if (reqIdx[k] is { } matched) usedRequest[matched] = true;
@@ -126,7 +131,7 @@ public static class FiscalPaymentMapper
         for (var k = 0; k < usable.Count; k++)
         {
             var dev = usable[k];
-            var method = FromFiscal(dev.Type);
+            var method = MethodOf(dev.Type);
             var amount = amounts[k];
             // Skipping here also leaves reqIndexes out, which keeps it parallel to rows.
             if (amount == 0) continue; // fully absorbed
@@ -152,15 +157,15 @@ public static class FiscalPaymentMapper
                                && FiscalUnits.ToKurus(reqRow.Amount) == amount;
             var keep = keepForeign ? reqRow : null;
 
-            // ChangeGiven starts at zero and is set only on the last cash row below. Credit takes
-            // the customer of the first credit request row whether or not it matched this row.
+            // ChangeGiven starts at zero and is set only on the last cash row below. An on-account row
+            // takes the customer of the first on-account request row whether or not it matched this row.
             rows.Add(new PaymentDto(
                 method,
                 FiscalUnits.FromKurus(amount),
                 decimal.Zero,
                 string.IsNullOrEmpty(reference) ? null : reference,
-                method == PaymentMethod.Credit
-                    ? requested.FirstOrDefault(r => r.Method == PaymentMethod.Credit)?.CustomerId
+                method == onAccount
+                    ? requested.FirstOrDefault(r => r.Method == onAccount)?.CustomerId
                     : null,
                 method == PaymentMethod.TransferEft && reqRow is { Method: PaymentMethod.TransferEft }
                     ? reqRow.PaymentMethodId

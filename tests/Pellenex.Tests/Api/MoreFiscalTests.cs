@@ -20,17 +20,7 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
     public async Task Job64_prepared_basket_completed_by_the_signed_agent_result_writes_the_sale()
     {
         var (c, product) = await TillWithProductAsync("Lahmacun", 75m);
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var device = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/devices/sync", new
-        {
-            vendor = "Ingenico", model = "IWE280", serialNo = "JI20002", firmwareVersion = "1.0",
-            sections = new[] { new { sectionNo = 1, name = "KDV 20", taxRateBp = 2000 } }, readAtUtc = DateTime.UtcNow,
-            agentPublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
-        }));
-        var fingerprint = device.GetProperty("agentKey").GetProperty("pendingFingerprint").GetString();
-        await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/devices/agent-key/approve", new { fingerprint }));
-        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/terminal/mode", new { mode = "Agent" }));
-        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/section-maps/rates", new { rates = new[] { new { taxRateBp = 2000, sectionNo = 1 } } }));
+        using var key = await AgentDeviceAsync(c);
 
         var prepared = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
         {
@@ -93,6 +83,48 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
         }
         Assert.Equal("Completed", tx.GetProperty("status").GetString());
         Assert.Equal("Paid", (await Ok(await c.GetAsync($"/api/v1/sales/{tx.GetProperty("saleId").GetGuid()}"))).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Job64_table_bill_closed_on_account_through_the_device_raises_the_customer_debt()
+    {
+        var (c, product) = await TillWithProductAsync("Pide", 90m);
+        using var key = await AgentDeviceAsync(c);
+        var customer = (await Ok(await c.PostAsJsonAsync("/api/v1/customers", new { name = "Veresiye Veli", phone = "0532" + Random.Shared.Next(1_000_000, 9_999_999), creditLimit = 500m, onAccountAllowed = true })))
+            .GetProperty("id").GetGuid();
+        var table = (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code = "F1", name = "Masa F1", section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+        var saleId = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = new[] { Line(product, 1) }, requestId = Guid.NewGuid() })))
+            .GetProperty("saleId").GetGuid();
+
+        var prepared = await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/sales/{saleId}/prepare-close", new
+        {
+            payments = new[] { new { method = "OnAccount", amount = 90m, changeGiven = 0m, terminalRef = "", customerId = customer } },
+        }));
+        var txId = prepared.GetProperty("transactionId").GetGuid();
+        var basket = prepared.GetProperty("basket");
+        // The device prints and reports back the payment type it was given.
+        var type = Enum.Parse<FiscalPaymentType>(basket.GetProperty("requestedPayments")[0].GetProperty("type").GetString()!);
+        var result = FiscalResultSigning.Sign(new FiscalResult(txId, basket.GetProperty("basketId").GetGuid(), FiscalResultStatus.Success, null,
+            "0051", "0007", null, "JI20002", null, DateTime.UtcNow, 9000, [new FiscalPaymentResult(type, 9000)]), key);
+        Assert.Equal("Completed", (await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/transactions/{txId}/complete", result))).GetProperty("status").GetString());
+        Assert.Equal(90m, (await Ok(await c.GetAsync($"/api/v1/customers/{customer}"))).GetProperty("balance").GetDecimal());
+    }
+
+    /// <summary>An Ingenico device synced with the agent's key, the key approved, the till in Agent mode.</summary>
+    private static async Task<ECDsa> AgentDeviceAsync(HttpClient c)
+    {
+        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var device = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/devices/sync", new
+        {
+            vendor = "Ingenico", model = "IWE280", serialNo = "JI20002", firmwareVersion = "1.0",
+            sections = new[] { new { sectionNo = 1, name = "KDV 20", taxRateBp = 2000 } }, readAtUtc = DateTime.UtcNow,
+            agentPublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
+        }));
+        var fingerprint = device.GetProperty("agentKey").GetProperty("pendingFingerprint").GetString();
+        await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/devices/agent-key/approve", new { fingerprint }));
+        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/terminal/mode", new { mode = "Agent" }));
+        await Ok(await c.PutAsJsonAsync("/api/v1/fiscal/section-maps/rates", new { rates = new[] { new { taxRateBp = 2000, sectionNo = 1 } } }));
+        return key;
     }
 
     /// <summary>A till with its shift open, and a product to sell on it.</summary>
