@@ -61,7 +61,7 @@ internal sealed class HqBranchStore : IHqBranchStore
 
     /// <summary>
     /// A run id means the lateral found a run row, so its status, run time and dates are taken as
-    /// present; a missing difference count becomes 0, and the from/to timestamps are cut to dates.
+    /// present; a missing difference count becomes 0.
     /// </summary>
     private static HqBranchRaw Map(Row r) => new(
         BranchId: r.BranchId, Code: r.Code, Name: r.Name, IsActive: r.IsActive,
@@ -72,7 +72,7 @@ internal sealed class HqBranchStore : IHqBranchStore
         BranchMenuVersion: r.BranchMenuVersion, FeedState: r.FeedState,
         LastReconcile: r.ReconcileRunId is { } rid
             ? new HqReconcileInfo(rid, r.ReconcileStatus!, r.ReconcileDifferenceCount ?? 0,
-                r.ReconcileRunAtUtc!.Value, DateOnly.FromDateTime(r.ReconcileFrom!.Value), DateOnly.FromDateTime(r.ReconcileTo!.Value))
+                r.ReconcileRunAtUtc!.Value, r.ReconcileFrom!.Value, r.ReconcileTo!.Value)
             : null,
         Today: ParseToday(r));
 
@@ -147,8 +147,8 @@ internal sealed class HqBranchStore : IHqBranchStore
         public string? ReconcileStatus { get; set; }
         public int? ReconcileDifferenceCount { get; set; }
         public DateTime? ReconcileRunAtUtc { get; set; }
-        public DateTime? ReconcileFrom { get; set; }
-        public DateTime? ReconcileTo { get; set; }
+        public DateOnly? ReconcileFrom { get; set; }
+        public DateOnly? ReconcileTo { get; set; }
         public string? TodaySummaryJson { get; set; }
         public DateTime? TodayGeneratedAtUtc { get; set; }
     }

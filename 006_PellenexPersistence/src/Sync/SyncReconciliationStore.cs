@@ -245,14 +245,14 @@ internal sealed class SyncReconciliationStore : ISyncReconciliationStore
                     """;
                 // The id is unique per branch and date, so each date maps to at most one stored
                 // summary.
-                var stored = (await conn.QueryAsync<(DateTime Day, string Json)>(new CommandDefinition(storedSql, new
+                var stored = (await conn.QueryAsync<(DateOnly Day, string Json)>(new CommandDefinition(storedSql, new
                 {
                     T = _tenant.TenantId,
                     B = branchId,
                     From = from.ToDateTime(TimeOnly.MinValue),
                     To = to.ToDateTime(TimeOnly.MinValue),
                 }, transaction: tx, cancellationToken: ct)).ConfigureAwait(false))
-                    .ToDictionary(r => DateOnly.FromDateTime(r.Day),
+                    .ToDictionary(r => r.Day,
                         r => JsonSerializer.Deserialize<SyncSummary>(r.Json, Json)!);
 
                 var missing = new List<DateOnly>();

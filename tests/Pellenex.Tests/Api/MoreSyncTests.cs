@@ -91,6 +91,23 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
 
             var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
             Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
+
+            // Job 73: the branch's day summary reaches the center, which reconciles the day and lists that run.
+            var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+            await Ok(await till.PostAsync($"/api/v1/sync/summary/publish?from={today}&to={today}", null));
+            JsonElement report;
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(500))
+            {
+                report = await Ok(await hq.GetAsync($"/api/v1/sync/reconcile?branchId={Branch}&from={today}&to={today}"));
+                // The branch's start-up publish (before the sale) may arrive first; the later one counts the sale.
+                var salesDiffer = report.GetProperty("differences").EnumerateArray().Any(d => d.GetProperty("key").GetString()!.StartsWith("sales:"));
+                if ((report.GetProperty("missingSummaryDays").GetArrayLength() == 0 && !salesDiffer) || DateTime.UtcNow > deadline) break;
+            }
+            Assert.Empty(report.GetProperty("missingSummaryDays").EnumerateArray());
+            Assert.DoesNotContain(report.GetProperty("differences").EnumerateArray(), d => d.GetProperty("key").GetString()!.StartsWith("sales:"));
+            var listed = await Ok(await hq.GetAsync($"/api/v1/hq/branches/{Branch}"));
+            Assert.Equal(today, listed.GetProperty("lastReconcile").GetProperty("from").GetString());
+            Assert.Contains(Branch, (await Ok(await hq.GetAsync("/api/v1/hq/branches"))).ToString());
         }
         finally
         {
