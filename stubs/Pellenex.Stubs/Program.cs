@@ -5,10 +5,12 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Pellenex.Stubs;
 
-// Stand-ins for the outside servers, on loopback only. https URLs get a self-signed certificate made at start.
+// Stand-ins for the outside servers, on loopback only. https URLs get a self-signed certificate made at start,
+// written as PEM to CertFile (default <temp>/pellenex-stubs.pem) for the API to trust via SSL_CERT_FILE.
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5190");
-builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = SelfSigned()));
+var certFile = builder.Configuration["CertFile"] ?? Path.Combine(Path.GetTempPath(), "pellenex-stubs.pem");
+builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = SelfSigned(certFile)));
 builder.Services.AddHostedService<PrinterSink>();
 
 var app = builder.Build();
@@ -26,7 +28,7 @@ app.MapAi();
 app.MapPrinter();
 app.Run();
 
-static X509Certificate2 SelfSigned()
+static X509Certificate2 SelfSigned(string file)
 {
     using var key = RSA.Create(2048);
     var req = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -35,6 +37,8 @@ static X509Certificate2 SelfSigned()
     san.AddDnsName("localhost");
     req.CertificateExtensions.Add(san.Build());
     using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1));
+    File.WriteAllText(file, cert.ExportCertificatePem());
+    Console.WriteLine($"https certificate written to {file} (trust it with SSL_CERT_FILE={file})");
     return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
 }
 
