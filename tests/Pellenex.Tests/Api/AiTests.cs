@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,32 +43,44 @@ public class AiApp : PellenexApp
     }
 }
 
-/// <summary>Job 70 under the real Restoran trial: missing menu texts are translated on Raltetra credit, credit is
-/// requested, then the same run goes through the customer's own Anthropic key.</summary>
+/// <summary>Job 70 under the real Restoran trial: missing menu texts are translated and screen designs generated on
+/// Raltetra credit, credit is requested, then the same run goes through the customer's own Anthropic key.</summary>
 [Collection(StubCollection.Name)]
 public class AiTests(AiApp app) : IClassFixture<AiApp>
 {
     [Fact]
-    public async Task Job70_translate_missing_runs_on_credit_then_on_own_key()
+    public async Task Job70_translate_missing_and_generate_run_on_credit_then_on_own_key()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();
-        await c.CreateProductAsync("Mercimek Çorbası", 60m);
+        var (soup, _) = await c.CreateProductAsync("Mercimek Çorbası", 60m);
         await (await c.PutAsJsonAsync("/api/v1/catalog/management/i18n/languages", new { languages = new[] { "en" } })).OkJson();
 
-        var balance = (await (await c.GetAsync("/api/v1/ai/credit")).OkJson()).GetProperty("balance").GetInt32();
-        var onCredit = await (await c.PostAsJsonAsync("/api/v1/ai/translate-missing", new { limit = 60 })).OkJson();
-        Assert.Equal(1, onCredit.GetProperty("parts").GetInt32());
-        Assert.Equal(balance - 1, onCredit.GetProperty("creditBalance").GetInt32());
+        async Task<(JsonElement Translated, JsonElement Generated)> Run()
+        {
+            var t = await (await c.PostAsJsonAsync("/api/v1/ai/translate-missing", new { limit = 10 })).OkJson();
+            var p = t.GetProperty("proposals").EnumerateArray().Single(p => p.GetProperty("entityId").GetGuid() == soup);
+            Assert.Equal(("en", "Mercimek Çorbası"), (p.GetProperty("language").GetString(), p.GetProperty("name").GetString()));
+            var g = await (await c.PostAsJsonAsync("/api/v1/ai/generate", new { prompt = "Kış kampanyası, sıcak çorbalar", count = 2 })).OkJson();
+            Assert.Equal(["Kış kampanyası, sıcak çorbalar", "Kış kampanyası, sıcak çorbalar"],
+                g.GetProperty("options").EnumerateArray().Select(o => o.GetProperty("headline").GetString()));
+            return (t, g);
+        }
+
+        var credit = await (await c.GetAsync("/api/v1/ai/credit")).OkJson();
+        var (balance, costs) = (credit.GetProperty("balance").GetInt32(), credit.GetProperty("costs"));
+        var (translated, generated) = await Run();
+        Assert.Equal(balance - costs.GetProperty("ceviri").GetInt32(), translated.GetProperty("creditBalance").GetInt32());
+        Assert.Equal(balance - costs.GetProperty("ceviri").GetInt32() - costs.GetProperty("tasarim").GetInt32(), generated.GetProperty("creditBalance").GetInt32());
         var request = await (await c.PostAsJsonAsync("/api/v1/ai/credit/request", new { package = "kredi-100", note = "Menü çevirisi" })).OkJson();
         Assert.Equal("bekliyor", request.GetProperty("status").GetString());
 
         var settings = await (await c.PutAsJsonAsync("/api/v1/ai/key", new { key = "sk-ant-test-1234567890" })).OkJson();
         Assert.Equal("anthropic", settings.GetProperty("source").GetString());
-        var onKey = await (await c.PostAsJsonAsync("/api/v1/ai/translate-missing", new { limit = 60 })).OkJson();
-        Assert.True(onKey.GetProperty("inputTokens").GetInt32() > 0);
-        Assert.True(onKey.GetProperty("estimatedCostUsd").GetDecimal() > 0);
+        (translated, generated) = await Run();
+        Assert.True(translated.GetProperty("inputTokens").GetInt32() > 0);
+        Assert.True(generated.GetProperty("estimatedCostUsd").GetDecimal() > 0);
         var usage = await (await c.GetAsync("/api/v1/ai/settings")).OkJson();
-        Assert.Equal(2, usage.GetProperty("monthRequests").GetInt32());
+        Assert.Equal(4, usage.GetProperty("monthRequests").GetInt32());
     }
 }
