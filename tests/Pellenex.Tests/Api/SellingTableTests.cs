@@ -77,6 +77,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var receipt = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt"));
         Assert.Equal(total, receipt.GetProperty("grandTotal").GetDecimal());
         Assert.Equal(2, receipt.GetProperty("payments").GetArrayLength());
+        Assert.Equal(10m, receipt.GetProperty("items").EnumerateArray().Sum(i => i.GetProperty("lineDiscount").GetDecimal()));
     }
 
     [Fact]

@@ -24,22 +24,14 @@ public static class ReceiptBuilder
         IReadOnlyDictionary<Guid, string>? unitCodes = null,
         IReadOnlyDictionary<Guid, string>? productSkus = null)
     {
-        // Satır indirimini kalem satırlarına dağıt (SaleDiscountLine.SaleItemId =
-        // indirimi taşıyan kalemin Id'si).
+        // Adisyon indirimlerinin kalem payları zaten kalemin LineDiscount/LineTotal'ına işlenmiştir
+        // (SaleDiscountApplier); burada yalnız indirim satırları olarak listelenir.
         var discounts = (saleDiscounts ?? Array.Empty<SaleDiscount>()).Where(d => !d.IsDeleted && d.Amount > 0).ToList();
-        // Every line of every kept discount is grouped by the item it targets, so two discounts on
-        // the same item add up into one share. Discounts that are deleted or have a zero or
-        // negative amount never contribute.
-        var shareByItem = discounts.SelectMany(d => d.Lines)
-            .GroupBy(l => l.SaleItemId)
-            .ToDictionary(g => g.Key, g => g.Sum(l => l.Amount));
-        // Items with no discount line get a share of zero.
-        decimal Share(SaleItem i) => shareByItem.TryGetValue(i.Id, out var s) ? s : 0m;
 
         // Kombo bileşenlerinin toplamı; ikram bileşenler 0 sayılır.
         decimal ComboComponentsTotal(SaleItem header) =>
             items.Where(c => c.ComboParentId == header.Id)
-                .Sum(c => c.IsComplimentary ? 0m : c.LineTotal + Share(c));
+                .Sum(c => c.IsComplimentary ? 0m : c.LineTotal);
 
         // Lines are first sorted by LineNumber. The later stable sort by SystemKind then moves
         // system lines to the end and keeps this order inside each group.
@@ -51,13 +43,13 @@ public static class ReceiptBuilder
                 // block.
                 if (modifiers is not null && modifiers.TryGetValue(i.Id, out var chosen) && chosen.Count > 0)
                     mods = chosen.Select(m => new ReceiptModifierLine(m.GroupName, m.OptionName, m.PriceDelta)).ToList();
-                // ComboTotal example with no discount shares: a header of 5 with components of 30
-                // and a complimentary 20 shows 35.
+                // ComboTotal example: a header of 5 with components of 30 and a complimentary 20
+                // shows 35.
                 return new ReceiptItemLine(
                     i.ProductName, i.Quantity, i.UnitPrice,
                     // Kombo header'ının görünür toplamı = kendi satırı + tüm bileşenleri.
-                    i.IsComboHeader ? decimal.Round(i.LineTotal + Share(i) + ComboComponentsTotal(i), 2) : i.LineTotal,
-                    i.TaxRate, i.LineDiscount + Share(i), i.IsComplimentary, mods,
+                    i.IsComboHeader ? decimal.Round(i.LineTotal + ComboComponentsTotal(i), 2) : i.LineTotal,
+                    i.TaxRate, i.LineDiscount, i.IsComplimentary, mods,
                     UnitCode: i.HasUnit && unitCodes != null && unitCodes.TryGetValue(i.UnitId, out var u) ? u : i.Unit,
                     Sku: productSkus != null && productSkus.TryGetValue(i.ProductId, out var sku) ? sku : null,
                     SystemKind: i.SystemKind,
