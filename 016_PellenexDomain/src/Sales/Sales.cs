@@ -89,7 +89,7 @@ public sealed class SaleItem : EntityBase
     public string? ModifierSignature { get; set; }
     public Guid? RecipeId { get; set; }
     public string? ConsumptionPolicy { get; set; }
-    public string? SystemKind { get; set; }
+    public string? SystemKind => Pellenex.Shared.SystemProducts.KindOf(ProductId);
     public bool HasUnit => UnitId != Guid.Empty;
     public string Unit => "ADET";
     public string ProductName => ProductNameSnapshot ?? string.Empty;

@@ -78,6 +78,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal(total, receipt.GetProperty("grandTotal").GetDecimal());
         Assert.Equal(2, receipt.GetProperty("payments").GetArrayLength());
         Assert.Equal(10m, receipt.GetProperty("items").EnumerateArray().Sum(i => i.GetProperty("lineDiscount").GetDecimal()));
+        Assert.Equal(2, receipt.GetProperty("items").EnumerateArray().Count(i => i.GetProperty("isSystemCharge").GetBoolean())); // service, cover
     }
 
     [Fact]
