@@ -170,7 +170,7 @@ public sealed class BillGroup : EntityBase
     public short? SeatNo { get; set; }
     public int SortOrder { get; set; }
     public string? Status { get; set; }
-    public bool IsPaid { get; set; }
+    public bool IsPaid => Status == "Paid";
     public DateTime? PaidAtUtc { get; set; }
 }
 

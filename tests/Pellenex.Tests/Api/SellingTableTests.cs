@@ -110,10 +110,12 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var view = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/bill-groups", new { mode = "equal", count = 2 }));
         var groups = view.GetProperty("groups").EnumerateArray().ToList();
         Assert.All(groups, g => Assert.Equal(150m, g.GetProperty("total").GetDecimal()));
-        JsonElement last = default;
-        foreach (var g in groups)
-            last = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/bill-groups/{g.GetProperty("id").GetGuid()}/pay",
-                new { payments = new[] { new { method = "Cash", amount = 150m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+        Task<HttpResponseMessage> PayGroup(JsonElement g) => c.PostAsJsonAsync($"/api/v1/sales/{saleId}/bill-groups/{g.GetProperty("id").GetGuid()}/pay",
+            new { payments = new[] { new { method = "Cash", amount = 150m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() });
+        await Ok(await PayGroup(groups[0]));
+        Assert.Equal(HttpStatusCode.Conflict, (await c.DeleteAsync($"/api/v1/sales/{saleId}/bill-groups")).StatusCode); // a paid group stays
+        Assert.Equal("Paid", (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{saleId}/bill-groups")).GetProperty("groups")[0].GetProperty("status").GetString());
+        var last = await Ok(await PayGroup(groups[1]));
         Assert.Equal("Paid", last.GetProperty("payment").GetProperty("status").GetString());
         Assert.Equal(0m, last.GetProperty("payment").GetProperty("remaining").GetDecimal());
     }
