@@ -41,6 +41,12 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(40m, statement.GetProperty("totalCollection").GetDecimal());
         Assert.Equal(60m, statement.GetProperty("currentBalance").GetDecimal());
         Assert.Equal(2, statement.GetProperty("lines").GetArrayLength());
+
+        // A veresiye customer brought in by the CSV template buys on account like one created at the till.
+        await Ok(await c.PostAsJsonAsync("/api/v1/customers/import/csv", new { content = "Müşteri Adı;Telefon;Devir Borcu;Veresiye Limiti\nEski Veli;05329998877;120,50;1000\n", preview = false }));
+        var imported = (await Ok(await c.GetAsync("/api/v1/customers/by-phone/05329998877"))).GetProperty("id").GetGuid();
+        await Ok(await CheckoutAsync(c, rice, 1, new { method = "Credit", amount = 50m, changeGiven = 0m, terminalRef = "", customerId = imported }));
+        Assert.Equal(170.50m, (await Ok(await c.GetAsync($"/api/v1/customers/{imported}"))).GetProperty("balance").GetDecimal());
     }
 
     [Fact]

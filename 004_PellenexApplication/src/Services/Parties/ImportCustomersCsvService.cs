@@ -158,7 +158,7 @@ public sealed class ImportCustomersCsvService
                 {
                     pending.Add(new Customer
                     {
-                        Id = id, Name = name, Phone = phoneRaw.Length == 0 ? null : phoneRaw, Balance = debt, CreditLimit = limit, Currency = "TRY", IsActive = true,
+                        Id = id, Name = name, Phone = phoneRaw.Length == 0 ? null : phoneRaw, Balance = debt, CreditLimit = limit, Currency = "TRY", IsActive = true, OnAccountAllowed = true,
                     });
                 }
             }
