@@ -89,7 +89,7 @@ public sealed class SaleItem : EntityBase
     public string? ModifierSignature { get; set; }
     public Guid? RecipeId { get; set; }
     public string? ConsumptionPolicy { get; set; }
-    public string? SystemKind { get; set; }
+    public string? SystemKind => Pellenex.Shared.SystemProducts.KindOf(ProductId);
     public bool HasUnit => UnitId != Guid.Empty;
     public string Unit => "ADET";
     public string ProductName => ProductNameSnapshot ?? string.Empty;
@@ -170,7 +170,7 @@ public sealed class BillGroup : EntityBase
     public short? SeatNo { get; set; }
     public int SortOrder { get; set; }
     public string? Status { get; set; }
-    public bool IsPaid { get; set; }
+    public bool IsPaid => Status == "Paid";
     public DateTime? PaidAtUtc { get; set; }
 }
 
