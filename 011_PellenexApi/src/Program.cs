@@ -96,7 +96,6 @@ builder.Services.AddPellenexTrendyol(builder.Configuration).AddPellenexTrendyolW
 builder.Services.AddPellenexYemeksepeti().AddPellenexYemeksepetiWorkers();
 builder.Services.AddPellenexMikro().AddPellenexMikroWorkers();
 builder.Services.AddPellenexRestore();
-builder.Services.AddPellenexGuestMenu(builder.Configuration);
 builder.Services.AddSupport(builder.Configuration);
 builder.Services.AddWebMenu(builder.Configuration);
 builder.Services.AddSingleton<PinAttemptGuard>();
@@ -289,6 +288,8 @@ builder.Services.AddRateLimiter(o =>
             });
     });
 });
+// After AddRateLimiter: its 429 handler for /guest wraps the one set above.
+builder.Services.AddPellenexGuestMenu(builder.Configuration);
 
 // Enum'ları istemciye isim (string) olarak ver.
 builder.Services.Configure<Microsoft.AspNetCore.Http.Json.JsonOptions>(o =>

@@ -40,6 +40,16 @@ public class GuestMenuApp : LicensedApp
     }
 }
 
+/// <summary>The guest program allowing one guest request a minute.</summary>
+public class LimitedGuestApp : GuestMenuApp
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("GuestMenu:PermitPerMinute", "1");
+    }
+}
+
 /// <summary>The program with its settings file at <c>key</c>; a second instance on the same file is the restart.</summary>
 public class SettingsFileApp(string key, string file) : LicensedApp
 {
@@ -119,6 +129,23 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         var status = await SettingsFileApp.AfterRestartAsync("GuestMenu:SettingsFile",
             async c => await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/enabled", new { enabled = true })), "/api/v1/qr-menu/status");
         Assert.True(status.GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Job46_guest_over_the_request_limit_is_told_to_wait()
+    {
+        var limited = new LimitedGuestApp();
+        await limited.InitializeAsync();
+        try
+        {
+            var guest = limited.CreateClient();
+            await guest.GetAsync("/guest/v1/menu?t=x");
+            var r = await guest.GetAsync("/guest/v1/menu?t=x");
+            Assert.Equal(HttpStatusCode.TooManyRequests, r.StatusCode);
+            Assert.Equal("60", r.Headers.RetryAfter?.ToString());
+            Assert.Contains("Çok fazla istek gönderildi", await r.Content.ReadAsStringAsync());
+        }
+        finally { await ((IAsyncLifetime)limited).DisposeAsync(); }
     }
 
     [Fact]
