@@ -157,6 +157,13 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         var table = await TableAsync(c, "Q2");
         var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa Q2", tableId = table }))).GetProperty("token").GetString();
         var guest = app.CreateClient();
+        var page = await guest.GetAsync($"/guest/order?t={Uri.EscapeDataString(token!)}");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("<script src=\"/guest/assets/order.js\" defer>", await page.Content.ReadAsStringAsync());
+        var js = await guest.GetAsync("/guest/assets/order.js");
+        Assert.Equal(HttpStatusCode.OK, js.StatusCode);
+        Assert.Equal("text/javascript", js.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("/guest/v1/order/session", await js.Content.ReadAsStringAsync());
         var closed = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
         Assert.Equal("TableNotOpen", closed.GetProperty("status").GetString());
 
