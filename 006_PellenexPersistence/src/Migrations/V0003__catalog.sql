@@ -76,7 +76,7 @@ CREATE TABLE products (
     image_version integer,
     last_purchase_price numeric,
     system_kind text,
-    consumption_policy text DEFAULT 'below_limit',
+    consumption_policy text DEFAULT 'Direct',
     fiscal_section_no integer,
     created_at_utc timestamp,
     created_by uuid,

@@ -111,6 +111,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         var c = await AdminAsync();
         var (toast, bread) = (await ProductAsync(c, "Kaşarlı Tost", 80m), await ProductAsync(c, "Ekmek", 10m));
         var id = toast.GetProperty("id").GetGuid();
+        Assert.Equal("Direct", (await Ok(await c.GetAsync($"/api/v1/catalog/products/{id}/consumption-policy"))).GetProperty("consumptionPolicy").GetString());
         var bad = await c.PutAsJsonAsync($"/api/v1/catalog/products/{id}/consumption-policy", new { consumptionPolicy = "Always" });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/products/{id}/consumption-policy", new { consumptionPolicy = "Recipe" }));
