@@ -39,7 +39,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
         var checkout = await Ok(await c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
         {
             lines = new[] { Line(milk, 3) },
-            payments = new[] { new { method = "Cash", amount = 60m, changeGiven = 0m, terminalRef = "" } },
+            payments = new[] { new { method = "Cash", amount = 40m, changeGiven = 0m, terminalRef = "" }, new { method = "TransferEft", amount = 20m, changeGiven = 0m, terminalRef = "" } },
             requestId = Guid.NewGuid(),
         }));
         var saleId = checkout.GetProperty("saleId").GetGuid();
@@ -51,7 +51,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Süt", Assert.Single(receipt.GetProperty("items").EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal(60m, receipt.GetProperty("grandTotal").GetDecimal());
         var escpos = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt/escpos?width=32"));
-        Assert.NotEmpty(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!));
+        Assert.Contains("Havale/EFT", System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!)));
 
         var from = DateTime.UtcNow.AddHours(-1).ToString("O");
         var to = DateTime.UtcNow.AddHours(1).ToString("O");
@@ -67,7 +67,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
             reason = "Bozuk", refundMethod = "Cash",
         }));
         Assert.NotEqual(Guid.Empty, refund.GetProperty("refundId").GetGuid());
-        Assert.Equal(140m, (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("expectedCash").GetDecimal());
+        Assert.Equal(120m, (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("expectedCash").GetDecimal());
         var after = await Ok(await c.GetAsync($"/api/v1/sales/by-number/{number}/refundable"));
         Assert.Equal(2m, after.GetProperty("items")[0].GetProperty("remainingQuantity").GetDecimal());
     }

@@ -287,7 +287,7 @@ public static class ReceiptLayoutEngine
         "Card" => "Kredi Karti",
         "Voucher" => "Yemek Karti",
         "OnAccount" => "Veresiye",
-        "Transfer" => "Havale/EFT",
+        "Transfer" or "TransferEft" => "Havale/EFT",
         _ => method,
     };
 
