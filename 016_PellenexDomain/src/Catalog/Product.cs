@@ -3,7 +3,7 @@ using Pellenex.Domain.Common;
 namespace Pellenex.Domain.Catalog;
 
 /// <summary>
-/// New instances default to active, image version 1 and consumption policy "Direct". The
+/// New instances default to active, image version 1 and consumption policy "below_limit". The
 /// repository sets TenantId and the timestamps on insert.
 /// </summary>
 public sealed class Product : EntityBase
@@ -23,7 +23,7 @@ public sealed class Product : EntityBase
     public bool IsFixedPrice { get; set; }
     public int ImageVersion { get; set; } = 1;
     public decimal? LastPurchasePrice { get; set; }
-    public string ConsumptionPolicy { get; set; } = "Direct";
+    public string ConsumptionPolicy { get; set; } = "below_limit";
     public int? FiscalSectionNo { get; set; }
     public string? SystemKind { get; set; }
 }
