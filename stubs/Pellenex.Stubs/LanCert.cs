@@ -22,6 +22,8 @@ public static class LanCertStub
         return req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
     });
 
+    public static string CaPem => Ca.Value.ExportCertificatePem();
+
     public static void MapLanCert(this WebApplication app)
     {
         var g = app.MapGroup("/api/lisans/sertifika").AddEndpointFilter(Bearer);
@@ -58,6 +60,6 @@ public static class LanCertStub
             Machines.TryRemove(S(b["makinaId"]) ?? "", out _);
             return new { };
         });
-        app.MapGet("/test/lancert/ca.pem", () => Ca.Value.ExportCertificatePem());
+        app.MapGet("/test/lancert/ca.pem", () => CaPem);
     }
 }

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 using Pellenex.Stubs;
 
 // Stand-ins for the outside servers, on loopback only. https URLs get a self-signed certificate made at start,
-// written as PEM to CertFile (default <temp>/pellenex-stubs.pem) for the API to trust via SSL_CERT_FILE.
+// written as PEM to CertFile (default <temp>/pellenex-stubs.pem) with the LAN test CA, for the API to trust via SSL_CERT_FILE.
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5190");
 var certFile = builder.Configuration["CertFile"] ?? Path.Combine(Path.GetTempPath(), "pellenex-stubs.pem");
@@ -37,8 +37,8 @@ static X509Certificate2 SelfSigned(string file)
     san.AddDnsName("localhost");
     req.CertificateExtensions.Add(san.Build());
     using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1));
-    File.WriteAllText(file, cert.ExportCertificatePem());
-    Console.WriteLine($"https certificate written to {file} (trust it with SSL_CERT_FILE={file})");
+    File.WriteAllText(file, cert.ExportCertificatePem() + "\n" + LanCertStub.CaPem);
+    Console.WriteLine($"https certificate and LAN test CA written to {file} (trust it with SSL_CERT_FILE={file})");
     return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
 }
 
