@@ -224,9 +224,9 @@ public static class ServiceReportEndpoints
             yield return ["Kullanıcı", u.UserName, u.DeliveredCount, u.AvgServiceWaitMinutes, null, null, null, null, null, null, null];
     }
 
-    /// <summary>Kullanıcı yönetim rolünde mi (restoran yöneticisi veya müdür).</summary>
+    /// <summary>Kullanıcı yönetim rolünde mi (yönetici veya müdür).</summary>
     private static bool IsManagement(ICurrentUser user) =>
-        user.Role is UserRole.RestaurantAdmin or UserRole.Manager;
+        user.Role is UserRole.Admin or UserRole.Manager;
 
     /// <summary>Vardiya kapsamlıyken dönem opsiyoneldir (verilmezse bugün); aksi halde from-to zorunlu.</summary>
     private static IResult? TryParseRange(string from, string to, Guid? cashSessionId, out DateOnly f, out DateOnly t)

@@ -66,6 +66,9 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(30m, sales.GetProperty("totalRevenue").GetDecimal());
         var csv = await admin.GetAsync($"/api/v1/reports/sales/csv?from={OperationsApi.Today}&to={OperationsApi.Today}");
         Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+        // The admin reads who opened the drawer in the exceptions report.
+        var exceptions = await (await admin.GetAsync($"/api/v1/reports/exceptions?from={OperationsApi.Today}&to={OperationsApi.Today}")).OkJson();
+        Assert.Equal("Yönetici", exceptions.GetProperty("drawerOpens").EnumerateArray().Single().GetProperty("userName").GetString());
     }
 
     [Fact]
