@@ -92,8 +92,10 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
 
         var device = WithToken(tokenBody.GetProperty("deviceToken").GetString()!);
         Assert.Equal(HttpStatusCode.Forbidden, (await device.GetAsync("/api/v1/users/management")).StatusCode);
+        var waiterId = await CreateUserAsync(admin, "garson7", "Waiter", "2468");
         var users = await OkJson(await device.GetAsync("/api/v1/devices/me/users"));
         Assert.Contains(users.EnumerateArray(), u => u.GetProperty("id").GetGuid() == managerId);
+        Assert.Contains(users.EnumerateArray(), u => u.GetProperty("id").GetGuid() == waiterId);
         var login = await OkJson(await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = managerId, pin = "3579" }));
         Assert.Equal("Manager", login.GetProperty("user").GetProperty("role").GetString());
         var listed = await OkJson(await admin.GetAsync("/api/v1/devices"));
@@ -101,7 +103,6 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
 
         // Job 7: the manager on the tablet takes over a colleague's unsent draft; the takeover is on record.
         var manager = WithToken(login.GetProperty("token").GetString()!);
-        var waiterId = await CreateUserAsync(admin, "garson7", "Waiter", "2468");
         var takeover = await OkJson(await manager.PostAsJsonAsync("/api/v1/devices/me/draft-takeovers",
             new { fromUserId = waiterId, tableId = (Guid?)null, localDraftId = "taslak-7", itemCount = 3, reason = "Vardiya değişimi" }));
         Assert.Equal(managerId, takeover.GetProperty("toUserId").GetGuid());

@@ -31,7 +31,7 @@ public sealed class ListDeviceUsersService
             var result = new List<DeviceUser>();
             // Only these four roles appear. Any other role is left out even if the user is active.
             foreach (var user in all.Where(x => x.IsActive && x.Role is
-                UserRole.Cashier or UserRole.Assistant or UserRole.Manager or UserRole.Owner))
+                UserRole.Cashier or UserRole.Waiter or UserRole.Manager or UserRole.Owner))
             {
                 // This runs one branch query per matching user.
                 var branchIds = await _users.ListBranchIdsAsync(user.Id, ct).ConfigureAwait(false);
