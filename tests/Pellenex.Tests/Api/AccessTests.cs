@@ -133,3 +133,20 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Bar Kasası", now.GetProperty("name").GetString());
     }
 }
+
+/// <summary>Job 4 on a fresh database, where the seeded Admin is the only other manager.</summary>
+public class StaffRoleTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    [Fact]
+    public async Task Admin_demotes_the_only_manager_while_the_admin_remains()
+    {
+        var admin = await app.LoginAdminAsync();
+        var created = await admin.PostAsJsonAsync("/api/v1/users/management",
+            new { fullName = "Tek Müdür", username = "tekmudur", role = "Manager", pin = "5791", canEnterStock = false });
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+        var r = await admin.PutAsJsonAsync($"/api/v1/users/management/{id}", new { fullName = "Tek Müdür", username = "tekmudur", role = "Cashier", isActive = true });
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        var list = await admin.GetFromJsonAsync<JsonElement>("/api/v1/users/management");
+        Assert.Equal("Cashier", list.EnumerateArray().Single(u => u.GetProperty("id").GetGuid() == id).GetProperty("role").GetString());
+    }
+}

@@ -83,8 +83,8 @@ public sealed class UpdateUserService
                 return Result.Failure<bool>(Error.Validation("Kendi hesabınızı pasifleştiremezsiniz"));
             }
 
-            // At least one other active Owner or Manager must remain. For example, the sole active
-            // Owner cannot demote or deactivate themselves.
+            // At least one other active Admin or Manager must remain. For example, the sole active
+            // Manager cannot demote themselves.
             var wasManager = user.IsActive && IsManager(user.Role);
             var keepsManager = isActive && IsManager(role);
             if (wasManager && !keepsManager &&
@@ -125,5 +125,5 @@ public sealed class UpdateUserService
         }
     }
 
-    private static bool IsManager(UserRole role) => role is UserRole.Owner or UserRole.Manager;
+    private static bool IsManager(UserRole role) => role is UserRole.Admin or UserRole.Manager;
 }
