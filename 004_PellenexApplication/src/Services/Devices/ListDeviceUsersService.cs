@@ -7,7 +7,7 @@ using Pellenex.Domain.Common;
 namespace Pellenex.Application.Services.Devices;
 
 /// <summary>
-/// Bir cihazın üzerindeki kullanıcı değiştirme listesi — o şubedeki etkin kasiyer, asistan,
+/// Bir cihazın üzerindeki kullanıcı değiştirme listesi — o şubedeki etkin kasiyer, garson,
 /// müdür ve sahip rolündeki çalışanlar. Hiçbir şubeye bağlı olmayan çalışanlar her şubede
 /// listelenir. Sonuç görünen ada göre sıralanır.
 /// </summary>
