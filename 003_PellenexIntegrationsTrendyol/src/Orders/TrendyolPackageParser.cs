@@ -207,8 +207,9 @@ public static class TrendyolPackageParser
         var note = removed.Count > 0 ? "Çıkarılan: " + string.Join(", ", removed) : null;
 
         var unitPrice = Dec(l, "price") ?? 0m;
-        // For example, price 45.50 with quantity 2 gives 91.00.
-        var paidPrice = unitPrice * quantity; // toplam = birim × aktif adet
+        // Modifier prices are per item. For example, price 45.50 with a 4.50 modifier and
+        // quantity 2 gives 100.00.
+        var paidPrice = (unitPrice + childrenTotal) * quantity; // toplam = (birim + modifier) × aktif adet
 
         return new PlatformOrderLine(
             Name: Str(l, "name") ?? "Ürün",

@@ -24,7 +24,8 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         {
             orderNumber = "TY-1001", orderCode = "K1", totalPrice = 150, payment = new { paymentType = "PAY_WITH_CARD" },
             customer = new { firstName = "Ayşe", lastName = "Yılmaz" },
-            lines = new[] { new { productId = "TY-LHM", name = "Lahmacun", price = 75, items = new[] { new { packageItemId = "i1" }, new { packageItemId = "i2" } } } },
+            lines = new[] { new { productId = "TY-LHM", name = "Lahmacun", price = 70, items = new[] { new { packageItemId = "i1" }, new { packageItemId = "i2" } },
+                modifierProducts = new[] { new { name = "Bol acı", price = 5 } } } },
         }).OkJsonAsync();
 
         await RoundAsync<TrendyolSyncService>();
@@ -38,6 +39,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         var accepted = await admin.PostAsJsonAsync($"/api/v1/integrations/trendyol/orders/{order.GetProperty("id").GetGuid()}/accept", new { }).OkJsonAsync();
         var sale = await admin.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{accepted.GetProperty("saleId").GetGuid()}");
         Assert.Equal("Paid", sale.GetProperty("status").GetString());
+        Assert.Equal(150m, sale.GetProperty("grandTotal").GetDecimal()); // the modifier's 5 per item is in the sale
         await RoundAsync<TrendyolSyncService>();
         using var req = new HttpRequestMessage(HttpMethod.Get, $"/trendyol/order/meal/suppliers/uctan-1/packages/{placed.GetProperty("id").GetString()}");
         req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("anahtar:sir")));
