@@ -7,8 +7,9 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Issue 8: the typed client IPellenexApi reaches the running API on an anonymous and an authenticated route.</summary>
-public class ContractsClientTests(PellenexApp app) : IClassFixture<PellenexApp>
+/// <summary>Issue 8: the typed client IPellenexApi reaches the running API on an anonymous and an authenticated route,
+/// and reads the kitchen board (Kitchen is granted by no trial, so the class runs with <see cref="LicensedApp"/>).</summary>
+public class ContractsClientTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
     [Fact]
     public async Task Typed_client_lists_users_logs_in_and_reads_user_management()
@@ -16,11 +17,14 @@ public class ContractsClientTests(PellenexApp app) : IClassFixture<PellenexApp>
         var http = app.CreateClient();
         var api = RestService.For<IPellenexApi>(http);
         var admin = (await api.AuthUsersAsync()).Single(u => u.Role == UserRole.Admin);
-        var login = await api.PinVerifyAsync(admin.Id, new PinLoginRequest(PellenexApp.AdminPin));
+        var login = await api.PinVerifyAsync(admin.Id, new PinLoginRequest(PellenexApp.AdminPin, DeviceId: "till-client-01"));
         Assert.Equal(UserRole.Admin, login.User.Role);
 
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
         var users = await api.UsersManagementAsync();
         Assert.Contains(users, u => u.Id == admin.Id && u.Username == "admin" && u.HasPin);
+
+        var (saleId, _) = await OperationsKitchenTests.OrderAsync(http, "C1");
+        Assert.Contains((await api.KitchenOpenTicketsAsync()).Tickets, t => t.SaleId == saleId);
     }
 }

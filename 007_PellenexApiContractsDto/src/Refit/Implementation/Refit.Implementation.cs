@@ -397,13 +397,13 @@ namespace Refit.Implementation
                 , null)(this.Client, new object[] { ticketId, ct})!)).ConfigureAwait(false);
             }
             
-            public async global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Pellenex.Domain.Kitchen.KitchenTicket>> KitchenOpenTicketsAsync(
+            public async global::System.Threading.Tasks.Task<global::Pellenex.Api.Contracts.Dto.KitchenSnapshotResponse> KitchenOpenTicketsAsync(
                 string station,
                 global::System.Threading.CancellationToken ct)
             {
                 // station is forwarded as is, with no check. A null or empty value goes out
                 // unchanged.
-                return await ((global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Pellenex.Domain.Kitchen.KitchenTicket>>)(this.requestBuilder.BuildRestResultFuncForMethod(
+                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Api.Contracts.Dto.KitchenSnapshotResponse>)(this.requestBuilder.BuildRestResultFuncForMethod(
                     "KitchenOpenTicketsAsync",
                     new global::System.Type[] { typeof(string), typeof(global::System.Threading.CancellationToken) }
                 , null)(this.Client, new object[] { station, ct})!)).ConfigureAwait(false);
@@ -1425,11 +1425,11 @@ namespace Refit.Implementation
                 , null)(this.Client, new object[] { ticketId, ct})!)).ConfigureAwait(false);
             }
             
-            async global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Pellenex.Domain.Kitchen.KitchenTicket>> global::Pellenex.Api.Contracts.IPellenexApi.KitchenOpenTicketsAsync(
+            async global::System.Threading.Tasks.Task<global::Pellenex.Api.Contracts.Dto.KitchenSnapshotResponse> global::Pellenex.Api.Contracts.IPellenexApi.KitchenOpenTicketsAsync(
                 string station,
                 global::System.Threading.CancellationToken ct)
             {
-                return await ((global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Pellenex.Domain.Kitchen.KitchenTicket>>)(this.requestBuilder.BuildRestResultFuncForMethod(
+                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Api.Contracts.Dto.KitchenSnapshotResponse>)(this.requestBuilder.BuildRestResultFuncForMethod(
                     "KitchenOpenTicketsAsync",
                     new global::System.Type[] { typeof(string), typeof(global::System.Threading.CancellationToken) }
                 , null)(this.Client, new object[] { station, ct})!)).ConfigureAwait(false);

@@ -214,7 +214,7 @@ public interface IPellenexApi
     /// </summary>
     [Get("/api/v1/kitchen/open-tickets")]
 
-    Task<IReadOnlyList<KitchenTicket>> KitchenOpenTicketsAsync([Query] string? station = null, CancellationToken ct = default);
+    Task<KitchenSnapshotResponse> KitchenOpenTicketsAsync([Query] string? station = null, CancellationToken ct = default);
 
 
 
