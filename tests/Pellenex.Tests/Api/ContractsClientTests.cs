@@ -8,7 +8,7 @@ using Xunit;
 namespace Pellenex.Tests.Api;
 
 /// <summary>Issue 8: the typed client IPellenexApi reaches the running API on an anonymous and an authenticated route,
-/// and reads the kitchen board (Kitchen is granted by no trial, so the class runs with <see cref="LicensedApp"/>).</summary>
+/// and reads the kitchen board and a product by SKU (Kitchen is granted by no trial, so the class runs with <see cref="LicensedApp"/>).</summary>
 public class ContractsClientTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
     [Fact]
@@ -24,7 +24,9 @@ public class ContractsClientTests(LicensedApp app) : IClassFixture<LicensedApp>
         var users = await api.UsersManagementAsync();
         Assert.Contains(users, u => u.Id == admin.Id && u.Username == "admin" && u.HasPin);
 
-        var (saleId, _) = await OperationsKitchenTests.OrderAsync(http, "C1");
+        var (saleId, productId) = await OperationsKitchenTests.OrderAsync(http, "C1");
         Assert.Contains((await api.KitchenOpenTicketsAsync()).Tickets, t => t.SaleId == saleId);
+        var sku = (await api.CatalogProductsAsync()).Single(p => p.Id == productId).Sku!;
+        Assert.Equal(150m, (await api.CatalogProductBySkuAsync(sku)).Price);
     }
 }

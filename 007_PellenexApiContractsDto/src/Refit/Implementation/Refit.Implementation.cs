@@ -433,13 +433,13 @@ namespace Refit.Implementation
                 , null)(this.Client, new object[] { categoryId, panelId, ct})!)).ConfigureAwait(false);
             }
             
-            public async global::System.Threading.Tasks.Task<global::Pellenex.Domain.Catalog.Product> CatalogProductBySkuAsync(
+            public async global::System.Threading.Tasks.Task<global::Pellenex.Application.Abstractions.Repositories.ProductListItem> CatalogProductBySkuAsync(
                 string sku,
                 global::System.Threading.CancellationToken ct)
             {
                 // sku is passed exactly as received. Nothing here trims or normalises it, so any
                 // clean-up of a scanned or typed code must happen before the call.
-                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Domain.Catalog.Product>)(this.requestBuilder.BuildRestResultFuncForMethod(
+                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Application.Abstractions.Repositories.ProductListItem>)(this.requestBuilder.BuildRestResultFuncForMethod(
                     "CatalogProductBySkuAsync",
                     new global::System.Type[] { typeof(string), typeof(global::System.Threading.CancellationToken) }
                 , null)(this.Client, new object[] { sku, ct})!)).ConfigureAwait(false);
@@ -1460,11 +1460,11 @@ namespace Refit.Implementation
                 , null)(this.Client, new object[] { categoryId, panelId, ct})!)).ConfigureAwait(false);
             }
             
-            async global::System.Threading.Tasks.Task<global::Pellenex.Domain.Catalog.Product> global::Pellenex.Api.Contracts.IPellenexApi.CatalogProductBySkuAsync(
+            async global::System.Threading.Tasks.Task<global::Pellenex.Application.Abstractions.Repositories.ProductListItem> global::Pellenex.Api.Contracts.IPellenexApi.CatalogProductBySkuAsync(
                 string sku,
                 global::System.Threading.CancellationToken ct)
             {
-                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Domain.Catalog.Product>)(this.requestBuilder.BuildRestResultFuncForMethod(
+                return await ((global::System.Threading.Tasks.Task<global::Pellenex.Application.Abstractions.Repositories.ProductListItem>)(this.requestBuilder.BuildRestResultFuncForMethod(
                     "CatalogProductBySkuAsync",
                     new global::System.Type[] { typeof(string), typeof(global::System.Threading.CancellationToken) }
                 , null)(this.Client, new object[] { sku, ct})!)).ConfigureAwait(false);

@@ -242,7 +242,7 @@ public interface IPellenexApi
     /// The SKU is escaped into a single path segment, the same way as the sale number.
     /// </summary>
     [Get("/api/v1/catalog/products/by-sku/{sku}")]
-    Task<Product> CatalogProductBySkuAsync(string sku, CancellationToken ct = default);
+    Task<ProductListItem> CatalogProductBySkuAsync(string sku, CancellationToken ct = default);
 
     /// <summary>
     /// The PLU is passed as a string, not a number, so leading zeros reach the server unchanged.
