@@ -13,12 +13,13 @@ public static class FiscalPaymentMapper
     /// <summary>
     /// Methods without a fiscal counterpart go out as OtherSubTotal and come back through
     /// FromFiscal as Other, so the round trip keeps only the listed methods; both on-account names
-    /// go out as OpenAccount.
+    /// go out as OpenAccount, and Voucher (meal cards and custom payment types) as MealCard.
     /// </summary>
     public static FiscalPaymentType ToFiscal(PaymentMethod method) => method switch
     {
         PaymentMethod.Cash        => FiscalPaymentType.Cash,
         PaymentMethod.Card        => FiscalPaymentType.CreditCard,
+        PaymentMethod.Voucher     => FiscalPaymentType.MealCard,
         PaymentMethod.Credit or PaymentMethod.OnAccount => FiscalPaymentType.OpenAccount,
         _                         => FiscalPaymentType.Other
     };
@@ -27,6 +28,7 @@ public static class FiscalPaymentMapper
     {
         FiscalPaymentType.Cash     => PaymentMethod.Cash,
         FiscalPaymentType.CreditCard  => PaymentMethod.Card,
+        FiscalPaymentType.MealCard    => PaymentMethod.Voucher,
         FiscalPaymentType.OpenAccount => PaymentMethod.Credit,
         _                          => PaymentMethod.Other
     };
@@ -167,7 +169,7 @@ public static class FiscalPaymentMapper
                 method == onAccount
                     ? requested.FirstOrDefault(r => r.Method == onAccount)?.CustomerId
                     : null,
-                method == PaymentMethod.TransferEft && reqRow is { Method: PaymentMethod.TransferEft }
+                method is PaymentMethod.TransferEft or PaymentMethod.Voucher && reqRow?.Method == method
                     ? reqRow.PaymentMethodId
                     : null,
                 keep?.ForeignCurrency,

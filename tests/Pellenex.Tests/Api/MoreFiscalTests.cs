@@ -22,23 +22,34 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
         var (c, product) = await TillWithProductAsync("Lahmacun", 75m);
         using var key = await AgentDeviceAsync(c);
 
+        // 100 in cash and 50 by meal card (a custom payment type travels as Voucher).
+        var mealCard = (await Ok(await c.PostAsync("/api/v1/payment-methods/meal-cards/ensure", null))).EnumerateArray()
+            .First(m => m.GetProperty("operatorCode").GetString() == "MULTINET");
         var prepared = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
         {
             lines = new[] { Line(product, 2) },
-            payments = new[] { new { method = "Cash", amount = 150m, changeGiven = 0m, terminalRef = "" } },
+            payments = new object[]
+            {
+                new { method = "Cash", amount = 100m, changeGiven = 0m, terminalRef = "" },
+                new { method = "Voucher", amount = 50m, changeGiven = 0m, terminalRef = "", paymentMethodId = mealCard.GetProperty("id").GetGuid() },
+            },
         }));
         var txId = prepared.GetProperty("transactionId").GetGuid();
         var basket = prepared.GetProperty("basket");
         Assert.Equal(15000, basket.GetProperty("totalKurus").GetInt64());
+        Assert.Equal("MealCard", basket.GetProperty("requestedPayments")[1].GetProperty("type").GetString());
         Assert.Equal("Pending", (await Ok(await c.GetAsync($"/api/v1/fiscal/transactions/{txId}"))).GetProperty("status").GetString());
 
         var result = FiscalResultSigning.Sign(new FiscalResult(txId, basket.GetProperty("basketId").GetGuid(), FiscalResultStatus.Success, null,
-            "0042", "0007", null, "JI20002", null, DateTime.UtcNow, 15000, [new FiscalPaymentResult(FiscalPaymentType.Cash, 15000)]), key);
+            "0042", "0007", null, "JI20002", null, DateTime.UtcNow, 15000,
+            [new FiscalPaymentResult(FiscalPaymentType.Cash, 10000), new FiscalPaymentResult(FiscalPaymentType.MealCard, 5000, PaymentNo: 2, OperatorCode: "MULTINET")]), key);
         var done = await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/transactions/{txId}/complete", result));
         Assert.Equal("Completed", done.GetProperty("status").GetString());
         var sale = await Ok(await c.GetAsync($"/api/v1/sales/{done.GetProperty("saleId").GetGuid()}"));
         Assert.Equal("Paid", sale.GetProperty("status").GetString());
         Assert.Equal(150m, sale.GetProperty("grandTotal").GetDecimal());
+        var paid = (await Ok(await c.GetAsync($"/api/v1/sales/{done.GetProperty("saleId").GetGuid()}/receipt"))).GetProperty("payments");
+        Assert.Equal("Multinet", paid[1].GetProperty("method").GetString());
 
         // The device can't tell whether the next receipt printed; a manager finds it on the device and resolves it.
         var next = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
