@@ -269,7 +269,7 @@ public static class PrintingEndpoints
             var satirlar = new List<PrintLine>
             {
                 new("TEST FİŞİ", PrintAlign.Center, Bold: true, DoubleHeight: true),
-                new($"{kind} · {saat}", PrintAlign.Center),
+                new($"{kind} - {saat}", PrintAlign.Center),
                 new($"{yazici.Name} ({yazici.Role})", PrintAlign.Center),
                 new(new string('-', yazici.WidthChars))
             };

@@ -183,6 +183,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
         var bytes = await received.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("TEST", Encoding.Latin1.GetString(bytes));
+        Assert.DoesNotContain("?", Encoding.Latin1.GetString(bytes));
         var noPort = await c.PostAsJsonAsync("/api/v1/printing/printers", new { name = "X", role = "Kitchen", transport = "Network", target = "127.0.0.1", port = 0 });
         Assert.Equal(HttpStatusCode.BadRequest, noPort.StatusCode);
     }
