@@ -577,7 +577,11 @@ public static class PrintingEndpoints
 
                 // targetPrinter may be null here. The job is then stored as NoPrinter rather than
                 // Queued.
-                var payload = await printer.BuildPayloadAsync(targetPrinter, ticket, items, tableName, copyNumber, reason, true, ct);
+                // A void slip is reprinted from its own bytes under the copy lines: rebuilt from the
+                // ticket it would print the order again.
+                byte[] payload = original.Kind == "KitchenVoid"
+                    ? [.. EscPosEncoder.Encode([new PrintLine($"KOPYA #{copyNumber}", PrintAlign.Center, Bold: true, DoubleHeight: true), new PrintLine("Neden: " + reason, PrintAlign.Left)], new EscPosOptions(13, 0, false)), .. original.Payload]
+                    : await printer.BuildPayloadAsync(targetPrinter, ticket, items, tableName, copyNumber, reason, true, ct);
                 if (primaryForNotice is not null)
                     payload = PrinterFailoverPolicy.WithFallbackNotice(payload, primaryForNotice.Name, targetPrinter!.WidthChars);
 

@@ -132,21 +132,33 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
         try
         {
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var received = Task.Run(async () =>
+            // Every slip the printer receives, one string (Latin-1) per connection.
+            var slips = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            _ = Task.Run(async () =>
             {
-                using var client = await listener.AcceptTcpClientAsync();
-                var buf = new byte[4096];
-                return await client.GetStream().ReadAsync(buf);
+                while (true)
+                {
+                    using var client = await listener.AcceptTcpClientAsync();
+                    using var ms = new MemoryStream();
+                    await client.GetStream().CopyToAsync(ms);
+                    slips.Enqueue(System.Text.Encoding.Latin1.GetString(ms.ToArray()));
+                }
             });
+            async Task<string> SlipAsync(string text)
+            {
+                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(200))
+                    if (slips.FirstOrDefault(s => s.Contains(text)) is { } slip) return slip;
+                throw new TimeoutException(text);
+            }
             var c = await OpenTillAsync(app);
             await Ok(await c.PostAsJsonAsync("/api/v1/printing/printers", new { name = "Mutfak", role = "Kitchen", transport = "Network", target = "127.0.0.1", port }));
             var (productId, unitId) = await c.CreateProductAsync("Lahmacun", 80m);
-            await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
+            var saleId = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
             {
                 tableId = await TableAsync(c, "P1"), requestId = Guid.NewGuid(),
                 newLines = new[] { new { productId, unitId, taxId = Tax, productName = "Lahmacun", unitPrice = 80m, quantity = 2m } },
-            }));
-            Assert.True(await received.WaitAsync(TimeSpan.FromSeconds(30)) > 0);
+            }))).GetProperty("saleId").GetGuid();
+            Assert.Contains("2 x Lahmacun", await SlipAsync("MUTFAK"));
 
             var job = (await Ok(await c.GetAsync("/api/v1/printing/jobs"))).EnumerateArray().Single();
             Assert.Equal("KitchenTicket", job.GetProperty("kind").GetString());
@@ -156,6 +168,13 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
             Assert.Equal(jobId, reprint.GetProperty("reprintOf").GetGuid());
             Assert.Equal("Kağıt sıkıştı", reprint.GetProperty("reprintReason").GetString());
             Assert.True(reprint.GetProperty("copyNumber").GetInt32() >= 1);
+
+            // The bill is voided; the kitchen's void slip, reprinted, is still the void slip.
+            await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Müşteri gitti", requestId = Guid.NewGuid() }));
+            await SlipAsync("IPTAL");
+            var voidJob = (await Ok(await c.GetAsync("/api/v1/printing/jobs"))).EnumerateArray().Single(j => j.GetProperty("kind").GetString() == "KitchenVoid");
+            await Ok(await c.PostAsJsonAsync($"/api/v1/printing/jobs/{voidJob.GetProperty("id").GetGuid()}/reprint", new { reason = "Okunmadı" }));
+            Assert.Contains("IPTAL", await SlipAsync("Neden: Okunmad"));
 
             await Ok(await c.PostAsJsonAsync("/api/v1/printing/jobs/resolve-all", new { status = (string?)null }));
             var summary = await Ok(await c.GetAsync("/api/v1/printing/jobs/summary"));
