@@ -51,7 +51,9 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Süt", Assert.Single(receipt.GetProperty("items").EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal(60m, receipt.GetProperty("grandTotal").GetDecimal());
         var escpos = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt/escpos?width=32"));
-        Assert.Contains("Havale/EFT", System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!)));
+        var printed = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!));
+        Assert.Contains("Havale/EFT", printed);
+        Assert.Contains(sale.GetProperty("number").GetString()!, printed);
 
         var from = DateTime.UtcNow.AddHours(-1).ToString("O");
         var to = DateTime.UtcNow.AddHours(1).ToString("O");

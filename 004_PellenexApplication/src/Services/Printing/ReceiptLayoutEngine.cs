@@ -264,7 +264,8 @@ public static class ReceiptLayoutEngine
         }
     }
 
-    private static string FisNoSatiri(SaleReceipt r) => "Fis No : " + r.Number;
+    // "Fis No: " leaves the 24-character sale number whole on a 32-column receipt.
+    private static string FisNoSatiri(SaleReceipt r) => "Fis No: " + r.Number;
 
     /// <summary>
     /// DateUtc is converted to the host's local time before formatting.
