@@ -580,7 +580,7 @@ public static class PrintingEndpoints
                 // A void slip is reprinted from its own bytes under the copy lines: rebuilt from the
                 // ticket it would print the order again.
                 byte[] payload = original.Kind == "KitchenVoid"
-                    ? [.. EscPosEncoder.Encode([new PrintLine($"KOPYA #{copyNumber}", PrintAlign.Center, Bold: true, DoubleHeight: true), new PrintLine("Neden: " + reason, PrintAlign.Left)], new EscPosOptions(13, 0, false)), .. original.Payload]
+                    ? [.. EscPosEncoder.Encode([new PrintLine($"KOPYA #{copyNumber}", PrintAlign.Center, Bold: true, DoubleHeight: true), new PrintLine("Neden: " + reason, PrintAlign.Left)], new EscPosOptions(FeedLines: 0, Cut: false)), .. original.Payload]
                     : await printer.BuildPayloadAsync(targetPrinter, ticket, items, tableName, copyNumber, reason, true, ct);
                 if (primaryForNotice is not null)
                     payload = PrinterFailoverPolicy.WithFallbackNotice(payload, primaryForNotice.Name, targetPrinter!.WidthChars);
