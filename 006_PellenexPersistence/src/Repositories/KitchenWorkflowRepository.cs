@@ -368,6 +368,7 @@ ORDER BY kt.id;";
     // under the same row id and updates it in place instead of flickering.
     public async Task<IReadOnlyList<KitchenServiceQueueRow>> ListServiceQueueAsync(Guid branchId, CancellationToken ct = default)
     {
+        // Quantity is what is left to serve: the ordered quantity less what was voided.
         // Unlike the board, cancelled tickets are excluded here. An item moved straight from
         // Preparing to PickedUp has no ready_at_utc but does have prepared_at_utc, hence the
         // COALESCE. Rows without a table sort after table rows.
@@ -383,7 +384,7 @@ SELECT
   t.name                                          AS TableName,
   kti.product_id                                  AS ProductId,
   kti.product_name_snapshot                       AS ProductName,
-  kti.quantity                                    AS Quantity,
+  kti.quantity - kti.voided_quantity              AS Quantity,
   kti.note                                        AS Note,
   kti.line_number                                 AS LineNumber,
   kti.status                                      AS Status,

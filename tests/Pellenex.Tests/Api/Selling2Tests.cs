@@ -81,8 +81,14 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         var adjustments = await Ok(await c.GetAsync($"/api/v1/sales/restoran/{saleId}/adjustments"));
         Assert.Equal(2, adjustments.GetArrayLength());
         Assert.Contains(adjustments.EnumerateArray(), a => a.GetProperty("reasonText").GetString() == "Yanlış sipariş");
+        // The kitchen readies the order: the runner's queue carries the one Adana left, not the two first ordered.
+        var ticketId = (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{saleId}/kitchen-tickets"))[0].GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticketId}/advance", new { newStatus = "Ready" }));
+        var queued = (await Ok(await c.GetAsync("/api/v1/kitchen/service-queue"))).EnumerateArray()
+            .Single(r => r.GetProperty("saleId").GetGuid() == saleId && r.GetProperty("productName").GetString() == "Adana");
+        Assert.Equal(1m, queued.GetProperty("quantity").GetDecimal());
 
-        var voided = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Müşteri gitti", requestId = Guid.NewGuid() }));
+        var voided = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Müşteri gitti", stockDisposition = "Consumed", requestId = Guid.NewGuid() }));
         Assert.NotEqual("Open", voided.GetProperty("saleStatus").GetString());
         Assert.Equal(voided.GetProperty("saleStatus").GetString(), (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("status").GetString());
     }
