@@ -69,6 +69,28 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
+    public async Task Job41_57_refund_of_a_card_and_gift_card_sale_returns_the_gift_card_part_and_the_card_part_in_full()
+    {
+        var (c, tea) = await TillAsync("Çay", 25m);
+        var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "İade", count = 1, fixedAmount = 100m }));
+        var number = (await Ok(await c.GetAsync($"/api/v1/gift-cards/batches/{batch.GetProperty("batchId").GetGuid()}/cards"))).GetProperty("cards")[0].GetProperty("number").GetString();
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/activate", new { number, amount = 100m, loadMethod = "Cash", requestId = Guid.NewGuid() }));
+        var saleId = (await Ok(await CheckoutAsync(c, tea, 4,
+            new { method = "Card", amount = 40m, changeGiven = 0m, terminalRef = "" },
+            new { method = "GiftCard", amount = 60m, changeGiven = 0m, terminalRef = "", giftCardNumber = number }))).GetProperty("saleId").GetGuid();
+        var itemId = (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items")))[0].GetProperty("id").GetGuid();
+
+        // 75 back: 60 to the gift card, 15 to the bank card; then the last 25 goes to the bank card (15 + 25 = 40 paid by card).
+        foreach (var qty in new[] { 3m, 1m })
+        {
+            await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/refunds", new { lines = new[] { new { originalSaleItemId = itemId, quantity = qty } }, reason = "Bozuk", refundMethod = "Card" }));
+        }
+
+        Assert.Equal(100m, (await Ok(await c.GetAsync($"/api/v1/gift-cards/lookup?number={number}"))).GetProperty("balance").GetDecimal());
+        Assert.Equal("Refunded", (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("status").GetString());
+    }
+
+    [Fact]
     public async Task Job57_gift_card_is_sold_spent_and_once_blocked_refused()
     {
         var (c, cake) = await TillAsync("Pasta", 60m);

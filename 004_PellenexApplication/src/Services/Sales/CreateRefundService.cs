@@ -44,6 +44,7 @@ public sealed class CreateRefundService
     private readonly IIdempotencyStore? _idempotency;
     private readonly LoyaltyLedgerHooks? _loyalty;
     private readonly GiftCardPaymentHooks? _giftCards;
+    private readonly IGiftCardRepository? _giftCardLedger;
 
     public CreateRefundService(
         IUnitOfWork uow,
@@ -65,9 +66,11 @@ public sealed class CreateRefundService
         IIdempotencyStore? idempotency = null,
         LoyaltyLedgerHooks? loyalty = null,
         ITerminalRepository? terminals = null,
-        GiftCardPaymentHooks? giftCards = null)
+        GiftCardPaymentHooks? giftCards = null,
+        IGiftCardRepository? giftCardLedger = null)
     {
         _giftCards = giftCards;
+        _giftCardLedger = giftCardLedger;
         _terminals = terminals;
         _uow = uow;
         _sales = sales;
@@ -356,11 +359,14 @@ public sealed class CreateRefundService
                     ? 0m
                     : (await _customerPayments.ListAsync(ct).ConfigureAwait(false))
                         .Where(p => p.Source == CustomerPaymentSource.Refund && p.RefRefundId is { } id && cardRefundIds.Contains(id))
-                        .Sum(p => p.Amount);
+                        .Sum(p => p.Amount) +
+                      (_giftCardLedger is null ? 0m : (await _giftCardLedger.ListLedgerBySaleAsync(sale.Id, ct).ConfigureAwait(false))
+                        .Where(l => l.EntryType == "Refund" && l.RefundId is { } id && cardRefundIds.Contains(id))
+                        .Sum(l => l.Amount));
                 var refundableCard = cardRefunds.Sum(r => r.GrandTotal) - alreadyReturned;
 
                 // Earlier Card-method refunds count at their grand total minus their on-account
-                // share. A card refund may not exceed what is left of the card-paid amount.
+                // and gift card shares. A card refund may not exceed what is left of the card-paid amount.
                 if (remainingForCash > cardPaid - refundableCard)
                 {
                     return await FailAsync<Guid>(
