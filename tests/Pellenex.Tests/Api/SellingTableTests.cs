@@ -166,5 +166,17 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var sale = await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{manual.GetProperty("saleId").GetGuid()}");
         Assert.Equal(10m, sale.GetProperty("grandTotal").GetDecimal());
         Assert.Equal("F-0042", sale.GetProperty("fiscalReceiptNo").GetString());
+
+        // Business day from 04:00 (Istanbul, UTC+3): a sale back-dated to 02:00 local on day+1 belongs to that day.
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "04:00" }));
+        var day = DateOnly.FromDateTime(DateTime.UtcNow.AddDays(-3)).ToString("yyyy-MM-dd");
+        await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/manual-entry", new
+        {
+            occurredAtUtc = DateTime.UtcNow.Date.AddDays(-3).AddHours(23), lines = new[] { Line(water, 2) },
+            payments = new[] { new { method = "Cash", amount = 10m, changeGiven = 0m, terminalRef = "" } }, note = "Fiş kayboldu", requestId = Guid.NewGuid(),
+        }));
+        Assert.Equal(10m, (await Ok(await c.GetAsync($"/api/v1/reports/end-of-day?date={day}"))).GetProperty("summary").GetProperty("cash").GetDecimal());
+        Assert.Equal(10m, (await Ok(await c.GetAsync($"/api/v1/reports/sales?from={day}&to={day}"))).GetProperty("totalRevenue").GetDecimal());
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00" }));
     }
 }

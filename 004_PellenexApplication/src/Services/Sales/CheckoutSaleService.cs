@@ -390,7 +390,7 @@ public sealed class CheckoutSaleService
         // id. It is closed only after all of them are written.
         var sale = new Sale
         {
-            Number = _numbers.Next(), Status = SaleStatus.Draft, OpenedAtUtc = at,
+            Number = _numbers.Next(), Status = SaleStatus.Draft, OpenedAtUtc = at, CreatedAtUtc = at,
             IsManualEntry = manualEntry, FiscalReceiptNo = manualFiscalReceiptNo,
             CashierId = plan.CashierId, WarehouseId = plan.WarehouseId, BranchId = plan.BranchId, RequiresKitchen = false, Currency = "TRY",
             SubTotal = plan.SubTotal, TaxTotal = plan.TaxTotal, DiscountTotal = plan.DiscountTotal,
