@@ -7,7 +7,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 11, 27, 35, 44, 45: restaurant setup, kitchen routing, voids and comps, couriers, kiosk. Their modules
+/// <summary>Jobs 11, 27, 35, 44, 45, 59/60: restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs. Their modules
 /// (Core, Kitchen, Sales, RetailPos, Pos, Kiosk) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -139,5 +139,42 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         }));
         Assert.Equal(220m, order.GetProperty("grandTotal").GetDecimal());
         Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/sales/orders/open")).EnumerateArray(), o => o.GetProperty("saleId").GetGuid() == order.GetProperty("saleId").GetGuid());
+    }
+
+    [Fact]
+    public async Task Job59_60_production_and_waste_move_stock_at_the_invoice_cost_and_reports_read_them()
+    {
+        var c = await OpenTillAsync(app);
+        var (flourCode, pideCode) = ("869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999), "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999));
+        var (flour, pide) = (await CreateProductAsync(c, "Buğday Unu", 30m, flourCode), await CreateProductAsync(c, "Kıymalı Pide", 90m, pideCode));
+        var supplier = (await Ok(await c.PostAsJsonAsync("/api/v1/suppliers", new { name = "Değirmen", phone = "5551112233", taxNo = "1234567890" }))).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/purchase-invoices", new
+        {
+            supplierId = supplier, invoiceNo = "F-9", invoiceDate = OperationsApi.Today, isOnAccount = false, taxInclusive = true,
+            lines = new[] { new { productId = flour, quantity = 10m, unitCost = 22m, taxRate = 0.10m } },
+        }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/products/{pide}/consumption-policy", new { consumptionPolicy = "Recipe" }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/catalog/products/{pide}/recipe", new { yieldQuantity = 2m, lines = new[] { new { ingredientProductId = flour, quantity = 1m, wastePercent = 0m } } }));
+        var run = await Ok(await c.PostAsJsonAsync("/api/v1/stock/production", new { requestId = Guid.NewGuid(), productId = pide, quantity = 3m }));
+        Assert.Equal(6m, run.GetProperty("producedQuantity").GetDecimal());
+        Assert.Equal(60m, run.GetProperty("totalCost").GetDecimal());
+        var waste = await Ok(await c.PostAsJsonAsync("/api/v1/stock/waste", new { requestId = Guid.NewGuid(), productId = pide, quantity = 2m, reasonCode = "Damaged", asRecipe = true }));
+        Assert.Equal(20m, waste.GetProperty("totalCost").GetDecimal());
+        var pideRow = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{pideCode}"));
+        var table = (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code = "P1", name = "Masa P1", section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+        var sale = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = new[] { Line(pideRow, 1) }, requestId = Guid.NewGuid() }))).GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{sale}/close-payment", new { payments = new[] { new { method = "Card", amount = 90m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+        Assert.Equal(55.5m, (await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{flourCode}"))).GetProperty("stockQuantity").GetDecimal());
+        Assert.Equal(56m, (await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{pideCode}"))).GetProperty("stockQuantity").GetDecimal());
+
+        var day = OperationsApi.Today;
+        var moves = (await Ok(await c.GetAsync($"/api/v1/reports/stock-movements?from={day}&to={day}&productId={pide}"))).GetProperty("movements");
+        var made = moves.EnumerateArray().Single(m => m.GetProperty("type").GetString() == "ProductionIn");
+        Assert.Equal((6m, 10m), (made.GetProperty("quantity").GetDecimal(), made.GetProperty("unitCost").GetDecimal()));
+        var report = await Ok(await c.GetAsync($"/api/v1/reports/portion-cost?from={day}&to={day}&tz=Europe/Istanbul"));
+        Assert.Equal(60m, report.GetProperty("totals").GetProperty("productionCost").GetDecimal());
+        Assert.Equal(20m, report.GetProperty("totals").GetProperty("wasteCost").GetDecimal());
+        var sold = report.GetProperty("products").EnumerateArray().Single(r => r.GetProperty("productId").GetGuid() == pide);
+        Assert.Equal((1m, 10m), (sold.GetProperty("soldQuantity").GetDecimal(), sold.GetProperty("consumptionCost").GetDecimal()));
     }
 }
