@@ -150,3 +150,89 @@ public class StaffRoleTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Cashier", list.EnumerateArray().Single(u => u.GetProperty("id").GetGuid() == id).GetProperty("role").GetString());
     }
 }
+
+/// <summary>Jobs 1, 2 and 6 deeper: PIN lockout and unlock, remember tokens, claims of step-up and device logins.</summary>
+public class SignInRuleTests(PellenexApp app) : IClassFixture<PellenexApp>
+{
+    private HttpClient WithToken(string token)
+    {
+        var c = app.CreateClient();
+        c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return c;
+    }
+
+    private static JsonElement Claims(string jwt)
+    {
+        var p = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return JsonDocument.Parse(Convert.FromBase64String(p + new string('=', (4 - p.Length % 4) % 4))).RootElement;
+    }
+
+    private async Task<HttpResponseMessage> VerifyAsync(Guid id, string pin, string deviceId = "", bool rememberMe = false) =>
+        await app.CreateClient().PostAsJsonAsync($"/api/v1/auth/users/{id}/pin-verify", new { pin, deviceId, rememberMe });
+
+    [Fact]
+    public async Task Lockout_unlock_remember_rotation_and_revoke_step_up_claims_pin_rules_and_a_revoked_device_s_user_token()
+    {
+        var admin = await app.LoginAdminAsync();
+        var id = (await (await admin.PostAsJsonAsync("/api/v1/users/management",
+            new { fullName = "Kasa Bir", username = "kasa1", role = "Cashier", pin = "2468" })).OkJson()).GetProperty("id").GetGuid();
+        for (var i = 0; i < 5; i++)
+        {
+            var w = await VerifyAsync(id, "1111");
+            Assert.Equal(HttpStatusCode.BadRequest, w.StatusCode);
+        }
+        var locked = await VerifyAsync(id, "2468");
+        Assert.Equal(HttpStatusCode.TooManyRequests, locked.StatusCode);
+        Assert.Contains("5 dakika", await locked.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsync($"/api/v1/users/management/{id}/unlock-pin", null)).StatusCode);
+        var ok = await (await VerifyAsync(id, "2468", "r1-till-dev", rememberMe: true)).OkJson();
+        var remember = ok.GetProperty("rememberToken").GetString()!;
+        var c = Claims(ok.GetProperty("token").GetString()!);
+        Assert.Equal("Cashier", c.GetProperty("role").GetString());
+        Assert.True(c.TryGetProperty("terminal_id", out _));
+
+        var r1 = await (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember-login", new { token = remember, deviceId = "r1-till-dev" })).OkJson();
+        var remember2 = r1.GetProperty("rememberToken").GetString()!;
+        Assert.NotEqual(remember, remember2);
+        Assert.Equal("true", Claims(r1.GetProperty("token").GetString()!).GetProperty("rotated").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember-login", new { token = remember2, deviceId = "other" })).StatusCode);
+
+        var cashier = WithToken(r1.GetProperty("token").GetString()!);
+        var up = await (await cashier.PostAsJsonAsync("/api/v1/auth/step-up", new { pin = "2468" })).OkJson();
+        var upc = Claims(up.GetProperty("token").GetString()!);
+        Assert.Equal(c.GetProperty("terminal_id").GetString(), upc.GetProperty("terminal_id").GetString());
+        Assert.Equal(c.GetProperty("branch_id").GetString(), upc.GetProperty("branch_id").GetString());
+
+        var bad = await cashier.PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "2468", newPin = "12a4" });
+        Assert.Contains("PIN 4-8 haneli", await bad.Content.ReadAsStringAsync());
+        var same = await cashier.PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "2468", newPin = "2468" });
+        Assert.Contains("aynı olamaz", await same.Content.ReadAsStringAsync());
+        var ch = await (await cashier.PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "2468", newPin = "1357" })).OkJson();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await cashier.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await WithToken(ch.GetProperty("token").GetString()!).GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember-login", new { token = remember2, deviceId = "r1-till-dev" })).StatusCode);
+
+        var ok2 = await (await VerifyAsync(id, "1357", "r2-till-dev", rememberMe: true)).OkJson();
+        var rem3 = ok2.GetProperty("rememberToken").GetString()!;
+        Assert.Equal(HttpStatusCode.NoContent, (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember/revoke", new { token = rem3, deviceId = "r2-till-dev" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember-login", new { token = rem3, deviceId = "r2-till-dev" })).StatusCode);
+        var ok3 = await (await VerifyAsync(id, "1357", "r3-till-dev", rememberMe: true)).OkJson();
+        var del = await (await admin.DeleteAsync($"/api/v1/users/management/{id}/remember-tokens")).OkJson();
+        Assert.Equal(1, del.GetProperty("revoked").GetInt32());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/v1/auth/remember-login", new { token = ok3.GetProperty("rememberToken").GetString(), deviceId = "r3-till-dev" })).StatusCode);
+
+        var qr = await (await admin.PostAsJsonAsync("/api/v1/devices/pairing-codes", new { kind = "Tablet", deviceName = "T" })).OkJson();
+        var paired = await (await app.CreateClient().PostAsJsonAsync("/api/v1/devices/pair", new { code = qr.GetProperty("code").GetString(), deviceName = "T", platform = "android", appVersion = "1" })).OkJson();
+        var deviceId = paired.GetProperty("deviceId").GetGuid();
+        var dt = await (await app.CreateClient().PostAsJsonAsync("/api/v1/devices/token", new { deviceId, deviceSecret = paired.GetProperty("deviceSecret").GetString() })).OkJson();
+        var device = WithToken(dt.GetProperty("deviceToken").GetString()!);
+        var dl = await (await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = id, pin = "1357" })).OkJson();
+        var dc = Claims(dl.GetProperty("token").GetString()!);
+        Assert.Equal(deviceId.ToString(), dc.GetProperty("device_id").GetString());
+        Assert.Equal("Cashier", dc.GetProperty("role").GetString());
+        var du = WithToken(dl.GetProperty("token").GetString()!);
+        Assert.Equal(HttpStatusCode.NotFound, (await du.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        await (await admin.PostAsJsonAsync($"/api/v1/devices/{deviceId}/revoke", new { reason = "kayıp" })).OkJson();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await du.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+    }
+}
