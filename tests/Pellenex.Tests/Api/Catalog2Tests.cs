@@ -146,7 +146,10 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     public async Task Job23_menu_is_validated_published_and_printed_as_a_price_list()
     {
         var c = await AdminAsync();
-        await ProductAsync(c, "Künefe", 140m);
+        var kunefe = (await ProductAsync(c, "Künefe", 140m)).GetProperty("id").GetGuid();
+        var off = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        { name = "Eski Boy", minSelect = 0, maxSelect = 1, isPortion = false, isActive = false, sortOrder = 1, options = new[] { new { name = "Duble", priceDelta = 60m } } }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{kunefe}/modifier-groups", new { groupIds = new[] { off.GetProperty("id").GetGuid() } }));
         var check = await Ok(await c.GetAsync("/api/v1/catalog/menu-validation"));
         Assert.True(check.GetProperty("publishable").GetBoolean(), check.ToString());
         var pub = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "Yaz menüsü" }));
@@ -159,6 +162,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(HttpStatusCode.OK, html.StatusCode);
         Assert.Contains("Künefe", await html.Content.ReadAsStringAsync());
         Assert.Contains("140,00", await html.Content.ReadAsStringAsync());
+        Assert.DoesNotContain("Duble", await html.Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public static class MenuPublicationContent
 
     /// <summary>
     /// Output is deterministic for a given snapshot. Categories are sorted by name, products by Id,
-    /// groups by SortOrder then Id, and only active options are kept. Any change to ordering,
+    /// groups by SortOrder then Id, and only active groups and options are kept. Any change to ordering,
     /// property names or options changes the hash.
     /// </summary>
     public static (string Json, string Hash) Build(IReadOnlyList<MenuProductSnapshot> products)
@@ -115,7 +115,7 @@ public static class MenuPublicationContent
     }
 
     private static List<MenuModifierGroupSnapshot> Groups(MenuProductSnapshot p) =>
-        p.ModifierGroups.OrderBy(g => g.SortOrder).ThenBy(g => g.Id).ToList();
+        p.ModifierGroups.Where(g => g.IsActive).OrderBy(g => g.SortOrder).ThenBy(g => g.Id).ToList();
 
     private static List<MenuModifierOptionSnapshot> Options(MenuModifierGroupSnapshot g) =>
         g.Options.Where(o => o.IsActive).OrderBy(o => o.SortOrder).ThenBy(o => o.Id).ToList();
