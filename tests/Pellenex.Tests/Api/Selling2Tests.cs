@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
@@ -176,5 +178,84 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal(20m, report.GetProperty("totals").GetProperty("wasteCost").GetDecimal());
         var sold = report.GetProperty("products").EnumerateArray().Single(r => r.GetProperty("productId").GetGuid() == pide);
         Assert.Equal((1m, 10m), (sold.GetProperty("soldQuantity").GetDecimal(), sold.GetProperty("consumptionCost").GetDecimal()));
+    }
+}
+
+/// <summary>Jobs 27, 28 and 33 against the printer stand-in: one order split over two stations and the default one.</summary>
+[Collection(Pellenex.Tests.Integrations.StubCollection.Name)]
+public class KitchenPrintTests(Pellenex.Tests.Integrations.StubbedLicensedApp app, Pellenex.Tests.Integrations.StubServer stubs)
+    : IClassFixture<Pellenex.Tests.Integrations.StubbedLicensedApp>
+{
+    [Fact]
+    public async Task Job27_28_33_two_stations_print_on_their_printers_with_fallback_and_none()
+    {
+        var c = await OpenTillAsync(app);
+        async Task<(Guid Id, JsonElement Product)> ProductAsync(string name)
+        {
+            var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+            await CreateProductAsync(c, name, 50m, barcode);
+            var p = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{barcode}"));
+            return (p.GetProperty("id").GetGuid(), p);
+        }
+        var grill = (await Ok(await c.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "IZGARA", name = "Izgara", isActive = true }))).GetProperty("id").GetGuid();
+        var bar = (await Ok(await c.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "BAR", name = "Bar", isActive = true }))).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "SICAK", name = "Sicak", isActive = true, isDefault = true }));
+        var (kofte, ayran, su) = (await ProductAsync("Kofte"), await ProductAsync("Ayran"), await ProductAsync("Su"));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/kitchen/management/routing-rules/product/{kofte.Id}", new { stationId = grill }));
+        var category = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/categories")).EnumerateArray().Single(k => k.GetProperty("name").GetString() == "Kat-Ayran").GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/kitchen/management/routing-rules/category/{category}", new { stationId = bar }));
+
+        using var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var deadPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var grillPrinter = (await Ok(await c.PostAsJsonAsync("/api/v1/printing/printers", new { name = "Izgara Yazici", role = "Kitchen", transport = "Network", target = "127.0.0.1", port = Pellenex.Tests.Integrations.StubServer.PrinterPort, stationId = grill }))).GetProperty("id").GetGuid();
+        var barPrinter = (await Ok(await c.PostAsJsonAsync("/api/v1/printing/printers", new { name = "Bar Yazici", role = "Kitchen", transport = "Network", target = "127.0.0.1", port = deadPort, stationId = bar }))).GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/printing/printers/{barPrinter}/fallback", new { fallbackPrinterId = grillPrinter }));
+
+        var table = (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code = "KP1", name = "Masa KP1", section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+        var add = await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = new[] { Line(kofte.Product, 2), Line(ayran.Product, 1), Line(su.Product, 1) }, requestId = Guid.NewGuid() }));
+        var tickets = add.GetProperty("kitchenTickets").EnumerateArray().ToDictionary(t => t.GetProperty("station").GetString()!, t => t.GetProperty("printStatus").GetString());
+        Assert.Equal(new Dictionary<string, string?> { ["IZGARA"] = "Queued", ["BAR"] = "Queued", ["SICAK"] = "NoPrinter" }, tickets);
+        var board = await Ok(await c.GetAsync("/api/v1/kitchen/open-tickets?station=BAR&includeItems=true"));
+        var barTicket = Assert.Single(board.GetProperty("tickets").EnumerateArray());
+        Assert.Equal("Bar", barTicket.GetProperty("stationName").GetString());
+        Assert.Equal("Ayran", Assert.Single(barTicket.GetProperty("items").EnumerateArray()).GetProperty("productNameSnapshot").GetString());
+
+        // The bar printer refuses twice, is marked down, and its ticket goes to the grill printer under a notice.
+        string[] slips = [];
+        var jobs = new Dictionary<string, JsonElement>();
+        for (var until = DateTime.UtcNow.AddSeconds(40); DateTime.UtcNow < until; await Task.Delay(300))
+        {
+            slips = (await stubs.Http.GetFromJsonAsync<JsonElement>("/test/printer")).EnumerateArray()
+                .Where(j => j.GetProperty("port").GetInt32() == Pellenex.Tests.Integrations.StubServer.PrinterPort)
+                .Select(j => Encoding.Latin1.GetString(Convert.FromBase64String(j.GetProperty("base64").GetString()!)))
+                .Where(s => s.Contains("KP1")).ToArray();
+            jobs = (await Ok(await c.GetAsync("/api/v1/printing/jobs"))).EnumerateArray().Where(j => j.GetProperty("kind").GetString() == "KitchenTicket")
+                .ToDictionary(j => j.GetProperty("stationCode").GetString()!);
+            if (slips.Length == 2 && jobs["BAR"].GetProperty("status").GetString() == "Sent" && jobs["IZGARA"].GetProperty("status").GetString() == "Sent") break;
+        }
+        Assert.Equal(2, slips.Length);
+        Assert.Single(slips, s => s.Contains("Kofte") && !s.Contains("Ayran") && !s.Contains("ASIL YAZICI"));
+        Assert.Single(slips, s => s.Contains("Ayran") && s.Contains("ASIL YAZICI: BAR YAZICI"));
+        Assert.Equal(("Sent", grillPrinter), (jobs["IZGARA"].GetProperty("status").GetString(), jobs["IZGARA"].GetProperty("printerId").GetGuid()));
+        Assert.Equal(("Sent", grillPrinter, barPrinter), (jobs["BAR"].GetProperty("status").GetString(), jobs["BAR"].GetProperty("printerId").GetGuid(), jobs["BAR"].GetProperty("fallbackFromPrinterId").GetGuid()));
+        Assert.Equal(JsonValueKind.Null, jobs["SICAK"].GetProperty("printerId").ValueKind);
+        Assert.Equal("NoPrinter", jobs["SICAK"].GetProperty("status").GetString());
+        var barRow = (await Ok(await c.GetAsync("/api/v1/printing/printers"))).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == barPrinter);
+        Assert.Equal(("Failover", "Izgara Yazici"), (barRow.GetProperty("healthStatus").GetString(), barRow.GetProperty("fallbackPrinterName").GetString()));
+        var test = await Ok(await c.PostAsync($"/api/v1/printing/printers/{barPrinter}/test?fallback=true", null));
+        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+
+        // A held second round of the bar product goes to the bar when fired.
+        var saleId = add.GetProperty("saleId").GetGuid();
+        var p = ayran.Product;
+        var held = await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, existingSaleId = saleId, hold = true, requestId = Guid.NewGuid(), newLines = new[] { new
+        {
+            productId = ayran.Id, unitId = p.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Ayran", unitPrice = 50m, quantity = 1m, courseNo = 2,
+        } } }));
+        Assert.True(held.GetProperty("held").GetBoolean());
+        var fired = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/fire", new { requestId = Guid.NewGuid(), courseNo = 2 }));
+        Assert.Equal("BAR", Assert.Single(fired.GetProperty("kitchenTickets").EnumerateArray()).GetProperty("station").GetString());
     }
 }
