@@ -34,6 +34,7 @@ public class BranchApp(HubApp center, string branchId, string key) : PellenexApp
         builder.UseSetting("Sync:ServerBaseUrl", "http://127.0.0.1:5385/api/v1/");
         builder.UseSetting("Sync:PushInterval", "00:00:01");
         builder.UseSetting("Sync:PullInterval", "00:00:01");
+        builder.UseSetting("Sync:StatusInterval", "00:00:01");
     }
 
     protected override void ConfigureServices(IServiceCollection services)
@@ -65,6 +66,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
         var hq = await center.LoginAdminAsync();
         var key = (await Ok(await hq.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null))).GetProperty("key").GetString()!;
         var productId = await CreateProductAsync(hq, "Lahmacun", 90m, "8690000000714");
+        var hqMenu = (await Ok(await hq.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "Merkez" }))).GetProperty("version").GetInt32();
 
         var branch = new BranchApp(center, Branch, key);
         await ((IAsyncLifetime)branch).InitializeAsync();
@@ -88,6 +90,15 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             var local = await Ok(await till.GetAsync($"/api/v1/branch-menu/products/{productId}"));
             Assert.True(local.GetProperty("isClosed").GetBoolean());
             Assert.Equal(80m, Assert.Single(local.GetProperty("priceOverrides").EnumerateArray()).GetProperty("price").GetDecimal());
+            // The till's product list leaves the closed product out, and a sale of it is refused by name.
+            Assert.DoesNotContain(productId.ToString(), (await Ok(await till.GetAsync("/api/v1/catalog/products"))).ToString());
+            var refused = await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+            {
+                lines = new[] { SellingRetailTests.Line(product, 1) },
+                payments = new[] { new { method = "Cash", amount = 90m, changeGiven = 0m, terminalRef = "" } },
+                requestId = Guid.NewGuid(),
+            });
+            Assert.Equal("'Lahmacun' bu şubede satışa kapalı.", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
 
             var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
             Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
@@ -108,6 +119,17 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             var listed = await Ok(await hq.GetAsync($"/api/v1/hq/branches/{Branch}"));
             Assert.Equal(today, listed.GetProperty("lastReconcile").GetProperty("from").GetString());
             Assert.Contains(Branch, (await Ok(await hq.GetAsync("/api/v1/hq/branches"))).ToString());
+            // The branch's status report reaches HQ: it runs the HQ menu version and was seen just now.
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(500))
+            {
+                listed = await Ok(await hq.GetAsync($"/api/v1/hq/branches/{Branch}"));
+                if (listed.GetProperty("branchMenuVersion").ValueKind == JsonValueKind.Number || DateTime.UtcNow > deadline) break;
+            }
+            Assert.Equal(hqMenu, listed.GetProperty("branchMenuVersion").GetInt32());
+            Assert.True(listed.GetProperty("menuInSync").GetBoolean());
+            Assert.Equal("Güncel", listed.GetProperty("freshnessLabel").GetString());
+            Assert.NotEqual(JsonValueKind.Null, listed.GetProperty("lastPullAtUtc").ValueKind);
+            Assert.Equal(0, listed.GetProperty("outboxRejected").GetInt32());
         }
         finally
         {
@@ -158,8 +180,19 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
         var feed = await Ok(await branch.GetAsync("/api/v1/sync/pull?feed=1"));
         Assert.Equal(System.Text.Json.JsonValueKind.Array, feed.GetProperty("envelopes").ValueKind);
 
+        // Rotating: a new key is issued, the old one is refused at once and the new one pulls.
+        var rotated = (await Ok(await c.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null))).GetProperty("key").GetString()!;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await branch.GetAsync("/api/v1/sync/pull?feed=1")).StatusCode);
+        branch.DefaultRequestHeaders.Remove("X-Branch-Key");
+        branch.DefaultRequestHeaders.Add("X-Branch-Key", rotated);
+        await Ok(await branch.GetAsync("/api/v1/sync/pull?feed=1"));
+
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/sync/branch-credentials/{Branch}")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await branch.GetAsync("/api/v1/sync/pull?feed=1")).StatusCode);
+        var listed = Assert.Single((await Ok(await c.GetAsync("/api/v1/sync/branch-credentials"))).EnumerateArray(), k => k.GetProperty("branchId").GetGuid() == Guid.Parse(Branch));
+        Assert.Equal(rotated[..10], listed.GetProperty("keyPrefix").GetString());
+        Assert.NotEqual(System.Text.Json.JsonValueKind.Null, listed.GetProperty("revokedAtUtc").ValueKind);
+        Assert.Equal("Şubenin aktif sync anahtarı yok.", (await (await c.DeleteAsync($"/api/v1/sync/branch-credentials/{Branch}")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
 }
 
