@@ -47,6 +47,27 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
         var imported = (await Ok(await c.GetAsync("/api/v1/customers/by-phone/05329998877"))).GetProperty("id").GetGuid();
         await Ok(await CheckoutAsync(c, rice, 1, new { method = "Credit", amount = 50m, changeGiven = 0m, terminalRef = "", customerId = imported }));
         Assert.Equal(170.50m, (await Ok(await c.GetAsync($"/api/v1/customers/{imported}"))).GetProperty("balance").GetDecimal());
+        // Limit 1000: 170.50 owed plus 850 more is refused; the imported opening debt reads as the Opening line.
+        var refused = await CheckoutAsync(c, rice, 17, new { method = "Credit", amount = 850m, changeGiven = 0m, terminalRef = "", customerId = imported });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("Veresiye limiti aşılıyor", await refused.Content.ReadAsStringAsync());
+        var opening = (await Ok(await c.GetAsync($"/api/v1/customers/{imported}/statement"))).GetProperty("lines")[1];
+        Assert.Equal(("Opening", 120.50m), (opening.GetProperty("kind").GetString(), opening.GetProperty("amount").GetDecimal()));
+
+        // A card collection lowers the debt; a statement from a later day carries the whole balance as its opening.
+        await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 10m, note = "Kart", requestId = Guid.NewGuid(), method = "Card" }));
+        var later = await Ok(await c.GetAsync($"/api/v1/customers/{customer}/statement?from={DateTime.UtcNow.AddDays(2):yyyy-MM-dd}"));
+        Assert.Equal(50m, later.GetProperty("lines")[0].GetProperty("amount").GetDecimal());
+        Assert.Equal(50m, later.GetProperty("currentBalance").GetDecimal());
+
+        // KVKK erase is refused while debt is open; once paid off the name and phone go, the statement stays.
+        Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsync($"/api/v1/customers/{customer}/erase-personal-data", null)).StatusCode);
+        await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 50m, note = "Kapama", requestId = Guid.NewGuid(), method = "Card" }));
+        await Ok(await c.PostAsync($"/api/v1/customers/{customer}/erase-personal-data", null));
+        var erased = await Ok(await c.GetAsync($"/api/v1/customers/{customer}"));
+        Assert.Equal("Silinmiş müşteri", erased.GetProperty("name").GetString());
+        Assert.Equal(JsonValueKind.Null, erased.GetProperty("phone").ValueKind);
+        Assert.Equal(100m, (await Ok(await c.GetAsync($"/api/v1/customers/{customer}/statement"))).GetProperty("totalCollection").GetDecimal());
     }
 
     [Fact]
