@@ -7,7 +7,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 26, 31, 33-38, 43: tables and their bills. Table management (mod:Sales), visits (Tables), bill groups
+/// <summary>Jobs 26, 31, 33-38, 43, 57: tables and their bills (57: gift cards spent at the till and a table). Table management (mod:Sales), visits (Tables), bill groups
 /// (Payment) and orders (Pos) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -178,5 +178,62 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal(10m, (await Ok(await c.GetAsync($"/api/v1/reports/end-of-day?date={day}"))).GetProperty("summary").GetProperty("cash").GetDecimal());
         Assert.Equal(10m, (await Ok(await c.GetAsync($"/api/v1/reports/sales?from={day}&to={day}"))).GetProperty("totalRevenue").GetDecimal());
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00" }));
+    }
+
+    [Fact]
+    public async Task Job57_gift_cards_sold_by_cash_and_card_spent_at_till_and_table_refused_when_blocked_cancelled_expired_and_reported()
+    {
+        var c = await OpenTillAsync(app);
+        var expires = DateTime.UtcNow.AddDays(30);
+        var batchId = (await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Yılbaşı", count = 5, fixedAmount = 100m, expiresAtUtc = expires }))).GetProperty("batchId").GetGuid();
+        var n = (await Ok(await c.GetAsync($"/api/v1/gift-cards/batches/{batchId}/cards"))).GetProperty("cards").EnumerateArray().Select(x => x.GetProperty("number").GetString()!).ToArray();
+        var csv = (await c.GetStringAsync($"/api/v1/gift-cards/batches/{batchId}/export.csv")).Trim().Split('\n').Select(l => l.Trim()).ToArray();
+        Assert.Equal(6, csv.Length);
+        Assert.Contains(n[2], csv[3]);
+        Assert.Contains("100", csv[3]);
+        Assert.Contains(expires.ToString("yyyy-MM-dd"), csv[3]);
+
+        for (var i = 0; i < 5; i++)
+            await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/activate", new { number = n[i], amount = 100m, loadMethod = i == 1 ? "Card" : "Cash", requestId = Guid.NewGuid() }));
+        var shift = await Ok(await c.GetAsync("/api/v1/cash-sessions/current"));
+        Assert.Equal((400m, 100m, 500m), (shift.GetProperty("giftCardLoadCash").GetDecimal(), shift.GetProperty("giftCardLoadCard").GetDecimal(), shift.GetProperty("expectedCash").GetDecimal()));
+
+        var cake = await ProductAsync(c, "Pasta", 60m);
+        await Ok(await c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { Line(cake, 1) }, payments = new[] { new { method = "GiftCard", amount = 60m, changeGiven = 0m, terminalRef = "", giftCardNumber = n[0] } }, requestId = Guid.NewGuid() }));
+        var table = await TableAsync(c, "H1");
+        var sale = (await AddAsync(c, table, null, Line(cake, 2))).GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/block", new { number = n[2], block = true, reason = "Kayıp" }));
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/cancel", new { number = n[3], reason = "İade edildi" }));
+        await using (var conn = new Npgsql.NpgsqlConnection(app.ConnectionString))
+        {
+            await conn.OpenAsync();
+            await new Npgsql.NpgsqlCommand($"UPDATE gift_cards SET expires_at_utc = now() - interval '1 day' WHERE number = '{n[4]}'", conn).ExecuteNonQueryAsync();
+        }
+        foreach (var (card, message) in new[] { (n[2], "bloklu"), (n[3], "iptal edilmiş"), (n[4], "süresi dolmuş") })
+        {
+            var refused = await c.PostAsJsonAsync($"/api/v1/sales/restoran/{sale}/close-payment",
+                new { payments = new[] { new { method = "GiftCard", amount = 120m, changeGiven = 0m, terminalRef = "", giftCardNumber = card } }, requestId = Guid.NewGuid() });
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains(message, await refused.Content.ReadAsStringAsync());
+        }
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{sale}/close-payment", new
+        {
+            payments = new object[] { new { method = "GiftCard", amount = 100m, changeGiven = 0m, terminalRef = "", giftCardNumber = n[1] }, new { method = "Cash", amount = 20m, changeGiven = 0m, terminalRef = "" } },
+            requestId = Guid.NewGuid(),
+        }));
+
+        var ledger = await Ok(await c.GetAsync($"/api/v1/gift-cards/ledger?number={n[0]}"));
+        Assert.Equal(new[] { ("Spend", -60m, 40m), ("Load", 100m, 100m) }, ledger.EnumerateArray().Select(e => (e.GetProperty("entryType").GetString(), e.GetProperty("amount").GetDecimal(), e.GetProperty("balanceAfter").GetDecimal())));
+        shift = await Ok(await c.GetAsync("/api/v1/cash-sessions/current"));
+        Assert.Equal((160m, 520m), (shift.GetProperty("giftCardSpent").GetDecimal(), shift.GetProperty("expectedCash").GetDecimal()));
+        var from = DateTime.UtcNow.AddHours(-1).ToString("o");
+        var to = DateTime.UtcNow.AddHours(1).ToString("o");
+        var report = await Ok(await c.GetAsync($"/api/v1/gift-cards/report?fromUtc={Uri.EscapeDataString(from)}&toUtc={Uri.EscapeDataString(to)}"));
+        Assert.Equal((400m, 100m, 160m, 100m), (report.GetProperty("loadedCash").GetDecimal(), report.GetProperty("loadedCard").GetDecimal(), report.GetProperty("spent").GetDecimal(), report.GetProperty("cancelled").GetDecimal()));
+        Assert.Equal((240m, 100m, 3), (report.GetProperty("outstandingLiability").GetDecimal(), report.GetProperty("expiredBalance").GetDecimal(), report.GetProperty("activeCards").GetInt32()));
+        var z = (await Ok(await c.GetAsync($"/api/v1/reports/end-of-day?date={OperationsApi.Today}"))).GetProperty("summary");
+        Assert.Equal((400m, 100m, 160m), (z.GetProperty("giftCardLoadCash").GetDecimal(), z.GetProperty("giftCardLoadCard").GetDecimal(), z.GetProperty("giftCardSpent").GetDecimal()));
+        var batch = (await Ok(await c.GetAsync("/api/v1/gift-cards/batches"))).EnumerateArray().Single(b => b.GetProperty("id").GetGuid() == batchId);
+        Assert.Equal((3, 1, 1, 2, 240m), (batch.GetProperty("activeCount").GetInt32(), batch.GetProperty("blockedCount").GetInt32(), batch.GetProperty("cancelledCount").GetInt32(), batch.GetProperty("spentCount").GetInt32(), batch.GetProperty("balance").GetDecimal()));
     }
 }
