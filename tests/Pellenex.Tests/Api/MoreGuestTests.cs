@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Xunit;
 using static Pellenex.Tests.Api.CatalogTests;
 using static Pellenex.Tests.Api.SellingRetailTests;
@@ -24,6 +25,7 @@ public class GuestMenuApp : LicensedApp
         builder.UseSetting("GuestMenu:ListenUrl", $"http://127.0.0.1:{GuestPort}");
         builder.UseSetting("GuestMenu:SettingsFile", _settings);
         builder.UseSetting("GuestOrdering:Enabled", "true");
+        builder.UseSetting("GuestOrdering:ExpiryIntervalSeconds", "1");
         var garson = Directory.CreateTempSubdirectory("pellenex-garson").FullName;
         File.WriteAllText(Path.Combine(garson, "index.html"), "<html>Pellenex Garson</html>");
         builder.UseSetting("GarsonWeb:Path", garson);
@@ -192,6 +194,31 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         Assert.Equal(2m, items[0].GetProperty("quantity").GetDecimal());
         var status = await Ok(await guest.GetAsync("/guest/v1/order/status"));
         Assert.Equal(2, status.GetProperty("requests").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Job47_pending_guest_order_past_the_cutoff_expires_by_itself()
+    {
+        var c = await OpenTillAsync(app);
+        var productId = (await ProductAsync(c, "Yayla", 70m)).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR süre" }));
+        var table = await TableAsync(c, "Q3");
+        var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa Q3", tableId = table }))).GetProperty("token").GetString();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 1 }));
+        var guest = app.CreateClient();
+        var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
+        guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
+        await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, quantity = 1 } } }));
+
+        await using var conn = new NpgsqlConnection(app.ConnectionString);
+        await conn.OpenAsync();
+        await new NpgsqlCommand("UPDATE qr_order_requests SET created_at_utc = created_at_utc - interval '1 hour' WHERE table_id = @t", conn) { Parameters = { new("t", table) } }.ExecuteNonQueryAsync();
+        var status = "";
+        for (var i = 0; i < 50 && status != "Expired"; i++, await Task.Delay(200))
+        {
+            status = (string)(await new NpgsqlCommand("SELECT status FROM qr_order_requests WHERE table_id = @t", conn) { Parameters = { new("t", table) } }.ExecuteScalarAsync())!;
+        }
+        Assert.Equal("Expired", status);
     }
 
     [Fact]
