@@ -3,6 +3,7 @@ using Pellenex.Api.Bootstrap;
 using Pellenex.Application.Abstractions;
 using Pellenex.Application.Services.Catalog;
 using Pellenex.Application.Services.Setup;
+using Pellenex.Application.Services.WebMenu;
 using Pellenex.Api.Operations;
 using Microsoft.Extensions.Options;
 
@@ -128,6 +129,42 @@ public static class QrMenuEndpoints
                 // lock.
                 toggleLock.Semaphore.Release();
             }
+        }).RequireAuthorization("Management");
+
+        // ---- Guest menu look: preview and logo (Management) ----
+        group.MapPost("/preview", async (WebMenuAppearanceInput? draft, GuestMenuLookService svc, CancellationToken ct) =>
+            ResultProblemMapper.Match(await svc.PreviewAsync(draft, ct).ConfigureAwait(false),
+                html => Results.Content(html, "text/html; charset=utf-8", System.Text.Encoding.UTF8)))
+            .RequireAuthorization("Management");
+
+        group.MapPut("/logo", async (HttpRequest request, GuestMenuLookService svc, CancellationToken ct) =>
+        {
+            using var ms = new MemoryStream();
+            var buffer = new byte[16 * 1024];
+            int read;
+            while ((read = await request.Body.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
+            {
+                ms.Write(buffer, 0, read);
+                // Same 1 MiB capped read as the menu designer's logo upload.
+                if (ms.Length > 1024L * 1024) break;
+            }
+            var r = await svc.SetLogoAsync(ms.ToArray(), request.ContentType, ct).ConfigureAwait(false);
+            if (r.IsSuccess) return Results.NoContent();
+            return r.Error.Code == QrMenuLogoCheck.TooLargeCode
+                ? Results.Problem(r.Error.Message, statusCode: StatusCodes.Status413PayloadTooLarge, title: "Payload too large", type: r.Error.Code)
+                : r.Error.ToProblem();
+        }).RequireAuthorization("Management");
+
+        group.MapGet("/logo", async (GuestMenuLookService svc, CancellationToken ct) =>
+        {
+            var r = await svc.GetLogoAsync(ct).ConfigureAwait(false);
+            return r.IsFailure ? r.Error.ToProblem() : Results.File(r.Value.Data, r.Value.ContentType);
+        }).RequireAuthorization("Management");
+
+        group.MapDelete("/logo", async (GuestMenuLookService svc, CancellationToken ct) =>
+        {
+            var r = await svc.ClearLogoAsync(ct).ConfigureAwait(false);
+            return r.IsFailure ? r.Error.ToProblem() : Results.NoContent();
         }).RequireAuthorization("Management");
 
         // ---- Token management (guest tablets) ----

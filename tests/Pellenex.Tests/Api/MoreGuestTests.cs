@@ -126,6 +126,21 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
+    public async Task Job46_logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
+    {
+        var c = await app.LoginAdminAsync();
+        var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa L1", tableId = (Guid?)null }))).GetProperty("token").GetString();
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3];
+        var put = await c.PutAsync("/api/v1/qr-menu/logo", new ByteArrayContent(png) { Headers = { ContentType = new("image/png") } });
+        Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
+        var served = await app.CreateClient().GetAsync($"/guest/assets/logo?t={Uri.EscapeDataString(token!)}");
+        Assert.Equal("image/png", served.Content.Headers.ContentType?.MediaType);
+        Assert.Equal(png, await served.Content.ReadAsByteArrayAsync());
+        var text = await c.PutAsync("/api/v1/qr-menu/logo", new ByteArrayContent("not an image"u8.ToArray()) { Headers = { ContentType = new("image/png") } });
+        Assert.Equal(HttpStatusCode.BadRequest, text.StatusCode);
+    }
+
+    [Fact]
     public async Task Job46_menu_switched_on_is_on_after_the_restart()
     {
         var status = await SettingsFileApp.AfterRestartAsync("GuestMenu:SettingsFile",
