@@ -74,7 +74,7 @@ public class SettingsFileApp(string key, string file) : LicensedApp
     }
 }
 
-/// <summary>Jobs 46, 47, 49, 56: QR guest menu and ordering, walk-in waitlist, campaigns. Their modules (QrMenu, QrOrders,
+/// <summary>Jobs 46, 47, 49, 55, 56: QR guest menu and ordering, walk-in waitlist, loyalty points and campaigns on a table bill. Their modules (QrMenu, QrOrders,
 /// TableManagement, Restoran sales) come with no single trial, so the class runs with every module granted.</summary>
 public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
 {
@@ -227,5 +227,35 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         Assert.Equal(360m, (await Ok(await c.GetAsync($"/api/v1/sales/{saleId}"))).GetProperty("grandTotal").GetDecimal());
         var again = await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/campaigns", new { campaignId = id, requestId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+    }
+
+    [Fact]
+    public async Task Job55_56_campaign_and_points_on_a_table_bill_reach_the_total_receipt_ledger_and_report()
+    {
+        var c = await OpenTillAsync(app);
+        var from = DateTime.UtcNow.AddMinutes(-1);
+        var (kebab, tea) = (await ProductAsync(c, "Urfa", 200m), await ProductAsync(c, "Ayran", 10m));
+        await Ok(await c.PutAsJsonAsync("/api/v1/loyalty/program", new { earnPointsPerTry = 1m, redeemTryPerPoint = 0.5m, minRedeemPoints = 10, maxRedeemRatio = 0.5m, isActive = true }));
+        var customer = (await Ok(await c.PostAsJsonAsync("/api/v1/customers", new { name = "Puan Can", phone = "0533" + Random.Shared.Next(1_000_000, 9_999_999) }))).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/loyalty/customers/{customer}/consents", new { purpose = "Loyalty", granted = true, textVersion = "v1", source = "Pos" }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/loyalty/customers/{customer}/adjustments", new { points = 100, reason = "Açılış" }));
+        var campaign = (await Ok(await c.PostAsJsonAsync("/api/v1/campaigns", new { name = "Urfa 20 TL", kind = "AmountOff", value = 20m, scope = "Product", productId = kebab.GetProperty("id").GetGuid(), isActive = true }))).GetProperty("id").GetGuid();
+
+        var saleId = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = await TableAsync(c, "L1"), newLines = new[] { Line(kebab, 1), Line(tea, 2) }, requestId = Guid.NewGuid() }))).GetProperty("saleId").GetGuid();
+        Assert.Equal(200m, (await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/campaigns", new { campaignId = campaign }))).GetProperty("grandTotal").GetDecimal());
+        var attached = await Ok(await c.PutAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/customer", new { customerId = customer }));
+        Assert.Equal((100, 100), (attached.GetProperty("balance").GetInt32(), attached.GetProperty("maxRedeemPoints").GetInt32()));
+        var redeemed = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{saleId}/loyalty/redeem", new { points = 40 }));
+        Assert.Equal((180m, 60), (redeemed.GetProperty("grandTotal").GetDecimal(), redeemed.GetProperty("balance").GetInt32()));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/close-payment", new { payments = new[] { new { method = "Card", amount = 180m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+
+        var receipt = await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/receipt"));
+        Assert.Equal((180m, 40m), (receipt.GetProperty("grandTotal").GetDecimal(), receipt.GetProperty("discountTotal").GetDecimal()));
+        Assert.Equal(["Kampanya: Urfa 20 TL 20", "Puan indirimi 20"], receipt.GetProperty("saleDiscounts").EnumerateArray().Select(d => $"{d.GetProperty("label").GetString()} {d.GetProperty("amount").GetDecimal():0}"));
+        Assert.Equal(240, (await Ok(await c.GetAsync($"/api/v1/loyalty/customers/{customer}"))).GetProperty("balance").GetInt32());
+        var report = await Ok(await c.GetAsync($"/api/v1/loyalty/report?fromUtc={from:O}&toUtc={DateTime.UtcNow.AddMinutes(1):O}"));
+        Assert.Equal((180L, 40L, 100L, 20m), (report.GetProperty("pointsEarned").GetInt64(), report.GetProperty("pointsRedeemed").GetInt64(), report.GetProperty("pointsAdjusted").GetInt64(), report.GetProperty("redeemDiscountTotal").GetDecimal()));
+        var usage = report.GetProperty("campaigns").EnumerateArray().Single(u => u.GetProperty("campaignId").GetGuid() == campaign);
+        Assert.Equal(("Urfa 20 TL", 1, 20m), (usage.GetProperty("name").GetString(), usage.GetProperty("usageCount").GetInt32(), usage.GetProperty("discountTotal").GetDecimal()));
     }
 }
