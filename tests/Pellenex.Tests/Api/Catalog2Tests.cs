@@ -61,16 +61,26 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         var csv = await c.GetStringAsync("/api/v1/catalog/products/export/csv");
         var lines = csv.TrimStart('\uFEFF').Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Contains(lines, l => l.Contains("Peynir"));
-        var edited = lines[0] + "\n" + lines.Single(l => l.Contains("Peynir")).Replace("Peynir", "Beyaz Peynir");
+        var head = lines[0].Split(';').Select(h => h.Trim()).ToList();
+        var row = lines.Single(l => l.Contains("Peynir")).TrimEnd('\r').Split(';');
+        Assert.Equal(("20", 100m, 50m, "Evet"), (row[head.IndexOf("KDV")], decimal.Parse(row[head.IndexOf("Fiyat")], System.Globalization.CultureInfo.InvariantCulture),
+            decimal.Parse(row[head.IndexOf("Mevcut Stok")], System.Globalization.CultureInfo.InvariantCulture), row[head.IndexOf("Aktif")]));
+        (row[head.IndexOf("Ad")], row[head.IndexOf("Fiyat")]) = ("Beyaz Peynir", "120,50");
+        var edited = lines[0] + "\n" + string.Join(';', row) + "\nKSR-1;Kaşar;;;20;250;;;;;Evet;Evet;00042;;";
         var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(edited)) { Headers = { ContentType = new MediaTypeHeaderValue("text/csv") } }, "file", "urunler.csv" } };
-        await Ok(await c.PostAsync("/api/v1/catalog/products/import/csv", form));
+        var imported = await Ok(await c.PostAsync("/api/v1/catalog/products/import/csv", form));
+        Assert.Equal((1, 1), (imported.GetProperty("created").GetInt32(), imported.GetProperty("updated").GetInt32()));
         var id = p.GetProperty("id").GetGuid();
         Assert.Equal("Beyaz Peynir", (await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products/{id}/detail")).GetProperty("name").GetString());
+        Assert.Equal(120.50m, (await Ok(await c.GetAsync($"/api/v1/catalog/products/by-sku/{p.GetProperty("sku").GetString()}"))).GetProperty("price").GetDecimal());
 
         var labels = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/products/labels", new { productIds = new[] { id } }));
-        Assert.Equal(100m, Assert.Single(labels.EnumerateArray()).GetProperty("price").GetDecimal());
+        Assert.Equal(120.50m, Assert.Single(labels.EnumerateArray()).GetProperty("price").GetDecimal());
+        Assert.Equal("Kaşar", (await Ok(await c.GetAsync("/api/v1/catalog/products/by-plu/00042"))).GetProperty("name").GetString());
+        Assert.Contains("00042;KSR-1;Kaşar;250.00;adet;20", await c.GetStringAsync("/api/v1/catalog/products/scale-plu/export?format=csv"));
         var plu = await c.GetAsync("/api/v1/catalog/products/scale-plu/export?format=txt");
         Assert.Equal("text/plain", plu.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("00042,Kaşar,25000,adet", await plu.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync("/api/v1/catalog/products/scale-plu/export?format=xls")).StatusCode);
     }
 

@@ -73,6 +73,13 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Contains(prices.EnumerateArray(), p => p.GetProperty("amount").GetDecimal() == 25m);
         var byCode = await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/8690000000028?priceListId={plId}"));
         Assert.Equal(25m, byCode.GetProperty("price").GetDecimal());
+        var till = await SellingRetailTests.OpenTillAsync(app);
+        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { SellingRetailTests.Line(byCode, 1) }, priceListId = plId,
+            payments = new[] { new { method = "Cash", amount = 25m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }));
+        Assert.Equal(25m, (await Ok(await till.GetAsync($"/api/v1/sales/{sold.GetProperty("saleId").GetGuid()}"))).GetProperty("grandTotal").GetDecimal());
     }
 
     [Fact]
@@ -118,9 +125,39 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
         var attached = await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{id}/modifier-groups", new { groupIds = new[] { groupId } }));
         Assert.Equal(groupId, Assert.Single(attached.GetProperty("groupIds").EnumerateArray()).GetGuid());
         Assert.Equal(2, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/management/modifier-groups/{groupId}")).GetProperty("options").GetArrayLength());
+        var till = await SellingRetailTests.OpenTillAsync(app);
+        var tost = await Ok(await till.GetAsync("/api/v1/catalog/products/by-barcode/8690000000035"));
+        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { new { productId = id, unitId = tost.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Tost", unitPrice = 60m, quantity = 2m,
+                modifierOptionIds = group.GetProperty("options").EnumerateArray().Select(o => o.GetProperty("id").GetGuid()).ToArray() } },
+            payments = new[] { new { method = "Cash", amount = 170m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }));
+        Assert.Equal(170m, (await Ok(await till.GetAsync($"/api/v1/sales/{sold.GetProperty("saleId").GetGuid()}"))).GetProperty("grandTotal").GetDecimal());
 
         var r = await c.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = true, untilUtc = DateTime.UtcNow.AddHours(2), reason = "Bitti" });
         Assert.Equal(System.Net.HttpStatusCode.NoContent, r.StatusCode);
         Assert.Contains(id.ToString(), (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/unavailable-products")).ToString());
+    }
+
+    [Fact]
+    public async Task Job19_timed_price_rule_is_read_and_charged_at_the_till()
+    {
+        var c = await AdminAsync();
+        var id = await CreateProductAsync(c, "Çay", 20m, "8690000000042");
+        var now = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"));
+        var minute = now.Hour * 60 + now.Minute;
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/timed-price-rules", new
+        { name = "Happy", daysMask = 127, startMinute = (minute + 1380) % 1440, endMinute = (minute + 60) % 1440, productId = id, discountPercent = 25m, isActive = true }));
+        var item = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000042"));
+        Assert.Equal(15m, item.GetProperty("price").GetDecimal());
+        Assert.Equal(20m, item.GetProperty("regularPrice").GetDecimal());
+        var till = await SellingRetailTests.OpenTillAsync(app);
+        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { SellingRetailTests.Line(item, 2) },
+            payments = new[] { new { method = "Cash", amount = 30m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        }));
+        Assert.Equal(30m, (await Ok(await till.GetAsync($"/api/v1/sales/{sold.GetProperty("saleId").GetGuid()}"))).GetProperty("grandTotal").GetDecimal());
     }
 }
