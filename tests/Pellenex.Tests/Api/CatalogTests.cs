@@ -96,6 +96,26 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "04:00", blindClose = true, maxCashierDiscountPercent = 15m }));
         var limit = await Ok(await c.GetAsync("/api/v1/settings/discount-limit"));
         Assert.Contains("15", limit.ToString());
+
+        // The limit holds a cashier at the till, and the receipt prints the business header.
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/business", new { name = "Ege Market", address = "Izmir Alsancak", phone = "0232 111", taxNumber = "1234567890" }));
+        var cashierId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Kasiyer Yirmibes", username = "kasiyer25", role = "Cashier", pin = "1357", canEnterStock = false }))).GetProperty("id").GetGuid();
+        var till = await app.LoginAsync("till-job25-cashier", pin: "1357", userId: cashierId);
+        await Ok(await till.PostAsJsonAsync("/api/v1/cash-sessions/open", new { terminalCode = "", openingCash = 0m }));
+        await CreateProductAsync(c, "Peynir", 100m, "8690000000250");
+        var cheese = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000250"));
+        object Sale(decimal off) => new
+        {
+            lines = new[] { new { productId = cheese.GetProperty("id").GetGuid(), unitId = cheese.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Peynir", unitPrice = 100m, quantity = 1m, lineDiscount = off } },
+            payments = new[] { new { method = "Cash", amount = 100m - off, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
+        };
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", Sale(20m))).StatusCode);
+        var saleId = (await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", Sale(15m)))).GetProperty("saleId").GetGuid();
+        var escpos = await Ok(await till.GetAsync($"/api/v1/sales/{saleId}/receipt/escpos"));
+        var printed = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!));
+        Assert.Contains("Ege Market", printed);
+        Assert.Contains("Izmir Alsancak", printed);
+        Assert.Contains("Tel: 0232 111", printed);
     }
 
     [Fact]

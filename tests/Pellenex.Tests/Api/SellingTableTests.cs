@@ -44,6 +44,54 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
+    public async Task Job24_foreign_cash_pays_a_table_bill_and_the_change_leaves_the_drawer()
+    {
+        var c = await OpenTillAsync(app);
+        await Ok(await c.PutAsJsonAsync("/api/v1/currency-rates", new { rates = new[] { new { code = "USD", rateToTry = 32.5m, isActive = true } } }));
+        var table = await TableAsync(c, "D1");
+        var saleId = (await AddAsync(c, table, null, Line(await ProductAsync(c, "Mantı", 300m), 1))).GetProperty("saleId").GetGuid();
+        var stale = await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/close-payment", new { payments = new[] { new { method = "Cash", amount = 300m, changeGiven = 25m, terminalRef = "", foreignCurrency = "USD", foreignAmount = 10m, exchangeRate = 31m } }, requestId = Guid.NewGuid() });
+        Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
+        var paid = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/close-payment",
+            new { payments = new[] { new { method = "Cash", amount = 300m, changeGiven = 25m, terminalRef = "", foreignCurrency = "USD", foreignAmount = 10m, exchangeRate = 32.5m } }, requestId = Guid.NewGuid() }));
+        Assert.Equal("Paid", paid.GetProperty("status").GetString());
+        var shift = await Ok(await c.GetAsync("/api/v1/cash-sessions/current"));
+        Assert.Equal(75m, shift.GetProperty("expectedCash").GetDecimal()); // 100 opening, 25 TL change paid out for USD 10 = 325 TL
+        var usd = shift.GetProperty("foreignCash").EnumerateArray().Single();
+        Assert.Equal(("USD", 10m, 325m), (usd.GetProperty("currency").GetString(), usd.GetProperty("amount").GetDecimal(), usd.GetProperty("tenderedTry").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Job3_25_cashier_discount_over_the_limit_passes_with_a_manager_approval()
+    {
+        var c = await OpenTillAsync(app);
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", maxCashierDiscountPercent = 10m }));
+        var cashierId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Kasiyer Uc", username = "kasiyer3", role = "Cashier", pin = "1357", canEnterStock = false }))).GetProperty("id").GetGuid();
+        var cashier = await app.LoginAsync("till-job3-cashier", pin: "1357", userId: cashierId);
+        var saleId = (await AddAsync(c, await TableAsync(c, "K3"), null, Line(await ProductAsync(c, "Köfte", 200m), 1))).GetProperty("saleId").GetGuid();
+        object Discount(string? approvalToken) => new { mode = "Percent", value = 20m, reason = "Müdavim", approvalToken, requestId = Guid.NewGuid() };
+        Assert.Equal(HttpStatusCode.Forbidden, (await cashier.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", Discount(null))).StatusCode);
+        var adminId = (await c.GetFromJsonAsync<JsonElement>("/api/v1/auth/users")).EnumerateArray().First(u => u.GetProperty("role").GetString() == "Admin").GetProperty("id").GetGuid();
+        var approval = await Ok(await cashier.PostAsJsonAsync("/api/v1/approvals", new { approverUserId = adminId, pin = PellenexApp.AdminPin, capability = "discount.unlimited", saleId }));
+        var done = await Ok(await cashier.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", Discount(approval.GetProperty("approvalToken").GetString())));
+        Assert.Equal(160m, done.GetProperty("grandTotal").GetDecimal());
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", maxCashierDiscountPercent = 100m }));
+    }
+
+    [Fact]
+    public async Task Job25_kitchen_off_queues_no_kitchen_print_job()
+    {
+        var c = await OpenTillAsync(app);
+        var soup = await ProductAsync(c, "Ezogelin", 60m);
+        string? Printed(JsonElement add) => add.GetProperty("kitchenTickets").EnumerateArray().First().GetProperty("printStatus").GetString();
+        Assert.Equal("NoPrinter", Printed(await AddAsync(c, await TableAsync(c, "K1"), null, Line(soup, 1))));
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", kitchenDisabled = true }));
+        Assert.True((await Ok(await c.GetAsync("/api/v1/cash-sessions/close-settings"))).GetProperty("kitchenDisabled").GetBoolean());
+        Assert.Null(Printed(await AddAsync(c, await TableAsync(c, "K2"), null, Line(soup, 1))));
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", kitchenDisabled = false }));
+    }
+
+    [Fact]
     public async Task Job31_33_36_37_40_seat_order_discount_pay_close_and_receipt()
     {
         var c = await OpenTillAsync(app);
