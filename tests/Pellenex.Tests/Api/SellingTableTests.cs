@@ -48,7 +48,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     {
         var c = await OpenTillAsync(app);
         await Ok(await c.PutAsJsonAsync("/api/v1/currency-rates", new { rates = new[] { new { code = "USD", rateToTry = 32.5m, isActive = true } } }));
-        var table = await TableAsync(c, "D1");
+        var table = await TableAsync(c, "FX1");
         var saleId = (await AddAsync(c, table, null, Line(await ProductAsync(c, "Mantı", 300m), 1))).GetProperty("saleId").GetGuid();
         var stale = await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/close-payment", new { payments = new[] { new { method = "Cash", amount = 300m, changeGiven = 25m, terminalRef = "", foreignCurrency = "USD", foreignAmount = 10m, exchangeRate = 31m } }, requestId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
