@@ -54,6 +54,20 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
         var printed = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(escpos.GetProperty("base64").GetString()!));
         Assert.Contains("Havale/EFT", printed);
         Assert.Contains(sale.GetProperty("number").GetString()!, printed);
+        Assert.Contains("60,00 TL", printed);
+        Assert.Contains("%20 (Matrah 50,00)", printed);
+        var docs = await Ok(await c.PostAsync($"/api/v1/sales/{saleId}/issue-documents", null));
+        Assert.Equal(("Receipt", false), (docs.GetProperty("documentType").GetString(), docs.GetProperty("fiscalReceiptIssued").GetBoolean()));
+        // Over the e-Arşiv threshold with no tax id the sale needs an e-Arşiv invoice.
+        await CreateProductAsync(c, "Buzdolabı", 13_000m, "8690000000110");
+        var fridge = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000110"));
+        var big = await Ok(await c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        {
+            lines = new[] { Line(fridge, 1) }, requestId = Guid.NewGuid(),
+            payments = new[] { new { method = "Card", amount = 13_000m, changeGiven = 0m, terminalRef = "" } },
+        }));
+        var bigDocs = await Ok(await c.PostAsync($"/api/v1/sales/{big.GetProperty("saleId").GetGuid()}/issue-documents", null));
+        Assert.Equal(("Invoice", "EArsiv"), (bigDocs.GetProperty("documentType").GetString(), bigDocs.GetProperty("electronicDocumentKind").GetString()));
 
         var from = DateTime.UtcNow.AddHours(-1).ToString("O");
         var to = DateTime.UtcNow.AddHours(1).ToString("O");
