@@ -9,7 +9,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 11, 27, 35, 44, 45, 59/60: restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs. Their modules
+/// <summary>Jobs 11, 27, 35, 44, 45, 59/60: restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs; 60/61 a till day cross-checked in the reports and the Z report. Their modules
 /// (Core, Kitchen, Sales, RetailPos, Pos, Kiosk) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -178,6 +178,70 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal(20m, report.GetProperty("totals").GetProperty("wasteCost").GetDecimal());
         var sold = report.GetProperty("products").EnumerateArray().Single(r => r.GetProperty("productId").GetGuid() == pide);
         Assert.Equal((1m, 10m), (sold.GetProperty("soldQuantity").GetDecimal(), sold.GetProperty("consumptionCost").GetDecimal()));
+    }
+
+    [Fact]
+    public async Task Job60_61_reports_of_one_till_day_match_its_sales()
+    {
+        var c = await OpenTillAsync(app);
+        var sessionId = (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("sessionId").GetGuid();
+        var terminalId = (await Ok(await c.GetAsync("/api/v1/pos/terminals/current"))).GetProperty("terminalId").GetGuid();
+        var tax10 = Guid.NewGuid();
+        await using (var conn = new Npgsql.NpgsqlConnection(app.ConnectionString))
+        {
+            await conn.OpenAsync();
+            var cmd = new Npgsql.NpgsqlCommand("INSERT INTO taxes (id, tenant_id, name, code, rate, is_inclusive, created_at_utc, updated_at_utc) SELECT @id, tenant_id, 'KDV %10', 'KDV10', 0.10, true, now(), now() FROM taxes LIMIT 1", conn);
+            cmd.Parameters.AddWithValue("id", tax10);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        var (kebab, ayran) = (await ProductAsync(c, "Kebap", 100m), await ProductAsync(c, "Ayran", 50m));
+        object L(JsonElement p, decimal q, Guid tax, decimal disc = 0m) => new { productId = p.GetProperty("id").GetGuid(), unitId = p.GetProperty("unitId").GetGuid(), taxId = tax, productName = p.GetProperty("name").GetString(), unitPrice = p.GetProperty("price").GetDecimal(), quantity = q, lineDiscount = disc };
+        var t20 = Guid.Parse(Tax);
+        var s1 = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { L(kebab, 2, t20, 20m), L(ayran, 2, tax10) }, cartDiscount = 28m,
+            payments = new[] { new { method = "Cash", amount = 252m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }))).GetProperty("saleId").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { L(kebab, 1, t20) },
+            payments = new[] { new { method = "Card", amount = 100m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+        var ayranItem = (await ItemsAsync(c, s1)).EnumerateArray().Single(i => i.GetProperty("productNameSnapshot").GetString() == "Ayran").GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/{s1}/refunds", new { lines = new[] { new { originalSaleItemId = ayranItem, quantity = 1m } }, reason = "Bozuk", refundMethod = "Cash" }));
+        var table = (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code = "R1", name = "Masa R1", section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();
+        var s3 = (await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, newLines = new[] { L(kebab, 3, t20), L(ayran, 2, tax10) }, requestId = Guid.NewGuid() }))).GetProperty("saleId").GetGuid();
+        var items = (await ItemsAsync(c, s3)).EnumerateArray().ToList();
+        Guid Item(string n) => items.Single(i => i.GetProperty("productNameSnapshot").GetString() == n).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{s3}/items/{Item("Kebap")}/void", new { quantity = 1m, reasonCode = "OTHER", reasonText = "Yanlış", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{s3}/items/{Item("Ayran")}/complimentary", new { reasonCode = "OTHER", reasonText = "İkram", requestId = Guid.NewGuid() }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{s3}/discount", new { mode = "Amount", value = 20m, reason = "Müdavim", requestId = Guid.NewGuid() }));
+        Assert.Equal(180m, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/restoran/{s3}/snapshot")).GetProperty("grandTotal").GetDecimal());
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{s3}/close-payment", new { payments = new[] { new { method = "Cash", amount = 80m, changeGiven = 0m, terminalRef = "" }, new { method = "Card", amount = 100m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{s3}/tips", new { tips = new[] { new { method = "Card", amount = 15m } }, requestId = Guid.NewGuid() }));
+
+        // A second till's sale stays out of this shift's reports and this terminal's Z report.
+        var c2 = await OpenTillAsync(app);
+        await Ok(await c2.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { L(kebab, 3, t20) },
+            payments = new[] { new { method = "Card", amount = 300m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
+
+        // Sales 252 cash, 100 card, 180 (80 cash + 100 card); refund 45.34 cash (half of the discounted Ayran line 90.67).
+        var d = OperationsApi.Today;
+        var q = $"from={d}&to={d}&cashSessionId={sessionId}";
+        var z = await Ok(await c.GetAsync($"/api/v1/reports/end-of-day?date={d}&terminalId={terminalId}"));
+        var sum = z.GetProperty("summary");
+        Assert.Equal((332m, 200m, 45.34m, 486.66m, 3, 386.66m), (sum.GetProperty("cash").GetDecimal(), sum.GetProperty("card").GetDecimal(),
+            sum.GetProperty("refunds").GetDecimal(), sum.GetProperty("net").GetDecimal(), sum.GetProperty("receiptCount").GetInt32(), sum.GetProperty("drawerExpected").GetDecimal()));
+        Assert.Equal(new[] { (0.10m, 41.21m, 4.12m), (0.20m, 367.77m, 73.56m) }, z.GetProperty("tax").EnumerateArray()
+            .Select(t => (t.GetProperty("rate").GetDecimal(), t.GetProperty("base").GetDecimal(), t.GetProperty("tax").GetDecimal())));
+        Assert.Equal(15m, z.GetProperty("tips").GetProperty("card").GetDecimal());
+        var print = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String((await Ok(await c.GetAsync($"/api/v1/reports/end-of-day/escpos?date={d}&terminalId={terminalId}"))).GetProperty("base64").GetString()!));
+        Assert.Contains("%10 matrah 41,21                      4,12", print);
+        Assert.Contains("Kart toplami (bahsis dahil)         215,00", print);
+
+        var sales = await Ok(await c.GetAsync($"/api/v1/reports/sales?{q}"));
+        Assert.Equal((532m, 3, 332m, 200m), (sales.GetProperty("totalRevenue").GetDecimal(), sales.GetProperty("salesCount").GetInt32(), sales.GetProperty("cashSplit").GetDecimal(), sales.GetProperty("cardSplit").GetDecimal()));
+        Assert.Equal(486.66m, (await Ok(await c.GetAsync($"/api/v1/reports/payments?{q}"))).GetProperty("netRevenue").GetDecimal());
+        var tax = await Ok(await c.GetAsync($"/api/v1/reports/tax?{q}"));
+        Assert.Equal((450.20m, 81.80m), (tax.GetProperty("totalBase").GetDecimal(), tax.GetProperty("totalTax").GetDecimal()));
+        Assert.Equal("KDV Oranı;Matrah;KDV\n0.10;82.43;8.24\n0.20;367.77;73.56\nToplam;450.20;81.80", (await c.GetStringAsync($"/api/v1/reports/tax/csv?{q}")).Replace("\r", "").Trim());
+        Assert.EndsWith("Yönetici;3;532;177.33333333333333333333333333;45.34", (await c.GetStringAsync($"/api/v1/reports/cashiers/csv?{q}")).Trim());
+        var exceptions = (await Ok(await c.GetAsync($"/api/v1/reports/exceptions?{q}"))).GetProperty("summary");
+        Assert.Equal((100m, 100m), (exceptions.GetProperty("voidAmount").GetDecimal(), exceptions.GetProperty("compAmount").GetDecimal()));
     }
 }
 
