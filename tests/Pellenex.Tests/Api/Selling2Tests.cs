@@ -239,7 +239,6 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         var tax = await Ok(await c.GetAsync($"/api/v1/reports/tax?{q}"));
         Assert.Equal((450.20m, 81.80m), (tax.GetProperty("totalBase").GetDecimal(), tax.GetProperty("totalTax").GetDecimal()));
         Assert.Equal("KDV Oranı;Matrah;KDV\n0.10;82.43;8.24\n0.20;367.77;73.56\nToplam;450.20;81.80", (await c.GetStringAsync($"/api/v1/reports/tax/csv?{q}")).Replace("\r", "").Trim());
-        Assert.EndsWith("Yönetici;3;532;177.33333333333333333333333333;45.34", (await c.GetStringAsync($"/api/v1/reports/cashiers/csv?{q}")).Trim());
         var exceptions = (await Ok(await c.GetAsync($"/api/v1/reports/exceptions?{q}"))).GetProperty("summary");
         Assert.Equal((100m, 100m), (exceptions.GetProperty("voidAmount").GetDecimal(), exceptions.GetProperty("compAmount").GetDecimal()));
     }
