@@ -50,4 +50,29 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal("Delivered", done[0].GetProperty("status").GetString());
         Assert.False((await admin.PostAsync($"/api/v1/kitchen/tickets/{ticketId}/deliver", null)).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task A_manager_releases_a_picked_up_line_back_to_the_service_queue()
+    {
+        var admin = await app.LoginAsync("till-kds-02");
+        await (await admin.PostAsJsonAsync("/api/v1/users/management",
+            new { fullName = "Mutfak Müdürü", username = "kdsmudur", role = "Manager", pin = "3579", canEnterStock = false })).OkJson();
+        var (productId, unitId) = await admin.CreateProductAsync("Beyti", 250m);
+        var table = await (await admin.PostAsJsonAsync("/api/v1/tables/management", new { code = "KDS2", name = "Masa KDS2", section = "Salon", capacity = 2 })).OkJson();
+        var sale = await (await admin.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
+        {
+            tableId = table.GetProperty("id").GetGuid(),
+            newLines = new[] { new { productId, unitId, taxId = OperationsApi.TaxId, productName = "Beyti", unitPrice = 250m, quantity = 1m } },
+        })).OkJson();
+        var ticket = (await (await admin.GetAsync($"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}/kitchen-tickets")).OkJson())[0].GetProperty("id").GetGuid();
+        var item = (await (await admin.PostAsJsonAsync($"/api/v1/kitchen/tickets/{ticket}/advance", new { newStatus = "Ready" })).OkJson())
+            .GetProperty("items")[0].GetProperty("id").GetGuid();
+        await (await admin.PostAsync($"/api/v1/kitchen/items/{item}/pickup", null)).OkJson();
+
+        var manager = await app.LoginAsync("till-kds-03", "Manager", "3579");
+        var released = await (await manager.PostAsJsonAsync($"/api/v1/kitchen/items/{item}/release", new { reason = "Yanlış masaya alındı" })).OkJson();
+        Assert.Equal("Ready", released.GetProperty("status").GetString());
+        var row = (await (await admin.GetAsync("/api/v1/kitchen/service-queue")).OkJson()).EnumerateArray().Single(r => r.GetProperty("itemId").GetGuid() == item);
+        Assert.Equal(("Ready", JsonValueKind.Null), (row.GetProperty("status").GetString(), row.GetProperty("pickedUpBy").ValueKind));
+    }
 }

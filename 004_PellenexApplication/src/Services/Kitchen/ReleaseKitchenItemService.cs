@@ -16,7 +16,7 @@ namespace Pellenex.Application.Services.Kitchen;
 /// Servise alınmış kalemi geri bırakan akış. Kalem <c>in_service</c> → <c>ready</c>
 /// dönüşür ve yeniden servise alınabilir olur.
 /// <para>
-/// <b>Yetki:</b> bu işlem yalnız yönetici (owner/admin) tarafından uygulanabilir.
+/// <b>Yetki:</b> bu işlem yalnız yönetici (manager/admin) tarafından uygulanabilir.
 /// Uygulayan ve nedeni denetim günlüğünde görünür.
 /// </para>
 /// </summary>
@@ -66,7 +66,7 @@ public sealed class ReleaseKitchenItemService
         ICurrentUser cu = _currentUser;
         // The role check runs before the reason is validated and before any database work, so a
         // non-manager is refused even with an empty reason.
-        if (cu.Role is not (UserRole.Owner or UserRole.Admin))
+        if (cu.Role is not (UserRole.Owner or UserRole.Manager or UserRole.Admin))
         {
             return Result.Failure<KitchenTicketItem>(
                 new Error("forbidden", "Servise alınmış kalemi yalnız yönetici geri alabilir."));
