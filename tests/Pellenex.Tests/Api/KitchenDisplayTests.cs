@@ -74,5 +74,6 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal("Ready", released.GetProperty("status").GetString());
         var row = (await (await admin.GetAsync("/api/v1/kitchen/service-queue")).OkJson()).EnumerateArray().Single(r => r.GetProperty("itemId").GetGuid() == item);
         Assert.Equal(("Ready", JsonValueKind.Null), (row.GetProperty("status").GetString(), row.GetProperty("pickedUpBy").ValueKind));
+        await (await admin.PostAsync($"/api/v1/kitchen/items/{item}/deliver", null)).OkJson(); // closes the ticket, leaving the board to the other test
     }
 }
