@@ -13,7 +13,7 @@ using Xunit;
 namespace Pellenex.Tests.Api;
 
 /// <summary>The program with its support client on the support stand-in. The licence server mints no lease tokens, so
-/// the client gets a test token source and counts as online-activated.</summary>
+/// the client gets a test token source and counts as online-activated. Updates are on and ask the update stand-in.</summary>
 public class SupportApp : PellenexApp
 {
     internal sealed class TestTokens : ILanLicenseTokenSource
@@ -25,6 +25,8 @@ public class SupportApp : PellenexApp
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         base.ConfigureWebHost(builder);
+        builder.UseSetting("Update:Enabled", "true");
+        builder.UseSetting("Licensing:ServerUrl", StubServer.Url);
         builder.ConfigureTestServices(s =>
         {
             s.RemoveAll<ISupportCloudClient>();
@@ -33,7 +35,7 @@ public class SupportApp : PellenexApp
     }
 }
 
-/// <summary>Job 78 under the real Restoran trial: the support device is registered and a ticket is filed at the gateway.</summary>
+/// <summary>Jobs 76 and 78 under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
 [Collection(StubCollection.Name)]
 public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
 {
@@ -51,5 +53,19 @@ public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<
 
         var gateway = await (await c.GetAsync("/api/v1/support/tickets")).OkJson();
         Assert.Contains(gateway.GetProperty("tickets").EnumerateArray(), t => t.GetProperty("subject").GetString() == "Yazıcı basmıyor");
+    }
+
+    [Fact]
+    public async Task Job76_update_check_asks_the_stand_in_and_finds_nothing_to_install()
+    {
+        await app.EnsureTrialAsync("Restoran");
+        var c = await app.LoginAdminAsync();
+        var check = await (await c.PostAsync("/api/v1/system/update/check", null)).OkJson();
+        Assert.Equal(JsonValueKind.Null, check.GetProperty("available").ValueKind);
+        Assert.Equal(("Idle", JsonValueKind.Null), (check.GetProperty("state").GetString(), check.GetProperty("lastError").ValueKind));
+        Assert.NotEqual(JsonValueKind.Null, check.GetProperty("lastCheckedAt").ValueKind);
+        var install = await c.PostAsJsonAsync("/api/v1/system/update/install", new { when = "now" });
+        Assert.Equal(HttpStatusCode.Conflict, install.StatusCode);
+        Assert.Contains("Kurulacak yeni sürüm yok", await install.Content.ReadAsStringAsync());
     }
 }

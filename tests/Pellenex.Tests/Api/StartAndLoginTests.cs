@@ -24,6 +24,9 @@ public class StartAndLoginTests(PellenexApp app) : IClassFixture<PellenexApp>
         await app.StartTrialAsync(anonymous, "Restoran");
         var license = await anonymous.GetFromJsonAsync<JsonElement>("/api/v1/license");
         Assert.True(license.GetProperty("isTrial").GetBoolean());
+        Assert.Equal(("Restoran", 14, false), (Assert.Single(license.GetProperty("modules").EnumerateArray()).GetString(),
+            license.GetProperty("trialDaysLeft").GetInt32(), license.GetProperty("canStartTrial").GetBoolean()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.PostAsJsonAsync("/api/v1/license/trial", new { module = "Bakkal" })).StatusCode);
 
         var users = await anonymous.GetFromJsonAsync<JsonElement>("/api/v1/auth/users");
         var adminId = users.EnumerateArray().Single().GetProperty("id").GetGuid();
@@ -33,6 +36,8 @@ public class StartAndLoginTests(PellenexApp app) : IClassFixture<PellenexApp>
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/v1/users/management")).StatusCode);
         var admin = await app.LoginAdminAsync();
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/v1/license/activate", new { token = "anahtar.imza" })).StatusCode);
+        Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/v1/license")).GetProperty("isTrial").GetBoolean());
         var list = await admin.GetFromJsonAsync<JsonElement>("/api/v1/users/management");
         Assert.Contains(list.EnumerateArray(), u => u.GetProperty("username").GetString() == "admin");
     }
