@@ -144,6 +144,30 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
+    public async Task Job20_35_recipe_sale_deducts_ingredients_and_restocked_voids_return_them()
+    {
+        var c = await OpenTillAsync(app);
+        var (pide, flour, cheese) = (await ProductAsync(c, "Kaşarlı Pide", 100m), await ProductAsync(c, "Un", 20m), await ProductAsync(c, "Kaşar", 200m));
+        var (pideId, flourCode, cheeseCode) = (pide.GetProperty("id").GetGuid(), flour.GetProperty("sku").GetString()![4..], cheese.GetProperty("sku").GetString()![4..]);
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/products/{pideId}/consumption-policy", new { consumptionPolicy = "Recipe" }));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/catalog/products/{pideId}/recipe", new { yieldQuantity = 1m, lines = new[] { new { ingredientProductId = flour.GetProperty("id").GetGuid(), quantity = 0.25m, wastePercent = 20m } } }));
+        var extra = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        { name = "Ekstra", minSelect = 0, maxSelect = 1, isPortion = false, isActive = true, sortOrder = 1, options = new[] { new { name = "Bol kaşar", priceDelta = 10m } } }));
+        var option = extra.GetProperty("options")[0].GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/modifier-options/{option}/recipe-lines", new { lines = new[] { new { ingredientProductId = cheese.GetProperty("id").GetGuid(), quantity = 0.05m, sortOrder = 0 } } }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{pideId}/modifier-groups", new { groupIds = new[] { extra.GetProperty("id").GetGuid() } }));
+        async Task<decimal> StockAsync(string? code) => (await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{code}"))).GetProperty("stockQuantity").GetDecimal();
+
+        var saleId = (await OpenTableAsync(c, "R20", new { productId = pideId, unitId = pide.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Kaşarlı Pide", unitPrice = 100m, quantity = 3m, modifierOptionIds = new[] { option } })).GetProperty("saleId").GetGuid();
+        Assert.Equal((49.1m, 49.85m, 50m), (await StockAsync(flourCode), await StockAsync(cheeseCode), (await Ok(await c.GetAsync($"/api/v1/catalog/products/{pideId}/detail"))).GetProperty("stock").GetDecimal()));
+        var item = (await ItemsAsync(c, saleId))[0].GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{item}/void", new { quantity = 1m, reasonCode = "OTHER", reasonText = "Fazla", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
+        Assert.Equal((49.4m, 49.9m), (await StockAsync(flourCode), await StockAsync(cheeseCode)));
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Gitti", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
+        Assert.Equal((50m, 50m), (await StockAsync(flourCode), await StockAsync(cheeseCode)));
+    }
+
+    [Fact]
     public async Task Job59_60_production_and_waste_move_stock_at_the_invoice_cost_and_reports_read_them()
     {
         var c = await OpenTillAsync(app);
