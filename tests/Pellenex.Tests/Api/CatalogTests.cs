@@ -62,6 +62,33 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
+    public async Task Job12_product_is_edited_inline_and_by_form_gets_an_image_and_is_deleted()
+    {
+        var c = await AdminAsync();
+        var id = await CreateProductAsync(c, "Limonata", 25m, "8690000000042");
+        var d = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products/{id}/detail");
+        await Ok(await c.PatchAsJsonAsync($"/api/v1/catalog/products/{id}/inline", new { price = 27.5m, stockQuantity = 40m, purchasePrice = 12m }));
+        var row = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/management")).EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == id);
+        Assert.Equal((27.5m, 40m, 12m), (row.GetProperty("price").GetDecimal(), row.GetProperty("stockQuantity").GetDecimal(), row.GetProperty("purchasePrice").GetDecimal()));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/categories/{d.GetProperty("categoryId").GetGuid()}", new { name = "İçecek", sortOrder = 2 }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/products/{id}", new
+        {
+            name = "Ev Limonatası", sku = d.GetProperty("sku").GetString(), categoryId = d.GetProperty("categoryId").GetGuid(), unitId = d.GetProperty("unitId").GetGuid(),
+            taxId = Tax, isActive = true, price = 30m, stockQuantity = 40m, barcodes = new[] { "8690000000059" },
+        }));
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+        var form = new MultipartFormDataContent { { new ByteArrayContent(png) { Headers = { ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png") } }, "file", "l.png" } };
+        Assert.True((await Ok(await c.PostAsync($"/api/v1/catalog/products/{id}/image", form))).GetProperty("imageVersion").GetInt32() > 0);
+        Assert.Equal(png, await c.GetByteArrayAsync($"/api/v1/catalog/products/{id}/image"));
+        var edited = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000059"));
+        Assert.Equal(("Ev Limonatası", 30m, 40m), (edited.GetProperty("name").GetString(), edited.GetProperty("price").GetDecimal(), edited.GetProperty("stockQuantity").GetDecimal()));
+        Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/8690000000042"));
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/categories")).EnumerateArray(), x => x.GetProperty("name").GetString() == "İçecek");
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/catalog/products/{id}")).StatusCode);
+        Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/8690000000059"));
+    }
+
+    [Fact]
     public async Task Job19_price_list_price_is_used_in_lookup()
     {
         var c = await AdminAsync();
