@@ -126,6 +126,37 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
+    public async Task Job21_translations_and_allergens_reach_the_qr_menu_and_the_kiosk()
+    {
+        var c = await app.LoginAdminAsync();
+        var soup = await ProductAsync(c, "Ezogelin", 80m);
+        var id = soup.GetProperty("id").GetGuid();
+        await Ok(await c.PutAsJsonAsync("/api/v1/catalog/management/i18n/languages", new { languages = new[] { "en" } }));
+        await Ok(await c.PutAsJsonAsync("/api/v1/catalog/management/i18n", new
+        {
+            translations = new[] { new { entityType = "product", entityId = id, language = "en", name = "Red Lentil Soup", description = "With mint" } },
+            foods = new[] { new { productId = id, contains = new[] { "gluten" }, traces = new[] { "milk" }, tags = new[] { "vegetarian" } } },
+        }));
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "i18n" }));
+        var t = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa I1", tableId = await TableAsync(c, "I1") }))).GetProperty("token").GetString()!;
+        var guest = app.CreateClient();
+        var menu = await Ok(await guest.GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}"));
+        var item = menu.GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray()).Single(i => i.GetProperty("id").GetGuid() == id);
+        Assert.Equal(("Red Lentil Soup", "gluten", "milk"), (item.GetProperty("translations").GetProperty("en").GetProperty("name").GetString(),
+            item.GetProperty("allergens")[0].GetString(), item.GetProperty("traces")[0].GetString()));
+        var html = await guest.GetStringAsync($"/guest/menu?t={Uri.EscapeDataString(t)}&lang=en");
+        Assert.Contains("Red Lentil Soup", html);
+        Assert.Contains("May contain traces of", html);
+        Assert.DoesNotContain("Red Lentil Soup", await guest.GetStringAsync($"/guest/menu?t={Uri.EscapeDataString(t)}&lang=en&x=gluten"));
+
+        await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
+        var kiosk = await Ok(await c.GetAsync("/api/v1/kiosk/menu"));
+        var k = kiosk.GetProperty("categories").EnumerateArray().SelectMany(x => x.GetProperty("items").EnumerateArray()).Single(i => i.GetProperty("id").GetGuid() == id);
+        Assert.Equal(("Red Lentil Soup", "vegetarian"), (k.GetProperty("translations").GetProperty("en").GetProperty("name").GetString(), k.GetProperty("tags")[0].GetString()));
+        Assert.Equal("Gluten", kiosk.GetProperty("allergenLabels").EnumerateArray().Single(a => a.GetProperty("code").GetString() == "gluten").GetProperty("names").GetProperty("en").GetString());
+    }
+
+    [Fact]
     public async Task Job46_logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
     {
         var c = await app.LoginAdminAsync();
