@@ -156,10 +156,14 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         var option = extra.GetProperty("options")[0].GetProperty("id").GetGuid();
         await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/modifier-options/{option}/recipe-lines", new { lines = new[] { new { ingredientProductId = cheese.GetProperty("id").GetGuid(), quantity = 0.05m, sortOrder = 0 } } }));
         await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{pideId}/modifier-groups", new { groupIds = new[] { extra.GetProperty("id").GetGuid() } }));
+        await Ok(await c.PatchAsJsonAsync($"/api/v1/catalog/products/{flour.GetProperty("id").GetGuid()}/inline", new { purchasePrice = 20m }));
+        await Ok(await c.PatchAsJsonAsync($"/api/v1/catalog/products/{cheese.GetProperty("id").GetGuid()}/inline", new { purchasePrice = 100m }));
         async Task<decimal> StockAsync(string? code) => (await Ok(await c.GetAsync($"/api/v1/catalog/products/by-barcode/{code}"))).GetProperty("stockQuantity").GetDecimal();
 
         var saleId = (await OpenTableAsync(c, "R20", new { productId = pideId, unitId = pide.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Kaşarlı Pide", unitPrice = 100m, quantity = 3m, modifierOptionIds = new[] { option } })).GetProperty("saleId").GetGuid();
         Assert.Equal((49.1m, 49.85m, 50m), (await StockAsync(flourCode), await StockAsync(cheeseCode), (await Ok(await c.GetAsync($"/api/v1/catalog/products/{pideId}/detail"))).GetProperty("stock").GetDecimal()));
+        var cost = Assert.Single((await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/consumption"))).GetProperty("lines").EnumerateArray());
+        Assert.Equal((33m, false, 1), (cost.GetProperty("knownCostTotal").GetDecimal(), cost.GetProperty("hasUnknownCost").GetBoolean(), cost.GetProperty("recipeVersion").GetInt32()));
         var item = (await ItemsAsync(c, saleId))[0].GetProperty("id").GetGuid();
         await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{item}/void", new { quantity = 1m, reasonCode = "OTHER", reasonText = "Fazla", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
         Assert.Equal((49.4m, 49.9m), (await StockAsync(flourCode), await StockAsync(cheeseCode)));
