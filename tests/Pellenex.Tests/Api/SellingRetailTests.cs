@@ -72,6 +72,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(120m, (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("expectedCash").GetDecimal());
         var after = await Ok(await c.GetAsync($"/api/v1/sales/by-number/{number}/refundable"));
         Assert.Equal(2m, after.GetProperty("items")[0].GetProperty("remainingQuantity").GetDecimal());
+        Assert.Equal(48m, (await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000103"))).GetProperty("stockQuantity").GetDecimal());
     }
 
     [Fact]
