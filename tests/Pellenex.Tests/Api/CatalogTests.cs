@@ -65,7 +65,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     public async Task Job12_product_is_edited_inline_and_by_form_gets_an_image_and_is_deleted()
     {
         var c = await AdminAsync();
-        var id = await CreateProductAsync(c, "Limonata", 25m, "8690000000042");
+        var id = await CreateProductAsync(c, "Limonata", 25m, "8690000000066");
         var d = await c.GetFromJsonAsync<JsonElement>($"/api/v1/catalog/products/{id}/detail");
         await Ok(await c.PatchAsJsonAsync($"/api/v1/catalog/products/{id}/inline", new { price = 27.5m, stockQuantity = 40m, purchasePrice = 12m }));
         var row = (await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/management")).EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == id);
@@ -82,7 +82,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(png, await c.GetByteArrayAsync($"/api/v1/catalog/products/{id}/image"));
         var edited = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000059"));
         Assert.Equal(("Ev Limonatası", 30m, 40m), (edited.GetProperty("name").GetString(), edited.GetProperty("price").GetDecimal(), edited.GetProperty("stockQuantity").GetDecimal()));
-        Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/8690000000042"));
+        Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/8690000000066"));
         Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/v1/catalog/categories")).EnumerateArray(), x => x.GetProperty("name").GetString() == "İçecek");
         Assert.Equal(System.Net.HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/catalog/products/{id}")).StatusCode);
         Assert.Equal("null", await c.GetStringAsync("/api/v1/catalog/products/by-barcode/8690000000059"));

@@ -129,7 +129,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     public async Task Job21_translations_and_allergens_reach_the_qr_menu_and_the_kiosk()
     {
         var c = await app.LoginAdminAsync();
-        var soup = await ProductAsync(c, "Ezogelin", 80m);
+        var soup = await ProductAsync(c, "Yayla Çorbası", 80m);
         var id = soup.GetProperty("id").GetGuid();
         await Ok(await c.PutAsJsonAsync("/api/v1/catalog/management/i18n/languages", new { languages = new[] { "en" } }));
         await Ok(await c.PutAsJsonAsync("/api/v1/catalog/management/i18n", new
