@@ -101,6 +101,7 @@ builder.Services.AddWebMenu(builder.Configuration);
 builder.Services.AddSingleton<PinAttemptGuard>();
 builder.Services.AddScoped<AdminSeeder>();
 builder.Services.AddSingleton<IAiKeyStore, FileAiKeyStore>();
+builder.Services.AddSingleton<ILicenseKeyStore, FileLicenseKeyStore>();
 builder.Services.AddHttpClient<IAnthropicMessagesClient, AnthropicMessagesClient>(c =>
 {
     c.BaseAddress = new Uri((builder.Configuration["Ai:AnthropicBaseUrl"] ?? "https://api.anthropic.com").TrimEnd('/') + "/");
