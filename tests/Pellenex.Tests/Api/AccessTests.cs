@@ -96,6 +96,7 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
         var users = await OkJson(await device.GetAsync("/api/v1/devices/me/users"));
         Assert.Contains(users.EnumerateArray(), u => u.GetProperty("id").GetGuid() == managerId);
         Assert.Contains(users.EnumerateArray(), u => u.GetProperty("id").GetGuid() == waiterId);
+        Assert.Contains(users.EnumerateArray(), u => u.GetProperty("role").GetString() == "Admin");
         var login = await OkJson(await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = managerId, pin = "3579" }));
         Assert.Equal("Manager", login.GetProperty("user").GetProperty("role").GetString());
         var listed = await OkJson(await admin.GetAsync("/api/v1/devices"));

@@ -8,7 +8,7 @@ namespace Pellenex.Application.Services.Devices;
 
 /// <summary>
 /// Bir cihazın üzerindeki kullanıcı değiştirme listesi — o şubedeki etkin kasiyer, garson,
-/// müdür ve sahip rolündeki çalışanlar. Hiçbir şubeye bağlı olmayan çalışanlar her şubede
+/// müdür ve Admin (sahip) rolündeki çalışanlar. Hiçbir şubeye bağlı olmayan çalışanlar her şubede
 /// listelenir. Sonuç görünen ada göre sıralanır.
 /// </summary>
 public sealed class ListDeviceUsersService
@@ -31,7 +31,7 @@ public sealed class ListDeviceUsersService
             var result = new List<DeviceUser>();
             // Only these four roles appear. Any other role is left out even if the user is active.
             foreach (var user in all.Where(x => x.IsActive && x.Role is
-                UserRole.Cashier or UserRole.Waiter or UserRole.Manager or UserRole.Owner))
+                UserRole.Cashier or UserRole.Waiter or UserRole.Manager or UserRole.Admin))
             {
                 // This runs one branch query per matching user.
                 var branchIds = await _users.ListBranchIdsAsync(user.Id, ct).ConfigureAwait(false);
