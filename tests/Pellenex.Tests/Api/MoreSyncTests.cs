@@ -68,6 +68,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
         var productId = await CreateProductAsync(hq, "Lahmacun", 90m, "8690000000714");
         var hqMenu = (await Ok(await hq.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "Merkez" }))).GetProperty("version").GetInt32();
 
+        var customer = (await Ok(await hq.PostAsJsonAsync("/api/v1/customers", new { name = "Veresiye Veli", phone = "05321112299", creditLimit = 500m, onAccountAllowed = true }))).GetProperty("id").GetGuid();
         var branch = new BranchApp(center, Branch, key);
         await ((IAsyncLifetime)branch).InitializeAsync();
         try
@@ -100,6 +101,14 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             });
             Assert.Equal("'Lahmacun' bu şubede satışa kapalı.", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
 
+            // Job 73: a payment the branch collects from a center customer shows in the center's consolidated balance.
+            await PollAsync(till, $"/api/v1/customers/{customer}");
+            await Ok(await till.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 30m, note = "Tahsilat", requestId = Guid.NewGuid() }));
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(250))
+                if ((await Ok(await hq.GetAsync("/api/v1/sync/consolidated-balances"))).GetProperty("totalBalance").GetDecimal() != 0) break;
+            var balance = Assert.Single((await Ok(await hq.GetAsync("/api/v1/sync/consolidated-balances"))).GetProperty("rows").EnumerateArray());
+            var atBranch = Assert.Single(balance.GetProperty("branches").EnumerateArray());
+            Assert.Equal((Branch, -30m), (atBranch.GetProperty("branchId").GetString(), atBranch.GetProperty("balance").GetDecimal()));
             var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
             Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
 
