@@ -11,8 +11,8 @@ namespace Pellenex.Application.Fiscal;
 public static class FiscalPaymentMapper
 {
     /// <summary>
-    /// Methods without a fiscal counterpart go out as OtherSubTotal and come back through
-    /// FromFiscal as Other, so the round trip keeps only the listed methods; both on-account names
+    /// Methods without a fiscal counterpart go out as Other and come back through FromFiscal as
+    /// Other (Map gives a transfer back its TransferEft name); both on-account names
     /// go out as OpenAccount, and Voucher (meal cards and custom payment types) as MealCard.
     /// </summary>
     public static FiscalPaymentType ToFiscal(PaymentMethod method) => method switch
@@ -90,7 +90,9 @@ public static class FiscalPaymentMapper
         // OpenAccount comes back as the on-account name the request used (Credit at checkout,
         // OnAccount at a bill close).
         var onAccount = requested.FirstOrDefault(r => r.Method is PaymentMethod.Credit or PaymentMethod.OnAccount)?.Method ?? PaymentMethod.Credit;
-        PaymentMethod MethodOf(FiscalPaymentType type) => FromFiscal(type) == PaymentMethod.Credit ? onAccount : FromFiscal(type);
+        // The device has no transfer type: Other comes back as TransferEft when the request paid by transfer.
+        var other = requested.Any(r => r.Method == PaymentMethod.TransferEft) ? PaymentMethod.TransferEft : PaymentMethod.Other;
+        PaymentMethod MethodOf(FiscalPaymentType type) => FromFiscal(type) switch { PaymentMethod.Credit => onAccount, PaymentMethod.Other => other, var m => m };
 
         // Absorb the overpayment into the cash rows, preferring the LAST cash row; never drive a row
         // negative.

@@ -121,6 +121,27 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
         Assert.Equal(90m, (await Ok(await c.GetAsync($"/api/v1/customers/{customer}"))).GetProperty("balance").GetDecimal());
     }
 
+    [Fact]
+    public async Task Job64_transfer_payment_printed_on_the_device_stays_a_transfer_in_the_sale()
+    {
+        var (c, product) = await TillWithProductAsync("Künefe", 80m);
+        using var key = await AgentDeviceAsync(c);
+        var prepared = await Ok(await c.PostAsJsonAsync("/api/v1/fiscal/checkout/prepare", new
+        {
+            lines = new[] { Line(product, 1) },
+            payments = new[] { new { method = "TransferEft", amount = 80m, changeGiven = 0m, terminalRef = "" } },
+        }));
+        var txId = prepared.GetProperty("transactionId").GetGuid();
+        var basket = prepared.GetProperty("basket");
+        // The device has no transfer type: the part prints as 'other' and comes back so.
+        Assert.Equal("Other", basket.GetProperty("requestedPayments")[0].GetProperty("type").GetString());
+        var result = FiscalResultSigning.Sign(new FiscalResult(txId, basket.GetProperty("basketId").GetGuid(), FiscalResultStatus.Success, null,
+            "0061", "0007", null, "JI20002", null, DateTime.UtcNow, 8000, [new FiscalPaymentResult(FiscalPaymentType.Other, 8000)]), key);
+        var done = await Ok(await c.PostAsJsonAsync($"/api/v1/fiscal/transactions/{txId}/complete", result));
+        var paid = (await Ok(await c.GetAsync($"/api/v1/sales/{done.GetProperty("saleId").GetGuid()}/receipt"))).GetProperty("payments");
+        Assert.Equal("TransferEft", paid[0].GetProperty("method").GetString());
+    }
+
     /// <summary>An Ingenico device synced with the agent's key, the key approved, the till in Agent mode.</summary>
     private static async Task<ECDsa> AgentDeviceAsync(HttpClient c)
     {
