@@ -75,8 +75,10 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
 
         var noNote = await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{kebabItem}/void", new { quantity = 1m, reasonCode = "OTHER", stockDisposition = "Restock" });
         Assert.Equal(HttpStatusCode.BadRequest, noNote.StatusCode);
+        // Sent but not started: with no disposition chosen the voided Adana goes back to stock (50 - 2 + 1).
         await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{kebabItem}/void",
-            new { quantity = 1m, reasonCode = "OTHER", reasonText = "Yanlış sipariş", stockDisposition = "Restock", requestId = Guid.NewGuid() }));
+            new { quantity = 1m, reasonCode = "OTHER", reasonText = "Yanlış sipariş", requestId = Guid.NewGuid() }));
+        Assert.Equal(49m, (await Ok(await c.GetAsync($"/api/v1/catalog/products/{kebab.GetProperty("id").GetGuid()}/detail"))).GetProperty("stock").GetDecimal());
         await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{teaItem}/complimentary",
             new { reasonCode = "OTHER", reasonText = "Müdavim", requestId = Guid.NewGuid() }));
         Assert.Equal(200m, (await c.GetFromJsonAsync<JsonElement>($"/api/v1/sales/restoran/{saleId}/snapshot")).GetProperty("grandTotal").GetDecimal());

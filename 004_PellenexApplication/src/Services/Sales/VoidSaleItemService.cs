@@ -214,13 +214,13 @@ public sealed class VoidSaleItemService
 
     /// <summary>
     /// A non-blank request wins; it is trimmed but not checked against known values. Otherwise the
-    /// line is restocked when there is no kitchen line, the line is Ready, or the compatibility
-    /// flag is set. Any other kitchen status gives "None".
+    /// line is restocked when there is no kitchen line, the line is still Pending (not started, as
+    /// the sale void restocks it), or the compatibility flag is set. Any other kitchen status gives "None".
     /// </summary>
     private static string ResolveDisposition(string? requested, KitchenTicketItem? kitchenLine, bool compatibilityDefaultRestock) =>
         !string.IsNullOrWhiteSpace(requested)
             ? requested.Trim()
-            : kitchenLine is null || kitchenLine.Status == KitchenItemStatus.Ready || compatibilityDefaultRestock
+            : kitchenLine is null || kitchenLine.Status == KitchenItemStatus.Pending || compatibilityDefaultRestock
                 ? "Restock"
                 : "None";
 
