@@ -112,6 +112,10 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var total = discounted.GetProperty("grandTotal").GetDecimal();
         Assert.Equal(481m, total); // lines 410, service 41, cover 30
         Assert.Equal(total, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
+        // Waiving the cover drops its 30 from the bill; restoring the waiver puts it back.
+        var waived = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/service-charge-waiver", new { waiveServiceCharge = false, waiveCover = true, reason = "Şikayet" }));
+        Assert.Equal((true, 451m), (waived.GetProperty("coverWaived").GetBoolean(), (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal()));
+        Assert.Equal(total, (await Ok(await c.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"/api/v1/sales/restoran/{saleId}/service-charge-waiver")))).GetProperty("grandTotal").GetDecimal());
 
         Assert.Equal(HttpStatusCode.NoContent, (await c.PostAsync($"/api/v1/sales/restoran/{saleId}/request-bill", null)).StatusCode);
         var part = await PayAsync(c, saleId, 150m);
