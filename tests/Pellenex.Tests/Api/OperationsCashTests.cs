@@ -118,4 +118,27 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(7m, check.GetProperty("items")[0].GetProperty("expectedQty").GetDecimal());
         await (await admin.PostAsJsonAsync($"/api/v1/stock-counts/{againId}/cancel", new { })).OkJson();
     }
+
+    [Fact]
+    public async Task Job59_60_goods_in_at_the_till_and_plain_waste_move_stock_and_read_in_the_reports()
+    {
+        await app.EnsureTrialAsync("Bakkal");
+        var admin = await app.LoginAsync("till-stock-0002");
+        var product = await admin.CreateProductAsync("Ayran", 15m, 5m);
+        await (await admin.PatchAsJsonAsync($"/api/v1/catalog/products/{product.Id}/inline", new { purchasePrice = 8m })).OkJson();
+        var clerk = (await (await admin.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Depo Görevlisi", username = "depo59", role = "Cashier", pin = "7391", canEnterStock = true })).OkJson()).GetProperty("id").GetGuid();
+        var till = await app.LoginAsync("till-stock-0003", pin: "7391", userId: clerk);
+        Assert.True((await (await till.GetAsync("/api/v1/stock-entries/access")).OkJson()).GetProperty("allowed").GetBoolean());
+        await (await till.PostAsJsonAsync("/api/v1/stock-entries", new { requestId = Guid.NewGuid(), productId = product.Id, quantity = 12m, note = "Sabah teslimatı" })).OkJson();
+        var waste = await (await admin.PostAsJsonAsync("/api/v1/stock/waste", new { requestId = Guid.NewGuid(), productId = product.Id, quantity = 2m, reasonCode = "Expired" })).OkJson();
+        Assert.Equal((8m, 16m), (waste.GetProperty("unitCost").GetDecimal(), waste.GetProperty("totalCost").GetDecimal()));
+        Assert.Equal(15m, (await (await admin.GetAsync($"/api/v1/catalog/products/{product.Id}/detail")).OkJson()).GetProperty("stock").GetDecimal());
+
+        var day = OperationsApi.Today;
+        var moves = (await (await admin.GetAsync($"/api/v1/reports/stock-movements?from={day}&to={day}&productId={product.Id}")).OkJson()).GetProperty("movements");
+        Assert.Equal(12m, moves.EnumerateArray().Single(m => m.GetProperty("type").GetString() == "Purchase").GetProperty("quantity").GetDecimal());
+        Assert.Equal(-2m, moves.EnumerateArray().Single(m => m.GetProperty("type").GetString() == "Waste").GetProperty("quantity").GetDecimal());
+        var listed = (await (await admin.GetAsync($"/api/v1/stock/waste?from={day}&to={day}&tz=Europe/Istanbul")).OkJson()).EnumerateArray().Single(w => w.GetProperty("productId").GetGuid() == product.Id);
+        Assert.Equal(16m, listed.GetProperty("totalCost").GetDecimal());
+    }
 }
