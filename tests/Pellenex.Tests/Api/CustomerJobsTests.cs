@@ -112,6 +112,28 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
+    public async Task Job57_open_amount_card_is_sold_by_load_topped_up_and_reads_its_ledger()
+    {
+        var (c, soap) = await TillAsync("Sabun", 50m);
+        var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Serbest", count = 1 }));
+        var number = (await Ok(await c.GetAsync($"/api/v1/gift-cards/batches/{batch.GetProperty("batchId").GetGuid()}/cards"))).GetProperty("cards")[0].GetProperty("number").GetString();
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/v1/gift-cards/activate", new { number, amount = 150m, loadMethod = "Card" })).StatusCode);
+
+        Assert.Equal("Active", (await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/load", new { number, amount = 150m, loadMethod = "Card" }))).GetProperty("status").GetString());
+        await Ok(await CheckoutAsync(c, soap, 1, new { method = "GiftCard", amount = 50m, changeGiven = 0m, terminalRef = "", giftCardNumber = number }));
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/block", new { number, block = true, reason = "Kontrol" }));
+        await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/block", new { number, block = false }));
+        var topped = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/load", new { number, amount = 25m, loadMethod = "Cash" }));
+        Assert.Equal((125m, true), (topped.GetProperty("balance").GetDecimal(), topped.GetProperty("spendable").GetBoolean()));
+        var ledger = (await Ok(await c.GetAsync($"/api/v1/gift-cards/ledger?number={number}"))).EnumerateArray()
+            .Select(e => (e.GetProperty("entryType").GetString(), e.GetProperty("amount").GetDecimal(), e.GetProperty("balanceAfter").GetDecimal())).ToList();
+        Assert.Equal(new[] { ("Load", 25m, 125m), ("Spend", -50m, 100m), ("Load", 150m, 150m) }, ledger);
+        var summary = await Ok(await c.GetAsync("/api/v1/cash-sessions/current"));
+        Assert.Equal((25m, 150m, 50m, 125m), (summary.GetProperty("giftCardLoadCash").GetDecimal(), summary.GetProperty("giftCardLoadCard").GetDecimal(),
+            summary.GetProperty("giftCardSpent").GetDecimal(), summary.GetProperty("expectedCash").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Job57_gift_card_is_sold_spent_and_once_blocked_refused()
     {
         var (c, cake) = await TillAsync("Pasta", 60m);
