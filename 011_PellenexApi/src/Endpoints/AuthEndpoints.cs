@@ -154,14 +154,16 @@ public static class AuthEndpoints
             }
             guard.SucceededUser(http, userId);
             var user = result.Value;
-            // Step-up keeps the branch and terminal of the current session. A missing terminal
-            // claim becomes null, but a missing branch claim is rejected.
+            // Step-up keeps the branch, terminal and paired device of the current session. A missing
+            // terminal claim becomes null, but a missing branch claim is rejected.
             if (!Guid.TryParse(principal.FindFirst("branch_id")?.Value, out var branchId))
             {
                 return Results.Problem("Oturumda şube bilgisi yok", statusCode: StatusCodes.Status400BadRequest);
             }
             var terminalId = Guid.TryParse(principal.FindFirst("terminal_id")?.Value, out var t) ? t : (Guid?)null;
-            var issued = issuer.Issue(user, tenant.TenantId, branchId, terminalId, rotated: false);
+            var issued = Guid.TryParse(principal.FindFirst("device_id")?.Value, out var deviceId)
+                ? issuer.IssueUserFromDevice(user, tenant.TenantId, branchId, deviceId)
+                : issuer.Issue(user, tenant.TenantId, branchId, terminalId, rotated: false);
             return Results.Ok(new AuthResponse(
                 issued.Token,
                 issued.ExpiresAtUtc,
@@ -270,13 +272,15 @@ public static class AuthEndpoints
             // Drops cached state for the user once the PIN change has succeeded.
             userStates.Invalidate(userId);
             var user = result.Value;
-            // The new token reuses the session's branch and terminal, as in step-up.
+            // The new token reuses the session's branch, terminal and paired device, as in step-up.
             if (!Guid.TryParse(principal.FindFirst("branch_id")?.Value, out var branchId))
             {
                 return Results.Problem("Oturumda şube bilgisi yok", statusCode: StatusCodes.Status400BadRequest);
             }
             var terminalId = Guid.TryParse(principal.FindFirst("terminal_id")?.Value, out var t) ? t : (Guid?)null;
-            var issued = issuer.Issue(user, tenant.TenantId, branchId, terminalId, rotated: false);
+            var issued = Guid.TryParse(principal.FindFirst("device_id")?.Value, out var deviceId)
+                ? issuer.IssueUserFromDevice(user, tenant.TenantId, branchId, deviceId)
+                : issuer.Issue(user, tenant.TenantId, branchId, terminalId, rotated: false);
             return Results.Ok(new AuthResponse(
                 issued.Token,
                 issued.ExpiresAtUtc,

@@ -233,7 +233,13 @@ public class SignInRuleTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal("Cashier", dc.GetProperty("role").GetString());
         var du = WithToken(dl.GetProperty("token").GetString()!);
         Assert.Equal(HttpStatusCode.NotFound, (await du.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        // A step-up and an own-PIN change on the device's session stay bound to the device.
+        var dup = await (await du.PostAsJsonAsync("/api/v1/auth/step-up", new { pin = "1357" })).OkJson();
+        Assert.Equal(deviceId.ToString(), Claims(dup.GetProperty("token").GetString()!).GetProperty("device_id").GetString());
+        var dpc = await (await WithToken(dup.GetProperty("token").GetString()!).PostAsJsonAsync("/api/v1/auth/me/pin", new { currentPin = "1357", newPin = "8642" })).OkJson();
+        Assert.Equal(deviceId.ToString(), Claims(dpc.GetProperty("token").GetString()!).GetProperty("device_id").GetString());
         await (await admin.PostAsJsonAsync($"/api/v1/devices/{deviceId}/revoke", new { reason = "kayıp" })).OkJson();
         Assert.Equal(HttpStatusCode.Unauthorized, (await du.GetAsync("/api/v1/pos/terminals/current")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await WithToken(dpc.GetProperty("token").GetString()!).GetAsync("/api/v1/pos/terminals/current")).StatusCode);
     }
 }
