@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -48,38 +49,56 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
     }
 
     [Fact]
-    public async Task Yemeksepeti_relay_event_becomes_an_order_and_accept_reaches_the_relay()
+    public async Task Trendyol_availability_set_on_a_mapped_product_reaches_the_platform()
+    {
+        var admin = await app.LoginAdminAsync();
+        await Integration.SaveTrendyolAsync(admin, "musaitlik-1");
+        var productId = await ProductAsync(admin, "TY-AYRAN");
+        await admin.PostAsJsonAsync("/api/v1/integrations/trendyol/mappings", new { remoteCode = "TY-AYR", productId }).OkJsonAsync();
+        await admin.PostAsJsonAsync($"/api/v1/integrations/trendyol/products/{productId}/availability", new { available = false }).OkJsonAsync();
+
+        // Only the availability step of a round: a second package pull of the branch within the poll interval would be gated.
+        await Integration.InScopeAsync(app, async sp =>
+        {
+            foreach (var branch in await sp.GetRequiredService<Pellenex.Integrations.Trendyol.TrendyolChannel>().ListActiveBranchesAsync(default))
+                await sp.GetRequiredService<TrendyolSyncService>().DispatchAvailabilityAsync(branch);
+            return 0;
+        });
+        var row = Assert.Single((await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/trendyol/products/availability")).EnumerateArray());
+        Assert.Equal("sent", row.GetProperty("status").GetString());
+        var pushed = await stubs.Http.GetFromJsonAsync<JsonElement>("/test/trendyol/suppliers/musaitlik-1/products");
+        Assert.Equal("PASSIVE", pushed.GetProperty("TY-AYR").GetString());
+    }
+
+    [Fact]
+    public async Task Yemeksepeti_relay_events_become_orders_one_rejected_one_accepted_through_the_order_box()
     {
         var admin = await Api.SellingRetailTests.OpenTillAsync(app);
         Assert.True((await Integration.SaveAndTestYemeksepetiAsync(admin, "magaza-anahtari")).GetProperty("ok").GetBoolean());
-        var productId = await ProductAsync(admin, "YS-PIDE");
-        await stubs.Http.PostAsJsonAsync("/test/yemeksepeti/events", new
-        {
-            type = "order",
-            payload = new
+        await MappedProductAsync(admin, "yemeksepeti", "YS-PIDE");
+        foreach (var token in new[] { "ys-tok-1", "ys-tok-2" })
+            await stubs.Http.PostAsJsonAsync("/test/yemeksepeti/events", new
             {
-                token = "ys-tok-1", code = "YS-2001", shortCode = "P1", expeditionType = "pickup",
-                customer = new { firstName = "Mehmet", lastName = "K" }, payment = new { status = "paid", type = "Online" },
-                products = new[] { new { name = "Pide", quantity = 1, paidPrice = 120, remoteCode = "YS-PIDE" } },
-            },
-        }).OkJsonAsync();
+                type = "order",
+                payload = new
+                {
+                    token, code = "YS-" + token, shortCode = "P1", expeditionType = "pickup",
+                    customer = new { firstName = "Mehmet", lastName = "K" }, payment = new { status = "paid", type = "Online" },
+                    products = new[] { new { name = "Pide", quantity = 2, paidPrice = 120, remoteCode = "YS-PIDE" } },
+                },
+            }).OkJsonAsync();
 
-        // Yemeksepeti has no routes: its order service is run as the order box would run it.
-        var (order, saleId) = await Integration.InScopeAsync(app, async sp =>
-        {
-            var svc = sp.GetRequiredService<YemeksepetiOrderService>();
-            Assert.True((await svc.UpsertMappingAsync("YS-PIDE", productId)).IsSuccess);
-            await sp.GetRequiredService<YemeksepetiSyncService>().RunOnceAsync();
-            var order = Assert.Single((await svc.ListAsync(null!, 50)).Value);
-            var accepted = await svc.AcceptAsync(order.Id, null);
-            Assert.True(accepted.IsSuccess, accepted.IsFailure ? accepted.Error.Message : null);
-            return (order, accepted.Value.SaleId);
-        });
-        Assert.Equal("YS-2001", order.Code);
-        Assert.Equal("Paid", (await admin.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{saleId}")).GetProperty("status").GetString());
         await RoundAsync<YemeksepetiSyncService>();
-        var relay = await stubs.Http.GetFromJsonAsync<JsonElement>("/test/yemeksepeti");
-        Assert.Equal("accepted", relay.GetProperty("orders").GetProperty("ys-tok-1").GetString());
+        var orders = (await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/yemeksepeti/orders")).EnumerateArray()
+            .ToDictionary(o => o.GetProperty("code").GetString()!, o => o.GetProperty("id").GetGuid());
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsJsonAsync($"/api/v1/integrations/yemeksepeti/orders/{orders["YS-ys-tok-1"]}/reject", new { reason = "CLOSED", message = "Kapalıyız" })).StatusCode);
+        var accepted = await admin.PostAsJsonAsync($"/api/v1/integrations/yemeksepeti/orders/{orders["YS-ys-tok-2"]}/accept", new { prepMinutes = 15 }).OkJsonAsync();
+        var sale = await admin.GetFromJsonAsync<JsonElement>($"/api/v1/sales/{accepted.GetProperty("saleId").GetGuid()}");
+        Assert.Equal("Paid", sale.GetProperty("status").GetString());
+        Assert.Equal(120m, sale.GetProperty("grandTotal").GetDecimal());
+        await RoundAsync<YemeksepetiSyncService>(); // sends both commands to the relay
+        var relay = (await stubs.Http.GetFromJsonAsync<JsonElement>("/test/yemeksepeti")).GetProperty("orders");
+        Assert.Equal(("rejected", "accepted"), (relay.GetProperty("ys-tok-1").GetString(), relay.GetProperty("ys-tok-2").GetString()));
     }
 
     [Fact]
