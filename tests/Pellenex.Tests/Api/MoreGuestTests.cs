@@ -243,6 +243,45 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
+    public async Task Job31_47_guest_at_a_joined_table_orders_with_an_option_into_the_group_bill_and_asks_for_it()
+    {
+        var c = await OpenTillAsync(app);
+        var productId = (await ProductAsync(c, "Lahmacun", 100m)).GetProperty("id").GetGuid();
+        var group = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        { name = "Acı", minSelect = 1, maxSelect = 1, isPortion = false, isActive = true, sortOrder = 1, options = new[] { new { name = "Acılı", priceDelta = 15m }, new { name = "Acısız", priceDelta = 0m } } }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{productId}/modifier-groups", new { groupIds = new[] { group.GetProperty("id").GetGuid() } }));
+        var hot = group.GetProperty("options").EnumerateArray().Single(o => o.GetProperty("name").GetString() == "Acılı").GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR seçenek" }));
+        var (main, side) = (await TableAsync(c, "J1"), await TableAsync(c, "J2"));
+        var visit = await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{main}/visit", new { guestCount = 2 }));
+        var visitId = visit.GetProperty("id").GetGuid();
+        var joined = await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/tables", new { tableId = side }));
+        Assert.Equal("J1+J2", joined.GetProperty("groupLabel").GetString());
+        Assert.Equal(4, (await Ok(await c.PatchAsJsonAsync($"/api/v1/visits/{visitId}", new { guestCount = 4 }))).GetProperty("guestCount").GetInt32());
+        var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa J2", tableId = side }))).GetProperty("token").GetString();
+
+        var guest = app.CreateClient();
+        var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
+        Assert.Equal("Opened", session.GetProperty("status").GetString());
+        guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
+        await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, optionIds = new[] { hot }, quantity = 2, note = "az soğan" } } }));
+        var pending = Assert.Single((await Ok(await c.GetAsync("/api/v1/qr-orders"))).EnumerateArray(), x => x.GetProperty("tableId").GetGuid() == side);
+        Assert.Equal("Acılı", Assert.Single(pending.GetProperty("lines")[0].GetProperty("optionNames").EnumerateArray()).GetString());
+        var accepted = await Ok(await c.PostAsJsonAsync($"/api/v1/qr-orders/{pending.GetProperty("id").GetGuid()}/accept", new { requestId = Guid.NewGuid(), hold = false }));
+        var saleId = accepted.GetProperty("saleId").GetGuid();
+        var item = Assert.Single((await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items"))).EnumerateArray());
+        Assert.Equal((115m, 230m, "az soğan"), (item.GetProperty("unitPrice").GetDecimal(), item.GetProperty("lineTotal").GetDecimal(), item.GetProperty("note").GetString()));
+        Assert.Equal("Acılı", Assert.Single(item.GetProperty("modifiers").EnumerateArray()).GetProperty("optionName").GetString());
+        var line = Assert.Single((await Ok(await guest.GetAsync("/guest/v1/order/status"))).GetProperty("tableOrder").EnumerateArray());
+        Assert.Equal(2m, line.GetProperty("quantity").GetDecimal());
+
+        Assert.Equal("Created", (await Ok(await guest.PostAsJsonAsync("/guest/v1/order/calls", new { kind = "Bill" }))).GetProperty("outcome").GetString());
+        var summary = (await Ok(await c.GetAsync("/api/v1/sales/table-summaries"))).EnumerateArray().First(x => x.GetProperty("saleId").GetGuid() == saleId);
+        Assert.Equal(230m, summary.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(JsonValueKind.String, summary.GetProperty("billRequestedAtUtc").ValueKind);
+    }
+
+    [Fact]
     public async Task Job47_pending_guest_order_past_the_cutoff_expires_by_itself()
     {
         var c = await OpenTillAsync(app);

@@ -27,6 +27,7 @@ public sealed class TableCallGuestService
     private IRealtimeBroadcaster _broadcaster;
     private ITenantContext _tenant;
     private ILogger<TableCallGuestService> _logger;
+    private ITableVisitRepository _visits;
 
     public TableCallGuestService(
         IUnitOfWork uow,
@@ -37,8 +38,10 @@ public sealed class TableCallGuestService
         IClock clock,
         IRealtimeBroadcaster broadcaster,
         ITenantContext tenant,
-        ILogger<TableCallGuestService> logger)
+        ILogger<TableCallGuestService> logger,
+        ITableVisitRepository visits)
     {
+        _visits = visits;
         _uow = uow;
         _guest = guest;
         _calls = calls;
@@ -156,7 +159,9 @@ public sealed class TableCallGuestService
             Guid? saleId;
             try
             {
-                var sale = await _sales.FindOpenByTableAsync(tableId, ct).ConfigureAwait(false);
+                // A joined table's bill stands on the group's primary table.
+                var primary = await Tables.TableVisitLifecycle.ResolvePrimaryTableAsync(_visits, tableId, ct).ConfigureAwait(false);
+                var sale = await _sales.FindOpenByTableAsync(primary, ct).ConfigureAwait(false);
                 saleId = sale?.Id;
             }
             finally
