@@ -157,6 +157,36 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
+    public async Task Job22_item_86ed_by_the_kitchen_reads_unavailable_on_the_till_kiosk_and_guest_menu_until_cleared()
+    {
+        var c = await OpenTillAsync(app);
+        var id = (await ProductAsync(c, "Sütlaç", 70m)).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "86" }));
+        var t = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa U1", tableId = await TableAsync(c, "U1") }))).GetProperty("token").GetString()!;
+        await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
+        var cookId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Aşçı Bir", username = "asci22", role = "Kitchen", pin = "2468", canEnterStock = false }))).GetProperty("id").GetGuid();
+        var cook = await app.LoginAsync("kds-job22", pin: "2468", userId: cookId);
+        var until = DateTime.UtcNow.AddHours(2);
+        Assert.Equal(HttpStatusCode.NoContent, (await cook.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = true, untilUtc = until, reason = "Bitti" })).StatusCode);
+
+        async Task<(bool Till, bool Kiosk, bool Guest)> ReadAsync()
+        {
+            var till = (await Ok(await c.GetAsync("/api/v1/catalog/products?search=Sütlaç"))).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id);
+            JsonElement Item(JsonElement menu) => menu.GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray()).Single(i => i.GetProperty("id").GetGuid() == id);
+            var kiosk = Item(await Ok(await c.GetAsync("/api/v1/kiosk/menu")));
+            var guest = Item(await Ok(await app.CreateClient().GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}")));
+            return (till.GetProperty("isAvailable").GetBoolean(), kiosk.GetProperty("isAvailable").GetBoolean(), guest.GetProperty("isAvailable").GetBoolean());
+        }
+        Assert.Equal((false, false, false), await ReadAsync());
+        var row = (await Ok(await c.GetAsync("/api/v1/catalog/unavailable-products"))).EnumerateArray().Single(x => x.GetProperty("productId").GetGuid() == id);
+        Assert.Equal("Bitti", row.GetProperty("reason").GetString());
+        Assert.Equal(until, row.GetProperty("unavailableUntilUtc").GetDateTime().ToUniversalTime(), TimeSpan.FromSeconds(1));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await cook.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = false })).StatusCode);
+        Assert.Equal((true, true, true), await ReadAsync());
+    }
+
+    [Fact]
     public async Task Job46_logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
     {
         var c = await app.LoginAdminAsync();
