@@ -92,6 +92,38 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
+    public async Task Job31_guests_change_the_cover_waiter_handover_reads_in_history_and_a_joined_table_leaves()
+    {
+        var c = await OpenTillAsync(app);
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", coverEnabled = true, coverAmountPerGuest = 15m }));
+        async Task<Guid> WaiterAsync(string name, string user) => (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = name, username = user, role = "Waiter", pin = "4321", canEnterStock = false }))).GetProperty("id").GetGuid();
+        var (w1, w2) = (await WaiterAsync("Garson Bir", "garson31a"), await WaiterAsync("Garson İki", "garson31b"));
+        var candidates = (await Ok(await c.GetAsync("/api/v1/visits/waiter-candidates"))).EnumerateArray().Select(u => u.GetProperty("id").GetGuid()).ToList();
+        Assert.Contains(w1, candidates);
+        var (table, other) = (await TableAsync(c, "W1"), await TableAsync(c, "W2"));
+        var visitId = (await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 2, waiterUserId = w1 }))).GetProperty("id").GetGuid();
+        var saleId = (await AddAsync(c, table, null, Line(await ProductAsync(c, "Pide", 100m), 1))).GetProperty("saleId").GetGuid();
+        Assert.Equal(130m, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
+        await Ok(await c.PatchAsJsonAsync($"/api/v1/visits/{visitId}", new { guestCount = 3 }));
+        Assert.Equal(145m, (await SnapshotAsync(c, saleId)).GetProperty("grandTotal").GetDecimal());
+        await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", coverEnabled = false }));
+
+        await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/waiter", new { waiterUserId = w2 }));
+        var handover = (await Ok(await c.GetAsync($"/api/v1/visits/{visitId}/waiter-history"))).EnumerateArray().Last();
+        Assert.Equal(("Garson Bir", "Garson İki"), (handover.GetProperty("previousWaiterName").GetString(), handover.GetProperty("newWaiterName").GetString()));
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await app.LoginAsync("tab-job31a", pin: "4321", userId: w1)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await (await app.LoginAsync("tab-job31b", pin: "4321", userId: w2)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
+
+        await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/tables", new { tableId = other }));
+        List<JsonElement> Rows(JsonElement open) => open.EnumerateArray().Where(v => v.GetProperty("id").GetGuid() == visitId).ToList();
+        var rows = Rows(await Ok(await c.GetAsync("/api/v1/visits/open")));
+        Assert.Equal(2, rows.Count);
+        Assert.All(rows, r => Assert.Equal(("W1+W2", "Garson İki", 3), (r.GetProperty("groupLabel").GetString(), r.GetProperty("waiterName").GetString(), r.GetProperty("guestCount").GetInt32())));
+        Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/v1/visits/{visitId}/tables/{other}")).StatusCode);
+        Assert.Equal(table, Assert.Single(Rows(await Ok(await c.GetAsync("/api/v1/visits/open")))).GetProperty("tableId").GetGuid());
+    }
+
+    [Fact]
     public async Task Job31_33_36_37_40_seat_order_discount_pay_close_and_receipt()
     {
         var c = await OpenTillAsync(app);
