@@ -157,6 +157,36 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
+    public async Task Job22_item_86ed_by_the_kitchen_reads_unavailable_on_the_till_kiosk_and_guest_menu_until_cleared()
+    {
+        var c = await OpenTillAsync(app);
+        var id = (await ProductAsync(c, "Sütlaç", 70m)).GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "86" }));
+        var t = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa U1", tableId = await TableAsync(c, "U1") }))).GetProperty("token").GetString()!;
+        await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
+        var cookId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Aşçı Bir", username = "asci22", role = "Kitchen", pin = "2468", canEnterStock = false }))).GetProperty("id").GetGuid();
+        var cook = await app.LoginAsync("kds-job22", pin: "2468", userId: cookId);
+        var until = DateTime.UtcNow.AddHours(2);
+        Assert.Equal(HttpStatusCode.NoContent, (await cook.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = true, untilUtc = until, reason = "Bitti" })).StatusCode);
+
+        async Task<(bool Till, bool Kiosk, bool Guest)> ReadAsync()
+        {
+            var till = (await Ok(await c.GetAsync("/api/v1/catalog/products?search=Sütlaç"))).EnumerateArray().Single(x => x.GetProperty("id").GetGuid() == id);
+            JsonElement Item(JsonElement menu) => menu.GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray()).Single(i => i.GetProperty("id").GetGuid() == id);
+            var kiosk = Item(await Ok(await c.GetAsync("/api/v1/kiosk/menu")));
+            var guest = Item(await Ok(await app.CreateClient().GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}")));
+            return (till.GetProperty("isAvailable").GetBoolean(), kiosk.GetProperty("isAvailable").GetBoolean(), guest.GetProperty("isAvailable").GetBoolean());
+        }
+        Assert.Equal((false, false, false), await ReadAsync());
+        var row = (await Ok(await c.GetAsync("/api/v1/catalog/unavailable-products"))).EnumerateArray().Single(x => x.GetProperty("productId").GetGuid() == id);
+        Assert.Equal("Bitti", row.GetProperty("reason").GetString());
+        Assert.Equal(until, row.GetProperty("unavailableUntilUtc").GetDateTime().ToUniversalTime(), TimeSpan.FromSeconds(1));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await cook.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = false })).StatusCode);
+        Assert.Equal((true, true, true), await ReadAsync());
+    }
+
+    [Fact]
     public async Task Job46_logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
     {
         var c = await app.LoginAdminAsync();
@@ -240,6 +270,45 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         Assert.Equal(2m, items[0].GetProperty("quantity").GetDecimal());
         var status = await Ok(await guest.GetAsync("/guest/v1/order/status"));
         Assert.Equal(2, status.GetProperty("requests").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Job31_47_guest_at_a_joined_table_orders_with_an_option_into_the_group_bill_and_asks_for_it()
+    {
+        var c = await OpenTillAsync(app);
+        var productId = (await ProductAsync(c, "Lahmacun", 100m)).GetProperty("id").GetGuid();
+        var group = await Ok(await c.PostAsJsonAsync("/api/v1/catalog/management/modifier-groups", new
+        { name = "Acı", minSelect = 1, maxSelect = 1, isPortion = false, isActive = true, sortOrder = 1, options = new[] { new { name = "Acılı", priceDelta = 15m }, new { name = "Acısız", priceDelta = 0m } } }));
+        await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{productId}/modifier-groups", new { groupIds = new[] { group.GetProperty("id").GetGuid() } }));
+        var hot = group.GetProperty("options").EnumerateArray().Single(o => o.GetProperty("name").GetString() == "Acılı").GetProperty("id").GetGuid();
+        await Ok(await c.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR seçenek" }));
+        var (main, side) = (await TableAsync(c, "J1"), await TableAsync(c, "J2"));
+        var visit = await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{main}/visit", new { guestCount = 2 }));
+        var visitId = visit.GetProperty("id").GetGuid();
+        var joined = await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/tables", new { tableId = side }));
+        Assert.Equal("J1+J2", joined.GetProperty("groupLabel").GetString());
+        Assert.Equal(4, (await Ok(await c.PatchAsJsonAsync($"/api/v1/visits/{visitId}", new { guestCount = 4 }))).GetProperty("guestCount").GetInt32());
+        var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa J2", tableId = side }))).GetProperty("token").GetString();
+
+        var guest = app.CreateClient();
+        var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
+        Assert.Equal("Opened", session.GetProperty("status").GetString());
+        guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
+        await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, optionIds = new[] { hot }, quantity = 2, note = "az soğan" } } }));
+        var pending = Assert.Single((await Ok(await c.GetAsync("/api/v1/qr-orders"))).EnumerateArray(), x => x.GetProperty("tableId").GetGuid() == side);
+        Assert.Equal("Acılı", Assert.Single(pending.GetProperty("lines")[0].GetProperty("optionNames").EnumerateArray()).GetString());
+        var accepted = await Ok(await c.PostAsJsonAsync($"/api/v1/qr-orders/{pending.GetProperty("id").GetGuid()}/accept", new { requestId = Guid.NewGuid(), hold = false }));
+        var saleId = accepted.GetProperty("saleId").GetGuid();
+        var item = Assert.Single((await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items"))).EnumerateArray());
+        Assert.Equal((115m, 230m, "az soğan"), (item.GetProperty("unitPrice").GetDecimal(), item.GetProperty("lineTotal").GetDecimal(), item.GetProperty("note").GetString()));
+        Assert.Equal("Acılı", Assert.Single(item.GetProperty("modifiers").EnumerateArray()).GetProperty("optionName").GetString());
+        var line = Assert.Single((await Ok(await guest.GetAsync("/guest/v1/order/status"))).GetProperty("tableOrder").EnumerateArray());
+        Assert.Equal(2m, line.GetProperty("quantity").GetDecimal());
+
+        Assert.Equal("Created", (await Ok(await guest.PostAsJsonAsync("/guest/v1/order/calls", new { kind = "Bill" }))).GetProperty("outcome").GetString());
+        var summary = (await Ok(await c.GetAsync("/api/v1/sales/table-summaries"))).EnumerateArray().First(x => x.GetProperty("saleId").GetGuid() == saleId);
+        Assert.Equal(230m, summary.GetProperty("grandTotal").GetDecimal());
+        Assert.Equal(JsonValueKind.String, summary.GetProperty("billRequestedAtUtc").ValueKind);
     }
 
     [Fact]
