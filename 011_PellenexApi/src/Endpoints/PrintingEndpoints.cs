@@ -598,6 +598,7 @@ public static class PrintingEndpoints
                     CopyNumber = copyNumber,
                     ReprintOf = original.Id,
                     ReprintReason = reason,
+                    CreatedBy = user.UserId,
                     Payload = payload,
                     NextAttemptAtUtc = DateTime.UtcNow
                 };

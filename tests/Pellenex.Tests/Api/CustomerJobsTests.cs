@@ -233,6 +233,9 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
             Assert.Equal(jobId, reprint.GetProperty("reprintOf").GetGuid());
             Assert.Equal("Kağıt sıkıştı", reprint.GetProperty("reprintReason").GetString());
             Assert.True(reprint.GetProperty("copyNumber").GetInt32() >= 1);
+            // The exceptions report names who reprinted it.
+            var reprints = (await Ok(await c.GetAsync($"/api/v1/reports/exceptions?from={OperationsApi.Today}&to={OperationsApi.Today}"))).GetProperty("reprints");
+            Assert.Equal("Yönetici", reprints.EnumerateArray().Single().GetProperty("userName").GetString());
 
             // The bill is voided; the kitchen's void slip, reprinted, is still the void slip.
             await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/void", new { reasonCode = "OTHER", reasonText = "Müşteri gitti", requestId = Guid.NewGuid() }));
