@@ -212,8 +212,19 @@ public static class AuthBootstrapExtensions
                         }
 
                         var revocations = ctx.HttpContext.RequestServices.GetRequiredService<DeviceRevocationCache>();
-                        bool revoked = await revocations.IsRevokedAsync(ctx.HttpContext, deviceId, ctx.HttpContext.RequestAborted)
-                            .ConfigureAwait(false);
+                        // As for the user state: the read runs under the token's principal, so its tenant_id picks the database.
+                        ClaimsPrincipal? callerUser = ctx.HttpContext.User;
+                        ctx.HttpContext.User = ctx.Principal!;
+                        bool revoked;
+                        try
+                        {
+                            revoked = await revocations.IsRevokedAsync(ctx.HttpContext, deviceId, ctx.HttpContext.RequestAborted)
+                                .ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            ctx.HttpContext.User = callerUser;
+                        }
                         if (revoked)
                         {
                             ctx.Fail("Cihazın erişimi iptal edildi.");

@@ -63,3 +63,95 @@ public class AccessTenantTests(TenantControlApp app) : IClassFixture<TenantContr
         return client.SendAsync(req);
     }
 }
+
+/// <summary>The program serving two tenants from configuration (Tenants:Entries), each in its own fresh, migrated database.</summary>
+public class TwoTenantApp : PellenexApp
+{
+    public static readonly Guid KafeId = Guid.Parse("a0000000-0000-0000-0000-00000000000a"), MarketId = Guid.Parse("b0000000-0000-0000-0000-00000000000b");
+    private readonly string _market = "pellenex_test_" + Guid.NewGuid().ToString("N")[..12];
+
+    public string MarketConnectionString => ConnectionString[..(ConnectionString.LastIndexOf('=') + 1)] + _market;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Persistence:RunMigrationsOnStartup", "false");
+        (Guid Id, string Code, string Cs)[] tenants = [(KafeId, "kafe", ConnectionString), (MarketId, "market", MarketConnectionString)];
+        for (var i = 0; i < tenants.Length; i++)
+        {
+            builder.UseSetting($"Tenants:Entries:{i}:TenantId", tenants[i].Id.ToString());
+            builder.UseSetting($"Tenants:Entries:{i}:Code", tenants[i].Code);
+            builder.UseSetting($"Tenants:Entries:{i}:Name", tenants[i].Code);
+            builder.UseSetting($"Tenants:Entries:{i}:LocalConnectionString", tenants[i].Cs);
+        }
+    }
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        await Postgres($"CREATE DATABASE {_market}");
+        var runner = new Pellenex.Persistence.Migrations.MigrationRunner(null!,
+            Microsoft.Extensions.Options.Options.Create(new Pellenex.Persistence.Options.PersistenceOptions()),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<Pellenex.Persistence.Migrations.MigrationRunner>.Instance);
+        Assert.True(runner.Run(ConnectionString).Success);
+        Assert.True(runner.Run(MarketConnectionString).Success);
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        NpgsqlConnection.ClearAllPools();
+        await Postgres($"DROP DATABASE IF EXISTS {_market} WITH (FORCE)");
+    }
+
+    private async Task Postgres(string sql)
+    {
+        await using var conn = new NpgsqlConnection(ConnectionString[..(ConnectionString.LastIndexOf('=') + 1)] + "postgres");
+        await conn.OpenAsync();
+        await new NpgsqlCommand(sql, conn).ExecuteNonQueryAsync();
+    }
+
+    /// <summary>A client that names the tenant by X-Tenant, logged in as that tenant's seeded Admin.</summary>
+    public async Task<HttpClient> LoginAdminAsync(string tenant)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("X-Tenant", tenant);
+        var admin = (await client.GetFromJsonAsync<JsonElement>("/api/v1/auth/users")).EnumerateArray().Single(u => u.GetProperty("role").GetString() == "Admin");
+        var login = await (await client.PostAsJsonAsync($"/api/v1/auth/users/{admin.GetProperty("id").GetGuid()}/pin-verify", new { pin = AdminPin })).OkJson();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
+        return client;
+    }
+
+    public HttpClient WithToken(string token)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+}
+
+/// <summary>Two tenants from configuration: each request reaches its own tenant's database, by header or by the token's tenant.</summary>
+public class TwoTenantTests(TwoTenantApp app) : IClassFixture<TwoTenantApp>
+{
+    [Fact]
+    public async Task A_paired_device_and_its_staff_login_work_by_the_tokens_tenant_without_a_header()
+    {
+        var admin = await app.LoginAdminAsync("market");
+        var qr = await (await admin.PostAsJsonAsync("/api/v1/devices/pairing-codes", new { kind = "Tablet", deviceName = "Kasa Tablet" })).OkJson();
+        var anon = app.CreateClient();
+        anon.DefaultRequestHeaders.Add("X-Tenant", "market");
+        var paired = await (await anon.PostAsJsonAsync("/api/v1/devices/pair",
+            new { code = qr.GetProperty("code").GetString(), deviceName = "Kasa Tablet", platform = "android", appVersion = "1" })).OkJson();
+        var dt = await (await anon.PostAsJsonAsync("/api/v1/devices/token",
+            new { deviceId = paired.GetProperty("deviceId").GetGuid(), deviceSecret = paired.GetProperty("deviceSecret").GetString() })).OkJson();
+
+        // From here on the device sends only its token; the token names the tenant.
+        var device = app.WithToken(dt.GetProperty("deviceToken").GetString()!);
+        var users = await (await device.GetAsync("/api/v1/devices/me/users")).OkJson();
+        var adminId = users.EnumerateArray().Single(u => u.GetProperty("role").GetString() == "Admin").GetProperty("id").GetGuid();
+        var login = await (await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = adminId, pin = PellenexApp.AdminPin })).OkJson();
+        var staff = app.WithToken(login.GetProperty("token").GetString()!);
+        var listed = await (await staff.GetAsync("/api/v1/devices")).OkJson();
+        Assert.Equal("Kasa Tablet", Assert.Single(listed.EnumerateArray()).GetProperty("name").GetString());
+    }
+}

@@ -49,7 +49,7 @@ public class PellenexApp : WebApplicationFactory<Program>, IAsyncLifetime
         builder.ConfigureServices(ConfigureServices);
     }
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         await using var conn = new NpgsqlConnection(Server + ";Database=postgres");
         await conn.OpenAsync();
