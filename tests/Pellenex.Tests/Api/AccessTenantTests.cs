@@ -64,8 +64,8 @@ public class AccessTenantTests(TenantControlApp app) : IClassFixture<TenantContr
     }
 }
 
-/// <summary>The program serving two tenants from configuration (Tenants:Entries), each in its own fresh, migrated database.</summary>
-public class TwoTenantApp : PellenexApp
+/// <summary>The guest program serving two tenants from configuration (Tenants:Entries), each in its own fresh, migrated database.</summary>
+public class TwoTenantApp : GuestMenuApp
 {
     public static readonly Guid KafeId = Guid.Parse("a0000000-0000-0000-0000-00000000000a"), MarketId = Guid.Parse("b0000000-0000-0000-0000-00000000000b");
     private readonly string _market = "pellenex_test_" + Guid.NewGuid().ToString("N")[..12];
@@ -111,15 +111,14 @@ public class TwoTenantApp : PellenexApp
         await new NpgsqlCommand(sql, conn).ExecuteNonQueryAsync();
     }
 
-    /// <summary>A client that names the tenant by X-Tenant, logged in as that tenant's seeded Admin.</summary>
+    /// <summary>Signs the tenant's seeded Admin in through X-Tenant; the returned client carries only the token.</summary>
     public async Task<HttpClient> LoginAdminAsync(string tenant)
     {
         var client = CreateClient();
         client.DefaultRequestHeaders.Add("X-Tenant", tenant);
         var admin = (await client.GetFromJsonAsync<JsonElement>("/api/v1/auth/users")).EnumerateArray().Single(u => u.GetProperty("role").GetString() == "Admin");
         var login = await (await client.PostAsJsonAsync($"/api/v1/auth/users/{admin.GetProperty("id").GetGuid()}/pin-verify", new { pin = AdminPin })).OkJson();
-        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
-        return client;
+        return WithToken(login.GetProperty("token").GetString()!);
     }
 
     public HttpClient WithToken(string token)
@@ -151,7 +150,29 @@ public class TwoTenantTests(TwoTenantApp app) : IClassFixture<TwoTenantApp>
         var adminId = users.EnumerateArray().Single(u => u.GetProperty("role").GetString() == "Admin").GetProperty("id").GetGuid();
         var login = await (await device.PostAsJsonAsync("/api/v1/devices/me/login", new { userId = adminId, pin = PellenexApp.AdminPin })).OkJson();
         var staff = app.WithToken(login.GetProperty("token").GetString()!);
+        await (await app.CreateClient().PostAsync($"/hub/negotiate?negotiateVersion=1&access_token={login.GetProperty("token").GetString()}", null)).OkJson();
         var listed = await (await staff.GetAsync("/api/v1/devices")).OkJson();
         Assert.Equal("Kasa Tablet", Assert.Single(listed.EnumerateArray()).GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task Each_tenant_works_in_its_own_database_and_a_guest_menu_token_is_found_in_the_second_tenant()
+    {
+        var kafe = await app.LoginAdminAsync("kafe");
+        var market = await app.LoginAdminAsync("market");
+        // The reference catalogue worker loaded the second tenant's database at start too.
+        var reference = await (await market.GetAsync("/api/v1/catalog/reference/by-barcode/8699990000026")).OkJson();
+        Assert.Equal("Maden Suyu", reference.GetProperty("name").GetString());
+
+        await market.CreateProductAsync("Susamlı Simit", 15m);
+        await (await market.PostAsJsonAsync("/api/v1/catalog/menu-publications", new { note = "QR" })).OkJson();
+        await (await market.PostAsJsonAsync("/api/v1/qr-menu/enabled", new { enabled = true })).OkJson();
+        var table = await (await market.PostAsJsonAsync("/api/v1/tables/management", new { code = "M1", name = "Masa M1", section = "Salon", capacity = 2 })).OkJson();
+        var token = await (await market.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa M1", tableId = table.GetProperty("id").GetGuid() })).OkJson();
+
+        Assert.Contains("Susamlı Simit", (await (await market.GetAsync("/api/v1/catalog/products?search=Simit")).OkJson()).ToString());
+        Assert.DoesNotContain("Susamlı Simit", (await (await kafe.GetAsync("/api/v1/catalog/products?search=Simit")).OkJson()).ToString());
+        var menu = await (await app.CreateClient().GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(token.GetProperty("token").GetString()!)}")).OkJson();
+        Assert.Contains("Susamlı Simit", menu.ToString());
     }
 }
