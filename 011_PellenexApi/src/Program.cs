@@ -144,6 +144,7 @@ builder.Services.PostConfigure<ReservationRetentionOptions>(
 builder.Services.AddHostedService<ReservationRetentionWorker>();
 builder.Services.AddHostedService<AutoCloseShiftService>();
 builder.Services.AddHostedService<Pellenex.Api.Guest.QrOrderExpiryWorker>();
+builder.Services.AddHostedService<SyncCleanupService>();
 builder.Services.AddHostedService<UpdateWorker>();
 builder.Services.Configure<TsmOptions>(builder.Configuration.GetSection(TsmOptions.SectionName));
 builder.Services.Configure<HqOperationsOptions>(builder.Configuration.GetSection(HqOperationsOptions.SectionName));

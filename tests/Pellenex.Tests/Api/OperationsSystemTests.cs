@@ -65,3 +65,31 @@ public class OperationsSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Contains(body.GetProperty("availableTransports").EnumerateArray(), t => t.GetProperty("transport").GetString() == "WebSockets");
     }
 }
+
+/// <summary>A node with no sync server whose outbox keeps its rows for one second.</summary>
+public class ShortOutboxApp : PellenexApp
+{
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Sync:OutboxRetention", "00:00:01");
+        builder.UseSetting("Sync:OutboxPurgeInterval", "00:00:01");
+    }
+}
+
+/// <summary>Job 79's background side: on a single node the outbox is trimmed once its rows are past retention.</summary>
+public class LocalOutboxTests(ShortOutboxApp app) : IClassFixture<ShortOutboxApp>
+{
+    [Fact]
+    public async Task A_single_node_trims_its_outbox_past_retention()
+    {
+        await app.EnsureTrialAsync("Restoran");
+        await (await app.LoginAdminAsync()).CreateProductAsync("Gözleme", 60m);
+        await using var conn = new Npgsql.NpgsqlConnection(app.ConnectionString);
+        await conn.OpenAsync();
+        long left = -1;
+        for (var i = 0; i < 60 && left != 0; i++, await Task.Delay(250))
+            left = (long)(await new Npgsql.NpgsqlCommand("SELECT count(*) FROM outbox_messages", conn).ExecuteScalarAsync())!;
+        Assert.Equal(0, left);
+    }
+}
