@@ -71,6 +71,22 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
+    public async Task Replayed_collection_with_the_same_requestId_is_taken_once_and_read_back_by_command_status()
+    {
+        var (c, _) = await TillAsync("Bulgur", 40m);
+        var customer = await CustomerAsync(c, "Tekrar Can");
+        var requestId = Guid.NewGuid();
+        object Pay(decimal amount) => new { amount, note = "Tahsilat", requestId, method = "Cash" };
+        var first = (await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", Pay(40m)))).GetProperty("paymentId").GetGuid();
+        Assert.Equal(first, (await Ok(await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", Pay(40m)))).GetProperty("paymentId").GetGuid());
+        Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", Pay(41m))).StatusCode);
+        Assert.Equal(-40m, (await Ok(await c.GetAsync($"/api/v1/customers/{customer}"))).GetProperty("balance").GetDecimal());
+        Assert.Equal(40m, (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("customerCollectionCash").GetDecimal());
+        var status = await Ok(await c.GetAsync($"/api/v1/commands/{requestId}"));
+        Assert.Equal(("Applied", "customer.payment", first), (status.GetProperty("status").GetString(), status.GetProperty("operation").GetString(), status.GetProperty("resultId").GetGuid()));
+    }
+
+    [Fact]
     public async Task Job55_card_sale_of_a_consenting_customer_earns_points_and_an_adjustment_changes_them()
     {
         var (c, coffee) = await TillAsync("Kahve", 100m);
