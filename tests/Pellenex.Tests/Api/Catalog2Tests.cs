@@ -51,6 +51,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(made.GetProperty("id").GetGuid(), local.GetProperty("id").GetGuid());
         Assert.Equal(12.5m, local.GetProperty("price").GetDecimal());
         Assert.Equal("Maden Suyu", local.GetProperty("name").GetString());
+        Assert.Equal((24m, Guid.Parse(Tax), unitId), (local.GetProperty("stockQuantity").GetDecimal(), Guid.Parse(local.GetProperty("taxId").GetString()!), local.GetProperty("unitId").GetGuid()));
     }
 
     [Fact]

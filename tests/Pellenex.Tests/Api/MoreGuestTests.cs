@@ -123,6 +123,9 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
 
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/qr-menu/tokens/{token.GetProperty("id").GetGuid()}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await guest.GetAsync($"/guest/v1/menu?t={Uri.EscapeDataString(t)}")).StatusCode);
+        var bad = await guest.GetAsync("/guest/menu?t=short");
+        Assert.Equal(HttpStatusCode.NotFound, bad.StatusCode);
+        Assert.Contains("Menü bağlantısı geçersiz", await bad.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -148,6 +151,8 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         Assert.Contains("Red Lentil Soup", html);
         Assert.Contains("May contain traces of", html);
         Assert.DoesNotContain("Red Lentil Soup", await guest.GetStringAsync($"/guest/menu?t={Uri.EscapeDataString(t)}&lang=en&x=gluten"));
+        Assert.Contains("Red Lentil Soup", await guest.GetStringAsync($"/guest/menu?t={Uri.EscapeDataString(t)}&lang=en&f=vegetarian"));
+        Assert.DoesNotContain("Red Lentil Soup", await guest.GetStringAsync($"/guest/menu?t={Uri.EscapeDataString(t)}&lang=en&f=vegan"));
 
         await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
         var kiosk = await Ok(await c.GetAsync("/api/v1/kiosk/menu"));
@@ -291,6 +296,9 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa J2", tableId = side }))).GetProperty("token").GetString();
 
         var guest = app.CreateClient();
+        var menuItem = (await Ok(await guest.GetAsync($"/guest/v1/menu?t={token}"))).GetProperty("categories").EnumerateArray().SelectMany(k => k.GetProperty("items").EnumerateArray()).Single(i => i.GetProperty("id").GetGuid() == productId);
+        Assert.Equal((100m, 15m), (menuItem.GetProperty("price").GetDecimal(), menuItem.GetProperty("optionGroups")[0].GetProperty("options").EnumerateArray().Single(o => o.GetProperty("id").GetGuid() == hot).GetProperty("priceDelta").GetDecimal()));
+        Assert.Contains("Acılı +15,00 TL", await guest.GetStringAsync($"/guest/menu?t={token}"));
         var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
         Assert.Equal("Opened", session.GetProperty("status").GetString());
         guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
