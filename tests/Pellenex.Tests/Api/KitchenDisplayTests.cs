@@ -77,3 +77,48 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
         await (await admin.PostAsync($"/api/v1/kitchen/items/{item}/deliver", null)).OkJson(); // closes the ticket, leaving the board to the other test
     }
 }
+
+/// <summary>A bare SignalR JSON-protocol client over the test server's WebSocket, keeping each OnEnvelope it hears.</summary>
+internal sealed class HubListener : IDisposable
+{
+    private readonly System.Net.WebSockets.WebSocket _ws;
+    private readonly System.Collections.Concurrent.ConcurrentQueue<JsonElement> _heard = new();
+    private HubListener(System.Net.WebSockets.WebSocket ws) { _ws = ws; _ = ReadAsync(); }
+
+    public static async Task<HubListener> ConnectAsync(PellenexApp app, HttpClient user)
+    {
+        var token = user.DefaultRequestHeaders.Authorization!.Parameter;
+        var ws = await app.Server.CreateWebSocketClient().ConnectAsync(new Uri($"ws://localhost/hub?access_token={token}"), CancellationToken.None);
+        await ws.SendAsync(System.Text.Encoding.UTF8.GetBytes("{\"protocol\":\"json\",\"version\":1}\u001e"), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None);
+        return new HubListener(ws);
+    }
+
+    private async Task ReadAsync()
+    {
+        var buffer = new byte[1 << 16];
+        var text = new System.Text.StringBuilder();
+        while (_ws.State == System.Net.WebSockets.WebSocketState.Open)
+        {
+            var r = await _ws.ReceiveAsync(buffer, CancellationToken.None);
+            text.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, r.Count));
+            var all = text.ToString();
+            var cut = all.LastIndexOf('\u001e');
+            if (cut < 0) continue;
+            foreach (var frame in all[..cut].Split('\u001e', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var m = JsonDocument.Parse(frame).RootElement;
+                if (m.TryGetProperty("target", out var t) && t.GetString() == "OnEnvelope") _heard.Enqueue(m.GetProperty("arguments")[0].Clone());
+            }
+            text.Clear().Append(all[(cut + 1)..]);
+        }
+    }
+
+    public async Task<JsonElement> WaitAsync(Func<JsonElement, bool> match)
+    {
+        for (var i = 0; i < 100; i++, await Task.Delay(50))
+            foreach (var e in _heard) if (match(e)) return e;
+        throw new Xunit.Sdk.XunitException("No matching envelope; heard: " + string.Join(" | ", _heard.Select(e => e.GetProperty("aggregateType").GetString() + "/" + e.GetProperty("operation").GetString())));
+    }
+
+    public void Dispose() => _ws.Dispose();
+}

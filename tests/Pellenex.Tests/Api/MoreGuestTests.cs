@@ -246,6 +246,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         Assert.Equal("TableNotOpen", closed.GetProperty("status").GetString());
 
         await Ok(await c.PostAsJsonAsync($"/api/v1/tables/{table}/visit", new { guestCount = 2 }));
+        using var waiter = await HubListener.ConnectAsync(app, c);
         var session = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/session", new { t = token }));
         Assert.Equal("Opened", session.GetProperty("status").GetString());
         guest.DefaultRequestHeaders.Add("X-Guest-Session", session.GetProperty("sessionSecret").GetString());
@@ -254,6 +255,9 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         await Ok(await guest.PostAsJsonAsync("/guest/v1/order/requests", new { requestId = Guid.NewGuid(), lines = new[] { new { productId, quantity = 1 } } }));
         var call = await Ok(await guest.PostAsJsonAsync("/guest/v1/order/calls", new { kind = "Call" }));
         Assert.False(string.IsNullOrEmpty(call.GetProperty("outcome").GetString()));
+        // The waiter's hub connection hears the guest's order request and call.
+        await waiter.WaitAsync(e => e.GetProperty("aggregateType").GetString() == "qr_order_requests" && e.GetProperty("payloadJson").GetString()!.Contains("Pending"));
+        await waiter.WaitAsync(e => e.GetProperty("aggregateType").GetString() == "table_calls" && e.GetProperty("payloadJson").GetString()!.Contains(table.ToString()));
         var open = Assert.Single((await Ok(await c.GetAsync("/api/v1/table-calls"))).EnumerateArray(), x => x.GetProperty("tableId").GetGuid() == table);
         Assert.Equal("Call", open.GetProperty("kind").GetString());
         var acked = await Ok(await c.PostAsync($"/api/v1/table-calls/{open.GetProperty("id").GetGuid()}/acknowledge", null));

@@ -57,4 +57,24 @@ public class OperationsKitchenTests(LicensedApp app) : IClassFixture<LicensedApp
         var tickets = await (await admin.GetAsync($"/api/v1/sales/{saleId}/kitchen-tickets")).OkJson();
         Assert.Equal("Cancelled", tickets[0].GetProperty("status").GetString());
     }
+
+    [Fact]
+    public async Task A_hub_client_hears_a_new_ticket_and_a_voided_line()
+    {
+        var admin = await app.LoginAsync("till-kds-04");
+        using var hub = await HubListener.ConnectAsync(app, admin);
+        var (productId, unitId) = await admin.CreateProductAsync("Lahmacun", 90m);
+        var table = await (await admin.PostAsJsonAsync("/api/v1/tables/management", new { code = "KDS4", name = "Masa KDS4", section = "Salon", capacity = 2 })).OkJson();
+        var saleId = (await (await admin.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new
+        {
+            tableId = table.GetProperty("id").GetGuid(),
+            newLines = new[] { new { productId, unitId, taxId = OperationsApi.TaxId, productName = "Lahmacun", unitPrice = 90m, quantity = 1m } },
+        })).OkJson()).GetProperty("saleId").GetGuid();
+        var ticket = await hub.WaitAsync(e => e.GetProperty("aggregateType").GetString() == "kitchen_tickets" && e.GetProperty("operation").GetString() == "insert");
+        Assert.Contains(saleId.ToString(), ticket.GetProperty("payloadJson").GetString());
+
+        var saleItem = (await (await admin.GetAsync($"/api/v1/sales/{saleId}/items")).OkJson())[0].GetProperty("id").GetGuid();
+        await (await admin.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{saleItem}/void", new { quantity = 1m, reasonCode = "OTHER", reasonText = "Fazla", stockDisposition = "Restock" })).OkJson();
+        await hub.WaitAsync(e => e.GetProperty("aggregateType").GetString() == "kitchen_ticket_items" && e.GetProperty("payloadJson").GetString()!.Contains("Voided"));
+    }
 }
