@@ -9,16 +9,17 @@ namespace Pellenex.Api.Operations;
 /// On a node with no sync server (Sync:ServerBaseUrl blank) nothing pushes the outbox, so the sync purge, which removes
 /// only pushed rows, never trims it. Every <see cref="SyncOptions.OutboxPurgeInterval"/> this runs
 /// <see cref="ISyncStore.PurgeLocalOutboxAsync"/> for each tenant with <see cref="SyncOptions.OutboxRetention"/>;
-/// a failure is logged and the loop goes on. A node that syncs keeps its unpushed rows.
+/// a failure is logged and the loop goes on. A node that syncs keeps its unpushed rows, and a hub keeps its outbox,
+/// which is the branches' download feed.
 /// </summary>
 public sealed class SyncCleanupService(
     IServiceScopeFactory scopes, ITenantRegistry registry, IBackgroundTenantScope backgroundTenant,
-    IOptions<SyncOptions> options, ILogger<SyncCleanupService> logger) : BackgroundService
+    IOptions<SyncOptions> options, ISyncNodeInfo node, ILogger<SyncCleanupService> logger) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var opts = options.Value;
-        if (!string.IsNullOrWhiteSpace(opts.ServerBaseUrl) || opts.OutboxRetention <= TimeSpan.Zero) return;
+        if (!string.IsNullOrWhiteSpace(opts.ServerBaseUrl) || node.Role == SyncNodeRole.Hub || opts.OutboxRetention <= TimeSpan.Zero) return;
         while (!stoppingToken.IsCancellationRequested)
         {
             foreach (var tenant in registry.All)

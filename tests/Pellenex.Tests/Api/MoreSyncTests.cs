@@ -233,3 +233,35 @@ public class HqSummaryTests(HubBranchApp app) : IClassFixture<HubBranchApp>
         Assert.Equal(0, branch.GetProperty("today").GetProperty("salesCount").GetInt32());
     }
 }
+
+/// <summary>A hub whose outbox rows are past retention after one second.</summary>
+public class ShortOutboxHubApp : HubApp
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Sync:OutboxRetention", "00:00:01");
+        builder.UseSetting("Sync:OutboxPurgeInterval", "00:00:01");
+    }
+}
+
+/// <summary>Job 71: the hub's outbox is the branches' download feed, so its age does not drop a change a branch has not read.</summary>
+public class HubFeedRetentionTests(ShortOutboxHubApp center) : IClassFixture<ShortOutboxHubApp>
+{
+    [Fact]
+    public async Task Job71_a_branch_pulling_after_the_retention_still_reads_the_center_product()
+    {
+        await center.EnsureTrialAsync("Restoran");
+        var hq = await center.LoginAdminAsync();
+        const string branch = "00000000-0000-0000-0000-000000000401";
+        var key = (await Ok(await hq.PostAsync($"/api/v1/sync/branch-credentials/{branch}", null))).GetProperty("key").GetString()!;
+        var pull = center.CreateClient();
+        pull.DefaultRequestHeaders.Add("X-Branch-Id", branch);
+        pull.DefaultRequestHeaders.Add("X-Branch-Key", key);
+        var head = await Ok(await pull.GetAsync("/api/v1/sync/pull?feed=1&since=0"));
+        var productId = await CreateProductAsync(hq, "Lahmacun", 90m, "8690000000721");
+        await Task.Delay(6000);
+        var page = await Ok(await pull.GetAsync($"/api/v1/sync/pull?feed=1&since=0&afterXact={head.GetProperty("nextXactId")}&afterId={head.GetProperty("nextId")}"));
+        Assert.Contains(page.GetProperty("envelopes").EnumerateArray(), e => e.GetProperty("aggregateId").GetGuid() == productId);
+    }
+}
