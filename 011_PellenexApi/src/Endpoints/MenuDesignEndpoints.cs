@@ -147,7 +147,7 @@ public static class MenuDesignEndpoints
     /// Copies the request body into memory in 16 KiB chunks and stops reading once more than limit
     /// bytes are held. An empty body gives an empty array.
     /// </summary>
-    private static async Task<byte[]> ReadLimitedAsync(HttpRequest request, int limit, CancellationToken ct)
+    internal static async Task<byte[]> ReadLimitedAsync(HttpRequest request, int limit, CancellationToken ct)
     {
         using var ms = new MemoryStream();
         var buffer = new byte[16 * 1024];

@@ -139,16 +139,9 @@ public static class QrMenuEndpoints
 
         group.MapPut("/logo", async (HttpRequest request, GuestMenuLookService svc, CancellationToken ct) =>
         {
-            using var ms = new MemoryStream();
-            var buffer = new byte[16 * 1024];
-            int read;
-            while ((read = await request.Body.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
-            {
-                ms.Write(buffer, 0, read);
-                // Same 1 MiB capped read as the menu designer's logo upload.
-                if (ms.Length > 1024L * 1024) break;
-            }
-            var r = await svc.SetLogoAsync(ms.ToArray(), request.ContentType, ct).ConfigureAwait(false);
+            // Same 1 MiB capped read as the menu designer's uploads.
+            var bytes = await Pellenex.Api.Endpoints.MenuDesignEndpoints.ReadLimitedAsync(request, 1024 * 1024, ct).ConfigureAwait(false);
+            var r = await svc.SetLogoAsync(bytes, request.ContentType, ct).ConfigureAwait(false);
             if (r.IsSuccess) return Results.NoContent();
             return r.Error.Code == QrMenuLogoCheck.TooLargeCode
                 ? Results.Problem(r.Error.Message, statusCode: StatusCodes.Status413PayloadTooLarge, title: "Payload too large", type: r.Error.Code)
