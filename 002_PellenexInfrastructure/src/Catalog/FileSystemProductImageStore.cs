@@ -50,20 +50,34 @@ internal sealed class FileSystemProductImageStore : IProductImageStore
     {
         var ext = ExtForContentType(contentType)
                   ?? throw new InvalidOperationException("Desteklenmeyen resim tipi: " + contentType);
-        // Old files are deleted before the new one is written, so if the copy fails the product is
-        // left with no image.
+        // The new image is written to a temporary file first; old files are only replaced once the
+        // copy has completed, so a failed copy leaves the existing image in place.
         Directory.CreateDirectory(_root);
-
-        // Eski biçim kalmış olabilir (PNG → JPG). Tüm uzantılar silinip temiz bir dosya yazılıyor.
-        foreach (var old in Directory.EnumerateFiles(_root, productId + ".*"))
-            File.Delete(old);
 
         // Dosya adı sadece ürünün id'sini kullanıyor — kullanıcı girdisi yok.
         var path = Path.Combine(_root, productId + ext);
-        // FileMode.Create truncates an existing file, and FileShare.None makes other opens of it
-        // fail until the write ends.
-        await using var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-        await content.CopyToAsync(fs, ct).ConfigureAwait(false);
+        var tmp = Path.Combine(_root, "." + productId.ToString("N") + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            // FileMode.Create truncates an existing file, and FileShare.None makes other opens of it
+            // fail until the write ends.
+            await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                await content.CopyToAsync(fs, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            File.Delete(tmp);
+            throw;
+        }
+
+        // Eski biçim kalmış olabilir (PNG → JPG). Tüm uzantılar silinip temiz bir dosya yazılıyor.
+        foreach (var old in Directory.EnumerateFiles(_root, productId + ".*"))
+        {
+            if (!string.Equals(old, path, StringComparison.Ordinal))
+                File.Delete(old);
+        }
+
+        File.Move(tmp, path, overwrite: true);
     }
 
     public Task<(Stream Stream, string ContentType)?> OpenAsync(Guid productId, CancellationToken ct = default)
