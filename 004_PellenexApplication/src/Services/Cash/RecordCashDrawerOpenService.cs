@@ -111,7 +111,7 @@ public sealed class RecordCashDrawerOpenService
         {
             // Any failure, cancellation included, rolls back the insert and returns a generic
             // error instead of throwing.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Çekmece açma kaydı yazılırken hata");
             return Result.Failure<CashDrawerOpenResult>(Error.UnexpectedGeneric());
         }
