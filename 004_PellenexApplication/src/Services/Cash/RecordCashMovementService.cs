@@ -166,7 +166,7 @@ public sealed class RecordCashMovementService
         catch (Exception ex)
         {
             // Any other failure is logged and turned into a generic error rather than rethrown.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Kasa hareketi kaydedilirken hata");
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
