@@ -181,7 +181,7 @@ public sealed class MaterializeReferenceProductService(
             // Any exception after BeginAsync, including cancellation, ends here and rolls back the
             // whole materialization.
             logger.LogError(ex, "Referans ürün gerçekleştirilirken hata: {Barcode}", barcode);
-            await unitOfWork.RollbackAsync(ct).ConfigureAwait(false);
+            await unitOfWork.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<ProductListItem>(Error.UnexpectedGeneric());
         }
     }
