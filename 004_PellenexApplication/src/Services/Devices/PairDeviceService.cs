@@ -150,7 +150,10 @@ public sealed class RevokeDeviceService
         try
         {
             if (await _devices.GetByIdAsync(deviceId, ct).ConfigureAwait(false) is null)
+            {
+                await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 return Result.Failure(Error.NotFound("Cihaz"));
+            }
 
             await _devices.RevokeAsync(deviceId, _clock.UtcNow, _currentUser.UserId, reason, ct).ConfigureAwait(false);
             await _uow.CommitAsync(ct).ConfigureAwait(false);
