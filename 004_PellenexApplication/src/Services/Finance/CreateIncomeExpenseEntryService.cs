@@ -94,7 +94,7 @@ public sealed class CreateIncomeExpenseEntryService
         {
             // Any exception, cancellation included, is rolled back and reported as a generic
             // unexpected error. The details go only to the log.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(exception, "Gelir/gider kaydı oluşturulamadı: {TypeId}", typeId);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
