@@ -131,7 +131,7 @@ public sealed class IssueKitchenTicketService
         {
             // The exception detail goes to the log only. The caller gets a generic retry message.
             _logger.LogError(ex, "{SaleId} adisyonunun mutfak fişi oluşturulamadı.", saleId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<IssuedKitchenTickets>(
                 Error.Unexpected("Mutfak fişi oluşturulamadı. Lütfen yeniden deneyin."));
         }
