@@ -92,7 +92,7 @@ internal sealed class KitchenItemTransitionRunner
         catch (Exception ex)
         {
             _logger.LogError(ex, "Mutfak kalemi {ItemId}, {To} durumuna geçirilemedi.", itemId, to);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<KitchenTicketItem>(
                 Error.Unexpected("Mutfak kalemi güncellenemedi. Lütfen yeniden deneyin."));
         }
