@@ -133,7 +133,7 @@ public sealed class KitchenServiceHandoffService
             // Any exception, including cancellation, rolls back and is reported as an unexpected
             // error the user may retry.
             _logger.LogError(ex, "{TicketId} mutfak fişi teslim edilemedi.", ticketId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<KitchenTicketResult>(
                 Error.Unexpected("Mutfak fişi teslim edilemedi. Lütfen yeniden deneyin."));
         }
