@@ -264,7 +264,7 @@ public sealed class CreatePurchaseInvoiceService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Alış faturası kaydedilirken hata: {InvoiceNo}", invoiceNo);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
