@@ -148,7 +148,7 @@ public sealed class PaySupplierService
         catch (Exception ex)
         {
             // Hata durumunda işlemi geri al ve genel hata dön.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Tedarikçi ödemesi kaydedilirken hata: {SupplierId}", supplierId);
             // Callers get only a generic error; the details go to the log.
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
