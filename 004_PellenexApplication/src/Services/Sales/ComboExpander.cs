@@ -237,6 +237,16 @@ public sealed class ComboExpander
                 return FailLines(CatalogLineValidator.ToError([new CatalogChangedLine(index, option.ProductId, product?.Name ?? state?.ProductName ?? "?", "inactive")], null, "Kombo bileşeni satışa kapalı."));
             }
 
+            if (state.IsClosedInBranch)
+            {
+                return FailLines(CatalogLineValidator.ToError([new CatalogChangedLine(index, option.ProductId, product.Name, "branch_closed")], null, "Kombo bileşeni bu şubede satışa kapalı."));
+            }
+
+            if (state.IsUnavailable)
+            {
+                return FailLines(CatalogLineValidator.ToError([new CatalogChangedLine(index, option.ProductId, product.Name, "unavailable", state.Price, state.UnavailableUntilUtc)], null, "Kombo bileşeni tükendi."));
+            }
+
             if (!taxesById.TryGetValue(product.TaxId, out var tax))
             {
                 return FailLines($"Vergi tanımı bulunamadı: {product.TaxId}");
