@@ -162,7 +162,7 @@ public sealed class CurrencyRateService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Döviz kurları kaydedilirken hata");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<IReadOnlyList<CurrencyRateDto>>(Error.UnexpectedGeneric());
         }
     }
