@@ -148,10 +148,11 @@ public sealed class FireSaleItemsService
             // Items with no course never trigger warnings. If no fired item has a course,
             // highestFired is 0 and the list stays empty.
             var highestFired = firedCourses.Count == 0 ? 0 : firedCourses.Max();
-            // Warn for every lower course in the sale that is not being fired now. For example,
-            // firing course 3 while the sale has course 1 and 2 items gives two warnings, for 1
-            // and 2.
+            // Warn for every lower course in the sale that still has held items and is not being
+            // fired now. For example, firing course 3 while the sale has held course 1 and 2 items
+            // gives two warnings, for 1 and 2.
             var warnings = all.Where(i => i.CourseNo is not null
+                                          && SaleItemPrepStates.IsHeld(i)
                                           && i.CourseNo.Value < highestFired
                                           && !firedCourses.Contains(i.CourseNo.Value))
                 .Select(i => i.CourseNo!.Value)
