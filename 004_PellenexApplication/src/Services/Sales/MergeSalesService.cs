@@ -277,7 +277,7 @@ public sealed class MergeSalesService
             // Any other failure, including cancellation, is logged and rolled back, and the caller
             // gets only a generic error.
             _logger.LogError(ex, "MergeSales hata: target={TargetSaleId} source={SourceSaleId}", targetSaleId, sourceSaleId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Unit>(Error.UnexpectedGeneric());
         }
     }
