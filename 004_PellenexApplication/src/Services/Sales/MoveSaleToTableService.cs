@@ -201,7 +201,7 @@ namespace Pellenex.Application.Services.Sales
                 // Any other failure is logged with both ids, rolled back, and reported as a
                 // generic error.
                 _logger.LogError(ex, "MoveSaleToTable hata: {SaleId} -> {TargetTableId}", saleId, targetTableId);
-                await _uow.RollbackAsync(ct).ConfigureAwait(false);
+                await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 return Result.Failure<Unit>(Error.UnexpectedGeneric());
             }
         }
