@@ -92,6 +92,7 @@ internal static class SaleAdjustmentOperations
         IKitchenTicketItemRepository items, Guid? userId, CancellationToken ct)
     {
         var headers = await tickets.ListBySaleAsync(saleId, ct).ConfigureAwait(false);
+        var remaining = quantity;
         foreach (var header in headers.OrderBy(t => t.Id))
         {
             var ticket = await tickets.LockForUpdateAsync(header.Id, ct).ConfigureAwait(false);
@@ -103,12 +104,16 @@ internal static class SaleAdjustmentOperations
             foreach (var t in lines.Where(i => (!saleItemId.HasValue || i.SaleItemId == saleItemId)
                                                && i.Status != KitchenItemStatus.Voided))
             {
-                // A whole-order full void takes each line's own quantity. Otherwise the given
-                // quantity is applied to every matching line.
-                var toVoid = !saleItemId.HasValue && full ? t.Quantity : quantity;
+                // A whole-order full void takes each line's own quantity. For a single item the
+                // given quantity is spread over its matching lines; otherwise it is applied to
+                // every matching line.
+                if (saleItemId.HasValue && !full && remaining <= 0m) break;
+                var toVoid = !saleItemId.HasValue && full ? t.Quantity : (saleItemId.HasValue && !full ? remaining : quantity);
                 // The increase is capped at what remains, so VoidedQuantity does not pass
                 // Quantity. Example: Quantity 3, VoidedQuantity 2, request 5 adds 1, giving 3.
-                t.VoidedQuantity += Math.Min(toVoid, Math.Max(0m, t.Quantity - t.VoidedQuantity));
+                var applied = Math.Min(toVoid, Math.Max(0m, t.Quantity - t.VoidedQuantity));
+                t.VoidedQuantity += applied;
+                if (saleItemId.HasValue) remaining -= applied;
                 t.VoidReason = voidReason;
                 // The shorter overload passes null for reason and clock, so these fields are
                 // overwritten with null.
@@ -143,7 +148,8 @@ internal static class SaleAdjustmentOperations
         Guid correlationId, string reason, string? actorName,
         IKitchenTicketRepository tickets, IKitchenTicketItemRepository items,
         IPrinterRepository printers, ITableRepository tables, IPrintJobRepository printJobs,
-        PrintKitchenTicketService printer, IClock clock, CancellationToken ct)
+        PrintKitchenTicketService printer, IClock clock, CancellationToken ct,
+        IKitchenStationRepository? stations = null)
     {
         var headers = await tickets.ListBySaleAsync(saleId, ct).ConfigureAwait(false);
         foreach (var header in headers)
@@ -171,8 +177,12 @@ internal static class SaleAdjustmentOperations
             string? tableName = ticket.TableId is { } tid
                 ? (await tables.GetByIdAsync(tid, ct).ConfigureAwait(false))?.Name
                 : null;
-            // No station is passed, so the ticket's station does not choose the printer here.
-            var printer2 = await printers.FindActiveKitchenPrinterForStationAsync(ticket.BranchId, null, ct)
+            // The ticket's station (by code, as the ticket was routed) chooses the printer; a code
+            // with no active station, such as the virtual "main", uses the generic kitchen printer.
+            var station = stations is null || string.IsNullOrWhiteSpace(ticket.Station) ? null
+                : (await stations.ListByBranchAsync(ticket.BranchId, true, ct).ConfigureAwait(false))
+                    .FirstOrDefault(s => string.Equals(s.Code, ticket.Station, StringComparison.OrdinalIgnoreCase));
+            var printer2 = await printers.FindActiveKitchenPrinterForStationAsync(ticket.BranchId, station?.Id, ct)
                 .ConfigureAwait(false);
 
             var payload = printer.BuildVoidPayload(printer2, ticket, voided, tableName, reason,

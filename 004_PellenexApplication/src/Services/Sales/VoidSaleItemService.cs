@@ -52,6 +52,7 @@ public sealed class VoidSaleItemService
     private readonly IFiscalTransactionRepository? _fiscalTransactions;
     private readonly ServiceChargeSync? _serviceCharges;
     private readonly IReportSettingsRepository? _reportSettings;
+    private readonly IKitchenStationRepository? _stations;
     public VoidSaleItemService(
         IUnitOfWork uow,
         ISaleRepository sales,
@@ -69,9 +70,9 @@ public sealed class VoidSaleItemService
         IActionApprovalRepository? approvals = null,
         IUserRepository? users = null,
         ICurrentUser? currentUser = null, IPrinterRepository? printers = null,
-        ITableRepository? tables = null, IPrintJobRepository? printJobs = null, Pellenex.Application.Services.Printing.PrintKitchenTicketService? kitchenPrint = null, ITableVisitRepository? visits = null, IBillGroupRepository? billGroups = null, ISaleItemConsumptionRepository? consumptions = null, ISaleDiscountRepository? saleDiscounts = null, IFiscalTransactionRepository? fiscalTransactions = null, ServiceChargeSync? serviceCharges = null, IReportSettingsRepository? reportSettings = null)
+        ITableRepository? tables = null, IPrintJobRepository? printJobs = null, Pellenex.Application.Services.Printing.PrintKitchenTicketService? kitchenPrint = null, ITableVisitRepository? visits = null, IBillGroupRepository? billGroups = null, ISaleItemConsumptionRepository? consumptions = null, ISaleDiscountRepository? saleDiscounts = null, IFiscalTransactionRepository? fiscalTransactions = null, ServiceChargeSync? serviceCharges = null, IReportSettingsRepository? reportSettings = null, IKitchenStationRepository? stations = null)
     {
-        _uow = uow; _sales = sales; _items = items; _tickets = tickets; _kitchenItems = kitchenItems; _movements = movements; _levels = levels; _session = session; _clock = clock; _logger = logger; _idempotency = idempotency; _reasons = reasons; _adjustments = adjustments; _approvals = approvals; _users = users; _currentUser = currentUser; _printers = printers; _tables = tables; _printJobs = printJobs; _kitchenPrint = kitchenPrint; _visits = visits; _billGroups = billGroups; _consumptions = consumptions; _saleDiscounts = saleDiscounts; _fiscalTransactions = fiscalTransactions; _serviceCharges = serviceCharges; _reportSettings = reportSettings;
+        _uow = uow; _sales = sales; _items = items; _tickets = tickets; _kitchenItems = kitchenItems; _movements = movements; _levels = levels; _session = session; _clock = clock; _logger = logger; _idempotency = idempotency; _reasons = reasons; _adjustments = adjustments; _approvals = approvals; _users = users; _currentUser = currentUser; _printers = printers; _tables = tables; _printJobs = printJobs; _kitchenPrint = kitchenPrint; _visits = visits; _billGroups = billGroups; _consumptions = consumptions; _saleDiscounts = saleDiscounts; _fiscalTransactions = fiscalTransactions; _serviceCharges = serviceCharges; _reportSettings = reportSettings; _stations = stations;
     }
 
     /// <summary>
@@ -153,7 +154,7 @@ public sealed class VoidSaleItemService
             if (_printJobs is not null && _kitchenPrint is not null && _printers is not null && _tables is not null && !kitchenDisabled)
                 await SaleAdjustmentOperations.EnqueueKitchenVoidPrintJobsAsync(saleId, saleItemId, saleItemId,
                     why.Value.Name + (string.IsNullOrWhiteSpace(why.Value.Text) ? string.Empty : ": " + why.Value.Text),
-                    _session.DisplayName, _tickets, _kitchenItems, _printers, _tables, _printJobs, _kitchenPrint, _clock, ct).ConfigureAwait(false);
+                    _session.DisplayName, _tickets, _kitchenItems, _printers, _tables, _printJobs, _kitchenPrint, _clock, ct, _stations).ConfigureAwait(false);
 
             if (_serviceCharges is not null && await _serviceCharges.EnsureAsync(sale, ct).ConfigureAwait(false) is { } chargeError)
                 return await FailAsync(chargeError, ct);

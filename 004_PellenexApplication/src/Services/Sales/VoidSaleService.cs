@@ -49,6 +49,7 @@ public sealed class VoidSaleService
     private readonly LoyaltyLedgerHooks? _loyalty;
     private readonly IFiscalTransactionRepository? _fiscalTransactions;
     private readonly IReportSettingsRepository? _reportSettings;
+    private readonly IKitchenStationRepository? _stations;
 
     public VoidSaleService(
         IUnitOfWork uow,
@@ -76,7 +77,8 @@ public sealed class VoidSaleService
         ISaleItemConsumptionRepository? consumptions = null,
         LoyaltyLedgerHooks? loyalty = null,
         IFiscalTransactionRepository? fiscalTransactions = null,
-        IReportSettingsRepository? reportSettings = null)
+        IReportSettingsRepository? reportSettings = null,
+        IKitchenStationRepository? stations = null)
     {
         this._unitOfWork = uow;
         this._sales = sales;
@@ -104,6 +106,7 @@ public sealed class VoidSaleService
         this._loyalty = loyalty;
         this._fiscalTransactions = fiscalTransactions;
         this._reportSettings = reportSettings;
+        this._stations = stations;
     }
 
     public async Task<Result<SaleAdjustmentResult>> ExecuteAsync(
@@ -377,7 +380,7 @@ public sealed class VoidSaleService
                         saleId, null, saleId,
                         resolvedReason.Value.Name + (string.IsNullOrWhiteSpace(resolvedReason.Value.Text)
                             ? string.Empty : ": " + resolvedReason.Value.Text),
-                        _session.DisplayName, _tickets, _kitchenItems, _printers, _tables, _printJobs, _kitchenPrint, _clock, ct)
+                        _session.DisplayName, _tickets, _kitchenItems, _printers, _tables, _printJobs, _kitchenPrint, _clock, ct, _stations)
                     .ConfigureAwait(false);
             }
 
