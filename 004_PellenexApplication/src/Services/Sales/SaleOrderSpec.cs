@@ -71,7 +71,7 @@ public sealed record SaleOrderSpec(
 
         // Delivery adresi zorunlu ama platform boş adresle de gönderebilir —
         // doğrulamada "-" ile doldurulur, sonuçta adres boş kalır.
-        bool isDelivery = serviceType == "Delivery";
+        bool isDelivery = serviceType?.Trim() == "Delivery";
         string? address = isDelivery
             ? Truncate(deliveryAddress, 500) : null;
 
