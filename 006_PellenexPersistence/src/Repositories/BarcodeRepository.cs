@@ -79,10 +79,13 @@ UPDATE barcodes SET
   is_primary = @IsPrimary,
   updated_at_utc = @UpdatedAtUtc,
   updated_by = @UpdatedBy
-WHERE id = @Id;
+WHERE id = @Id AND tenant_id = @CtxTenantId AND is_deleted = false;
 ";
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity,
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CtxTenantId", _tenant.TenantId);
+        var affected = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters,
             transaction: Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        if (affected == 0) { return; }
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 }
