@@ -29,11 +29,11 @@ internal sealed class CashMovementRepository : DapperRepositoryBase<CashMovement
     {
         const string sql = """
             SELECT * FROM cash_movements
-            WHERE cash_session_id = @CashSessionId AND is_deleted = false
+            WHERE cash_session_id = @CashSessionId AND tenant_id = @TenantId AND is_deleted = false
             ORDER BY occurred_at_utc;
             """;
         var rows = await Uow.Connection.QueryAsync<CashMovement>(
-            new CommandDefinition(sql, new { CashSessionId = cashSessionId }, Uow.Transaction, cancellationToken: ct)
+            new CommandDefinition(sql, new { CashSessionId = cashSessionId, TenantId = _tenant.TenantId }, Uow.Transaction, cancellationToken: ct)
         ).ConfigureAwait(false);
         return rows.AsList();
     }
@@ -67,6 +67,7 @@ internal sealed class CashMovementRepository : DapperRepositoryBase<CashMovement
         entity.UpdatedAtUtc = _clock.UtcNow;
         var typeParam = new DynamicParameters(entity);
         typeParam.Add("Type", entity.Type.ToString(), System.Data.DbType.String);
+        typeParam.Add("CurrentTenantId", _tenant.TenantId);
 
         // tenant_id, created_* and is_deleted are not in SET, so an update never changes them.
         const string sql = """
@@ -80,7 +81,7 @@ internal sealed class CashMovementRepository : DapperRepositoryBase<CashMovement
               category = @Category,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId AND is_deleted = false;
             """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, typeParam, Uow.Transaction, cancellationToken: ct))
             .ConfigureAwait(false);
