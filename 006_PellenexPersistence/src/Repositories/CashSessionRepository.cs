@@ -22,13 +22,14 @@ internal sealed class CashSessionRepository(IUnitOfWork uow, IOutboxEnqueuer out
     {
         const string sql = """
             SELECT * FROM cash_sessions
-            WHERE cashier_id = @CashierId
+            WHERE tenant_id = @TenantId
+              AND cashier_id = @CashierId
               AND terminal_id = @TerminalId
               AND closed_at_utc IS NULL
               AND is_deleted = false
             LIMIT 1;
             """;
-        return await Uow.Connection.QuerySingleOrDefaultAsync<CashSession>(new CommandDefinition(sql, new { CashierId = cashierId, TerminalId = terminalId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        return await Uow.Connection.QuerySingleOrDefaultAsync<CashSession>(new CommandDefinition(sql, new { TenantId = _tenant.TenantId, CashierId = cashierId, TerminalId = terminalId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
     }
 
     public async Task<CashSession?> GetOpenByCashierAsync(Guid cashierId, Guid branchId, CancellationToken ct = default)
@@ -148,9 +149,13 @@ internal sealed class CashSessionRepository(IUnitOfWork uow, IOutboxEnqueuer out
               count_assumed = @CountAssumed,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id
+              AND tenant_id = @TenantId;
             """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var p = new DynamicParameters(entity);
+        p.Add("TenantId", _tenant.TenantId);
+        var rows = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        if (rows == 0) return;
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
@@ -172,7 +177,9 @@ internal sealed class CashSessionRepository(IUnitOfWork uow, IOutboxEnqueuer out
               AND tenant_id = @TenantId
               AND closed_at_utc IS NULL;
             """;
-        var rows = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var p = new DynamicParameters(entity);
+        p.Add("TenantId", _tenant.TenantId);
+        var rows = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         // Zero rows means the session was already closed, is in another tenant, or does not exist.
         // In that case nothing is queued, so when two closes race only the winner produces an
         // outbox entry.
