@@ -59,6 +59,7 @@ internal sealed class CatalogTranslationRepository : ModifierRepositoryBase<Cata
     public override async Task UpdateAsync(CatalogTranslation entity, CancellationToken ct = default)
     {
         entity.UpdatedAtUtc = Clock.UtcNow;
+        entity.TenantId = Tenant.TenantId;
         // Only name and description can change. entity_type, entity_id, language and row_version
         // keep their inserted values.
         const string sql = """
