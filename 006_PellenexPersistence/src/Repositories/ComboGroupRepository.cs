@@ -59,7 +59,7 @@ VALUES
 UPDATE combo_groups SET
   name = @Name, min_select = @MinSelect, max_select = @MaxSelect, sort_order = @SortOrder, is_active = @IsActive,
   updated_at_utc = @UpdatedAtUtc, updated_by = @UpdatedBy
-WHERE id = @Id AND tenant_id = @TenantId;", entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+WHERE id = @Id AND tenant_id = @TenantId;", new { entity.Id, entity.Name, entity.MinSelect, entity.MaxSelect, entity.SortOrder, entity.IsActive, entity.UpdatedAtUtc, entity.UpdatedBy, TenantId = Tenant.TenantId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         // The affected row count is not read, so this message is queued even when no row matched.
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
