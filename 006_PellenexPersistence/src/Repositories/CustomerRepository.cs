@@ -48,8 +48,8 @@ internal sealed class CustomerRepository : DapperRepositoryBase<Customer>, ICust
     public Task<Customer?> GetByPhoneAsync(string phone, CancellationToken ct = default) =>
         Uow.Connection.QuerySingleOrDefaultAsync<Customer>(
             new CommandDefinition(
-                "SELECT * FROM customers WHERE phone = @Phone AND is_deleted = false LIMIT 1;",
-                new { Phone = phone }, Uow.Transaction, cancellationToken: ct));
+                "SELECT * FROM customers WHERE phone = @Phone AND tenant_id = @TenantId AND is_deleted = false LIMIT 1;",
+                new { Phone = phone, _tenant.TenantId }, Uow.Transaction, cancellationToken: ct));
 
     public override async Task InsertAsync(Customer entity, CancellationToken ct = default)
     {
@@ -90,9 +90,11 @@ UPDATE customers SET
   erased_at_utc = COALESCE(erased_at_utc, @ErasedAtUtc),
   updated_at_utc = @UpdatedAtUtc,
   updated_by = @UpdatedBy
-WHERE id = @Id;
+WHERE id = @Id AND tenant_id = @CtxTenantId;
 """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CtxTenantId", _tenant.TenantId);
+        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
@@ -106,10 +108,10 @@ UPDATE customers SET
   phone = @Phone,
   credit_limit = @CreditLimit,
   updated_at_utc = @UpdatedAtUtc
-WHERE id = @Id;
+WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false;
 """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql,
-            new { Id = id, Name = name, Phone = phone, CreditLimit = creditLimit, UpdatedAtUtc = updatedAtUtc },
+            new { Id = id, Name = name, Phone = phone, CreditLimit = creditLimit, UpdatedAtUtc = updatedAtUtc, _tenant.TenantId },
             Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         // The payload holds only the fields this method changes, not the full customer. updated_by
         // is not touched here.
