@@ -85,7 +85,7 @@ LIMIT @Limit;";
             new { TenantId = _tenant.TenantId, FromUserId = filter.FromUserId, ToUserId = filter.ToUserId,
                   SinceUtc = filter.SinceUtc, Limit = filter.Limit },
             transaction: _uow.Transaction, cancellationToken: ct),
-            (takeover, names) => new DraftTakeoverRow(takeover, names.FromUserName, names.ToUserName, names.DeviceName, names.TableName),
+            (takeover, names) => new DraftTakeoverRow(takeover, names?.FromUserName, names?.ToUserName, names?.DeviceName, names?.TableName),
             splitOn: "FromUserName").ConfigureAwait(false);
         return rows.AsList();
     }
