@@ -31,9 +31,9 @@ internal sealed class KitchenTicketItemRepository(
 
     public async Task<IReadOnlyList<KitchenTicketItem>> ListByTicketAsync(Guid ticketId, CancellationToken ct = default)
     {
-        const string sql = "SELECT * FROM kitchen_ticket_items WHERE ticket_id = @TicketId AND is_deleted = false ORDER BY line_number;";
+        const string sql = "SELECT * FROM kitchen_ticket_items WHERE ticket_id = @TicketId AND tenant_id = @TenantId AND is_deleted = false ORDER BY line_number;";
         var rows = await Uow.Connection.QueryAsync<KitchenTicketItem>(
-            new CommandDefinition(sql, new { TicketId = ticketId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            new CommandDefinition(sql, new { TicketId = ticketId, TenantId = Tenant.TenantId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         return rows.AsList();
     }
 
@@ -48,11 +48,12 @@ internal sealed class KitchenTicketItemRepository(
             FROM kitchen_ticket_items kti
             JOIN kitchen_tickets kt ON kt.id = kti.ticket_id
             WHERE kt.sale_id = @SaleId
+              AND kti.tenant_id = @TenantId
               AND kti.is_deleted = false
               AND kt.is_deleted = false;
             """;
         var rows = await Uow.Connection.QueryAsync<Guid>(
-            new CommandDefinition(sql, new { SaleId = saleId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            new CommandDefinition(sql, new { SaleId = saleId, TenantId = Tenant.TenantId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         return rows.AsList();
     }
 
@@ -87,6 +88,7 @@ internal sealed class KitchenTicketItemRepository(
         entity.UpdatedAtUtc = clock.UtcNow;
         var p = new DynamicParameters(entity);
         p.Add("Status", entity.Status.ToString(), DbType.String);
+        p.Add("TenantId", Tenant.TenantId);
         // Only these columns change; tenant, ticket, sale item, product and the created fields
         // keep their inserted values.
         const string sql = """
@@ -95,7 +97,7 @@ internal sealed class KitchenTicketItemRepository(
               status = @Status, prepared_at_utc = @PreparedAtUtc, line_number = @LineNumber,
               voided_quantity = @VoidedQuantity, void_reason = @VoidReason, voided_at_utc = @VoidedAtUtc, voided_by = @VoidedBy,
               updated_at_utc = @UpdatedAtUtc, updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @TenantId;
             """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
