@@ -120,6 +120,7 @@ VALUES
         {
             // The new time is set before serializing, so the change message carries it.
             entity.UpdatedAtUtc = Clock.UtcNow;
+            entity.TenantId = Tenant.TenantId;
             // row_version and is_deleted are not written here. The tenant filter makes a row of
             // another tenant match nothing.
             const string sql = @"
@@ -187,6 +188,7 @@ VALUES
         public override async Task UpdateAsync(ModifierOption entity, CancellationToken ct = default)
         {
             entity.UpdatedAtUtc = Clock.UtcNow;
+            entity.TenantId = Tenant.TenantId;
             // group_id is not in the SET list, so an update can never move an option to another
             // group.
             const string sql = @"
@@ -278,6 +280,7 @@ VALUES
         public override async Task UpdateAsync(ProductModifierGroup entity, CancellationToken ct = default)
         {
             entity.UpdatedAtUtc = Clock.UtcNow;
+            entity.TenantId = Tenant.TenantId;
             // Only sort_order and the audit columns can change. product_id and group_id are fixed
             // once inserted.
             const string sql = @"
