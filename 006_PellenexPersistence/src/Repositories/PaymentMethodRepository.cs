@@ -56,6 +56,7 @@ internal sealed class PaymentMethodRepository : DapperRepositoryBase<PaymentMeth
     public override async Task UpdateAsync(PaymentMethodDef entity, CancellationToken ct = default)
     {
         entity.UpdatedAtUtc = _clock.UtcNow;
+        entity.TenantId = _tenant.TenantId;
 
         const string sql = """
             UPDATE payment_methods SET
@@ -64,7 +65,7 @@ internal sealed class PaymentMethodRepository : DapperRepositoryBase<PaymentMeth
               updated_at_utc = @UpdatedAtUtc, updated_by = @UpdatedBy
             WHERE id = @Id AND tenant_id = @TenantId;
             """;
-        // @TenantId binds to the entity's own TenantId, not the current tenant. created_at_utc,
+        // @TenantId binds to the current tenant, set on the entity above. created_at_utc,
         // created_by and is_deleted are never changed here.
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
