@@ -128,9 +128,11 @@ internal sealed class PriceRepository : DapperRepositoryBase<Price>, IPriceRepos
               valid_to_utc = @ValidToUtc,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId;
             """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, transaction: Uow.Transaction,
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
+        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, transaction: Uow.Transaction,
             cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
