@@ -115,6 +115,7 @@ VALUES
         var p = new DynamicParameters(entity);
         p.Add("Role", entity.Role.ToString(), DbType.String);
         p.Add("Transport", entity.Transport.ToString(), DbType.String);
+        p.Add("TenantId", _tenant.TenantId, DbType.Guid);
 
         // Tenant, creation audit and is_deleted are never rewritten here, and soft-deleted rows
         // are left unchanged.
@@ -133,8 +134,9 @@ UPDATE printers SET
   updated_by = @UpdatedBy
 WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false;
 """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct))
+        var rows = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct))
                  .ConfigureAwait(false);
+        if (rows == 0) return;
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
