@@ -129,7 +129,9 @@ internal sealed class ProductRepository : DapperRepositoryBase<Product>, IProduc
         // Columns missing from the SET list (tenant_id, created_at_utc, created_by, is_deleted,
         // system_kind, consumption_policy, fiscal_section_no) keep their stored values.
         FillAuditOnUpdate(entity);
-        await Uow.Connection.ExecuteAsync(new CommandDefinition("""
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
+        var affected = await Uow.Connection.ExecuteAsync(new CommandDefinition("""
 
             UPDATE products SET
               sku = @Sku,
@@ -151,12 +153,14 @@ internal sealed class ProductRepository : DapperRepositoryBase<Product>, IProduc
               last_purchase_price = @LastPurchasePrice,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId AND is_deleted = false;
 
-            """, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            """, parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
-        // The payload is the entity as passed, with its refreshed UpdatedAtUtc.
-        await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
+        // The payload is the entity as passed, with its refreshed UpdatedAtUtc. Nothing is queued
+        // when no row matched.
+        if (affected > 0)
+            await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
     /// <summary>
