@@ -28,6 +28,7 @@ internal sealed class ReceiptTemplateRepository
     {
         var p = new DynamicParameters();
         p.Add("BranchId", branchId);
+        p.Add("TenantId", _tenant.TenantId);
         // Type is matched by its enum name, the same form that InsertAsync and UpdateAsync write.
         p.Add("Type", type.ToString(), DbType.String);
 
@@ -36,6 +37,7 @@ internal sealed class ReceiptTemplateRepository
         const string sql = """
             SELECT * FROM receipt_templates
             WHERE type = @Type AND is_default = true AND is_deleted = false
+              AND tenant_id = @TenantId
               AND (branch_id = @BranchId OR branch_id IS NULL)
             ORDER BY (branch_id IS NULL)
             LIMIT 1;
@@ -74,6 +76,7 @@ internal sealed class ReceiptTemplateRepository
 
         var p = new DynamicParameters(entity);
         p.Add("Type", entity.Type.ToString(), DbType.String);
+        p.Add("TenantId", _tenant.TenantId);
 
         const string sql = """
             UPDATE receipt_templates SET
@@ -85,7 +88,7 @@ internal sealed class ReceiptTemplateRepository
               branch_id = @BranchId,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id AND is_deleted = false;
+            WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false;
             """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
