@@ -35,8 +35,8 @@ internal sealed class ReferenceProductRepository : DapperRepositoryBase<Referenc
     public async Task<ReferenceProduct?> GetByBarcodeAsync(string barcode, CancellationToken ct = default)
         => await Uow.Connection.QuerySingleOrDefaultAsync<ReferenceProduct>(
             new CommandDefinition(
-                "SELECT * FROM reference_products WHERE barcode = @Barcode AND is_deleted = false LIMIT 1;",
-                new { Barcode = barcode }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+                "SELECT * FROM reference_products WHERE barcode = @Barcode AND tenant_id = @TenantId AND is_deleted = false LIMIT 1;",
+                new { Barcode = barcode, TenantId = _tenant.TenantId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
     // Generic insert/update remain for IRepository<ReferenceProduct> contract conformance, but the
     // supported write path is UpsertByBarcodeAsync (idempotent).
