@@ -57,6 +57,7 @@ internal sealed class RefundRepository : DapperRepositoryBase<Refund>, IRefundRe
               tax_total = @TaxTotal,
               grand_total = @GrandTotal,
               reason = @Reason,
+              refund_method = @RefundMethod,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
             WHERE id = @Id;
