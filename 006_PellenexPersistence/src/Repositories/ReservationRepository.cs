@@ -298,18 +298,18 @@ internal sealed class ReservationRepository : DapperRepositoryBase<Reservation>,
         // FOR UPDATE makes a concurrent erase of the same id wait. Once it resumes, the
         // pii_erased_at_utc filter no longer matches, so the row is erased and enqueued only once.
         const string select = """
-            SELECT customer_name FROM reservations
+            SELECT id, customer_name FROM reservations
             WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false AND pii_erased_at_utc IS NULL
             FOR UPDATE;
             """;
 
-        var name = await Uow.Connection.QuerySingleOrDefaultAsync<string?>(
+        var row = await Uow.Connection.QuerySingleOrDefaultAsync<(Guid Id, string? Name)>(
             new CommandDefinition(select, new { Id = id, Tenant.TenantId }, Uow.Transaction, cancellationToken: ct))
             .ConfigureAwait(false);
 
-        // Null covers three cases: a missing row, a row already erased, and a row whose
-        // customer_name is NULL. All three return false without writing or enqueueing.
-        if (name is null)
+        // An empty id covers two cases: a missing row and a row already erased. Both return
+        // false without writing or enqueueing. A NULL customer_name is still erased.
+        if (row.Id == Guid.Empty)
         {
             return false;
         }
@@ -327,7 +327,7 @@ internal sealed class ReservationRepository : DapperRepositoryBase<Reservation>,
             """;
 
         var reservation = await Uow.Connection.QuerySingleAsync<Reservation>(
-            new CommandDefinition(update, new { Id = id, Tenant.TenantId, Name = ReservationPii.ErasedName(name), Now = nowUtc, ActorUserId = actorUserId },
+            new CommandDefinition(update, new { Id = id, Tenant.TenantId, Name = ReservationPii.ErasedName(row.Name), Now = nowUtc, ActorUserId = actorUserId },
                 Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
         await Outbox.EnqueueAsync(TableName, id, "update", OutboxJson.Serialize(reservation), ct).ConfigureAwait(false);
