@@ -32,11 +32,11 @@ internal sealed class SaleItemRepository : DapperRepositoryBase<SaleItem>, ISale
     {
         var sql = """
             SELECT * FROM sale_items
-            WHERE sale_id = @SaleId AND is_deleted = false
+            WHERE sale_id = @SaleId AND tenant_id = @TenantId AND is_deleted = false
             ORDER BY line_number;
             """;
         var rows = await Dapper.SqlMapper.QueryAsync<SaleItem>(
-            Uow.Connection, new Dapper.CommandDefinition(sql, new { SaleId = saleId }, Uow.Transaction, cancellationToken: ct))
+            Uow.Connection, new Dapper.CommandDefinition(sql, new { SaleId = saleId, TenantId = Tenant.TenantId }, Uow.Transaction, cancellationToken: ct))
             .ConfigureAwait(false);
         return rows.AsList();
     }
@@ -117,10 +117,12 @@ internal sealed class SaleItemRepository : DapperRepositoryBase<SaleItem>, ISale
               fired_by = COALESCE(@FiredBy, fired_by),
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @TenantId;
             """;
+        var p = new Dapper.DynamicParameters(entity);
+        p.Add("TenantId", Tenant.TenantId);
         await Dapper.SqlMapper.ExecuteAsync(
-            Uow.Connection, new Dapper.CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            Uow.Connection, new Dapper.CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
@@ -201,11 +203,11 @@ internal sealed class PaymentRepository : DapperRepositoryBase<Payment>, IPaymen
     {
         var sql = """
             SELECT * FROM payments
-            WHERE sale_id = @SaleId AND is_deleted = false
+            WHERE sale_id = @SaleId AND tenant_id = @TenantId AND is_deleted = false
             ORDER BY received_at_utc;
             """;
         var rows = await Dapper.SqlMapper.QueryAsync<Payment>(
-            Uow.Connection, new Dapper.CommandDefinition(sql, new { SaleId = saleId }, Uow.Transaction, cancellationToken: ct))
+            Uow.Connection, new Dapper.CommandDefinition(sql, new { SaleId = saleId, TenantId = Tenant.TenantId }, Uow.Transaction, cancellationToken: ct))
             .ConfigureAwait(false);
         return rows.AsList();
     }
@@ -255,11 +257,12 @@ internal sealed class PaymentRepository : DapperRepositoryBase<Payment>, IPaymen
               foreign_equivalent = @ForeignEquivalent,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @TenantId;
             """;
         var p = new Dapper.DynamicParameters(entity);
         // Same name-string binding as the insert, so updated rows match inserted ones.
         p.Add("Method", entity.Method.ToString(), System.Data.DbType.String);
+        p.Add("TenantId", Tenant.TenantId);
         await Dapper.SqlMapper.ExecuteAsync(
             Uow.Connection, new Dapper.CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
