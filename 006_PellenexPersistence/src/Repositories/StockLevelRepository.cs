@@ -29,14 +29,14 @@ internal sealed class StockLevelRepository : DapperRepositoryBase<StockLevel>, I
     {
         const string sql = """
             SELECT * FROM stock_levels
-            WHERE branch_id = @BranchId AND product_id = @ProductId AND warehouse_id = @WarehouseId AND is_deleted = false
+            WHERE tenant_id = @TenantId AND branch_id = @BranchId AND product_id = @ProductId AND warehouse_id = @WarehouseId AND is_deleted = false
             LIMIT 1;
             """;
 
         // LIMIT 1 means this never throws on duplicates. It returns null when the row is missing
         // or soft-deleted.
         return await Uow.Connection.QuerySingleOrDefaultAsync<StockLevel>(
-            new CommandDefinition(sql, new { BranchId = branchId, ProductId = productId, WarehouseId = warehouseId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            new CommandDefinition(sql, new { TenantId = _tenant.TenantId, BranchId = branchId, ProductId = productId, WarehouseId = warehouseId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -184,10 +184,16 @@ internal sealed class StockLevelRepository : DapperRepositoryBase<StockLevel>, I
               reorder_level = @ReorderLevel,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id AND branch_id = @BranchId;
+            WHERE id = @Id AND branch_id = @BranchId AND tenant_id = @CurrentTenantId;
             """;
 
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
+        var rows = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        if (rows == 0)
+        {
+            return;
+        }
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
