@@ -24,8 +24,8 @@ internal sealed class StockMovementRepository : DapperRepositoryBase<StockMoveme
     /// </summary>
     public async Task<IReadOnlyList<StockMovement>> ListByProductAsync(Guid productId, Guid warehouseId, CancellationToken ct = default)
         => (await Uow.Connection.QueryAsync<StockMovement>(new CommandDefinition(
-            "\r\nSELECT * FROM stock_movements\r\nWHERE product_id = @ProductId AND warehouse_id = @WarehouseId AND is_deleted = false\r\nORDER BY occurred_at_utc DESC;",
-            new { ProductId = productId, WarehouseId = warehouseId }, Uow.Transaction, cancellationToken: ct))
+            "\r\nSELECT * FROM stock_movements\r\nWHERE tenant_id = @TenantId AND product_id = @ProductId AND warehouse_id = @WarehouseId AND is_deleted = false\r\nORDER BY occurred_at_utc DESC;",
+            new { TenantId = _tenant.TenantId, ProductId = productId, WarehouseId = warehouseId }, Uow.Transaction, cancellationToken: ct))
             .ConfigureAwait(false)).AsList();
 
     public override async Task InsertAsync(StockMovement entity, CancellationToken ct = default)
@@ -59,6 +59,7 @@ VALUES
         // so they keep their stored values.
         entity.UpdatedAtUtc = _clock.UtcNow;
         var p = new DynamicParameters(entity);
+        p.Add("TenantId", _tenant.TenantId);
         p.Add("Type", entity.Type.ToString(), DbType.String);
         p.Add("RefDocumentType", entity.RefDocumentType.ToString(), DbType.String);
 
@@ -76,7 +77,7 @@ UPDATE stock_movements SET
   note = @Note,
   updated_at_utc = @UpdatedAtUtc,
   updated_by = @UpdatedBy
-WHERE id = @Id;", p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false;", p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
