@@ -25,13 +25,13 @@ internal sealed class TerminalRepository : DapperRepositoryBase<Terminal>, ITerm
 
     public async Task<Terminal?> GetByMachineIdAsync(string machineId, CancellationToken ct = default) =>
         await Uow.Connection.QuerySingleOrDefaultAsync<Terminal>(new CommandDefinition(
-            "SELECT * FROM terminals WHERE machine_id = @MachineId AND is_deleted = false LIMIT 1;",
-            new { MachineId = machineId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            "SELECT * FROM terminals WHERE tenant_id = @TenantId AND machine_id = @MachineId AND is_deleted = false LIMIT 1;",
+            new { TenantId = _tenant.TenantId, MachineId = machineId }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
     public async Task<Terminal?> GetByCodeAsync(string code, CancellationToken ct = default) =>
         await Uow.Connection.QuerySingleOrDefaultAsync<Terminal>(new CommandDefinition(
-            "SELECT * FROM terminals WHERE code = @Code AND is_deleted = false LIMIT 1;",
-            new { Code = code }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            "SELECT * FROM terminals WHERE tenant_id = @TenantId AND code = @Code AND is_deleted = false LIMIT 1;",
+            new { TenantId = _tenant.TenantId, Code = code }, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
     public async Task<int> CountByBranchAsync(Guid branchId, CancellationToken ct = default) =>
         await Uow.Connection.ExecuteScalarAsync<int>(new CommandDefinition(
@@ -51,11 +51,11 @@ internal sealed class TerminalRepository : DapperRepositoryBase<Terminal>, ITerm
         var hydrated = await Uow.Connection.QuerySingleOrDefaultAsync<Terminal>(new CommandDefinition(
             """
             UPDATE terminals SET machine_id = @MachineId, name = @Name, updated_at_utc = @Now
-            WHERE id = @Id AND is_deleted = false
+            WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false
               AND (machine_id IS NULL OR machine_id = 'DEV-MACHINE-01')
             RETURNING *;
             """,
-            new { Id = terminalId, MachineId = machineId, Name = name, Now = _clock.UtcNow },
+            new { Id = terminalId, TenantId = _tenant.TenantId, MachineId = machineId, Name = name, Now = _clock.UtcNow },
             Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         // No row means the terminal is missing, deleted or already held by another machine, and
         // nothing is queued.
@@ -141,6 +141,8 @@ internal sealed class TerminalRepository : DapperRepositoryBase<Terminal>, ITerm
         // The timestamp is set on the entity so the stored row and the outbox payload carry the
         // same value.
         entity.UpdatedAtUtc = _clock.UtcNow;
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
         await Uow.Connection.ExecuteAsync(new CommandDefinition(
             """
             UPDATE terminals SET
@@ -150,9 +152,9 @@ internal sealed class TerminalRepository : DapperRepositoryBase<Terminal>, ITerm
               is_active = @IsActive,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId;
             """,
-            entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+            parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update",
             OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
