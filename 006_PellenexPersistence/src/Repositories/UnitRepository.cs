@@ -22,9 +22,9 @@ internal sealed class UnitRepository : DapperRepositoryBase<Unit>, IUnitReposito
 
     public async Task<Unit?> GetByCodeAsync(string code, CancellationToken ct = default)
     {
-        const string sql = "SELECT * FROM units WHERE code = @Code AND is_deleted = false LIMIT 1;";
+        const string sql = "SELECT * FROM units WHERE code = @Code AND tenant_id = @TenantId AND is_deleted = false LIMIT 1;";
         return await Uow.Connection.QuerySingleOrDefaultAsync<Unit>(
-            new CommandDefinition(sql, new { Code = code },
+            new CommandDefinition(sql, new { Code = code, TenantId = _tenant.TenantId },
                 transaction: Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
     }
 
