@@ -72,6 +72,7 @@ VALUES
         entity.UpdatedAtUtc = _clock.UtcNow;
         var p = new DynamicParameters(entity);
         p.Add("Role", entity.Role.ToString(), DbType.String);
+        p.Add("TenantId", _tenant.TenantId);
         const string sql = """
 UPDATE users SET
   full_name = @FullName,
@@ -84,7 +85,7 @@ UPDATE users SET
   last_login_at_utc = @LastLoginAtUtc,
   updated_at_utc = @UpdatedAtUtc,
   updated_by = @UpdatedBy
-WHERE id = @Id;
+WHERE id = @Id AND tenant_id = @TenantId;
 """;
         await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
