@@ -66,10 +66,13 @@ internal sealed class WarehouseRepository : DapperRepositoryBase<Warehouse>, IWa
               is_active = @IsActive,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CtxTenantId AND is_deleted = false;
             """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, transaction: Uow.Transaction,
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CtxTenantId", _tenant.TenantId);
+        int affected = await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, transaction: Uow.Transaction,
             cancellationToken: ct)).ConfigureAwait(false);
+        if (affected == 0) return;
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
