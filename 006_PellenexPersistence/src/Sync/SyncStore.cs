@@ -451,8 +451,15 @@ FROM {t} x WHERE row_version > @Since");
         string sql = string.Join("\nUNION ALL", selects) + "\nORDER BY row_version\nLIMIT @Batch;";
 
         await using var conn = _factory.CreateLocal();
-        var rows = await conn.QueryAsync<(string Agg, Guid Id, long RowVersion, DateTime UpdatedAtUtc, string Payload)>(new CommandDefinition(
-            sql, new { Since = since, Batch = batch }, cancellationToken: ct)).ConfigureAwait(false);
+        var rows = (await conn.QueryAsync<(string Agg, Guid Id, long RowVersion, DateTime UpdatedAtUtc, string Payload)>(new CommandDefinition(
+            sql, new { Since = since, Batch = batch }, cancellationToken: ct)).ConfigureAwait(false)).AsList();
+        // A full page that holds only already-seen versions is read again from the cursor itself.
+        if (since < sinceRowVersion && rows.Count > 0 && rows.Count >= batch && rows[^1].RowVersion <= sinceRowVersion)
+        {
+            rows = (await conn.QueryAsync<(string Agg, Guid Id, long RowVersion, DateTime UpdatedAtUtc, string Payload)>(new CommandDefinition(
+                sql, new { Since = sinceRowVersion, Batch = batch }, cancellationToken: ct)).ConfigureAwait(false)).AsList();
+        }
+
         return rows
             .Select(r => new SyncEnvelope(DeterministicMessageId(r.Id, r.RowVersion), r.Agg, r.Id, "upsert", r.Payload, r.UpdatedAtUtc, r.RowVersion, null, null))
             .ToList();
