@@ -237,6 +237,7 @@ namespace Pellenex.Integrations.Mikro.Customers
                 if (id is null && !string.IsNullOrEmpty(parsed.TaxNo) && byTax.TryGetValue(parsed.TaxNo, out var sameTax) && sameTax.Count == 1)
                 {
                     id = sameTax[0];
+                    byTax.Remove(parsed.TaxNo);
                     Add(issues, kod, "warn", "VKN/TCKN " + parsed.TaxNo + " ile mevcut müşteriye bağlandı.");
                 }
 
