@@ -105,10 +105,11 @@ public static class MikroRow
         {
             var s = e.GetString()?.Trim();
             if (string.IsNullOrEmpty(s)) return null;
-            // Invariant is tried first, so text valid in both cultures gets the invariant reading.
-            // "1.234,56" fails there and tr-TR reads it as 1234.56.
-            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
+            // Invariant without group separators is tried first, then tr-TR, then invariant with group separators.
+            // "1.234,56" fails the first and tr-TR reads it as 1234.56; "12,5" reads as 12.5.
+            if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d)) return d;
             if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.GetCultureInfo("tr-TR"), out d)) return d;
+            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
         }
         return null;
     }
