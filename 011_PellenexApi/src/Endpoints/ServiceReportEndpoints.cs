@@ -22,12 +22,12 @@ public static class ServiceReportEndpoints
             .RequireCapability("report.read");
 
         report.MapGet("/service-times", async (
-            string from, string to, string? tz, Guid? cashSessionId, Guid? stationId, Guid? branchId,
+            string? from, string? to, string? tz, Guid? cashSessionId, Guid? stationId, Guid? branchId,
             ICurrentUser user, ServiceTimesReportService svc, CancellationToken ct) =>
         {
             // The JSON and CSV routes for each report parse the same way and make the same service
             // call. Keep each pair in step, or the download will differ from the screen.
-            if (TryParseRange(from, to, cashSessionId, out var f, out var t) is { } badRequest)
+            if (TryParseRange(from!, to!, cashSessionId, out var f, out var t) is { } badRequest)
                 return badRequest;
             // The management flag is taken from the caller's role and passed on. The waiter and
             // turnover services receive no user.
@@ -36,36 +36,36 @@ public static class ServiceReportEndpoints
         });
 
         report.MapGet("/service-times/csv", async (
-            string from, string to, string? tz, Guid? cashSessionId, Guid? stationId, Guid? branchId,
+            string? from, string? to, string? tz, Guid? cashSessionId, Guid? stationId, Guid? branchId,
             ICurrentUser user, ServiceTimesReportService svc, CancellationToken ct) =>
         {
-            if (TryParseRange(from, to, cashSessionId, out var f, out var t) is { } badRequest)
+            if (TryParseRange(from!, to!, cashSessionId, out var f, out var t) is { } badRequest)
                 return badRequest;
             var r = await svc.ExecuteAsync(f, t, tz, stationId, branchId, IsManagement(user), ct, cashSessionId);
             return r.Match(v => CsvBuilder.File(
-                $"rapor-service-times-{FileKey(from, cashSessionId)}.csv", ServiceTimesCsvHeaders, ServiceTimesCsvRows(v)));
+                $"rapor-service-times-{FileKey(from!, cashSessionId)}.csv", ServiceTimesCsvHeaders, ServiceTimesCsvRows(v)));
         });
 
         // Gün sonu / iptal / ikram istisna raporu — management.
         report.MapGet("/exceptions", async (
-            string from, string to, string? tz, Guid? cashSessionId, int? prepThresholdMin, int? openThresholdMin, Guid? branchId,
+            string? from, string? to, string? tz, Guid? cashSessionId, int? prepThresholdMin, int? openThresholdMin, Guid? branchId,
             ICurrentUser user, ExceptionsReportService svc, CancellationToken ct) =>
         {
-            if (TryParseRange(from, to, cashSessionId, out var f, out var t) is { } badRequest)
+            if (TryParseRange(from!, to!, cashSessionId, out var f, out var t) is { } badRequest)
                 return badRequest;
             var r = await svc.ExecuteAsync(f, t, tz, prepThresholdMin, openThresholdMin, branchId, IsManagement(user), ct, cashSessionId);
             return r.Match(v => Results.Ok(v));
         });
 
         report.MapGet("/exceptions/csv", async (
-            string from, string to, string? tz, Guid? cashSessionId, int? prepThresholdMin, int? openThresholdMin, Guid? branchId,
+            string? from, string? to, string? tz, Guid? cashSessionId, int? prepThresholdMin, int? openThresholdMin, Guid? branchId,
             ICurrentUser user, ExceptionsReportService svc, CancellationToken ct) =>
         {
-            if (TryParseRange(from, to, cashSessionId, out var f, out var t) is { } badRequest)
+            if (TryParseRange(from!, to!, cashSessionId, out var f, out var t) is { } badRequest)
                 return badRequest;
             var r = await svc.ExecuteAsync(f, t, tz, prepThresholdMin, openThresholdMin, branchId, IsManagement(user), ct, cashSessionId);
             return r.Match(v => CsvBuilder.File(
-                $"rapor-exceptions-{FileKey(from, cashSessionId)}.csv", ExceptionsCsvHeaders, ExceptionsCsvRows(v)));
+                $"rapor-exceptions-{FileKey(from!, cashSessionId)}.csv", ExceptionsCsvHeaders, ExceptionsCsvRows(v)));
         });
 
         // Garson performansı raporu.
