@@ -154,9 +154,10 @@ public static class GuestMenuHosting
             kestrel.ListenLocalhost(uri.Port);
             return;
         }
-        // At this point the host must be an IP literal, because IPAddress.Parse does not resolve
-        // names.
-        kestrel.Listen(IPAddress.Parse(uri.Host), uri.Port);
+        // An IP literal is bound as given; a machine name is bound on every interface, as Kestrel
+        // does for non-IP hosts in listen URLs.
+        if (IPAddress.TryParse(uri.Host, out IPAddress? address)) kestrel.Listen(address, uri.Port);
+        else kestrel.ListenAnyIP(uri.Port);
     }
 
     /// <summary>
