@@ -48,8 +48,8 @@ public sealed class PrintJobWorker : BackgroundService
             return;
         }
 
-        // Recovery runs once per tenant at startup, before the first claim. Jobs stuck in sending
-        // are handled before new work is taken.
+        // Recovery runs per tenant at startup, before the first claim, and again on every pass.
+        // Jobs stuck in sending are handled before new work is taken.
         await ForEachTenantAsync((_, ct) => RecoverAsync(ct), stoppingToken).ConfigureAwait(false);
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -57,6 +57,7 @@ public sealed class PrintJobWorker : BackgroundService
             await ForEachTenantAsync(async (tenant, ct) =>
             {
                 await ProbeDownPrintersAsync(tenant, ct).ConfigureAwait(false);
+                await RecoverAsync(ct).ConfigureAwait(false);
                 await ProcessTenantAsync(ct).ConfigureAwait(false);
             }, stoppingToken).ConfigureAwait(false);
             try
@@ -194,7 +195,14 @@ public sealed class PrintJobWorker : BackgroundService
 
         foreach (var job in jobs)
         {
-            await this.SendOneAsync(job, ct).ConfigureAwait(false);
+            try
+            {
+                await this.SendOneAsync(job, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                this._logger.LogError(ex, "Basım işi {JobId} gönderilemedi.", job.Id);
+            }
         }
     }
 
