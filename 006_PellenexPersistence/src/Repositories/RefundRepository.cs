@@ -60,9 +60,11 @@ internal sealed class RefundRepository : DapperRepositoryBase<Refund>, IRefundRe
               refund_method = @RefundMethod,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId;
             """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
+        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
