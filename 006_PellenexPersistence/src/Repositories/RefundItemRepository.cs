@@ -142,9 +142,11 @@ internal sealed class RefundItemRepository : DapperRepositoryBase<RefundItem>, I
               line_number = @LineNumber,
               updated_at_utc = @UpdatedAtUtc,
               updated_by = @UpdatedBy
-            WHERE id = @Id;
+            WHERE id = @Id AND tenant_id = @CurrentTenantId;
             """;
-        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, entity, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
+        var parameters = new DynamicParameters(entity);
+        parameters.Add("CurrentTenantId", _tenant.TenantId);
+        await Uow.Connection.ExecuteAsync(new CommandDefinition(sql, parameters, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
     }
 
