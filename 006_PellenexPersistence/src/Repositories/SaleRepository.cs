@@ -216,6 +216,7 @@ VALUES
         entity.UpdatedAtUtc = _clock.UtcNow;
         var p = new DynamicParameters(entity);
         p.Add("Status", entity.Status.ToString(), DbType.String);
+        p.Add("CurrentTenantId", _tenant.TenantId);
         // Columns not listed here, such as tenant_id, branch_id, service_type and the fulfillment
         // and external fields, are never changed after insert.
         await Uow.Connection.ExecuteAsync(new CommandDefinition(@"
@@ -254,7 +255,7 @@ UPDATE sales SET
   is_manual_entry = @IsManualEntry,
   updated_at_utc = @UpdatedAtUtc,
   updated_by = @UpdatedBy
-WHERE id = @Id;
+WHERE id = @Id AND tenant_id = @CurrentTenantId;
 ", p, Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
 
         await Outbox.EnqueueAsync(TableName, entity.Id, "update", OutboxJson.Serialize(entity), ct).ConfigureAwait(false);
