@@ -271,6 +271,9 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
         Assert.Equal("KDV Oranı;Matrah;KDV\n0.10;82.43;8.24\n0.20;367.77;73.56\nToplam;450.20;81.80", (await c.GetStringAsync($"/api/v1/reports/tax/csv?{q}")).Replace("\r", "").Trim());
         var exceptions = (await Ok(await c.GetAsync($"/api/v1/reports/exceptions?{q}"))).GetProperty("summary");
         Assert.Equal((100m, 100m), (exceptions.GetProperty("voidAmount").GetDecimal(), exceptions.GetProperty("compAmount").GetDecimal()));
+        // The shift-scoped report needs no period: the session alone selects it.
+        var shiftOnly = (await Ok(await c.GetAsync($"/api/v1/reports/exceptions?cashSessionId={sessionId}"))).GetProperty("summary");
+        Assert.Equal((100m, 100m), (shiftOnly.GetProperty("voidAmount").GetDecimal(), shiftOnly.GetProperty("compAmount").GetDecimal()));
     }
 }
 
