@@ -366,8 +366,10 @@ builder.WebHost.ConfigureKestrel(kestrel =>
         kestrel.ListenAnyIP(realtimeUri.Port);
     else if (realtimeUri.IsLoopback)
         kestrel.ListenLocalhost(realtimeUri.Port);
+    else if (System.Net.IPAddress.TryParse(realtimeUri.Host, out var realtimeAddress))
+        kestrel.Listen(realtimeAddress, realtimeUri.Port);
     else
-        kestrel.Listen(System.Net.IPAddress.Parse(realtimeUri.Host), realtimeUri.Port);
+        kestrel.ListenAnyIP(realtimeUri.Port);
 
     kestrel.ListenAnyIP(tlsOpts.HttpsPort, listen => listen.UseLanCertHttps(lanHolder));
     GuestMenuHosting.ConfigureGuestListener(kestrel, builder.Configuration);
