@@ -189,6 +189,13 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
         var feed = await Ok(await branch.GetAsync("/api/v1/sync/pull?feed=1"));
         Assert.Equal(System.Text.Json.JsonValueKind.Array, feed.GetProperty("envelopes").ValueKind);
 
+        // The legacy delta pull re-reads a 1000-version window, yet a full page still moves past the cursor.
+        await CreateProductAsync(c, "Delta Bir", 10m, "8690000000731");
+        await CreateProductAsync(c, "Delta İki", 10m, "8690000000732");
+        var first = (await Ok(await branch.GetAsync("/api/v1/sync/pull?since=0&batch=1")))[0].GetProperty("rowVersion").GetInt64();
+        var next = (await Ok(await branch.GetAsync($"/api/v1/sync/pull?since={first}&batch=1")))[0].GetProperty("rowVersion").GetInt64();
+        Assert.True(next > first, $"{next} <= {first}");
+
         // Rotating: a new key is issued, the old one is refused at once and the new one pulls.
         var rotated = (await Ok(await c.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null))).GetProperty("key").GetString()!;
         Assert.Equal(HttpStatusCode.Unauthorized, (await branch.GetAsync("/api/v1/sync/pull?feed=1")).StatusCode);
