@@ -231,7 +231,7 @@ public sealed class CloseShiftService
             // Every exception, cancellation included, is logged and turned into a generic failure
             // after rollback.
             _logger.LogError(ex, "Vardiya kapatılırken hata: {SessionId}", sessionId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return new CloseShiftAttempt(Result.Failure<ShiftSummaryDto>(Error.UnexpectedGeneric()), warnings);
         }
     }
@@ -300,7 +300,7 @@ public sealed class CloseShiftService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Vardiya otomatik kapatılırken hata: {SessionId}", sessionId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<ShiftSummaryDto>(Error.UnexpectedGeneric());
         }
     }
@@ -411,7 +411,7 @@ public sealed class CloseShiftService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Sonradan sayım yazılırken hata: {SessionId}", sessionId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<ShiftSummaryDto>(Error.UnexpectedGeneric());
         }
     }
