@@ -82,7 +82,7 @@ public sealed class CreatePaymentMethodService
         {
             // This logs the untrimmed input name.
             _logger.LogError(ex, "Ödeme tipi eklenirken hata: {Name}", name);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<PaymentMethodDef>(Error.UnexpectedGeneric());
         }
     }
