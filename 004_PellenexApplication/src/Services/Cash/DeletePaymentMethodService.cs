@@ -50,7 +50,7 @@ public sealed class DeletePaymentMethodService
             // Any exception rolls back and returns a generic error, so the caller never sees the
             // exception itself.
             _logger.LogError(ex, "Ödeme tipi silinirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
