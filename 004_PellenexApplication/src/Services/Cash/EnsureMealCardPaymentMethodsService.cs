@@ -83,7 +83,7 @@ public sealed class EnsureMealCardPaymentMethodsService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Yemek kartı ödeme tipleri eklenirken hata");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<IReadOnlyList<PaymentMethodDef>>(Error.UnexpectedGeneric());
         }
     }
