@@ -125,7 +125,7 @@ public sealed class OpenShiftService
             // Any other failure is logged, rolled back and turned into a generic error.
             // Cancellation is handled the same way.
             _logger.LogError(ex, "Vardiya açılırken hata.");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<OpenShiftResultDto>(Error.UnexpectedGeneric());
         }
     }
