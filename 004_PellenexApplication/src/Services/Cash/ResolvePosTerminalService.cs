@@ -103,7 +103,7 @@ public sealed class ResolvePosTerminalService
         catch (Exception ex)
         {
             // Any failure rolls back and yields null, so no terminal is tracked for this sighting.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Kasa eşlemesi başarısız (cihaz {Device}).", deviceName);
             return null;
         }
