@@ -85,7 +85,7 @@ public sealed class UpdatePaymentMethodService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ödeme tipi güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<PaymentMethodDef>(Error.UnexpectedGeneric());
         }
     }
