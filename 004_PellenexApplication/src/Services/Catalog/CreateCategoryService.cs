@@ -67,7 +67,7 @@ public sealed class CreateCategoryService
         {
             // The raw name, not the trimmed one, is logged.
             LoggerExtensions.LogError(_logger, ex, "Kategori eklenirken hata: {Name}", new object[1] { name });
-            await _uow.RollbackAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             return Result.Failure<Category>(Error.UnexpectedGeneric());
         }
     }
