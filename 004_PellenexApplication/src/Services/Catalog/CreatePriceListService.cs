@@ -76,7 +76,7 @@ public sealed class CreatePriceListService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             LoggerExtensions.LogError(_logger, ex, "Fiyat listesi eklenirken hata: {Name}", new object[1] { name });
             return Result.Failure<PriceList>(Error.UnexpectedGeneric());
         }
