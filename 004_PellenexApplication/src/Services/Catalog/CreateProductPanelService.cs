@@ -67,7 +67,7 @@ public sealed class CreateProductPanelService
             // The untrimmed input name is logged. The rollback comes after logging, and the caller
             // gets a generic error.
             LoggerExtensions.LogError(_logger, ex, "Satış paneli eklenirken hata: {Name}", new object[1] { name });
-            await _uow.RollbackAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             return Result.Failure<ProductPanel>(Error.UnexpectedGeneric());
         }
     }
