@@ -61,7 +61,7 @@ public sealed class DeleteCategoryService
             // Unexpected failures are logged with the id and returned as a generic error instead
             // of being rethrown.
             _logger.LogError(ex, "Kategori silinirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
