@@ -64,7 +64,7 @@ public sealed class DeleteModifierGroupService
         catch (Exception ex)
         {
             // Any failure rolls back all three steps, so nothing is left partly deleted.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Seçenek grubu silinemedi: {GroupId}", id);
             return Result.Failure<bool>(Error.Unexpected("Seçenek grubu silinemedi. Lütfen yeniden deneyin."));
         }
