@@ -56,7 +56,7 @@ public sealed class DeletePriceListService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Fiyat listesi silinirken hata: {Id}", id);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
