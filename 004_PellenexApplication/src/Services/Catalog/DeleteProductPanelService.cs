@@ -55,7 +55,7 @@ public sealed class DeleteProductPanelService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Satış paneli silinirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
