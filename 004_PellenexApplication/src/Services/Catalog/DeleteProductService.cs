@@ -63,7 +63,7 @@ public sealed class DeleteProductService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ürün silinirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
