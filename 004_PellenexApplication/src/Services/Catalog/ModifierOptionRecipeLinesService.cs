@@ -93,7 +93,7 @@ public sealed class ModifierOptionRecipeLinesService
         {
             // Any exception, cancellation included, becomes an unexpected failure after rollback
             // and logging.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Seçenek ek tüketimi kaydedilemedi: {OptionId}", optionId);
             return Result.Failure<ModifierOptionRecipeLinesView>(
                 Error.Unexpected("Seçenek ek tüketimi kaydedilemedi. Lütfen yeniden deneyin."));
