@@ -225,7 +225,7 @@ public sealed class ConsumptionPolicyService(
         {
             // Any failure after the transaction opens, including a failing commit, is rolled back
             // and reported as a generic unexpected error.
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             logger.LogError(ex, "Tüketim politikası kaydedilemedi: {ProductId}", productId);
             return Result.Failure<ConsumptionPolicyView>(Error.Unexpected("Tüketim politikası kaydedilemedi. Lütfen yeniden deneyin."));
         }
