@@ -132,7 +132,7 @@ public sealed class RecipeService
         {
             // Any exception, including cancellation, is rolled back and reported as an unexpected
             // failure rather than rethrown.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Reçete kaydedilemedi: {ProductId}", productId);
             return Result.Failure<ProductRecipeView>(Error.Unexpected("Reçete kaydedilemedi. Lütfen yeniden deneyin."));
         }
