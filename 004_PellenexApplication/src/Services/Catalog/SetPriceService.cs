@@ -101,7 +101,7 @@ public sealed class SetPriceService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Fiyat güncellenirken hata: {ProductId} / {PriceListId}", productId, priceListId);
             return Result.Failure<Price>(Error.UnexpectedGeneric());
         }
