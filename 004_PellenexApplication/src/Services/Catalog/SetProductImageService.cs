@@ -81,7 +81,7 @@ public sealed class SetProductImageService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ürün resmi işlenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<int>(Error.UnexpectedGeneric());
         }
     }
