@@ -79,7 +79,7 @@ public sealed class SetProductModifierGroupsService
         {
             // A failure during the replace rolls back, so the product's previous links stay
             // intact.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Ürün seçenek grupları kaydedilemedi: {ProductId}", productId);
             return Result.Failure<IReadOnlyList<Guid>>(Error.Unexpected("Ürün seçenek grupları kaydedilemedi. Lütfen yeniden deneyin."));
         }
