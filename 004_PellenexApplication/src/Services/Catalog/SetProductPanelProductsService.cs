@@ -78,7 +78,7 @@ public sealed class SetProductPanelProductsService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Panel ürünleri kaydedilemedi: {PanelId}", panelId);
             return Result.Failure<bool>(Error.Unexpected("Panel ürünleri kaydedilemedi. Lütfen yeniden deneyin."));
         }
