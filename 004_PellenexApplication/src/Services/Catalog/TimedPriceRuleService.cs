@@ -132,7 +132,7 @@ public sealed class TimedPriceRuleService
         {
             // Any exception is logged, rolled back and turned into a failure Result. Nothing
             // propagates to the caller.
-            await _uow.RollbackAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             LoggerExtensions.LogError(_logger, ex, "Saatli fiyat kuralı kaydedilemedi.", Array.Empty<object>());
             return Result.Failure<TimedPriceRuleDto>(Error.Unexpected("Saatli fiyat kuralı kaydedilemedi. Lütfen yeniden deneyin."));
         }
@@ -156,7 +156,7 @@ public sealed class TimedPriceRuleService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
             LoggerExtensions.LogError(_logger, ex, "Saatli fiyat kuralı silinemedi: {Id}", new object[1] { id });
             return Result.Failure<Guid>(Error.Unexpected("Saatli fiyat kuralı silinemedi."));
         }
