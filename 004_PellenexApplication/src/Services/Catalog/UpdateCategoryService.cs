@@ -65,7 +65,7 @@ public sealed class UpdateCategoryService
             // Any exception, cancellation included, is logged and turned into a generic failure
             // after rollback.
             _logger.LogError(ex, "Kategori güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Category>(Error.UnexpectedGeneric());
         }
     }
