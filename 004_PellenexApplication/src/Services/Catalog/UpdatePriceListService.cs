@@ -84,7 +84,7 @@ public sealed class UpdatePriceListService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Fiyat listesi güncellenirken hata: {Id}", id);
             return Result.Failure<PriceList>(Error.UnexpectedGeneric());
         }
