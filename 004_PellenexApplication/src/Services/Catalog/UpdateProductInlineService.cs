@@ -221,7 +221,7 @@ public sealed class UpdateProductInlineService
             // Any exception rolls back everything done so far, including earlier product and price
             // writes. The caller only gets a generic error, and the details go to the log.
             _logger.LogError(ex, "Ürün satır içi güncellenirken hata: {Id}", input.Id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
