@@ -73,7 +73,7 @@ public sealed class UpdateProductPanelService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Satış paneli güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<ProductPanel>(Error.UnexpectedGeneric());
         }
     }
