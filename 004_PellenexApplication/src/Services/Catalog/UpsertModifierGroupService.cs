@@ -154,7 +154,7 @@ public sealed class UpsertModifierGroupService
         {
             // Any exception rolls back the whole save, the group included. For a new group the
             // logged id is null.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Seçenek grubu kaydedilemedi: {GroupId}", id);
             return Result.Failure<ModifierGroupView>(Error.Unexpected("Seçenek grubu kaydedilemedi. Lütfen yeniden deneyin."));
         }
