@@ -267,7 +267,7 @@ public sealed class UpsertProductService
             // Any exception rolls back everything and returns a generic error. The untrimmed input
             // name is logged.
             _logger.LogError(ex, "Ürün kaydedilirken hata: {Name}", input.Name);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
