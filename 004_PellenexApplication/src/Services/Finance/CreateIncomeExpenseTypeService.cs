@@ -94,7 +94,7 @@ public sealed class CreateIncomeExpenseTypeService
         }
         catch (Exception exception)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(exception, "Gelir/gider türü oluşturulamadı: {Name}", name);
             return Result.Failure<IncomeExpenseType>(Error.UnexpectedGeneric());
         }
