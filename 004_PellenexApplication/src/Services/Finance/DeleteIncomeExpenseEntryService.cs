@@ -66,7 +66,7 @@ public sealed class DeleteIncomeExpenseEntryService
         {
             // A missing entry returns through FailAsync. Every other exception rolls back here and
             // maps to a generic error.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(exception, "Gelir/gider kaydı silinemedi: {Id}", id);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
