@@ -106,7 +106,7 @@ public sealed class ListIncomeExpenseEntriesService
             // The logger is optional; without one, the failure is only returned as a generic
             // error.
             _logger?.LogError(ex, "ListIncomeExpenseEntriesService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<IncomeExpenseEntriesResult>(Error.UnexpectedGeneric());
         }
     }
