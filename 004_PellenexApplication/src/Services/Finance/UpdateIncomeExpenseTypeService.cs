@@ -65,7 +65,7 @@ public sealed class UpdateIncomeExpenseTypeService(
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Gelir/gider türü güncellenemedi: {Id}", id);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
