@@ -79,7 +79,7 @@ public sealed class ChangeOwnPinService(
         catch (Exception ex)
         {
             logger.LogError(ex, "Kendi PIN değişiminde hata: {Id}", userId);
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<AuthenticatedUser>(
                 Error.Unexpected("PIN değiştirilemedi; ayrıntı sunucu günlüğünde."));
         }
