@@ -89,7 +89,7 @@ public sealed class CreateUserService(
         catch (Exception ex)
         {
             logger.LogError(ex, "Personel eklenirken hata: {Username}", username);
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.Unexpected("Personel eklenemedi; ayrıntı sunucu günlüğünde."));
         }
     }
