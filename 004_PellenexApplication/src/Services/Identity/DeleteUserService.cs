@@ -74,7 +74,7 @@ public sealed class DeleteUserService(
         catch (Exception ex)
         {
             logger.LogError(ex, "Personel silinirken hata: {Id}", id);
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.Unexpected("Personel silinemedi; ayrıntı sunucu günlüğünde."));
         }
     }
