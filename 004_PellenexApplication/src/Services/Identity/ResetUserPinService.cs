@@ -71,7 +71,7 @@ public sealed class ResetUserPinService
         catch (Exception ex)
         {
             _logger.LogError(ex, "PIN sıfırlanırken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.Unexpected("PIN sıfırlanamadı; ayrıntı sunucu günlüğünde."));
         }
     }
