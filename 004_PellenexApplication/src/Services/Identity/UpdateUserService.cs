@@ -120,7 +120,7 @@ public sealed class UpdateUserService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Personel güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.Unexpected("Personel güncellenemedi; ayrıntı sunucu günlüğünde."));
         }
     }
