@@ -63,7 +63,7 @@ public sealed class CancelStockCountService
         catch (Exception ex)
         {
             _logger?.LogError(ex, "CancelStockCountService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
