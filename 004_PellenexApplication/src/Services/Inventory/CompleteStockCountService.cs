@@ -146,7 +146,7 @@ public sealed class CompleteStockCountService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Stok sayımı tamamlanamadı: {CountId}", countId);
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<StockCountResultDto>(Error.UnexpectedGeneric());
         }
     }
