@@ -64,7 +64,7 @@ public sealed class GetStockCountService
         {
             _logger?.LogError(ex, "GetStockCountService beklenmeyen hata.");
             // Any failure is logged and returned as a generic error rather than rethrown.
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<StockCountDetailDto>(Error.UnexpectedGeneric());
         }
     }
