@@ -43,7 +43,7 @@ public sealed class ListLowStockService
         {
             // The logger is optional, so without one a failure shows up only as the generic error.
             _logger?.LogError(ex, "ListLowStockService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<IReadOnlyList<LowStockDto>>(Error.UnexpectedGeneric());
         }
     }
