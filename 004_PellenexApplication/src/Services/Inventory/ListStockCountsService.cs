@@ -55,7 +55,7 @@ public sealed class ListStockCountsService
         {
             // Errors are logged and turned into a generic failure; the exception is not rethrown.
             _logger?.LogError(ex, "ListStockCountsService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<IReadOnlyList<StockCountListDto>>(Error.UnexpectedGeneric());
         }
     }
