@@ -89,7 +89,7 @@ public sealed class StartStockCountService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Stok sayımı başlatılamadı.");
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
