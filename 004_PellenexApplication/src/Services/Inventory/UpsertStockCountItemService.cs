@@ -144,7 +144,7 @@ public sealed class UpsertStockCountItemService
                 countId,
                 productId);
 
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
 
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
