@@ -124,7 +124,7 @@ public sealed class AdvanceKitchenTicketService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{TicketId} mutfak fişi ilerletilemedi.", ticketId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<KitchenTicketResult>(
                 Error.Unexpected("Mutfak fişi ilerletilemedi. Lütfen yeniden deneyin."));
         }
