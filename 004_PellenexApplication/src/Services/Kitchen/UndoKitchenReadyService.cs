@@ -110,7 +110,7 @@ public sealed class UndoKitchenReadyService
             // Cancellation also lands here and comes back as the generic retry error after
             // rollback.
             _log.LogError(ex, "{ItemId} mutfak kalemi hazırdan geri alınamadı.", itemId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<KitchenTicketItem>(Error.Unexpected("Hazır işareti geri alınamadı. Lütfen yeniden deneyin."));
         }
     }
@@ -182,7 +182,7 @@ public sealed class UndoKitchenReadyService
         catch (Exception ex)
         {
             _log.LogError(ex, "{TicketId} mutfak fişi hazırdan geri alınamadı.", ticketId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<KitchenTicketResult>(Error.Unexpected("Hazır işareti geri alınamadı. Lütfen yeniden deneyin."));
         }
     }
