@@ -270,7 +270,7 @@ public sealed class MenuDesignAssetService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Id} menü varlığı silinemedi", assetId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Errors.Error.UnexpectedGeneric());
         }
     }
@@ -354,7 +354,7 @@ public sealed class MenuDesignAssetService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Id} menü teması silinemedi", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Errors.Error.UnexpectedGeneric());
         }
     }
