@@ -174,7 +174,7 @@ public sealed class MenuDesignService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Id} menü tasarımı silinemedi", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
