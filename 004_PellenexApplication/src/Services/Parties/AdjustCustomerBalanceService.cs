@@ -105,7 +105,7 @@ public sealed class AdjustCustomerBalanceService(
         {
             // Any exception, including cancellation, is rolled back and reported as an unexpected
             // failure instead of being rethrown.
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             logger.LogError(ex, "Müşteri bakiyesi düzeltilemedi: {CustomerId}", customerId);
             return Result.Failure<Guid>(Error.Unexpected("Bakiye düzeltmesi kaydedilemedi."));
         }
