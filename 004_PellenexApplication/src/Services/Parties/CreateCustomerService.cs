@@ -69,7 +69,7 @@ public sealed class CreateCustomerService(
         {
             // This logs the name as passed in, untrimmed.
             logger.LogError(ex, "Müşteri eklenirken hata: {Name}", name);
-            await uow.RollbackAsync(ct).ConfigureAwait(false);
+            await uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Customer>(Error.UnexpectedGeneric());
         }
     }
