@@ -198,7 +198,7 @@ public sealed class ReceiveCustomerPaymentService
         }
         catch (Exception ex)
         {
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Müşteri tahsilatı kaydedilirken hata: {CustomerId}", customerId);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
