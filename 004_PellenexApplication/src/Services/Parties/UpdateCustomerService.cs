@@ -104,7 +104,7 @@ public sealed class UpdateCustomerService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Müşteri güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Shared.Errors.Error.UnexpectedGeneric());
         }
     }
