@@ -60,7 +60,7 @@ public sealed class CreateSupplierService
         {
             // This covers both insert and commit failures; callers get only a generic error while
             // the detail goes to the log.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Tedarikçi eklenirken hata: {Name}", name);
             return Result.Failure<Supplier>(Error.UnexpectedGeneric());
         }
