@@ -79,7 +79,7 @@ public sealed class GetPurchaseInvoiceService
             // Any exception, including cancellation, is logged and returned as the same generic
             // failure.
             _logger?.LogError(ex, "GetPurchaseInvoiceService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<PurchaseInvoiceDetail>(Error.UnexpectedGeneric());
         }
     }
