@@ -85,7 +85,7 @@ public sealed class ListPurchaseInvoicesService
         catch (Exception ex)
         {
             _logger?.LogError(ex, "ListPurchaseInvoicesService beklenmeyen hata.");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<IReadOnlyList<PurchaseInvoiceListItem>>(Error.UnexpectedGeneric());
         }
     }
