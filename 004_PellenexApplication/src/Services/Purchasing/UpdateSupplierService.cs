@@ -65,7 +65,7 @@ public sealed class UpdateSupplierService
         catch (Exception ex)
         {
             // Any failure rolls back and returns a generic error; the details are only logged.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _logger.LogError(ex, "Tedarikçi güncellenirken hata: {Id}", id);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
