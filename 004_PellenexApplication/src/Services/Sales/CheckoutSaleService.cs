@@ -176,7 +176,7 @@ public sealed class CheckoutSaleService
             _logger.LogError(ex, "Bakkal satışı kaydedilirken hata.");
             // Any other exception rolls back and returns a generic error. Details go only to the
             // log.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
