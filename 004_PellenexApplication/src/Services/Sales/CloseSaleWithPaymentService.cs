@@ -456,7 +456,7 @@ public sealed class CloseSaleWithPaymentService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Satış tahsilatı kaydedilirken hata: {SaleId}", saleId);
-            await _uow.RollbackAsync(ct);
+            await _uow.RollbackAsync(CancellationToken.None);
             return Result.Failure<ClosePaymentResult>(Error.UnexpectedGeneric());
         }
     }
