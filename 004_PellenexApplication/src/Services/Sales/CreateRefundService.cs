@@ -532,7 +532,7 @@ public sealed class CreateRefundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Satış iadesi kaydedilirken hata: {SaleId}", originalSaleId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
