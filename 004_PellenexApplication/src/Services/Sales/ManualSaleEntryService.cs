@@ -214,7 +214,7 @@ public sealed class ManualSaleEntryService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Manuel satış girişi kaydedilirken hata.");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
