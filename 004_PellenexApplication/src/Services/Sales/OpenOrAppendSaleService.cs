@@ -350,7 +350,7 @@ public sealed class OpenOrAppendSaleService
         catch (Exception ex)
         {
             _logger.LogError(ex, "OpenOrAppendSale hata: {ExistingSaleId}", clientExistingSaleId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<SaleAppendResult>(Error.Unexpected("Adisyona kalem eklenemedi. Lütfen yeniden deneyin."));
         }
     }
