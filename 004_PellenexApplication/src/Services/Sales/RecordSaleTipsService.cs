@@ -213,7 +213,7 @@ public sealed class RecordSaleTipsService
             // Any other exception, including cancellation, is logged and rolled back, then
             // returned as a generic failure instead of being rethrown.
             _logger.LogError(ex, "Bahşiş kaydedilirken hata: {SaleId}", saleId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Fail(Error.UnexpectedGeneric());
         }
     }
