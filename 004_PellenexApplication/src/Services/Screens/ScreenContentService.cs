@@ -253,7 +253,7 @@ public sealed class ScreenContentService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Id} ekran içeriği silinemedi", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
@@ -394,7 +394,7 @@ public sealed class ScreenContentService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Id} yayın satırı silinemedi", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
@@ -416,7 +416,7 @@ public sealed class ScreenContentService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Yayın sırası kaydedilemedi");
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
