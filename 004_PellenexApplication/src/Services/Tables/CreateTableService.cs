@@ -60,7 +60,7 @@ public sealed class CreateTableService
         {
             // Logs the code as given, before trimming.
             _logger.LogError(ex, "Masa eklenirken hata: {Code}", code);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<Guid>(Error.UnexpectedGeneric());
         }
     }
