@@ -53,7 +53,7 @@ public sealed class DeleteTableService
         {
             _logger.LogError(ex, "Masa silinirken hata: {Id}", id);
             // Any failure rolls back and returns a generic error.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
