@@ -177,7 +177,7 @@ public sealed class TableDraftService
         catch (Exception ex)
         {
             _logger.LogError(ex, "{TableId} masa taslağı silinemedi", tableId);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure(Error.UnexpectedGeneric());
         }
     }
