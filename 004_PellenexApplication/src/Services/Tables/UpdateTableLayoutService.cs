@@ -69,7 +69,7 @@ public sealed class UpdateTableLayoutService
             _logger.LogError(ex, "Masa yerleşimi güncellenirken hata");
             // Any failure, including cancellation, rolls back the whole batch and is reported as a
             // generic error.
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
