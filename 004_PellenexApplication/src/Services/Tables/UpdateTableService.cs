@@ -84,7 +84,7 @@ public sealed class UpdateTableService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Masa güncellenirken hata: {Id}", id);
-            await _uow.RollbackAsync(ct).ConfigureAwait(false);
+            await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             return Result.Failure<bool>(Error.UnexpectedGeneric());
         }
     }
