@@ -253,11 +253,11 @@ internal sealed class WaitlistRepository : DapperRepositoryBase<WaitlistEntry>, 
 		// concurrent call waits, re-checks the condition on the updated row and gets no row.
 		const string lockSql =
 			"""
-			SELECT customer_name FROM waitlist_entries
+			SELECT id, customer_name FROM waitlist_entries
 			WHERE id = @Id AND tenant_id = @TenantId AND is_deleted = false AND pii_erased_at_utc IS NULL
 			FOR UPDATE;
 			""";
-		var previousName = await this.Uow.Connection.QuerySingleOrDefaultAsync<string>(
+		var previous = await this.Uow.Connection.QuerySingleOrDefaultAsync<(Guid Id, string? Name)>(
 			new CommandDefinition(
 				lockSql,
 				new
@@ -267,9 +267,8 @@ internal sealed class WaitlistRepository : DapperRepositoryBase<WaitlistEntry>, 
 				},
 				this.Uow.Transaction,
 				cancellationToken: ct)).ConfigureAwait(false);
-		// A row whose customer_name is NULL also reads as null here, so it is reported as not
-		// erased and left unchanged.
-		if (previousName is null)
+		// A missing or already erased row reads as an empty id. A NULL customer_name is still erased.
+		if (previous.Id == Guid.Empty)
 		{
 			return false;
 		}
@@ -297,7 +296,7 @@ internal sealed class WaitlistRepository : DapperRepositoryBase<WaitlistEntry>, 
 				{
 					Id = id,
 					this.Tenant.TenantId,
-					Name = ReservationPii.ErasedName(previousName),
+					Name = ReservationPii.ErasedName(previous.Name),
 					Now = nowUtc,
 					ActorUserId = actorUserId,
 				},
