@@ -107,11 +107,21 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
         await Ok(await c.PutAsJsonAsync($"/api/v1/catalog/management/products/{cola.GetProperty("id").GetGuid()}/modifier-groups", new { groupIds = new[] { ice.GetProperty("id").GetGuid() } }));
         var colaOption = combo.GetProperty("groups")[0].GetProperty("options").EnumerateArray().Single(o => o.GetProperty("productId").GetGuid() == cola.GetProperty("id").GetGuid()).GetProperty("id").GetGuid();
         var till = await OpenTillAsync(app);
-        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new
+        object Checkout() => new
         {
             lines = new[] { new { productId = id, unitId = menu.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Menü", unitPrice = 150m, quantity = 1m, comboOptionIds = new[] { colaOption } } },
             payments = new[] { new { method = "Cash", amount = 155m, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid(),
-        }));
+        };
+        // A sold-out component is refused inside the combo, naming the component, until it is cleared.
+        var colaAvailability = $"/api/v1/catalog/products/{cola.GetProperty("id").GetGuid()}/availability";
+        Assert.Equal(HttpStatusCode.NoContent, (await c.PutAsJsonAsync(colaAvailability, new { unavailable = true, untilUtc = DateTime.UtcNow.AddHours(2), reason = "Bitti" })).StatusCode);
+        var refused = await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", Checkout());
+        Assert.False(refused.IsSuccessStatusCode);
+        var refusedBody = await refused.Content.ReadAsStringAsync();
+        Assert.Contains("\"unavailable\"", refusedBody);
+        Assert.Contains("Kola", refusedBody);
+        Assert.Equal(HttpStatusCode.NoContent, (await c.PutAsJsonAsync(colaAvailability, new { unavailable = false })).StatusCode);
+        var sold = await Ok(await till.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", Checkout()));
         Assert.Equal(155m, (await Ok(await till.GetAsync($"/api/v1/sales/{sold.GetProperty("saleId").GetGuid()}"))).GetProperty("grandTotal").GetDecimal());
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/api/v1/catalog/management/combos/{id}")).StatusCode);
     }
