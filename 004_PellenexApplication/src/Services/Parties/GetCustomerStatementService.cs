@@ -88,7 +88,7 @@ public sealed class GetCustomerStatementService
             await _uow.RollbackAsync(ct).ConfigureAwait(false);
             return Result.Success(new CustomerStatementDto(lines, totalDebt, totalCollection, customer.Balance));
         }
-        catch (Exception ex) { _logger?.LogError(ex, "GetCustomerStatementService beklenmeyen hata."); await _uow.RollbackAsync(ct).ConfigureAwait(false); return Result.Failure<CustomerStatementDto>(Error.UnexpectedGeneric()); }
+        catch (Exception ex) { _logger?.LogError(ex, "GetCustomerStatementService beklenmeyen hata."); await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(false); return Result.Failure<CustomerStatementDto>(Error.UnexpectedGeneric()); }
     }
 
     /// <summary>
