@@ -34,7 +34,7 @@ public static class AuthBootstrapExtensions
         services.AddSingleton<JwtTokenIssuer>();
         services.AddMemoryCache();
         services.AddSingleton<DeviceRevocationCache>();
-        // K2: per-request check of Active/Role/PIN; reject stale JWT sessions.
+        // Per-request check of Active/Role/PIN; reject stale JWT sessions.
         services.AddSingleton<UserStateCache>();
 
         // Capability-based authorization: authorization is derived from the role's capability set.
@@ -44,7 +44,7 @@ public static class AuthBootstrapExtensions
         // plain 403. See StepUp.IsPinRequired.
         services.AddSingleton<IAuthorizationMiddlewareResultHandler, TurkishAuthorizationMiddlewareResultHandler>();
 
-        // Multi-tenant (K1): choose the resolver by whether a tenant-control database connection
+        // Multi-tenant: choose the resolver by whether a tenant-control database connection
         // string is configured. Present → database-backed registry with a hot-reload hosted
         // service; absent → single-database mode fed by the static `Tenants` config section.
         // Either way the Api depends only on Application's ITenantRegistry abstraction.
@@ -122,7 +122,7 @@ public static class AuthBootstrapExtensions
                     },
                     OnTokenValidated = async ctx =>
                     {
-                        // EP-7 restore: any credential minted before the active restore is dead.
+                        // Restore: any credential minted before the active restore is dead.
                         var restoreEpoch = ctx.HttpContext.RequestServices.GetService<RestoreTokenEpoch>();
                         // The restore check runs first. When no RestoreTokenEpoch service is
                         // registered, the check is skipped.
@@ -145,7 +145,7 @@ public static class AuthBootstrapExtensions
                             }
                         }
 
-                        // K2: user-state cache; Active/Role/PIN must still match the token.
+                        // User-state cache; Active/Role/PIN must still match the token.
                         // Device tokens skip this gate; they have no user behind them.
                         ClaimsPrincipal? user = ctx.Principal;
                         // Only non-device tokens with a GUID "sub" reach the user-state checks.
@@ -236,7 +236,7 @@ public static class AuthBootstrapExtensions
         // DeviceOnly requires token_use to be exactly "device".
         services.AddAuthorization(o =>
         {
-            // K1-A device tokens for device-scoped endpoints.
+            // Device tokens for device-scoped endpoints.
             o.AddPolicy("DeviceOnly", p => p
                 .RequireAuthenticatedUser()
                 .RequireClaim("token_use", "device"));

@@ -4,7 +4,7 @@ using System.Text;
 namespace Pellenex.Api.Bootstrap;
 
 /// <summary>
-/// Küçük, bağımlılıksız CSV üreticisi (Faz 9.2.9 — müşteri/kampanya/rapor dışa-aktarımı).
+/// Küçük, bağımlılıksız CSV üreticisi (müşteri/kampanya/rapor dışa-aktarımı).
 /// Excel uyumlu noktalı virgül ayırıcı + UTF-8 BOM; hücrelerde ';', '"' veya satır
 /// sonu varsa alıntılanır. Değerler değişmez kültürle (ondalık nokta) biçimlenir.
 /// </summary>

@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc.ModelBinding;
 namespace Pellenex.Api.Endpoints;
 
 /// <summary>
-/// Hesap grubu API'si (S25). Okuma masa yetkisi, yazma uçları ödeme akışı yetkisi ister:
+/// Hesap grubu API'si. Okuma masa yetkisi, yazma uçları ödeme akışı yetkisi ister:
 /// gruplama, grup içi ödeme, öğe atama ve sonradan dağıtma — siparişi kapatmadan.
 /// </summary>
 public static class BillGroupEndpoints

@@ -13,7 +13,7 @@ namespace Pellenex.Api.Endpoints;
 public static class BranchEndpoints
 {
     /// <summary>
-    /// FZ-25 — aktif şubeleri döner. Anonim: istemci daha token almadan
+    /// Aktif şubeleri döner. Anonim: istemci daha token almadan
     /// şube listesini çekip hangi veritabanına bağlanacağını seçiyor.
     /// </summary>
     public static IEndpointRouteBuilder MapBranchEndpoints(this IEndpointRouteBuilder app)

@@ -511,7 +511,7 @@ public static class CatalogEndpoints
                 })
             .RequireAuthorization("Management");
 
-        // Combo template (Sprint B-min)
+        // Combo template
         static IResult ToCombosResult(IReadOnlyList<ComboDto> r) => Results.Ok(r);
         static IResult ToComboResult(ComboDto r) => Results.Ok(r);
 
@@ -602,7 +602,7 @@ public static class CatalogEndpoints
             .RequireAuthorization("Management")
             .LockedOnBranch("products");
 
-        // Sprint B-recipe+ModGroup: ürün reçetesi ve seçenek malzeme eşlemesi.
+        // Ürün reçetesi ve seçenek malzeme eşlemesi.
         static IResult ToRecipeResult(ProductRecipeView v) => Results.Ok(v);
         static IResult ToModifierRecipeResult(ModifierOptionRecipeLinesView v) => Results.Ok(v);
 
@@ -904,7 +904,7 @@ public static class CatalogEndpoints
                     }, ct);
                 });
 
-        // Open-Food-Facts-Plan A3: lokal referans ürün tablosu.
+        // Lokal referans ürün tablosu.
         group.MapGet(
                 "/reference/by-barcode/{barcode}",
                 (string barcode, IUnitOfWork uow, IReferenceProductRepository refs, CancellationToken ct) =>

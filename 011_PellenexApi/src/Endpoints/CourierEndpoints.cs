@@ -6,7 +6,7 @@ using Pellenex.Application.Services.Sales;
 
 namespace Pellenex.Api.Endpoints;
 
-/// <summary>Kuryeler (listede) + teslimat adresi defteri — Faz 7.2.</summary>
+/// <summary>Kuryeler (listede) + teslimat adresi defteri.</summary>
 public static class CourierEndpoints
 {
     public static IEndpointRouteBuilder MapCourierEndpoints(this IEndpointRouteBuilder app)

@@ -9,8 +9,7 @@ using Microsoft.Extensions.Options;
 namespace Pellenex.Api.Endpoints;
 
 /// <summary>
-/// Merkez operasyon yüzeyi B — uygulamaya hangi modda açıldığına göre yüzeyini seçer
-/// (MODEL.md §"Şube Operasyonel Veriyi Yerelde Tutar").
+/// Merkez operasyon yüzeyi — uygulamaya hangi modda açıldığına göre yüzeyini seçer.
 /// </summary>
 public static class HqEndpoints
 {

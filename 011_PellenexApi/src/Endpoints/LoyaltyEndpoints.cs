@@ -13,7 +13,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Pellenex.Api.Endpoints;
 
 /// <summary>
-/// FAZ H12 — sadakat programı + kampanya/promosyon. Hepsi lisans korumalı ve yetkili.
+/// Sadakat programı + kampanya/promosyon. Hepsi lisans korumalı ve yetkili.
 /// </summary>
 public static class LoyaltyEndpoints
 {

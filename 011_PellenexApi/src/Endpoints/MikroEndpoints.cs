@@ -14,8 +14,8 @@ using Pellenex.Integrations.Mikro.Stock;
 namespace Pellenex.Api.Endpoints;
 
 /// <summary>
-/// Mikro Business (ERP) entegrasyonu uçları — Faz D.1 ayar + bağlantı testi,
-/// D.3a stok çekme, D.3b satış gönderimi, D.3c cari çekme, D.4 e-Belge.
+/// Mikro Business (ERP) entegrasyonu uçları — ayar + bağlantı testi,
+/// stok çekme, satış gönderimi, cari çekme, e-Belge.
 /// Yönetim rolü (Modul=Mikro gerekiyor); satış ve cari uçları
 /// satış akışı için oturum açmış her kullanıcıya açık → ayrı grup.
 /// </summary>
@@ -215,7 +215,7 @@ public static class MikroEndpoints
             return Results.Accepted("/api/v1/integrations/mikro/runs");
         });
 
-        // T12: başarısız bir satış satırını kuyruğa geri al.
+        // Başarısız bir satış satırını kuyruğa geri al.
         management.MapPost("/sales/{saleId:guid}/resend", async (Guid saleId, MikroSalesExportService svc, CancellationToken ct) =>
         {
             var r = await svc.RetrySaleAsync(saleId, ct);
@@ -248,7 +248,7 @@ public static class MikroEndpoints
             finally { await uow.RollbackAsync(); }
         });
 
-        // D.4 — e-Belge fatura PDF'i.
+        // e-Belge fatura PDF'i.
         pos.MapGet("/sales/{saleId:guid}/invoice-pdf", async (Guid saleId, MikroEdocService svc, CancellationToken ct) =>
         {
             var r = await svc.GetPdfAsync(saleId, ct);
@@ -256,7 +256,7 @@ public static class MikroEndpoints
             return r.Match(bytes => Results.File(bytes, "application/pdf", $"fatura-{saleId:N}.pdf"));
         });
 
-        // Satır-düzeyi e-Belge talebi (Faz D.4).
+        // Satır-düzeyi e-Belge talebi.
         pos.MapPost("/sales/{saleId:guid}/request-invoice", async (Guid saleId, MikroEdocService svc, CancellationToken ct) =>
         {
             // Besides sign-in, this route also needs the payment.collect capability, which is

@@ -11,11 +11,11 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace Pellenex.Api.Endpoints;
 
-/// <summary>Rezervasyon ve bekleme listesi — §2.13.</summary>
+/// <summary>Rezervasyon ve bekleme listesi.</summary>
 public static partial class ReservationEndpoints
 {
     /// <summary>
-    /// 1.7.3 — bir liste isteğinin izin verilen en geniş gün aralığı. 31 gün "bir aylık rezervasyon defteri"
+    /// Bir liste isteğinin izin verilen en geniş gün aralığı. 31 gün "bir aylık rezervasyon defteri"
     /// demektir; daha geniş bir aralık reddedilir.
     /// </summary>
     public const int MaxRangeDays = 31;

@@ -91,7 +91,7 @@ public static class ServiceReportEndpoints
             return r.Match(v => CsvBuilder.File($"rapor-garson-performansi-{from}.csv", WaiterCsvHeaders, WaiterCsvRows(v)));
         });
 
-        // Masa devir raporu (Q7) — yönetici karar aracı.
+        // Masa devir raporu — yönetici karar aracı.
         report.MapGet("/table-turnover", async (
             string from, string to, string? tz, Guid? branchId,
             TableTurnoverReportService svc, CancellationToken ct) =>

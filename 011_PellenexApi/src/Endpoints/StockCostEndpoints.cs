@@ -6,7 +6,7 @@ using Pellenex.Shared.Results;
 
 namespace Pellenex.Api.Endpoints;
 
-// Fire (7.14) + üretim/hazırlama (7.16) API: capability "stock.adjust".
+// Fire + üretim/hazırlama API: capability "stock.adjust".
 public static class StockCostEndpoints
 {
     public static IEndpointRouteBuilder MapStockCostEndpoints(this IEndpointRouteBuilder app)
@@ -35,7 +35,7 @@ public static class StockCostEndpoints
             return ResultProblemMapper.Match(r, rows => Results.Ok(rows));
         });
 
-        // Üretim / hazırlama (7.16)
+        // Üretim / hazırlama
         g.MapPost("/production", async (ProductionRequest req,
             ProductionService svc, CancellationToken ct) =>
         {

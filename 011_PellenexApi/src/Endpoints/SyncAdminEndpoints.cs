@@ -46,7 +46,7 @@ public static class SyncAdminEndpoints
             return Results.Ok(list);
         });
 
-        // Merkez kurtarma kapanışı (Sync Faz-3b): geri-yüklemeden sonra bekleyen kurtarma durumunu kapatır;
+        // Merkez kurtarma kapanışı: geri-yüklemeden sonra bekleyen kurtarma durumunu kapatır;
         // bekleyen durum yoksa 404 döner.
         group.MapPost("/recovery/complete", async (ISyncStore store, CancellationToken ct) =>
         {
@@ -74,7 +74,7 @@ public static class SyncAdminEndpoints
             return Results.Ok(new { rows, totalPoints = rows.Sum(r => r.TotalPoints) });
         });
 
-        // --- Sync Faz-3a kapanış tabelası ---
+        // --- Sync kapanış tabelası ---
         managementGroup.MapGet("/reconcile", async (Guid branchId, DateOnly from, DateOnly to,
             ISyncReconciliationStore store, ICurrentUser user, CancellationToken ct) =>
         {

@@ -7,7 +7,7 @@ namespace Pellenex.Api.Operations;
 
 /// <summary>
 /// Desktop'ın "Agent güncel mi?" şeridini besleyen iki sayı:
-/// gömülü şemanın seviyesi ile veritabanındaki uygulanmış seviye (MIG-3).
+/// gömülü şemanın seviyesi ile veritabanındaki uygulanmış seviye.
 /// </summary>
 public static class MigrationLevelProbe
 {

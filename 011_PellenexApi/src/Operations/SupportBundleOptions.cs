@@ -1,7 +1,7 @@
 namespace Pellenex.Api.Operations;
 
 /// <summary>
-/// Destek paketinin ("Destek paketi oluştur") ayarları (SUP-2).
+/// Destek paketinin ("Destek paketi oluştur") ayarları.
 /// appsettings'te `Support` altında okunur; hepsi isteğe bağlı — boşsa makine geneli
 /// ProgramData altındaki standart kökten okunur.
 /// </summary>
