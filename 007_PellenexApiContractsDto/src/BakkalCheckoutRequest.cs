@@ -21,7 +21,7 @@ public sealed record CartLineRequest(
 /// <summary>
 /// Bakkal modu kasa ödeme tutarı (OdemeTip ile aynı semantik).
 /// ChangeGiven: 0 = tam ödeme zorunlu; >0 = üst sınıf para üzeri hesabı (yalnız bakkal uygulama katmanında).
-/// TerminalRef: EFT terminal işlem kimliği (Faz 8 P1-8 idempotent retry anahtarı; nakit/POS&lt;=0 için opsiyonel boş olabilir).
+/// TerminalRef: EFT terminal işlem kimliği (idempotent retry anahtarı; nakit/POS&lt;=0 için opsiyonel boş olabilir).
 /// </summary>
 public sealed record PaymentRequest(
     Domain.Common.PaymentMethod Method,
@@ -29,20 +29,20 @@ public sealed record PaymentRequest(
     decimal ChangeGiven,
     string TerminalRef,
     Guid? CustomerId = null,
-    /// <summary>P1-3 alt kırılım: odeme_yonetimi.odeme_tipleri Id. UI seçer; POS DLL Ödeme uç noktası populate ettikten sonra null kalır.</summary>
+    /// <summary>Alt kırılım: odeme_yonetimi.odeme_tipleri Id. UI seçer; POS DLL Ödeme uç noktası populate ettikten sonra null kalır.</summary>
     Guid? PaymentMethodId = null,
-    /// <summary>P2-9 çoklu para birimi: satildigi paranin ISO kodu (TL haricinde). null = TL.</summary>
+    /// <summary>Çoklu para birimi: satildigi paranin ISO kodu (TL haricinde). null = TL.</summary>
     string? ForeignCurrency = null,
-    /// <summary>P2-9: yabanci paradaki tutar (Amount=TL-denk gosterim).</summary>
+    /// <summary>Yabanci paradaki tutar (Amount=TL-denk gosterim).</summary>
     decimal? ForeignAmount = null,
-    /// <summary>P2-9: Amount / ForeignAmount.</summary>
+    /// <summary>Amount / ForeignAmount.</summary>
     decimal? ExchangeRate = null,
-    /// <summary>Faz F2 hediye karti: PaymentMethod.GiftCard ile odenen satirin hangi karttan dustugu (ValuePayment.GiftCardNumber).</summary>
+    /// <summary>Hediye karti: PaymentMethod.GiftCard ile odenen satirin hangi karttan dustugu (ValuePayment.GiftCardNumber).</summary>
     string? GiftCardNumber = null);
 
 /// <summary>
 /// Tam bakkal checkout: Application CheckoutRequest + BakkalCheckoutService ile eşleşir.
-/// P1-3: RequestId → idempotent replay; PriceListId → müşteri özel fiyatı.
+/// RequestId → idempotent replay; PriceListId → müşteri özel fiyatı.
 /// </summary>
 public sealed record BakkalCheckoutRequest(
     IReadOnlyList<CartLineRequest> Lines,

@@ -26,10 +26,10 @@ public sealed record KitchenServiceQueueItemResponse(
     Guid? PickedUpBy,
     string? PickedUpByName,
     DateTime? PickedUpAtUtc,
-    // Sprint N-3 · KDS sıralama: CourseNo (1=ilk servis, ara sıcak, 2..N=tatlılar)
+    // KDS sıralama: CourseNo (1=ilk servis, ara sıcak, 2..N=tatlılar)
     int? CourseNo = null,
     string? ServiceType = null,
-    // Sprint O-5 / O-6 — Self-Service siparişler için müşteri başına artan
+    // Self-Service siparişler için müşteri başına artan
     // OrderNo. Garson "Sipariş #3 hazır" diye alabilmesi gerek. Dine-In
     // siparişlerde null (masa zaten belirgin).
     int? OrderNo = null);

@@ -1,10 +1,8 @@
 namespace Pellenex.Api.Contracts.Dto;
 
-// ---------- /api/orders/v2 — Create (Phase 4 sipariş optimistic grant) ----------
-// PhaseV2_04_05 + PhaseV2_04_11: Caller supplies the client-generated RequestId
-// (optimistic-grant idempotency key). PaymentTiming + Station are new in Phase
-// 4; ServiceType / Lines / Customer* / DeliveryAddress / DeliveryNote retain
-// PhaseV2_06's shape.
+// ---------- /api/orders/v2 — Create (sipariş optimistic grant) ----------
+// Caller supplies the client-generated RequestId
+// (optimistic-grant idempotency key).
 public sealed record CreateOrderRequest(
     System.Guid? RequestId,
     string ServiceType,
@@ -16,14 +14,14 @@ public sealed record CreateOrderRequest(
     string? CustomerPhone = null,
     string? DeliveryAddress = null,
     string? DeliveryNote = null,
-    // PhaseV2_04_09 — tutulan sipariş: ödeme/fiş ertelenir.
+    // Tutulan sipariş: ödeme/fiş ertelenir.
     bool Hold = false,
-    // PhaseV2_04_11 — mutfak istasyonu: "main" veya "section".
+    // Mutfak istasyonu: "main" veya "section".
     // Belirtilmezse "main".
     string Station = "main",
-    // PhaseV2_14 — optional freeform order annotation (e.g. a delivery instruction).
+    // Optional freeform order annotation (e.g. a delivery instruction).
     string? Note = null,
-    // PhaseV2_04_12 — client's cached menu version.
+    // Client's cached menu version.
     string? MenuHash = null);
 
 /// <summary>
@@ -45,21 +43,21 @@ public sealed record CreateOrderResponse(
     // v1 client'lar eski alanı okur.
     System.Guid KitchenTicketId,
     IReadOnlyList<KitchenTicketSummaryResponse> KitchenTickets,
-    // PhaseV2_04_09 — true ⇒ tutulan sipariş (ödeme/fiş ertelendi).
+    // true ⇒ tutulan sipariş (ödeme/fiş ertelendi).
     bool Held);
 
-// PhaseV2_17 — POST /api/orders/v2/{id}/status body. The kitchen (KDS / Order
+// POST /api/orders/v2/{id}/status body. The kitchen (KDS / Order
 // Board / ops) updates an order's fulfillment status; `Reason` is the refusal or
 // void reason.
 public sealed record UpdateOrderStatusRequest(
     System.Guid? RequestId,
     string Status,
     string? Reason = null,
-    // Phase 16 reason taxonomy; legacy callers send null.
+    // Reason taxonomy; legacy callers send null.
     string? ReasonCode = null,
     string? ReasonText = null,
     string? ApprovalToken = null,
     // StockDisposition: "Returnable" | "Returned" | "Wasted" | "WriteOff".
     string? StockDisposition = null,
-    // PhaseV2_07 — assign/reassign a delivery courier together with the status change.
+    // Assign/reassign a delivery courier together with the status change.
     System.Guid? CourierId = null);
