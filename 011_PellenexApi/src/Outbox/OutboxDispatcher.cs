@@ -108,28 +108,28 @@ public sealed class OutboxDispatcher
 
         // İkinci transaction: broadcast edilenleri işaretle. Broadcast zaten yolda — işaretleme başarısız olursa
         // bir sonraki tur aynı satırlar tekrar envelope'lanır (idempotent tüketici varsayımı).
-        await using var scope2 = _scopes.CreateAsyncScope();
-        var uow2 = scope2.ServiceProvider.GetRequiredService<IUnitOfWork>();
-        await uow2.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
+        await using var markScope = _scopes.CreateAsyncScope();
+        var markUow = markScope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+        await markUow.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
         try
         {
             // Only the ids read in this run are marked, so rows inserted after the select stay
             // pending for the next run.
             var ids = rows.Select(r => r.MessageId).ToArray();
-            await uow2.Connection.ExecuteAsync(
+            await markUow.Connection.ExecuteAsync(
                     new CommandDefinition(
                         MarkDispatchedSql,
                         new { Ids = ids, Now = DateTime.UtcNow },
-                        transaction: uow2.Transaction,
+                        transaction: markUow.Transaction,
                         cancellationToken: ct))
                 .ConfigureAwait(false);
-            await uow2.CommitAsync(ct).ConfigureAwait(false);
+            await markUow.CommitAsync(ct).ConfigureAwait(false);
         }
         catch
         {
             // Rolling back leaves these rows unmarked although they were already broadcast. The
             // rethrow lets the caller see the failure.
-            await uow2.RollbackAsync(ct).ConfigureAwait(false);
+            await markUow.RollbackAsync(ct).ConfigureAwait(false);
             throw;
         }
 
