@@ -43,7 +43,7 @@ public static class QrOrderEndpoints
         group.MapGet("", async (string? status, QrOrderStaffService svc, CancellationToken ct) =>
         {
             IReadOnlyList<QrOrderRequestView> items = await svc.ListAsync(status, ct).ConfigureAwait(false);
-            return (IResult)Results.Ok(items);
+            return Results.Ok(items);
         }).RequireCapability("table.read");
 
         // The body is optional. Without one, RequestId is null and Hold is false.
@@ -53,7 +53,7 @@ public static class QrOrderEndpoints
             // returned.
             return ResultProblemMapper.Match(
                 await svc.AcceptAsync(id, req?.RequestId, req?.Hold ?? false, ct).ConfigureAwait(false),
-                r => (IResult)Results.Ok(new { r.Request, r.SaleId, r.Held, r.KitchenTicketCount }));
+                r => Results.Ok(new { r.Request, r.SaleId, r.Held, r.KitchenTicketCount }));
         }).RequireCapability("sale.append");
 
         // Rejecting needs the same sale.append capability as accepting. A missing body passes a
@@ -61,7 +61,7 @@ public static class QrOrderEndpoints
         group.MapPost("/{id:guid}/reject", async (Guid id, RejectQrOrderRequest? req, QrOrderStaffService svc, CancellationToken ct) =>
         {
             return ResultProblemMapper.Match(
-                await svc.RejectAsync(id, req?.RequestId, req?.Reason, ct).ConfigureAwait(false), v => (IResult)Results.Ok(v));
+                await svc.RejectAsync(id, req?.RequestId, req?.Reason, ct).ConfigureAwait(false), v => Results.Ok(v));
         }).RequireCapability("sale.append");
 
         // Waiter calls from the guest menu, under the same gate.
@@ -70,7 +70,7 @@ public static class QrOrderEndpoints
         calls.MapGet("", async (TableCallStaffService svc, CancellationToken ct) =>
             Results.Ok(await svc.ListOpenAsync(ct).ConfigureAwait(false)));
         calls.MapPost("/{id:guid}/acknowledge", async (Guid id, TableCallStaffService svc, CancellationToken ct) =>
-            ResultProblemMapper.Match(await svc.AcknowledgeAsync(id, ct).ConfigureAwait(false), v => (IResult)Results.Ok(v)));
+            ResultProblemMapper.Match(await svc.AcknowledgeAsync(id, ct).ConfigureAwait(false), v => Results.Ok(v)));
 
         return app;
     }
