@@ -59,7 +59,7 @@ public static class MenuDesignEndpoints
                 ms.Write(buffer, 0, read);
                 // Same capped read as ReadLimitedAsync, with a 1 MiB limit. The bytes passed on
                 // can exceed 1 MiB by up to one chunk.
-                if (ms.Length > 1024L * 1024) break;
+                if (ms.Length > MenuDesignService.MaxLogoBytes) break;
             }
             var r = await svc.SetLogoAsync(id, ms.ToArray(), request.ContentType, ct).ConfigureAwait(false);
             return r.IsFailure ? r.Error.ToProblem() : Results.Ok(r.Value);
@@ -87,7 +87,7 @@ public static class MenuDesignEndpoints
         // required.
         group.MapPost("/{id:guid}/assets", async (Guid id, string name, HttpRequest request, MenuDesignAssetService svc, CancellationToken ct) =>
         {
-            var bytes = await ReadLimitedAsync(request, 2 * 1024 * 1024, ct).ConfigureAwait(false);
+            var bytes = await ReadLimitedAsync(request, MenuDesignAssetService.MaxImageBytes, ct).ConfigureAwait(false);
             var r = await svc.AddImageAsync(id, name, bytes, request.ContentType, ct).ConfigureAwait(false);
             // The Location points at the shared /assets/{assetId} route, because assets are
             // fetched and deleted by their own id.
@@ -103,7 +103,7 @@ public static class MenuDesignEndpoints
 
         group.MapPost("/fonts", async (string name, HttpRequest request, MenuDesignAssetService svc, CancellationToken ct) =>
         {
-            var bytes = await ReadLimitedAsync(request, 1024 * 1024, ct).ConfigureAwait(false);
+            var bytes = await ReadLimitedAsync(request, MenuDesignAssetService.MaxFontBytes, ct).ConfigureAwait(false);
             var r = await svc.AddFontAsync(name, bytes, request.ContentType, ct).ConfigureAwait(false);
             return r.IsFailure ? r.Error.ToProblem() : Results.Created($"/api/v1/menu-designs/assets/{r.Value.Id}", r.Value);
         });
