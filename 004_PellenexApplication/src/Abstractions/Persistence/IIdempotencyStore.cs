@@ -1,17 +1,18 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Pellenex.Application.Abstractions.Persistence;
 
-/// <summary>
-/// PayloadHash lets a repeat be compared against the first request.
-/// </summary>
-public sealed record IdempotencyRecord(string PayloadHash, Guid ResultId);
+/// <summary>Records processed requests so a repeated request returns the first result.</summary>
+public interface IIdempotencyStore
+{
+    /// <summary>
+    /// Null when this operation and request id have no recorded result yet.
+    /// </summary>
+    Task<IdempotencyRecord?> TryGetAsync(string operation, Guid requestId, CancellationToken ct = default);
 
-public sealed record CommandRecord(
-    Guid RequestId,
-    string Operation,
-    Guid ResultId,
-    Guid? ActorUserId,
-    DateTime CompletedAtUtc);
+    /// <summary>
+    /// actorUserId follows ct, so pass it by name.
+    /// </summary>
+    Task RecordAsync(string operation, Guid requestId, string payloadHash, Guid resultId,
+        CancellationToken ct = default, Guid? actorUserId = null);
+
+    Task<CommandRecord?> TryGetByRequestIdAsync(Guid requestId, CancellationToken ct = default);
+}

@@ -1,32 +1,41 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-/// <summary>
-/// Menü tasarımcısı varlığının liste satırı.
-/// </summary>
-public sealed class MenuDesignAssetRow
+// Catalog v1.7.1 §1 — image (banner/product photo) assets and themes share ONE accessor.
+// Projection-list methods (List/Count) exclude the binary data column entirely and Insert takes
+// the data as a separate parameter from the metadata row. Only GetDataAsync returns the bytes.
+public interface IMenuDesignAssetRepository
 {
-    public Guid Id { get; set; }
-
-    public Guid? DesignId { get; set; }
-
+    Task<IReadOnlyList<MenuDesignAssetRow>> ListAsync(string? kind, Guid? designId,
+        CancellationToken ct = default);
+    Task<int> CountAsync(string? kind, Guid? designId, CancellationToken ct = default);
     /// <summary>
-    /// Held as int, so a size above int.MaxValue bytes cannot be represented.
+    /// The bytes travel apart from the row, so List/Count projections never carry them.
     /// </summary>
-    public int SizeBytes { get; set; }
-
-    public DateTime CreatedAtUtc { get; set; }
-
+    Task InsertAsync(MenuDesignAssetRow row, byte[] data, Guid? userId, DateTime nowUtc,
+        CancellationToken ct = default);
     /// <summary>
-    /// Rows whose kind is never set read as "image".
+    /// The only read that returns the bytes. Null when no asset has that id.
     /// </summary>
-    public string Kind { get; set; } = "image";
+    Task<MenuDesignAssetData?> GetDataAsync(Guid assetId, CancellationToken ct = default);
+    /// <summary>
+    /// False when no asset with that id was deleted.
+    /// </summary>
+    Task<bool> DeleteAsync(Guid assetId, CancellationToken ct = default);
 
-    public string Name { get; set; } = "";
+    // Design-delete cascade: hard-delete the design-owned image assets in the same DB transaction
+    // as the design delete. Do not call from public menus.
+    Task DeleteByDesignAsync(Guid designId, CancellationToken ct = default);
 
-    public string ContentType { get; set; } = "";
+    // Themes — kind-discriminated rows sharing MenuDesignAssets (no second accessor).
+    Task<IReadOnlyList<MenuDesignThemeRow>> ListThemesAsync(CancellationToken ct = default);
+    Task<int> CountThemesAsync(CancellationToken ct = default);
+
+    // Upsert. Returns the row's final state.
+    Task<MenuDesignThemeRow> UpsertThemeAsync(string name, string themeJson, Guid? userId,
+        DateTime nowUtc, CancellationToken ct = default);
+    /// <summary>
+    /// Themes are upserted by name, so the name is what identifies an existing theme.
+    /// </summary>
+    Task<bool> ThemeExistsAsync(string name, CancellationToken ct = default);
+    Task<bool> DeleteThemeAsync(Guid id, CancellationToken ct = default);
 }
-
-/// <summary>
-/// Menü tasarımcısı varlığının içeriği.
-/// </summary>
-public sealed record MenuDesignAssetData(byte[] Data, string ContentType);
