@@ -3,7 +3,7 @@ namespace Pellenex.Application.Abstractions;
 /// <summary>
 /// Process-wide tri-state health model (Healthy / Degraded / Offline) so the
 /// headless server and EF database init can surface failures without killing
-/// the process (PELLENEX-CHANGELOG #12). Reader exposes
+/// the process. Reader exposes
 /// <see cref="Database"/> / <see cref="RealtimeHubHost"/> /
 /// <see cref="RealtimeHubClient"/>; the Server hosted task and the database
 /// initializer call the corresponding writer methods.

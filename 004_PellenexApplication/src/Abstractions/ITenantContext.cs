@@ -1,8 +1,8 @@
 namespace Pellenex.Application.Abstractions;
 
 /// <summary>
-/// Resolves the current tenant and exposes its two-path connection strings
-/// (SPEC §19): <c>Local</c> = the storage this instance was configured with,
+/// Resolves the current tenant and exposes its two-path connection strings:
+/// <c>Local</c> = the storage this instance was configured with,
 /// <c>Remote</c> = the peer database. One client adapter serves both — the
 /// connections table carries no client/server columns.
 /// </summary>

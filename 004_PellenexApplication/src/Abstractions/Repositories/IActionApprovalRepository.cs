@@ -5,7 +5,7 @@ namespace Pellenex.Application.Abstractions.Repositories;
 /// <summary>
 /// Access to the staff approval ledger. Raw access only — the use cases own
 /// validity, the single-use decision and the audit write, and the consume
-/// runs inside their transaction (SPEC §4).
+/// runs inside their transaction.
 /// </summary>
 public interface IActionApprovalRepository : IRepository<ActionApproval>
 {

@@ -4,7 +4,7 @@ namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
 /// Access to the adjustment-reason registry. List reads NEVER seed — a fresh
-/// tenant lists empty until an operator adds reasons in Click (SPEC §32).
+/// tenant lists empty until an operator adds reasons in Click.
 /// </summary>
 public interface IAdjustmentReasonRepository : IRepository<AdjustmentReason>
 {

@@ -1,6 +1,6 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-/// <summary>Access to the single-row business profile (tenant panel — SPEC §40).</summary>
+/// <summary>Access to the single-row business profile (tenant panel).</summary>
 public interface IBusinessProfileRepository
 {
     /// <summary>

@@ -3,7 +3,7 @@ using Pellenex.Domain.Loyalty;
 namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
-/// Cross-tenant campaign access (SPEC §40.2.5: campaigns are assignable across
+/// Cross-tenant campaign access (campaigns are assignable across
 /// all tenants, not branch-scoped like money records). Raw access only — the
 /// use cases own validity and the audit write.
 /// </summary>

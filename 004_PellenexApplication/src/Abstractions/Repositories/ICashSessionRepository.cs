@@ -56,7 +56,7 @@ public interface ICashSessionRepository : IRepository<CashSession>
     // count), false when HQ already holds an authoritative total that would be overwritten. A session
     // where a "count later" input happens to match zero exactly is stamped LateCountAtUtc - the
     // backfill is idempotent on that stamp, never on the figures, so the zero-variance case cannot
-    // retry forever. Loudly-labelled exception (MA), not computed truth - M.md Part 1 §1.1. The
+    // retry forever. Loudly-labelled exception (MA), not computed truth. The
     // default (returns false) keeps test fakes and future implementers compiling unchanged.
     Task<bool> TryRecordLateCountAsync(Guid sessionId, decimal counted, decimal expected, decimal variance,
         DateTime countedAtUtc, CancellationToken ct = default, bool countAssumed = false, string? note = null)

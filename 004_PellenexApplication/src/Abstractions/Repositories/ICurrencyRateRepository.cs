@@ -3,9 +3,9 @@ using Pellenex.Domain.Sales;
 namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
-/// Access to the multi-currency settlement rates (settlement-framework §5F).
+/// Access to the multi-currency settlement rates.
 /// Raw access only — the currency module owns the refund/payment onlyTRY
-/// contract and the capture-time valid rate seam (SPEC §4).
+/// contract and the capture-time valid rate seam.
 /// </summary>
 public interface ICurrencyRateRepository : IRepository<CurrencyRate>
 {

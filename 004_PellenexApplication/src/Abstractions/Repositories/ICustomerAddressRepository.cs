@@ -3,7 +3,7 @@ using Pellenex.Domain.Sales;
 namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
-/// Access to the customer_address rows (SPEC §10 delivery addresses).
+/// Access to the customer_address rows (delivery addresses).
 /// Raw access only — the sales module owns the rules: at most one
 /// default per customer, lists are default-first, and removal is a soft
 /// delete.

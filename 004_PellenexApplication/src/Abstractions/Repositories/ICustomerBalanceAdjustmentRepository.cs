@@ -2,7 +2,7 @@ using Pellenex.Domain.Parties;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Customers module §10 — Append-only balance adjustment log (manager-only write;
+// Append-only balance adjustment log (manager-only write;
 // no update/delete operations to preserve the audit trail).
 public interface ICustomerBalanceAdjustmentRepository
 {

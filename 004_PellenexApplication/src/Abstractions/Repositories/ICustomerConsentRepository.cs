@@ -2,7 +2,7 @@ using Pellenex.Domain.Loyalty;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Customers module §12 — Append-only data-consent log (KVKK). The current consent per (customer,
+// Append-only data-consent log (KVKK). The current consent per (customer,
 // purpose) is simply the latest row by (GrantedAtUtc, Id). Not soft-deletable; rows are corrected
 // with a new row rather than updated or removed.
 public interface ICustomerConsentRepository

@@ -2,7 +2,7 @@ using Pellenex.Domain.Identity;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — device-linking codes / OTP (DevicePairingCode). The (id, branchId) join on
+// Device-linking codes / OTP (DevicePairingCode). The (id, branchId) join on
 // User is done by the caller (service code) — this repository only owns the pairing-code table.
 // All state transitions (consume / register failure) are single atomic SQL statements so
 // concurrent auth calls serialize per pairing code instead of lost-updating.

@@ -2,7 +2,7 @@ using Pellenex.Domain.Identity;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — devices + device-linking codes/OTP (Devices / DevicePairingCodes). Every
+// Devices + device-linking codes/OTP (Devices / DevicePairingCodes). Every
 // loginDevice / validateDevice call needs the device handler, so the pairing-code methods stay
 // here as well. `nowUtc` is passed by the caller — no DB DEFAULT vs entity-initializer timestamp mix.
 public interface IDeviceRepository : IRepository<Device>

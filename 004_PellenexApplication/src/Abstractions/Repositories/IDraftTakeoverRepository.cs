@@ -2,7 +2,7 @@ using Pellenex.Domain.Identity;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — idempotency find for TakeoverDraft retry storms.
+// Idempotency find for TakeoverDraft retry storms.
 public interface IDraftTakeoverRepository
 {
     // DraftTakeover is append-only (no soft delete/update transitions). FindAsync is the idempotent

@@ -2,7 +2,7 @@ using Pellenex.Domain.GiftCards;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Gift cards module §2 — Per-row sp_ pattern rather than a generic CRUD. Status transitions go
+// Per-row sp_ pattern rather than a generic CRUD. Status transitions go
 // through the MediatR layer, which gates them on UpdatedAtUtc (DB timestamp as the concurrency
 // token).
 public interface IGiftCardRepository
@@ -43,18 +43,18 @@ public interface IGiftCardRepository
     Task<IReadOnlyList<GiftCardLedgerEntry>> ListLedgerAsync(Guid cardId, int limit,
         CancellationToken ct = default);
 
-    // Gift cards module §6 — Sales-by-card list for the return-loyalty rules (sp_SATIS_IADE:880-923).
+    // Sales-by-card list for the return-loyalty rules (sp_SATIS_IADE:880-923).
     Task<IReadOnlyList<GiftCardLedgerEntry>> ListLedgerBySaleAsync(Guid saleId, CancellationToken ct = default);
 
     // sp_VW_BakiyeTemelGiftCard SUM(IslemTutari) faithful — InitialBalance excluded.
     Task<decimal> SumLedgerAsync(Guid cardId, CancellationToken ct = default);
 
-    // Gift cards module §7 — sp_RAPOR_HEDIYE_KARTI (batch summary + batch × card detail, one call;
+    // sp_RAPOR_HEDIYE_KARTI (batch summary + batch × card detail, one call;
     // Cards is grouped in memory into Batches).
     Task<GiftCardReportRow> ReportAsync(DateTime fromUtc, DateTime toUtc, Guid? branchId, DateTime nowUtc,
         CancellationToken ct = default);
 
-    // Gift cards module §8 — Cash-session report integration (sp_RAPOR_NAKIT_ANALIZ:364-380):
+    // Cash-session report integration (sp_RAPOR_NAKIT_ANALIZ:364-380):
     // Satis-sourced GiftCardLedger InitialBalance rows grouped by SaleAmounts.OdemeTuru=12.
     Task<decimal> SumCardLoadsBySessionAsync(Guid cashSessionId, CancellationToken ct = default);
 }

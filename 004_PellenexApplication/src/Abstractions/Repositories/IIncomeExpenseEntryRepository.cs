@@ -2,7 +2,7 @@ using Pellenex.Domain.Finance;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Finance module §6 — No joined list accessor exists, so the (ListAsync) joined list method is added
+// No joined list accessor exists, so the (ListAsync) joined list method is added
 // here directly rather than in a shared base — this is the module's one exception to the shared
 // IRepository<T>.
 public interface IIncomeExpenseEntryRepository : IRepository<IncomeExpenseEntry>

@@ -1,6 +1,6 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Sales module §1 — The existing IAppSettingsRepository (AppConfig.Value) is generic key/value
+// The existing IAppSettingsRepository (AppConfig.Value) is generic key/value
 // and is not used here; the KioskSettings single row gets its own accessor instead.
 public interface IKioskSettingsRepository
 {

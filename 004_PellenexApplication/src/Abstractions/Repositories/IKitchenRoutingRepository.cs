@@ -2,7 +2,7 @@ using Pellenex.Domain.Kitchen;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog §4.2 — Kitchen routing rules (product OR category → station).
+// Kitchen routing rules (product OR category → station).
 public interface IKitchenRoutingRepository : IRepository<KitchenRoutingRule>
 {
     // T1-03 — loads the product → category snapshot, all kitchen station ids, all ACTIVE

@@ -2,7 +2,7 @@ using Pellenex.Domain.Kitchen;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog §4.1 — full CRUD over kitchen stations: List/Get/Create/Update/Delete (soft).
+// Full CRUD over kitchen stations: List/Get/Create/Update/Delete (soft).
 public interface IKitchenStationRepository : IRepository<KitchenStation>
 {
     Task<IReadOnlyList<KitchenStation>> ListByBranchAsync(Guid branchId, bool activeOnly,

@@ -2,7 +2,7 @@ using Pellenex.Domain.Kitchen;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Kitchen/KDS module §2 — Items are always read/written within the aggregate, but a repository
+// Items are always read/written within the aggregate, but a repository
 // (not direct DbSet access) gives the tests the same mock-friendly seam as the other Pellenex modules.
 public interface IKitchenTicketItemRepository : IRepository<KitchenTicketItem>
 {

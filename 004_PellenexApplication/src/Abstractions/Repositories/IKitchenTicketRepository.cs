@@ -2,7 +2,7 @@ using Pellenex.Domain.Kitchen;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Kitchen/KDS module §3 — Board reads are lock-free, but the individual KitchenTicket transition
+// Board reads are lock-free, but the individual KitchenTicket transition
 // rows take an explicit (UPDLOCK) — LockForUpdateAsync.
 public interface IKitchenTicketRepository : IRepository<KitchenTicket>
 {

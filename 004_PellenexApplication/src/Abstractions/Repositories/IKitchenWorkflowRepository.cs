@@ -2,7 +2,7 @@ using Pellenex.Domain.Kitchen;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Kitchen/KDS module §2, §3, §4 — Conditional set-ops (TryTransitionItemAsync, TryUndoReadyAsync)
+// Conditional set-ops (TryTransitionItemAsync, TryUndoReadyAsync)
 // are single atomic UPDATEs guarded by the expected current status, so a concurrent advance shows
 // up as no row changed; the handler reads the row afterwards to tell the causes apart.
 public interface IKitchenWorkflowRepository

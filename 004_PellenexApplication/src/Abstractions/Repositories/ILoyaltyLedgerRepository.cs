@@ -2,7 +2,7 @@ using Pellenex.Domain.Loyalty;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Loyalty module §2–§4 — Append-only ledger (LoyaltyLedger). No update/delete operations on the
+// Append-only ledger (LoyaltyLedger). No update/delete operations on the
 // ledger itself; corrections go through Adjust entries.
 public interface ILoyaltyLedgerRepository
 {
@@ -27,7 +27,7 @@ public interface ILoyaltyLedgerRepository
     Task<IReadOnlyList<LoyaltyLedgerEntry>> ListByCustomerAsync(Guid customerId, int? limit,
         CancellationToken ct = default);
 
-    // Loyalty module §3 — Distinct CustomerIds with a positive signed balance (manager expiry batch).
+    // Distinct CustomerIds with a positive signed balance (manager expiry batch).
     Task<IReadOnlyList<Guid>> ListCustomersWithPositiveBalanceAsync(CancellationToken ct = default);
 
     // Period totals by entry kind (manager loyalty dashboard summary).

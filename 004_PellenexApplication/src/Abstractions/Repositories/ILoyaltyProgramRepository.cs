@@ -2,7 +2,7 @@ using Pellenex.Domain.Loyalty;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Loyalty module §1 — IsDeleted=1 rows must never count as active. GetActiveAsync returns null
+// IsDeleted=1 rows must never count as active. GetActiveAsync returns null
 // when no active row exists.
 public interface ILoyaltyProgramRepository
 {

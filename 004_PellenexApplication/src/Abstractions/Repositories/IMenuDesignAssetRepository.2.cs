@@ -1,6 +1,6 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — image (banner/product photo) assets and themes share ONE accessor.
+// Image (banner/product photo) assets and themes share ONE accessor.
 // Projection-list methods (List/Count) exclude the binary data column entirely and Insert takes
 // the data as a separate parameter from the metadata row. Only GetDataAsync returns the bytes.
 public interface IMenuDesignAssetRepository

@@ -1,6 +1,6 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — Insert/Update are plain writes with NO optimistic CAS (last-write-wins),
+// Insert/Update are plain writes with NO optimistic CAS (last-write-wins),
 // so there is deliberately no token on Update below.
 public interface IMenuDesignRepository
 {

@@ -1,6 +1,6 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Catalog v1.7.1 §1 — menu-language configuration. Singleton read + whole-list overwrite
+// Menu-language configuration. Singleton read + whole-list overwrite
 // (no ID, no soft delete).
 public interface IMenuLanguageSettingsRepository
 {

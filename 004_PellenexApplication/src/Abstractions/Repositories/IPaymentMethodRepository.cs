@@ -7,6 +7,6 @@ namespace Pellenex.Application.Abstractions.Repositories;
 /// </summary>
 public interface IPaymentMethodRepository : IRepository<PaymentMethodDef>
 {
-    /// <summary>Cash module §6 — sp_SATIS_ODEME_TUR_SIL ref-count: how many non-deleted Payments reference this method.</summary>
+    /// <summary>sp_SATIS_ODEME_TUR_SIL ref-count: how many non-deleted Payments reference this method.</summary>
     Task<int> CountPaymentsByMethodAsync(Guid methodId, CancellationToken ct = default);
 }

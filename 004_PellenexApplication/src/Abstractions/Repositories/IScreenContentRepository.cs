@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Pellenex.Application.Abstractions.Repositories;
 
-/// <summary>Müşteri ekranı içerik kütüphanesi + playlist satırlarına erişim. (#522)</summary>
+/// <summary>Müşteri ekranı içerik kütüphanesi + playlist satırlarına erişim.</summary>
 public interface IScreenContentRepository
 {
     // ---- İçerik kütüphanesi

@@ -1,7 +1,7 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
-/// Order-level row of the KDS / service-monitoring board (§32) — one
+/// Order-level row of the KDS / service-monitoring board — one
 /// service_intention with the timing inputs the board derives its queue
 /// phase and overdue math from.
 /// </summary>
