@@ -12,7 +12,7 @@ using Pellenex.Shared.Results;
 
 namespace Pellenex.Application.Services.Cash;
 
-/// <summary>Vardiya kapatır: kasa sayımı ve beklenen nakit özeti (DESIGN.md §5.2).</summary>
+/// <summary>Vardiya kapatır: kasa sayımı ve beklenen nakit özeti.</summary>
 public sealed class CloseShiftService
 {
     /// <summary>

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Options;
 namespace Pellenex.Application.Services.Catalog;
 
 /// <summary>
-/// The public hot path (offline-first.md §5 / catalog.md §4): given a signed token,
+/// The public hot path: given a signed token,
 /// resolve branch → publication → availability → GuestMenu. Everything is read inside
 /// one READ COMMITTED transaction, and the menu always comes from the branch the token
 /// names. The pin stamp / cache are the API's concern; this is read-only and the

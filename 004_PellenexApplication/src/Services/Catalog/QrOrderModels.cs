@@ -4,7 +4,7 @@ using Pellenex.Shared.Results;
 namespace Pellenex.Application.Services.Catalog;
 
 /// <summary>
-/// Everything an anonymous, token-bearing QR guest client may ever see (§2.27). All
+/// Everything an anonymous, token-bearing QR guest client may ever see. All
 /// identifiers here describe the guest's own table only — never staff PINs, shifts, petty
 /// cash or reports.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed record QrOrderAcceptResult(QrOrderRequestView Request, Guid SaleId
 
 /// <summary>
 /// <see cref="IQrOrderSaleAppender"/> over the existing append primitive — accepting a request
-/// IS an append (verified visit, one shared append request id, §2.27 / D-128).
+/// IS an append (verified visit, one shared append request id).
 /// </summary>
 public sealed class OpenOrAppendQrOrderSaleAppender : IQrOrderSaleAppender
 {

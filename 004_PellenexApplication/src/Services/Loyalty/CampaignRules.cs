@@ -7,8 +7,8 @@ using Pellenex.Shared;
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// Kampanyanın değerlendirilmesi (§05) — saf, test edilebilir kararlar: aktiflik tarih aralığı,
-/// gün/saat penceresi (İstanbul iş saatiyle, §20.5), şube ve satış kapsamı, kalemlerin uygunluğu
+/// Kampanyanın değerlendirilmesi — saf, test edilebilir kararlar: aktiflik tarih aralığı,
+/// gün/saat penceresi (İstanbul iş saatiyle), şube ve satış kapsamı, kalemlerin uygunluğu
 /// ve iskonto tutarının kuruş‑aşağı kuvantlanarak hesabı. Uygulanma <see cref="CampaignService"/>'te.
 /// </summary>
 public static class CampaignRules
@@ -85,7 +85,7 @@ public static class CampaignRules
     }
 
     /// <summary>
-    /// İskonto tutarı (kuruş‑aşağı); uygun kalem yoksa sıfır (§05.2, §09.1). Yüzde 0–100
+    /// İskonto tutarı (kuruş‑aşağı); uygun kalem yoksa sıfır. Yüzde 0–100
     /// aralığına sıkıştırılır; sabit tutar uygun kalemlerin toplamını aşamaz.
     /// </summary>
     public static decimal ComputeDiscount(Campaign campaign, IReadOnlyList<SaleItem> eligibleLines)

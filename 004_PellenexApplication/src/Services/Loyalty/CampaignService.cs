@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging;
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// Kampanya kuralları (§05) ve adisyona uygulanması. Kampanya satışın uygun kalemleri üzerinden
+/// Kampanya kuralları ve adisyona uygulanması. Kampanya satışın uygun kalemleri üzerinden
 /// kendi <see cref="SaleDiscount"/> kaydını üretir (<c>CampaignId</c> dolu); iskonto kalemlere dağıtılır.
 /// </summary>
 public sealed class CampaignService
@@ -52,7 +52,7 @@ public sealed class CampaignService
         _logger = logger;
     }
 
-    /// <summary>Kampanyalar — Ayarlar sekmesi için (§13.6).</summary>
+    /// <summary>Kampanyalar — Ayarlar sekmesi için.</summary>
     public async Task<Result<IReadOnlyList<Campaign>>> ListAsync(CancellationToken ct = default)
     {
         await _uow.BeginAsync(IsolationLevel.ReadCommitted, ct).ConfigureAwait(false);
@@ -73,7 +73,7 @@ public sealed class CampaignService
         }
     }
 
-    /// <summary>Kampanyayı oluşturur (<paramref name="id"/> boş) ya da günceller (§05, §13.6).</summary>
+    /// <summary>Kampanyayı oluşturur (<paramref name="id"/> boş) ya da günceller.</summary>
     public async Task<Result<Campaign>> SaveAsync(Guid? id, CampaignInput input, CancellationToken ct = default)
     {
         // Validation runs before the unit of work is opened, so invalid input never reaches the
@@ -138,7 +138,7 @@ public sealed class CampaignService
     }
 
     /// <summary>
-    /// Adisyona kampanyayı uygular (idempotent; aynı kampanyayla tekrar 409 — biri kalır, §05.3).
+    /// Adisyona kampanyayı uygular (idempotent; aynı kampanyayla tekrar 409 — biri kalır).
     /// </summary>
     public Task<Result<SaleLoyaltyView>> ApplyAsync(
         Guid saleId, Guid campaignId, Guid? requestId = null, CancellationToken ct = default)

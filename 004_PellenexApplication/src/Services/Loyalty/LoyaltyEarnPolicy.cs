@@ -4,7 +4,7 @@ using Pellenex.Domain.Sales;
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// Sadakat kazanç tabanı (§05.5, §20.1, §20.8): kazanç, kalem tabanı ile gerçek parayla
+/// Sadakat kazanç tabanı: kazanç, kalem tabanı ile gerçek parayla
 /// yapılan ödemelerin küçüğünden hesaplanır; silinmiş ödemeler ve tanımlı bir ödeme yöntemine
 /// bağlı ödemeler kazanç dayanağına girmez.
 /// </summary>

@@ -7,13 +7,13 @@ using Pellenex.Domain.Sales;
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// Shared loyalty ledger core (builder plan P2.1): the COMPLETE-sale earn hook, the refund reversal
+/// Shared loyalty ledger core: the COMPLETE-sale earn hook, the refund reversal
 /// hook, and the redeem-request helpers (ReverseRedeem / Redeem). Transaction-agnostic on purpose —
 /// the caller supplies the transaction (the core <see cref="ILoyaltyLedgerRepository"/> writes are
 /// transaction-enlisted automatically, PFM-237; the redeem-row insert passes the loyalty transaction
 /// explicitly) and this component only writes ledger / discount rows. Call sites: the inline front
-/// sale (<see cref="OnSalePaidAsync"/> from <c>SalesService.CreateCompletedAsync</c> —
-/// loyalty-plan P2.1 #4; the mobile sale-by-request was removed 2026-11-28 — PFM-350), and the try
+/// sale (<see cref="OnSalePaidAsync"/> from <c>SalesService.CreateCompletedAsync</c>;
+/// the mobile sale-by-request was removed 2026-11-28), and the try
 /// refund / void / full-refund flows + the room-charge redeem-request in <c>SalesService</c>.
 /// </summary>
 public sealed class LoyaltyLedgerHooks
@@ -45,7 +45,7 @@ public sealed class LoyaltyLedgerHooks
     }
 
     /// <summary>
-    /// COMPLETE-sale earn hook (loyalty-plan P2.1 #4, § 4.1): customer-bound sale + program active +
+    /// COMPLETE-sale earn hook: customer-bound sale + program active +
     /// consent(Loyalty, scope NULL) granted + ≥1 Card payment (A4 / PFM-285 — cash-only sales
     /// therefore print no loyalty line and earn no points) → one positive 'Earn' ledger row, points
     /// = <c>FLOOR(EarnBase(items, payments))</c> — gross line totals minus row-level discounts (the
@@ -105,11 +105,11 @@ public sealed class LoyaltyLedgerHooks
     }
 
     /// <summary>
-    /// Refund reversal hook (loyalty-plan P2.1 #5, § 4.2 / Q13): reverses the 'Earn' row PROPORTIONALLY
+    /// Refund reversal hook: reverses the 'Earn' row PROPORTIONALLY
     /// to the cumulative refunded amount — <c>ReverseTarget = min(earnPoints × cumRef / denom,
     /// earnPoints)</c> where denom = the sale's gross; on a full refund it retracts the whole earn in
     /// one step (the grand-total approximation — documented fallback; the per-branch
-    /// <c>loyalty_reverse_use_net</c> NET switch is rejected, § 4.2 OQ-A5). Writes a 'ReverseEarn' row
+    /// <c>loyalty_reverse_use_net</c> NET switch is rejected). Writes a 'ReverseEarn' row
     /// of the DIFFERENCE (target − already-reversed), so a chronological partial-then-full walk nets
     /// exactly to −earnPoints. No earn row (consent denied / program off at sale time) → no-op. Also
     /// RESTORES the points + rebate of a redeem when THIS refund (in the same write) brings the
@@ -209,7 +209,7 @@ public sealed class LoyaltyLedgerHooks
     }
 
     /// <summary>
-    /// FULL-VOID reversal (loyalty-plan P2.1 #5, § 4.3): reverses the whole 'Earn' (pt ← 0) and
+    /// FULL-VOID reversal: reverses the whole 'Earn' (pt ← 0) and
     /// restores a 'Redeem' in full — the customer never received anything, so the redeem comes back
     /// regardless of refunds. Idempotent (the reversal rows, once written, stop further matches).
     /// </summary>
@@ -276,7 +276,7 @@ public sealed class LoyaltyLedgerHooks
     /// 'ReverseRedeem' row (<c>-redeem.Points</c>, same amount) — either so a re-decide never stacks a
     /// second redeem on top of an unvoided one, or out of the <c>FinalizeSale</c> reconciliation when
     /// a non-free 'Redeem' survived the re-decide (the rebate was voided and never converged back to a
-    /// free claim). Internal building block of the loyalty redeem machine (loyalty-plan §3.2).
+    /// free claim). Internal building block of the loyalty redeem machine.
     /// </summary>
     internal async Task ReverseRedeemAsync(Sale sale, Guid saleDiscountId, string reason, CancellationToken ct)
     {
@@ -299,12 +299,12 @@ public sealed class LoyaltyLedgerHooks
     }
 
     /// <summary>
-    /// Writes a 'Redeem' row (loyalty-plan §2.2): <paramref name="points"/> NEGATIVE, <paramref name="amount"/>
+    /// Writes a 'Redeem' row: <paramref name="points"/> NEGATIVE, <paramref name="amount"/>
     /// POSITIVE, coupled to its sale rebate row by <paramref name="saleDiscountId"/>(→the
     /// SaleAmountDiscount id). <paramref name="requestId"/> is the TABLET's UUIDv7 correlation id
-    /// (consumption.md §4.3) and must be PERSISTED on the row so retried
-    /// cashier-decide calls converge idempotently (P2.1 #6). Called within the loyalty redeem order's
-    /// own ambient transaction (decide/revoke owns it — builder plan #10); the core writes are
+    /// and must be PERSISTED on the row so retried
+    /// cashier-decide calls converge idempotently. Called within the loyalty redeem order's
+    /// own ambient transaction (decide/revoke owns it); the core writes are
     /// transaction-enlisted automatically. Internal in v2.9.3d — the client-backdated endpoint was
     /// removed (sunset loyalty qr r2).
     /// </summary>

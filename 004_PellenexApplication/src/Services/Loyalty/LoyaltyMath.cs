@@ -8,7 +8,7 @@ namespace Pellenex.Application.Services.Loyalty;
 /// CORE-089: sadakat kuponunun TEK matematiği — hem ödeme anı (kazanç/kullanım) hem
 /// iade (orantılı geri alma) aynı fonksiyonları kullanır; iadede kazanç satışın tümüne
 /// dayanır (kupon yeniden hesaplanmaz). Saf, DB'siz → birim testiyle sabitlenir.
-/// Yuvarlama owner #2/#5 kararları gereği KURUŞ AŞAĞI.
+/// Yuvarlama owner kararları gereği KURUŞ AŞAĞI.
 /// </summary>
 public static class LoyaltyMath
 {
@@ -57,7 +57,7 @@ public static class LoyaltyMath
             : FloorKurus(grandTotal * System.Math.Clamp(maxRedeemRatio, 0m, 1m));
 
     /// <summary>
-    /// Maksimum kullanılabilir puan (owner #3): bakiye ∩ tutarın oranı (kuruş TABAN) ∩
+    /// Maksimum kullanılabilir puan: bakiye ∩ tutarın oranı (kuruş TABAN) ∩
     /// kalan; sonuç program min'inin (en az 1) altındaysa 0. 0 = kullanılamaz.
     /// </summary>
     public static int MaxRedeemPoints(int balance, decimal grandTotal, decimal paidTotal,
@@ -78,7 +78,7 @@ public static class LoyaltyMath
     }
 
     /// <summary>
-    /// İskonto doğrulaması (owner #3): ≥program MIN (en az 1); ≤bakiye; TL karşılığı >0;
+    /// İskonto doğrulaması: ≥program MIN (en az 1); ≤bakiye; TL karşılığı >0;
     /// ≤oran tavanı; ≤ödenmemiş tutar. Hata metni (Türkçe) veya null. Eşikler programdan
     /// gelir (CORE-088).
     /// </summary>

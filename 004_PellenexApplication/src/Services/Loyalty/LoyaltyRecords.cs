@@ -1,7 +1,7 @@
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// CORE-089: program ayarlarının düzenleme girdisi (owner #2/#3 kesin parametreleri).
+/// CORE-089: program ayarlarının düzenleme girdisi (owner kesin parametreleri).
 /// </summary>
 public sealed record LoyaltyProgramInput(
     Guid? BranchId,
@@ -24,7 +24,7 @@ public sealed record LoyaltyProgramView(
     bool IsActive,
     bool Configured);
 
-/// <summary>CORE-089: rıza kaydı/güncelleme girdisi (owner #6).</summary>
+/// <summary>CORE-089: rıza kaydı/güncelleme girdisi.</summary>
 public sealed record ConsentInput(
     string Purpose,
     bool Granted,

@@ -33,7 +33,7 @@ public sealed record ServiceChargeSettingsInput(
 public sealed record DiscountLimitDto(decimal? MaxCashierDiscountPercent, bool Unlimited);
 
 /// <summary>
-/// İşletme ayarları yazma servis giriş noktası (Kısım 21-2; küme planı §6.1 #32→#33).
+/// İşletme ayarları yazma servis giriş noktası.
 /// <see cref="GetAsync"/> ortak <see cref="IReportSettingsRepository"/> <c>global</c>
 /// okumasıdır; <see cref="SaveAsync"/> aynı satırı <b>upsert</b> eder (satır yoksa
 /// insert, varsa update). İş günü başlangıcı <c>"SS:dd"</c> metninden (saat 00:00-23:59)
@@ -75,7 +75,7 @@ public sealed class ReportSettingsService
     /// <summary>
     /// Aktif ayar dokümanı. Satır yok ise: varsayılanlar (00:00 / otomatik kapanış
     /// kapalı / kör kapanış kapalı). <c>BlindClose</c> da <c>global</c> satırdan okunur.
-    /// 26-3.3 dalı: <c>MaxCashierDiscountPercent</c> (null = sınırsız) da aynı satırdan
+    /// <c>MaxCashierDiscountPercent</c> (null = sınırsız) da aynı satırdan
     /// gelir.
     /// </summary>
     public async Task<Result<ReportSettingsDto>> GetAsync(CancellationToken ct = default)
@@ -130,11 +130,11 @@ public sealed class ReportSettingsService
         bool? allowRememberMe = null,
         ServiceChargeSettingsInput? serviceCharge = null)
     {
-        // 26-3.3: kasiyer azami iskonto yüzdesi negatif olamaz (null = sınırsız; ≥100 → sınırsız).
+        // Kasiyer azami iskonto yüzdesi negatif olamaz (null = sınırsız; ≥100 → sınırsız).
         if (maxCashierDiscountPercent.HasValue && maxCashierDiscountPercent.Value < 0m)
             return Result.Failure<ReportSettingsDto>(Error.Unprocessable("Kasiyer azami iskonto yüzdesi negatif olamaz."));
 
-        // 26-prep.7 #11: servis ücreti ayarları doğrulanır (yüzde / kuver tutarı).
+        // Servis ücreti ayarları doğrulanır (yüzde / kuver tutarı).
         if (serviceCharge?.ServiceChargePercent is < 0m or > 100m)
             return Result.Failure<ReportSettingsDto>(
                 Error.Unprocessable("Servis ücreti oranı %0 ile %100 arasında olmalıdır."));
@@ -170,13 +170,13 @@ public sealed class ReportSettingsService
                 row = new ReportSettingsRow
                 {
                     Id = Guid.NewGuid(),
-                    BranchId = null, // 21-2: yalnız işletme geneli (global) kapsam.
+                    BranchId = null, // Yalnız işletme geneli (global) kapsam.
                     BusinessDayStartMinutes = minutes,
                     AutoCloseShifts = autoCloseShifts ?? false,
                     BlindClose = blindClose ?? false,
-                    // 26-prep.1 §3.6: yaratma yolunda hatırla-beni varsayılan AÇIK.
+                    // Yaratma yolunda hatırla-beni varsayılan AÇIK.
                     AllowRememberMe = allowRememberMe ?? true,
-                    // 26-3.3: yalnız gerçekten verildiyse yazılır (null = sınırsız).
+                    // Yalnız gerçekten verildiyse yazılır (null = sınırsız).
                     MaxCashierDiscountPercent = NormalizeLimit(maxCashierDiscountPercent),
                     CreatedAtUtc = now,
                     CreatedBy = _user.UserId,
@@ -184,7 +184,7 @@ public sealed class ReportSettingsService
                     UpdatedAtUtc = now,
                     UpdatedBy = _user.UserId,
                 };
-                // 26-prep.7 #11: servis ücreti/kuver ayarları (yalnız verilenler yazılır).
+                // Servis ücreti/kuver ayarları (yalnız verilenler yazılır).
                 var chargeInvalid = await ApplyServiceChargeAsync(row, serviceCharge, ct).ConfigureAwait(false);
                 // Every failure from the helper is returned before any EnsureProductAsync call.
                 // The explicit rollback ends the transaction because the catch block only runs on
@@ -208,15 +208,15 @@ public sealed class ReportSettingsService
                     row.AutoCloseShifts = autoCloseShifts.Value;
                 if (blindClose.HasValue)
                     row.BlindClose = blindClose.Value;
-                // 26-prep.1 §3.6: hatırla-beni girişi (22-4) yalnız verilince
+                // Hatırla-beni girişi yalnız verilince
                 // dokunulur (parametre eksikliği mevcut değeri korur).
                 if (allowRememberMe.HasValue)
                     row.AllowRememberMe = allowRememberMe.Value;
-                // 26-3.3: üst sınır yalnız gerçekten verilmişse yazılır (argüman
+                // Üst sınır yalnız gerçekten verilmişse yazılır (argüman
                 // yokluğu mevcut değeri korur).
                 if (maxCashierDiscountPercent.HasValue)
                     row.MaxCashierDiscountPercent = NormalizeLimit(maxCashierDiscountPercent);
-                // 26-prep.7 #11: yalnız verilenler yazılır (null = mevcut değer korunur).
+                // Yalnız verilenler yazılır (null = mevcut değer korunur).
                 var chargeInvalidOnUpdate = await ApplyServiceChargeAsync(row, serviceCharge, ct).ConfigureAwait(false);
                 if (chargeInvalidOnUpdate is not null)
                 {
@@ -261,7 +261,7 @@ public sealed class ReportSettingsService
         return minutes is >= 0 and <= 1439;
     }
 
-    // ---- 26-prep.7 #11 servis ücreti / kuver yardımcıları ------------------
+    // ---- Servis ücreti / kuver yardımcıları ------------------
 
     /// <summary>
     /// Verilen ayar nesnesini satıra uygular (null = dokunma). KDV seçimi bulunamayan
@@ -279,7 +279,7 @@ public sealed class ReportSettingsService
             return null;
 
         // "Hazırlık öncesi iptalleri kaydetme" ayarı değiştiyse audit WARN; ardından
-        // skip + mutfak süper-anahtarı (#24) alanları yazılır — bunlar ürün bağımlılığı
+        // skip + mutfak süper-anahtarı alanları yazılır — bunlar ürün bağımlılığı
         // taşımaz, KDV/ürün senkronundan önce uygulanır.
         if (input.SkipBeforePrepVoidRecords is { } skip)
         {
@@ -294,7 +294,7 @@ public sealed class ReportSettingsService
             row.SkipBeforePrepVoidRecords = skip;
         }
 
-        // Mutfak Kullanılmıyor süper-anahtarı (#24): değiştiyse audit WARN, ardından yazılır.
+        // Mutfak Kullanılmıyor süper-anahtarı: değiştiyse audit WARN, ardından yazılır.
         if (input.KitchenDisabled is { } kitchenOff)
         {
             if (kitchenOff != row.KitchenDisabled)
@@ -356,7 +356,7 @@ public sealed class ReportSettingsService
         return null;
     }
 
-    /// <summary>26-3.3: yüzde sınırı yuvarlanarak saklanır; null/≥100 → sınırsız.</summary>
+    /// <summary>Yüzde sınırı yuvarlanarak saklanır; null/≥100 → sınırsız.</summary>
     private static decimal? NormalizeLimit(decimal? percent)
         => percent is { } p && p < 100m ? decimal.Round(p, 2) : null;
 
@@ -382,7 +382,7 @@ public sealed class ReportSettingsService
             row?.MaxCashierDiscountPercent,
             // Hatırla-beni: satır yok = açık.
             row?.AllowRememberMe ?? true,
-            // 26-prep.7 #11: satır yok = servis ücreti/kuver kapalı (0/ürünsüz).
+            // Satır yok = servis ücreti/kuver kapalı (0/ürünsüz).
             row?.ServiceChargeEnabled ?? false,
             row?.ServiceChargePercent ?? 0m,
             row?.CoverEnabled ?? false,
@@ -390,7 +390,7 @@ public sealed class ReportSettingsService
             row?.ServiceTaxId,
             // Hazırlık öncesi iptal atlama: satır yok = kapalı.
             row?.SkipBeforePrepVoidRecords ?? false,
-            // Mutfak devre-dışı (#24): satır yok = kapalı.
+            // Mutfak devre-dışı: satır yok = kapalı.
             row?.KitchenDisabled ?? false);
     }
 

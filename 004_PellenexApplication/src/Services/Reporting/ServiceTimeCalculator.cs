@@ -4,7 +4,7 @@ namespace Pellenex.Application.Services.Reporting;
 
 /// <summary>
 /// Per-duration extractor for one served item; null when either endpoint
-/// is missing (terminal marks are nullable by design — see §7b.9).
+/// is missing (terminal marks are nullable by design).
 /// </summary>
 public static class ServiceTimeCalculator
 {
@@ -19,7 +19,7 @@ public static class ServiceTimeCalculator
 
     /// <summary>
     /// Service wait: Ready → handed off (pick-up, falling back to the
-    /// no-pickup OnlyKitchen delivery mark per §7b.5). Excludes the
+    /// no-pickup OnlyKitchen delivery mark). Excludes the
     /// stage-1 hold entirely, by definition.
     /// </summary>
     public static double? ServiceWait(ServiceItemTimingRow r) => DurationStats.Minutes(r.ReadyAtUtc, r.PickedUpAtUtc ?? r.DeliveredAtUtc);
@@ -129,7 +129,7 @@ public static class ServiceTimeCalculator
 
     /// <summary>
     /// The order's per-order "ready" instant and where it came from, for the
-    /// Fiyat vaad delay (§7b.9.3). A Ready fulfillment mark wins; the latest
+    /// Fiyat vaad delay. A Ready fulfillment mark wins; the latest
     /// kitchen-ready mark is the fallback.
     /// </summary>
     public static (DateTime? ReadyUtc, string? Source) OrderReady(OrderTimingRow o)
@@ -171,7 +171,7 @@ public static class ServiceTimeCalculator
         _ => "Late30Plus",
     };
 
-    /// <summary>Fiyat vaad (§7b.9.3) — per-order delay + per-source breakdown, counting orders only.</summary>
+    /// <summary>Fiyat vaad — per-order delay + per-source breakdown, counting orders only.</summary>
     public static OrderTimelinessStats Orders(IReadOnlyCollection<OrderTimingRow> orders)
     {
         // Orders without a promised time are left out of every figure. Orders that are resolved

@@ -6,7 +6,7 @@ namespace Pellenex.Application.Services.Sales.BillGroups;
 
 /// <summary>
 /// A sale's open+paid bill-group state, loaded once so allocation and settlement run
-/// against one consistent view (§13.16; SOLID). A paid group is locked.
+/// against one consistent view (SOLID). A paid group is locked.
 /// </summary>
 internal sealed class BillGroupLedger
 {
@@ -101,8 +101,8 @@ internal sealed class BillGroupLedger
     /// <summary>
     /// Replaces a sale line's OPEN shares with a new spread — the partial-edit primitive.
     /// Stale open shares are soft-deleted, the new ones inserted, and the touched OPEN
-    /// groups recorded in <paramref name="affected"/> so the caller re-settles them
-    /// (AUDIT §13.16.4). A touched PAID group refuses with <see cref="Error.Conflict"/>.
+    /// groups recorded in <paramref name="affected"/> so the caller re-settles them.
+    /// A touched PAID group refuses with <see cref="Error.Conflict"/>.
     /// </summary>
     public async Task<Error?> ReplaceOpenSharesAsync(
         SaleItem item,
@@ -205,7 +205,7 @@ internal sealed class BillGroupLedger
             .ToList();
 
     /// <summary>
-    /// Re-settles every touched group after an item change (AUDIT §13.16.4): for an open
+    /// Re-settles every touched group after an item change: for an open
     /// group, recompute its total as the sum of its shares, refuse a reduction below its
     /// paid amount, and mark it paid once the kuruş remainder is within
     /// <see cref="Tolerance"/>. Every touched group is stamped and saved.
