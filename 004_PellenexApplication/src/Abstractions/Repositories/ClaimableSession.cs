@@ -1,9 +1,9 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
-// Buyrumuz-2.1-M / M-06: what a claim shows about a terminal's cash session, before anyone may
-// join it - the cashier, when it opened, and who actually holds it (operator decision, Q2:
+// What a claim shows about a terminal's cash session, before anyone may
+// join it - the cashier, when it opened, and who actually holds it (operator decision:
 // "Session: <cashier>, since 08:12, by ≤username≥"). Nothing from the session's tallies is claimable:
-// `ExpectedCash` derived to an open session AS the default count (M-04) and a close through the
+// `ExpectedCash` derived to an open session AS the default count and a close through the
 // door is a guarded act with its own projection - a claim only finds the session.
 public sealed record ClaimableOpenSession(string CashierName, DateTime OpenedAtUtc);
 

@@ -29,7 +29,7 @@ public interface ICashSessionRepository : IRepository<CashSession>
     // outer transaction.
     Task<CashSession?> LockOpenForUpdateAsync(Guid sessionId, CancellationToken ct = default);
 
-    // BLK-04: atomic preconditioned close. Returns true when this call securely transitioned the
+    // Atomic preconditioned close. Returns true when this call securely transitioned the
     // row from Open to Closed (status = Closed at persist); false when zero rows actually changed
     // because another writer closed it first. Callers in the close path throw on false to roll
     // back the surrounding transaction rather than emit duplicate audit rows.
@@ -49,7 +49,7 @@ public interface ICashSessionRepository : IRepository<CashSession>
     Task<IReadOnlyList<CashSession>> ListOpenOpenedBeforeAsync(DateTime beforeUtc, Guid? branchId, CancellationToken ct = default)
         => Task.FromResult<IReadOnlyList<CashSession>>(Array.Empty<CashSession>());
 
-    // M-05: under close pressure the operator may answer "cannot count now". The session is closed
+    // Under close pressure the operator may answer "cannot count now". The session is closed
     // with no denomination backing, its Counted/Variance columns hold expected/0, and the truth
     // lives in the terminal-local voucher printed at close. This writes the deliberate-but-UNVERIFIED
     // count back when connectivity returns: true on the row's first write (below / no / equal HQ

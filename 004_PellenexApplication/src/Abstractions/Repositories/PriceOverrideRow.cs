@@ -2,7 +2,7 @@ namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
 /// One price override — a sale line sold at a price departing from the
-/// catalog (PLI-011), one row per sale item.
+/// catalog, one row per sale item.
 /// </summary>
 public sealed class PriceOverrideRow
 {

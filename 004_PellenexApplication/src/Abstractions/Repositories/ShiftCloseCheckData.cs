@@ -1,7 +1,7 @@
 namespace Pellenex.Application.Abstractions.Repositories;
 
 /// <summary>
-/// Raw close-check data (PLI-012): everything the shift-close pre-check needs.
+/// Raw close-check data: everything the shift-close pre-check needs.
 /// </summary>
 public sealed class ShiftCloseCheckData
 {

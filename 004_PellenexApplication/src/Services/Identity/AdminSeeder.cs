@@ -8,7 +8,7 @@ namespace Pellenex.Application.Services.Identity;
 
 /// <summary>
 /// İlk Admin'i üretir. Yalnız kullanıcı kümesi tamamen boşken çalışır — varsa
-/// hiçbir şey yapmaz. RS-USR-004: PIN açık düz değerle saklanmaz, hash'lenir.
+/// hiçbir şey yapmaz. PIN açık düz değerle saklanmaz, hash'lenir.
 /// </summary>
 public sealed class AdminSeeder(IUnitOfWork uow, IUserRepository users, IPasswordHasher hasher)
 {

@@ -9,7 +9,7 @@ using Pellenex.Shared.Results;
 namespace Pellenex.Application.Services.Identity;
 
 /// <summary>
-/// PIN ile kimlik doğrulama (RS-USR-003, RS-USR-004): aktif kullanıcı listelenir,
+/// PIN ile kimlik doğrulama: aktif kullanıcı listelenir,
 /// PIN her birine karşı denetlenir; yalnız tam BİR eşleşme oturum kurar. Aynı PIN
 /// birden çok kullanıcıya denk gelirse giriş reddedilir (belirsizlik =
 /// güvenlik riski).

@@ -12,7 +12,7 @@ namespace Pellenex.Application.Services.Identity;
 /// <summary>
 /// Kullanıcı ekleme: ad/kullanıcı adı boş olamaz, kullanıcı adı tekil olmalı
 /// (büyük/küçük harf duyarsız); PIN kurallardan geçmeli ve hash'lenerek saklanır
-/// (RS-USR-004). Admin rolünü yalnız Admin atayabilir.
+/// Admin rolünü yalnız Admin atayabilir.
 /// </summary>
 public sealed class CreateUserService(
     IUnitOfWork uow,

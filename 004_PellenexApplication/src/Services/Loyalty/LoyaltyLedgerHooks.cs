@@ -10,7 +10,7 @@ namespace Pellenex.Application.Services.Loyalty;
 /// Shared loyalty ledger core: the COMPLETE-sale earn hook, the refund reversal
 /// hook, and the redeem-request helpers (ReverseRedeem / Redeem). Transaction-agnostic on purpose —
 /// the caller supplies the transaction (the core <see cref="ILoyaltyLedgerRepository"/> writes are
-/// transaction-enlisted automatically, PFM-237; the redeem-row insert passes the loyalty transaction
+/// transaction-enlisted automatically; the redeem-row insert passes the loyalty transaction
 /// explicitly) and this component only writes ledger / discount rows. Call sites: the inline front
 /// sale (<see cref="OnSalePaidAsync"/> from <c>SalesService.CreateCompletedAsync</c>;
 /// the mobile sale-by-request was removed 2026-11-28), and the try
@@ -23,7 +23,7 @@ public sealed class LoyaltyLedgerHooks
     private readonly ICustomerConsentRepository _consents;
     private readonly IClock _clock;
     private readonly IPosSession? _session;
-    // v2.1 SID-2.1 A4 (PFM-285): optional — loyalty earn-base policy (tip-exclusive +
+    // Optional — loyalty earn-base policy (tip-exclusive +
     // cash/credit-card). Optional so existing constructions without a payment repository compile
     // unchanged ("8 loyalty 4 site" plugs the call site without changing this hooks ctor).
     private readonly IPaymentRepository? _payments;
@@ -46,7 +46,7 @@ public sealed class LoyaltyLedgerHooks
 
     /// <summary>
     /// COMPLETE-sale earn hook: customer-bound sale + program active +
-    /// consent(Loyalty, scope NULL) granted + ≥1 Card payment (A4 / PFM-285 — cash-only sales
+    /// consent(Loyalty, scope NULL) granted + ≥1 Card payment (cash-only sales
     /// therefore print no loyalty line and earn no points) → one positive 'Earn' ledger row, points
     /// = <c>FLOOR(EarnBase(items, payments))</c> — gross line totals minus row-level discounts (the
     /// sale-level cart discount is deliberately excluded), floored at 0 per line; payments supply
@@ -82,7 +82,7 @@ public sealed class LoyaltyLedgerHooks
             return null;
         }
 
-        // v2.1 SID-2.1 A4 (PFM-285): card-only cap + tip-exclusive. No payments repo →
+        // Card-only cap + tip-exclusive. No payments repo →
         // base = gross only (capped at 0 for a net-gross sale).
         var gross = items is not null
             ? LoyaltyMath.EarnBase(items)

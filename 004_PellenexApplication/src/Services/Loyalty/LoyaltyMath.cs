@@ -5,7 +5,7 @@ using Pellenex.Shared;
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// CORE-089: sadakat kuponunun TEK matematiği — hem ödeme anı (kazanç/kullanım) hem
+/// Sadakat kuponunun TEK matematiği — hem ödeme anı (kazanç/kullanım) hem
 /// iade (orantılı geri alma) aynı fonksiyonları kullanır; iadede kazanç satışın tümüne
 /// dayanır (kupon yeniden hesaplanmaz). Saf, DB'siz → birim testiyle sabitlenir.
 /// Yuvarlama owner kararları gereği KURUŞ AŞAĞI.
@@ -13,7 +13,7 @@ namespace Pellenex.Application.Services.Loyalty;
 public static class LoyaltyMath
 {
     /// <summary>
-    /// CORE-106: Tek kaynak hata metinleri (owner ek-açıklama "metin refactor et").
+    /// Tek kaynak hata metinleri (owner ek-açıklama "metin refactor et").
     /// Tr = Türkçe SABİT (İngilizce dile göre değişmez — ne dili seçilirse seçilsin bu
     /// hatalar Türkçe kalır). Eşikler bayat metin üretmesin diye yer tutucular burada
     /// biçimlendirilir; <see cref="ValidateRedeem"/> onları kullanır.
@@ -80,7 +80,7 @@ public static class LoyaltyMath
     /// <summary>
     /// İskonto doğrulaması: ≥program MIN (en az 1); ≤bakiye; TL karşılığı >0;
     /// ≤oran tavanı; ≤ödenmemiş tutar. Hata metni (Türkçe) veya null. Eşikler programdan
-    /// gelir (CORE-088).
+    /// gelir.
     /// </summary>
     public static string? ValidateRedeem(int points, int balance, decimal grandTotal,
         decimal paidTotal, LoyaltyProgram program)
@@ -106,7 +106,7 @@ public static class LoyaltyMath
     }
 
     /// <summary>
-    /// CORE-089 TEK iade-eş-zamanlı puan matematiği: kümülatif iadelenen tutar ÷ KAZANÇ
+    /// TEK iade-eş-zamanlı puan matematiği: kümülatif iadelenen tutar ÷ KAZANÇ
     /// TABANI (EarnBase — ikram/sistem satırları hariç). Bir iadede KAZANÇ orantılı geri
     /// alınır; tam iadede (veya taban ≤ 0 ise) kazancın tümü geri alınır; sonuç
     /// [0, earnedPoints] aralığına sıkıştırılır, puan aşağı yuvarlanır.

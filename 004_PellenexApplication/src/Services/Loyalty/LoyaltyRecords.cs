@@ -1,7 +1,7 @@
 namespace Pellenex.Application.Services.Loyalty;
 
 /// <summary>
-/// CORE-089: program ayarlarının düzenleme girdisi (owner kesin parametreleri).
+/// Program ayarlarının düzenleme girdisi (owner kesin parametreleri).
 /// </summary>
 public sealed record LoyaltyProgramInput(
     Guid? BranchId,
@@ -12,7 +12,7 @@ public sealed record LoyaltyProgramInput(
     int? ExpireMonths,
     bool IsActive);
 
-/// <summary>CORE-089: program okuma modeli.</summary>
+/// <summary>Program okuma modeli.</summary>
 public sealed record LoyaltyProgramView(
     Guid? Id,
     Guid? BranchId,
@@ -24,7 +24,7 @@ public sealed record LoyaltyProgramView(
     bool IsActive,
     bool Configured);
 
-/// <summary>CORE-089: rıza kaydı/güncelleme girdisi.</summary>
+/// <summary>Rıza kaydı/güncelleme girdisi.</summary>
 public sealed record ConsentInput(
     string Purpose,
     bool Granted,

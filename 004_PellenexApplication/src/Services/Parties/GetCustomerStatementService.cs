@@ -9,7 +9,7 @@ namespace Pellenex.Application.Services.Parties;
 /// <summary>
 /// Cari hesap ekstresi (faz 9 ADIM 19 / UZ-1): belirli bir müşterinin satış + tahsilatlarından oluşan hareket listesi;
 /// tarih aralığı verilmezse tüm geçmiş, verilirse o aralıktan önceki net hareket tek bir "Opening" satırına özetlenir.
-/// Salt-okunur rapor hattı (UZ-10/UZ-11 deseni — sadece <see cref="IUnitOfWork.BeginAsync"/>/<see cref="IUnitOfWork.RollbackAsync"/>);
+/// Salt-okunur rapor hattı (sadece <see cref="IUnitOfWork.BeginAsync"/>/<see cref="IUnitOfWork.RollbackAsync"/>);
 /// kullanıcı rapor ekranıdır.
 /// </summary>
 public sealed class GetCustomerStatementService

@@ -239,7 +239,7 @@ public sealed class CloseSaleWithPaymentService
             }
 
             // Şube sınırı (uzman denetimi): oturumlu akışta sipariş oturumun
-            // şubesine ait olmalı. AgentMode (oturumsuz/BF-01) atlar.
+            // şubesine ait olmalı. AgentMode (oturumsuz) atlar.
             if (_session is not null)
             {
                 var branchError = SaleBranchGuard.Check(sale, _session.BranchId);

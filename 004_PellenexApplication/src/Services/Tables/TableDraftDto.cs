@@ -20,7 +20,7 @@ namespace Pellenex.Application.Services.Tables
         int? SeatNo,
         int? CourseNo,
         List<TableDraftModifier> Modifiers,
-        // CAFE-117 (pilot v2): avantajlı ürün frozen truth on the draft line
+        // Avantajlı ürün frozen truth on the draft line
         List<Guid>? ComboOptionIds = null,
         string? ComboSummary = null,
         decimal ComboExtra = 0m);
