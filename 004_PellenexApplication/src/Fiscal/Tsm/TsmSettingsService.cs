@@ -197,13 +197,13 @@ public sealed class TsmSettingsService
         var csn = target?.Csn;
         TsmMatchView? match = null;
 
-        string message2;
+        string resultMessage;
         // A stored CSN wins over the "all devices" settings, even when AllDevices is also true.
         if (!string.IsNullOrWhiteSpace(csn))
         {
             // Kasanın sicil no'su eşleşmelerden birinde mi.
             match = matchViews.FirstOrDefault(m => m.Csn.Any(c => string.Equals(c, csn, StringComparison.OrdinalIgnoreCase)));
-            message2 = match is null
+            resultMessage = match is null
                 ? "Giriş başarılı ama " + csn + " sicil no'lu cihaz hiçbir eşleşmede yok. TSM portalında cihazın şubeye eşli olduğunu kontrol edin."
                 : $"Bağlantı başarılı: {csn} cihazı \"{match.Name}\" eşleşmesinde.";
         }
@@ -211,18 +211,18 @@ public sealed class TsmSettingsService
         {
             // "Tüm cihazlar": daha önce çözümlenmiş eşleşme hâlâ listede mi — değilse yeniden seçilmeli.
             match = matchViews.FirstOrDefault(m => m.Id == target.MatchId);
-            message2 = match is null
+            resultMessage = match is null
                 ? "Giriş başarılı ama seçili eşleşme artık listede yok; listeden yeniden seçin."
                 : $"Bağlantı başarılı: sipariş \"{match.Name}\" eşleşmesindeki tüm cihazlara ({match.Csn.Count}) gider.";
         }
         else if (target is not null && target.AllDevices && matchViews.Count == 1)
         {
             match = matchViews[0];
-            message2 = $"Bağlantı başarılı: sipariş \"{match.Name}\" eşleşmesindeki tüm cihazlara ({match.Csn.Count}) gider.";
+            resultMessage = $"Bağlantı başarılı: sipariş \"{match.Name}\" eşleşmesindeki tüm cihazlara ({match.Csn.Count}) gider.";
         }
         else
         {
-            message2 = matchViews.Count == 0
+            resultMessage = matchViews.Count == 0
                 ? "Giriş başarılı ama hesapta eşleşme (şube/cihaz grubu) yok."
                 : "Giriş başarılı. Birden çok eşleşme var: listeden şubeyi seçip kaydedin.";
         }
@@ -239,11 +239,11 @@ public sealed class TsmSettingsService
             // the match as found.
             if (wrote.IsFailure || !wrote.Value)
             {
-                message2 += " (Eşleşme kaydedilemedi: ayarlar bu arada değişti, testi tekrarlayın.)";
+                resultMessage += " (Eşleşme kaydedilemedi: ayarlar bu arada değişti, testi tekrarlayın.)";
             }
         }
 
-        return Result.Success(new TsmTestResult(match is not null, message2, match?.Id, match?.Name, matchViews));
+        return Result.Success(new TsmTestResult(match is not null, resultMessage, match?.Id, match?.Name, matchViews));
     }
 
     private async Task<Result<TsmSettingsView>> LoadAsync(CancellationToken ct)

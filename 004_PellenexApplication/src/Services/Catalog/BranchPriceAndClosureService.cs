@@ -64,12 +64,11 @@ public sealed class BranchProductLocalService
                 return Result.Failure<BranchProductLocalView>(Error.NotFound("Ürün"));
             }
 
-            var productId2 = productId;
             var productName = product.Name;
             var isClosed = await _overrides.IsClosedAsync(_session.BranchId, productId, ct).ConfigureAwait(false);
             var prices = await _overrides.ListPriceOverridesAsync(_session.BranchId, productId, ct).ConfigureAwait(false);
             var hqVersion = await _publications.GetLatestHqVersionAsync(ct).ConfigureAwait(false);
-            var view = new BranchProductLocalView(productId2, productName, isClosed, prices, hqVersion);
+            var view = new BranchProductLocalView(productId, productName, isClosed, prices, hqVersion);
             return Result.Success(view);
         }
         finally

@@ -230,20 +230,20 @@ public sealed class TimedPriceRuleService
         string? productName = null;
         if (r.ProductId.HasValue)
         {
-            var guid = r.ProductId.GetValueOrDefault();
-            productName = (await _products.GetByIdAsync(guid, ct).ConfigureAwait(false))?.Name;
+            var productId = r.ProductId.GetValueOrDefault();
+            productName = (await _products.GetByIdAsync(productId, ct).ConfigureAwait(false))?.Name;
         }
         string? categoryName = null;
         if (r.CategoryId.HasValue)
         {
-            var guid2 = r.CategoryId.GetValueOrDefault();
-            categoryName = (await _categories.GetByIdAsync(guid2, ct).ConfigureAwait(false))?.Name;
+            var categoryId = r.CategoryId.GetValueOrDefault();
+            categoryName = (await _categories.GetByIdAsync(categoryId, ct).ConfigureAwait(false))?.Name;
         }
         string? priceListName = null;
         if (r.PriceListId.HasValue)
         {
-            var guid3 = r.PriceListId.GetValueOrDefault();
-            priceListName = (await _priceLists.GetByIdAsync(guid3, ct).ConfigureAwait(false))?.Name;
+            var priceListId = r.PriceListId.GetValueOrDefault();
+            priceListName = (await _priceLists.GetByIdAsync(priceListId, ct).ConfigureAwait(false))?.Name;
         }
         return new TimedPriceRuleDto(r.Id, r.Name, r.DaysMask, r.StartMinute, r.EndMinute,
             r.ProductId, productName, r.CategoryId, categoryName, r.PriceListId, priceListName,

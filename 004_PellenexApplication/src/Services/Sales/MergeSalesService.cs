@@ -96,10 +96,9 @@ public sealed class MergeSalesService
             // aynıysa aynı başarı sonucu döner.
             if (first is not null && requestId is not null)
             {
-                var requestId0 = requestId.Value;
                 // The record is checked before the second lock is taken, so a replay returns
                 // without waiting on the other sale's row.
-                var replayS = await _idempotency!.TryGetAsync("sale.merge", requestId0, ct).ConfigureAwait(false);
+                var replayS = await _idempotency!.TryGetAsync("sale.merge", requestId.Value, ct).ConfigureAwait(false);
                 if (replayS is not null)
                 {
                     await _uow.RollbackAsync(ct).ConfigureAwait(false);

@@ -245,15 +245,15 @@ public sealed class MoveSaleItemsService
             lines = expanded;
             foreach (var l in lines)
             {
-                if (!sourceItems.TryGetValue(l.SaleItemId, out var picked0)) return await FailAsync(new Error("not_found", "Adisyon kalemi bulunamadı."), ct).ConfigureAwait(false);
+                if (!sourceItems.TryGetValue(l.SaleItemId, out var picked)) return await FailAsync(new Error("not_found", "Adisyon kalemi bulunamadı."), ct).ConfigureAwait(false);
                 // Servis ücreti/kuver satırı elle taşınamaz; sunucu kendisi hesaplar.
-                if (Shared.SystemProducts.IsSystem(picked0.ProductId))
+                if (Shared.SystemProducts.IsSystem(picked.ProductId))
                     return await FailAsync(Error.Conflict("Servis ücreti ve kuver satırı elle değiştirilemez; sunucu otomatik hesaplar. Kaldırmak için feragat kullanın."), ct).ConfigureAwait(false);
                 // A quantity equal to the line's quantity is a full move. A lower quantity is
                 // split below.
-                if (l.Quantity > picked0.Quantity) return await FailAsync(Error.Validation("Taşınan adet kalem adedini aşamaz."), ct).ConfigureAwait(false);
+                if (l.Quantity > picked.Quantity) return await FailAsync(Error.Validation("Taşınan adet kalem adedini aşamaz."), ct).ConfigureAwait(false);
                 // Paid group slice cannot be moved to another table.
-                var paidGroupError = await BillGroupGuard.EnsureItemMutableAsync(_billGroups, source.Id, picked0.Id, ct).ConfigureAwait(false);
+                var paidGroupError = await BillGroupGuard.EnsureItemMutableAsync(_billGroups, source.Id, picked.Id, ct).ConfigureAwait(false);
                 if (paidGroupError is not null) return await FailAsync(Error.Conflict(PaidGroupItemMessage), ct).ConfigureAwait(false);
             }
 

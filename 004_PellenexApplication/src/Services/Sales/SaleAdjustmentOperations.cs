@@ -182,10 +182,10 @@ internal static class SaleAdjustmentOperations
             var station = stations is null || string.IsNullOrWhiteSpace(ticket.Station) ? null
                 : (await stations.ListByBranchAsync(ticket.BranchId, true, ct).ConfigureAwait(false))
                     .FirstOrDefault(s => string.Equals(s.Code, ticket.Station, StringComparison.OrdinalIgnoreCase));
-            var printer2 = await printers.FindActiveKitchenPrinterForStationAsync(ticket.BranchId, station?.Id, ct)
+            var kitchenPrinter = await printers.FindActiveKitchenPrinterForStationAsync(ticket.BranchId, station?.Id, ct)
                 .ConfigureAwait(false);
 
-            var payload = printer.BuildVoidPayload(printer2, ticket, voided, tableName, reason,
+            var payload = printer.BuildVoidPayload(kitchenPrinter, ticket, voided, tableName, reason,
                 actorName, clock.UtcNow);
             // The job is due at once. Without an active printer it is still saved, with status
             // NoPrinter and a null printer id.
@@ -196,8 +196,8 @@ internal static class SaleAdjustmentOperations
                 SourceId = ticket.Id,
                 CorrelationId = correlationId,
                 StationCode = ticket.Station,
-                PrinterId = printer2?.Id,
-                Status = printer2 == null ? "NoPrinter" : "Queued",
+                PrinterId = kitchenPrinter?.Id,
+                Status = kitchenPrinter == null ? "NoPrinter" : "Queued",
                 Payload = payload,
                 NextAttemptAtUtc = clock.UtcNow
             }, ct).ConfigureAwait(false);

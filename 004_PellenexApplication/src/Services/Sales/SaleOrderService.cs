@@ -366,8 +366,8 @@ public sealed class SaleOrderService
         {
             var sale = await sales.LockForUpdateAsync(saleId, ct).ConfigureAwait(false);
             // Eşzamanlı aynı istek durumu zaten yazmışsa kayıtlı sonuç döner.
-            var replay2 = await TryReplayAsync(saleId, requestId, payloadHash, ct).ConfigureAwait(false);
-            if (replay2 is not null) return replay2;
+            var replay = await TryReplayAsync(saleId, requestId, payloadHash, ct).ConfigureAwait(false);
+            if (replay is not null) return replay;
             // The Void status must be re-checked because the sale was unlocked while
             // VoidSaleService ran.
             if (sale is null || sale.Status != SaleStatus.Voided)
