@@ -33,7 +33,7 @@ public sealed class WebMenuImageCache
             {
                 // 409600 bytes = 400 × 1024, the same cap WebMenuPublisher applies to uploaded
                 // bytes.
-                if (IsAllowedType(ctype) && stream.Length is > 0 and <= 409600)
+                if (IsAllowedType(ctype) && stream.Length is > 0 and <= WebMenuLimits.MaxImageBytes)
                 {
                     // Lowercase 64-char hex. WebMenuPublisher compares it to its own uppercase
                     // hash case-insensitively.

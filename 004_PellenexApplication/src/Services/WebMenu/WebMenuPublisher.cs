@@ -41,7 +41,7 @@ public static class WebMenuPublisher
                 if (!byHash.TryGetValue(sha, out var image)) continue;
                 var bytes = await readImage(image, ct).ConfigureAwait(false);
                 // Same 400 KiB cap as WebMenuImageCache. Skipped images do not stop the publish.
-                if (bytes is null or { Length: 0 } || bytes.Length > 409600)
+                if (bytes is null or { Length: 0 } || bytes.Length > WebMenuLimits.MaxImageBytes)
                 {
                     skipped++;
                     continue;

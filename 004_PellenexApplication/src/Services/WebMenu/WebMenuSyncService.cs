@@ -399,7 +399,7 @@ public sealed class WebMenuSyncService
             // A logo is used only if it is non-empty, of an allowed type and at most 409,600
             // bytes. Otherwise the design theme is built with no logo hash.
             if (l is not null && WebMenuImageCache.IsAllowedType(l.ContentType) &&
-                l.Data.Length is > 0 and <= 400 * 1024)
+                l.Data.Length is > 0 and <= WebMenuLimits.MaxImageBytes)
             {
                 var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(l.Data)).ToLowerInvariant();
                 logo = (sha, new WebMenuImageRef(designId, sha, l.ContentType, l.Data.Length), l.Data);
@@ -425,7 +425,7 @@ public sealed class WebMenuSyncService
         {
             var l = await _settings.GetLogoAsync(ct).ConfigureAwait(false);
             if (l is not null && WebMenuImageCache.IsAllowedType(l.ContentType) &&
-                l.Data.Length is > 0 and <= 400 * 1024)
+                l.Data.Length is > 0 and <= WebMenuLimits.MaxImageBytes)
             {
                 logoHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(l.Data)).ToLowerInvariant();
                 logoRef = new WebMenuImageRef(row.Id, logoHash, l.ContentType, l.Data.Length);
@@ -523,7 +523,7 @@ public sealed class WebMenuSyncService
         var stream = opened.Item1;
         await using var _ = stream;
         // 400 KB'tan büyük dosya yüklenmez.
-        if (stream.Length > 400 * 1024) { _imageCache.Forget(image.ProductId); return null; }
+        if (stream.Length > WebMenuLimits.MaxImageBytes) { _imageCache.Forget(image.ProductId); return null; }
         // The length was already limited to 400 * 1024 = 409,600 bytes, so the cast to int cannot
         // overflow.
         await using var ms = new MemoryStream((int)stream.Length);
