@@ -63,47 +63,47 @@ public sealed class TimedPriceRuleService
         Guid priceListGuid = default;
         try
         {
-            bool flag;
+            bool referenceGiven;
             if (input.ProductId.HasValue)
             {
                 productGuid = input.ProductId.GetValueOrDefault();
-                flag = true;
+                referenceGiven = true;
             }
             else
             {
-                flag = false;
+                referenceGiven = false;
             }
             // A product id that is given must exist. FailAsync rolls back before returning the
-            // validation error. flag is reused for each of the three optional references.
-            if (flag && (await _products.GetByIdAsync(productGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
+            // validation error. referenceGiven is reused for each of the three optional references.
+            if (referenceGiven && (await _products.GetByIdAsync(productGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
                 return await FailAsync("Ürün bulunamadı.", ct).ConfigureAwait(continueOnCapturedContext: false);
             if (input.CategoryId.HasValue)
             {
                 categoryGuid = input.CategoryId.GetValueOrDefault();
-                flag = true;
+                referenceGiven = true;
             }
             else
             {
-                flag = false;
+                referenceGiven = false;
             }
-            if (flag && (await _categories.GetByIdAsync(categoryGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
+            if (referenceGiven && (await _categories.GetByIdAsync(categoryGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
                 return await FailAsync("Kategori bulunamadı.", ct).ConfigureAwait(continueOnCapturedContext: false);
             if (input.PriceListId.HasValue)
             {
                 priceListGuid = input.PriceListId.GetValueOrDefault();
-                flag = true;
+                referenceGiven = true;
             }
             else
             {
-                flag = false;
+                referenceGiven = false;
             }
-            if (flag && (await _priceLists.GetByIdAsync(priceListGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
+            if (referenceGiven && (await _priceLists.GetByIdAsync(priceListGuid, ct).ConfigureAwait(continueOnCapturedContext: false)) == null)
                 return await FailAsync("Fiyat listesi bulunamadı.", ct).ConfigureAwait(continueOnCapturedContext: false);
             TimedPriceRule rule;
             if (id.HasValue)
             {
-                var guid = id.GetValueOrDefault();
-                var existing = await _rules.GetByIdAsync(guid, ct).ConfigureAwait(continueOnCapturedContext: false);
+                var ruleId = id.GetValueOrDefault();
+                var existing = await _rules.GetByIdAsync(ruleId, ct).ConfigureAwait(continueOnCapturedContext: false);
                 // This return skips the catch block, so the rollback has to be done here.
                 if (existing == null)
                 {
@@ -173,14 +173,14 @@ public sealed class TimedPriceRuleService
         // 1..127 keeps the value within the low seven bits with at least one of them set. 127 is
         // binary 1111111.
         if (i.DaysMask < 1 || i.DaysMask > 127) return Error.Validation("En az bir gün seçilmeli.");
-        bool flag;
+        bool startOutOfRange;
         // Times are minutes of the day, 0..1439 (1439 = 23*60+59). Only equal start and end are
         // rejected, so StartMinute greater than EndMinute passes this check.
         if (i.StartMinute < 0 || i.StartMinute > 1439)
-            flag = true;
+            startOutOfRange = true;
         else
-            flag = false;
-        if (flag || i.EndMinute < 0 || i.EndMinute > 1439 || i.StartMinute == i.EndMinute)
+            startOutOfRange = false;
+        if (startOutOfRange || i.EndMinute < 0 || i.EndMinute > 1439 || i.StartMinute == i.EndMinute)
             return Error.Validation("Saat aralığı geçersiz (başlangıç ve bitiş farklı olmalı).");
         // Comparing HasValue rejects both set and neither set, so exactly one target is given.
         if (i.ProductId.HasValue == i.CategoryId.HasValue)
@@ -190,10 +190,10 @@ public sealed class TimedPriceRuleService
             return Error.Validation("Kural ya fiyat listesi ya yüzde indirim içermeli.");
         if (i.DiscountPercent.HasValue)
         {
-            var num = i.DiscountPercent.GetValueOrDefault();
+            var percent = i.DiscountPercent.GetValueOrDefault();
             // The range is above 0 up to 100, with at most two decimals. 12.5 passes; 12.345
             // rounds to 12.34 and fails.
-            if (num <= 0m || num > 100m || decimal.Round(num, 2) != num)
+            if (percent <= 0m || percent > 100m || decimal.Round(percent, 2) != percent)
                 return Error.Validation("İndirim yüzdesi 0 ile 100 arasında olmalı (en fazla iki ondalık).");
         }
         return null;

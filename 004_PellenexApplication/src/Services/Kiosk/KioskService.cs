@@ -244,11 +244,11 @@ public sealed class KioskService
             var publication = await publications.GetLatestAsync(session.BranchId, ct).ConfigureAwait(false);
             if (publication is null)
                 return Result.Failure<KioskOrderResult>(Error.Conflict("Menü yayınlanmamış."));
-            var temp = GuestMenuBuilder.Build(new PriceListHeader(null, null), publication.Version,
+            var menu = GuestMenuBuilder.Build(new PriceListHeader(null, null), publication.Version,
                 publication.PublishedAtUtc, publication.ContentJson, new HashSet<Guid>());
             // This uses the same category filter as GetMenuAsync, so an order can only contain
             // products the kiosk could have listed.
-            var published = VisibleCategories(temp, settings)
+            var published = VisibleCategories(menu, settings)
                 .SelectMany(c => c.Items)
                 .Select(i => i.Id)
                 .ToHashSet();
