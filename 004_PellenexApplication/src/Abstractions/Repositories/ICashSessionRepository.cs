@@ -29,7 +29,7 @@ public interface ICashSessionRepository : IRepository<CashSession>
     // outer transaction.
     Task<CashSession?> LockOpenForUpdateAsync(Guid sessionId, CancellationToken ct = default);
 
-    // BLK-04: atomic preconditioned close. Returns true when this call securely transitioned the
+    // Atomic preconditioned close. Returns true when this call securely transitioned the
     // row from Open to Closed (status = Closed at persist); false when zero rows actually changed
     // because another writer closed it first. Callers in the close path throw on false to roll
     // back the surrounding transaction rather than emit duplicate audit rows.
@@ -49,14 +49,14 @@ public interface ICashSessionRepository : IRepository<CashSession>
     Task<IReadOnlyList<CashSession>> ListOpenOpenedBeforeAsync(DateTime beforeUtc, Guid? branchId, CancellationToken ct = default)
         => Task.FromResult<IReadOnlyList<CashSession>>(Array.Empty<CashSession>());
 
-    // M-05: under close pressure the operator may answer "cannot count now". The session is closed
+    // Under close pressure the operator may answer "cannot count now". The session is closed
     // with no denomination backing, its Counted/Variance columns hold expected/0, and the truth
     // lives in the terminal-local voucher printed at close. This writes the deliberate-but-UNVERIFIED
     // count back when connectivity returns: true on the row's first write (below / no / equal HQ
     // count), false when HQ already holds an authoritative total that would be overwritten. A session
     // where a "count later" input happens to match zero exactly is stamped LateCountAtUtc - the
     // backfill is idempotent on that stamp, never on the figures, so the zero-variance case cannot
-    // retry forever. Loudly-labelled exception (MA), not computed truth - M.md Part 1 §1.1. The
+    // retry forever. Loudly-labelled exception (MA), not computed truth. The
     // default (returns false) keeps test fakes and future implementers compiling unchanged.
     Task<bool> TryRecordLateCountAsync(Guid sessionId, decimal counted, decimal expected, decimal variance,
         DateTime countedAtUtc, CancellationToken ct = default, bool countAssumed = false, string? note = null)
