@@ -26,7 +26,7 @@ internal sealed class NoopElectronicDocumentService : IElectronicDocumentService
     public Task<ElectronicDocumentResult> IssueAsync(SaleReceipt receipt, ElectronicDocumentKind kind, CancellationToken ct = default)
     {
         _logger.LogWarning(
-            "e-Belge entegratörü yapılandırılmamış — {Kind} düzenlenemedi (Fiş {Number}, Tutar {Total}). TODO Faz 4: GİB lisanslı entegratör entegrasyonu.",
+            "e-Belge entegratörü yapılandırılmamış — {Kind} düzenlenemedi (Fiş {Number}, Tutar {Total}).",
             kind, receipt.Number, receipt.GrandTotal);
         // Logs a warning on every call and returns a failed result with a reason. No document
         // exists, so callers must not treat the sale as documented.

@@ -26,7 +26,7 @@ internal sealed class NoopFiscalDevice : IFiscalDevice
     public Task<FiscalReceiptResult> PrintFiscalReceiptAsync(SaleReceipt receipt, CancellationToken ct = default)
     {
         _logger.LogWarning(
-            "YN ÖKC bağlı değil — mali fiş basılamadı (Fiş {Number}, Tutar {Total}). TODO Faz 5: sertifikalı cihaz + GMP-3 entegrasyonu (yasal satış için zorunlu).",
+            "YN ÖKC bağlı değil — mali fiş basılamadı (Fiş {Number}, Tutar {Total}).",
             receipt.Number, receipt.GrandTotal);
         // Logs a warning on every call and returns a failed result with a reason and no receipt
         // data. Callers must treat the receipt as not printed.
