@@ -9,17 +9,17 @@ using Dapper;
 namespace Pellenex.Persistence.Repositories;
 
 /// <summary>
-/// Katalog okumaları — IQueryable sızdırılmaz; transaction (RLS tenant) connection'dan. (§STEP-2.2)
+/// Katalog okumaları — IQueryable sızdırılmaz; transaction (RLS tenant) connection'dan.
 /// <para>
-/// <b>Hybrid Branch Menü Modeli (§9):</b>
+/// <b>Hybrid Branch Menü Modeli:</b>
 /// <list type="bullet">
-///   <item/> <b>Fiyat (§9.1):</b> İstenen (aktif) fiyat listesi, yoksa varsayılan liste + zaman-penceresi +
+///   <item/> <b>Fiyat:</b> İstenen (aktif) fiyat listesi, yoksa varsayılan liste + zaman-penceresi +
 ///   şube-fiyat override; <b>ikisi de yoksa → 0,00</b>. <c>valid_from_utc</c> geride kalıp
 ///   <c>valid_to_utc</c> dolmadıysa geçerli.
-///   <item/> <b>Kullanılabilirlik (§9.3):</b> <c>product_availability</c>; <c>unavailable_until_utc</c> geçince
+///   <item/> <b>Kullanılabilirlik:</b> <c>product_availability</c>; <c>unavailable_until_utc</c> geçince
 ///   ürün kendiliğinden yeniden satılabilir olur.
-///   <item/> <b>Şube (§9.4):</b> şube fiyat override'ı ve şubede kapalı ürünler.
-///   <item/> <b>§9.3.1 Birleşik Kural:</b>
+///   <item/> <b>Şube:</b> şube fiyat override'ı ve şubede kapalı ürünler.
+///   <item/> <b>Birleşik Kural:</b>
 /// <code>unavailable = true
 /// AND (unavailable_until_utc IS NULL OR unavailable_until_utc &gt; now)
 /// = true → SATILAMAZ</code>

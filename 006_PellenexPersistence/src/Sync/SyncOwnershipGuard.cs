@@ -6,8 +6,8 @@ using Dapper;
 
 namespace Pellenex.Persistence.Sync;
 
-// HQ sync model — HQ-side trust boundary (doc/branch-hq-sync-architecture.md,
-// karar 2.2). A branch (and the HQ replicating a branch's record up) may only write
+// HQ sync model — HQ-side trust boundary.
+// A branch (and the HQ replicating a branch's record up) may only write
 // the aggregate rows its own branch owns, and only rows whose parent chain belongs
 // to it. Every payload is validated BEFORE it is applied to any aggregate table:
 // a payload that violates the rules below is rejected, and the whole inbox envelope
@@ -127,7 +127,7 @@ internal static class SyncOwnershipGuard
         payload["is_active"] = false;
     }
 
-    // Branch->hq rule (doc/branch-hq-sync-architecture.md §5.5): branch-owned rows arrive
+    // Branch->hq rule: branch-owned rows arrive
     // from the branch's outbox; globally owned masters flow separately in HQ->branch pull.
     private static string EnforceUpload(SyncApplyScope scope, Guid tenantId, Guid inboxId,
         string table, Guid id, JsonObject payload, string snakeJson, bool isDelete,
@@ -159,7 +159,7 @@ internal static class SyncOwnershipGuard
                 throw Reject($"{table} kaydının şubesi ({branchId.Value}) gönderen şubeyle ({sender}) uyuşmuyor.");
         }
 
-        // Child tables (doc/HQ_BRANCH_SYNC_CANON.md §3) are owned through their parent.
+        // Child tables are owned through their parent.
         if (SyncOwnershipPolicy.ParentOf.TryGetValue(table, out var parent))
         {
             var parentId = TryReadGuid(payload, parent.ForeignKey);
