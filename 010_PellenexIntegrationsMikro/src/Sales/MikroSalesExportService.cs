@@ -19,17 +19,17 @@ using Microsoft.Extensions.Logging;
 namespace Pellenex.Integrations.Mikro.Sales;
 
 /// <summary>
-/// Arkaplan gönderim turunu yürütür (spek §5.1): kuyruk güvenceleme (ödenmiş-ama-yolda-olmayan satışları tarayıp
+/// Arkaplan gönderim turunu yürütür: kuyruk güvenceleme (ödenmiş-ama-yolda-olmayan satışları tarayıp
 /// eksilerini kuyruğa alma), bekleyen hareketleri — varsa cari kaydı önce — Mikro'ya gönderme, "sending" takılı
 /// kayıtları toparlama. Olay-güdümlü ek yok (SaleOperations'a dokunulmaz): periyodik döngü yeterli ve
 /// Mikro kesintilerine karşı on-line ödemeyi asla bloke etmez.
 /// </summary>
 public sealed class MikroSalesExportService
 {
-    /// <summary>Deneme üst sınırı (spek §8.1): aşılınca "basarisiz" kalır.</summary>
+    /// <summary>Deneme üst sınırı: aşılınca "basarisiz" kalır.</summary>
     public const int MaxAttempts = 5;
 
-    /// <summary>Deneme gecikmeleri dakika (spek §8.1: 1/5/15/60/240).</summary>
+    /// <summary>Deneme gecikmeleri dakika (1/5/15/60/240).</summary>
     private static readonly int[] BackoffMinutes = [1, 5, 15, 60, 240];
 
     private const string LockName = "mikro-satis-gonder";
@@ -243,7 +243,7 @@ public sealed class MikroSalesExportService
 
     private async Task CompleteSendAsync(MikroSalesExport e, MikroResponse resp, Outgoing out_)
     {
-        // Mikro belgeyi kaydetti → gönderildi (spek §5.2)
+        // Mikro belgeyi kaydetti → gönderildi
         await TransitionAsync(e.Id, "sent", "sending", 0, null, null, resp.DocumentNo, resp.DocumentGuid, evrakSeri: out_.EvrakSeri, ct: CancellationToken.None).ConfigureAwait(false);
         // Only sales carry an e-document plan. Out_.Edoc is null when EbelgeMikro is off.
         if (e.Kind == "sale" && out_.Edoc is not null)
