@@ -29,23 +29,23 @@ public sealed class MikroEdocService
 		Failure
 	}
 
-	private readonly IUnitOfWork ps;
+	private readonly IUnitOfWork _uow;
 
-	private readonly MikroStore pt;
+	private readonly MikroStore _store;
 
-	private readonly ISecretProtector pu;
+	private readonly ISecretProtector _protector;
 
-	private readonly IMikroApiClient pv;
+	private readonly IMikroApiClient _api;
 
-	private readonly ISaleRepository pw;
+	private readonly ISaleRepository _sales;
 
-	private readonly ICustomerRepository px;
+	private readonly ICustomerRepository _customers;
 
-	private readonly IClock py;
+	private readonly IClock _clock;
 
-	private readonly IPosSession pz;
+	private readonly IPosSession _session;
 
-	private readonly ILogger<MikroEdocService> qa;
+	private readonly ILogger<MikroEdocService> _logger;
 
 	/// <summary>e-Mükellef sorgusunun önbellekte geçerli kaldığı süre.</summary>
 	public static readonly TimeSpan MukellefTtl = TimeSpan.FromHours(24.0);
@@ -65,15 +65,15 @@ public sealed class MikroEdocService
 
 	public MikroEdocService(IUnitOfWork uow, MikroStore store, ISecretProtector protector, IMikroApiClient api, ISaleRepository sales, ICustomerRepository customers, IClock clock, IPosSession session, ILogger<MikroEdocService> logger)
 	{
-		ps = uow;
-		pt = store;
-		pu = protector;
-		pv = api;
-		pw = sales;
-		px = customers;
-		py = clock;
-		pz = session;
-		qa = logger;
+		_uow = uow;
+		_store = store;
+		_protector = protector;
+		_api = api;
+		_sales = sales;
+		_customers = customers;
+		_clock = clock;
+		_session = session;
+		_logger = logger;
 	}
 
 	public static DateTime NextCheck(DateTime nowUtc, int checksSoFar)
@@ -136,17 +136,17 @@ public sealed class MikroEdocService
 	/// </summary>
 	public async Task<bool?> IsMukellefAsync(MikroSettings s, string vknTckn, CancellationToken ct = default)
 	{
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		(bool, DateTime)? cached;
 		try
 		{
-			cached = await pt.GetMukellefAsync(vknTckn, ct).ConfigureAwait(continueOnCapturedContext: false);
+			cached = await _store.GetMukellefAsync(vknTckn, ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
 			// The read-only lookup transaction is always rolled back, because nothing is written
 			// here.
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		if (cached.HasValue)
 		{
@@ -160,30 +160,30 @@ public sealed class MikroEdocService
 		MikroResponse response;
 		try
 		{
-			response = await pv.QueryEMukellefAsync(s.ToConnection(), vknTckn, ct).ConfigureAwait(continueOnCapturedContext: false);
+			response = await _api.QueryEMukellefAsync(s.ToConnection(), vknTckn, ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		catch (MikroTransportException ex)
 		{
-			qa.LogWarning("e-Mükellef sorgusu başarısız: {Message}", ex.Message);
+			_logger.LogWarning("e-Mükellef sorgusu başarısız: {Message}", ex.Message);
 			// On a transport or service error, the last cached answer is returned even when it is
 			// older than the TTL. It is null only when nothing was cached.
 			return cached?.Item1;
 		}
 		if (response.IsError)
 		{
-			qa.LogWarning("e-Mükellef sorgusu hata döndü: {Message}", response.ErrorMessage);
+			_logger.LogWarning("e-Mükellef sorgusu hata döndü: {Message}", response.ErrorMessage);
 			return cached?.Item1;
 		}
 		bool value2 = ParseMukellef(response);
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			await pt.SetMukellefAsync(vknTckn, value2, Now(), pz.UserId, ct).ConfigureAwait(continueOnCapturedContext: false);
-			await ps.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _store.SetMukellefAsync(vknTckn, value2, Now(), _session.UserId, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		return value2;
 	}
@@ -226,15 +226,15 @@ public sealed class MikroEdocService
 		string? vergiDairesi = null;
 		if (c is not null)
 		{
-			await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 			try
 			{
-				MikroStore.CariInfo? info = await pt.GetCariInfoAsync(c.Id, ct).ConfigureAwait(continueOnCapturedContext: false);
+				MikroStore.CariInfo? info = await _store.GetCariInfoAsync(c.Id, ct).ConfigureAwait(continueOnCapturedContext: false);
 				vergiDairesi = info?.VergiDairesi;
 			}
 			finally
 			{
-				await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+				await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
 		Dictionary<string, object?> values = new Dictionary<string, object?>();
@@ -293,30 +293,30 @@ public sealed class MikroEdocService
 	/// <summary>Satış için e-belge kesim talebi oluşturur.</summary>
 	public async Task<Result<MikroSalesExport>> RequestAsync(Guid saleId, CancellationToken ct = default)
 	{
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			MikroSettings? s = await pt.GetSettingsAsync(pz.BranchId, pu, ct).ConfigureAwait(continueOnCapturedContext: false);
+			MikroSettings? s = await _store.GetSettingsAsync(_session.BranchId, _protector, ct).ConfigureAwait(continueOnCapturedContext: false);
 			if (s == null || !s.Enabled || !s.EbelgeMikro)
 			{
 				return Result.Failure<MikroSalesExport>(Error.Validation("Mikro üzerinden e-Belge etkin değil."));
 			}
-			MikroSalesExport? export = await pt.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
+			MikroSalesExport? export = await _store.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
 			if (export == null)
 			{
 				return Result.Failure<MikroSalesExport>(Error.NotFound("Satışın Mikro gönderim kaydı"));
 			}
 			// The request is committed first. A new read transaction then returns the updated row,
 			// and the finally block ends that transaction.
-			await pt.RequestEdocAsync(export.Id, null, Now(), ct).ConfigureAwait(continueOnCapturedContext: false);
-			await ps.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
-			await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
-			MikroSalesExport? updated = await pt.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _store.RequestEdocAsync(export.Id, null, Now(), ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+			MikroSalesExport? updated = await _store.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
 			return Result.Success(updated!);
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 	}
 
@@ -328,19 +328,19 @@ public sealed class MikroEdocService
 		{
 			return 0;
 		}
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		IReadOnlyList<MikroSalesExport> toSend;
 		IReadOnlyList<MikroSalesExport> toCheck;
 		try
 		{
-			toSend = await pt.ListEdocToSendAsync(s.BranchId, batch, ct).ConfigureAwait(continueOnCapturedContext: false);
+			toSend = await _store.ListEdocToSendAsync(s.BranchId, batch, ct).ConfigureAwait(continueOnCapturedContext: false);
 			// Both lists are read before any send. A record sent in this run is therefore not
 			// status-checked until a later run.
-			toCheck = await pt.ListEdocToCheckAsync(s.BranchId, Now(), batch, ct).ConfigureAwait(continueOnCapturedContext: false);
+			toCheck = await _store.ListEdocToCheckAsync(s.BranchId, Now(), batch, ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		int n = 0;
 		foreach (MikroSalesExport e2 in toSend)
@@ -376,7 +376,7 @@ public sealed class MikroEdocService
 		MikroResponse resp;
 		try
 		{
-			resp = await pv.SendEFaturaAsync(s.ToConnection(), seri, sira, 1, ct).ConfigureAwait(continueOnCapturedContext: false);
+			resp = await _api.SendEFaturaAsync(s.ToConnection(), seri, sira, 1, ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		catch (MikroTransportException ex)
 		{
@@ -400,19 +400,19 @@ public sealed class MikroEdocService
 	private async Task<string> DetectKindAsync(MikroSettings s, MikroSalesExport e, CancellationToken ct)
 	{
 		Customer? customer = null;
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			Sale? sale = e.SaleId.HasValue ? await pw.GetByIdAsync(e.SaleId.Value, ct).ConfigureAwait(continueOnCapturedContext: false) : null;
+			Sale? sale = e.SaleId.HasValue ? await _sales.GetByIdAsync(e.SaleId.Value, ct).ConfigureAwait(continueOnCapturedContext: false) : null;
 			Guid? customerId = sale?.CustomerId;
 			if (customerId.HasValue)
 			{
-				customer = await px.GetByIdAsync(customerId.Value, ct).ConfigureAwait(continueOnCapturedContext: false);
+				customer = await _customers.GetByIdAsync(customerId.Value, ct).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		string? digits = Digits(customer?.TaxNo);
 		bool mukellef = digits is { Length: 10 or 11 };
@@ -436,7 +436,7 @@ public sealed class MikroEdocService
 		MikroResponse resp;
 		try
 		{
-			resp = await pv.QueryEBelgeStatusAsync(s.ToConnection(), reference, e.EdocKind == "EArsiv", ct).ConfigureAwait(continueOnCapturedContext: false);
+			resp = await _api.QueryEBelgeStatusAsync(s.ToConnection(), reference, e.EdocKind == "EArsiv", ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		catch (MikroTransportException ex)
 		{
@@ -483,15 +483,15 @@ public sealed class MikroEdocService
 
 	private async Task SetAsync(Guid id, string state, string? kind, string? no, string? ettn, string? statusText, string? error, int checksDelta, DateTime? next, CancellationToken ct)
 	{
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			await pt.SetEdocAsync(id, state, kind, no, ettn, statusText, error, checksDelta, next, Now(), ct).ConfigureAwait(continueOnCapturedContext: false);
-			await ps.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _store.SetEdocAsync(id, state, kind, no, ettn, statusText, error, checksDelta, next, Now(), ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 	}
 
@@ -591,17 +591,17 @@ public sealed class MikroEdocService
 	/// <summary>Satışın Mikro faturasının PDF'ini indirir.</summary>
 	public async Task<Result<byte[]>> GetPdfAsync(Guid saleId, CancellationToken ct = default)
 	{
-		await ps.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
+		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		MikroSettings? s;
 		MikroSalesExport? e;
 		try
 		{
-			s = await pt.GetSettingsAsync(pz.BranchId, pu, ct).ConfigureAwait(continueOnCapturedContext: false);
-			e = await pt.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
+			s = await _store.GetSettingsAsync(_session.BranchId, _protector, ct).ConfigureAwait(continueOnCapturedContext: false);
+			e = await _store.GetSaleExportAsync(saleId, ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
-			await ps.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
+			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		if (s == null || !s.Enabled || !s.HasConnection)
 		{
@@ -620,7 +620,7 @@ public sealed class MikroEdocService
 		{
 			// PDF download gets a timeout of at least 30 seconds, regardless of a shorter
 			// configured timeout.
-			MikroResponse response = await pv.GetFaturaPdfAsync(s.ToConnection() with
+			MikroResponse response = await _api.GetFaturaPdfAsync(s.ToConnection() with
 			{
 				TimeoutSeconds = Math.Max(s.TimeoutSn, 30)
 			}, e.MikroGuid, ct).ConfigureAwait(continueOnCapturedContext: false);
@@ -693,7 +693,7 @@ public sealed class MikroEdocService
 	private DateTime Now()
 	{
 		// The clock value is stamped as UTC so stored times and comparisons use one kind.
-		return DateTime.SpecifyKind(py.UtcNow, DateTimeKind.Utc);
+		return DateTime.SpecifyKind(_clock.UtcNow, DateTimeKind.Utc);
 	}
 
 	private static void Walk(JsonElement el, int depth, ref string? status, ref string? no)
