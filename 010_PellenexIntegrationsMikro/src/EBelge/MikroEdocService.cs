@@ -174,18 +174,18 @@ public sealed class MikroEdocService
 			_logger.LogWarning("e-Mükellef sorgusu hata döndü: {Message}", response.ErrorMessage);
 			return cached?.Item1;
 		}
-		bool value2 = ParseMukellef(response);
+		bool mukellef = ParseMukellef(response);
 		await _uow.BeginAsync(System.Data.IsolationLevel.ReadCommitted, ct).ConfigureAwait(continueOnCapturedContext: false);
 		try
 		{
-			await _store.SetMukellefAsync(vknTckn, value2, Now(), _session.UserId, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await _store.SetMukellefAsync(vknTckn, mukellef, Now(), _session.UserId, ct).ConfigureAwait(continueOnCapturedContext: false);
 			await _uow.CommitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
 			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
-		return value2;
+		return mukellef;
 	}
 
 	/// <summary>
@@ -343,16 +343,16 @@ public sealed class MikroEdocService
 			await _uow.RollbackAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		int n = 0;
-		foreach (MikroSalesExport e2 in toSend)
+		foreach (MikroSalesExport export in toSend)
 		{
 			ct.ThrowIfCancellationRequested();
-			await SendOneAsync(s, e2, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await SendOneAsync(s, export, ct).ConfigureAwait(continueOnCapturedContext: false);
 			n++;
 		}
-		foreach (MikroSalesExport e3 in toCheck)
+		foreach (MikroSalesExport export in toCheck)
 		{
 			ct.ThrowIfCancellationRequested();
-			await CheckOneAsync(s, e3, ct).ConfigureAwait(continueOnCapturedContext: false);
+			await CheckOneAsync(s, export, ct).ConfigureAwait(continueOnCapturedContext: false);
 			n++;
 		}
 		return n;
