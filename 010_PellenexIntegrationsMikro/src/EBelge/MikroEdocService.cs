@@ -247,15 +247,15 @@ public sealed class MikroEdocService
 			}
 			if (!string.IsNullOrWhiteSpace(vergiDairesi))
 			{
-				values["cha_EArsiv_daire_adi"] = (object)vergiDairesi;
+				values["cha_EArsiv_daire_adi"] = vergiDairesi;
 			}
 			if (!string.IsNullOrWhiteSpace(c.Email))
 			{
-				values["cha_EArsiv_mail"] = (object)c.Email;
+				values["cha_EArsiv_mail"] = c.Email;
 			}
 			if (!string.IsNullOrWhiteSpace(c.Phone))
 			{
-				values["cha_EArsiv_tel_no"] = (object)c.Phone;
+				values["cha_EArsiv_tel_no"] = c.Phone;
 			}
 			// For example, a person named "Ayşe Nur Kaya" splits into ("Ayşe Nur", "Kaya"). A
 			// company keeps its whole name as Ad with an empty Soyad.
@@ -272,7 +272,7 @@ public sealed class MikroEdocService
 		{
 			if (alan.Key.StartsWith("cha_EArsiv_", StringComparison.Ordinal) && !values.ContainsKey(alan.Key) && !string.IsNullOrWhiteSpace(alan.Value))
 			{
-				values[alan.Key] = (object)alan.Value;
+				values[alan.Key] = alan.Value;
 			}
 		}
 		return values;
