@@ -503,8 +503,8 @@ public sealed class MikroEdocService
 			return EdocVerdict.Pending;
 		}
 		string text = Fold(statusText);
-		string[] failWords = Words(ayar.GetValueOrDefault("durum_hata_kelimeleri"), "hata,red,iptal,basarisiz");
-		string[] successWords = Words(ayar.GetValueOrDefault("durum_basari_kelimeleri"), "onay,basarili,kabul,tamam");
+		string[] failWords = Words(ayar.GetValueOrDefault("durum_hata_kelimeleri"), DefaultFailWords);
+		string[] successWords = Words(ayar.GetValueOrDefault("durum_basari_kelimeleri"), DefaultSuccessWords);
 		// Failure words are tested before success words, so a status matching both is treated as
 		// Failure. Matching is a substring test on folded text. For example, "Onaylandı" folds to
 		// "onaylandi", contains "onay", and gives Success.
