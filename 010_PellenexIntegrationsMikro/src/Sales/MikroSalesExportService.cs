@@ -192,10 +192,10 @@ public sealed class MikroSalesExportService
             }
         }
 
-        Outgoing out_;
+        Outgoing outgoing;
         try
         {
-            out_ = await BuildAsync(s, e, ct).ConfigureAwait(false);
+            outgoing = await BuildAsync(s, e, ct).ConfigureAwait(false);
         }
         catch (MikroExportBuildException ex)
         {
@@ -209,13 +209,13 @@ public sealed class MikroSalesExportService
         // This move is guarded by the status read at listing time. Zero rows means the row changed
         // in the meantime, and nothing is sent. It also raises attempts by one and stores the
         // exact JSON about to be sent.
-        if (await TransitionAsync(e.Id, "sending", e.Status, 1, null, null, requestJson: out_.RequestJson, ct: ct).ConfigureAwait(false) == 0)
+        if (await TransitionAsync(e.Id, "sending", e.Status, 1, null, null, requestJson: outgoing.RequestJson, ct: ct).ConfigureAwait(false) == 0)
             return; // başkası aldı
 
         MikroResponse resp;
         try
         {
-            resp = await out_.Send(ct).ConfigureAwait(false); // çağrı hiçbir zaman transaction içinde değil
+            resp = await outgoing.Send(ct).ConfigureAwait(false); // çağrı hiçbir zaman transaction içinde değil
         }
         catch (MikroTransportException ex)
         {
@@ -238,23 +238,23 @@ public sealed class MikroSalesExportService
             return;
         }
 
-        await CompleteSendAsync(e, resp, out_).ConfigureAwait(false);
+        await CompleteSendAsync(e, resp, outgoing).ConfigureAwait(false);
     }
 
-    private async Task CompleteSendAsync(MikroSalesExport e, MikroResponse resp, Outgoing out_)
+    private async Task CompleteSendAsync(MikroSalesExport e, MikroResponse resp, Outgoing outgoing)
     {
         // Mikro belgeyi kaydetti → gönderildi
-        await TransitionAsync(e.Id, "sent", "sending", 0, null, null, resp.DocumentNo, resp.DocumentGuid, evrakSeri: out_.EvrakSeri, ct: CancellationToken.None).ConfigureAwait(false);
-        // Only sales carry an e-document plan. Out_.Edoc is null when EbelgeMikro is off.
-        if (e.Kind == "sale" && out_.Edoc is not null)
+        await TransitionAsync(e.Id, "sent", "sending", 0, null, null, resp.DocumentNo, resp.DocumentGuid, evrakSeri: outgoing.EvrakSeri, ct: CancellationToken.None).ConfigureAwait(false);
+        // Only sales carry an e-document plan. Outgoing.Edoc is null when EbelgeMikro is off.
+        if (e.Kind == "sale" && outgoing.Edoc is not null)
         {
             await _uow.BeginAsync(ct: CancellationToken.None).ConfigureAwait(false);
             try
             {
                 // A required e-document is queued for the e-document run. Otherwise the record is
                 // closed as 'gerekmiyor'.
-                if (out_.Edoc.Required)
-                    await _store.RequestEdocAsync(e.Id, out_.Edoc.Kind, Now(), CancellationToken.None).ConfigureAwait(false);
+                if (outgoing.Edoc.Required)
+                    await _store.RequestEdocAsync(e.Id, outgoing.Edoc.Kind, Now(), CancellationToken.None).ConfigureAwait(false);
                 else // e-belge gerekmiyor → kayıt kapanır
                     await _store.SetEdocAsync(e.Id, "gerekmiyor", null, null, null, null, null, 0, null, Now(), CancellationToken.None).ConfigureAwait(false);
                 await _uow.CommitAsync(CancellationToken.None).ConfigureAwait(false);
