@@ -274,14 +274,14 @@ public sealed class MikroStockPullService
         {
             allTaxes = await _taxes.ListAsync(ct).ConfigureAwait(false);
             allUnits = await _units.ListAsync(ct).ConfigureAwait(false);
-            var pl = s.PellenexPriceListId is { } plId
+            var priceList = s.PellenexPriceListId is { } plId
                 ? await _priceLists.GetByIdAsync(plId, ct).ConfigureAwait(false)
                 : await _priceLists.GetDefaultAsync(ct).ConfigureAwait(false);
             // A missing or deleted target price list fails the whole run before any stock is read.
-            if (pl is null || pl.IsDeleted)
+            if (priceList is null || priceList.IsDeleted)
                 throw new MikroPullFatalException("Hedef Pellenex fiyat listesi bulunamadı.");
-            priceListId = pl.Id;
-            listCurrency = pl.Currency;
+            priceListId = priceList.Id;
+            listCurrency = priceList.Currency;
             // No default warehouse leaves warehouseId null, which turns off quantity sync for
             // every product.
             warehouseId = (await _warehouses.GetDefaultAsync(ct).ConfigureAwait(false))?.Id;
