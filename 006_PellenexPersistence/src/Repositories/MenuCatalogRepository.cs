@@ -340,8 +340,7 @@ FROM product_food_info WHERE tenant_id = @TenantId AND is_deleted = false;
         // SHA-256'nın ilk 16 hex karakteri (64-bit).
         var rawHash = SHA256.HashData(Encoding.UTF8.GetBytes(hashInput));
         // The first 16 uppercase hex characters are 8 bytes (64 bits) of the SHA-256 digest.
-        var hashHex = Convert.ToHexString(rawHash)[..16];
-        return hashHex;
+        return Convert.ToHexString(rawHash)[..16];
     }
 
     // Satırlardan okuma modeli kurulur (load-then-assemble).
