@@ -24,12 +24,11 @@ internal sealed class BarcodeRepository : DapperRepositoryBase<Barcode>, IBarcod
     {
         // LIMIT 1 keeps QuerySingleOrDefaultAsync from throwing when several live rows share a
         // code; which one comes back is then unspecified. Returns null when none match.
-        var row = await Uow.Connection.QuerySingleOrDefaultAsync<Barcode>(
+        return await Uow.Connection.QuerySingleOrDefaultAsync<Barcode>(
             new CommandDefinition(
                 "SELECT * FROM barcodes WHERE tenant_id = @TenantId AND code = @Code AND is_deleted = false LIMIT 1;",
                 new { Code = code, TenantId = _tenant.TenantId },
                 transaction: Uow.Transaction, cancellationToken: ct)).ConfigureAwait(false);
-        return row;
     }
 
     public async Task<IReadOnlyList<Barcode>> ListByProductAsync(Guid productId, CancellationToken ct = default)
