@@ -316,21 +316,21 @@ namespace Pellenex.Integrations.Mikro.Customers
         public static ParsedCari ParseRow(IReadOnlyDictionary<string, System.Text.Json.JsonElement> row)
         {
             // Both title parts blank gives "", which makes the row be skipped.
-            var unvan = string.Join(" ", new[] { Re(MikroRow.Str(row, "cari_unvan1")), Re(MikroRow.Str(row, "cari_unvan2")) }.Where(x => x != null));
+            var unvan = string.Join(" ", new[] { TrimOrNull(MikroRow.Str(row, "cari_unvan1")), TrimOrNull(MikroRow.Str(row, "cari_unvan2")) }.Where(x => x != null));
             // Falls back to cari_vdaire_no when cari_VergiKimlikNo is blank.
-            var tax = Re(MikroRow.Str(row, "cari_VergiKimlikNo")) ?? Re(MikroRow.Str(row, "cari_vdaire_no"));
+            var tax = TrimOrNull(MikroRow.Str(row, "cari_VergiKimlikNo")) ?? TrimOrNull(MikroRow.Str(row, "cari_vdaire_no"));
             // Keeps digits only, e.g. "123 456-7890" becomes "1234567890". A value with no digits
             // becomes null.
             if (tax != null) tax = new string(tax.Where(char.IsDigit).ToArray());
             if (string.IsNullOrEmpty(tax)) tax = null;
             // The mobile number is preferred. Otherwise area code and number are joined, e.g.
             // "212" and "5551234" give "2125551234".
-            var phone = Re(MikroRow.Str(row, "cari_CepTel")) ?? Re(Re(MikroRow.Str(row, "adr_tel_bolge_kodu")) + Re(MikroRow.Str(row, "adr_tel_no1")));
-            var place = string.Join("/", new[] { Re(MikroRow.Str(row, "adr_ilce")), Re(MikroRow.Str(row, "adr_il")) }.Where(x => x != null));
+            var phone = TrimOrNull(MikroRow.Str(row, "cari_CepTel")) ?? TrimOrNull(TrimOrNull(MikroRow.Str(row, "adr_tel_bolge_kodu")) + TrimOrNull(MikroRow.Str(row, "adr_tel_no1")));
+            var place = string.Join("/", new[] { TrimOrNull(MikroRow.Str(row, "adr_ilce")), TrimOrNull(MikroRow.Str(row, "adr_il")) }.Where(x => x != null));
             // Order is mahalle, cadde, sokak, then "ilce/il". A missing ilce or il leaves just the
             // other.
-            var address = string.Join(" ", new[] { Re(MikroRow.Str(row, "adr_mahalle")), Re(MikroRow.Str(row, "adr_cadde")), Re(MikroRow.Str(row, "adr_sokak")), Re(place) }.Where(x => !string.IsNullOrEmpty(x)));
-            return new ParsedCari(unvan, tax, phone, Re(MikroRow.Str(row, "cari_EMail")), Re(address), Re(MikroRow.Str(row, "cari_vdaire_adi")));
+            var address = string.Join(" ", new[] { TrimOrNull(MikroRow.Str(row, "adr_mahalle")), TrimOrNull(MikroRow.Str(row, "adr_cadde")), TrimOrNull(MikroRow.Str(row, "adr_sokak")), TrimOrNull(place) }.Where(x => !string.IsNullOrEmpty(x)));
+            return new ParsedCari(unvan, tax, phone, TrimOrNull(MikroRow.Str(row, "cari_EMail")), TrimOrNull(address), TrimOrNull(MikroRow.Str(row, "cari_vdaire_adi")));
         }
 
         private DateTime Now() => DateTime.SpecifyKind(_clock.UtcNow, DateTimeKind.Utc);
@@ -342,7 +342,7 @@ namespace Pellenex.Integrations.Mikro.Customers
         /// <summary>
         /// Blank becomes null, anything else is trimmed.
         /// </summary>
-        internal static string Re(string v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+        internal static string TrimOrNull(string v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
     }
 
     /// <summary>Cari çekmeyi durduran hata; çalışma kaydına yazılır.</summary>
