@@ -8,7 +8,7 @@ using Pellenex.Domain.Fiscal;
 
 namespace Pellenex.Persistence.Repositories;
 
-/// <summary>Дар ключи агента — отдельная таблица (ADR-005): не стирается ресинком склада/справочников.</summary>
+/// <summary>Дар ключи агента — отдельная таблица: не стирается ресинком склада/справочников.</summary>
 internal sealed class FiscalDeviceRepository(IUnitOfWork uow, ITenantContext tenant, IClock clock)
 	: IFiscalDeviceRepository
 {

@@ -171,7 +171,7 @@ ORDER BY p.id, mg.sort_order NULLS FIRST, mg.id NULLS FIRST, mo.sort_order NULLS
 
         var products = rows.GroupBy(r => r.ProductId).Select(BuildProduct).ToList();
 
-        // Zaman-penceresi ezme (D3): aktif pencere varsa ürün fiyatı ezilir.
+        // Zaman-penceresi ezme: aktif pencere varsa ürün fiyatı ezilir.
         if (_timed is not null)
         {
             // Rules are loaded once for the whole menu, not once per product.

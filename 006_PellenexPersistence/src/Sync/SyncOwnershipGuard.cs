@@ -54,7 +54,7 @@ internal static class SyncOwnershipGuard
             isDelete, incomingOriginSeq);
     }
 
-    // HQ->branch echo rule (karar 2.3): the HQ->branch pull carries EVERY entity to EVERY
+    // HQ->branch echo rule: the HQ->branch pull carries EVERY entity to EVERY
     // branch (a pure origin filter otherwise loops a branch's own rows straight back).
     // When a branch re-receives its own entity, its snapshot of a column other branches
     // have since advanced (stok, kasa, hesap) is stale — applying it would erase those
