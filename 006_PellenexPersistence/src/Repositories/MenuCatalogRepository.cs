@@ -9,17 +9,17 @@ using Dapper;
 namespace Pellenex.Persistence.Repositories;
 
 /// <summary>
-/// Katalog okumaları — IQueryable sızdırılmaz; transaction (RLS tenant) connection'dan. (§STEP-2.2)
+/// Katalog okumaları — IQueryable sızdırılmaz; transaction (RLS tenant) connection'dan.
 /// <para>
-/// <b>Hybrid Branch Menü Modeli (§9):</b>
+/// <b>Hybrid Branch Menü Modeli:</b>
 /// <list type="bullet">
-///   <item/> <b>Fiyat (§9.1):</b> İstenen (aktif) fiyat listesi, yoksa varsayılan liste + zaman-penceresi +
+///   <item/> <b>Fiyat:</b> İstenen (aktif) fiyat listesi, yoksa varsayılan liste + zaman-penceresi +
 ///   şube-fiyat override; <b>ikisi de yoksa → 0,00</b>. <c>valid_from_utc</c> geride kalıp
 ///   <c>valid_to_utc</c> dolmadıysa geçerli.
-///   <item/> <b>Kullanılabilirlik (§9.3):</b> <c>product_availability</c>; <c>unavailable_until_utc</c> geçince
+///   <item/> <b>Kullanılabilirlik:</b> <c>product_availability</c>; <c>unavailable_until_utc</c> geçince
 ///   ürün kendiliğinden yeniden satılabilir olur.
-///   <item/> <b>Şube (§9.4):</b> şube fiyat override'ı ve şubede kapalı ürünler.
-///   <item/> <b>§9.3.1 Birleşik Kural:</b>
+///   <item/> <b>Şube:</b> şube fiyat override'ı ve şubede kapalı ürünler.
+///   <item/> <b>Birleşik Kural:</b>
 /// <code>unavailable = true
 /// AND (unavailable_until_utc IS NULL OR unavailable_until_utc &gt; now)
 /// = true → SATILAMAZ</code>
@@ -171,7 +171,7 @@ ORDER BY p.id, mg.sort_order NULLS FIRST, mg.id NULLS FIRST, mo.sort_order NULLS
 
         var products = rows.GroupBy(r => r.ProductId).Select(BuildProduct).ToList();
 
-        // Zaman-penceresi ezme (D3): aktif pencere varsa ürün fiyatı ezilir.
+        // Zaman-penceresi ezme: aktif pencere varsa ürün fiyatı ezilir.
         if (_timed is not null)
         {
             // Rules are loaded once for the whole menu, not once per product.
@@ -340,8 +340,7 @@ FROM product_food_info WHERE tenant_id = @TenantId AND is_deleted = false;
         // SHA-256'nın ilk 16 hex karakteri (64-bit).
         var rawHash = SHA256.HashData(Encoding.UTF8.GetBytes(hashInput));
         // The first 16 uppercase hex characters are 8 bytes (64 bits) of the SHA-256 digest.
-        var hashHex = Convert.ToHexString(rawHash)[..16];
-        return hashHex;
+        return Convert.ToHexString(rawHash)[..16];
     }
 
     // Satırlardan okuma modeli kurulur (load-then-assemble).
