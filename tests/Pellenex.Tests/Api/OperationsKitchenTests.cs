@@ -27,11 +27,20 @@ public class OperationsKitchenTests(LicensedApp app) : IClassFixture<LicensedApp
     {
         var admin = await app.LoginAsync("till-kitchen-01");
         var station = await (await admin.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "GRILL", name = "Izgara", isDefault = false, isActive = true })).OkJson();
+        var printerId = (await (await admin.PostAsJsonAsync("/api/v1/printing/printers", new { name = "Izgara Yazici", role = "Kitchen",
+            transport = "Network", target = "127.0.0.1", port = 9, stationId = station.GetProperty("id").GetGuid() })).OkJson()).GetProperty("id").GetGuid();
         var (saleId, _) = await OrderAsync(admin, "K1", station.GetProperty("id").GetGuid());
         var tickets = await (await admin.GetAsync($"/api/v1/sales/{saleId}/kitchen-tickets")).OkJson();
         Assert.Equal("GRILL", tickets.EnumerateArray().Single().GetProperty("station").GetString());
         var stations = await (await admin.GetAsync("/api/v1/kitchen/stations")).OkJson();
         Assert.Contains(stations.EnumerateArray(), s => s.GetProperty("code").GetString() == "GRILL");
+
+        // A voided line's slip goes to the same station printer as its ticket.
+        var saleItem = (await (await admin.GetAsync($"/api/v1/sales/{saleId}/items")).OkJson())[0].GetProperty("id").GetGuid();
+        await (await admin.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/items/{saleItem}/void", new { quantity = 1m, reasonCode = "OTHER", reasonText = "Fazla", stockDisposition = "Restock" })).OkJson();
+        var voidJob = (await (await admin.GetAsync("/api/v1/printing/jobs")).OkJson()).EnumerateArray()
+            .Single(j => j.GetProperty("kind").GetString() == "KitchenVoid" && j.GetProperty("correlationId").GetGuid() == saleItem);
+        Assert.Equal(printerId.ToString(), voidJob.GetProperty("printerId").ToString());
     }
 
     [Fact]
