@@ -343,15 +343,21 @@ public class KitchenPrintTests(Pellenex.Tests.Integrations.StubbedLicensedApp ap
         var test = await Ok(await c.PostAsync($"/api/v1/printing/printers/{barPrinter}/test?fallback=true", null));
         Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
 
-        // A held second round of the bar product goes to the bar when fired.
+        // A held second round of the bar product goes to the bar when fired; its course 1 was
+        // fired first, so there is no "course 1 not sent" warning.
         var saleId = add.GetProperty("saleId").GetGuid();
         var p = ayran.Product;
         var held = await Ok(await c.PostAsJsonAsync("/api/v1/sales/restoran/add-items", new { tableId = table, existingSaleId = saleId, hold = true, requestId = Guid.NewGuid(), newLines = new[] { new
         {
             productId = ayran.Id, unitId = p.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Ayran", unitPrice = 50m, quantity = 1m, courseNo = 2,
+        }, new
+        {
+            productId = su.Id, unitId = su.Product.GetProperty("unitId").GetGuid(), taxId = Tax, productName = "Su", unitPrice = 50m, quantity = 1m, courseNo = 1,
         } } }));
         Assert.True(held.GetProperty("held").GetBoolean());
+        await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/fire", new { requestId = Guid.NewGuid(), courseNo = 1 }));
         var fired = await Ok(await c.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/fire", new { requestId = Guid.NewGuid(), courseNo = 2 }));
         Assert.Equal("BAR", Assert.Single(fired.GetProperty("kitchenTickets").EnumerateArray()).GetProperty("station").GetString());
+        Assert.Empty(fired.GetProperty("warnings").EnumerateArray());
     }
 }
