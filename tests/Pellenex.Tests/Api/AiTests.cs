@@ -49,7 +49,7 @@ public class AiApp : PellenexApp
 public class AiTests(AiApp app) : IClassFixture<AiApp>
 {
     [Fact]
-    public async Task Job70_translate_missing_and_generate_run_on_credit_then_on_own_key()
+    public async Task translate_missing_and_generate_run_on_credit_then_on_own_key()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();

@@ -34,7 +34,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job14_reference_barcode_becomes_a_local_product()
+    public async Task reference_barcode_becomes_a_local_product()
     {
         var c = await AdminAsync();
         var loader = app.Services.GetServices<IHostedService>().OfType<MigrationGatedHostedService>().Single(h => h.Inner is ReferenceCatalogService);
@@ -55,7 +55,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job15_csv_export_edit_import_labels_and_scale_plu()
+    public async Task csv_export_edit_import_labels_and_scale_plu()
     {
         var c = await AdminAsync();
         var p = await ProductAsync(c, "Peynir", 100m);
@@ -86,7 +86,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job18_product_becomes_a_set_menu_with_a_choice_group()
+    public async Task product_becomes_a_set_menu_with_a_choice_group()
     {
         var c = await AdminAsync();
         var menu = await ProductAsync(c, "Menü", 150m);
@@ -127,7 +127,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job20_recipe_product_consumes_its_ingredients()
+    public async Task recipe_product_consumes_its_ingredients()
     {
         var c = await AdminAsync();
         var (toast, bread) = (await ProductAsync(c, "Kaşarlı Tost", 80m), await ProductAsync(c, "Ekmek", 10m));
@@ -147,7 +147,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job21_menu_languages_translations_and_allergens_are_saved()
+    public async Task menu_languages_translations_and_allergens_are_saved()
     {
         var c = await AdminAsync();
         var id = (await ProductAsync(c, "Mercimek Çorbası", 60m)).GetProperty("id").GetGuid();
@@ -164,7 +164,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job23_menu_is_validated_published_and_printed_as_a_price_list()
+    public async Task menu_is_validated_published_and_printed_as_a_price_list()
     {
         var c = await AdminAsync();
         var kunefe = (await ProductAsync(c, "Künefe", 140m)).GetProperty("id").GetGuid();
@@ -187,7 +187,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job28_printer_is_defined_and_a_test_slip_reaches_it()
+    public async Task printer_is_defined_and_a_test_slip_reaches_it()
     {
         var c = await AdminAsync();
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -214,7 +214,7 @@ public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job29_receipt_template_is_previewed_and_saved()
+    public async Task receipt_template_is_previewed_and_saved()
     {
         var c = await AdminAsync();
         var current = await Ok(await c.GetAsync("/api/v1/printing/templates/Sale"));

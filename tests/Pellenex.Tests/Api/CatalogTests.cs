@@ -47,7 +47,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job12_13_product_is_created_listed_by_category_and_found_by_barcode()
+    public async Task product_is_created_listed_by_category_and_found_by_barcode()
     {
         var c = await AdminAsync();
         var id = await CreateProductAsync(c, "Ayran", 15m, "8690000000011");
@@ -62,7 +62,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job12_product_is_edited_inline_and_by_form_gets_an_image_and_is_deleted()
+    public async Task product_is_edited_inline_and_by_form_gets_an_image_and_is_deleted()
     {
         var c = await AdminAsync();
         var id = await CreateProductAsync(c, "Limonata", 25m, "8690000000066");
@@ -89,7 +89,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job19_price_list_price_is_used_in_lookup()
+    public async Task price_list_price_is_used_in_lookup()
     {
         var c = await AdminAsync();
         var id = await CreateProductAsync(c, "Kola", 30m, "8690000000028");
@@ -110,7 +110,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job24_payment_method_and_currency_rates_are_saved()
+    public async Task payment_method_and_currency_rates_are_saved()
     {
         var c = await AdminAsync();
         var pm = await Ok(await c.PostAsJsonAsync("/api/v1/payment-methods", new { name = "Multinet", code = "MULTINET", kind = "MealCard", operatorCode = "MULTINET" }));
@@ -122,7 +122,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job25_business_profile_and_discount_limit_are_saved()
+    public async Task business_profile_and_discount_limit_are_saved()
     {
         var c = await AdminAsync();
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/business", new { name = "Köşe Bakkal", address = "Ankara", phone = "0312", taxOffice = "Çankaya", taxNumber = "1234567890" }));
@@ -153,7 +153,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job16_17_22_panel_modifier_group_and_86_availability()
+    public async Task panel_modifier_group_and_86_availability()
     {
         var c = await AdminAsync();
         var id = await CreateProductAsync(c, "Tost", 60m, "8690000000035");
@@ -188,7 +188,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job19_timed_price_rule_is_read_and_charged_at_the_till()
+    public async Task timed_price_rule_is_read_and_charged_at_the_till()
     {
         var c = await AdminAsync();
         var id = await CreateProductAsync(c, "Çay", 20m, "8690000000042");

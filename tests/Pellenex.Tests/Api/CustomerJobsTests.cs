@@ -28,7 +28,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
         c.PostAsJsonAsync("/api/v1/sales/bakkal/checkout", new { lines = new[] { Line(product, qty) }, payments, requestId = Guid.NewGuid() });
 
     [Fact]
-    public async Task Job54_on_account_sale_raises_the_debt_and_a_collection_lowers_it()
+    public async Task on_account_sale_raises_the_debt_and_a_collection_lowers_it()
     {
         var (c, rice) = await TillAsync("Pirinç", 50m);
         var customer = await CustomerAsync(c, "Veresiye Ali");
@@ -87,7 +87,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job55_card_sale_of_a_consenting_customer_earns_points_and_an_adjustment_changes_them()
+    public async Task card_sale_of_a_consenting_customer_earns_points_and_an_adjustment_changes_them()
     {
         var (c, coffee) = await TillAsync("Kahve", 100m);
         await Ok(await c.PutAsJsonAsync("/api/v1/loyalty/program", new { earnPointsPerTry = 1m, redeemTryPerPoint = 0.1m, minRedeemPoints = 10, maxRedeemRatio = 0.5m }));
@@ -106,7 +106,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job41_57_refund_of_a_card_and_gift_card_sale_returns_the_gift_card_part_and_the_card_part_in_full()
+    public async Task refund_of_a_card_and_gift_card_sale_returns_the_gift_card_part_and_the_card_part_in_full()
     {
         var (c, tea) = await TillAsync("Çay", 25m);
         var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "İade", count = 1, fixedAmount = 100m }));
@@ -128,7 +128,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job57_open_amount_card_is_sold_by_load_topped_up_and_reads_its_ledger()
+    public async Task open_amount_card_is_sold_by_load_topped_up_and_reads_its_ledger()
     {
         var (c, soap) = await TillAsync("Sabun", 50m);
         var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Serbest", count = 1 }));
@@ -150,7 +150,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job57_gift_card_is_sold_spent_and_once_blocked_refused()
+    public async Task gift_card_is_sold_spent_and_once_blocked_refused()
     {
         var (c, cake) = await TillAsync("Pasta", 60m);
         var batch = await Ok(await c.PostAsJsonAsync("/api/v1/gift-cards/batches", new { name = "Bayram", count = 1, fixedAmount = 100m }));
@@ -181,7 +181,7 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
             new { partySize = 3, startsAtUtc, durationMinutes = 90, customerName = "Mehmet Yılmaz", customerPhone = "05321234567", tableIds, requestId = Guid.NewGuid() }));
 
     [Fact]
-    public async Task Job48_reservation_is_booked_seated_cancelled_marked_no_show_and_erased()
+    public async Task reservation_is_booked_seated_cancelled_marked_no_show_and_erased()
     {
         var c = await OpenTillAsync(app);
         var table = await TableAsync(c, "R1");
@@ -206,7 +206,7 @@ public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<Licensed
     }
 
     [Fact]
-    public async Task Job74_kitchen_print_job_reaches_the_printer_is_reprinted_with_a_reason_and_alerts_clear()
+    public async Task kitchen_print_job_reaches_the_printer_is_reprinted_with_a_reason_and_alerts_clear()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -15,7 +15,7 @@ public class MoreBackOfficeTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job58_on_account_purchase_invoice_stocks_in_and_payment_lowers_the_supplier_balance()
+    public async Task on_account_purchase_invoice_stocks_in_and_payment_lowers_the_supplier_balance()
     {
         var c = await AdminAsync();
         var barcode = "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
@@ -39,7 +39,7 @@ public class MoreBackOfficeTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job62_income_and_expense_entries_are_listed_with_totals_and_deleted()
+    public async Task income_and_expense_entries_are_listed_with_totals_and_deleted()
     {
         var c = await AdminAsync();
         var rent = (await Ok(await c.PostAsJsonAsync("/api/v1/finance/types", new { name = "Kira", kind = "Expense" }))).GetProperty("id").GetGuid();

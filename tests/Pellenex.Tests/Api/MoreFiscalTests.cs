@@ -17,7 +17,7 @@ namespace Pellenex.Tests.Api;
 public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>
 {
     [Fact]
-    public async Task Job64_prepared_basket_completed_by_the_signed_agent_result_writes_the_sale()
+    public async Task prepared_basket_completed_by_the_signed_agent_result_writes_the_sale()
     {
         var (c, product) = await TillWithProductAsync("Lahmacun", 75m);
         using var key = await AgentDeviceAsync(c);
@@ -67,7 +67,7 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
     }
 
     [Fact]
-    public async Task Job64_tsm_checkout_places_an_order_at_the_tsm_and_completes_when_it_closes()
+    public async Task tsm_checkout_places_an_order_at_the_tsm_and_completes_when_it_closes()
     {
         var (c, product) = await TillWithProductAsync("Ayran", 30m);
         var csn = "TS" + Random.Shared.Next(100_000, 999_999);
@@ -97,7 +97,7 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
     }
 
     [Fact]
-    public async Task Job64_table_bill_closed_on_account_through_the_device_raises_the_customer_debt()
+    public async Task table_bill_closed_on_account_through_the_device_raises_the_customer_debt()
     {
         var (c, product) = await TillWithProductAsync("Pide", 90m);
         using var key = await AgentDeviceAsync(c);
@@ -122,7 +122,7 @@ public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassF
     }
 
     [Fact]
-    public async Task Job64_transfer_payment_printed_on_the_device_stays_a_transfer_in_the_sale()
+    public async Task transfer_payment_printed_on_the_device_stays_a_transfer_in_the_sale()
     {
         var (c, product) = await TillWithProductAsync("Künefe", 80m);
         using var key = await AgentDeviceAsync(c);

@@ -99,7 +99,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job46_enabled_menu_token_lets_an_anonymous_guest_browse()
+    public async Task enabled_menu_token_lets_an_anonymous_guest_browse()
     {
         var c = await app.LoginAdminAsync();
         await ProductAsync(c, "Mercimek Çorbası", 90m);
@@ -129,7 +129,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job21_translations_and_allergens_reach_the_qr_menu_and_the_kiosk()
+    public async Task translations_and_allergens_reach_the_qr_menu_and_the_kiosk()
     {
         var c = await app.LoginAdminAsync();
         var soup = await ProductAsync(c, "Yayla Çorbası", 80m);
@@ -162,7 +162,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job22_item_86ed_by_the_kitchen_reads_unavailable_on_the_till_kiosk_and_guest_menu_until_cleared()
+    public async Task item_86ed_by_the_kitchen_reads_unavailable_on_the_till_kiosk_and_guest_menu_until_cleared()
     {
         var c = await OpenTillAsync(app);
         var id = (await ProductAsync(c, "Sütlaç", 70m)).GetProperty("id").GetGuid();
@@ -192,7 +192,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job46_logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
+    public async Task logo_put_by_staff_is_served_to_the_guest_and_a_non_image_is_refused()
     {
         var c = await app.LoginAdminAsync();
         var token = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa L1", tableId = (Guid?)null }))).GetProperty("token").GetString();
@@ -207,7 +207,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job46_menu_switched_on_is_on_after_the_restart()
+    public async Task menu_switched_on_is_on_after_the_restart()
     {
         var status = await SettingsFileApp.AfterRestartAsync("GuestMenu:SettingsFile",
             async c => await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/enabled", new { enabled = true })), "/api/v1/qr-menu/status");
@@ -215,7 +215,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job46_guest_over_the_request_limit_is_told_to_wait()
+    public async Task guest_over_the_request_limit_is_told_to_wait()
     {
         var limited = new LimitedGuestApp();
         await limited.InitializeAsync();
@@ -232,7 +232,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job47_guest_orders_and_calls_staff_accept_one_and_reject_another()
+    public async Task guest_orders_and_calls_staff_accept_one_and_reject_another()
     {
         var c = await OpenTillAsync(app);
         var soup = await ProductAsync(c, "Ezogelin", 80m);
@@ -282,7 +282,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job31_47_guest_at_a_joined_table_orders_with_an_option_into_the_group_bill_and_asks_for_it()
+    public async Task guest_at_a_joined_table_orders_with_an_option_into_the_group_bill_and_asks_for_it()
     {
         var c = await OpenTillAsync(app);
         var productId = (await ProductAsync(c, "Lahmacun", 100m)).GetProperty("id").GetGuid();
@@ -324,7 +324,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job47_pending_guest_order_past_the_cutoff_expires_by_itself()
+    public async Task pending_guest_order_past_the_cutoff_expires_by_itself()
     {
         var c = await OpenTillAsync(app);
         var productId = (await ProductAsync(c, "Yayla", 70m)).GetProperty("id").GetGuid();
@@ -349,7 +349,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job49_walk_in_party_waits_then_is_seated_another_leaves()
+    public async Task walk_in_party_waits_then_is_seated_another_leaves()
     {
         var c = await OpenTillAsync(app);
         var table = await TableAsync(c, "W1");
@@ -367,7 +367,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job56_percent_campaign_discounts_an_open_bill_once()
+    public async Task percent_campaign_discounts_an_open_bill_once()
     {
         var c = await OpenTillAsync(app);
         var kebab = await ProductAsync(c, "Adana", 200m);
@@ -384,7 +384,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
     }
 
     [Fact]
-    public async Task Job55_56_campaign_and_points_on_a_table_bill_reach_the_total_receipt_ledger_and_report()
+    public async Task campaign_and_points_on_a_table_bill_reach_the_total_receipt_ledger_and_report()
     {
         var c = await OpenTillAsync(app);
         var from = DateTime.UtcNow.AddMinutes(-1);

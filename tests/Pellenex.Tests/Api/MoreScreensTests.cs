@@ -20,7 +20,7 @@ public class MoreScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job68_design_is_created_given_a_logo_and_saved_with_its_row_version()
+    public async Task design_is_created_given_a_logo_and_saved_with_its_row_version()
     {
         var c = await app.LoginAdminAsync();
         var created = await Ok(await c.PostAsJsonAsync("/api/v1/menu-designs", new { name = "Tahta Menü", kind = "board", document = new { pages = 1 } }));
@@ -36,7 +36,7 @@ public class MoreScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job69_uploaded_image_is_scheduled_and_the_screen_plays_it()
+    public async Task uploaded_image_is_scheduled_and_the_screen_plays_it()
     {
         var c = await app.LoginAdminAsync();
         var content = await Ok(await c.PostAsync("/api/v1/screen-contents/upload?name=Kampanya", Image()));
@@ -51,7 +51,7 @@ public class MoreScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job70_ai_settings_keep_the_model_and_monthly_cap()
+    public async Task ai_settings_keep_the_model_and_monthly_cap()
     {
         var c = await app.LoginAdminAsync();
         var saved = await Ok(await c.PutAsJsonAsync("/api/v1/ai/settings", new { model = "claude-sonnet-5-5", monthlyCapUsd = 25m }));

@@ -40,7 +40,7 @@ public class SupportApp : PellenexApp
 public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
 {
     [Fact]
-    public async Task Job78_device_is_registered_and_a_consented_ticket_reaches_the_gateway()
+    public async Task device_is_registered_and_a_consented_ticket_reaches_the_gateway()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();
@@ -56,7 +56,7 @@ public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<
     }
 
     [Fact]
-    public async Task Job76_update_check_asks_the_stand_in_and_finds_nothing_to_install()
+    public async Task update_check_asks_the_stand_in_and_finds_nothing_to_install()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();

@@ -60,7 +60,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job71_72_center_product_reaches_the_branch_and_a_branch_sale_reaches_the_center()
+    public async Task center_product_reaches_the_branch_and_a_branch_sale_reaches_the_center()
     {
         await center.EnsureTrialAsync("Restoran");
         var hq = await center.LoginAdminAsync();
@@ -159,7 +159,7 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job71_hq_node_lists_its_branches()
+    public async Task hq_node_lists_its_branches()
     {
         var c = await AdminAsync();
         var node = await Ok(await c.GetAsync("/api/v1/sync/node"));
@@ -171,7 +171,7 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job72_73_issued_branch_key_pushes_and_pulls_and_a_revoked_key_is_refused()
+    public async Task issued_branch_key_pushes_and_pulls_and_a_revoked_key_is_refused()
     {
         var c = await AdminAsync();
         var issued = await Ok(await c.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null));
@@ -228,7 +228,7 @@ public class HubBranchApp : LicensedApp
 public class HqSummaryTests(HubBranchApp app) : IClassFixture<HubBranchApp>
 {
     [Fact]
-    public async Task Job71_today_sales_leave_out_a_voided_bill()
+    public async Task today_sales_leave_out_a_voided_bill()
     {
         var c = await app.LoginAsync("till-hq-01");
         var (saleId, _) = await OperationsKitchenTests.OrderAsync(c, "V1");
@@ -256,7 +256,7 @@ public class ShortOutboxHubApp : HubApp
 public class HubFeedRetentionTests(ShortOutboxHubApp center) : IClassFixture<ShortOutboxHubApp>
 {
     [Fact]
-    public async Task Job71_a_branch_pulling_after_the_retention_still_reads_the_center_product()
+    public async Task a_branch_pulling_after_the_retention_still_reads_the_center_product()
     {
         await center.EnsureTrialAsync("Restoran");
         var hq = await center.LoginAdminAsync();

@@ -14,7 +14,7 @@ public class MoreSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job63_device_sync_mode_and_vat_section_map_cover_the_catalogue()
+    public async Task device_sync_mode_and_vat_section_map_cover_the_catalogue()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await SellingRetailTests.OpenTillAsync(app);
@@ -36,7 +36,7 @@ public class MoreSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job76_77_update_check_finds_nothing_and_network_status_reads_back()
+    public async Task update_check_finds_nothing_and_network_status_reads_back()
     {
         var c = await AdminAsync();
         var update = await Ok(await c.PostAsync("/api/v1/system/update/check", null));

@@ -120,7 +120,7 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job59_60_goods_in_at_the_till_and_plain_waste_move_stock_and_read_in_the_reports()
+    public async Task goods_in_at_the_till_and_plain_waste_move_stock_and_read_in_the_reports()
     {
         await app.EnsureTrialAsync("Bakkal");
         var admin = await app.LoginAsync("till-stock-0002");

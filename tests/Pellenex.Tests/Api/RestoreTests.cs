@@ -23,7 +23,7 @@ public class RestartedApp(string connectionString, string restoreDir) : Pellenex
 public class RestoreTests
 {
     [Fact]
-    public async Task Job75_restore_brings_back_the_backed_up_data_at_the_next_start()
+    public async Task restore_brings_back_the_backed_up_data_at_the_next_start()
     {
         var app = new PellenexApp();
         await app.InitializeAsync();

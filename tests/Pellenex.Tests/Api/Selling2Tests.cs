@@ -29,7 +29,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     private static async Task<JsonElement> ItemsAsync(HttpClient c, Guid saleId) => await Ok(await c.GetAsync($"/api/v1/sales/{saleId}/items"));
 
     [Fact]
-    public async Task Job11_readiness_then_template_preview_and_apply()
+    public async Task readiness_then_template_preview_and_apply()
     {
         var c = await app.LoginAdminAsync();
         var ready = await Ok(await c.GetAsync("/api/v1/setup/restaurant-readiness"));
@@ -46,7 +46,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job27_product_routed_to_a_station_gets_its_ticket_there()
+    public async Task product_routed_to_a_station_gets_its_ticket_there()
     {
         var c = await OpenTillAsync(app);
         var station = await Ok(await c.PostAsJsonAsync("/api/v1/kitchen/management/stations", new { code = "IZGARA", name = "Izgara" }));
@@ -62,7 +62,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job35_item_void_comp_and_sale_void_need_a_reason()
+    public async Task item_void_comp_and_sale_void_need_a_reason()
     {
         var c = await OpenTillAsync(app);
         var reasons = await Ok(await c.GetAsync("/api/v1/adjustment-reasons?kind=Void"));
@@ -98,7 +98,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job44_delivery_order_goes_out_with_a_courier_who_settles_the_cash()
+    public async Task delivery_order_goes_out_with_a_courier_who_settles_the_cash()
     {
         var c = await OpenTillAsync(app);
         var courier = (await Ok(await c.PostAsJsonAsync("/api/v1/couriers", new { name = "Mehmet", phone = "05320000000" }))).GetProperty("id").GetGuid();
@@ -126,7 +126,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job45_kiosk_shows_the_menu_and_takes_an_order()
+    public async Task kiosk_shows_the_menu_and_takes_an_order()
     {
         var c = await OpenTillAsync(app);
         var waffle = await ProductAsync(c, "Waffle", 110m);
@@ -146,7 +146,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job20_35_recipe_sale_deducts_ingredients_and_restocked_voids_return_them()
+    public async Task recipe_sale_deducts_ingredients_and_restocked_voids_return_them()
     {
         var c = await OpenTillAsync(app);
         var (pide, flour, cheese) = (await ProductAsync(c, "Kaşarlı Pide", 100m), await ProductAsync(c, "Un", 20m), await ProductAsync(c, "Kaşar", 200m));
@@ -174,7 +174,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job59_60_production_and_waste_move_stock_at_the_invoice_cost_and_reports_read_them()
+    public async Task production_and_waste_move_stock_at_the_invoice_cost_and_reports_read_them()
     {
         var c = await OpenTillAsync(app);
         var (flourCode, pideCode) = ("869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999), "869" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999));
@@ -211,7 +211,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job60_61_reports_of_one_till_day_match_its_sales()
+    public async Task reports_of_one_till_day_match_its_sales()
     {
         var c = await OpenTillAsync(app);
         var sessionId = (await Ok(await c.GetAsync("/api/v1/cash-sessions/current"))).GetProperty("sessionId").GetGuid();
@@ -283,7 +283,7 @@ public class KitchenPrintTests(Pellenex.Tests.Integrations.StubbedLicensedApp ap
     : IClassFixture<Pellenex.Tests.Integrations.StubbedLicensedApp>
 {
     [Fact]
-    public async Task Job27_28_33_two_stations_print_on_their_printers_with_fallback_and_none()
+    public async Task two_stations_print_on_their_printers_with_fallback_and_none()
     {
         var c = await OpenTillAsync(app);
         async Task<(Guid Id, JsonElement Product)> ProductAsync(string name)

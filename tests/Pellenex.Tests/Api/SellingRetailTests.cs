@@ -29,7 +29,7 @@ public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
     };
 
     [Fact]
-    public async Task Job30_39_40_41_scan_checkout_receipt_history_and_refund()
+    public async Task scan_checkout_receipt_history_and_refund()
     {
         await BakkalTrialAsync(app);
         var c = await OpenTillAsync(app);

@@ -32,7 +32,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
             new { payments = new[] { new { method = "Card", amount, changeGiven = 0m, terminalRef = "" } }, requestId = Guid.NewGuid() }));
 
     [Fact]
-    public async Task Job26_tables_are_created_and_laid_out()
+    public async Task tables_are_created_and_laid_out()
     {
         var c = await OpenTillAsync(app);
         var id = await TableAsync(c, "B1");
@@ -44,7 +44,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job24_foreign_cash_pays_a_table_bill_and_the_change_leaves_the_drawer()
+    public async Task foreign_cash_pays_a_table_bill_and_the_change_leaves_the_drawer()
     {
         var c = await OpenTillAsync(app);
         await Ok(await c.PutAsJsonAsync("/api/v1/currency-rates", new { rates = new[] { new { code = "USD", rateToTry = 32.5m, isActive = true } } }));
@@ -62,7 +62,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job3_25_cashier_discount_over_the_limit_passes_with_a_manager_approval()
+    public async Task cashier_discount_over_the_limit_passes_with_a_manager_approval()
     {
         var c = await OpenTillAsync(app);
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", maxCashierDiscountPercent = 10m }));
@@ -79,7 +79,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job25_kitchen_off_queues_no_kitchen_print_job()
+    public async Task kitchen_off_queues_no_kitchen_print_job()
     {
         var c = await OpenTillAsync(app);
         var soup = await ProductAsync(c, "Ezogelin", 60m);
@@ -92,7 +92,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job31_guests_change_the_cover_waiter_handover_reads_in_history_and_a_joined_table_leaves()
+    public async Task guests_change_the_cover_waiter_handover_reads_in_history_and_a_joined_table_leaves()
     {
         var c = await OpenTillAsync(app);
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", coverEnabled = true, coverAmountPerGuest = 15m }));
@@ -124,7 +124,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job31_33_36_37_40_seat_order_discount_pay_close_and_receipt()
+    public async Task seat_order_discount_pay_close_and_receipt()
     {
         var c = await OpenTillAsync(app);
         // Service 10% and cover 15 per guest; turned off again once the bill is paid, for the other tests.
@@ -166,7 +166,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job34_bill_moves_to_another_table_and_two_bills_merge()
+    public async Task bill_moves_to_another_table_and_two_bills_merge()
     {
         var c = await OpenTillAsync(app);
         var (t1, t2, t3) = (await TableAsync(c, "M1"), await TableAsync(c, "M2"), await TableAsync(c, "M3"));
@@ -184,7 +184,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job38_bill_is_split_equally_and_each_group_pays()
+    public async Task bill_is_split_equally_and_each_group_pays()
     {
         var c = await OpenTillAsync(app);
         var table = await TableAsync(c, "S1");
@@ -205,7 +205,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job43_takeaway_order_is_made_ready_paid_and_completed()
+    public async Task takeaway_order_is_made_ready_paid_and_completed()
     {
         var c = await OpenTillAsync(app);
         var burger = await ProductAsync(c, "Burger", 120m);
@@ -227,7 +227,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job32_42_shared_table_draft_and_back_dated_manual_sale()
+    public async Task shared_table_draft_and_back_dated_manual_sale()
     {
         var c = await OpenTillAsync(app);
         var table = await TableAsync(c, "D1");
@@ -265,7 +265,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 
     [Fact]
-    public async Task Job57_gift_cards_sold_by_cash_and_card_spent_at_till_and_table_refused_when_blocked_cancelled_expired_and_reported()
+    public async Task gift_cards_sold_by_cash_and_card_spent_at_till_and_table_refused_when_blocked_cancelled_expired_and_reported()
     {
         var c = await OpenTillAsync(app);
         var expires = DateTime.UtcNow.AddDays(30);
