@@ -21,7 +21,7 @@ public class TenantControlApp : PellenexApp
     }
 }
 
-/// <summary>Job 10: provisioning a tenant creates, migrates and seeds its database and registers it.</summary>
+/// <summary>Provisioning a tenant creates, migrates and seeds its database and registers it.</summary>
 public class AccessTenantTests(TenantControlApp app) : IClassFixture<TenantControlApp>
 {
     [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 2, 4, 5, 6 and 8: step-up, own PIN, staff users, device pairing and login, POS terminal claim.</summary>
+/// <summary>Step-up, own PIN, staff users, device pairing and login, POS terminal claim.</summary>
 public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private HttpClient WithToken(string token)
@@ -102,7 +102,7 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
         var listed = await OkJson(await admin.GetAsync("/api/v1/devices"));
         Assert.Contains(listed.EnumerateArray(), d => d.GetProperty("id").GetGuid() == deviceId);
 
-        // Job 7: the manager on the tablet takes over a colleague's unsent draft; the takeover is on record.
+        // The manager on the tablet takes over a colleague's unsent draft; the takeover is on record.
         var manager = WithToken(login.GetProperty("token").GetString()!);
         var takeover = await OkJson(await manager.PostAsJsonAsync("/api/v1/devices/me/draft-takeovers",
             new { fromUserId = waiterId, tableId = (Guid?)null, localDraftId = "taslak-7", itemCount = 3, reason = "Vardiya değişimi" }));
@@ -135,7 +135,7 @@ public class AccessTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 }
 
-/// <summary>Job 4 on a fresh database, where the seeded Admin is the only other manager.</summary>
+/// <summary>Own PIN on a fresh database, where the seeded Admin is the only other manager.</summary>
 public class StaffRoleTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     [Fact]
@@ -152,7 +152,7 @@ public class StaffRoleTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 }
 
-/// <summary>Jobs 1, 2 and 6 deeper: PIN lockout and unlock, remember tokens, claims of step-up and device logins.</summary>
+/// <summary>PIN lockout and unlock, remember tokens, claims of step-up and device logins.</summary>
 public class SignInRuleTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private HttpClient WithToken(string token)

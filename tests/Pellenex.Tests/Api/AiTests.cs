@@ -43,7 +43,7 @@ public class AiApp : PellenexApp
     }
 }
 
-/// <summary>Job 70 under the real Restoran trial: missing menu texts are translated and screen designs generated on
+/// <summary>Under the real Restoran trial: missing menu texts are translated and screen designs generated on
 /// Raltetra credit, credit is requested, then the same run goes through the customer's own Anthropic key.</summary>
 [Collection(StubCollection.Name)]
 public class AiTests(AiApp app) : IClassFixture<AiApp>

@@ -14,7 +14,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 14, 15, 18, 20, 21, 23, 28, 29 under the real Bakkal trial: reference barcodes, CSV, combos, recipes,
+/// <summary>Under the real Bakkal trial: reference barcodes, CSV, combos, recipes,
 /// translations, menu publishing, printers and receipt templates.</summary>
 public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
 {

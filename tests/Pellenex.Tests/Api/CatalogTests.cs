@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 12, 13, 19, 24, 25 under the real Bakkal trial: catalogue, lookup, price lists, tenders, business settings.</summary>
+/// <summary>Under the real Bakkal trial: catalogue, lookup, price lists, tenders, business settings.</summary>
 public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     public const string Tax = "00000000-0000-0000-0000-000000000203";
@@ -134,7 +134,7 @@ public class CatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
         // The limit holds a cashier at the till, and the receipt prints the business header.
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/business", new { name = "Ege Market", address = "Izmir Alsancak", phone = "0232 111", taxNumber = "1234567890" }));
         var cashierId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Kasiyer Yirmibes", username = "kasiyer25", role = "Cashier", pin = "1357", canEnterStock = false }))).GetProperty("id").GetGuid();
-        var till = await app.LoginAsync("till-job25-cashier", pin: "1357", userId: cashierId);
+        var till = await app.LoginAsync("till-limit-cashier", pin: "1357", userId: cashierId);
         await Ok(await till.PostAsJsonAsync("/api/v1/cash-sessions/open", new { terminalCode = "", openingCash = 0m }));
         await CreateProductAsync(c, "Peynir", 100m, "8690000000250");
         var cheese = await Ok(await c.GetAsync("/api/v1/catalog/products/by-barcode/8690000000250"));

@@ -8,7 +8,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 54, 55, 57 under the real Bakkal trial: on-account customers, loyalty points, gift cards.</summary>
+/// <summary>Under the real Bakkal trial: on-account customers, loyalty points, gift cards.</summary>
 public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<(HttpClient Till, JsonElement Product)> TillAsync(string name, decimal price)
@@ -169,7 +169,7 @@ public class CustomerJobsTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 }
 
-/// <summary>Jobs 48 and 74: reservations (TableManagement) and the kitchen print queue (tables and orders need Sales and
+/// <summary>Reservations (TableManagement) and the kitchen print queue (tables and orders need Sales and
 /// Restoran together), which no single trial grants, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class CustomerJobsLicensedTests(LicensedApp app) : IClassFixture<LicensedApp>
 {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Pellenex.Tests.Api;
 
 /// <summary>
-/// Jobs 50 and 51 (Kitchen module, which no trial grants): the board shows a new ticket, the kitchen prepares and
+/// The kitchen display (Kitchen module, which no trial grants): the board shows a new ticket, the kitchen prepares and
 /// readies its lines, service delivers a ready line and then the whole ticket, which closes it.
 /// </summary>
 public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>

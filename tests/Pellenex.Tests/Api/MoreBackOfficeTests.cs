@@ -5,7 +5,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 58 and 62 under the real Restoran trial (they need a valid licence and a manager, no module).</summary>
+/// <summary>Purchase invoices and income/expense entries under the real Restoran trial (they need a valid licence and a manager, no module).</summary>
 public class MoreBackOfficeTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<HttpClient> AdminAsync()

@@ -11,7 +11,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Job 64: fiscal checkout with the test playing the bridge agent (its key approved, its result signed). The
+/// <summary>Fiscal checkout with the test playing the bridge agent (its key approved, its result signed). The
 /// Bridge module comes with no trial, so the class runs with every module granted, against the stand-ins (TSM).</summary>
 [Collection(StubCollection.Name)]
 public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>

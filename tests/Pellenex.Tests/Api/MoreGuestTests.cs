@@ -76,7 +76,7 @@ public class SettingsFileApp(string key, string file) : LicensedApp
     }
 }
 
-/// <summary>Jobs 46, 47, 49, 55, 56: QR guest menu and ordering, walk-in waitlist, loyalty points and campaigns on a table bill. Their modules (QrMenu, QrOrders,
+/// <summary>QR guest menu and ordering, walk-in waitlist, loyalty points and campaigns on a table bill. Their modules (QrMenu, QrOrders,
 /// TableManagement, Restoran sales) come with no single trial, so the class runs with every module granted.</summary>
 public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
 {
@@ -170,7 +170,7 @@ public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
         var t = (await Ok(await c.PostAsJsonAsync("/api/v1/qr-menu/tokens", new { label = "Masa U1", tableId = await TableAsync(c, "U1") }))).GetProperty("token").GetString()!;
         await Ok(await c.PutAsJsonAsync("/api/v1/kiosk/settings", new { enabled = true, welcomeText = "Hoş geldiniz", languages = new[] { "en" } }));
         var cookId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Aşçı Bir", username = "asci22", role = "Kitchen", pin = "2468", canEnterStock = false }))).GetProperty("id").GetGuid();
-        var cook = await app.LoginAsync("kds-job22", pin: "2468", userId: cookId);
+        var cook = await app.LoginAsync("kds-cook", pin: "2468", userId: cookId);
         var until = DateTime.UtcNow.AddHours(2);
         Assert.Equal(HttpStatusCode.NoContent, (await cook.PutAsJsonAsync($"/api/v1/catalog/products/{id}/availability", new { unavailable = true, untilUtc = until, reason = "Bitti" })).StatusCode);
 

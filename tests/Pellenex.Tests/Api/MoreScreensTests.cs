@@ -6,7 +6,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 68, 69, 70: menu designer, signage playlists, AI settings. MenuDesign is granted by no trial, so the
+/// <summary>Menu designer, signage playlists, AI settings. MenuDesign is granted by no trial, so the
 /// class runs with every module granted.</summary>
 public class MoreScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
 {

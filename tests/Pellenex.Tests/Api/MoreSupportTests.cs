@@ -35,7 +35,7 @@ public class SupportApp : PellenexApp
     }
 }
 
-/// <summary>Jobs 76 and 78 under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
+/// <summary>Under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
 [Collection(StubCollection.Name)]
 public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
 {

@@ -44,7 +44,7 @@ public class BranchApp(HubApp center, string branchId, string key) : PellenexApp
     }
 }
 
-/// <summary>Jobs 71, 72 through the workers: a center product reaches the branch, which overrides it; a branch sale reaches the center.</summary>
+/// <summary>Through the workers: a center product reaches the branch, which overrides it; a branch sale reaches the center.</summary>
 public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
 {
     private const string Branch = "00000000-0000-0000-0000-000000000401";
@@ -101,7 +101,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             });
             Assert.Equal("'Lahmacun' bu şubede satışa kapalı.", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
 
-            // Job 73: a payment the branch collects from a center customer shows in the center's consolidated balance.
+            // A payment the branch collects from a center customer shows in the center's consolidated balance.
             await PollAsync(till, $"/api/v1/customers/{customer}");
             await Ok(await till.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 30m, note = "Tahsilat", requestId = Guid.NewGuid() }));
             for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(250))
@@ -112,7 +112,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
             Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
 
-            // Job 73: the branch's day summary reaches the center, which reconciles the day and lists that run.
+            // The branch's day summary reaches the center, which reconciles the day and lists that run.
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             await Ok(await till.PostAsync($"/api/v1/sync/summary/publish?from={today}&to={today}", null));
             JsonElement report;
@@ -147,7 +147,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
     }
 }
 
-/// <summary>Jobs 71, 72, 73 on an HQ node: node and branch overview, a branch key, and the machine sync API with that key.</summary>
+/// <summary>On an HQ node: node and branch overview, a branch key, and the machine sync API with that key.</summary>
 public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
 {
     private const string Branch = "00000000-0000-0000-0000-000000000401";
@@ -224,7 +224,7 @@ public class HubBranchApp : LicensedApp
     }
 }
 
-/// <summary>Job 71: the HQ list's today figures come from the branch's daily summary.</summary>
+/// <summary>The HQ list's today figures come from the branch's daily summary.</summary>
 public class HqSummaryTests(HubBranchApp app) : IClassFixture<HubBranchApp>
 {
     [Fact]
@@ -252,7 +252,7 @@ public class ShortOutboxHubApp : HubApp
     }
 }
 
-/// <summary>Job 71: the hub's outbox is the branches' download feed, so its age does not drop a change a branch has not read.</summary>
+/// <summary>The hub's outbox is the branches' download feed, so its age does not drop a change a branch has not read.</summary>
 public class HubFeedRetentionTests(ShortOutboxHubApp center) : IClassFixture<ShortOutboxHubApp>
 {
     [Fact]

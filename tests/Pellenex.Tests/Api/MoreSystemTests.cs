@@ -4,7 +4,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 63, 76, 77 under the real Restoran trial: fiscal device setup, update check with updates off, LAN/network status.</summary>
+/// <summary>Under the real Restoran trial: fiscal device setup, update check with updates off, LAN/network status.</summary>
 public class MoreSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<HttpClient> AdminAsync()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 52, 53, 59, 60 and 61 on the Bakkal trial: a shift with a sale and cash movements, a shift auto-closed, reports, a stock count.</summary>
+/// <summary>On the Bakkal trial: a shift with a sale and cash movements, a shift auto-closed, reports, a stock count.</summary>
 public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private static Task<HttpResponseMessage> CheckoutAsync(HttpClient c, (Guid Id, Guid UnitId) p, string name, decimal price, decimal qty) =>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 50 and 3 (Kitchen and Sales modules, which no trial grants): station routing of kitchen tickets, a manager approval.</summary>
+/// <summary>Station routing of kitchen tickets, a manager approval (Kitchen and Sales modules, which no trial grants).</summary>
 public class OperationsKitchenTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
     internal static async Task<(Guid SaleId, Guid ProductId)> OrderAsync(HttpClient admin, string code, Guid? stationId = null)

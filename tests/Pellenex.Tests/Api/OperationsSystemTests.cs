@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 74/75/79 and the hub: printers and templates, backup, version probe, hub negotiation.</summary>
+/// <summary>Printers and templates, backup, version probe, hub negotiation.</summary>
 public class OperationsSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     [Fact]
@@ -77,7 +77,7 @@ public class ShortOutboxApp : PellenexApp
     }
 }
 
-/// <summary>Job 79's background side: on a single node the outbox is trimmed once its rows are past retention.</summary>
+/// <summary>On a single node the outbox is trimmed once its rows are past retention.</summary>
 public class LocalOutboxTests(ShortOutboxApp app) : IClassFixture<ShortOutboxApp>
 {
     [Fact]

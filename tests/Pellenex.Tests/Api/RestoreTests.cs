@@ -19,7 +19,7 @@ public class RestartedApp(string connectionString, string restoreDir) : Pellenex
     }
 }
 
-/// <summary>Job 75: a backup taken, a product added after it, the backup uploaded and applied at the next start.</summary>
+/// <summary>A backup taken, a product added after it, the backup uploaded and applied at the next start.</summary>
 public class RestoreTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 11, 27, 35, 44, 45, 59/60: restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs; 60/61 a till day cross-checked in the reports and the Z report. Their modules
+/// <summary>Restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs; a till day cross-checked in the reports and the Z report. Their modules
 /// (Core, Kitchen, Sales, RetailPos, Pos, Kiosk) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -277,7 +277,7 @@ public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 }
 
-/// <summary>Jobs 27, 28 and 33 against the printer stand-in: one order split over two stations and the default one.</summary>
+/// <summary>Kitchen printing against the printer stand-in: one order split over two stations and the default one.</summary>
 [Collection(Pellenex.Tests.Integrations.StubCollection.Name)]
 public class KitchenPrintTests(Pellenex.Tests.Integrations.StubbedLicensedApp app, Pellenex.Tests.Integrations.StubServer stubs)
     : IClassFixture<Pellenex.Tests.Integrations.StubbedLicensedApp>

@@ -6,7 +6,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 30, 39, 40, 41 under the real Bakkal trial: scan, check out, receipt, history, refund.</summary>
+/// <summary>Under the real Bakkal trial: scan, check out, receipt, history, refund.</summary>
 public class SellingRetailTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     /// <summary>PIN login from a till device (so the token carries a terminal), then opens a shift.</summary>

@@ -7,7 +7,7 @@ using static Pellenex.Tests.Api.SellingRetailTests;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 26, 31, 33-38, 43, 57: tables and their bills (57: gift cards spent at the till and a table). Table management (mod:Sales), visits (Tables), bill groups
+/// <summary>Tables and their bills (and gift cards spent at the till and a table). Table management (mod:Sales), visits (Tables), bill groups
 /// (Payment) and orders (Pos) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
 public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
@@ -67,7 +67,7 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         var c = await OpenTillAsync(app);
         await Ok(await c.PutAsJsonAsync("/api/v1/settings/reporting", new { businessDayStart = "00:00", maxCashierDiscountPercent = 10m }));
         var cashierId = (await Ok(await c.PostAsJsonAsync("/api/v1/users/management", new { fullName = "Kasiyer Uc", username = "kasiyer3", role = "Cashier", pin = "1357", canEnterStock = false }))).GetProperty("id").GetGuid();
-        var cashier = await app.LoginAsync("till-job3-cashier", pin: "1357", userId: cashierId);
+        var cashier = await app.LoginAsync("till-discount-cashier", pin: "1357", userId: cashierId);
         var saleId = (await AddAsync(c, await TableAsync(c, "K3"), null, Line(await ProductAsync(c, "Köfte", 200m), 1))).GetProperty("saleId").GetGuid();
         object Discount(string? approvalToken) => new { mode = "Percent", value = 20m, reason = "Müdavim", approvalToken, requestId = Guid.NewGuid() };
         Assert.Equal(HttpStatusCode.Forbidden, (await cashier.PostAsJsonAsync($"/api/v1/sales/restoran/{saleId}/discount", Discount(null))).StatusCode);
@@ -111,8 +111,8 @@ public class SellingTableTests(LicensedApp app) : IClassFixture<LicensedApp>
         await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/waiter", new { waiterUserId = w2 }));
         var handover = (await Ok(await c.GetAsync($"/api/v1/visits/{visitId}/waiter-history"))).EnumerateArray().Last();
         Assert.Equal(("Garson Bir", "Garson İki"), (handover.GetProperty("previousWaiterName").GetString(), handover.GetProperty("newWaiterName").GetString()));
-        Assert.Equal(HttpStatusCode.Forbidden, (await (await app.LoginAsync("tab-job31a", pin: "4321", userId: w1)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await (await app.LoginAsync("tab-job31b", pin: "4321", userId: w2)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await app.LoginAsync("tab-waiter-a", pin: "4321", userId: w1)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await (await app.LoginAsync("tab-waiter-b", pin: "4321", userId: w2)).GetAsync($"/api/v1/tables/{table}/visit/waiter-history")).StatusCode);
 
         await Ok(await c.PostAsJsonAsync($"/api/v1/visits/{visitId}/tables", new { tableId = other }));
         List<JsonElement> Rows(JsonElement open) => open.EnumerateArray().Where(v => v.GetProperty("id").GetGuid() == visitId).ToList();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Job 1 and 9: the program starts on a fresh database, a trial opens it, staff log in by PIN.</summary>
+/// <summary>The program starts on a fresh database, a trial opens it, staff log in by PIN.</summary>
 public class StartAndLoginTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     [Fact]
