@@ -43,13 +43,13 @@ public class AiApp : PellenexApp
     }
 }
 
-/// <summary>Job 70 under the real Restoran trial: missing menu texts are translated and screen designs generated on
+/// <summary>Under the real Restoran trial: missing menu texts are translated and screen designs generated on
 /// Raltetra credit, credit is requested, then the same run goes through the customer's own Anthropic key.</summary>
 [Collection(StubCollection.Name)]
 public class AiTests(AiApp app) : IClassFixture<AiApp>
 {
     [Fact]
-    public async Task Job70_translate_missing_and_generate_run_on_credit_then_on_own_key()
+    public async Task translate_missing_and_generate_run_on_credit_then_on_own_key()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();

@@ -35,12 +35,12 @@ public class SupportApp : PellenexApp
     }
 }
 
-/// <summary>Jobs 76 and 78 under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
+/// <summary>Under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
 [Collection(StubCollection.Name)]
 public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
 {
     [Fact]
-    public async Task Job78_device_is_registered_and_a_consented_ticket_reaches_the_gateway()
+    public async Task device_is_registered_and_a_consented_ticket_reaches_the_gateway()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();
@@ -56,7 +56,7 @@ public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<
     }
 
     [Fact]
-    public async Task Job76_update_check_asks_the_stand_in_and_finds_nothing_to_install()
+    public async Task update_check_asks_the_stand_in_and_finds_nothing_to_install()
     {
         await app.EnsureTrialAsync("Restoran");
         var c = await app.LoginAdminAsync();

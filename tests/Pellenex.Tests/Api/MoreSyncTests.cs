@@ -44,7 +44,7 @@ public class BranchApp(HubApp center, string branchId, string key) : PellenexApp
     }
 }
 
-/// <summary>Jobs 71, 72 through the workers: a center product reaches the branch, which overrides it; a branch sale reaches the center.</summary>
+/// <summary>Through the workers: a center product reaches the branch, which overrides it; a branch sale reaches the center.</summary>
 public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
 {
     private const string Branch = "00000000-0000-0000-0000-000000000401";
@@ -60,7 +60,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job71_72_center_product_reaches_the_branch_and_a_branch_sale_reaches_the_center()
+    public async Task center_product_reaches_the_branch_and_a_branch_sale_reaches_the_center()
     {
         await center.EnsureTrialAsync("Restoran");
         var hq = await center.LoginAdminAsync();
@@ -101,7 +101,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             });
             Assert.Equal("'Lahmacun' bu şubede satışa kapalı.", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
 
-            // Job 73: a payment the branch collects from a center customer shows in the center's consolidated balance.
+            // A payment the branch collects from a center customer shows in the center's consolidated balance.
             await PollAsync(till, $"/api/v1/customers/{customer}");
             await Ok(await till.PostAsJsonAsync($"/api/v1/customers/{customer}/payments", new { amount = 30m, note = "Tahsilat", requestId = Guid.NewGuid() }));
             for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(250))
@@ -112,7 +112,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
             var atCenter = await PollAsync(hq, $"/api/v1/sales/{sale.GetProperty("saleId").GetGuid()}");
             Assert.Equal(90m, atCenter.GetProperty("grandTotal").GetDecimal());
 
-            // Job 73: the branch's day summary reaches the center, which reconciles the day and lists that run.
+            // The branch's day summary reaches the center, which reconciles the day and lists that run.
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             await Ok(await till.PostAsync($"/api/v1/sync/summary/publish?from={today}&to={today}", null));
             JsonElement report;
@@ -147,7 +147,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
     }
 }
 
-/// <summary>Jobs 71, 72, 73 on an HQ node: node and branch overview, a branch key, and the machine sync API with that key.</summary>
+/// <summary>On an HQ node: node and branch overview, a branch key, and the machine sync API with that key.</summary>
 public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
 {
     private const string Branch = "00000000-0000-0000-0000-000000000401";
@@ -159,7 +159,7 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job71_hq_node_lists_its_branches()
+    public async Task hq_node_lists_its_branches()
     {
         var c = await AdminAsync();
         var node = await Ok(await c.GetAsync("/api/v1/sync/node"));
@@ -171,7 +171,7 @@ public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
     }
 
     [Fact]
-    public async Task Job72_73_issued_branch_key_pushes_and_pulls_and_a_revoked_key_is_refused()
+    public async Task issued_branch_key_pushes_and_pulls_and_a_revoked_key_is_refused()
     {
         var c = await AdminAsync();
         var issued = await Ok(await c.PostAsync($"/api/v1/sync/branch-credentials/{Branch}", null));
@@ -224,11 +224,11 @@ public class HubBranchApp : LicensedApp
     }
 }
 
-/// <summary>Job 71: the HQ list's today figures come from the branch's daily summary.</summary>
+/// <summary>The HQ list's today figures come from the branch's daily summary.</summary>
 public class HqSummaryTests(HubBranchApp app) : IClassFixture<HubBranchApp>
 {
     [Fact]
-    public async Task Job71_today_sales_leave_out_a_voided_bill()
+    public async Task today_sales_leave_out_a_voided_bill()
     {
         var c = await app.LoginAsync("till-hq-01");
         var (saleId, _) = await OperationsKitchenTests.OrderAsync(c, "V1");
@@ -252,11 +252,11 @@ public class ShortOutboxHubApp : HubApp
     }
 }
 
-/// <summary>Job 71: the hub's outbox is the branches' download feed, so its age does not drop a change a branch has not read.</summary>
+/// <summary>The hub's outbox is the branches' download feed, so its age does not drop a change a branch has not read.</summary>
 public class HubFeedRetentionTests(ShortOutboxHubApp center) : IClassFixture<ShortOutboxHubApp>
 {
     [Fact]
-    public async Task Job71_a_branch_pulling_after_the_retention_still_reads_the_center_product()
+    public async Task a_branch_pulling_after_the_retention_still_reads_the_center_product()
     {
         await center.EnsureTrialAsync("Restoran");
         var hq = await center.LoginAdminAsync();

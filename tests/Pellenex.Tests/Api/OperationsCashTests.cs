@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Pellenex.Tests.Api;
 
-/// <summary>Jobs 52, 53, 59, 60 and 61 on the Bakkal trial: a shift with a sale and cash movements, a shift auto-closed, reports, a stock count.</summary>
+/// <summary>On the Bakkal trial: a shift with a sale and cash movements, a shift auto-closed, reports, a stock count.</summary>
 public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private static Task<HttpResponseMessage> CheckoutAsync(HttpClient c, (Guid Id, Guid UnitId) p, string name, decimal price, decimal qty) =>
@@ -120,7 +120,7 @@ public class OperationsCashTests(PellenexApp app) : IClassFixture<PellenexApp>
     }
 
     [Fact]
-    public async Task Job59_60_goods_in_at_the_till_and_plain_waste_move_stock_and_read_in_the_reports()
+    public async Task goods_in_at_the_till_and_plain_waste_move_stock_and_read_in_the_reports()
     {
         await app.EnsureTrialAsync("Bakkal");
         var admin = await app.LoginAsync("till-stock-0002");

@@ -19,11 +19,11 @@ public class RestartedApp(string connectionString, string restoreDir) : Pellenex
     }
 }
 
-/// <summary>Job 75: a backup taken, a product added after it, the backup uploaded and applied at the next start.</summary>
+/// <summary>A backup taken, a product added after it, the backup uploaded and applied at the next start.</summary>
 public class RestoreTests
 {
     [Fact]
-    public async Task Job75_restore_brings_back_the_backed_up_data_at_the_next_start()
+    public async Task restore_brings_back_the_backed_up_data_at_the_next_start()
     {
         var app = new PellenexApp();
         await app.InitializeAsync();
