@@ -37,7 +37,7 @@ public class SupportApp : PellenexApp
 
 /// <summary>Under the real Restoran trial: an update check at the update stand-in; the support device is registered and a ticket is filed at the gateway.</summary>
 [Collection(StubCollection.Name)]
-public class MoreSupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
+public class SupportTests(SupportApp app, StubServer stubs) : IClassFixture<SupportApp>
 {
     [Fact]
     public async Task device_is_registered_and_a_consented_ticket_reaches_the_gateway()

@@ -8,7 +8,7 @@ namespace Pellenex.Tests.Api;
 
 /// <summary>Menu designer, signage playlists, AI settings. MenuDesign is granted by no trial, so the
 /// class runs with every module granted.</summary>
-public class MoreScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
+public class ScreensTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 0];
 

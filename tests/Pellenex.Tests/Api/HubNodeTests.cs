@@ -148,7 +148,7 @@ public class BranchSyncTests(HubApp center) : IClassFixture<HubApp>
 }
 
 /// <summary>On an HQ node: node and branch overview, a branch key, and the machine sync API with that key.</summary>
-public class MoreSyncTests(HubApp app) : IClassFixture<HubApp>
+public class HubNodeTests(HubApp app) : IClassFixture<HubApp>
 {
     private const string Branch = "00000000-0000-0000-0000-000000000401";
 

@@ -78,7 +78,7 @@ public class SettingsFileApp(string key, string file) : LicensedApp
 
 /// <summary>QR guest menu and ordering, walk-in waitlist, loyalty points and campaigns on a table bill. Their modules (QrMenu, QrOrders,
 /// TableManagement, Restoran sales) come with no single trial, so the class runs with every module granted.</summary>
-public class MoreGuestTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
+public class GuestMenuTests(GuestMenuApp app) : IClassFixture<GuestMenuApp>
 {
     private static async Task<Guid> TableAsync(HttpClient c, string code) =>
         (await Ok(await c.PostAsJsonAsync("/api/v1/tables/management", new { code, name = "Masa " + code, section = "Salon", capacity = 4 }))).GetProperty("id").GetGuid();

@@ -5,7 +5,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 namespace Pellenex.Tests.Api;
 
 /// <summary>Under the real Restoran trial: fiscal device setup, update check with updates off, LAN/network status.</summary>
-public class MoreSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
+public class SystemTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<HttpClient> AdminAsync()
     {

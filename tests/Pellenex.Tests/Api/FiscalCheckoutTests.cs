@@ -14,7 +14,7 @@ namespace Pellenex.Tests.Api;
 /// <summary>Fiscal checkout with the test playing the bridge agent (its key approved, its result signed). The
 /// Bridge module comes with no trial, so the class runs with every module granted, against the stand-ins (TSM).</summary>
 [Collection(StubCollection.Name)]
-public class MoreFiscalTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>
+public class FiscalCheckoutTests(StubbedLicensedApp app, StubServer stubs) : IClassFixture<StubbedLicensedApp>
 {
     [Fact]
     public async Task prepared_basket_completed_by_the_signed_agent_result_writes_the_sale()

@@ -6,7 +6,7 @@ using static Pellenex.Tests.Api.CatalogTests;
 namespace Pellenex.Tests.Api;
 
 /// <summary>Purchase invoices and income/expense entries under the real Restoran trial (they need a valid licence and a manager, no module).</summary>
-public class MoreBackOfficeTests(PellenexApp app) : IClassFixture<PellenexApp>
+public class BackOfficeTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<HttpClient> AdminAsync()
     {

@@ -16,7 +16,7 @@ namespace Pellenex.Tests.Api;
 
 /// <summary>Under the real Bakkal trial: reference barcodes, CSV, combos, recipes,
 /// translations, menu publishing, printers and receipt templates.</summary>
-public class Catalog2Tests(PellenexApp app) : IClassFixture<PellenexApp>
+public class RetailCatalogTests(PellenexApp app) : IClassFixture<PellenexApp>
 {
     private async Task<HttpClient> AdminAsync()
     {

@@ -11,7 +11,7 @@ namespace Pellenex.Tests.Api;
 
 /// <summary>Restaurant setup, kitchen routing, voids and comps, couriers, kiosk, stock costs; a till day cross-checked in the reports and the Z report. Their modules
 /// (Core, Kitchen, Sales, RetailPos, Pos, Kiosk) are granted by no trial, so the class runs with <see cref="LicensedApp"/>.</summary>
-public class Selling2Tests(LicensedApp app) : IClassFixture<LicensedApp>
+public class RestaurantServiceTests(LicensedApp app) : IClassFixture<LicensedApp>
 {
     private static async Task<JsonElement> ProductAsync(HttpClient c, string name, decimal price)
     {
