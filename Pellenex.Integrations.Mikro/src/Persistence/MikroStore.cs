@@ -406,7 +406,7 @@ public sealed class MikroStore
             Cmd($"SELECT {ExportColumns} {ExportFrom} WHERE e.tenant_id = @T AND e.kind = 'sale' AND e.ref_id = @Id AND e.is_deleted = false;",
                 new { T = _tenant.TenantId, Id = saleId }, ct));
 
-    // ---------- Cari kartı (Faz D) ----------
+    // ---------- Cari kartı ----------
     private const string CariInfoColumns = "customer_id AS CustomerId, cari_kod AS CariKod, state AS State, vergi_dairesi AS VergiDairesi";
 
     /// <summary>
