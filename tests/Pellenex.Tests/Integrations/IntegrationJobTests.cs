@@ -107,8 +107,10 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         var admin = await app.LoginAdminAsync();
         await ProductAsync(admin, "YERLI-1");
         await Integration.SaveMikroAsync(admin);
-        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOKLAR", new[] { new { sto_kod = "MK-CAY-1", sto_isim = "Demlik Çay", sto_birim1_ad = "Adet", sto_perakende_vergi = "4" } });
-        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOK_SATIS_FIYAT_LISTELERI", new[] { new { sfiyat_stokkod = "MK-CAY-1", sfiyat_fiyati = 25.5m, sfiyat_deposirano = 0 } });
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOKLAR", new[] { new { sto_kod = "MK-CAY-1", sto_isim = "Demlik Çay", sto_birim1_ad = "Adet", sto_perakende_vergi = "4" },
+            new { sto_kod = "MK-SIMIT-1", sto_isim = "Simit", sto_birim1_ad = "Adet", sto_perakende_vergi = "4" } });
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/STOK_SATIS_FIYAT_LISTELERI", new object[] { new { sfiyat_stokkod = "MK-CAY-1", sfiyat_fiyati = 25.5m, sfiyat_deposirano = 0 },
+            new { sfiyat_stokkod = "MK-SIMIT-1", sfiyat_fiyati = "12,5", sfiyat_deposirano = 0 } }); // a price as Turkish text, comma decimal
 
         Assert.Equal(System.Net.HttpStatusCode.Accepted, (await admin.PostAsync("/api/v1/integrations/mikro/pull", null)).StatusCode);
         JsonElement run;
@@ -121,6 +123,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         var product = await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/by-sku/MK-CAY-1");
         Assert.Equal("Demlik Çay", product.GetProperty("name").GetString());
         Assert.Equal(25.5m, product.GetProperty("price").GetDecimal());
+        Assert.Equal(12.5m, (await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/by-sku/MK-SIMIT-1")).GetProperty("price").GetDecimal());
     }
 
     [Fact]
