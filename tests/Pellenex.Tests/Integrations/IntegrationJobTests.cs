@@ -116,7 +116,7 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         JsonElement run;
         for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
         {
-            run = (await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/mikro/runs")).EnumerateArray().FirstOrDefault();
+            run = (await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/mikro/runs")).EnumerateArray().FirstOrDefault(r => r.GetProperty("kind").GetString() == "stok_cek"); // not a cari run of the same fixture
             if (run.ValueKind == JsonValueKind.Object && run.GetProperty("status").GetString() != "running" || DateTime.UtcNow > until) break;
         }
         Assert.True(run.GetProperty("addedCount").GetInt32() >= 1, run.ToString());
@@ -124,6 +124,30 @@ public class IntegrationJobTests(StubbedLicensedApp app, StubServer stubs) : ICl
         Assert.Equal("Demlik Çay", product.GetProperty("name").GetString());
         Assert.Equal(25.5m, product.GetProperty("price").GetDecimal());
         Assert.Equal(12.5m, (await admin.GetFromJsonAsync<JsonElement>("/api/v1/catalog/products/by-sku/MK-SIMIT-1")).GetProperty("price").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Mikro_cari_pull_links_one_account_to_a_customer_by_tax_number_and_adds_the_second_as_new()
+    {
+        var admin = await app.LoginAdminAsync();
+        await Integration.SaveMikroAsync(admin);
+        async Task<JsonElement[]> PullCariAsync(int runs)
+        {
+            Assert.Equal(System.Net.HttpStatusCode.Accepted, (await admin.PostAsync("/api/v1/integrations/mikro/pull-cari", null)).StatusCode);
+            for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
+                if ((await admin.GetFromJsonAsync<JsonElement>("/api/v1/integrations/mikro/runs")).EnumerateArray()
+                        .Count(r => r.GetProperty("kind").GetString() == "cari_cek" && r.GetProperty("status").GetString() != "running") >= runs || DateTime.UtcNow > until)
+                    return [.. (await admin.GetFromJsonAsync<JsonElement>("/api/v1/customers")).EnumerateArray().Where(c => c.GetProperty("taxNo").GetString() == "3334445556")];
+        }
+        // Only the pull sets a tax number: a first pull makes the local customer, and the user then clears its Mikro code.
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/CARI_HESAPLAR", new[] { new { cari_kod = "120.VKN-1", cari_unvan1 = "Yılmaz Gıda", cari_VergiKimlikNo = "3334445556" } });
+        var local = Assert.Single(await PullCariAsync(1));
+        await admin.PutAsJsonAsync($"/api/v1/customers/{local.GetProperty("id").GetGuid()}", new { name = "Yılmaz Gıda", phone = "", creditLimit = 0m, externalCode = (string?)null }).OkJsonAsync();
+
+        await stubs.Http.PostAsJsonAsync("/test/mikro/tables/CARI_HESAPLAR", new[] { new { cari_kod = "120.VKN-2", cari_unvan1 = "Yılmaz Gıda Şube", cari_VergiKimlikNo = "3334445556" } });
+        var customers = await PullCariAsync(2);
+        Assert.Equal("120.VKN-1", customers.Single(c => c.GetProperty("id").GetGuid() == local.GetProperty("id").GetGuid()).GetProperty("externalCode").GetString());
+        Assert.Equal(["120.VKN-1", "120.VKN-2"], customers.Select(c => c.GetProperty("externalCode").GetString()).Order());
     }
 
     [Fact]
