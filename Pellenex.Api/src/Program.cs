@@ -401,7 +401,7 @@ app.MapPost("/api/v1/admin/backup", async (DatabaseBackupService svc, Cancellati
     return r.IsSuccess
         ? Results.File(r.Value, "application/octet-stream", Path.GetFileName(r.Value))
         : ResultProblemMapper.ToProblem(r.Error);
-});
+}).RequireAuthorization(RestoreEndpoints.AdminPolicy);
 app.MapGet("/api/v1/admin/version", () => Results.Ok(new
 {
     Component = "PellenexApi",

@@ -46,7 +46,8 @@ public class OperationsSystemTests(PellenexApp app) : IClassFixture<PellenexApp>
     [Fact]
     public async Task Backup_returns_a_pg_dump_file_and_version_reports_the_component()
     {
-        var r = await app.CreateClient().PostAsync("/api/v1/admin/backup", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsync("/api/v1/admin/backup", null)).StatusCode);
+        var r = await (await app.LoginAdminAsync()).PostAsync("/api/v1/admin/backup", null);
         var bytes = await r.Content.ReadAsByteArrayAsync();
         Assert.True(r.IsSuccessStatusCode, System.Text.Encoding.UTF8.GetString(bytes));
         Assert.True(bytes.Length > 1000);
