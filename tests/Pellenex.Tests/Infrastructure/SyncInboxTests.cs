@@ -47,6 +47,38 @@ public class SyncInboxTests(PellenexApp app) : IClassFixture<PellenexApp>
         Assert.Equal(["applied"], rows);
     }
 
+    [Fact]
+    public async Task A_client_timeout_does_not_stop_the_inbox_from_pulling_again()
+    {
+        var server = new TimingOutCentral();
+        var inbox = new InboxProcessor(app.Services.GetRequiredService<IServiceScopeFactory>(), server,
+            Options.Create(new SyncOptions { PullInterval = TimeSpan.FromMilliseconds(10) }), NullLogger<InboxProcessor>.Instance);
+
+        await inbox.StartAsync(CancellationToken.None);
+        var second = await Task.WhenAny(server.SecondCall.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+        await inbox.StopAsync(CancellationToken.None);
+
+        Assert.Same(server.SecondCall.Task, second);
+    }
+
+    /// <summary>A central server whose first reachability check times out as HttpClient.Timeout does; later ones report it down.</summary>
+    private sealed class TimingOutCentral : ISyncClient
+    {
+        private int _calls;
+        public TaskCompletionSource SecondCall { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Task<bool> IsReachableAsync(CancellationToken ct = default)
+        {
+            if (Interlocked.Increment(ref _calls) == 1)
+                throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout of 100 seconds elapsing.");
+            SecondCall.TrySetResult();
+            return Task.FromResult(false);
+        }
+        public Task<SyncFeedPage> PullFeedAsync(SyncFeedCursor after, int batchSize, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<SyncEnvelope>> PullAsync(long sinceServerVersion, int batchSize, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SyncPushResult> PushAsync(IReadOnlyList<SyncEnvelope> envelopes, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<SyncEnvelope>> PullSnapshotAsync(long sinceServerVersion, int batchSize, CancellationToken ct = default) => throw new NotSupportedException();
+    }
+
     /// <summary>A central server without the change feed that hands out the same envelope on every legacy pull.</summary>
     private sealed class CentralStandIn(SyncEnvelope envelope) : ISyncClient
     {
