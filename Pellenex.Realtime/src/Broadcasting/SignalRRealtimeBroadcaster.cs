@@ -37,9 +37,8 @@ public sealed class SignalRRealtimeBroadcaster : IRealtimeBroadcaster
     /// Zarfın gideceği GRUP LİSTESİ: <c>Envelope.TenantId</c> doluysa O grup;
     /// aksi halde <see cref="RealtimeTenantGroups.DefaultTenant"/>.
     /// <para>
-    /// Varsayılan tenant yapılandırılmamışsa (boş Guid) ve hedef tenant
-    /// doluysa, zarf boş-tenant grubuna da gönderilir — varsayılan grupta
-    /// dinleyen istemciler de zarfı işitir.
+    /// Zarf yalnız o tenant'ın grubuna gider; tenant claim'i olmayan
+    /// bağlantıların (boş-tenant grubu) başka tenant'ların zarfını işitmemesi için.
     /// </para>
     /// </summary>
     private IReadOnlyList<string> TargetGroups(RealtimeEnvelope env)
@@ -48,10 +47,7 @@ public sealed class SignalRRealtimeBroadcaster : IRealtimeBroadcaster
         var target = env.TenantId is { } tid && tid != Guid.Empty
             ? tid
             : defaultTenant;
-        var groups = new List<string> { RealtimeTenantGroups.GroupName(target) };
-        if (defaultTenant == Guid.Empty && target != Guid.Empty)
-            groups.Add(RealtimeTenantGroups.GroupName(Guid.Empty));
-        return groups;
+        return new List<string> { RealtimeTenantGroups.GroupName(target) };
     }
 
     public async Task PublishAsync(

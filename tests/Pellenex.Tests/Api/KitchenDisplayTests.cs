@@ -78,6 +78,35 @@ public class KitchenDisplayTests(LicensedApp app) : IClassFixture<LicensedApp>
     }
 }
 
+/// <summary>Two tenants and no default tenant (Tenant:TenantId blank).</summary>
+public class NoDefaultTenantApp : TwoTenantApp
+{
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Tenant:TenantId", "");
+    }
+}
+
+public class HubTenantIsolationTests(NoDefaultTenantApp app) : IClassFixture<NoDefaultTenantApp>
+{
+    [Fact]
+    public async Task A_hub_connection_without_a_tenant_claim_does_not_hear_a_tenants_envelopes()
+    {
+        var kafe = await app.LoginAdminAsync("kafe");
+        using var staff = await HubListener.ConnectAsync(app, kafe);
+        var anonymous = app.CreateClient();
+        anonymous.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer"); // no token: access_token is empty
+        using var stranger = await HubListener.ConnectAsync(app, anonymous);
+        await Task.Delay(500);
+
+        await (await kafe.PostAsJsonAsync("/api/v1/tables/management", new { code = "ISO1", name = "Masa ISO1", section = "Salon", capacity = 2 })).OkJson();
+        Func<JsonElement, bool> table = e => e.GetProperty("payloadJson").GetString()!.Contains("ISO1");
+        await staff.WaitAsync(table);
+        await Assert.ThrowsAsync<Xunit.Sdk.XunitException>(() => stranger.WaitAsync(table));
+    }
+}
+
 /// <summary>A bare SignalR JSON-protocol client over the test server's WebSocket, keeping each OnEnvelope it hears.</summary>
 internal sealed class HubListener : IDisposable
 {
